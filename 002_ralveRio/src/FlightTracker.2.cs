@@ -10,9 +10,6 @@
  */
 using CsvHelper;
 using CsvHelper.Configuration;
-using ralveRio.RadarAware;
-using torbeVikSEC.Client;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

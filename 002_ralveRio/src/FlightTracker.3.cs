@@ -645,7 +645,7 @@ namespace ralveRio
 
             // The first snapshot becomes the first sample before the flight is saved.
             AddSample(snapshot);
-            PersistCurrentFlight(force: false);
+            PersistCurrentFlight(finalWrite: false);
         }
 
         /// <summary>
@@ -796,7 +796,7 @@ namespace ralveRio
                         _currentFlight.CompletedUtc = snapshot.Utc.ToString("o");
                         _currentFlight.Status = "completed";
                         WebServer.ScheduleArrivalGroundEquipment();
-                        PersistCurrentFlight(force: true);
+                        PersistCurrentFlight(finalWrite: true);
                     }
                 }
                 else

@@ -22,11 +22,9 @@ using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Newtonsoft.Json;
-using Microsoft.FlightSimulator.SimConnect;
 using DiscordRPC;
 using System.Net.WebSockets;
 using System.Windows.Forms;
-using Gma.System.MouseKeyHook;
 using System.Security.Cryptography;
 
 namespace ralveRio;

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Windows.Forms;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;

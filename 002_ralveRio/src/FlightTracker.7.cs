@@ -12,7 +12,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Linq;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using System.Text;
 using System.IO.Compression;

@@ -323,7 +323,7 @@ namespace ralveRio
                 // arrival logic can take over from there.
                 _currentFlight.Status = _currentFlight.InUtc == null ? "landed" : "parked";
                 UpdateFlightPhase(snapshot);
-                PersistCurrentFlight(forcePersist: false);
+                PersistCurrentFlight(finalWrite: false);
                 Log.WriteLog($"[FlightTracker] Development taxi-in enabled for {_currentFlight.Id}");
                 return new
                 {
@@ -423,7 +423,7 @@ namespace ralveRio
                     _currentFlight.BreakReason = "SIMBRIEF_REIMPORT";
                     _currentFlight.Status = "completed";
                     _currentFlight.CompletedUtc = now.ToString("o");
-                    PersistCurrentFlight(forcePersist: true);
+                    PersistCurrentFlight(finalWrite: true);
                     if (_currentFlight != null)
                     {
                         result.Error = "previous_flight_finalisation_failed";
@@ -471,7 +471,7 @@ namespace ralveRio
                 // Makes the continuation snapshot the baseline, so the next live snapshot is
                 // compared with it and not with the snapshot from before the restart.
                 _previousSnapshot = continuationSnapshot;
-                PersistCurrentFlight(forcePersist: false);
+                PersistCurrentFlight(finalWrite: false);
                 result.Success = true;
                 return result;
             }
@@ -498,7 +498,7 @@ namespace ralveRio
                     {
                         _currentFlight.ConnectionDropped = true;
                         _currentFlight.ConnectionDroppedUtc = utc.ToString("o");
-                        PersistCurrentFlight(forcePersist: false);
+                        PersistCurrentFlight(finalWrite: false);
                         Log.WriteLog("[FlightTracker] Preflight disconnect: flight record and loading state retained for reconnect.");
                     }
                     return;
@@ -508,7 +508,7 @@ namespace ralveRio
                     _currentFlight.ConnectionDropped = true;
                     _currentFlight.ConnectionDroppedUtc = utc.ToString("o");
                     _currentFlight.Status = "connection_lost";
-                    PersistCurrentFlight(forcePersist: false);
+                    PersistCurrentFlight(finalWrite: false);
                     Program.ShowFlightConnectionLostNotification(SimDisconnectGraceSeconds);
                     return;
                 }
@@ -518,7 +518,7 @@ namespace ralveRio
                 if (droppedAt == null)
                 {
                     _currentFlight.ConnectionDroppedUtc = utc.ToString("o");
-                    PersistCurrentFlight(forcePersist: false);
+                    PersistCurrentFlight(finalWrite: false);
                     return;
                 }
                 // Worked example: a drop recorded at t=0 and a report at t=45 s gives 45 < 60, so
@@ -526,14 +526,14 @@ namespace ralveRio
                 // SIM_CONNECTION_LOST.
                 if ((utc - droppedAt.Value).TotalSeconds < SimDisconnectGraceSeconds)
                 {
-                    PersistCurrentFlight(forcePersist: false);
+                    PersistCurrentFlight(finalWrite: false);
                     return;
                 }
                 _currentFlight.TeleportDetected = true;
                 _currentFlight.BreakReason = "SIM_CONNECTION_LOST";
                 _currentFlight.Status = "completed";
                 _currentFlight.CompletedUtc = utc.ToString("o");
-                PersistCurrentFlight(forcePersist: true);
+                PersistCurrentFlight(finalWrite: true);
             }
         }
 
@@ -867,7 +867,7 @@ namespace ralveRio
                 _currentFlight.ExpectedTailNumber = Normalise(registration);
                 _currentFlight.SimBriefFetched = true;
 
-                PersistCurrentFlight(forcePersist: false);
+                PersistCurrentFlight(finalWrite: false);
                 return true;
             }
         }
@@ -996,7 +996,7 @@ namespace ralveRio
                         _currentFlight.BreakReason = "AIRCRAFT_CHANGE";
                         _currentFlight.Status = "completed";
                         _currentFlight.CompletedUtc = snapshot.Utc.ToString("o");
-                        PersistCurrentFlight(forcePersist: true);
+                        PersistCurrentFlight(finalWrite: true);
                     }
                     else
                     {
@@ -1025,7 +1025,7 @@ namespace ralveRio
                             _currentFlight.BreakReason = "TELEPORT";
                             _currentFlight.Status = "completed";
                             _currentFlight.CompletedUtc = snapshot.Utc.ToString("o");
-                            PersistCurrentFlight(forcePersist: true);
+                            PersistCurrentFlight(finalWrite: true);
                         }
                         else
                         {
@@ -1088,16 +1088,16 @@ namespace ralveRio
                 // UTF-16; for example, 1,000 characters count as 2,000 bytes.
                 long estimatedCachedJsonBytes = _logbookCachedJson is null ? 0 : _logbookCachedJson.Length * 2L;
                 return new FlightTrackerMemorySnapshot(
-                    HasLogbookModelCache: _logbookCachedJson is not null,
-                    EstimatedCachedLogbookJsonBytes: estimatedCachedJsonBytes,
-                    LogbookFileSizeBytes: logbookFileBytes,
-                    CachedOperatedAirportCount: _logbookCachedAirportCodes.Length,
-                    CachedAirportLocationCount: _logbookCachedLocations.Length,
-                    CachedLogbookDateCount: _logbookCachedDates.Count,
+                    LogbookCacheLoaded: _logbookCachedJson is not null,
+                    LogbookCachedJsonBytes: estimatedCachedJsonBytes,
+                    LogbookFileBytes: logbookFileBytes,
+                    LogbookAirportCodeCount: _logbookCachedAirportCodes.Length,
+                    LogbookLocationCount: _logbookCachedLocations.Length,
+                    LogbookDateCount: _logbookCachedDates.Count,
                     CurrentFlightSampleCount: _currentFlight?.Samples?.Count ?? 0,
                     RetainedPresenceSampleCount: _retainedPresenceFlight?.Samples?.Count ?? 0,
                     LiveTrackRevisionCount: _liveTrackRevisions.Count,
-                    LiveTrackMapPointCount: _liveTrackCachePoints.Count);
+                    LiveTrackPointCount: _liveTrackCachePoints.Count);
             }
         }
 

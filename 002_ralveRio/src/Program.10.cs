@@ -10,7 +10,6 @@
  * map and the snapshot summary.
  */
 using DiscordRPC;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -41,7 +40,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Xml.Serialization;
-using Vortice.DXGI;
 using static ralveRio.WebServer;
 using Rectangle = System.Drawing.Rectangle;
 using Task = System.Threading.Tasks.Task;

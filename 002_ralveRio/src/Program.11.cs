@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using Microsoft.FlightSimulator.SimConnect;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;

@@ -164,7 +164,7 @@ namespace ralveRio
             bool waitForHydraulicPressure = true)
         {
             using SimOperationRecovery recovery = SimOperationRecovery.Current == null
-                ? new SimOperationRecovery(token, title: "Aircraft door")
+                ? new SimOperationRecovery(token, null, "Aircraft door")
                 : null;
 
             int index = Array.IndexOf(Eldadex737DoorLvars, lvar);
@@ -425,7 +425,7 @@ namespace ralveRio
             // the struct position and the command name.
             int index = Array.FindIndex(TfdiDoorNames, name => string.Equals(lvar, "L:MD11_EXT_DOOR_" + name, StringComparison.OrdinalIgnoreCase));
             if (index < 0) throw new ArgumentOutOfRangeException(nameof(lvar));
-            using var recovery = SimOperationRecovery.Current == null ? new SimOperationRecovery(token, title: "TFDi aircraft door") : null;
+            using var recovery = SimOperationRecovery.Current == null ? new SimOperationRecovery(token, null, "TFDi aircraft door") : null;
             await SimOperationRecovery.ExecuteAsync(async () =>
             {
                 var connection = _simConnect ?? throw new InvalidOperationException("SimConnect is not connected.");
@@ -559,7 +559,7 @@ namespace ralveRio
         public static async Task EnsureBbs757DoorStateAsync(int doorId, bool open, string aircraftTitle, CancellationToken cancellationToken, bool gsxControlled = false)
         {
             using var localRecovery = SimOperationRecovery.Current == null
-                ? new SimOperationRecovery(cancellationToken, title: "Aircraft door")
+                ? new SimOperationRecovery(cancellationToken, null, "Aircraft door")
                 : null;
             await SimOperationRecovery.ExecuteAsync(() => EnsureBbs757DoorStateAsyncCore(doorId, open, aircraftTitle, cancellationToken, gsxControlled));
         }

@@ -9,11 +9,7 @@
  * subscribes to aircraft-load events, resets the aircraft identity and asks for the current
  * loaded-aircraft state.
  */
-using AviationCalcUtilNet.GIS;
-using AviationCalcUtilNet.Logging;
 using DiscordRPC;
-using HoppieConnector;
-using HoppieConnector.CPDLC;
 using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
@@ -32,7 +28,6 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using VPilot;
 using System.Xml.XPath;
 
 

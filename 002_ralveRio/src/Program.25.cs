@@ -9,7 +9,6 @@
  * tray helpers treat the static trayIcon as possibly gone and check it before each use.
  */
 using DiscordRPC;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;

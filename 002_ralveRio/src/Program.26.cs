@@ -30,10 +30,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using WinRT;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using SharpGen.Runtime;
 using Svg;
 using System.Collections.Concurrent;
 using WebSocket = System.Net.WebSockets.WebSocket;
@@ -367,13 +363,15 @@ namespace ralveRio
             /// <summary>
             /// Waits up to 60 s for readiness when a scope is active and the call is not inside an
             /// ExecuteAsync action. Otherwise it completes immediately and leaves recovery to the
-            /// outer boundary.
+            /// outer boundary. The result is Blackout when the simulator data was not ready on
+            /// entry, otherwise Ready.
             /// </summary>
-            public static Task CheckpointAsync()
+            public static async Task<SimOperationPhase> CheckpointAsync()
             {
-                return Current is { } scope && BoundaryDepth.Value <= 0
-                    ? scope.WaitReadyAsync(DateTime.UtcNow.AddSeconds(60))
-                    : Task.CompletedTask;
+                SimOperationPhase phase = SimOperationDataReady ? SimOperationPhase.Ready : SimOperationPhase.Blackout;
+                if (Current is { } scope && BoundaryDepth.Value <= 0)
+                    await scope.WaitReadyAsync(DateTime.UtcNow.AddSeconds(60)).ConfigureAwait(false);
+                return phase;
             }
 
             /// <summary>
@@ -849,7 +847,7 @@ namespace ralveRio
         /// <summary>
         /// Port defaults to the same value as the settings snapshot's RemoteServerPort.
         /// </summary>
-        public sealed class GsxRemoteV2CommandResult
+        public sealed partial class GsxRemoteV2CommandResult
         {
             public bool Success { get; set; }
             public bool Sent { get; set; }

@@ -19,8 +19,6 @@ using System.Threading;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using NativeFileDialog = System.Windows.Forms.OpenFileDialog;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 using Microsoft.Data.Sqlite;
 using System.IO.Compression;
 

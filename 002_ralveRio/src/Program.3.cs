@@ -32,17 +32,12 @@ using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.Configuration.Attributes;
 using DiscordRPC;
-using Gma.System.MouseKeyHook;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SharpGen.Runtime;
 using Svg;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace ralveRio;
 

@@ -31,19 +31,14 @@ using System.Windows.Forms;
 using CsvHelper;
 using CsvHelper.Configuration;
 using DiscordRPC;
-using Gma.System.MouseKeyHook;
 using Microsoft.Data.Sqlite;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using System.Threading.Channels;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 using Button = System.Windows.Forms.Button;
 using HttpListener = System.Net.HttpListener;
 using Label = System.Windows.Forms.Label;
@@ -59,7 +54,6 @@ namespace ralveRio
         /// caller-supplied per-person weight on that route.
         /// </summary>
         private const double Ifly737MaxPassengerWeightKg = 88.0;
-        private const int DefaultGsxTimeoutHealthSeconds = 200;
         /// <summary>
         /// Background payload loading task. The Fenix passenger/cargo branch refuses a new order
         /// while this task exists and has not completed.
@@ -70,6 +64,10 @@ namespace ralveRio
         /// as one consistent state.
         /// </summary>
         private static readonly object _gsxFuelJobLock = new();
+        /// <summary>
+        /// The single current GSX fuel job; a new order replaces it, and every helper compares
+        /// JobId before touching it. Null while no job is recorded.
+        /// </summary>
         private static GsxFuelJobState? _gsxFuelJob;
         /// <summary>
         /// Per-passenger mass in kg, used whenever the request omits passengerWeightPerPersonKg. It
@@ -352,7 +350,7 @@ namespace ralveRio
                             }
                         },
                         CancellationToken.None,
-                        checkInSequence: true);
+                        safeAircraftReset: true);
                     await WriteJsonResponse(context, new
                     {
                         success = true,
@@ -377,7 +375,7 @@ namespace ralveRio
                 {
                     throw new InvalidOperationException("ELDADEX payload requires valid empty weight and target ZFW.");
                 }
-                bool eldadexManualUnitIsKg = GetManualEldadexCduFuelUnitIsKg(payload);
+                bool? eldadexManualUnitIsKg = GetManualEldadexCduFuelUnitIsKg(payload);
 
                 progressiveZfwRequest = new ProgressivePayloadRequest
                 {

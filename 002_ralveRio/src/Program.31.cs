@@ -127,12 +127,16 @@ internal partial class WebServer
         return line;
     }
     /// <summary>
-    /// Returns right away; the accept loop runs from StartWebServer on the new thread.
+    /// Returns right away; StartAsync (startup work, then the connector port) runs on the thread
+    /// pool, and the loopback accept loop runs from StartWebServer on the new thread.
     /// </summary>
     public static void CreateWebServer()
     {
         // Start monitoring the FinalLoadsheet.html file for changes
         StartFinalLoadsheetMonitor();
+
+        // Startup work (session id, settings watcher, navigation data), then the connector port.
+        Task.Run(StartAsync);
 
         // Start the original web server method in a separate thread
         Thread serverThread = new Thread(StartWebServer);

@@ -635,6 +635,10 @@ namespace ralveRio
             public double loadedCargoKg;
             public double loadedPayloadKg;
             public PayloadTraceContext trace;
+            public Program.PayloadLoadPlan genericPlan;
+            public int? fenixCapacity;
+            public FenixSeatLoadingOrder fenixSeatOrder;
+            public WebServer.PayloadOperationGuard guard;
 
             /// <summary>
             /// Sends the current passenger and cargo totals, along with the plan, capacity and seat

@@ -27,7 +27,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using System.Drawing.Imaging;
-using Microsoft.FlightSimulator.SimConnect;
 using System.Collections.Concurrent;
 using System.Drawing.Drawing2D;
 using Svg;
@@ -37,10 +36,6 @@ using System.Net.NetworkInformation;
 using System.Windows.Forms.VisualStyles;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using WinRT.Interop;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace ralveRio
 {

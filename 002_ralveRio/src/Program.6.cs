@@ -347,7 +347,7 @@ namespace ralveRio
         /// newer full snapshot arrives on that same socket. Patches alone never satisfy the wait
         /// because they do not bump the version.
         /// </summary>
-        public static async Task RefreshGsxRemoteV2StateAsync(CancellationToken token)
+        public static async Task RefreshGsxRemoteV2StateAsync(CancellationToken token = default)
         {
             ClientWebSocket socket;
             long version;

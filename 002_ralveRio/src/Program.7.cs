@@ -47,7 +47,6 @@ using System.Security.Principal;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net;
-using NonVisualControls;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
@@ -56,11 +55,9 @@ using static ralveRio.Program;
 using ClientWebSocket = System.Net.WebSockets.ClientWebSocket;
 using WebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
 using WebSocketState = System.Net.WebSockets.WebSocketState;
-using torbeVik_PDF_Reader;
 using Microsoft.Web.WebView2;
 using System.Drawing.Imaging;
 using Svg;
-using FpProTelemetry = torbeVik_PDF_Reader.Telemetry;
 
 
 namespace ralveRio

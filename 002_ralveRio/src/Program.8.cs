@@ -25,7 +25,6 @@ using System.Text.RegularExpressions;
 using System.Timers;
 using System.Windows.Forms;
 using DiscordRPC;
-using Gma.System.MouseKeyHook;
 using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.VisualBasic;
 using Microsoft.Web.WebView2.Core;
@@ -35,7 +34,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Svg;
 using UglyToad.PdfPig;
-using Vortice.DXGI;
 
 namespace ralveRio;
 
@@ -242,7 +240,7 @@ internal partial class Program
     /// </summary>
     public static void ExitApp()
     {
-        BeginBackgroundShutdown(exitCode: 0, terminateIfNeeded: true, source: "tray_exit");
+        BeginBackgroundShutdown(code: 0, exitReason: "tray_exit");
     }
 
     /// <summary>

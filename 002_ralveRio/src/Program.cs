@@ -19,7 +19,6 @@ using System.Text.RegularExpressions;
 using CsvHelper;
 using CsvHelper.Configuration;
 using ralveRio;
-using lanroNor;
 using System.Globalization;
 using System.IO;
 using Microsoft.Win32;

@@ -95,7 +95,7 @@ internal sealed class VatsimHistoryCache
                         HttpCompletionOption.ResponseHeadersRead,
                         deadline.Token);
                     response.EnsureSuccessStatusCode();
-                    await using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+                    using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
                     using MemoryStream buffer = new();
                     // A body over ManifestLimit throws InvalidDataException, which the filter
                     // below catches like a network failure.
@@ -216,12 +216,12 @@ internal sealed class VatsimHistoryCache
                 HttpCompletionOption.ResponseHeadersRead,
                 deadline.Token);
             response.EnsureSuccessStatusCode();
-            await using Stream source = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using Stream source = await response.Content.ReadAsStreamAsync(deadline.Token);
             using IncrementalHash digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using (FileStream output = new(temp, FileMode.Create, FileAccess.Write, FileShare.None,
+            using (FileStream output = new(temp, FileMode.Create, FileAccess.Write, FileShare.None,
                              ManifestLimit, useAsync: true))
             {
-                await using (GZipStream compressed = new(output, CompressionLevel.Fastest))
+                using (GZipStream compressed = new(output, CompressionLevel.Fastest))
                     await CopyBoundedAsync(source, compressed, ChunkLimit, digest, deadline.Token);
             }
 

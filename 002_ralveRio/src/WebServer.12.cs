@@ -21,7 +21,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CsvHelper;
 using Microsoft.Data.Sqlite;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;

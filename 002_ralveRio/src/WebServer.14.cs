@@ -13,11 +13,7 @@ using System.Text;
 using CsvHelper;
 using CsvHelper.Configuration;
 using DiscordRPC.Logging;
-using ralveRio.Classes;
-using ralveRio.Integrations;
-using Gma.System.MouseKeyHook.Implementation;
 using Microsoft.Data.Sqlite;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -33,9 +29,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using UglyToad.PdfPig.Rendering.Skia;
-using static ralveRio.Integrations.TestGlare;
-using static Microsoft.FlightSimulator.SimConnect.SimConnect;
 using JsonFormatting = Newtonsoft.Json.Formatting;
 using MsgBox = System.Windows.Forms.MessageBox;
 using Path = System.IO.Path;
@@ -45,7 +38,6 @@ using WinFormsControl = System.Windows.Forms.Control;
 using WinFormsFont = System.Drawing.Font;
 using WinFormsFontFamily = System.Drawing.FontFamily;
 using WinFormsStyle = System.Drawing.FontStyle;
-using Vortice.Mathematics;
 using Vector3 = global::System.Numerics.Vector3;
 
 namespace ralveRio;
@@ -58,8 +50,8 @@ internal partial class WebServer
     /// </summary>
     static string BuildOAuthCallbackHtml(bool success, string title, string message)
     {
-        var safeTitle = HtmlEncode(title);
-        var safeMessage = HtmlEncode(message);
+        var safeTitle = HtmlEncodeOrEmpty(title);
+        var safeMessage = HtmlEncodeOrEmpty(message);
         // success chooses between two fixed sets. true gives "Linked" with the success class (teal
         // pill), and false gives "Failed" with the failed class (red pill).
         var statusLabel = success ? "Linked" : "Failed";
@@ -697,7 +689,7 @@ internal partial class WebServer
             // Marks the point where body bytes may already be sent, after which the status can no
             // longer be changed into a JSON error.
             started = true;
-            await using var upstreamStream = await upstreamResponse.Content.ReadAsStreamAsync(timeout.Token);
+            using var upstreamStream = await upstreamResponse.Content.ReadAsStreamAsync(timeout.Token);
             await upstreamStream.CopyToAsync(response.OutputStream, 64 * 1024, timeout.Token);
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException or HttpListenerException)

@@ -264,8 +264,8 @@ namespace ralveRio
                         _gsxDoorTasks[index] = System.Threading.Tasks.Task.Run(async () =>
                         {
                             using var recovery = new Program.SimOperationRecovery(
-                                token, requiresContinuity: null,
-                                operation: "GSX door request");
+                                token, ownsOperation: null,
+                                label: "GSX door request");
                             try
                             {
                                 await Program.SimOperationRecovery.CheckpointAsync();
@@ -420,7 +420,7 @@ namespace ralveRio
                         ? System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token)
                         : System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token, sessionToken);
                     using var recovery = new Program.SimOperationRecovery(
-                        linked.Token, requiresContinuity: null, operation: "GSX door closure");
+                        linked.Token, ownsOperation: null, label: "GSX door closure");
                     try
                     {
                         // The close waits for any manual and earlier GSX operation on the same

@@ -33,20 +33,15 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.WinForms;
 using UglyToad.PdfPig;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using DiscordRPC;
-using Gma.System.MouseKeyHook;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SharpGen.Runtime;
 using Svg;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
 using CsvHelper;
 using CsvHelper.Configuration;
 using Point = System.Drawing.Point;
@@ -369,8 +364,8 @@ namespace ralveRio {
 						// passenger stations 8000 and cargo 3000 give a residual of 34000. With a
 						// planned ZFW of 47000 and cargo of 4000, the passenger target is 9000, so
 						// 8000 is not over.
-						double currentPassengerKg = SumStationWeights(capture.PassengerStations, sample);
-						double currentCargoKg = SumStationWeights(capture.CargoStations, sample);
+						double currentPassengerKg = SumStationWeightsKg(capture.PassengerStations, sample.StationWeightsKg);
+						double currentCargoKg = SumStationWeightsKg(capture.CargoStations, sample.StationWeightsKg);
 						double residualZfwKg = sample.ZeroFuelWeightKg - currentPassengerKg - currentCargoKg;
 						double targetPassengerKg = passengerCount > 0 ? Math.Max(0.0, plannedZfwKg - residualZfwKg - cargoKg) : 0.0;
 						// With no passengers planned, the whole gap between planned ZFW and

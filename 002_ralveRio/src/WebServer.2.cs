@@ -9,7 +9,6 @@
  * SetFenixGraphQlTotalFuelAsync can write.
  */
 using DiscordRPC;
-using Gma.System.MouseKeyHook;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;

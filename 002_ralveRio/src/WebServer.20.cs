@@ -13,7 +13,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Net;
 using System.Collections.Concurrent;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
@@ -28,7 +27,7 @@ namespace ralveRio {
         private static async Task HandleUnifiedFuelSetAsync(HttpListenerContext context) {
             // Declared with using at the top of the handler so it is disposed on every exit path,
             // including the early returns below.
-            using var simRecovery = new Program.SimOperationRecovery(CancellationToken.None, operationName: nameof(HandleUnifiedFuelSetAsync));
+            using var simRecovery = new Program.SimOperationRecovery(CancellationToken.None, null, nameof(HandleUnifiedFuelSetAsync));
             // Set only once the delivery method is known, so a request that fails validation or is
             // rejected before that point never schedules worker cleanup in the finally block.
             bool isDirectMsfsFuelOrder = false;
@@ -145,7 +144,7 @@ namespace ralveRio {
                 // ensured, so the plan is tied to this order rather than a previous one.
                 ResetFuelingStatusForNewOrder("/lanronor/fuel/set");
                 SetFuelingRequestId(requestedFuelingId, "/lanronor/fuel/set");
-                EnsureFinalLoadsheetPlan(requestedFuelingId, increaseOnly: false);
+                EnsureFinalLoadsheetPlan(requestedFuelingId, forceReset: false);
                 // The requested figure is written under the shared loadsheet lock and is the
                 // rounded value before any aircraft-specific correction.
                 lock (_finalLoadsheetLock) {

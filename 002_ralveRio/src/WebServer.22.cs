@@ -9,7 +9,6 @@
  */
 using System;
 using System.Threading.Tasks;
-using Microsoft.FlightSimulator.SimConnect;
 using CsvHelper;
 using CsvHelper.Configuration;
 using System.IO;

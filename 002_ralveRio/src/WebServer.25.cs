@@ -21,7 +21,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Core;
 namespace ralveRio
 {
     partial class WebServer
@@ -32,7 +31,7 @@ namespace ralveRio
         /// null. Returns null when no variant matches, so callers must treat null as status
         /// unavailable.
         /// </summary>
-        private static JArray GetCyvolorGsxServiceArray(JObject state)
+        private static JArray GetEbriefGsxServiceArray(JObject state)
         {
             return state["Snapshot"]?["services"] as JArray
                 ?? state["Snapshot"]?["Services"] as JArray
@@ -47,13 +46,13 @@ namespace ralveRio
         /// Connection is checked before the snapshot is read, so a disconnected add-on never
         /// reaches the services loop.
         /// </summary>
-        private static string GetCyvolorGsxExternalServiceError()
+        private static string GetEbriefGsxExternalServiceError()
         {
             if (!Program.IsGsxRemoteV2Connected || !Program.IsGsxRemoteV2GsxRunning)
                 return "GSX status is unavailable. Wait for GSX to reconnect before ordering.";
 
             var state = JObject.FromObject(Program.GetGsxRemoteV2State());
-            var services = GetCyvolorGsxServiceArray(state);
+            var services = GetEbriefGsxServiceArray(state);
             // An empty service list is treated as missing data, not as idle, so an order is
             // refused until fresh service data arrives.
             if (services == null || services.Count == 0)
@@ -251,7 +250,7 @@ namespace ralveRio
         /// and then completes the job. Any failure leaves the job in complete_now_failed and
         /// returns 502.
         /// </summary>
-        private static async Task HandleCyvolorGsxOrderCancelPostAsync(HttpListenerContext context)
+        private static async Task HandleEbriefGsxOrderCancelPostAsync(HttpListenerContext context)
         {
             JObject body;
             try
@@ -326,7 +325,7 @@ namespace ralveRio
                         throw new InvalidOperationException("The cyvoLor order changed during Complete Now.");
                     // When the job cannot prove it placed its own fuel request, nothing is
                     // aborted, so a service this connector does not own is never stopped.
-                    if (job.CyvolorFuelRequestUncertain)
+                    if (job.EbriefFuelRequestUncertain)
                         throw new InvalidOperationException("GSX fuel-service ownership cannot be verified.");
 
                     // The task is captured before cancelling. Incrementing _fuelingOperationId
@@ -352,7 +351,7 @@ namespace ralveRio
                     {
                         // Services this job did not start are skipped. They are left running, and
                         // the idle check below then blocks the handover if they are still active.
-                        if (service == "Boarding" ? !job.CyvolorBoardingOwned : !job.CyvolorRefuelingOwned)
+                        if (service == "Boarding" ? !job.EbriefBoardingOwned : !job.EbriefRefuelingOwned)
                             continue;
 
                         var error = await AbortVerifiedGsxServiceAsync(service, token);
@@ -363,7 +362,7 @@ namespace ralveRio
                     // The state is read again after the aborts, because the handover must be based
                     // on current add-on data.
                     var state = JObject.FromObject(Program.GetGsxRemoteV2State());
-                    var services = GetCyvolorGsxServiceArray(state);
+                    var services = GetEbriefGsxServiceArray(state);
                     // A missing service list or a lost connection means idleness cannot be proved,
                     // so Instant loading is refused.
                     if (services == null || !Program.IsGsxRemoteV2Connected)
@@ -384,9 +383,9 @@ namespace ralveRio
                         }
                     }
 
-                    // Instant fuel is applied without waiting for an aircraft position. The add-on
-                    // menu is closed afterwards.
-                    await TriggerGsxFuelJobAircraftFuelAsync(jobId, true, awaitPosition: false, closeMenuAfterFueling: true);
+                    // Instant fuel is applied without waiting for an aircraft position, and GSX
+                    // ownership of the final loadsheet is not restored, as it passes to lanroNor below.
+                    await TriggerGsxFuelJobAircraftFuelAsync(jobId, true, preserveGsxFinalOwnership: false);
 
                     // From this point the final loadsheet is produced locally for the job's
                     // request id instead of by the add-on.
@@ -988,7 +987,7 @@ namespace ralveRio
 
                 // No add-on services are aborted on this path. Instant fuel is applied straight
                 // after the local operations are stopped.
-                await TriggerGsxFuelJobAircraftFuelAsync(jobId, true, awaitPosition: false, closeMenuAfterFueling: true);
+                await TriggerGsxFuelJobAircraftFuelAsync(jobId, true, preserveGsxFinalOwnership: false);
 
                 GsxFuelJobState job;
                 // The job is validated and updated under one lock, so the records cannot be

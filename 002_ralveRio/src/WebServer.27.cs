@@ -109,7 +109,7 @@ namespace ralveRio {
             // Completes the service in the add-on first. The job is then rechecked, because the
             // await released the lock and the job may have been replaced meanwhile.
             if (!gsxAlreadyCompleted) {
-                await CompleteGsxFuelJobInGsxAsync(jobId, token, true);
+                await CompleteGsxFuelMenuAsync(jobId, true, token);
                 lock (_gsxFuelJobLock) {
                     EnsureIniGsxFuelJobCurrentLocked(jobId, token);
                 }

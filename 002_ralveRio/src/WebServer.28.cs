@@ -7,7 +7,6 @@
  * outside it, and may go on to feed the final-loadsheet logic. Stand requests go to the bridge,
  * and a live stand is matched to the simulator's native parking rows by coordinates.
  */
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -31,7 +30,6 @@ namespace ralveRio
 {
     internal partial class WebServer
     {
-        private const int DefaultGsxTimeoutHealthSeconds = 200;
         /// <summary>
         /// Allows one Couatl restart at a time; the handler takes it with a zero timeout, so a
         /// second request is turned away instead of queued.
@@ -62,12 +60,6 @@ namespace ralveRio
         /// PlanId against the job's RequestId.
         /// </summary>
         private static FinalLoadsheetState _finalLoadsheetState = new FinalLoadsheetState();
-        private static readonly object _gsxFuelJobLock = new object();
-        /// <summary>
-        /// The single current GSX fuel job; a new order replaces it, and every helper below
-        /// compares JobId before touching it.
-        /// </summary>
-        private static GsxFuelJobState _gsxFuelJob = new GsxFuelJobState();
 
         /// <summary>
         /// Returns an empty string unless the menu is shown. The menu object is looked up in the

@@ -7,12 +7,8 @@
  * when that revision changes. Callers take _visitedCountriesLock before _airportLookupLock, and
  * the boundaries load lazily once per process.
  */
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
-using FlightDisplay;
-using MSFS2024_TOOLBAR;
-using MSFS2024_TOOLBAR.Checklist;
 using CsvHelper;
 using System;
 using System.IO;
@@ -24,7 +20,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Security.Principal;
 using Microsoft;
-using CloudDBConnect;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -40,21 +35,15 @@ using UglyToad.PdfPig.Util;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MemoryMappedFileSharing;
 using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
-using MSFS2024_TOOLBAR.SimBriefOverlay;
 using PdfSharp.Pdf;
 using System.Security.Cryptography.X509Certificates;
-using LoadLayout;
 using System.ComponentModel.Design.Serialization;
 using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Xml.Linq;
-using BarRegistry;
-using BarRegistry.Registry;
-using BarRegistry.Models;
 
 
 namespace ralveRio

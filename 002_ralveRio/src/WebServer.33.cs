@@ -9,14 +9,11 @@
  * below work in degrees and nautical miles.
  */
 using DiscordRPC;
-using ralveRio.Open_Sim_Integration;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Formats.Asn1;
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;
@@ -27,8 +24,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Unicode;
 using System.Windows.Forms;
-using Vortice.Direct3D11;
-using static ralveRio.SimConnector;
 using Keys = System.Windows.Forms.Keys;
 
 namespace ralveRio

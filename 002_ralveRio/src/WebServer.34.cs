@@ -23,10 +23,6 @@ using System.Threading.Tasks;
 using System.IO;
 using System.IO.Compression;
 using System.Threading;
-using SharpGen.Runtime;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Direct3D;
 using System.Drawing;
 using System.Text.RegularExpressions;
 using UglyToad.PdfPig;
@@ -39,7 +35,6 @@ using SdkHttpClient = System.Net.Http.HttpClient;
 using SdkHttpContent = System.Net.Http.StringContent;
 using SdkHttpResponseMessage = System.Net.Http.HttpResponseMessage;
 using svg = Svg;
-using Vortice.Direct3D11;
 using Microsoft.Win32;
 using CsvHelper;
 using CsvHelper.Configuration;
@@ -64,7 +59,7 @@ namespace ralveRio
             // recover it.
             aes.GenerateIV();
 
-            await using FileStream output = new FileStream(
+            using FileStream output = new FileStream(
                 outputPath,
                 FileMode.Create,
                 FileAccess.Write,
@@ -80,7 +75,7 @@ namespace ralveRio
             // leaveOpen keeps the file stream usable after the crypto stream is disposed, so the
             // final flush below still reaches the file.
             using (var cryptoStream = new CryptoStream(output, aes.CreateEncryptor(), CryptoStreamMode.Write, leaveOpen: true))
-            await using (var input = new FileStream(
+            using (var input = new FileStream(
                 sourcePath,
                 FileMode.Open,
                 FileAccess.Read,

@@ -12,7 +12,6 @@
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.WebSockets;

@@ -26,17 +26,13 @@ using static ralveRio.Program;
 using System.Xml.Linq;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using ralveRio.efbFiles.geofs;
 using System.Media;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using static System.Windows.Forms.AxHost;
-using ralveRio.SimConnector;
 using System.Data.Common;
-using System.Runtime.Intrinsics.Arm;
 using static System.Net.Mime.MediaTypeNames;
 using System.Collections.Concurrent;
-using Microsoft.FlightSimulator.SimConnect;
 using System.Globalization;
 using Svg;
 

@@ -20,7 +20,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using UglyToad.PdfPig;
@@ -310,7 +309,7 @@ namespace ralveRio
             // The enable command is only sent after installed reads false.
             if (await Program.ReadIfly737MaxAirstairInstalledAsync(title, token).ConfigureAwait(false))
                 return false;
-            await session.SendCommandAsync("JS2WASM_PNL_AirStair").ConfigureAwait(false);
+            await session.SendToggleAsync("JS2WASM_PNL_AirStair").ConfigureAwait(false);
             for (int attempt = 0; attempt < 20; attempt++)
             {
                 CheckIfly737MaxAirStairsCurrent(title, token);
@@ -472,7 +471,7 @@ namespace ralveRio
                     {
                         try
                         {
-                            using var session = await Ifly737MaxEfbSession.OpenAsync(
+                            await using var session = await Ifly737MaxEfbSession.OpenAsync(
                                 CancellationToken.None).ConfigureAwait(false);
                             var data = await session.ReadAirstairAsync().ConfigureAwait(false);
                             // A missing installed value reads as not installed. The open fraction

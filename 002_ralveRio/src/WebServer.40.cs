@@ -12,20 +12,15 @@ using System;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using static ralveRio.Backup_restore;
-using static ralveRio.ROPClient;
 using Svg;
 using System.Drawing.Imaging;
 using System.Threading;
 using System.Runtime.InteropServices;
-using static ralveRio.IPC;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using DiscordRPC;
 using System.IO.Compression;
-using static ralveRio.GSXConnect;
-using static ralveRio.NXConnect;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using System.Collections.Concurrent;
@@ -34,10 +29,6 @@ using System.Net.NetworkInformation;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.Management.Deployment;
-using Windows.Storage;
-using Windows.ApplicationModel;
-using Vortice.DXGI;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
@@ -502,7 +493,7 @@ namespace ralveRio
                 if (path == null) { response.StatusCode = 204; return; }
                 // The file is opened for async reads with an 81,920-byte buffer and read sharing.
                 // The size limit is checked against its length before any byte is sent.
-                await using var upload = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
+                using var upload = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true);
                 if (upload.Length > maxBytes)
                 { response.StatusCode = 413; await WriteJsonResponse(context, new { error = $"The selected file exceeds the {maxBytes / PrivateAppStoreFileLimit} MB limit." }); return; }
                 // The content type comes only from the file extension, so a file picked under "All
@@ -601,7 +592,7 @@ namespace ralveRio
                 return;
             }
 
-            await using (chunk)
+            using (chunk)
             {
                 // Each comma-separated token is parsed with its quality value. "br, gzip" accepts
                 // gzip, "gzip;q=0" refuses it, and tokens that fail to parse don't count.
@@ -626,9 +617,9 @@ namespace ralveRio
                 else if (!head)
                 {
                     // The decompressed size is not known in advance, so chunked transfer is used.
-                    // leaveOpen true leaves disposal of the chunk to the outer await using.
+                    // leaveOpen true leaves disposal of the chunk to the outer using.
                     response.SendChunked = true;
-                    await using var plain = new GZipStream(chunk, CompressionMode.Decompress, true);
+                    using var plain = new GZipStream(chunk, CompressionMode.Decompress, true);
                     await plain.CopyToAsync(response.OutputStream);
                 }
             }

@@ -8,8 +8,6 @@
  * and a per-key semaphore lets only one upstream fetch per key run at a time. Each shared
  * structure has its own lock: credential files, message buffer and status, and stream clients.
  */
-using FlyByWireless;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -49,11 +47,6 @@ internal partial class WebServer
     /// limit, and it is the HTTP status code written when an event stream opens.
     /// </summary>
     private const int DefaultGsxTimeoutHealthSeconds = 200;
-    /// <summary>
-    /// Held while reading the shared settings file during migration, so that read does not
-    /// interleave with other holders of the same lock.
-    /// </summary>
-    private static readonly object _settingsFileLock = new object();
     /// <summary>
     /// One shared client for every relay fetch, so connections are reused across requests instead
     /// of opened per call.

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -182,7 +181,7 @@ private sealed class BbsGsxDoorSession : IDisposable
                 // Chaining on the earlier task keeps requests for one door in order, so a close
                 // cannot overtake an open that is still running.
                 if (previous is not null) await previous;
-                await Program.EnsureBbs757DoorStateAsync(id, open, _aircraftTitle, _cancellation.Token, logFinalState: true);
+                await Program.EnsureBbs757DoorStateAsync(id, open, _aircraftTitle, _cancellation.Token, gsxControlled: true);
                 Log.WriteLog($"[BlueBird GSX Doors] Door {id} confirmed {(open ? "open" : "closed")}.");
             }
             catch (OperationCanceledException) when (_cancellation.IsCancellationRequested)
@@ -493,6 +492,19 @@ private sealed class BbsGsxDoorSession : IDisposable
         public double BeforeZfwKg { get; init; }
         public double? FuelKg { get; init; }
         public double? ZfwKg { get; init; }
+
+        public TfdiMd11PendingApply() { }
+
+        /// <summary>
+        /// A retained order: only its two targets, for the aircraft loaded now, so the record is
+        /// dropped if another aircraft is loaded before it is replayed.
+        /// </summary>
+        public TfdiMd11PendingApply(double? fuelKg, double? zfwKg)
+        {
+            AircraftTitle = Location.title ?? "";
+            FuelKg = fuelKg;
+            ZfwKg = zfwKg;
+        }
     }private sealed class TfdiMd11ExpectedFinalZfw
     {
         public string RequestId { get; init; } = "";

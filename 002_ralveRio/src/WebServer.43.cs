@@ -15,7 +15,6 @@ using Newtonsoft.Json;
 using System.Diagnostics; using System.Globalization; using System.Text.RegularExpressions;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Win32;
 using System.Collections.Concurrent;
 using Svg;
@@ -124,7 +123,7 @@ namespace ralveRio
         /// status responses; UpdatedUtc is not refreshed automatically and must be set by whoever
         /// changes the state.
         /// </summary>
-        private sealed class GsxFuelJobState
+        private sealed partial class GsxFuelJobState
         {
             /// <summary>
             /// A 32-character hex id without dashes from the "N" format, created anew for each job
@@ -303,7 +302,7 @@ namespace ralveRio
         /// nullable numbers stay null instead of 0 when the source has no value, with Occupancy
         /// reporting "unknown" until set.
         /// </summary>
-        private sealed class GsxStandPayload
+        private sealed partial class GsxStandPayload
         {
             [JsonProperty("number")] public int? Number { get; init; }
             [JsonProperty("index")] public int? Index { get; init; }

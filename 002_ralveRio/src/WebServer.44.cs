@@ -203,11 +203,6 @@ namespace ralveRio {
         }
 
         /// <summary>
-        /// As a record, two entries are equal when both the content and the expiry match.
-        /// </summary>
-        private sealed record AvwxJsonCacheEntry(string Content, DateTime ExpiresUtc);
-
-        /// <summary>
         /// A request carries a single point through its top-level fields, legs, or both. Every
         /// field is nullable, so a handler has to check for missing values before it computes
         /// anything.

@@ -325,15 +325,15 @@ namespace ralveRio
                 // Shutdown starts only after a 150 ms pause, during which this method blocks its
                 // thread.
                 Thread.Sleep(150);
-                Program.BeginBackgroundShutdown(code: 0, force: true, reason: "shutdown_endpoint");
+                Program.BeginBackgroundShutdown(code: 0, exitReason: "shutdown_endpoint");
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"Shutdown endpoint failed: {ex.Message}");
                 // If starting the background shutdown throws, the direct shutdown path runs with
-                // the same exit code and force flag but a distinct reason, so the failure shows in
-                // the reason text.
-                Program.SafeShutdown(code: 0, force: true, reason: "shutdown_endpoint_error");
+                // the same exit code but a distinct reason, so the failure shows in the reason
+                // text.
+                Program.SafeShutdown(code: 0, exitReason: "shutdown_endpoint_error");
             }
         }
 

@@ -5,7 +5,6 @@
 using System.Net;
 using System.Net.WebSockets;
 using Newtonsoft.Json;
-using Microsoft.FlightSimulator.SimConnect;
 
 namespace ralveRio
 {

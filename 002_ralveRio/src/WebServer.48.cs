@@ -158,11 +158,11 @@ internal partial class WebServer
                                     }
 
                                     var reconnect = Program.RequestManualSimConnectReconnect();
-                                    context.Response.StatusCode = reconnect.Accepted ? 202 : 409;
+                                    context.Response.StatusCode = reconnect.Queued ? 202 : 409;
                                     context.Response.ContentType = "application/json";
                                     var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new {
-                                        accepted = reconnect.Accepted,
-                                        reason = reconnect.Status,
+                                        accepted = reconnect.Queued,
+                                        reason = reconnect.Reason,
                                         health = Program.GetSimConnectHealthSnapshot()
                                     }));
                                     context.Response.ContentLength64 = body.Length;
@@ -308,7 +308,7 @@ internal partial class WebServer
                                     break;
 
                                 case "/lanronor/navigation/winds":
-                                    await HandleWindForecastRequestAsync(context);
+                                    await HandleWeatherRequest(context);
                                     break;
 
                                 case "/lanronor/airspaces/query":
@@ -448,7 +448,7 @@ internal partial class WebServer
                                     break;
 
                                 case "/lanronor/privacy":
-                                    await HandlePrivacySettingsAsync(context);
+                                    await HandlePrivacySettingsAsync(context, mutate: true);
                                     break;
 
                                 case "/lanronor/settings/createuser":
@@ -460,7 +460,7 @@ internal partial class WebServer
                                     break;
 
                                 case "/lanronor/fenix/fuel/planned":
-                                    await HandleFenixPlannedFuelUpdateAsync(context);
+                                    await HandleFenixPlannedFuelRequestAsync(context);
                                     break;
 
                                 case "/lanronor/fenix/simbrief/apply":
@@ -682,11 +682,11 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/simdata/getdata")
                             {
-                                HandleGetRequest(context, RequestType.LastState);
+                                await HandleGetRequest(context, RequestType.LastState);
                             }
                             else if (requestJSON == "/lanronor/doors/fenix/state")
                             {
-                                await HandleFenixDoorStatesGetAsync(context);
+                                await HandleFenixDoorRequestAsync(context);
                             }
                             else if (requestJSON == "/lanronor/fenix/fuel/capacity")
                             {
@@ -694,11 +694,11 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/simdata/getfuel")
                             {
-                                HandleGetRequest(context, RequestType.Fuel);
+                                await HandleGetRequest(context, RequestType.Fuel);
                             }
                             else if (requestJSON == "/lanronor/settings/get")
                             {
-                                HandleGetRequest(context, RequestType.Settings);
+                                await HandleGetRequest(context, RequestType.Settings);
                             }
                             else if (requestJSON == "/lanronor/scratchpad")
                             {
@@ -730,11 +730,11 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/settings/apps")
                             {
-                                HandleGetRequest(context, RequestType.Apps);
+                                await HandleGetRequest(context, RequestType.Apps);
                             }
                             else if (requestJSON == "/lanronor/settings/appids")
                             {
-                                HandleGetRequest(context, RequestType.AppIds);
+                                await HandleGetRequest(context, RequestType.AppIds);
                             }
                             else if (
                                 requestJSON == "/lanronor/settings/events")
@@ -768,11 +768,11 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/admin/macent")
                             {
-                                HandleGetRequest(context, RequestType.MacEnt);
+                                await HandleGetRequest(context, RequestType.MacEnt);
                             }
                             else if (requestJSON == "/lanronor/admin/sessionid")
                             {
-                                HandleGetRequest(context, RequestType.SessionID);
+                                await HandleGetRequest(context, RequestType.SessionID);
                             }
                             else if (requestJSON == "/lanronor/admin/localips" || requestJSON == "/lanronor/admin/ipv4")
                             {
@@ -792,7 +792,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/screenshots/render")
                             {
-                                HandleGetRequest(context, RequestType.RenderScreenshot);
+                                await HandleGetRequest(context, RequestType.RenderScreenshot);
                             }
                             else if (requestJSON == "/lanronor/screenshots/take")
                             {
@@ -800,11 +800,11 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/screenshots/get")
                             {
-                                HandleGetRequest(context, RequestType.Screenshot);
+                                await HandleGetRequest(context, RequestType.Screenshot);
                             }
                             else if (requestJSON == "/lanronor/manuals/get")
                             {
-                                HandleGetRequest(context, RequestType.Manuals);
+                                await HandleGetRequest(context, RequestType.Manuals);
                             }
                             else if (requestJSON == "/lanronor/image/get")
                             {
@@ -812,7 +812,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/manuals/render")
                             {
-                                HandleGetRequest(context, RequestType.RenderManual);
+                                await HandleGetRequest(context, RequestType.RenderManual);
                             }
                             else if (requestJSON == "/lanronor/flights/logbook")
                             {
@@ -820,11 +820,11 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/flights/logbook/countries/map")
                             {
-                                await HandleVisitedCountriesAsync(context, map: true);
+                                await HandleVisitedCountriesAsync(context, includeMap: true);
                             }
                             else if (requestJSON == "/lanronor/flights/logbook/countries")
                             {
-                                await HandleVisitedCountriesAsync(context, map: false);
+                                await HandleVisitedCountriesAsync(context, includeMap: false);
                             }
                             else if (requestJSON == "/lanronor/flights/logbook/revision")
                             {
@@ -844,7 +844,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/flights/current")
                             {
-                                HandleGetRequest(context, RequestType.CurrentFlightState);
+                                await HandleGetRequest(context, RequestType.CurrentFlightState);
                             }
                             else if (requestJSON == "/lanronor/flappybird/leaderboard")
                             {
@@ -1076,7 +1076,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/runways/" || requestJSON == "/lanronor/runways")
                             {
-                                HandleGetRequest(context, RequestType.Runway);
+                                await HandleGetRequest(context, RequestType.Runway);
                             }
                             else if (requestJSON == "/lanronor/airspaces" || requestJSON == "/lanronor/airspaces/list")
                             {
@@ -1090,6 +1090,10 @@ internal partial class WebServer
                             {
                                 var packKey = requestJSON.Substring("/lanronor/airspaces/".Length).Trim('/');
                                 await HandleAirspacePackRequestAsync(context, packKey);
+                            }
+                            else if (requestJSON.StartsWith("/lanronor/navdata/", StringComparison.Ordinal) && requestJSON.EndsWith(".pmtiles", StringComparison.Ordinal))
+                            {
+                                ServeEncryptedNavigationRange(context, Path.GetFileNameWithoutExtension(requestJSON));
                             }
                             else if (requestJSON == "/lanronor/navigation/search")
                             {
@@ -1117,7 +1121,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/simdata/status")
                             {
-                                HandleGetRequest(context, RequestType.SimStatus);
+                                await HandleGetRequest(context, RequestType.SimStatus);
                             }
                             else if (requestJSON == "/lanronor/apps/install/status")
                             {
@@ -1129,7 +1133,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/oauth/login")
                             {
-                                HandleGetRequest(context, RequestType.OAuthLogin);
+                                await HandleGetRequest(context, RequestType.OAuthLogin);
                             }
                             else if (requestJSON == "/oauth/callback")
                             {
@@ -1221,7 +1225,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/privacy")
                             {
-                                await HandlePrivacySettingsAsync(context, writeRequest: false);
+                                await HandlePrivacySettingsAsync(context, mutate: false);
                             }
                             else if (requestJSON == "/lanronor/windy/embed")
                             {

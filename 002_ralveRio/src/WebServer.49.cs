@@ -142,7 +142,7 @@ internal partial class WebServer
                 // newer load's progress display isn't cleared.
                 if (operation.IsCurrent())
                 {
-                    SetPayloadLoadingProgress(operation.request, operation.delivery, operation.request.PassengerCount, operation.request.CargoKg, operating: false);
+                    SetPayloadLoadingProgress(operation.request, operation.delivery, operation.request.PassengerCount, operation.request.CargoKg, active: false);
                     EvaluateFinalLoadsheetStateAndMaybeIssue();
                 }
                 // Clears the shared field only if it still points at this load's source; a newer

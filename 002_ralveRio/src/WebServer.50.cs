@@ -28,7 +28,6 @@ using System.Net.Http.Headers;
 using System.Net.WebSockets;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Forms;
-using NWSWebBrowser;
 using System.Net.NetworkInformation;
 using Microsoft.Data.Sqlite;
 using System.IO.Compression;
@@ -329,17 +328,6 @@ namespace ralveRio
                 }
                 return false;
             }
-        }
-
-        private sealed class PayloadSnapshotContext
-        {
-            public Program.PayloadLoadPlan genericPlan;
-
-            public int? fenixCapacity;
-
-            public FenixSeatLoadingOrder fenixSeatOrder;
-
-            public WebServer.PayloadOperationGuard guard;
         }
 
         private sealed class PayloadSnapshotStep

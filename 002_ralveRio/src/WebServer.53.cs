@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
 using System.Threading;
-using Microsoft.FlightSimulator.SimConnect;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -158,9 +157,9 @@ mutation LanronorSetPayload(
             double simBriefFuelFactor = usePounds ? 0.45359237 : 1.0;
             // The passenger count falls back from the actual count to the planned count to the
             // general passenger field.
-            double? paxValue = ToNullableDouble(plan["weights"]?["pax_count_actual"] ?? plan["weights"]?["pax_count"] ?? plan["general"]?["passengers"]);
-            double? cargoValue = ToNullableDouble(plan["weights"]?["cargo"]);
-            double? rampValue = ToNullableDouble(plan["fuel"]?["plan_ramp"]);
+            double? paxValue = ReadFiniteDouble(plan["weights"]?["pax_count_actual"] ?? plan["weights"]?["pax_count"] ?? plan["general"]?["passengers"]);
+            double? cargoValue = ReadFiniteDouble(plan["weights"]?["cargo"]);
+            double? rampValue = ReadFiniteDouble(plan["fuel"]?["plan_ramp"]);
             // Rejects fractional or out-of-range passenger counts (for example 150.5 or 600) and
             // negative cargo or fuel.
             if (!paxValue.HasValue || !cargoValue.HasValue || !rampValue.HasValue || paxValue.Value < 0 || paxValue.Value > 500 || paxValue.Value != Math.Truncate(paxValue.Value) || cargoValue.Value < 0 || rampValue.Value < 0)

@@ -26,8 +26,6 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using Path = System.IO.Path;
 using JsonSerializer = System.Text.Json.JsonSerializer;
-using ralveRio.Managed777;
-using ralveRio.EldadexSdk737;
 
 namespace ralveRio
 {
@@ -37,7 +35,7 @@ namespace ralveRio
         /// Returns the payload mass above the aircraft's empty weight. Every route gets one
         /// snapshot, and it is sent only once, through exactly one branch.
         /// </summary>
-        private static async Task<double> ApplyProgressivePayloadSnapshotAsync(ProgressivePayloadRequest request, double loadedCargoKg, int loadedPassengers, int? fenixCapacity, IReadOnlyList<int> fenixSeatOrder, Program.PayloadLoadPlan genericPlan, CancellationToken token = default)
+        private static async Task<double> ApplyProgressivePayloadSnapshotAsync(ProgressivePayloadRequest request, int loadedPassengers, double loadedCargoKg, Program.PayloadLoadPlan genericPlan, int? fenixCapacity, IReadOnlyList<int> fenixSeatOrder, CancellationToken token = default)
         {
             RefreshPayloadPlanConnection(request.ZfwPlan);
             if (request.ZfwPlan != null) CheckPayloadZfwOperation(request.ZfwPlan, token);

@@ -118,11 +118,11 @@ namespace ralveRio
                     {
                         using (IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
                         {
-                            await using (Stream source = await response.Content.ReadAsStreamAsync())
+                            using (Stream source = await response.Content.ReadAsStreamAsync())
                             {
                                 // FileMode.CreateNew throws if the name already exists instead of
                                 // truncating another file.
-                                await using (FileStream target = new FileStream(downloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+                                using (FileStream target = new FileStream(downloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, useAsync: true))
                                 {
                                     stage = "downloading package";
                                     byte[] buffer = new byte[65536];

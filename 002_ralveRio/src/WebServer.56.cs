@@ -50,14 +50,14 @@ namespace ralveRio
             if (!Location.Connected || !Location.OnGround || Location.title != trackedAircraft)
                 return;
 
-            await CloseAllMappedAircraftDoorsAsync(trackedAircraft, "Boarding", token, failOnMissingDoors: false);
+            await CloseAllMappedAircraftDoorsAsync(trackedAircraft, "Boarding", token, independentOfGsxDoorSession: false);
 
             var state = JObject.FromObject(Program.GetGsxRemoteV2State());
             string boardingState = NormaliseGsxFuelText(GetGsxFuelJobBoardingService(state)?["state"]?.Value<string>());
             // Equipment is retracted only once the boarding service itself reports "completed";
             // any other state leaves it attached and only logs.
             if (boardingState == "completed")
-                await RetractGsxPassengerEquipmentAsync(jobId, trackedAircraft, "GSX Boarding", token, failOnUnknown: false);
+                await RetractGsxPassengerEquipmentAsync(jobId, trackedAircraft, "GSX Boarding", token, requireFinalLoadsheet: false);
             else
                 Console.WriteLine($"[GSX Boarding] Access equipment left in place (GSX Boarding={boardingState}); final loadsheet provides fallback.");
         }

@@ -18,7 +18,6 @@ using Microsoft.Data.Sqlite;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using Microsoft.FlightSimulator.SimConnect;
 using System.Net.Sockets;
 
 namespace ralveRio

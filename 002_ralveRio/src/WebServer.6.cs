@@ -17,12 +17,10 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Vortice.Direct3D11;
 using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace ralveRio

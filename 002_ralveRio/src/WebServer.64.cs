@@ -5,11 +5,10 @@
  * one string, then parses it as a JSON object, form pairs or a bare value, as that branch expects.
  * Many branches check their input, call the cloud API with a bearer token taken from settings or
  * the social session, and then relay or reshape the cloud's reply. Static state shared with other
- * handlers is written here: the debug JSON, the fueling cancellation source and operation counter,
+ * handlers is written here: the last-state JSON, the fueling cancellation source and operation counter,
  * and the app-install progress fields. Branches that write no reply of their own end at the
  * plain-text acknowledgement at the bottom.
  */
-using GenerateKeyDLL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -32,11 +31,11 @@ namespace ralveRio
   {
     /// <summary>
     /// Exactly one branch runs per request, and it owns the status code, content type and body.
-    /// Branches that answer on their own return at once. The debug, settings, create-user and
+    /// Branches that answer on their own return at once. The last-state, settings, create-user and
     /// legacy-fuel paths set no body and are answered by the shared acknowledgement after the
     /// if-chain. An unknown type is also answered there, after a console message.
     /// </summary>
-    private static async Task HandleRequest(HttpListenerContext context, RequestType type)
+    private static async Task HandlePostRequest(HttpListenerContext context, RequestType type)
     {
       // The bridge handler receives only the context, so it has to read the request stream itself.
       // It is dispatched before the generic ReadToEnd below, which would otherwise consume that
@@ -476,7 +475,7 @@ namespace ralveRio
           }
           return;
         }
-        else if (type == RequestType.Debug)
+        else if (type == RequestType.LastState)
         {
           // The raw body replaces whatever was stored in the static field before, without being
           // parsed. This branch writes no reply and ends at the shared acknowledgement.
@@ -883,7 +882,7 @@ namespace ralveRio
             // Every order first cancels the pending job tracked by the first call, without a
             // status broadcast, then resets the fueling status; both calls are tagged with
             // /setfuel. They run before routing, so each route starts from a reset status.
-            CancelGsxFuelJobForNonGsxOrder("/setfuel", broadcastStatus: false);
+            CancelGsxFuelJobForNonGsxOrder("/setfuel", rejectIfActive: false);
             ResetFuelingStatusForNewOrder("/setfuel");
 
             // The route is resolved once and logged. Each named route below awaits its own
@@ -3118,7 +3117,7 @@ namespace ralveRio
           Console.WriteLine("Invalid Request type");
       }
       // This is the shared acknowledgement for branches that write no reply of their own, such as
-      // debug, settings, create-user, legacy fuel and an unknown type. It sends a plain-text line
+      // last-state, settings, create-user, legacy fuel and an unknown type. It sends a plain-text line
       // naming the request type.
       byte[] bytes1 = Encoding.UTF8.GetBytes($"{type.ToString()} data received and stored successfully.");
       context.Response.ContentType = "text/plain";

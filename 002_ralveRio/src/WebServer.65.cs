@@ -1,11 +1,9 @@
 /*
- * Serves three JSON endpoints from the partial WebServer class, each writing its reply straight to
+ * Serves two JSON endpoints from the partial WebServer class, each writing its reply straight to
  * the HttpListener context. The runway intersection handler passes the query to
  * RunwayIntersectionService and serializes the result with System.Text.Json. The SimBrief handler
  * copies cached flight-plan fields under _simBriefCacheLock and replies with headers that forbid
- * caching. The turnaround handler rebuilds the turnaround status and rejects a stale revision or
- * an unlisted action with 409. Of the accepted actions, it applies only the decline itself, under
- * _disembarkLock.
+ * caching.
  */
 using System;
 using System.Collections.Concurrent;
@@ -85,74 +83,5 @@ namespace ralveRio
 
             await WriteJsonResponse(context, new { success = true, cached = hasCache, requestId = string.IsNullOrWhiteSpace(cachedRequestId) ? null : cachedRequestId, fetchedAtUtc = fetchedAtUtc, Notifications = GetNotifications() });
         }
-
-        private static async Task HandleTurnaroundActionAsync(HttpListenerContext context)
-        {
-            try
-            {
-                var body = await ReadJsonBodyObjectAsync(context);
-                // A missing revision becomes -1, so such a request passes only if the snapshot
-                // also reports -1.
-                var revision = body["revision"]?.Value<long?>() ?? -1;
-                var action = (body["action"]?.Value<string>() ?? "").Trim();
-                var snapshot = BuildTurnaroundStatus();
-                var currentRevision = snapshot["revision"]?.Value<long>() ?? 0;
-                // For example, a client sending 7 while the status is at 8 gets 409 with the fresh
-                // snapshot to retry from.
-                if (revision != currentRevision)
-                {
-                    context.Response.StatusCode = 409;
-                    await WriteJsonResponse(context, new
-                    {
-                        success = false,
-                        error = "turnaround_state_changed",
-                        status = snapshot
-                    });
-                    return;
-                }
-                // Entries are matched by their "id" field ignoring case, not by property name. The
-                // comparisons with fixed action strings below are case-sensitive.
-                var actions = snapshot["actions"] as JObject;
-                var selectedAction = actions?.Properties()
-                    .Select(p => p.Value as JObject)
-                    .FirstOrDefault(item => string.Equals(item?["id"]?.ToString(), action, StringComparison.OrdinalIgnoreCase));
-                var reportedPhase = snapshot["phase"]?.Value<string>();
-                // In ARRIVAL_CLEANUP these two actions are accepted even when the snapshot does
-                // not list them.
-                var declineCompletedArrival = reportedPhase == "ARRIVAL_CLEANUP" && (action == "arrival.cleanup.decline" || action == "arrival.cleanup.secure");
-                if ((selectedAction == null && !declineCompletedArrival))
-                {
-                    context.Response.StatusCode = 409;
-                    await WriteJsonResponse(context, new { success = false, error = "turnaround_action_unavailable", status = snapshot });
-                    return;
-                }
-
-                if (action == "arrival.cleanup.decline")
-                {
-                    lock (_disembarkLock)
-                    {
-                        // The offer is checked again under the lock because it can change after
-                        // the snapshot was built. The throw reaches the catch and becomes a 409.
-                        if (_disembarkOffer == null || _disembarkOffer.Phase != "completed")
-                            throw new InvalidOperationException("The arrival cleanup decision is no longer current.");
-                        _disembarkOffer.SecurePhase = "declined";
-                        _disembarkOffer.SecureError = "";
-                    }
-                    // Rebuilt so the reply shows the declined state.
-                    snapshot = BuildTurnaroundStatus();
-                }
-                // Other accepted actions, including arrival.cleanup.secure, return success with
-                // the unchanged snapshot.
-                await WriteJsonResponse(context, new { success = true, authorised = true, status = snapshot });
-            }
-            catch (Exception ex)
-            {
-                // Every failure, including a body that cannot be read, is reported as 409 with the
-                // exception message and a freshly built status.
-                context.Response.StatusCode = 409;
-                await WriteJsonResponse(context, new { success = false, error = ex.Message, status = BuildTurnaroundStatus() });
-            }
-        }
-
     }
 }

@@ -6,7 +6,6 @@
  * marks only its own legs as unavailable, so the overall reply can still report ok.
  */
 using Microsoft.Data.Sqlite;
-using Microsoft.FlightSimulator.SimConnect;
 using System.Security.Cryptography;
 using System.Globalization;
 using System.IO.Compression;

@@ -8,7 +8,6 @@
  * the id, so a job that has been replaced stops changing state. The finally block cancels linked
  * work, undoes each override and releases the gate last.
  */
-using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using System;
@@ -67,7 +66,7 @@ namespace ralveRio
                 // Receives the linked token and a check that reports whether jobId still owns the
                 // fuel job. Because it is a using declaration, it is disposed after the finally
                 // block runs.
-                using var simulatorOperationRecovery = new Program.SimOperationRecovery(token, () => IsGsxFuelJobOwned(jobId), nameof(RunGsxFuelJobAsync));
+                using var simulatorOperationRecovery = new Program.SimOperationRecovery(token, () => OwnsGsxOperation(jobId), nameof(RunGsxFuelJobAsync));
                 try
             {
                 // Waits for telemetry before taking the gate, so a job that cannot see the
@@ -296,7 +295,7 @@ namespace ralveRio
                     if (!refuelingAccepted)
                     {
                         var (started, menuProblem) =
-                            await TryStartGsxRefuelingThroughWebSocketMenuAsync(jobId, token);
+                            await OpenGsxFuelJobRefuelingMenuAsync(jobId, token);
                         if (!started)
                             throw new InvalidOperationException(
                                 "GSX did not start refueling through either WebSocket route. "
@@ -565,7 +564,7 @@ namespace ralveRio
                         else if (!IsGsxFuelJobCompletionTriggered(jobId)
                             && HasGsxFuelJobReachedTarget(jobId))
                         {
-                            await CompleteGsxFuelJobInGsxAsync(jobId, token, false);
+                            await CompleteGsxFuelMenuAsync(jobId, false, token);
                         }
                     }
                     else if (serviceState == "requested")

@@ -524,8 +524,8 @@ namespace ralveRio {
                             passengerCount,
                             cargoKg,
                             cargoKg,
-                            panelChanged: false,
-                            gsxStillLoading: false);
+                            active: false,
+                            requiresEldadexFinalZfw: false);
                         Console.WriteLine(
                             $"[GSX Payload] A350: confirmed final ZFW " +
                             $"{a350ResultZfwKg.Value:F1} kg.");
@@ -679,15 +679,15 @@ namespace ralveRio {
                                 : $"Loading {loadedPassengers}/{passengerCount} passengers " +
                                   $"and {loadedCargoKg:F0}/{cargoKg:F0} kg cargo",
                             loadedPayloadKg);
-                        // Intermediate writes pass panelChanged true, and the final write passes
+                        // Intermediate writes pass active true, and the final write passes
                         // false.
                         MarkFinalLoadsheetPayloadProgress(
                             passengerCount,
                             loadedPassengers,
                             cargoKg,
                             loadedCargoKg,
-                            panelChanged: !isFinal,
-                            gsxStillLoading: false);
+                            active: !isFinal,
+                            requiresEldadexFinalZfw: false);
                     }
 
                     // The worker ends once the loads reach their targets, or once the service

@@ -693,7 +693,7 @@ namespace ralveRio
                     SetPayloadLoadingProgress(request, delivery, request.PassengerCount, request.CargoKg, false);
                     // Confirm the fixed ramp end target without overwriting the final OBJ
                     // from a delayed/read-back ZFW sample during the settle phase.
-                    await ConfirmTfdiPayloadZfwAsync(plan, token, overwriteFinalOnChange: false);
+                    await ConfirmTfdiPayloadZfwAsync(plan, token, retryTargetOnMismatch: false);
                     // Re-checked because the confirmation awaited and a newer order may have taken
                     // over in the meantime.
                     if (SameProgressiveOrder(fuelOperationId, payloadOperationId, request))

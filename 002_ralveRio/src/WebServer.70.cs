@@ -58,7 +58,7 @@ namespace ralveRio
                     int passengerSeconds = request.PassengerCount > 0 ? ((delivery.MethodNumber == 2) ? 60 : 1200) : 0;
                     int cargoSeconds = request.CargoKg > 0.0 ? ((delivery.MethodNumber == 2) ? 60 : MaximumGsxTimeoutHealthSeconds) : 0;
                     int totalSeconds = Math.Max(passengerSeconds, cargoSeconds);
-                    SetPayloadLoadingProgress(request, delivery, 0, 0.0, forcePublish: true);
+                    SetPayloadLoadingProgress(request, delivery, 0, 0.0, active: true);
                     Console.WriteLine(string.Format("[PayloadLoading] Starting {0}: pax={1} over {2}s, cargo={3:F1}kg over {4}s, route={5}.", delivery.Method, request.PassengerCount, passengerSeconds, request.CargoKg, cargoSeconds, request.Route.Route));
 
                     DateTime startedUtc = DateTime.UtcNow;
@@ -158,7 +158,7 @@ namespace ralveRio
                             {
                                 eldadexCompletionStarted = true;
                                 await CompletePayloadZfwAsync(request, genericPlan, token);
-                                SetPayloadLoadingProgress(request, delivery, request.PassengerCount, request.CargoKg, forcePublish: false);
+                                SetPayloadLoadingProgress(request, delivery, request.PassengerCount, request.CargoKg, active: false);
                             }
                             Console.WriteLine("[PayloadLoading] Passenger and cargo loading completed.");
                             return;
@@ -194,7 +194,7 @@ namespace ralveRio
                         // fueling request; otherwise progress is cleared.
                         if (eldadexCompletionStarted && request.Route.Route == "eldadex_737_cdu_zfw" && verificationState != null && verificationState.VerificationFailed && verificationState.OperationId == request.WeightOperationId && verificationState.AircraftTitle == request.ZfwPlan?.AircraftTitle && verificationState.RequestId == GetFuelingRequestId())
                         {
-                            SetPayloadLoadingProgress(request, delivery, request.PassengerCount, request.CargoKg, forcePublish: false);
+                            SetPayloadLoadingProgress(request, delivery, request.PassengerCount, request.CargoKg, active: false);
                         }
                         else
                         {

@@ -44,16 +44,10 @@ using UglyToad.PdfPig.Graphics.Operations.PathPainting;
 using UglyToad.PdfPig.Graphics.Operations.SpecialGraphicsState;
 using UglyToad.PdfPig.Graphics.Operations.TextObjects;
 using UglyToad.PdfPig.Graphics.Operations.TextPositioning;
-using UglyToad.PdfPig.Graphics.Operations.TextSetting;
-using UglyToad.PdfPig.Graphics.Operations.XObjects;
 using UglyToad.PdfPig.Tokenization.Scanner;
 using UglyToad.PdfPig.Tokens;
 using UglyToad.PdfPig.Util;
 using UglyToad.PdfPig.XObjects;
-using lanroNor;
-using static lanroNor.Program;
-using static MD82Profile;
-using static Microsoft.FlightSimulator.SimConnect.SimConnect;
 
 namespace ralveRio
 {
@@ -402,7 +396,7 @@ namespace ralveRio
                         // refuel rate above zero. For example, 0, a negative value or a non-number
                         // fails, while that one route may omit the rate.
                         if (fuelRoute != "inibuilds_setfuel"
-                            && (!TryReadJsonNumberInvariant(
+                            && (!Program.TryReadJsonNumberInvariant(
                                     item.Fuel["gsxRefuelRateKgPerMinute"],
                                     out double rate)
                                 || !double.IsFinite(rate)
@@ -477,9 +471,9 @@ namespace ralveRio
                                         (string?)gpu["secondLvar"],
                                         (string?)gpu["lvar"],
                                         StringComparison.OrdinalIgnoreCase)))
-                                || !TryReadJsonNumberInvariant(
+                                || !Program.TryReadJsonNumberInvariant(
                                     gpu["connectedValue"], out double connected)
-                                || !TryReadJsonNumberInvariant(
+                                || !Program.TryReadJsonNumberInvariant(
                                     gpu["disconnectedValue"], out double disconnected)
                                 || !double.IsFinite(connected)
                                 || !double.IsFinite(disconnected)
@@ -554,8 +548,8 @@ namespace ralveRio
         {
             if (ResolveAircraftProfile(aircraftFolder)?.GroundEquipment?["stateMonitors"]?["gpu"]
                     is not JObject monitor
-                || !TryReadJsonNumberInvariant(monitor["connectedValue"], out double connected)
-                || !TryReadJsonNumberInvariant(monitor["disconnectedValue"], out double disconnected))
+                || !Program.TryReadJsonNumberInvariant(monitor["connectedValue"], out double connected)
+                || !Program.TryReadJsonNumberInvariant(monitor["disconnectedValue"], out double disconnected))
             {
                 return null;
             }

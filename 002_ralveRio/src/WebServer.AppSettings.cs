@@ -16,7 +16,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Linq.Expressions;
 using System.Threading;
-using Microsoft.FlightSimulator.SimConnect;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -52,8 +51,7 @@ namespace ralveRio
         /// Its Current state is sent to each new event-stream client, right after
         /// RefreshBackgroundSelection runs.
         /// </summary>
-        private static readonly BackgroundSyncCoordinator BackgroundSync = new();
-        private const int DefaultGsxTimeoutHealthSeconds = 200;
+        private static readonly BackgroundSyncCoordinator BackgroundSync = new(PrepareBackgroundPresetAsync, OnBackgroundSyncStateChangedAsync);
         /// <summary>
         /// The watcher, the broadcast reader and ReadClientSettings expand this constant directly.
         /// Backup seeding, saves, updates and the flight-plan user lookup go through

@@ -9,7 +9,6 @@
  * and tail without parsing it.
  */
 using DiscordRPC;
-using lanroNor;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;

@@ -8,7 +8,6 @@
  * changed meanwhile. Storing a snapshot starts a background door-closure task, and every state
  * change is persisted with SaveFinalLoadsheetStateUnsafe while the lock is held.
  */
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -623,7 +622,7 @@ namespace ralveRio
                         aircraftTitle,
                         "Final loadsheet",
                         timeout.Token,
-                        suspendGsxRequests: true).ConfigureAwait(false);
+                        independentOfGsxDoorSession: true).ConfigureAwait(false);
                     Log.WriteLog($"[FinalLoadsheet] Finished mapped aircraft door closure for {requestId}.");
                 }
                 catch (Exception ex)
@@ -649,7 +648,7 @@ namespace ralveRio
                         aircraftTitle,
                         "Final loadsheet after passenger equipment retraction",
                         finalDoorTimeout.Token,
-                        suspendGsxRequests: true).ConfigureAwait(false);
+                        independentOfGsxDoorSession: true).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

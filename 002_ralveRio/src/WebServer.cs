@@ -8,8 +8,6 @@
  * hidden WebView2 on a dedicated STA thread. Results come back through a TaskCompletionSource and
  * are written as JSON with a status code.
  */
-using ralveRio.Networking;
-using ralveRio.Networking.Profile;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;

@@ -155,7 +155,7 @@ internal partial class WebServer
     /// Holds the alternative ways one door can be addressed: by GSX section or point, by event, by
     /// door id, or by name, data ref or Lvar.
     /// </summary>
-    private sealed class GsxDoorControl
+    private sealed partial class GsxDoorControl
     {
         public bool ShowOnDoorsPage { get; set; }
 
@@ -182,7 +182,7 @@ internal partial class WebServer
     /// SectionIndex indexes GsxDoorSections, which StartAsync uses to split doors into passenger
     /// and cargo groups.
     /// </summary>
-    private sealed class GsxTimedDoor
+    private sealed partial class GsxTimedDoor
     {
         public int SectionIndex;
 

@@ -15,7 +15,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -139,7 +138,7 @@ namespace ralveRio
         /// with its revision copied into X-LanroNor-Logbook-Revision. The small form can be polled,
         /// and the full body fetched only when the revision changes.
         /// </summary>
-        private static async Task HandleLogbookReadAsync(HttpListenerContext context, bool revisionOnly)
+        private static async Task HandleLogbookReadAsync(HttpListenerContext context, bool revisionOnly = false)
         {
             string json;
             try
@@ -332,85 +331,6 @@ namespace ralveRio
         private static long ByteArrayBytes(byte[] value)
         {
             return value == null ? 0L : value.Length;
-        }
-
-        /// <summary>
-        /// Builds a JSON snapshot of rough memory figures: runtime totals plus an estimate for each
-        /// in-process cache, computed from string and array lengths rather than measured.
-        /// </summary>
-        private static async Task HandleMemoryDiagnosticsAsync(
-            HttpListenerContext context)
-        {
-            long flightReadyPathBytes = 0;
-            // Adds up the character storage of every candidate icon path.
-            foreach (var candidate in FlightReadyIconCandidatePaths)
-            {
-                flightReadyPathBytes += StringBytes(candidate);
-            }
-
-            long petCacheBytes = 0;
-            // The pet state cache is read under its lock, so json, etag and cacheKey all come from
-            // the same cached entry.
-            lock (_petStateCacheLock)
-            {
-                petCacheBytes = _petStateCacheJson == null
-                    ? 0L
-                    : StringBytes(_petStateCacheJson.json) +
-                      StringBytes(_petStateCacheJson.etag) +
-                      StringBytes(_petStateCacheJson.cacheKey);
-            }
-
-            // The GIF cache is counted only when its path equals this path, compared
-            // case-insensitively; otherwise it reports 0.
-            string gifPath = Path.Combine(
-                Path.GetDirectoryName(Log.logFullPath) ?? "",
-                "petSettings.json");
-            long petGifCacheBytes = 0;
-            if (_petGifCache != null &&
-                string.Equals(_petGifCache.path, gifPath, StringComparison.OrdinalIgnoreCase))
-            {
-                petGifCacheBytes = ByteArrayBytes(_petGifCache.data) +
-                    StringBytes(_petGifCache.path) +
-                    StringBytes(_petGifCache.etag);
-            }
-
-            long petImageBytes = 0;
-            // The pet image is estimated at four bytes per pixel whatever its real pixel format,
-            // so 128 × 128 gives 65,536 bytes.
-            if (Program._petImage != null)
-            {
-                petImageBytes = (long)Program._petImage.Width *
-                    Program._petImage.Height * 4;
-            }
-
-            var payload = new
-            {
-                memory_managed_bytes =
-                    GC.GetTotalMemory(forceFullCollection: false),
-                memory_working_set_bytes =
-                    Environment.WorkingSet,
-                memory_async_state_machines =
-                    Program.RequestStateMachineCount,
-                memory_gsx_state_machines =
-                    Program.GsxStateMachineCount,
-                memory_flight_ready_cache_bytes =
-                    FlightReadyIconCacheEstimatedBytes,
-                memory_flight_ready_path_bytes =
-                    flightReadyPathBytes,
-                memory_pet_cache_bytes =
-                    petCacheBytes,
-                memory_pet_gif_cache_bytes =
-                    petGifCacheBytes,
-                memory_pet_image_bytes =
-                    petImageBytes,
-                memory_active_requests =
-                    _activeRequestCount,
-                memory_active_external_sessions =
-                    ActiveExternalCallSessionCount
-            };
-
-            context.Response.Headers["Cache-Control"] = "no-store";
-            await WriteJsonResponse(context, payload);
         }
 
         /// <summary>

@@ -1,0 +1,205 @@
+/*
+ * Stand-in for the simulator's managed client library (there is no simulator here), written from the
+ * connector's calls. This file holds the simulator itself: a set of simulation variables (name to
+ * number or string) read from the JSON file that the SIMCONNECT_STATE_FILE environment variable
+ * names, shared by every open connection. The file is read again whenever its time stamp or length
+ * changes, so a run can move the aircraft by rewriting it; values that clients write stand until the
+ * file names that variable again. A missing file is a simulator that is not running.
+ */
+using System.Globalization;
+using System.Runtime.InteropServices;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Microsoft.FlightSimulator.SimConnect
+{
+    /// <summary>
+    /// The simulation variables of one state file and the connections open on them. Every member is
+    /// used under <see cref="Sync"/>.
+    /// </summary>
+    internal sealed class SimulatorState
+    {
+        /// <summary>The environment variable that names the state file.</summary>
+        internal const string StateFileVariable = "SIMCONNECT_STATE_FILE";
+
+        /// <summary>The generic failure HRESULT that opening a connection gives when no simulator runs.</summary>
+        internal const int NotRunningHResult = unchecked((int)0x80004005);
+
+        /// <summary>One lock for the simulator and all its connections.</summary>
+        internal static readonly object Sync = new object();
+
+        private static SimulatorState _current;
+
+        private readonly string _path;
+        private DateTime _stamp;
+        private long _length = -1;
+        private bool _loaded;
+        private Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, object> _written = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The open connections, so a transmitted event reaches every client that listens for it.</summary>
+        internal readonly List<SimConnect> Connections = new List<SimConnect>();
+
+        private SimulatorState(string path)
+        {
+            _path = path;
+        }
+
+        /// <summary>
+        /// Returns the running simulator of the state file the environment names, reading the file
+        /// when it is new or changed. Throws the COMException that opening gives when the simulator
+        /// is not running: no file named, no such file, or a file that cannot be read as a JSON object.
+        /// </summary>
+        internal static SimulatorState Open()
+        {
+            string path = Environment.GetEnvironmentVariable(StateFileVariable);
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                throw new COMException("The simulator is not running: no state file is named by " + StateFileVariable + ".", NotRunningHResult);
+            }
+
+            path = Path.GetFullPath(path.Trim());
+            if (_current == null || !string.Equals(_current._path, path, StringComparison.Ordinal))
+            {
+                _current = new SimulatorState(path);
+            }
+
+            if (!_current.Refresh() || !_current._loaded)
+            {
+                _current = null;
+                throw new COMException("The simulator is not running: the state file '" + path + "' is missing or unreadable.", NotRunningHResult);
+            }
+
+            return _current;
+        }
+
+        /// <summary>
+        /// Reads the file again when its time stamp or length changed. A file that cannot be read
+        /// just now (being rewritten) keeps the current values for this call. Returns false when
+        /// the file is gone, which is the simulator quitting.
+        /// </summary>
+        internal bool Refresh()
+        {
+            var info = new FileInfo(_path);
+            if (!info.Exists)
+            {
+                if (ReferenceEquals(_current, this))
+                {
+                    _current = null;
+                }
+                return false;
+            }
+
+            if (_loaded && info.LastWriteTimeUtc == _stamp && info.Length == _length)
+            {
+                return true;
+            }
+
+            Dictionary<string, object> fresh;
+            try
+            {
+                fresh = Parse(File.ReadAllText(_path));
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException || ex is InvalidCastException)
+            {
+                return true;
+            }
+
+            _stamp = info.LastWriteTimeUtc;
+            _length = info.Length;
+            foreach (string name in fresh.Keys)
+            {
+                _written.Remove(name);
+            }
+            foreach (var written in _written)
+            {
+                fresh[written.Key] = written.Value;
+            }
+            _values = fresh;
+            _loaded = true;
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the file's JSON object: numbers become doubles, true/false become 1/0, strings stay
+        /// strings; nulls and nested values are left out.
+        /// </summary>
+        private static Dictionary<string, object> Parse(string json)
+        {
+            var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (var property in JObject.Parse(json).Properties())
+            {
+                string name = property.Name.Trim();
+                switch (property.Value.Type)
+                {
+                    case JTokenType.Integer:
+                    case JTokenType.Float:
+                        values[name] = property.Value.Value<double>();
+                        break;
+                    case JTokenType.Boolean:
+                        values[name] = property.Value.Value<bool>() ? 1.0 : 0.0;
+                        break;
+                    case JTokenType.String:
+                        values[name] = property.Value.Value<string>();
+                        break;
+                }
+            }
+            return values;
+        }
+
+        /// <summary>The value of a variable (double or string), or null when the state has none.</summary>
+        internal object Get(string name)
+        {
+            return name != null && _values.TryGetValue(name.Trim(), out object value) ? value : null;
+        }
+
+        /// <summary>A variable as a number: strings are parsed, anything missing or unparsable reads 0.</summary>
+        internal double ReadNumber(string name)
+        {
+            return Get(name) switch
+            {
+                double number => number,
+                string text when double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) => parsed,
+                _ => 0.0,
+            };
+        }
+
+        /// <summary>A variable as text: numbers are written invariantly, anything missing reads empty.</summary>
+        internal string ReadString(string name)
+        {
+            return Get(name) switch
+            {
+                double number => number.ToString("R", CultureInfo.InvariantCulture),
+                string text => text,
+                _ => "",
+            };
+        }
+
+        /// <summary>
+        /// The bytes of a client data area, given in the state as a base64 string under the area's
+        /// name; anything else reads as no bytes (zeros, once the caller pads them).
+        /// </summary>
+        internal byte[] ReadBytes(string name)
+        {
+            if (Get(name) is string text)
+            {
+                try
+                {
+                    return Convert.FromBase64String(text.Trim());
+                }
+                catch (FormatException)
+                {
+                }
+            }
+            return new byte[0];
+        }
+
+        /// <summary>Stores a value a client wrote (a double or a string).</summary>
+        internal void Write(string name, object value)
+        {
+            name = name.Trim();
+            _values[name] = value;
+            _written[name] = value;
+        }
+    }
+}
