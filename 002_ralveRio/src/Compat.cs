@@ -10,6 +10,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
@@ -172,6 +173,24 @@ namespace ralveRio
                 if (item.Key == null) throw new ArgumentNullException(nameof(item), "The key of the pair is null.");
                 return ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
             }
+        }
+
+        extension(Interlocked)
+        {
+            /// <summary>
+            /// Atomic read of a 64-bit field passed by readonly reference, as the newer signature
+            /// takes it; reads the caller's field itself, not a copy.
+            /// </summary>
+            public static long Read(in long location) => Interlocked.Read(ref Unsafe.AsRef(in location));
+        }
+
+        extension(Volatile)
+        {
+            /// <summary>
+            /// Volatile read of a reference field passed by readonly reference, as the newer
+            /// signature takes it; reads the caller's field itself, not a copy.
+            /// </summary>
+            public static T Read<T>(in T location) where T : class => Volatile.Read(ref Unsafe.AsRef(in location));
         }
 
         extension(GC)

@@ -844,18 +844,19 @@ namespace ralveRio
                 /// Turns saved directories into package-root tuples. The settings key "MSFS" is
                 /// relabelled "MSFS2020" so it matches the labels used by
                 /// BuildPackageRootsFromInstalls. Null lists are treated as empty. Each saved
-                /// Community and Official path goes to AddPackageRoot, and further roots come from
-                /// AddStandardPackageRootsFromInstalledPackagesPaths.
+                /// Community and Official path goes to AddSimDirectory, and further roots come from
+                /// AddMsfsSimDirectories.
                 /// </summary>
                 private static List<(string Sim, string Type, string Path, string KeyTypeForApi, string SimDirKind)> BuildPackageRootsFromSimDirectories(Dictionary<string, MsfsSimDirectories> simDirectories) {
                         var packageRoots = new List<(string Sim, string Type, string Path, string KeyTypeForApi, string SimDirKind)>();
                         var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        var ctx = new MsfsDetectionContext { packageRoots = packageRoots, seenPaths = seenPaths };
                         var sims = new[] { new { Key = "MSFS", Sim = "MSFS2020" }, new { Key = "MSFS2024", Sim = "MSFS2024" } };
                         foreach (var sim in sims) {
                                 if (!simDirectories.TryGetValue(sim.Key, out MsfsSimDirectories? dirs) || dirs == null) continue;
-                                foreach (var path in dirs.CommunityPaths ?? new List<string>()) AddPackageRoot(sim.Sim, "Community", path, "Community", "Community");
-                                foreach (var path in dirs.OfficialPaths ?? new List<string>()) AddPackageRoot(sim.Sim, "Official", path, "Official", "Official");
-                                AddStandardPackageRootsFromInstalledPackagesPaths(sim.Key, sim.Sim, dirs);
+                                foreach (var path in dirs.CommunityPaths ?? new List<string>()) AddSimDirectory(sim.Sim, "Community", path, "Community", "Community", ref ctx);
+                                foreach (var path in dirs.OfficialPaths ?? new List<string>()) AddSimDirectory(sim.Sim, "Official", path, "Official", "Official", ref ctx);
+                                AddMsfsSimDirectories(sim.Key, sim.Sim, dirs, ref ctx);
                         }
                         return packageRoots;
                 }

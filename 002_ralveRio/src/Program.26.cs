@@ -611,7 +611,7 @@ namespace ralveRio
         /// become 'Station N' and weights round to one decimal, so index 7 at 123.456 becomes
         /// 'Station 7' at 123.5.
         /// </summary>
-        private static void AddPayloadStation(int index, string name, double weightLb, ref PayloadStationList list)
+        private static void AddPayloadStation(int index, string name, double weightLb, ref PayloadStationParseState list)
         {
             if (index > list.payloadStationCount && string.IsNullOrWhiteSpace(name) && weightLb <= 0) return;
             list.payloadStations.Add(new PayloadStationInfo

@@ -773,7 +773,7 @@ namespace ralveRio
             }
         }
 
-        private sealed partial class AppInstallContext
+        private sealed partial class AppInstallJob
         {
             /// <summary>
             /// Carries the identifiers and onboarding journal for one app install.

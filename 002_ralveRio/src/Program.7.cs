@@ -379,6 +379,7 @@ namespace ralveRio
                 // Waits up to 15000 ms for airport data before the scenery scan.
                 await WebServer.WaitForAirportDataAsync(15000);
                 await RunInstalledSceneryStartupScanAsync();
+                StartupPipeline.Reach(AppStartupPhase.ArrivalObserving);
             }
 
             try
@@ -642,6 +643,7 @@ namespace ralveRio
                 trayContextMenu = new ContextMenuStrip();
 
                 showGuiItem = new ToolStripMenuItem("Show lanroNor Window", null, (s, e) => LaunchGUI());
+                trayContextMenu.Items.Add(showGuiItem);
 
                 killGuiItem = new ToolStripMenuItem("Enter Host Mode", null, (s, e) => KillGUI());
                 trayContextMenu.Items.Add(killGuiItem);

@@ -466,7 +466,7 @@ internal partial class Program
                 // handled once. Errors are caught here because an exception escaping a handler
                 // would come out of ReceiveMessage and, not being a COMException, end the whole
                 // session through the outer catch.
-                hSimConnect.OnRecvEvent += (_, data) =>
+                hSimConnect.OnRecvEvent += (sender, data) =>
                 {
                     try
                     {
@@ -2598,11 +2598,11 @@ internal partial class Program
             SynchronizationContext? sync = _traySync;
             if (sync != null && SynchronizationContext.Current != sync)
             {
-                sync.Post(_ => ShowHostModeNotificationOnTrayThread(), null);
+                sync.Post(_ => ShowHostModeTrayNotification(), null);
             }
             else
             {
-                ShowHostModeNotificationOnTrayThread();
+                ShowHostModeTrayNotification();
             }
         }
         catch (Exception ex)

@@ -93,7 +93,8 @@ namespace ralveRio
 
         /// <summary>
         /// Data definitions of the telemetry connection of ManageConnection. LIGHT_DATA,
-        /// LIGHT_BECAON_DATA and LIGHT_STROBE_DATA are all read as LightData.
+        /// LIGHT_BECAON_DATA and LIGHT_STROBE_DATA are all read as LightData. FLIGHT_START_NOTIFY
+        /// is the definition behind the flight-start request (read as FlightStartNotify).
         /// </summary>
         internal enum DataDefinitions
         {
@@ -121,7 +122,8 @@ namespace ralveRio
             AUTOBRAKE_DATA,
             XPDR_FailureData,
             COMPASSDATA,
-            SingleCameraData
+            SingleCameraData,
+            FLIGHT_START_NOTIFY
         }
 
         /// <summary>

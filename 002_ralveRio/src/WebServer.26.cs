@@ -773,9 +773,9 @@ namespace ralveRio
                             if (!payloadZfwOutcome.Success)
                             {
                                 WebServer.UpdateGsxBoarding(jobId, "failed", "GSX completed, but final payload mass could not be verified: " + payloadZfwOutcome.Message);
-                                WebServer.UpdateGsxPayload(jobId, "failed", "Payload loading completed, but final payload mass could not be verified: " + payloadZfwOutcome.Message);
+                                WebServer.FailGsxPayload(jobId, "Payload loading completed, but final payload mass could not be verified: " + payloadZfwOutcome.Message);
                             }
-                            else if (WebServer.UsesPayloadZfw(payloadZfwOutcome.Route))
+                            else if (WebServer.UsesAircraftZfwControl(payloadZfwOutcome.Route))
                                 WebServer.UpdateGsxBoarding(jobId, "completed", "Final payload verified; requesting Push Back Air Start");
                             else if (WebServer.GsxBoardingDoorClosureOwnsAircraft())
                             {

@@ -214,9 +214,9 @@ namespace ralveRio
         {
             using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
 
-            byte[] header = new byte[5];
+            byte[] header = new byte[9];
             await input.ReadExactlyAsync(header);
-            if (Encoding.ASCII.GetString(header, 0, 4) != "LANRONOR" || header[4] != 1)
+            if (Encoding.ASCII.GetString(header, 0, 8) != "LANRONOR" || header[8] != 1)
                 throw new InvalidDataException("Encrypted airspace cache header was invalid.");
 
             byte[] iv = new byte[16];

@@ -48,7 +48,7 @@ namespace ralveRio
         /// Writes the container that StreamEncryptedTextCacheAsync reads: the "LANRONOR" magic, a
         /// version byte of 1, a fresh random 16-byte IV, then the AES ciphertext using the
         /// library's default CBC mode with PKCS7 padding. For example, a 100-byte source pads to
-        /// 112 bytes of ciphertext, giving a 133-byte file.
+        /// 112 bytes of ciphertext, giving a 137-byte file.
         /// </summary>
         private static async Task EncryptAirspaceFileAsync(string sourcePath, string outputPath)
         {
@@ -100,18 +100,18 @@ namespace ralveRio
         private static void ValidateEncryptedTextCacheHeader(string path)
         {
             using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-            // The minimum is 5 header bytes, a 16-byte IV and one 16-byte cipher block, since
+            // The minimum is 9 header bytes, a 16-byte IV and one 16-byte cipher block, since
             // PKCS7 padding always produces at least one block, even for an empty source.
-            if (input.Length < 5 + 16 + 16)
+            if (input.Length < 9 + 16 + 16)
                 throw new InvalidDataException("Encrypted airspace cache file is too small.");
 
-            byte[] header = new byte[5];
+            byte[] header = new byte[9];
             input.ReadExactly(header);
-            string magic = Encoding.ASCII.GetString(header, 0, 4);
+            string magic = Encoding.ASCII.GetString(header, 0, 8);
             if (magic != "LANRONOR")
                 throw new InvalidDataException("Encrypted airspace cache file has an invalid header.");
 
-            if (header[4] != 1)
+            if (header[8] != 1)
                 throw new InvalidDataException("Unsupported encrypted airspace cache version.");
         }
 
@@ -130,19 +130,19 @@ namespace ralveRio
                 bufferSize: 64 * 1024,
                 useAsync: true);
 
-            if (input.Length < 5 + 16 + 16)
+            if (input.Length < 9 + 16 + 16)
                 throw new InvalidDataException("Encrypted cache file is too small.");
 
-            byte[] header = new byte[5];
+            byte[] header = new byte[9];
             await input.ReadExactlyAsync(header);
-            string magic = Encoding.ASCII.GetString(header, 0, 4);
+            string magic = Encoding.ASCII.GetString(header, 0, 8);
             if (magic != "LANRONOR")
                 throw new InvalidDataException("Encrypted cache file has an invalid header.");
 
-            if (header[4] != 1)
+            if (header[8] != 1)
                 throw new InvalidDataException("Unsupported encrypted cache version.");
 
-            // The IV sits at offset 5, right after the magic and version byte, so the stream is
+            // The IV sits at offset 9, right after the magic and version byte, so the stream is
             // positioned at the ciphertext once it has been read.
             byte[] iv = new byte[16];
             await input.ReadExactlyAsync(iv);
@@ -234,7 +234,7 @@ namespace ralveRio
             {
                 try
                 {
-                    await CheckNavigationUpdateAsync();
+                    await UpdateNavDataAsync();
                 }
                 catch (Exception ex)
                 {

@@ -579,18 +579,18 @@ namespace ralveRio
                 EnsureFinalLoadsheetPlan(jsonRequestId, resetLoadingState || newPlanId);
                 RefreshBackgroundSelection();
 
-                var dep = NormaliseCachedPlanIdentifier(
+                var dep = NormaliseSimBriefIdentifier(
                     fetchedPlan["origin"]?["icao_code"] ?? fetchedPlan["origin"]?["icao"], 4);
-                var arr = NormaliseCachedPlanIdentifier(
+                var arr = NormaliseSimBriefIdentifier(
                     fetchedPlan["destination"]?["icao_code"] ?? fetchedPlan["destination"]?["icao"], 4);
-                var flightNum = NormaliseCachedPlanIdentifier(
+                var flightNum = NormaliseSimBriefIdentifier(
                     fetchedPlan["atc"]?["callsign"] ?? fetchedPlan["general"]?["flight_number"], 16);
-                var reg = NormaliseCachedPlanIdentifier(
+                var reg = NormaliseSimBriefIdentifier(
                     fetchedPlan["aircraft"]?["reg"]
                     ?? fetchedPlan["aircraft"]?["registration"]
                     ?? fetchedPlan["api_params"]?["reg"],
                     16);
-                var folPilotName = NormaliseCachedPlanDisplayText(fetchedPlan["crew"]?["fo"], 64);
+                var folPilotName = NormaliseSimBriefDisplayText(fetchedPlan["crew"]?["fo"], 64);
                 // Unlike the restart endpoint, this only updates the current flight's expected
                 // plan data and starts no new flight.
                 FlightTracker.UpdateCurrentFlightExpectedSimBriefData(dep, arr, flightNum, folPilotName, reg);

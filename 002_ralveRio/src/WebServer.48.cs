@@ -931,7 +931,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/simdata/finalloadsheet")
                             {
-                                await WriteJsonResponse(context, await BuildFinalLoadsheetDisplayPayloadAsync());
+                                await WriteJsonResponse(context, await BuildFinalLoadsheetPayloadAsync());
                             }
                             else if (requestJSON == "/lanronor/gsx/setmessageverbosity")
                             {

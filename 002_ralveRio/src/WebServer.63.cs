@@ -141,9 +141,9 @@ namespace ralveRio
             {
                 countryPolygonCount = _countryBoundaryPolygons.Count;
                 // Despite its name, this value is bytes rather than points: 8 bytes for each
-                // element of a ring's latitude array and of its cosine array. A ring with 100 of
-                // each gives 1600.
-                countryCoordinateCount = _countryBoundaryPolygons.SelectMany((VisitedCountryPolygon polygon) => polygon.Rings).Sum((VisitedCountryRing ring) => ring.LatitudesRadians.LongLength * 8 + ring.CosineLatitudes.LongLength * 8);
+                // element of a ring's latitude (Y) array and of its longitude (X) array. A ring
+                // with 100 of each gives 1600.
+                countryCoordinateCount = _countryBoundaryPolygons.SelectMany((VisitedCountryPolygon polygon) => polygon.Rings).Sum((VisitedCountryRing ring) => ring.Y.LongLength * 8 + ring.X.LongLength * 8);
                 visitedCountryBytes = ByteArrayBytes(_visitedCountriesJson);
                 visitedMapJsonBytes = ByteArrayBytes(_visitedCountriesMapJson);
                 visitedMapGzipBytes = ByteArrayBytes(_visitedCountriesMapGzip);
@@ -159,8 +159,8 @@ namespace ralveRio
 
             // The logo and aircraft-image totals are read without taking a lock here. Each entry's
             // byte array size is added through ByteArrayBytes.
-            long airlineLogoBytes = _airlineLogoCache.Values.Sum((AirlineLogoCacheEntry entry) => ByteArrayBytes(entry.Bytes));
-            long aircraftImageBytes = _aircraftImageCache.Values.Sum((AircraftImageCacheEntry entry) => ByteArrayBytes(entry.Bytes));
+            long airlineLogoBytes = _airlineLogoCache.Values.Sum((AirlineLogoCacheEntry entry) => ByteArrayBytes(entry.ResponseBytes));
+            long aircraftImageBytes = _aircraftImageCache.Values.Sum((AircraftImageCacheEntry entry) => ByteArrayBytes(entry.ResponseBytes));
             long runwayJsonBytes = StringBytes(_runwayJson);
             long settingsStringBytes = StringBytes(_storedSettings);
             long lastStateStringBytes = StringBytes(_storedJson);

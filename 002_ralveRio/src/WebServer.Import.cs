@@ -216,12 +216,12 @@ namespace ralveRio
         private static void ScanEncryptedAirspacePack(string path, Action<JObject> visitFeature)
         {
             using var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan);
-            var header = new byte[5];
+            var header = new byte[9];
             fileStream.ReadExactly(header);
-            if (Encoding.ASCII.GetString(header, 0, 4) != "LANRONOR" || header[4] != 1)
+            if (Encoding.ASCII.GetString(header, 0, 8) != "LANRONOR" || header[8] != 1)
                 throw new InvalidDataException("Encrypted airspace cache header was invalid.");
-            // The 16 bytes after the 5-byte header are the IV, so the ciphertext starts at byte
-            // 21.
+            // The 16 bytes after the 9-byte header are the IV, so the ciphertext starts at byte
+            // 25.
             var iv = new byte[16];
             fileStream.ReadExactly(iv);
 

@@ -5,10 +5,11 @@
  * answer comes through the OnRecv* events on a later ReceiveMessage, on the caller's thread: the open
  * message first, then queued events, exceptions and system states, then the data requests that are
  * due. Data definitions are lists of simulation variables; an answer lays their values out in
- * definition order (FLOAT64 as 8 bytes, INT32 as 4, STRING256 as 256 ANSI bytes) and marshals those
- * bytes into the struct the client registered, as the connector's structs expect. SetDataOnSimObject
- * writes back into the state, client events reach every connection that put them in a notification
- * group, and client data areas are read from the state by their mapped names (base64 bytes).
+ * definition order (FLOAT64 as 8 bytes, INT32 as 4, STRING8 and STRING256 as 8 and 256 ANSI bytes)
+ * and marshals those bytes into the struct the client registered, as the connector's structs
+ * expect. SetDataOnSimObject writes back into the state, client events reach every connection that
+ * put them in a notification group, and client data areas are read from the state by their mapped
+ * names (base64 bytes).
  */
 using System.Runtime.InteropServices;
 
@@ -220,7 +221,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 if (pDataSet is string || pDataSet.GetType().IsPrimitive || pDataSet is decimal)
                 {
                     Datum first = datums[0];
-                    _sim.Write(first.Name, first.Type == SIMCONNECT_DATATYPE.STRING256
+                    _sim.Write(first.Name, first.Type == SIMCONNECT_DATATYPE.STRING256 || first.Type == SIMCONNECT_DATATYPE.STRING8
                         ? Convert.ToString(pDataSet, System.Globalization.CultureInfo.InvariantCulture)
                         : (object)Convert.ToDouble(pDataSet, System.Globalization.CultureInfo.InvariantCulture));
                     return;
@@ -786,6 +787,7 @@ namespace Microsoft.FlightSimulator.SimConnect
             public int Size => Type switch
             {
                 SIMCONNECT_DATATYPE.INT32 => 4,
+                SIMCONNECT_DATATYPE.STRING8 => 8,
                 SIMCONNECT_DATATYPE.STRING256 => 256,
                 _ => 8,
             };
@@ -800,11 +802,12 @@ namespace Microsoft.FlightSimulator.SimConnect
                         int whole = double.IsNaN(number) ? 0 : (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Truncate(number)));
                         BitConverter.GetBytes(whole).CopyTo(block, offset);
                         break;
+                    case SIMCONNECT_DATATYPE.STRING8:
                     case SIMCONNECT_DATATYPE.STRING256:
                         IntPtr text = Marshal.StringToHGlobalAnsi(sim.ReadString(Name));
                         try
                         {
-                            for (int i = 0; i < 255; i++)
+                            for (int i = 0; i < Size - 1; i++)
                             {
                                 byte b = Marshal.ReadByte(text, i);
                                 if (b == 0)
@@ -832,9 +835,10 @@ namespace Microsoft.FlightSimulator.SimConnect
                 {
                     case SIMCONNECT_DATATYPE.INT32:
                         return (double)BitConverter.ToInt32(block, offset);
+                    case SIMCONNECT_DATATYPE.STRING8:
                     case SIMCONNECT_DATATYPE.STRING256:
-                        byte[] text = new byte[257];
-                        Array.Copy(block, offset, text, 0, Math.Min(256, block.Length - offset));
+                        byte[] text = new byte[Size + 1];
+                        Array.Copy(block, offset, text, 0, Math.Min(Size, block.Length - offset));
                         var handle = GCHandle.Alloc(text, GCHandleType.Pinned);
                         try
                         {

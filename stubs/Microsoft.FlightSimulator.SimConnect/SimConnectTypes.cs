@@ -14,6 +14,8 @@ namespace Microsoft.FlightSimulator.SimConnect
         INT32 = 1,
         /// <summary>An 8-byte floating-point number.</summary>
         FLOAT64 = 4,
+        /// <summary>A fixed 8-byte ANSI string, NUL-terminated (an identifier such as an airport code).</summary>
+        STRING8 = 5,
         /// <summary>A fixed 256-byte ANSI string, NUL-terminated.</summary>
         STRING256 = 8,
     }
