@@ -94,6 +94,10 @@ namespace ralveRio
                         DarkestLightness, box.X1, box.Y1, box.Width, box.Height);
                     rewritten.Add(ContentReader.ReadContent(System.Text.Encoding.ASCII.GetBytes(background)));
                 }
+                // PDF starts every page with black fill and stroke, so content that never sets a
+                // colour draws in the night version of black.
+                rewritten.Add(ContentReader.ReadContent(System.Text.Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture,
+                    "{0:0.###} g {0:0.###} G\n", NightLightness(0)))));
                 rewritten.Add(content);
                 page.Contents.ReplaceContent(rewritten);
                 RecolourForms(page.Elements.GetDictionary("/Resources"), visitedForms, token);
@@ -120,7 +124,7 @@ namespace ralveRio
                 if (Resolve(xObjects.Elements[name]) is not PdfDictionary form ||
                     form.Elements.GetName("/Subtype") != "/Form" || form.Stream == null || !visited.Add(form))
                     continue;
-                if (form.Stream.IsFiltered() && !form.Stream.TryUnfilter())
+                if (form.Stream.IsFiltered() && !form.Stream.TryUncompress())
                     continue;
                 CSequence content = ContentReader.ReadContent(form.Stream.Value);
                 RecolourSequence(content);

@@ -552,7 +552,7 @@ namespace ralveRio
                         LogEldadexCdu($"[GSX Access] RELEASE flow attempt {attempt}/2.");
                         // Opening the CDU runs on the thread pool; cancelling the token before it
                         // starts cancels the whole attempt.
-                        var cdu = await Task.Run(() => OpenEldadexFoRightCduAsync(), token);
+                        var cdu = await Task.Run(() => OpenEldadex737FoCduSessionAsync(), token);
                         // The key presses must be sent in this order, because each one depends on
                         // the page the previous key opened.
                         await SendEldadexCduKeyAsync(connection, Events.ELDADEX_NG3_CDU_R_MENU);

@@ -83,7 +83,7 @@ namespace ralveRio
             CheckArrival();
             // A request that already matches returns before the in-progress flag is set or the CDU
             // is touched.
-            if (EldadexGpuMatchesRequest(initialState, connected))
+            if (IsEldadex737GpuInTargetState(initialState, connected))
                 return;
 
             // Stays 1 until the finally block resets it, covering the whole CDU session.
@@ -98,7 +98,7 @@ namespace ralveRio
                 // the earlier awaits. Toggling a GPU that already matches would reverse it.
                 var state = await ReadEldadex737GroundEquipmentAsync(title, token);
                 CheckArrival();
-                if (EldadexGpuMatchesRequest(state, connected))
+                if (IsEldadex737GpuInTargetState(state, connected))
                     return;
                 await Task.Run(() => ToggleRightCduExternalService(cdu, chocks: false), token);
 
@@ -165,15 +165,17 @@ namespace ralveRio
             var captured = _simConnect ?? throw new InvalidOperationException("SimConnect is not connected.");
             CheckArrival();
             var state = await ReadEldadex737DoorsAsync(captured, title, token);
-            // Ordinal, case-sensitive: only an equipment name containing upper-case "AFT" selects
-            // the aft side. The same test is repeated on each poll.
-            if (!EquipmentServiceElementsConnected(state, aft: equipment.Contains("AFT", StringComparison.Ordinal)))
+            // An equipment name containing "aft", in any case, selects the aft side. The same test
+            // is repeated on each poll.
+            if (!EquipmentServiceElementsConnected(state, aft: equipment.Contains("AFT", StringComparison.OrdinalIgnoreCase)))
                 return;
             ClearEldadex737RightCduFuelPageState();
             ClearEldadex737RightCduPayloadPageState();
             try
             {
                 await Task.Run(EnsureEldadex737RightCduFuelService, token);
+                await Task.Run(() => OpenEldadex737FoCduSessionAsync().ReleaseSpecificGroundService(equipment, () => EquipmentServiceElementsConnected(
+                    ReadEldadex737DoorsAsync(captured, title, token).GetAwaiter().GetResult(), aft: equipment.Contains("AFT", StringComparison.OrdinalIgnoreCase))), token);
                 // Up to 40 reads, 500 ms apart, about 20 seconds in all. It returns as soon as the
                 // service elements read as disconnected.
                 for (var attempt = 0; attempt < 40; attempt++)
@@ -181,7 +183,7 @@ namespace ralveRio
                     await Task.Delay(500, token);
                     CheckArrival();
                     state = await ReadEldadex737DoorsAsync(captured, title, token);
-                    if (!EquipmentServiceElementsConnected(state, aft: equipment.Contains("AFT", StringComparison.Ordinal))) {
+                    if (!EquipmentServiceElementsConnected(state, aft: equipment.Contains("AFT", StringComparison.OrdinalIgnoreCase))) {
                         LogEldadexCdu("[ELDADEX Equipment] " + equipment + ": RELEASE confirmed by live ELDADEX telemetry.");
                         return;
                     }

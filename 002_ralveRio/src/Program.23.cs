@@ -132,18 +132,18 @@ namespace ralveRio
         private static bool IsEldadex777PackageLoaded()
         {
             var identity = GetAircraftIdentitySnapshot();
-            return PackageNameContainsELDADEX777(identity.PackageName) ||
-                   PackageNameContainsELDADEX777(identity.BasePackageName) ||
-                   PackageNameContainsELDADEX777(identity.PackagePath) ||
-                   PackageNameContainsELDADEX777(identity.BasePackagePath) ||
-                   PackageNameContainsELDADEX777(identity.AircraftLoadedPath) ||
-                   PackageNameContainsELDADEX777(identity.AircraftCfgPath) ||
-                   PackageNameContainsELDADEX777(identity.AircraftCfgDirectory) ||
-                   PackageNameContainsELDADEX777(identity.SimObjectFolder) ||
-                   PackageNameContainsELDADEX777(Location.title) ||
-                   TitleContainsELDADEX777(identity.Title) ||
-                   TitleContainsELDADEX777(identity.AircraftCfgTitle) ||
-                   TitleContainsELDADEX777(Location.title);
+            return IsEldadex77xPackageValue(identity.PackageName) ||
+                   IsEldadex77xPackageValue(identity.BasePackageName) ||
+                   IsEldadex77xPackageValue(identity.PackagePath) ||
+                   IsEldadex77xPackageValue(identity.BasePackagePath) ||
+                   IsEldadex77xPackageValue(identity.AircraftLoadedPath) ||
+                   IsEldadex77xPackageValue(identity.AircraftCfgPath) ||
+                   IsEldadex77xPackageValue(identity.AircraftCfgDirectory) ||
+                   IsEldadex77xPackageValue(identity.SimObjectFolder) ||
+                   IsEldadex77xPackageValue(Location.title) ||
+                   IsEldadex777Value(identity.Title) ||
+                   IsEldadex777Value(identity.AircraftCfgTitle) ||
+                   IsEldadex777Value(Location.title);
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace ralveRio
                         cdu.RequireKeyLabel(2, false, "PAYLOAD");
                         cdu.Press(Events.ELDADEX_NG3_CDU_R_L2, 450, "PAYLOAD");
                     }
-                    cdu.EnterLevel(1, "PAYLOAD", 3, false);
+                    cdu.Enter(entry, insertKey);
                 });
                 // The session must still be current before the PAYLOAD page is recorded as active.
                 checkCurrent();

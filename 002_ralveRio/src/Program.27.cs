@@ -106,7 +106,7 @@ partial class Program
         public string IdentitySource { get; set; } = "simvars";
     }
 
-    public sealed class MsfsInteractivePointInfo
+    public sealed partial class MsfsInteractivePointInfo
     {
         public int Index { get; set; }
         public int Type { get; set; }

@@ -471,7 +471,7 @@ internal partial class Program
         finally { _friendScreenshotShareGate.Release(); }
     }
 
-    internal static async Task<(bool success, string error)> ShareExistingScreenshotWithFriendsAsync(
+    internal static async Task<(bool shared, string error)> ShareExistingScreenshotWithFriendsAsync(
         string clientScreenshotId)
     {
         if (!IsPremiumUser)

@@ -2,11 +2,8 @@
  * The signed-in account as the rest of the program sees it: the access token in memory, the user
  * id the validation service confirmed, this machine's identity sent with account requests, the
  * PKCE values of a VATSIM sign-in in progress, and the verified session that ValidateAccessCodeAsync
- * builds. GetVerifiedSessionAsync hands that session to the routes that act for the user, checking
- * the token with the validation service again when no session is held (or when the caller asks),
- * one check at a time.
+ * builds; also the renewed check of the token that the sign-in retry and a billing change ask for.
  */
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -46,22 +43,17 @@ namespace ralveRio
         private static Dictionary<string, string> _authenticatedSession;
 
         /// <summary>
-        /// A copy of the verified session, or null when the token cannot be verified; then
-        /// AuthenticationFailure says why. A held session is returned as it is unless revalidate is
-        /// set; otherwise the current token (or, when none is in memory, the one in settings) is
-        /// checked with the validation service again, which also refreshes the account flags.
-        /// AuthenticationGate lets one check run at a time.
+        /// Checks the current access token again with the validation service, which also renews
+        /// the account flags (premium, founder, developer environment) from its answer. With no
+        /// token in memory, as in the sign-in-only server, the one saved in settings is checked.
+        /// False when there is none or it is refused; AuthenticationFailure then says why.
+        /// AuthenticationGate keeps it from running beside GetVerifiedSessionAsync's check.
         /// </summary>
-        internal static async Task<Dictionary<string, string>> GetVerifiedSessionAsync(bool revalidate = false)
+        internal static async Task<bool> RevalidateAccessCodeAsync()
         {
             await AuthenticationGate.WaitAsync();
             try
             {
-                if (!revalidate && _authenticatedSession != null && !string.IsNullOrWhiteSpace(AuthenticatedUserId))
-                {
-                    return new Dictionary<string, string>(_authenticatedSession);
-                }
-
                 string code = accessCode;
                 if (string.IsNullOrWhiteSpace(code))
                 {
@@ -69,17 +61,10 @@ namespace ralveRio
                 }
                 if (string.IsNullOrWhiteSpace(code))
                 {
-                    AuthenticatedUserId = null;
-                    _authenticatedSession = null;
                     AuthenticationFailure = "sign_in_required";
-                    return null;
+                    return false;
                 }
-
-                if (!await ValidateAccessCodeAsync(code) || _authenticatedSession == null)
-                {
-                    return null;
-                }
-                return new Dictionary<string, string>(_authenticatedSession);
+                return await ValidateAccessCodeAsync(code);
             }
             finally
             {

@@ -132,16 +132,6 @@ namespace ralveRio
         private static SimConnect? _eldadexPayloadPageConnection;
 
         /// <summary>
-        /// True for the ELDADEX 777 by its title: it names the maker and the 777, in any case.
-        /// </summary>
-        private static bool TitleContainsELDADEX777(string title)
-        {
-            return !string.IsNullOrWhiteSpace(title) &&
-                title.Contains("ELDADEX", StringComparison.OrdinalIgnoreCase) &&
-                title.Contains("777", StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// <summary>
         /// Opens a verified session on the ELDADEX 737 FO CDU for the loaded aircraft: the screen
         /// must read back powered before any key is sent. Every step of the session also runs the
         /// ambient operation check, so a cancelled or replaced operation stops it.

@@ -64,29 +64,22 @@ namespace ralveRio
             {
                 ["exit1"] = "L:FwdLeftCabinDoor",
                 ["exit2"] = "L:AftLeftCabinDoor",
+                ["service1"] = "L:FwdRightCabinDoor",
+                ["service2"] = "L:AftRightCabinDoor",
                 ["cargo1"] = "L:FwdLwrCargoDoor",
                 ["cargo2"] = "L:AftLwrCargoDoor",
                 ["cargomain"] = "L:MainCargoDoor"
             };
 
         /// <summary>
-        /// True when the GPU hose already reads as requested: above 0.01 for connected, at most
-        /// 0.01 for released. A NaN reading matches neither.
-        /// </summary>
-        private static bool EldadexGpuMatchesRequest(Eldadex737GroundEquipmentState state, bool connected)
-        {
-            return connected ? state.Gpu > 0.01 : state.Gpu <= 0.01;
-        }
-
-        /// <summary>
-        /// Gives the door L:var of a GSX door section on an ELDADEX 737 (an aircraft id naming the
-        /// maker and 73). False for other aircraft and for sections the 737 has no door for.
+        /// Gives the door L:var behind a GSX door section (exit1, service1, cargo1, ...) on the
+        /// ELDADEX 737. Every variant the door rule may name uses the same door L:vars, so the
+        /// variant does not change the answer; false for a section the 737 has no door for.
         /// </summary>
         internal static bool TryGetEldadex737DoorLvar(string aircraft, string door, out string lvar)
         {
             lvar = "";
-            if (string.IsNullOrWhiteSpace(aircraft) || string.IsNullOrWhiteSpace(door) ||
-                !MatchesEldadexOptionsPackage(aircraft, "eldadex_737") ||
+            if (string.IsNullOrWhiteSpace(door) ||
                 !Eldadex737GsxDoorSectionLvars.TryGetValue(door.Trim(), out var found))
                 return false;
             lvar = found;

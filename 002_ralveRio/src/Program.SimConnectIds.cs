@@ -46,7 +46,8 @@ namespace ralveRio
             Bbs757PayloadLVarSet,
             IniA380DoorGoalWrite,
             FbwA32nxLVarSet,
-            Msfs2024InteractivePoints
+            Msfs2024InteractivePoints,
+            IniA220GpuAttachInterlockRead
         }
 
         /// <summary>

@@ -194,9 +194,9 @@ namespace ralveRio
         /// <summary>
         /// The machine identity sent to the account service as macEnt: the lowercase hex SHA-256 of
         /// the Windows installation's MachineGuid together with the computer name, so the raw
-        /// identifiers never leave the machine. Where Windows has no MachineGuid, a random id kept
-        /// under the user's lanroNor registry key stands in for it, so the value stays the same from
-        /// run to run.
+        /// identifiers never leave the machine. Where Windows has no MachineGuid, a random install
+        /// id kept for the user (ReadOrCreateInstallIdentity) stands in for it, so the value stays
+        /// the same from run to run.
         /// </summary>
         private static string GetMachineEntropy()
         {
@@ -230,20 +230,49 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// The random install id under HKCU\Software\lanroNor, created on first use.
+        /// The random install id under HKCU\Software\lanroNor, created on first use. Where the
+        /// registry cannot be written, the id is kept in install-identity.txt in the local
+        /// lanroNor folder instead; where neither can be, the user and computer names stand in.
         /// </summary>
         private static string ReadOrCreateInstallIdentity()
         {
-            using RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\" + WindowsStartupRegistryValueName, true);
-            string existing = key.GetValue("InstallIdentity")?.ToString() ?? "";
-            if (Guid.TryParse(existing, out Guid parsed))
+            try
             {
-                return parsed.ToString("D");
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\" + WindowsStartupRegistryValueName, true);
+                string existing = key.GetValue("InstallIdentity")?.ToString() ?? "";
+                if (Guid.TryParse(existing, out Guid parsed))
+                {
+                    return parsed.ToString("D");
+                }
+
+                string created = Guid.NewGuid().ToString("D");
+                key.SetValue("InstallIdentity", created, RegistryValueKind.String);
+                return created;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("[Startup] Install identity unavailable in the registry: " + ex.Message);
             }
 
-            string created = Guid.NewGuid().ToString("D");
-            key.SetValue("InstallIdentity", created, RegistryValueKind.String);
-            return created;
+            try
+            {
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), WindowsStartupRegistryValueName);
+                string path = Path.Combine(folder, "install-identity.txt");
+                if (File.Exists(path) && Guid.TryParse(File.ReadAllText(path).Trim(), out Guid stored))
+                {
+                    return stored.ToString("D");
+                }
+
+                Directory.CreateDirectory(folder);
+                string created = Guid.NewGuid().ToString("D");
+                File.WriteAllText(path, created);
+                return created;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("[Startup] Install identity unavailable on disk: " + ex.Message);
+                return Environment.UserDomainName + "\\" + Environment.UserName;
+            }
         }
 
         /// <summary>

@@ -133,9 +133,12 @@ namespace ralveRio
         /// <summary>Counter the loop bumps and resets on every full pass; logged with the pass time.</summary>
         internal static int cityFinderCount;
 
-        /// <summary>Planned weight and precalculated cost-index values the plan adoption logs; empty until a plan import sets them.</summary>
-        internal static string GlobalORWeight = "";
-        internal static string GlobalPreCalcCiAnlg = "";
+        /// <summary>
+        /// The planned ramp weight and the cost index the plan was calculated with, from the
+        /// SimBrief plan being flown, as the plan adoption logs them; empty without a plan.
+        /// </summary>
+        internal static string GlobalORWeight => SimbriefClient.simbriefData?.SelectToken("weights.est_ramp")?.ToString() ?? "";
+        internal static string GlobalPreCalcCiAnlg => SimbriefClient.simbriefData?.SelectToken("general.costindex")?.ToString() ?? "";
 
         /// <summary>
         /// The connector port the MSFS 2024 EFB is told to call back on; written into the

@@ -74,7 +74,8 @@ namespace ralveRio
 
         /// <summary>
         /// The outside air temperature in Celsius for the METAR: the temperature client's latest
-        /// reading, else the last climate packet's, else null while neither has arrived.
+        /// reading, else the last climate packet's (one has arrived once its ambient pressure is
+        /// above zero), else null.
         /// </summary>
         private static double? FetchOcrDatasetTemperatureC()
         {
@@ -84,8 +85,8 @@ namespace ralveRio
                 return client.AmbientTemperatureC;
             }
 
-            double climate = ClimateData.AmbientTemperature;
-            return double.IsFinite(climate) && (climate != 0 || ClimateData.AmbientPressure != 0) ? climate : null;
+            Climate climate = ClimateData;
+            return climate.AmbientPressure > 0 && double.IsFinite(climate.AmbientTemperature) ? climate.AmbientTemperature : null;
         }
 
         /// <summary>

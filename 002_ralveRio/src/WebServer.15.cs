@@ -514,7 +514,7 @@ namespace ralveRio
                     // Native and ELDADEX values are looked up by L-var, BlueBird values by door
                     // number, and TFDi, Fenix and airstairs values by control Id.
                     var value = d.Route == "msfs2024_native" ? Program.GetMsfs2024Variable(d.Control.Lvar) :
-                                d.Route == "eldadex_737_lvar" ? Program.GetCachedEldadex737Variable(d.Control.Lvar) :
+                                d.Route == "eldadex_737_lvar" ? Program.GetEldadex737DoorFraction(d.Control.Lvar) :
                                 d.Route == "bbs_757_toggle" ? bbs757 != null && bbs757.TryGetValue(d.Control.DoorId, out var bbs) ? bbs : null :
                                 d.Route == "tfdi_md11_lvars" ? tfdi != null && tfdi.TryGetValue(d.Control.Id, out var tfdiValue) ? tfdiValue : null :
                                 d.Route == "fenix_graphql" && fenix != null && fenix.TryGetValue(d.Control.Id, out var fenixValue) ? fenixValue :

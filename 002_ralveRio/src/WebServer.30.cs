@@ -839,9 +839,9 @@ namespace ralveRio
         internal static void ResetFinalLoadsheetForFlightEnd(string reason)
         {
             Program.ResetGsxDepartureProgressForFlightCycle(reason);
-            lock (_notificationLock)
+            lock (_userNotificationLock)
             {
-                _notifications.Clear();
+                _userNotifications.Clear();
             }
             lock (_finalLoadsheetLock)
             {

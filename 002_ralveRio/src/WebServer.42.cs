@@ -273,7 +273,7 @@ private sealed class BbsGsxDoorSession : IDisposable
     /// Socket.IO client over Engine.IO v4 HTTP long-polling; every request goes through the shared
     /// Ifly737MaxEfbHttp client with the session id in the query string.
     /// </summary>
-    private sealed class Ifly737MaxEfbSession : IAsyncDisposable
+    private sealed partial class Ifly737MaxEfbSession : IAsyncDisposable
     {
         private readonly string _sessionUrl;
         private readonly CancellationToken _token;
@@ -459,7 +459,7 @@ private sealed class BbsGsxDoorSession : IDisposable
             try { await PostPacketAsync("41").ConfigureAwait(false); }
             catch { }
         }
-    }private sealed class Ifly737MaxAirStairsDoorSnapshot
+    }private sealed partial class Ifly737MaxAirStairsDoorSnapshot
     {
         /// <summary>
         /// Whether the airstairs exist on this aircraft, and how far open they are when that can be
@@ -552,7 +552,7 @@ private sealed class BbsGsxDoorSession : IDisposable
         public List<int> CargoStationIndices { get; set; } = new();
         public List<int> PassengerDoorIndices { get; set; } = new();
         public List<int> CargoDoorIndices { get; set; } = new();
-    }private sealed class FuelAircraftRouteMatch
+    }private sealed partial class FuelAircraftRouteMatch
     {
         /// <summary>
         /// GsxRefuelRateKgPerMinute stays 0 unless a match sets it.
@@ -589,7 +589,7 @@ private sealed class BbsGsxDoorSession : IDisposable
         /// </summary>
         public int SchemaVersion { get; set; }
         public List<AircraftProfile> Aircraft { get; set; } = new();
-    }internal sealed record GroundEquipmentStateMonitor(
+    }internal sealed partial record GroundEquipmentStateMonitor(
         string LVar,
         double ConnectedValue,
         double DisconnectedValue,
@@ -604,7 +604,7 @@ private sealed class BbsGsxDoorSession : IDisposable
         public double ConnectedValue { get; init; } = ConnectedValue;
         public double DisconnectedValue { get; init; } = DisconnectedValue;
         public string SecondLVar { get; init; } = SecondLVar;
-    }private sealed class DisembarkOffer
+    }private sealed partial class DisembarkOffer
     {
         /// <summary>
         /// Public mutable fields; Phase starts at "offered" and SecurePhase at "not_requested"

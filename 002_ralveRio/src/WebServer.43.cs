@@ -27,7 +27,7 @@ namespace ralveRio
         /// Door routing for one aircraft match; the three id lists start empty, so callers can
         /// iterate them even when no doors of a kind were configured.
         /// </summary>
-        private sealed class DoorAircraftRouteRule
+        private sealed partial class DoorAircraftRouteRule
         {
             public string Label { get; set; } = "";
             public string Route { get; set; } = "";

@@ -287,6 +287,83 @@ namespace ralveRio
                     string.Equals(serviceId, "OperateStairs", StringComparison.OrdinalIgnoreCase);
                 if (eligibleForEldadexNoChoiceCheck && entries.Any(IsGsxAirplaneStairsChoice))
                     eldadexStairsChoiceMenuSeen = true;
+                // The ELDADEX no-menu check: scheduled five seconds ahead once stairs equipment is
+                // being handled, unless the airplane-stairs choice menu was seen or a choice is
+                // stored. When due it decides the built-in airstairs from the front
+                // passenger-stairs vehicle state, and gives up once that state has stayed
+                // unreadable for two seconds.
+                bool EldadexStairsSelected()
+                {
+                    lock (_gsxFuelJobLock)
+                        return _gsxFuelJob?.JobId == jobId && _gsxFuelJob.EldadexAirplaneStairsSelected.HasValue;
+                }
+                void ScheduleEldadexNoChoiceCheck()
+                {
+                    if (eligibleForEldadexNoChoiceCheck && !eldadexStairsChoiceMenuSeen && !EldadexStairsSelected())
+                        eldadexNoChoiceCheckDueUtc ??= DateTime.UtcNow.AddSeconds(5);
+                }
+                async Task EvaluateEldadexNoChoiceCheckAsync(string source)
+                {
+                    if (!eligibleForEldadexNoChoiceCheck || eldadexStairsChoiceMenuSeen || EldadexStairsSelected() || eldadexNoChoiceCheckAbandoned ||
+                        eldadexNoChoiceCheckDueUtc == null || DateTime.UtcNow < eldadexNoChoiceCheckDueUtc.Value) return;
+                    var stairsState = Program.GetGsxFrontPassengerStairsState();
+                    if (stairsState != null)
+                    {
+                        await ResolveEldadexStairsWithoutChoiceMenuAsync(jobId, aircraftTitle, stairsState.Value, source);
+                        eldadexNoChoiceLvarUnavailableSinceUtc = null;
+                        return;
+                    }
+                    eldadexNoChoiceLvarUnavailableSinceUtc ??= DateTime.UtcNow;
+                    if (DateTime.UtcNow - eldadexNoChoiceLvarUnavailableSinceUtc.Value >= TimeSpan.FromSeconds(2))
+                    {
+                        eldadexNoChoiceCheckAbandoned = true;
+                        Log.WriteLog("[GSX Airplane Stairs] Front passenger-stairs vehicle state was unavailable or stale after the no-menu check; leaving ELDADEX's built-in airstairs unchanged.");
+                    }
+                }
+                bool IsEldadexNoChoiceCheckPending() =>
+                    eligibleForEldadexNoChoiceCheck && !EldadexStairsSelected() && !eldadexStairsChoiceMenuSeen && !eldadexNoChoiceCheckAbandoned;
+                // The iFly no-menu check: scheduled five seconds ahead once stairs equipment is
+                // being handled, unless an unresolved airplane-stairs choice menu is showing or a
+                // choice is stored. When due it decides D1L and the built-in airstairs from the
+                // front passenger-stairs vehicle state, and gives up once that state has stayed
+                // unreadable for two seconds. A shown choice menu keeps the job waiting until it
+                // is answered here or elsewhere.
+                bool IflyStairsSelected()
+                {
+                    lock (_gsxFuelJobLock)
+                        return _gsxFuelJob?.JobId == jobId && _gsxFuelJob.IflyAirplaneStairsSelected.HasValue;
+                }
+                void ScheduleIflyNoChoiceCheck()
+                {
+                    if (eligibleForIflyNoChoiceCheck && (!iflyStairsChoiceMenuSeen || iflyStairsChoiceResolvedExternally) && !IflyStairsSelected())
+                        iflyNoChoiceCheckDueUtc ??= DateTime.UtcNow.AddSeconds(5);
+                }
+                void EvaluateIflyNoChoiceCheck(string source)
+                {
+                    if (!eligibleForIflyNoChoiceCheck || (iflyStairsChoiceMenuSeen && !iflyStairsChoiceResolvedExternally) || IflyStairsSelected() ||
+                        iflyNoChoiceCheckAbandoned || iflyNoChoiceCheckDueUtc == null || DateTime.UtcNow < iflyNoChoiceCheckDueUtc.Value) return;
+                    var stairsState = Program.GetGsxFrontPassengerStairsState();
+                    if (stairsState != null)
+                    {
+                        ResolveIflyStairsWithoutChoiceMenu(jobId, aircraftTitle, stairsState.Value, source);
+                        iflyNoChoiceLvarUnavailableSinceUtc = null;
+                        return;
+                    }
+                    iflyNoChoiceLvarUnavailableSinceUtc ??= DateTime.UtcNow;
+                    if (DateTime.UtcNow - iflyNoChoiceLvarUnavailableSinceUtc.Value >= TimeSpan.FromSeconds(2))
+                    {
+                        iflyNoChoiceCheckAbandoned = true;
+                        Log.WriteLog("[GSX Airplane Stairs] Front passenger-stairs vehicle state was unavailable or stale after the no-menu check; leaving iFly D1L and built-in airstairs unchanged.");
+                    }
+                }
+                bool IsIflyNoChoiceCheckPending()
+                {
+                    if (eligibleForIflyConditionalAccessChoice && iflyStairsChoiceMenuSeen && !iflyStairsChoiceResolvedExternally &&
+                        !passengerAccessChoicePickedUtc.HasValue && !IflyStairsSelected()) return true;
+                    if (!eligibleForIflyNoChoiceCheck || IflyStairsSelected()) return false;
+                    if (iflyStairsChoiceMenuSeen && !iflyStairsChoiceResolvedExternally) return true;
+                    return !iflyNoChoiceCheckAbandoned;
+                }
                 if (eligibleForIflyConditionalAccessChoice)
                 {
                     // While the iFly airplane-stairs choice is on screen, the first-seen time is
@@ -387,17 +464,17 @@ namespace ralveRio
                 }
 
                 // A sent trigger, hands-off stairs or visible activity means the equipment is
-                // being handled, so the pending no-choice checks are abandoned for the eligible
+                // being handled, so the five-second no-choice checks are scheduled for the eligible
                 // aircraft.
                 if (eligibleForIflyNoChoiceCheck &&
                     (attempts > 0 || passengerStairsHandsOff || serviceShowsActivity))
                 {
-                    AbandonIflyNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
                 }
                 if (eligibleForEldadexNoChoiceCheck &&
                     (attempts > 0 || passengerStairsHandsOff || serviceShowsActivity))
                 {
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                 }
                 // Both checks are evaluated on every pass that gets this far, so a due check can
                 // be acted on even when no exit branch is reached.
@@ -425,8 +502,8 @@ namespace ralveRio
                 if (!selectedUsesJetway &&
                     passengerStairsDecision == GsxPassengerStairsTargetDecision.AlreadyAtOrMovingToTarget)
                 {
-                    AbandonIflyNoChoiceCheck();
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                     EvaluateIflyNoChoiceCheck("passenger-stairs vehicle state");
                     await EvaluateEldadexNoChoiceCheckAsync("passenger-stairs vehicle state");
                     if (IsIflyNoChoiceCheckPending() || IsEldadexNoChoiceCheckPending())
@@ -444,8 +521,8 @@ namespace ralveRio
                 if (!selectedUsesJetway &&
                     passengerStairsDecision == GsxPassengerStairsTargetDecision.Unavailable)
                 {
-                    AbandonIflyNoChoiceCheck();
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                     EvaluateIflyNoChoiceCheck("passenger-stairs vehicle state unavailable");
                     await EvaluateEldadexNoChoiceCheckAsync("passenger-stairs vehicle state unavailable");
                     string waitingForStairsMessage = "Waiting for GSX stairs to become available";
@@ -460,8 +537,8 @@ namespace ralveRio
                 // Raw state 5 counts as the service already operating, so no trigger is sent.
                 if (passengerStairsDecision == GsxPassengerStairsTargetDecision.Unknown && currentStateRaw == 5)
                 {
-                    AbandonIflyNoChoiceCheck();
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                     EvaluateIflyNoChoiceCheck("OperateStairs active");
                     await EvaluateEldadexNoChoiceCheckAsync("OperateStairs active");
                     if (IsIflyNoChoiceCheckPending() || IsEldadexNoChoiceCheckPending())
@@ -487,8 +564,8 @@ namespace ralveRio
                 if (!selectedUsesJetway && passengerStairsDecision == GsxPassengerStairsTargetDecision.Unknown &&
                     currentState == "available" && string.IsNullOrWhiteSpace(currentPhase) && stairsAlreadyRunning)
                 {
-                    AbandonIflyNoChoiceCheck();
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                     EvaluateIflyNoChoiceCheck("PassengerStairs timer running");
                     await EvaluateEldadexNoChoiceCheckAsync("PassengerStairs timer running");
                     if (IsIflyNoChoiceCheckPending() || IsEldadexNoChoiceCheckPending())
@@ -504,8 +581,8 @@ namespace ralveRio
                 // it matches, access is confirmed.
                 if ((selectedUsesJetway || passengerStairsDecision == GsxPassengerStairsTargetDecision.Unknown) && currentPhase == transition)
                 {
-                    AbandonIflyNoChoiceCheck();
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                     EvaluateIflyNoChoiceCheck("OperateStairs " + transition);
                     await EvaluateEldadexNoChoiceCheckAsync("OperateStairs " + transition);
                     if (IsIflyNoChoiceCheckPending() || IsEldadexNoChoiceCheckPending())
@@ -524,8 +601,8 @@ namespace ralveRio
                 // t+20 s and continues to refuelling without confirmation.
                 if (elapsed >= TimeSpan.FromSeconds(20.0))
                 {
-                    AbandonIflyNoChoiceCheck();
-                    AbandonEldadexNoChoiceCheck();
+                    ScheduleIflyNoChoiceCheck();
+                    ScheduleEldadexNoChoiceCheck();
                     EvaluateIflyNoChoiceCheck("OperateStairs observation timeout");
                     await EvaluateEldadexNoChoiceCheckAsync("OperateStairs observation timeout");
                     if (IsIflyNoChoiceCheckPending() || IsEldadexNoChoiceCheckPending())
@@ -607,12 +684,12 @@ namespace ralveRio
                     Program.GsxRemoteV2CommandResult result = await Program.SendGsxRemoteV2CommandAsync("service.trigger",
                         new JObject { ["service"] = serviceId });
                     token.ThrowIfCancellationRequested();
-                    // After the first request the no-choice checks are dropped, because equipment
+                    // After the first request the no-choice checks are scheduled, because equipment
                     // has now been asked for.
                     if (attempts == 1)
                     {
-                        AbandonIflyNoChoiceCheck();
-                        AbandonEldadexNoChoiceCheck();
+                        ScheduleIflyNoChoiceCheck();
+                        ScheduleEldadexNoChoiceCheck();
                     }
                     Log.WriteLog($"[GSX Access] {serviceId} attempt {attempts}/2: success={result.Success}, sent={result.Sent}, code={result.Code}, error={result.Error}.");
                 }

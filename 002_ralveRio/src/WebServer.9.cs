@@ -569,7 +569,7 @@ namespace ralveRio
             // and is null when absent.
             return new GroundEquipmentStateMonitor(
                 intensityVar, connected, disconnected,
-                (string?)monitor["secondLvar"]);
+                (string?)monitor["secondLvar"]) { AircraftFolder = aircraftFolder };
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace ralveRio
         /// The runway table of the current cycle (with the local overrides applied), or null until
         /// startup has loaded it.
         /// </summary>
-        private static string _runwayJson;
+        internal static string _runwayJson;
 
         /// <summary>
         /// Guards the landing-runway index; _landingRunwayIndexSource is the _runwayJson instance
@@ -240,6 +240,27 @@ namespace ralveRio
                 }
             }
             return best == null ? null : (best, bestNm);
+        }
+
+        /// <summary>
+        /// The ident of the nearest open airport within maxNm of a [latitude, longitude] pair,
+        /// or null when the position is missing or invalid or no airport is that close.
+        /// </summary>
+        internal static string? FindNearestAirportIdent(double[]? latLon, double maxNm)
+        {
+            if (latLon == null || latLon.Length < 2 || !IsCoordinate(latLon[0], latLon[1]) || !(maxNm > 0))
+                return null;
+            return FindNearestAirport(latLon[0], latLon[1], maxNm)?.Airport.Ident;
+        }
+
+        /// <summary>
+        /// The airport's parking spots as the simulator's facility database has them (empty when
+        /// the simulator cannot answer).
+        /// </summary>
+        private static Task<IReadOnlyList<Program.NativeAirportParkingInfo>> GetNativeAirportParkingsAsync(
+            string airportIcao, CancellationToken cancellationToken)
+        {
+            return Program.ReadAirportParkingsAsync(airportIcao, cancellationToken);
         }
 
         /// <summary>Haversine distance in nautical miles (earth radius 3440.065 NM).</summary>

@@ -601,11 +601,11 @@ namespace ralveRio
                         userObj["index"] = indexObj;
                     }
 
-                    // The previous object is read before it is replaced, so ReadCopyPath can carry
-                    // each sim's stored copy path into the new entries.
+                    // The previous object is read before it is replaced, so GetExistingSimObject can
+                    // carry each sim's stored paths into the new entries.
                     var existingMsfsDirectories = indexObj["msfsDirectories"] as JObject;
-                    var msfs2020 = GetSimDirectories(snapshot, "MSFS");
-                    var msfs2024 = GetSimDirectories(snapshot, "MSFS2024");
+                    var msfs2020 = GetSimDirectoriesOrEmpty(snapshot, "MSFS");
+                    var msfs2024 = GetSimDirectoriesOrEmpty(snapshot, "MSFS2024");
                     indexObj["msfsDirectories"] = new JObject
                     {
                         ["lastScannedAtUtc"] = snapshot.ScannedAtUtc.HasValue ? new JValue(snapshot.ScannedAtUtc.Value.ToString("o")) : JValue.CreateNull(),
@@ -614,8 +614,8 @@ namespace ralveRio
                         ["reason"] = ToJsonValue(snapshot.Reason),
                         ["sims"] = new JObject
                         {
-                            ["MSFS"] = CreateSimJson(msfs2020, "2020", "FlightSimulator.exe", ReadCopyPath(existingMsfsDirectories, "MSFS")),
-                            ["MSFS2024"] = CreateSimJson(msfs2024, "2024", "FlightSimulator2024.exe", ReadCopyPath(existingMsfsDirectories, "MSFS2024"))
+                            ["MSFS"] = BuildSimDirectoriesObject(msfs2020, "2020", "FlightSimulator.exe", GetExistingSimObject(existingMsfsDirectories, "MSFS")),
+                            ["MSFS2024"] = BuildSimDirectoriesObject(msfs2024, "2024", "FlightSimulator2024.exe", GetExistingSimObject(existingMsfsDirectories, "MSFS2024"))
                         }
                     };
                     return true;

@@ -41,11 +41,6 @@ namespace ralveRio
         private static bool _appInstallSucceeded;
         private static string? _appInstallError;
         private static byte[]? _lastInstalledBinBytes;
-        /// <summary>
-        /// Reset with every install start; set when the premium state of the app being installed
-        /// could only be inferred.
-        /// </summary>
-        private static bool _appInstallPremiumFallback;
 
         /// <summary>
         /// The in-memory app packages, keyed by folder name (ignoring case). Taken before any

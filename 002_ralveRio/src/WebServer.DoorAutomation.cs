@@ -3,11 +3,11 @@
  * page and the arrival steps share. GsxDoorSections names GSX's ten door request slots in the
  * order GSX reports them (the four exits, the two service doors, then the forward, aft, main and
  * third cargo doors), so a slot index, a section index and a request index are the same number.
- * Every door task runs under _gsxDoorAutomationLock and is registered per section in
- * _gsxDoorTasks (GSX-driven work) or _manualDoorTasks (doors page and stairs work), so a new task
- * for a section waits for the ones already running. The file also holds the native interactive
- * point writer, the BlueBird and MSFS 2024 door group resolvers, the route dispatcher that opens
- * or closes one mapped door, and the group operations built on it.
+ * Every door task is registered under _gsxDoorAutomationLock, per section, in _gsxDoorTasks
+ * (GSX-driven work) or _manualDoorTasks (doors page and stairs work), so a new task for a section
+ * waits for the ones already running. The file also holds the native interactive point writer,
+ * the BlueBird and MSFS 2024 door group resolvers, the runtime door values, the route dispatcher
+ * that opens or closes one mapped door, and the group operations built on it.
  */
 using System;
 using System.Collections.Generic;
@@ -456,6 +456,15 @@ namespace ralveRio
                     $"{loadName}: lanroNor could not {(closed ? "close" : "open")} {door.Name} automatically ({ex.Message}). Operate it manually.",
                     (closed ? "Close " : "Open ") + door.Name + " manually");
             }
+        }
+
+        private sealed partial class DoorAircraftRouteRule
+        {
+            /// <summary>
+            /// The aircraft variant the profile's door rule names ("aircraft" in the Doors
+            /// block), which picks the variant's door Lvars; empty when the rule names none.
+            /// </summary>
+            public string Aircraft { get; set; } = "";
         }
     }
 }

@@ -143,7 +143,8 @@ namespace ralveRio
 
         /// <summary>
         /// The app folder of the page that made the request: the first segment of a same-origin
-        /// Referer (lower-cased), or null when there is none or it is not an app name.
+        /// Referer (lower-cased; "shell" for the root page), or null when there is none or it is
+        /// not an app name.
         /// </summary>
         private static string? GetPrivateStoreCallerApp(HttpListenerRequest request)
         {
@@ -155,6 +156,11 @@ namespace ralveRio
             }
 
             string folder = referrer.AbsolutePath.TrimStart('/').Split('/')[0].ToLowerInvariant();
+            if (folder.Length == 0 || folder == "index.html")
+            {
+                // The root page is the shell, as the API access gate names it.
+                return "shell";
+            }
             return PrivateAppStoreAppPattern.IsMatch(folder) && folder != "." && folder != ".." && !folder.EndsWith(".html", StringComparison.Ordinal)
                 ? folder
                 : null;

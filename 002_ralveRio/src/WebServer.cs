@@ -352,9 +352,9 @@ namespace ralveRio
                 // A matching booking skips the hidden EFB entirely; otherwise the same planning
                 // apply runs as the verification step after the native import click.
                 if (bookingMatches)
-                    result = await ApplyFenixSimBriefPlanningAsync(plan);
+                    result = await ApplyFenixRampFuelAsync(plan);
                 else
-                    result = await RunFenixNativeEfbImportAsync(expectedPlan, () => ApplyFenixSimBriefPlanningAsync(plan));
+                    result = await RunFenixNativeEfbImportAsync(expectedPlan, () => ApplyFenixRampFuelAsync(plan));
 
                 nativeAccepted = true;
                 WriteJson(context, 200, result);

@@ -99,7 +99,7 @@ namespace ralveRio
                 public bool beyond;
                 /// <summary>The overcast visibility value of the simulator's client data.</summary>
                 public double spikeNess;
-                /// <summary>Reserved switch for the atmosphere send; null when not set.</summary>
+                /// <summary>A switch for the atmosphere send; the loop's captures leave it unset (null).</summary>
                 public bool? atmoDiceToggle;
 
                 private static readonly FieldInfo[] Fields = typeof(CaptureWindDirection).GetFields(BindingFlags.Public | BindingFlags.Instance);
