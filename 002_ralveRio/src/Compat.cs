@@ -70,6 +70,16 @@ namespace ralveRio
             }
         }
 
+        extension(Array)
+        {
+            /// <summary>Sets every element of the array to the value.</summary>
+            public static void Fill<T>(T[] array, T value)
+            {
+                if (array == null) throw new ArgumentNullException(nameof(array));
+                for (int i = 0; i < array.Length; i++) array[i] = value;
+            }
+        }
+
         extension(Environment)
         {
             /// <summary>

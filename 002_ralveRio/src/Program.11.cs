@@ -527,7 +527,7 @@ namespace ralveRio
                 // The auto-detected installs are turned into package roots and per-sim directories
                 // here, summarised on the snapshot and persisted before the settings override
                 // below replaces them for the actual scan.
-                var packageRoots = BuildPackageRootsFromInstalls(installs);
+                List<(string SimName, string SourceFolderName, string PackageFolder, string SourceType, string SimDirKind)> packageRoots = BuildPackageRootsFromInstalls(installs);
                 result.SimDirectories = BuildSimDirectoriesFromInstalls(installs, packageRoots, result.SimDirectories);
                 ApplyPathSummaryToSnapshot(result, result.SimDirectories, packageRoots);
                 result.ScannedAtUtc = DateTime.UtcNow;

@@ -220,8 +220,9 @@ namespace ralveRio
         /// it without racing the frame handler. Available requires both a live connection and a
         /// snapshot.
         /// </summary>
-        public static object GetGsxRemoteV2State()
+        public static GsxRemoteV2StateView GetGsxRemoteV2State()
         {
+            string activePlanId = WebServer.GetGsxFuelJobRequestId();
             lock (_gsxRemoteV2Lock)
             {
                 JObject snapshot = _gsxRemoteV2Snapshot is null ? null : (JObject)_gsxRemoteV2Snapshot.DeepClone();
@@ -230,7 +231,7 @@ namespace ralveRio
                 // values.
                 NormaliseGsxBoardingBagsProgress(snapshot);
                 JObject refueling = FindGsxRemoteV2Service(snapshot, "Refueling");
-                return new
+                return new GsxRemoteV2StateView
                 {
                     Available = _gsxRemoteV2Connected && snapshot is not null,
                     Connected = _gsxRemoteV2Connected,
@@ -246,7 +247,9 @@ namespace ralveRio
                     Message = snapshot?["message"],
                     Receipt = snapshot?["receipt"],
                     Refueling = refueling,
-                    departureProgress = GetGsxDepartureProgressLocked()
+                    departureProgress = GetGsxDepartureProgressLocked(),
+                    ActivePlanId = activePlanId,
+                    Stairs = GsxStairsView.FromSnapshot(snapshot)
                 };
             }
         }

@@ -1025,7 +1025,7 @@ namespace ralveRio
                 // _currentFuelingTask, and the request finishes while fueling continues.
                 _currentFuelingTask = ProgressiveFueling(
                   nullable,
-                  cancellationToken: fuelingToken,
+                  token: fuelingToken,
                   operationId: operationId);
               }
             }

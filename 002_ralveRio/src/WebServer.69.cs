@@ -32,7 +32,7 @@ namespace ralveRio {
             // These locals hold a snapshot of the job taken once under the lock. Later changes to
             // _gsxFuelJob are not seen by the loop, except UserBoardingCompleteNow, which is
             // re-read on every pass.
-            PayloadLoadPlan payloadPlan;
+            Program.PayloadLoadPlan payloadPlan;
             PayloadAircraftRouteMatch payloadRoute;
             bool? eldadexManualKg;
             int passengerCount;

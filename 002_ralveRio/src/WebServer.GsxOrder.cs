@@ -32,6 +32,16 @@ namespace ralveRio
         private const int MaximumGsxTimeoutHealthSeconds = 900;
 
         /// <summary>
+        /// The plan (request) id of the active GSX order, or "" when none runs; the GSX remote
+        /// state reports it as its ActivePlanId.
+        /// </summary>
+        internal static string GetGsxFuelJobRequestId()
+        {
+            lock (_gsxFuelJobLock)
+                return _gsxFuelJob is { Active: true } job ? job.RequestId ?? "" : "";
+        }
+
+        /// <summary>
         /// Cancels the running fuel-job worker; replaced (not disposed) for every new job.
         /// </summary>
         private static CancellationTokenSource _gsxFuelJobCts;

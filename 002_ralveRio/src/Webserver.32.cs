@@ -62,7 +62,7 @@ namespace ralveRio
                 // Content-Encoding set from the same flag.
                 bool supportsGzip = includeMap && requestEncodings.Any(value =>
                     value.Equals("gzip", StringComparison.OrdinalIgnoreCase));
-                var snapshot = includeMap
+                (byte[] bytes, string revision) snapshot = includeMap
                     ? GetVisitedCountriesMapSnapshot(supportsGzip)
                     : GetVisitedCountriesSnapshot();
                 if (includeMap)

@@ -3,20 +3,21 @@
  * connector's calls. The SimConnect class is one client connection to the simulator that
  * SimulatorState plays from its JSON state file. Calls only record what the client asks for; each
  * answer comes through the OnRecv* events on a later ReceiveMessage, on the caller's thread: the open
- * message first, then queued events, exceptions and system states, then the data requests that are
- * due. Data definitions are lists of simulation variables; an answer lays their values out in
+ * message first, then queued events, exceptions and system states, then facility and jetway
+ * answers, then the data requests that are due. Data definitions are lists of simulation variables; an answer lays their values out in
  * definition order (FLOAT64 as 8 bytes, INT32 as 4, STRING8 and STRING256 as 8 and 256 ANSI bytes)
  * and marshals those bytes into the struct the client registered, as the connector's structs
  * expect. SetDataOnSimObject writes back into the state, client events reach every connection that
  * put them in a notification group, and client data areas are read from the state by their mapped
- * names (base64 bytes).
+ * names (base64 bytes). Facility and jetway requests (SimConnect.Facilities.cs) answer from the
+ * airport entries of the state.
  */
 using System.Runtime.InteropServices;
 
 namespace Microsoft.FlightSimulator.SimConnect
 {
     /// <summary>One client connection to the simulator.</summary>
-    public class SimConnect : IDisposable
+    public partial class SimConnect : IDisposable
     {
         /// <summary>Marks an argument the caller does not use, such as an untagged datum id.</summary>
         public const uint SIMCONNECT_UNUSED = uint.MaxValue;
@@ -67,11 +68,14 @@ namespace Microsoft.FlightSimulator.SimConnect
         public event RecvSimobjectDataBytypeEventHandler OnRecvSimobjectDataBytype;
         /// <summary>Answers to RequestClientData.</summary>
         public event RecvClientDataEventHandler OnRecvClientData;
-#pragma warning disable CS0067 // This simulator has no facility database and no jetways, so these are never raised.
-        public event RecvAirportListEventHandler OnRecvAirportList;
+        /// <summary>One item (the facility or one entry of its lists) of an answer to RequestFacilityData.</summary>
         public event RecvFacilityDataEventHandler OnRecvFacilityData;
+        /// <summary>The end of an answer to RequestFacilityData, sent after its items.</summary>
         public event RecvFacilityDataEndEventHandler OnRecvFacilityDataEnd;
+        /// <summary>Answers to RequestJetwayData.</summary>
         public event RecvJetwayDataEventHandler OnRecvJetwayData;
+#pragma warning disable CS0067 // This simulator sends no airport lists, so this is never raised.
+        public event RecvAirportListEventHandler OnRecvAirportList;
 #pragma warning restore CS0067
 
         private readonly SimulatorState _sim;
@@ -89,6 +93,8 @@ namespace Microsoft.FlightSimulator.SimConnect
         private readonly List<SystemEventSubscription> _systemEvents = new List<SystemEventSubscription>();
         private readonly List<Request> _requests = new List<Request>();
         private readonly List<Action> _messages = new List<Action>();
+        /// <summary>Answers built from the state on the next ReceiveMessage (facility and jetway requests).</summary>
+        private readonly List<Func<List<Action>>> _stateAnswers = new List<Func<List<Action>>>();
 
         /// <summary>
         /// Opens a connection. The window handle, user event and wait handle are not used: messages
@@ -113,6 +119,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 _sim.Connections.Remove(this);
                 _requests.Clear();
                 _messages.Clear();
+                _stateAnswers.Clear();
             }
         }
 
@@ -279,6 +286,10 @@ namespace Microsoft.FlightSimulator.SimConnect
                 }
 
                 _sim.Write(name, (double)dwData);
+                if (string.Equals(name, ToggleJetwayEvent, StringComparison.OrdinalIgnoreCase))
+                {
+                    ToggleNearestJetway();
+                }
                 foreach (SimConnect connection in _sim.Connections)
                 {
                     connection.QueueClientEvent(name, dwData);
@@ -388,8 +399,8 @@ namespace Microsoft.FlightSimulator.SimConnect
 
         /// <summary>
         /// Delivers what is due, on this thread: the open message on the first call, then, with the
-        /// state file read again if it changed, queued messages, changed system events and the data
-        /// requests that are due. When the state file is gone the simulator has quit: OnRecvQuit is
+        /// state file read again if it changed, queued messages, changed system events, facility and
+        /// jetway answers and the data requests that are due. When the state file is gone the simulator has quit: OnRecvQuit is
         /// raised once and every later call throws a COMException.
         /// </summary>
         public void ReceiveMessage()
@@ -411,6 +422,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                     _sim.Connections.Remove(this);
                     _messages.Clear();
                     _requests.Clear();
+                    _stateAnswers.Clear();
                     var quit = new SIMCONNECT_RECV();
                     deliveries.Add(() => OnRecvQuit?.Invoke(this, quit));
                 }
@@ -419,6 +431,11 @@ namespace Microsoft.FlightSimulator.SimConnect
                     QueueSystemEvents();
                     deliveries.AddRange(_messages);
                     _messages.Clear();
+                    foreach (var answer in _stateAnswers)
+                    {
+                        deliveries.AddRange(answer());
+                    }
+                    _stateAnswers.Clear();
                     AnswerRequests(deliveries);
                     _receiveCalls++;
                 }

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the simulator's managed client library (there is no simulator here), written from the
  * connector's calls. This file holds the value types of its surface: the SIMCONNECT_* enums with the
- * values the connector passes, and the SIMCONNECT_RECV_* message classes with the fields its
- * handlers read. The numbers behind the enum values are this stand-in's own; callers only ever pass
+ * values the connector passes, the SIMCONNECT_RECV_* message classes with the fields its
+ * handlers read, and the jetway structs those messages carry. The numbers behind the enum values are this stand-in's own; callers only ever pass
  * them back by name.
  */
 namespace Microsoft.FlightSimulator.SimConnect
@@ -79,6 +79,15 @@ namespace Microsoft.FlightSimulator.SimConnect
         DEFAULT = 0,
         /// <summary>Only answers whose defined bytes differ from the last one sent.</summary>
         CHANGED = 1,
+    }
+
+    /// <summary>Kinds of facility item: the top of a facility definition and the lists opened inside it.</summary>
+    public enum SIMCONNECT_FACILITY_DATA_TYPE
+    {
+        /// <summary>An airport (state entry "AIRPORT:" and its ident).</summary>
+        AIRPORT = 0,
+        /// <summary>One parking spot of an airport (its "TAXI_PARKING" list).</summary>
+        TAXI_PARKING = 1,
     }
 
     /// <summary>Base of every message that ReceiveMessage hands to an OnRecv* event.</summary>
@@ -169,18 +178,80 @@ namespace Microsoft.FlightSimulator.SimConnect
     {
     }
 
-    /// <summary>Facility data; this simulator has no facility database, so none is ever sent.</summary>
+    /// <summary>One item of an answer to RequestFacilityData.</summary>
     public class SIMCONNECT_RECV_FACILITY_DATA : SIMCONNECT_RECV
     {
+        /// <summary>The request id the caller passed.</summary>
+        public uint UserRequestId;
+        /// <summary>The item's kind, a SIMCONNECT_FACILITY_DATA_TYPE value.</summary>
+        public uint Type;
+        /// <summary>The item's position in its list (0 for the facility itself).</summary>
+        public uint ItemIndex;
+        /// <summary>
+        /// One element: the struct registered for the item's kind; when none is registered, the
+        /// item's field values themselves (double or string), one per field.
+        /// </summary>
+        public object[] Data;
     }
 
-    /// <summary>End of facility data; never sent, as above.</summary>
+    /// <summary>Sent after the last item of an answer to RequestFacilityData (alone for an unknown facility).</summary>
     public class SIMCONNECT_RECV_FACILITY_DATA_END : SIMCONNECT_RECV
     {
+        /// <summary>The request id the caller passed.</summary>
+        public uint RequestId;
     }
 
-    /// <summary>Jetway data; this simulator has no jetways, so none is ever sent.</summary>
+    /// <summary>Answer to RequestJetwayData.</summary>
     public class SIMCONNECT_RECV_JETWAY_DATA : SIMCONNECT_RECV
     {
+        /// <summary>The jetways asked for, each a SIMCONNECT_JETWAY_DATA.</summary>
+        public object[] rgData;
+    }
+
+    /// <summary>A position: latitude and longitude in degrees, altitude in metres.</summary>
+    public struct SIMCONNECT_DATA_LATLONALT
+    {
+        public double Latitude;
+        public double Longitude;
+        public double Altitude;
+    }
+
+    /// <summary>An attitude in degrees.</summary>
+    public struct SIMCONNECT_DATA_PBH
+    {
+        public float Pitch;
+        public float Bank;
+        public float Heading;
+    }
+
+    /// <summary>A point relative to an object, in metres.</summary>
+    public struct SIMCONNECT_DATA_XYZ
+    {
+        public double x;
+        public double y;
+        public double z;
+    }
+
+    /// <summary>One jetway of an airport.</summary>
+    public struct SIMCONNECT_JETWAY_DATA
+    {
+        /// <summary>The airport's ident.</summary>
+        public string AirportIcao;
+        /// <summary>The index of the parking spot it serves in the airport's TAXI_PARKING list.</summary>
+        public int ParkingIndex;
+        /// <summary>Where it stands.</summary>
+        public SIMCONNECT_DATA_LATLONALT Lla;
+        /// <summary>How it is turned.</summary>
+        public SIMCONNECT_DATA_PBH Pbh;
+        /// <summary>0 at rest, 1 to 3 attaching, 4 to 6 detaching, 7 attached.</summary>
+        public int Status;
+        /// <summary>The aircraft door it serves.</summary>
+        public int Door;
+        /// <summary>Where its exit door is, relative to the jetway.</summary>
+        public SIMCONNECT_DATA_XYZ ExitDoorRelativePos;
+        /// <summary>The jetway's simulation object id.</summary>
+        public uint JetwayObjectId;
+        /// <summary>The object it is attached to.</summary>
+        public uint AttachedObjectId;
     }
 }

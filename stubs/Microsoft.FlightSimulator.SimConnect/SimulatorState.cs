@@ -2,7 +2,14 @@
  * Stand-in for the simulator's managed client library (there is no simulator here), written from the
  * connector's calls. This file holds the simulator itself: a set of simulation variables (name to
  * number or string) read from the JSON file that the SIMCONNECT_STATE_FILE environment variable
- * names, shared by every open connection. The file is read again whenever its time stamp or length
+ * names, shared by every open connection. An entry whose value is a JSON object or array is kept as
+ * it is: the facility database is such entries, one per airport, e.g.
+ *   "AIRPORT:EGLL": { "LATITUDE": 51.47, "LONGITUDE": -0.45,
+ *     "TAXI_PARKING": [ { "TYPE": 8, "NAME": 12, "SUFFIX": 0, "NUMBER": 501, "HEADING": 90,
+ *                         "RADIUS": 30, "BIAS_X": 10, "BIAS_Z": -20 } ],
+ *     "JETWAYS": [ { "PARKING_INDEX": 0, "STATUS": 0, "DOOR": 0, "LATITUDE": 51.4701,
+ *                    "LONGITUDE": -0.4501 } ] }
+ * (SimConnect.Facilities.cs says how they are read). The file is read again whenever its time stamp or length
  * changes, so a run can move the aircraft by rewriting it; values that clients write stand until the
  * file names that variable again. A missing file is a simulator that is not running.
  */
@@ -122,7 +129,7 @@ namespace Microsoft.FlightSimulator.SimConnect
 
         /// <summary>
         /// Reads the file's JSON object: numbers become doubles, true/false become 1/0, strings stay
-        /// strings; nulls and nested values are left out.
+        /// strings, objects and arrays stay JSON (JObject, JArray); nulls are left out.
         /// </summary>
         private static Dictionary<string, object> Parse(string json)
         {
@@ -141,6 +148,10 @@ namespace Microsoft.FlightSimulator.SimConnect
                         break;
                     case JTokenType.String:
                         values[name] = property.Value.Value<string>();
+                        break;
+                    case JTokenType.Object:
+                    case JTokenType.Array:
+                        values[name] = property.Value;
                         break;
                 }
             }
@@ -192,6 +203,27 @@ namespace Microsoft.FlightSimulator.SimConnect
                 }
             }
             return new byte[0];
+        }
+
+        /// <summary>The entries whose names start with prefix and whose values are JSON objects.</summary>
+        internal List<KeyValuePair<string, JObject>> ReadObjects(string prefix)
+        {
+            return _values
+                .Where(entry => entry.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && entry.Value is JObject)
+                .Select(entry => new KeyValuePair<string, JObject>(entry.Key, (JObject)entry.Value))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Keeps a JSON entry that a client changed in place, so that it stands like a written value
+        /// until the file names that entry again.
+        /// </summary>
+        internal void Touch(string name)
+        {
+            if (_values.TryGetValue(name, out object value))
+            {
+                _written[name] = value;
+            }
         }
 
         /// <summary>Stores a value a client wrote (a double or a string).</summary>

@@ -1,0 +1,95 @@
+/*
+ * The GSX remote API v2 state as GetGsxRemoteV2State hands it out: the connection facts, deep
+ * clones of the hello and snapshot frames, and two views the turnaround panel reads by name. The
+ * plan id is the request id of the GSX order the connector is running, and the stairs view
+ * carries the snapshot's Deboarding service state and the title of the GSX menu while it is
+ * shown, so the panel can tell whether a disembarkation is still active in GSX.
+ */
+using Newtonsoft.Json.Linq;
+
+namespace ralveRio
+{
+    internal partial class Program
+    {
+        /// <summary>
+        /// The state view built under _gsxRemoteV2Lock; callers read it directly or serialise it
+        /// with JObject.FromObject, which gives the same property names.
+        /// </summary>
+        public sealed class GsxRemoteV2StateView
+        {
+            public bool Available { get; init; }
+            public bool Connected { get; init; }
+            public bool GsxRunning { get; init; }
+            public long SessionGeneration { get; init; }
+            public int Port { get; init; }
+            public string ConnectedAtUtc { get; init; } = "";
+            public string LastMessageUtc { get; init; } = "";
+            public string LastError { get; init; }
+            public JObject Hello { get; init; }
+            public JObject Snapshot { get; init; }
+            public bool MenuShown { get; init; }
+            public JToken Message { get; init; }
+            public JToken Receipt { get; init; }
+            public JObject Refueling { get; init; }
+            public object departureProgress { get; init; }
+
+            /// <summary>The request id of the connector's running GSX order, or "".</summary>
+            public string ActivePlanId { get; init; } = "";
+
+            /// <summary>The disembarkation side of the snapshot; never null.</summary>
+            public GsxStairsView Stairs { get; init; } = new();
+        }
+
+        /// <summary>
+        /// Deboarding as the snapshot reports it: State.DisembarkProcess.State.ValueString is the
+        /// Deboarding service's state text and State.ActiveDisembark.GUI.TopicValue is the title
+        /// of the GSX menu while one is shown.
+        /// </summary>
+        public sealed class GsxStairsView
+        {
+            public GsxStairsStateView State { get; init; } = new();
+
+            /// <summary>Builds the view from a (cloned) snapshot; a null snapshot gives empty values.</summary>
+            internal static GsxStairsView FromSnapshot(JObject snapshot)
+            {
+                JObject deboarding = FindGsxRemoteV2Service(snapshot, "Deboarding");
+                bool menuShown = snapshot?["menuShown"]?.Value<bool?>() ?? false;
+                string menuTitle = menuShown ? (snapshot?["menu"] as JObject)?["title"]?.Value<string>() ?? "" : "";
+                return new GsxStairsView
+                {
+                    State = new GsxStairsStateView
+                    {
+                        DisembarkProcess = new GsxProcessView { State = new GsxValueView { ValueString = deboarding?["state"]?.Value<string>() ?? "" } },
+                        ActiveDisembark = new GsxDisembarkView { GUI = new GsxGuiView { TopicValue = menuTitle } }
+                    }
+                };
+            }
+        }
+
+        public sealed class GsxStairsStateView
+        {
+            public GsxProcessView DisembarkProcess { get; init; } = new();
+            public GsxDisembarkView ActiveDisembark { get; init; } = new();
+        }
+
+        public sealed class GsxProcessView
+        {
+            public GsxValueView State { get; init; } = new();
+        }
+
+        public sealed class GsxValueView
+        {
+            public string ValueString { get; init; } = "";
+        }
+
+        public sealed class GsxDisembarkView
+        {
+            public GsxGuiView GUI { get; init; } = new();
+        }
+
+        public sealed class GsxGuiView
+        {
+            public string TopicValue { get; init; } = "";
+        }
+    }
+}
