@@ -1,0 +1,157 @@
+/*
+ * The connector's full server, started in this test process the way Program.Main starts it once the
+ * sign-in check has passed (the tests begin behind that check): settings, flight tracker, the
+ * per-account storage binds of a signed-in, non-premium account, then CreateWebServer. Its AppData
+ * and local data live in a temporary folder, and the simulator is the SimConnect stand-in playing
+ * a state file in that folder, joined on first use by ManageConnection plus the same receive poll
+ * Main runs. Requests go to the connector port over loopback, as the front end sends them.
+ */
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using ralveRio;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [CollectionDefinition(Name)]
+    public sealed class ConnectorCollection : ICollectionFixture<ConnectorFixture>
+    {
+        public const string Name = "Connector in-process";
+    }
+
+    public sealed class ConnectorFixture
+    {
+        public const string UserId = "test-user";
+        public static readonly Uri Base = new Uri("http://127.0.0.1:35810/");
+
+        /// <summary>The temporary folder standing in for the user's profile.</summary>
+        public string Root { get; }
+        /// <summary>%AppData%\lanroNor of the test account's machine.</summary>
+        public string AppData => Path.Combine(Root, "AppData", "lanroNor");
+        /// <summary>The per-account folder UserDataStorage binds.</summary>
+        public string UserFolder => Path.Combine(AppData, UserId);
+        public string SimStateFile => Path.Combine(Root, "sim-state.json");
+        public HttpClient Http { get; } = new HttpClient { BaseAddress = Base, Timeout = TimeSpan.FromSeconds(60) };
+
+        private Task _simulator;
+
+        public ConnectorFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "connector-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("AppData", Path.Combine(Root, "AppData"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "AppData"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "Local"));
+            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            SetSimState(new JObject());
+            Environment.SetEnvironmentVariable("SIMCONNECT_STATE_FILE", SimStateFile);
+
+            ConnectorApiAccess.WriteAudit = message => Log.WriteLog(message);
+            Log.Initialise();
+            WebServer.EnsureSettingsHealthyOnStartup();
+            FlightTracker.Initialize();
+            typeof(Program).GetProperty("AuthenticatedUserId", BindingFlags.Public | BindingFlags.Static)
+                .SetValue(null, UserId);
+            UserDataStorage.BindAuthenticatedUser(UserId);
+            WebServer.InitialiseScratchpadSession();
+            WebServer.BindAuthenticatedUserNavigraphCredentials();
+            WebServer.BindAuthenticatedUserVatsimCredentials();
+            WebServer.BindAuthenticatedUserLoadsheetState();
+            FlightTracker.BindAuthenticatedUserStorage();
+            Program.ValidateScreenshotMetadata();
+            ConnectorApiAccess.BindAccount(UserId);
+            WebServer.CreateWebServer();
+            WaitUntil(() => TryGet("/lanronor/version"), TimeSpan.FromSeconds(60), "the connector port to answer");
+        }
+
+        /// <summary>Replaces the simulator's state (simulation variable name to value).</summary>
+        public void SetSimState(JObject state)
+        {
+            var temp = SimStateFile + ".tmp";
+            File.WriteAllText(temp, state.ToString());
+            if (File.Exists(SimStateFile)) File.Delete(SimStateFile);
+            File.Move(temp, SimStateFile);
+        }
+
+        /// <summary>
+        /// Joins the simulator once: ManageConnection on its own task, as Main starts it, and the
+        /// receive poll Main runs every half second while connected. Waits until the session is open.
+        /// </summary>
+        public void EnsureSimulatorConnected()
+        {
+            lock (this)
+            {
+                if (_simulator == null)
+                {
+                    var manage = typeof(Program).GetMethod("ManageConnection", BindingFlags.NonPublic | BindingFlags.Static);
+                    _ = Task.Run(() => (Task)manage.Invoke(null, null));
+                    _simulator = Task.Run(PollAsync);
+                }
+            }
+            WaitUntil(() => Data.IsConnected && Data.IsRunning, TimeSpan.FromSeconds(60), "the simulator session to open");
+        }
+
+        private static async Task PollAsync()
+        {
+            var sessionField = typeof(Program).GetField("_simConnect", BindingFlags.NonPublic | BindingFlags.Static);
+            var lockField = typeof(Program).GetField("_simConnectLifecycleLock", BindingFlags.NonPublic | BindingFlags.Static);
+            while (true)
+            {
+                try
+                {
+                    if (Data.IsConnected && Data.IsRunning)
+                        lock (lockField.GetValue(null))
+                            ((Microsoft.FlightSimulator.SimConnect.SimConnect)sessionField.GetValue(null))?.ReceiveMessage();
+                }
+                catch (Exception) { }
+                await Task.Delay(500);
+            }
+        }
+
+        public async Task<(HttpStatusCode Status, string Body)> GetAsync(string path)
+        {
+            using var response = await Http.GetAsync(path.TrimStart('/'));
+            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+
+        public async Task<(HttpStatusCode Status, string Body)> PostAsync(string path, object body)
+        {
+            var content = new StringContent(body is string text ? text : JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+            using var response = await Http.PostAsync(path.TrimStart('/'), content);
+            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+
+        public async Task<JObject> GetJsonAsync(string path)
+        {
+            var (status, body) = await GetAsync(path);
+            Assert.True(status == HttpStatusCode.OK, $"GET {path} gave {(int)status}: {body}");
+            return JObject.Parse(body);
+        }
+
+        public async Task<JObject> PostJsonAsync(string path, object body)
+        {
+            var (status, text) = await PostAsync(path, body);
+            Assert.True(status == HttpStatusCode.OK, $"POST {path} gave {(int)status}: {text}");
+            return JObject.Parse(text);
+        }
+
+        private bool TryGet(string path)
+        {
+            try { return GetAsync(path).Wait(5000); }
+            catch (AggregateException) { return false; }
+        }
+
+        public static void WaitUntil(Func<bool> condition, TimeSpan timeout, string what)
+        {
+            var deadline = DateTime.UtcNow + timeout;
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("timed out waiting for " + what);
+                Thread.Sleep(200);
+            }
+        }
+    }
+}
