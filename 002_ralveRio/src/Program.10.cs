@@ -771,7 +771,7 @@ namespace ralveRio
                 /// </summary>
                 public static Dictionary<string, MsfsSimDirectories>? TryLoadMsfsDirectoriesFromSettings() {
                         try {
-                                string settingsPath = Environment.ExpandEnvironmentVariables(@"%AppData%\efbX\Settings.json");
+                                string settingsPath = Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\Settings.json");
                                 if (!File.Exists(settingsPath)) return null;
 
                                 using var doc = JsonDocument.Parse(File.ReadAllText(settingsPath));

@@ -325,7 +325,7 @@ namespace ralveRio
                 {
                     Console.WriteLine("Skipping index.html download");
                 }
-                new Thread(WebServer.StartRedirectServer).Start();
+                new Thread(() => WebServer.StartRedirectServer().GetAwaiter().GetResult()).Start();
                 Console.WriteLine("Redirect Server Started...");
                 return;
             }

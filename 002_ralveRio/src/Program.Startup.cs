@@ -158,13 +158,18 @@ namespace ralveRio
                     return true;
                 }
 
-                // A recycled id that now belongs to another program is not waited for.
+                // A recycled id that now belongs to another program is not waited for. Mono names
+                // another Mono process after the runtime but itself after the assembly, so the
+                // executables are compared as well.
                 string currentName;
+                string currentExecutable;
                 using (Process current = Process.GetCurrentProcess())
                 {
                     currentName = current.ProcessName;
+                    currentExecutable = current.MainModule?.FileName ?? "";
                 }
-                if (!string.Equals(previous.ProcessName, currentName, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(previous.ProcessName, currentName, StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(previous.MainModule?.FileName, currentExecutable, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

@@ -40,7 +40,7 @@ namespace ralveRio
         /// the end only sees requests no earlier branch claimed. The loop ends only when a valid
         /// /auth post returns, which also disposes the listener.
         /// </summary>
-        public static async void StartRedirectServer()
+        public static async Task StartRedirectServer()
         {
             using (HttpListener listener = new HttpListener())
             {

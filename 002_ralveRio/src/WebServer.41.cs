@@ -426,8 +426,10 @@ internal partial class WebServer
             JObject payload;
             try
             {
-                // JObject.Parse also rejects arrays and scalars, so those also get invalid_json.
-                payload = JObject.Parse(rawBody);
+                // JObject.Load also rejects arrays and scalars, so those also get invalid_json.
+                // Date parsing is off, so a time the sender wrote stays the text it sent.
+                using var jsonReader = new JsonTextReader(new StringReader(rawBody)) { DateParseHandling = DateParseHandling.None };
+                payload = JObject.Load(jsonReader);
             }
             catch
             {

@@ -760,7 +760,7 @@ internal partial class WebServer
                             }
                             else if (requestJSON == "/lanronor/simbrief/request-id")
                             {
-                                await HandleSimBriefRequestIdGetAsync(context);
+                                await HandleGetSimBriefAsync(context);
                             }
                             else if (requestJSON == "/lanronor/user/logout")
                             {

@@ -2,8 +2,8 @@
  * The SimBrief plan cache beside _simBriefCache and the helpers its handlers use: the XML copy,
  * fetch time and user of the cached plan, the HTTP client and the gate that lets one refresh run
  * at a time; the normalisers that turn plan fields into identifiers, display text and
- * coordinates; the check of an imported plan's pilot against the linked Navigraph account; the
- * request-id route; and the plan lookup the simulator loop uses to apply a plan by its id.
+ * coordinates; the check of an imported plan's pilot against the linked Navigraph account; and
+ * the plan lookup the simulator loop uses to apply a plan by its id.
  */
 using System;
 using System.Globalization;
@@ -145,48 +145,6 @@ namespace ralveRio
             {
                 return null;
             }
-        }
-
-        /// <summary>
-        /// GET /lanronor/simbrief/request-id: the request id of the cached plan with its fetch time
-        /// and user, or 404 until a refresh has succeeded.
-        /// </summary>
-        private static async Task HandleSimBriefRequestIdGetAsync(HttpListenerContext context)
-        {
-            string? requestId;
-            DateTime? fetchedAtUtc;
-            string? cachedUser;
-            bool hasCache;
-            lock (_simBriefCacheLock)
-            {
-                hasCache = _simBriefCache != null;
-                requestId = _simBriefCache?["params"]?["request_id"]?.ToString()?.Trim();
-                fetchedAtUtc = _simBriefCacheFetchedAtUtc;
-                cachedUser = _simBriefCacheUser;
-            }
-
-            context.Response.Headers["Cache-Control"] = "no-store, no-cache, must-revalidate, max-age=0";
-            context.Response.Headers["Pragma"] = "no-cache";
-
-            if (!hasCache)
-            {
-                context.Response.StatusCode = (int)HttpStatusCode.NotFound;
-                await WriteJsonResponse(context, new
-                {
-                    success = false,
-                    error = "simbrief_plan_not_cached",
-                    detail = "Call /lanronor/simbrief/refresh first."
-                });
-                return;
-            }
-
-            await WriteJsonResponse(context, new
-            {
-                success = true,
-                requestId = string.IsNullOrWhiteSpace(requestId) ? null : requestId,
-                fetchedAtUtc,
-                simBriefUser = cachedUser
-            });
         }
 
         /// <summary>

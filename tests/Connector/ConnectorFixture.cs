@@ -45,7 +45,6 @@ namespace BackEnd.Tests
             Environment.SetEnvironmentVariable("AppData", Path.Combine(Root, "AppData"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "AppData"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "Local"));
-            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
             SetSimState(new JObject());
             Environment.SetEnvironmentVariable("SIMCONNECT_STATE_FILE", SimStateFile);
 

@@ -1,0 +1,826 @@
+/*
+ * Tests of the connector's social and community jobs against the in-process connector: the social
+ * API relay (friends, requests, presence, shared screenshots), the Discord account link and
+ * screenshot posting, Discord Rich Presence with no Discord client, the vPilot bridge end to end
+ * (the 001 plug-in loaded by the vPilot host stand-in posts to the running connector) with its
+ * poll, status, event stream and audio routes, WorldFlight 2024 and the VATSIM history cache, the
+ * Raven embed broker, the mobile companion QR code and live activity, and Flappy Bird. The cloud
+ * services these routes call can't be reached here: their replies are replayed through
+ * CloudReplay (below) where the connector parses them, and the unreachable
+ * case is tested as it is.
+ */
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using ralveRio;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [Collection(ConnectorCollection.Name)]
+    public sealed class CommunityTests : IDisposable
+    {
+        private const string DiscordUi = "X-LANRONOR-Discord-UI";
+        private readonly ConnectorFixture _c;
+        private readonly ConnectorFileSnapshot _files;
+        private readonly List<string> _cleanup = new List<string>();
+
+        public CommunityTests(ConnectorFixture c)
+        {
+            _c = c;
+            _files = new ConnectorFileSnapshot(ConnectorFiles.Settings);
+        }
+
+        public void Dispose()
+        {
+            foreach (var path in _cleanup)
+            {
+                if (Directory.Exists(path)) Directory.Delete(path, true);
+                else if (File.Exists(path)) File.Delete(path);
+            }
+            _files.Dispose();
+        }
+
+        // ── L1 friends and social presence ──────────────────────────────────────────────────
+
+        [Fact]
+        public async Task Social_reads_and_changes_are_relayed_to_the_cloud_as_the_signed_in_account()
+        {
+            using var signedIn = new SignedInSession();
+            using var cloud = new CloudReplay("_socialHttpClient", request => request.RequestUri.AbsolutePath.EndsWith("/sendRequest.php")
+                ? CloudReplay.Text(HttpStatusCode.Conflict, "{\"success\":false,\"error\":\"already_friends\"}", "application/json")
+                : CloudReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"friends\":[{\"userId\":7,\"name\":\"Ann\"}]}", "application/json"));
+
+            var (status, body) = await _c.GetAsync("/lanronor/social/friends");
+            var (posted, postedBody) = await _c.PostAsync("/lanronor/social/request", new { friendCode = "ABC123", userId = 99, actingUserID = 98 });
+            var (searched, _) = await _c.GetAsync("/lanronor/social/search?q=" + Uri.EscapeDataString("  Ann B "));
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("Ann", (string)JObject.Parse(body)["friends"][0]["name"]);
+            // The cloud's own status and body come back unchanged.
+            Assert.Equal(HttpStatusCode.Conflict, posted);
+            Assert.Equal("already_friends", (string)JObject.Parse(postedBody)["error"]);
+            Assert.Equal(HttpStatusCode.OK, searched);
+
+            var sent = cloud.Sent;
+            Assert.Equal(new[]
+            {
+                "https://api.connector-cloud.example/social/friends.php",
+                "https://api.connector-cloud.example/social/sendRequest.php",
+                "https://api.connector-cloud.example/social/search.php?q=Ann%20B"
+            }, sent.Select(r => r.RequestUri.AbsoluteUri));
+            Assert.All(sent, r => Assert.Equal("Bearer " + SignedInSession.Code, r.Headers.Authorization.ToString()));
+            // Identity comes from the token alone: ids in the body are dropped.
+            var forwarded = JObject.Parse(cloud.Body(1));
+            Assert.Equal(new JObject { ["friendCode"] = "ABC123" }, forwarded, JToken.EqualityComparer);
+        }
+
+        [Theory]
+        [InlineData("/lanronor/social/search?q=a", "invalid_search")]
+        [InlineData("/lanronor/social/presence-track?userId=-4", "invalid_user")]
+        [InlineData("/lanronor/social/presence-track?userId=1e3", "invalid_user")]
+        [InlineData("/lanronor/social/shared-screenshot-url?id=12%20OR%201", "invalid_shared_screenshot")]
+        public async Task Social_lookups_with_unusable_input_never_reach_the_cloud(string path, string error)
+        {
+            using var signedIn = new SignedInSession();
+            using var cloud = new CloudReplay("_socialHttpClient", request => CloudReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
+
+            var (status, body) = await _c.GetAsync(path);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(error, (string)JObject.Parse(body)["error"]);
+            Assert.Empty(cloud.Sent);
+        }
+
+        [Fact]
+        public async Task Social_routes_answer_401_while_signed_out_and_502_while_the_cloud_is_unreachable()
+        {
+            ClearAccessCode();
+            var (getStatus, getBody) = await _c.GetAsync("/lanronor/social/summary");
+            var (postStatus, _) = await _c.PostAsync("/lanronor/social/block", new { userId = 5 });
+            Assert.Equal(HttpStatusCode.Unauthorized, getStatus);
+            Assert.Equal("not_signed_in", (string)JObject.Parse(getBody)["error"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, postStatus);
+
+            using var signedIn = new SignedInSession();
+            var (unreachable, body) = await _c.GetAsync("/lanronor/social/presence");
+            Assert.Equal(HttpStatusCode.BadGateway, unreachable);
+            Assert.Equal("social_api_unavailable", (string)JObject.Parse(body)["error"]);
+        }
+
+        // ── L2 Discord ──────────────────────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task Discord_link_actions_are_relayed_with_the_saved_access_code()
+        {
+            ConnectorFiles.SetAccessCode();
+            using var cloud = new CloudReplay("_discordLinkHttpClient", request => CloudReplay.Text(
+                request.RequestUri.AbsolutePath.EndsWith("/disconnect.php") ? HttpStatusCode.NotFound : HttpStatusCode.OK,
+                "{\"linked\":true,\"username\":\"pilot\"}", "text/plain"));
+
+            var status = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null, (DiscordUi, "1"));
+            var destinations = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/screenshot-destinations?guild=123456789012345678", (string)null, (DiscordUi, "1"));
+            var connect = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/connect", "{\"ignored\":1}", (DiscordUi, "1"));
+            var disconnect = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/disconnect", "{}", (DiscordUi, "1"));
+
+            Assert.Equal(HttpStatusCode.OK, status.Status);
+            Assert.Equal("pilot", (string)JObject.Parse(status.Body)["username"]);
+            Assert.Equal(HttpStatusCode.OK, connect.Status);
+            Assert.Equal(HttpStatusCode.NotFound, disconnect.Status);
+            var sent = cloud.Sent;
+            Assert.Equal(new[]
+            {
+                "GET https://api2.cloud.example/discord/status.php",
+                "GET https://api2.cloud.example/discord/screenshotDestinations.php?guild=123456789012345678",
+                "POST https://api2.cloud.example/discord/connect.php",
+                "POST https://api2.cloud.example/discord/disconnect.php"
+            }, sent.Select(r => r.Method + " " + r.RequestUri.AbsoluteUri));
+            Assert.All(sent, r => Assert.Equal("Bearer test-access-code", r.Headers.Authorization.ToString()));
+            Assert.Equal("{}", cloud.Body(2));
+        }
+
+        [Fact]
+        public async Task Discord_link_routes_refuse_foreign_or_signed_out_callers_and_report_an_unreachable_cloud()
+        {
+            ClearAccessCode();
+            var noHeader = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null);
+            var signedOut = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null, (DiscordUi, "1"));
+            ConnectorFiles.SetAccessCode();
+            var badGuild = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/screenshot-destinations?guild=12ab", (string)null, (DiscordUi, "1"));
+            var unreachable = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/open", "{}", (DiscordUi, "1"));
+
+            Assert.Equal(HttpStatusCode.Forbidden, noHeader.Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, signedOut.Status);
+            Assert.Equal(HttpStatusCode.BadRequest, badGuild.Status);
+            Assert.Equal(HttpStatusCode.BadGateway, unreachable.Status);
+            Assert.Equal("Discord cloud API unavailable", (string)JObject.Parse(unreachable.Body)["error"]);
+        }
+
+        [Fact]
+        public async Task A_screenshot_is_posted_to_Discord_through_a_ticket_and_the_file_itself_is_uploaded()
+        {
+            ConnectorFiles.SetAccessCode();
+            string id = SaveScreenshot(MediaTests.Jpeg(64, 48));
+            byte[] file = File.ReadAllBytes(FindScreenshot(id));
+            using var cloud = new CloudReplay("_discordScreenshotHttpClient", request =>
+            {
+                switch (request.RequestUri.AbsolutePath)
+                {
+                    case "/discord/prepareScreenshotPost.php":
+                        return CloudReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"ticket\":\"t-1\",\"results\":[]}", "application/json");
+                    case "/reserve":
+                        return new HttpResponseMessage(HttpStatusCode.NoContent);
+                    default:
+                        return CloudReplay.Text(HttpStatusCode.OK, "{\"results\":[{\"success\":true,\"destination\":\"123456789012345678\"},{\"success\":false,\"destination\":\"community\"}]}", "application/json");
+                }
+            });
+
+            var posted = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/post-to-destinations",
+                new JObject { ["id"] = id, ["caption"] = "  Final approach  ", ["destinations"] = new JArray("123456789012345678", "community") },
+                (DiscordUi, "1"), ("Origin", ConnectorFixture.Base.GetLeftPart(UriPartial.Authority)));
+
+            Assert.Equal(HttpStatusCode.OK, posted.Status);
+            var results = (JArray)JObject.Parse(posted.Body)["results"];
+            Assert.Equal(new[] { true, false }, results.Select(r => (bool)r["success"]));
+            var sent = cloud.Sent;
+            Assert.Equal(new[]
+            {
+                "https://api.flightbag.example/discord/prepareScreenshotPost.php",
+                "https://screenshots.flightbag.example/reserve",
+                "https://screenshots.flightbag.example/upload"
+            }, sent.Select(r => r.RequestUri.AbsoluteUri));
+            var metadata = JObject.Parse(cloud.Body(0));
+            Assert.Equal("Final approach", (string)metadata["caption"]);
+            Assert.Equal(file.Length, (long)metadata["size"]);
+            Assert.Equal("image/jpeg", (string)metadata["mime"]);
+            Assert.Equal("Bearer test-access-code", sent[0].Headers.Authorization.ToString());
+            // From the reservation on, the ticket is the credential, and the upload is the file.
+            Assert.Equal("Bearer t-1", sent[2].Headers.Authorization.ToString());
+            Assert.Equal(file, cloud.Bytes(2));
+        }
+
+        [Theory]
+        [InlineData("post-screenshot", "{\"id\":\"x\"}", false, "http://evil.example", HttpStatusCode.Forbidden)]
+        [InlineData("post-screenshot", "{\"id\":\"x\"}", true, null, HttpStatusCode.Unauthorized)]
+        [InlineData("post-screenshot", "{\"id\":\"no-such-shot\"}", true, null, HttpStatusCode.NotFound)]
+        [InlineData("post-screenshot", "{\"id\":\"../Settings\"}", true, null, HttpStatusCode.BadRequest)]
+        [InlineData("post-to-server", "{\"id\":\"x\",\"channelId\":\"general\"}", true, null, HttpStatusCode.BadRequest)]
+        [InlineData("post-to-destinations", "{\"id\":\"x\",\"destinations\":[\"community\",\"community\"]}", true, null, HttpStatusCode.BadRequest)]
+        [InlineData("post-to-destinations", "{\"id\":\"x\",\"destinations\":[]}", true, null, HttpStatusCode.BadRequest)]
+        public async Task Discord_screenshot_posts_that_fail_the_local_checks_never_reach_the_cloud(
+            string route, string body, bool withUiHeader, string origin, HttpStatusCode expected)
+        {
+            if (expected == HttpStatusCode.Unauthorized) ClearAccessCode();
+            else ConnectorFiles.SetAccessCode();
+            using var cloud = new CloudReplay("_discordScreenshotHttpClient", request => CloudReplay.Text(HttpStatusCode.OK, "{\"success\":true}", "application/json"));
+            var headers = new List<(string, string)>();
+            if (withUiHeader || origin != null) headers.Add((DiscordUi, "1"));
+            if (origin != null) headers.Add(("Origin", origin));
+
+            var (status, _, _) = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/" + route, body, headers.ToArray());
+
+            Assert.Equal(expected, status);
+            Assert.Empty(cloud.Sent);
+        }
+
+        [Fact]
+        public async Task Rich_presence_keeps_running_without_a_Discord_client()
+        {
+            Discord.Initialize("app.example");
+            var updating = Discord.Update();
+            await Task.Delay(1500);
+
+            Assert.False(updating.IsCompleted, "the presence loop ended: " + updating.Exception);
+            var client = (IDisposable)typeof(Discord).GetField("_client", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            client?.Dispose();
+        }
+
+        // ── L3 vPilot bridge and audio capture ──────────────────────────────────────────────
+
+        [Fact]
+        public async Task Messages_the_vPilot_plugin_posts_come_back_by_poll_by_stream_and_as_the_last_transmission()
+        {
+            long since = (long)(await _c.GetJsonAsync("/lanronor/vpilot/messages")).Value<JArray>("messages").Select(m => (long)m["id"]).DefaultIfEmpty(0).Max();
+            using var events = await VpilotEventStream.OpenAsync(_c);
+
+            RunVpilotHost(
+                "connect BAW12K",
+                "radio EGLL_TWR BAW12K cleared to land runway 27L",
+                "private EGLL_GND contact apron on 121.7",
+                "disconnect");
+
+            // The plug-in posts each event on its own task, so they may arrive in any order.
+            var polled = (JArray)(await WaitForMessagesAsync(since, 5))["messages"];
+            // receivedUtc is the plug-in's own ISO 8601 time, passed on as text.
+            Assert.Equal(new[] { "bridge_loaded", "private", "radio", "status", "status" }, polled.Select(m => (string)m["kind"]).OrderBy(k => k));
+            var radio = (JObject)polled.Single(m => (string)m["kind"] == "radio");
+            Assert.Equal("EGLL_TWR", (string)radio["from"]);
+            Assert.Equal("BAW12K cleared to land runway 27L", (string)radio["message"]);
+            Assert.Equal("BAW12K", (string)radio["callsign"]);
+            Assert.Equal(polled.Select(m => (long)m["id"]).OrderBy(i => i), polled.Select(m => (long)m["id"]));
+            Assert.Matches(@"\A\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{7}Z\z", (string)radio["receivedUtc"]);
+
+            var pushed = await events.TakeMessagesAsync(5);
+            Assert.Equal(polled.Select(m => (long)m["id"]), pushed.Select(m => (long)m["id"]));
+
+            var status = await _c.GetJsonAsync("/lanronor/vpilot/status");
+            var newest = (JObject)polled.Last;
+            Assert.True((bool)status["bridgeSeen"]);
+            Assert.Equal((string)newest["callsign"], (string)status["lastCallsign"]);
+            Assert.Equal((string)newest["kind"], (string)status["lastKind"]);
+            var last = await _c.GetJsonAsync("/lanronor/audio/last-transmission");
+            Assert.Equal((long)radio["id"], (long)last["transmission"]["id"]);
+        }
+
+        [Fact]
+        public async Task A_poll_returns_the_newest_messages_after_the_cursor_up_to_the_limit()
+        {
+            var ids = new List<long>();
+            for (int i = 0; i < 4; i++)
+                ids.Add((long)(await _c.PostJsonAsync("/lanronor/vpilot/message", new { kind = "radio", from = "EDDF_APP", message = "msg " + i }))["id"]);
+
+            var page = await _c.GetJsonAsync($"/lanronor/vpilot/messages?since={ids[0]}&limit=2");
+            Assert.Equal(new[] { ids[2], ids[3] }, page["messages"].Select(m => (long)m["id"]));
+            var all = await _c.GetJsonAsync($"/lanronor/vpilot/messages?since={ids[0]}&limit=0");
+            Assert.Equal(new[] { ids[3] }, all["messages"].Select(m => (long)m["id"]));
+        }
+
+        [Theory]
+        [InlineData("", "empty_body")]
+        [InlineData("[\"radio\"]", "invalid_json")]
+        [InlineData("{\"kind\":\"radio\",\"message\":\"   \"}", "missing_message")]
+        public async Task A_bridge_post_without_a_message_is_refused_and_not_buffered(string body, string error)
+        {
+            var before = (await _c.GetJsonAsync("/lanronor/vpilot/status")).Value<int>("messageCount");
+            var beforeLast = await _c.GetJsonAsync("/lanronor/vpilot/messages?limit=1");
+
+            var (status, text) = await _c.PostAsync("/lanronor/vpilot/message", body);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+            Assert.Equal(before, (await _c.GetJsonAsync("/lanronor/vpilot/status")).Value<int>("messageCount"));
+            Assert.Equal(beforeLast["messages"].ToString(), (await _c.GetJsonAsync("/lanronor/vpilot/messages?limit=1"))["messages"].ToString());
+        }
+
+        [Fact]
+        public async Task Only_the_newest_200_bridge_messages_are_kept()
+        {
+            long first = 0;
+            for (int i = 0; i < 205; i++)
+            {
+                long id = (long)(await _c.PostJsonAsync("/lanronor/vpilot/message", new { message = "m" + i }))["id"];
+                if (i == 0) first = id;
+            }
+
+            var status = await _c.GetJsonAsync("/lanronor/vpilot/status");
+            var page = await _c.GetJsonAsync("/lanronor/vpilot/messages?since=0");
+            Assert.Equal(200, (int)status["messageCount"]);
+            Assert.Equal(first + 5, (long)page["messages"].First["id"]);
+            Assert.Equal("message", (string)page["messages"].Last["kind"]);
+            Assert.Equal("vPilot", (string)page["messages"].Last["from"]);
+        }
+
+        [Fact]
+        public async Task The_capture_status_reports_no_vPilot_process_and_a_restart_starts_the_monitor()
+        {
+            var status = await _c.GetJsonAsync("/lanronor/audio/vpilot-capture/status");
+            Assert.False((bool)status["vpilotRunning"]);
+            Assert.Equal(0, (int)status["processId"]);
+            Assert.False((bool)status["restarted"]);
+
+            var restarted = await _c.GetJsonAsync("/lanronor/audio/vpilot-capture/restart");
+            Assert.True((bool)restarted["restarted"]);
+            Assert.Equal(1, (int)typeof(VpilotProcessCaptureManager).GetField("_monitorStarted", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        }
+
+        // ── L4 WorldFlight 2024 and VATSIM history ──────────────────────────────────────────
+
+        [Theory]
+        [InlineData("/lanronor/wf2024/aircraft?reg=G-ABCD", HttpStatusCode.ServiceUnavailable, "wf2024_data_not_installed")]
+        [InlineData("/lanronor/wf2024/aircraft?reg=--", HttpStatusCode.BadRequest, "invalid_registration")]
+        [InlineData("/lanronor/wf2024/data/aircraft.json", HttpStatusCode.ServiceUnavailable, "wf2024_data_not_installed")]
+        [InlineData("/lanronor/wf2024/data/1bad", HttpStatusCode.NotFound, "wf2024_data_not_found")]
+        public async Task WorldFlight_routes_answer_as_they_do_without_the_event_database(string path, HttpStatusCode expected, string error)
+        {
+            var (status, body) = await _c.GetAsync(path);
+            Assert.Equal(expected, status);
+            Assert.Equal(error, (string)JObject.Parse(body)["error"]);
+        }
+
+        [Fact]
+        public async Task The_VATSIM_history_manifest_and_its_chunks_are_fetched_once_verified_and_served_from_the_disk_cache()
+        {
+            byte[] chunk = Encoding.UTF8.GetBytes("[{\"cid\":1,\"callsign\":\"WF01\"}]");
+            string name = "1-" + Hex(SHA256.Create().ComputeHash(chunk)) + ".json";
+            string manifest = "{\"version\":1,\"chunks\":[{\"path\":\"chunks/" + name + "\",\"first\":1,\"last\":4}]}";
+            using var history = new HistoryReplay(this, request => request.RequestUri.AbsolutePath.EndsWith("/manifest.json")
+                ? CloudReplay.Text(HttpStatusCode.OK, manifest, "application/json")
+                : CloudReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
+
+            var (status, body) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(manifest, body);
+
+            var (plain, plainBody, _) = await GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
+            var (zipped, zippedBody, headers) = await GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name, ("Accept-Encoding", "gzip"));
+
+            Assert.Equal(HttpStatusCode.OK, plain);
+            Assert.Equal(chunk, plainBody);
+            Assert.Equal(HttpStatusCode.OK, zipped);
+            Assert.Equal(chunk, Gunzip(zippedBody));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(history.Directory, name + ".gz")), zippedBody);
+            Assert.Equal(new[] { "/history/v1/manifest.json", "/history/v1/chunks/" + name },
+                history.Sent.Select(r => r.RequestUri.AbsolutePath));
+        }
+
+        [Fact]
+        public async Task A_history_chunk_that_fails_its_checksum_or_is_not_in_the_manifest_is_not_served()
+        {
+            byte[] chunk = Encoding.UTF8.GetBytes("[1,2,3]");
+            string name = "2-" + Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("other"))) + ".json";
+            string unlisted = "3-" + Hex(SHA256.Create().ComputeHash(chunk)) + ".json";
+            using var history = new HistoryReplay(this, request => request.RequestUri.AbsolutePath.EndsWith("/manifest.json")
+                ? CloudReplay.Text(HttpStatusCode.OK, "{\"version\":1,\"chunks\":[{\"path\":\"chunks/" + name + "\",\"first\":5,\"last\":5}]}", "application/json")
+                : CloudReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, (await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json")).Status);
+
+            var (mismatch, _) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
+            var (retried, _) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
+            var (notListed, _) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/chunks/" + unlisted);
+
+            Assert.Equal(HttpStatusCode.NotFound, mismatch);
+            Assert.Equal(HttpStatusCode.NotFound, retried);
+            Assert.Equal(HttpStatusCode.NotFound, notListed);
+            Assert.False(File.Exists(Path.Combine(history.Directory, name + ".gz")));
+            // A failed download is not tried again within the minute.
+            Assert.Single(history.Sent, r => r.RequestUri.AbsolutePath.Contains("/chunks/"));
+        }
+
+        [Theory]
+        [InlineData(HttpStatusCode.OK, "{\"version\":2,\"chunks\":[]}")]
+        [InlineData(HttpStatusCode.ServiceUnavailable, "{}")]
+        public async Task Without_a_valid_manifest_the_history_answers_503(HttpStatusCode upstream, string reply)
+        {
+            using var history = new HistoryReplay(this, request => CloudReplay.Text(upstream, reply, "application/json"));
+
+            var (status, body) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json");
+
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
+            Assert.Equal("vatsim_history_unavailable", (string)JObject.Parse(body)["error"]);
+            Assert.False(File.Exists(Path.Combine(history.Directory, "manifest.json")));
+        }
+
+        [Fact]
+        public async Task A_saved_manifest_is_served_as_stale_when_the_origin_fails()
+        {
+            string manifest = "{\"version\":1,\"chunks\":[{\"path\":\"chunks/1-" + new string('a', 64) + ".json\",\"first\":1,\"last\":1}]}";
+            using var history = new HistoryReplay(this, request => CloudReplay.Text(HttpStatusCode.BadGateway, "", "text/plain"));
+            Directory.CreateDirectory(history.Directory);
+            string path = Path.Combine(history.Directory, "manifest.json");
+            File.WriteAllText(path, manifest);
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-5));
+
+            using var response = await _c.Http.GetAsync("lanronor/wf2024/vatsim-history/manifest.json");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(manifest, await response.Content.ReadAsStringAsync());
+            Assert.Equal("1", response.Headers.GetValues("X-lanroNor-History-Stale").Single());
+        }
+
+        // ── L5 Raven embed ──────────────────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task Raven_settings_and_embed_answer_from_the_broker_with_only_what_they_may_pass_on()
+        {
+            ConnectorFiles.SetAccessCode();
+            string challenge = new string('c', 43);
+            using var broker = new CloudReplay("RavenHttp", request =>
+            {
+                var action = (string)JObject.Parse(request.Content.ReadAsStringAsync().Result)["action"];
+                return CloudReplay.Text(HttpStatusCode.OK, action switch
+                {
+                    "status" => "{\"configured\":true,\"linked\":false,\"code\":\"4711\",\"url\":\"https://raven.partner.example/connect\"}",
+                    "connect" => "{\"configured\":true,\"linked\":false,\"code\":\"4711\",\"url\":\"https://elsewhere.example/connect\"}",
+                    "address" => "{\"url\":\"https://raven.partner.example/f/abc\"}",
+                    _ => "{\"frame_token\":\"ft-1\",\"url\":\"https://raven.partner.example/f/abc\"}"
+                }, "application/json");
+            });
+
+            var status = await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "status" });
+            var connect = await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "connect" });
+            var address = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "address" });
+            var credential = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "credential", challenge });
+
+            Assert.True((bool)status["configured"]);
+            Assert.Equal("4711", (string)status["code"]);
+            Assert.Equal("https://raven.partner.example/connect", (string)status["url"]);
+            // A pairing address off the partner's origin is not passed on.
+            Assert.Equal(JTokenType.Null, connect["url"].Type);
+            Assert.Equal(JTokenType.Null, connect["code"].Type);
+            Assert.Equal("https://raven.partner.example/f/abc", (string)address["url"]);
+            Assert.Equal(new JObject { ["frame_token"] = "ft-1" }, credential, JToken.EqualityComparer);
+
+            var sent = Enumerable.Range(0, 4).Select(i => JObject.Parse(broker.Body(i))).ToList();
+            Assert.All(broker.Sent, r => Assert.Equal("https://api2.lanronor.example/raven/broker.php", r.RequestUri.AbsoluteUri));
+            Assert.StartsWith("lanroNor - ", (string)sent[1]["device_name"]);
+            Assert.Equal(challenge, (string)sent[3]["challenge"]);
+            Assert.Null(sent[2]["challenge"]);
+        }
+
+        [Theory]
+        [InlineData("settings", "{\"action\":\"credential\"}")]
+        [InlineData("embed", "{\"action\":\"connect\"}")]
+        [InlineData("embed", "{\"action\":\"credential\",\"challenge\":\"short\"}")]
+        [InlineData("embed", "[1]")]
+        public async Task Raven_actions_outside_the_route_or_with_a_bad_challenge_are_refused(string route, string body)
+        {
+            ConnectorFiles.SetAccessCode();
+            using var broker = new CloudReplay("RavenHttp", request => CloudReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
+
+            var (status, text) = await _c.PostAsync("/lanronor/raven/" + route, body);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("invalid_request", (string)JObject.Parse(text)["error"]);
+            Assert.Empty(broker.Sent);
+        }
+
+        [Fact]
+        public async Task Raven_reports_an_unconfigured_broker_an_expired_session_and_a_signed_out_connector()
+        {
+            var reply = HttpStatusCode.NotFound;
+            using var broker = new CloudReplay("RavenHttp", request => CloudReplay.Text(reply, "", "text/plain"));
+
+            ClearAccessCode();
+            var signedOut = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "mode" });
+            Assert.Equal("invalid_connector_session", (string)signedOut["error"]);
+            Assert.Empty(broker.Sent);
+
+            ConnectorFiles.SetAccessCode();
+            var unconfigured = await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "status" });
+            Assert.Equal(new JObject { ["configured"] = false }, unconfigured, JToken.EqualityComparer);
+            reply = HttpStatusCode.Unauthorized;
+            var expired = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "address" });
+            Assert.Equal("temporarily_unavailable", (string)expired["error"]);
+            Assert.Equal(0, (int)expired["retryAfter"]);
+        }
+
+        // ── L6 mobile companion QR and live activity ────────────────────────────────────────
+
+        [Fact]
+        public async Task The_mobile_QR_code_links_each_LAN_address_of_this_machine_or_answers_503_without_one()
+        {
+            var addresses = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(u => u.Address))
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a) && !a.ToString().StartsWith("169.254."))
+                .Select(a => a.ToString()).Distinct().ToList();
+
+            var (status, body) = await _c.PostAsync("/lanronor/mobile-app/qr", "{}");
+
+            if (addresses.Count == 0)
+            {
+                Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
+                Assert.Equal("mobile_app_ip_unavailable", (string)JObject.Parse(body)["error"]);
+                return;
+            }
+            Assert.Equal(HttpStatusCode.OK, status);
+            var qr = JObject.Parse(body);
+            Assert.Equal(addresses.OrderBy(a => a), qr["urls"].Select(u => (string)u["Address"] ?? (string)u["address"]).OrderBy(a => a));
+            Assert.All(qr["urls"], u => Assert.Matches(@"\Ahttp://[0-9.]+:35810/\z", (string)u["Url"] ?? (string)u["url"]));
+            string dataUrl = (string)qr["qrDataUrl"];
+            Assert.StartsWith("data:image/png;base64,", dataUrl);
+            using var png = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(dataUrl.Substring(22))));
+            Assert.Equal(addresses.Count * 248 + (addresses.Count - 1) * 28, png.Width);
+        }
+
+        [Theory]
+        [InlineData("{\"activityName\":\"Other\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
+        [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"xyz\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
+        [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\",\"environment\":\"\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
+        [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\",\"airlineLogoPath\":\"https://x.example/a.png\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
+        [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\"}", HttpStatusCode.Conflict, "flight_mismatch")]
+        [InlineData("{\"activityName\":", HttpStatusCode.BadRequest, "invalid_json")]
+        public async Task A_live_activity_is_registered_only_for_the_tracked_flight(string body, HttpStatusCode expected, string error)
+        {
+            Assert.True(string.IsNullOrEmpty(FlightTracker.GetCurrentFlightMetadataJson()) ||
+                (string)JObject.Parse(FlightTracker.GetCurrentFlightMetadataJson())["Id"] != "F1");
+
+            var (status, text) = await _c.PostAsync("/lanronor/liveactivity/register", body);
+
+            Assert.Equal(expected, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Fact]
+        public async Task A_live_activity_registration_over_4_KB_is_refused()
+        {
+            var (status, text) = await _c.PostAsync("/lanronor/liveactivity/register", "{\"activityName\":\"" + new string('a', 4100) + "\"}");
+            Assert.Equal((HttpStatusCode)413, status);
+            Assert.Equal("payload_too_large", (string)JObject.Parse(text)["error"]);
+        }
+
+        private const string Token64 = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+
+        // ── L7 Flappy Bird ──────────────────────────────────────────────────────────────────
+
+        [Theory]
+        [InlineData("{\"userID\":\"12\"}", HttpStatusCode.BadRequest)]
+        [InlineData("{\"userID\":12,\"score\":\"many\"}", HttpStatusCode.BadRequest)]
+        [InlineData("{\"userID\":12,\"score\":\"37\"}", HttpStatusCode.InternalServerError)]
+        public async Task A_score_is_stored_only_when_valid_and_reported_failed_while_the_cloud_is_unreachable(string body, HttpStatusCode expected)
+        {
+            var (status, text) = await _c.PostAsync("/lanronor/flappybird/storescore", body);
+            Assert.Equal(expected, status);
+            Assert.DoesNotContain("stored", text);
+        }
+
+        [Fact]
+        public async Task The_leaderboard_answers_502_while_the_cloud_is_unreachable()
+        {
+            var (status, body) = await _c.GetAsync("/lanronor/flappybird/leaderboard");
+            Assert.Equal(HttpStatusCode.BadGateway, status);
+            Assert.Equal("leaderboard_unavailable", (string)JObject.Parse(body)["error"]);
+        }
+
+        // ── helpers ─────────────────────────────────────────────────────────────────────────
+
+        private string SaveScreenshot(byte[] jpeg)
+        {
+            string id = "test_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            Directory.CreateDirectory(UserDataStorage.ScreenshotsFolder);
+            string path = Path.Combine(UserDataStorage.ScreenshotsFolder, id + ".jpg");
+            File.WriteAllBytes(path, jpeg);
+            _cleanup.Add(path);
+            return id;
+        }
+
+        /// <summary>Parses JSON leaving date-like strings as they were sent.</summary>
+        private static JObject Json(string text) =>
+            Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(text, new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
+
+        /// <summary>Removes a saved access code, as signing out does.</summary>
+        private static void ClearAccessCode()
+        {
+            var settings = ConnectorFiles.ReadSettings();
+            (settings["root"] as JObject)?.Remove("accessCode");
+            ConnectorFiles.WriteSettings(settings);
+        }
+
+        private static string FindScreenshot(string id) => Path.Combine(UserDataStorage.ScreenshotsFolder, id + ".jpg");
+
+        private static string Hex(byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("x2")));
+
+        private static byte[] Gunzip(byte[] data)
+        {
+            using var input = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
+            using var output = new MemoryStream();
+            input.CopyTo(output);
+            return output.ToArray();
+        }
+
+        private async Task<(HttpStatusCode Status, byte[] Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> GetBytesAsync(
+            string path, params (string Name, string Value)[] headers)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, path.TrimStart('/'));
+            foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
+            using var response = await _c.Http.SendAsync(request);
+            return (response.StatusCode, await response.Content.ReadAsByteArrayAsync(), response.Headers);
+        }
+
+        /// <summary>Polls the bridge messages after the cursor until at least count are there.</summary>
+        private async Task<JObject> WaitForMessagesAsync(long since, int count)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (true)
+            {
+                var (status, body) = await _c.GetAsync("/lanronor/vpilot/messages?since=" + since);
+                Assert.Equal(HttpStatusCode.OK, status);
+                var page = Json(body);
+                if (((JArray)page["messages"]).Count >= count || DateTime.UtcNow > deadline) return page;
+                await Task.Delay(200);
+            }
+        }
+
+        /// <summary>
+        /// Runs the vPilot host stand-in with the built bridge plug-in, as vPilot loads it, and
+        /// raises the given events; the plug-in posts them to the connector running in this process.
+        /// </summary>
+        private static void RunVpilotHost(params string[] lines)
+        {
+            var data = Path.Combine(Path.GetTempPath(), "vpilot-bridge-test-" + Guid.NewGuid().ToString("N"));
+            using var host = ChildProcess.Start("mono",
+                $"\"{Path.Combine(ChildProcess.BinDir, "VpilotHost.exe")}\" \"{Path.Combine(ChildProcess.BinDir, "lanroNor.VPilotBridge.dll")}\"",
+                ("XDG_DATA_HOME", data));
+            try
+            {
+                foreach (var line in lines)
+                    host.StandardInput.WriteLine(line);
+                host.StandardInput.Close();
+                var output = host.StandardOutput.ReadToEndAsync();
+                var errors = host.StandardError.ReadToEndAsync();
+                ChildProcess.WaitOrKill(host, TimeSpan.FromSeconds(60), "the vPilot host");
+                Assert.True(host.ExitCode == 0, $"host exited with {host.ExitCode}: {output.Result} {errors.Result}");
+            }
+            finally
+            {
+                if (Directory.Exists(data)) Directory.Delete(data, true);
+            }
+        }
+
+        /// <summary>An open GET /lanronor/vpilot/events stream, read message by message.</summary>
+        private sealed class VpilotEventStream : IDisposable
+        {
+            private readonly HttpResponseMessage _response;
+            private readonly StreamReader _reader;
+
+            private VpilotEventStream(HttpResponseMessage response, Stream stream)
+            {
+                _response = response;
+                _reader = new StreamReader(stream, Encoding.UTF8);
+            }
+
+            public static async Task<VpilotEventStream> OpenAsync(ConnectorFixture c)
+            {
+                var response = await c.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, "lanronor/vpilot/events"), HttpCompletionOption.ResponseHeadersRead);
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
+                var stream = new VpilotEventStream(response, await response.Content.ReadAsStreamAsync());
+                Assert.Equal("vpilot_bridge_stream_connected", (string)(await stream.NextAsync())["type"]);
+                return stream;
+            }
+
+            /// <summary>The next count bridge messages pushed, within 20 seconds.</summary>
+            public async Task<List<JObject>> TakeMessagesAsync(int count)
+            {
+                var messages = new List<JObject>();
+                while (messages.Count < count)
+                {
+                    var next = await NextAsync();
+                    if ((string)next["type"] == "vpilot_bridge_message") messages.Add((JObject)next["message"]);
+                }
+                return messages;
+            }
+
+            private async Task<JObject> NextAsync()
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(20);
+                while (true)
+                {
+                    var read = _reader.ReadLineAsync();
+                    var remaining = deadline - DateTime.UtcNow;
+                    if (remaining <= TimeSpan.Zero || await Task.WhenAny(read, Task.Delay(remaining)) != read)
+                        throw new TimeoutException("no vPilot bridge event arrived");
+                    var line = await read;
+                    if (line == null) throw new EndOfStreamException("the vPilot event stream ended");
+                    if (line.StartsWith("data: ")) return JObject.Parse(line.Substring(6));
+                }
+            }
+
+            public void Dispose()
+            {
+                _reader.Dispose();
+                _response.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Gives the history routes a fresh cache, as a new run of the connector has, in a folder of
+        /// its own, whose origin answers with the given replies; the connector's own cache is put
+        /// back on Dispose.
+        /// </summary>
+        private sealed class HistoryReplay : IDisposable
+        {
+            private static readonly FieldInfo Field = typeof(WebServer).GetField("WorldFlightHistory", BindingFlags.NonPublic | BindingFlags.Static);
+            private readonly object _original;
+            private readonly List<HttpRequestMessage> _sent = new List<HttpRequestMessage>();
+
+            public HistoryReplay(CommunityTests owner, Func<HttpRequestMessage, HttpResponseMessage> reply)
+            {
+                Directory = Path.Combine(Path.GetTempPath(), "vatsim-history-" + Guid.NewGuid().ToString("N"));
+                owner._cleanup.Add(Directory);
+                _original = Field.GetValue(null);
+                var client = new HttpClient(new CloudReplay.Handler(request =>
+                {
+                    lock (_sent) _sent.Add(request);
+                    return reply(request);
+                }));
+                Field.SetValue(null, new VatsimHistoryCache(client, Directory));
+            }
+
+            public string Directory { get; }
+
+            public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.ToList(); } }
+
+            public void Dispose() => Field.SetValue(null, _original);
+        }
+    }
+
+    /// <summary>
+    /// Stands in for one of the connector's static HttpClient fields for the length of a test:
+    /// each request sent through it is recorded with its body (read before the connector disposes
+    /// it) and answered with a saved reply. The connector's own client comes back on Dispose.
+    /// </summary>
+    internal sealed class CloudReplay : IDisposable
+    {
+        private readonly FieldInfo _field;
+        private readonly object _original;
+        private readonly List<(HttpRequestMessage Request, string Body)> _sent = new List<(HttpRequestMessage, string)>();
+
+        public CloudReplay(string clientField, Func<HttpRequestMessage, HttpResponseMessage> reply)
+        {
+            _field = typeof(WebServer).GetField(clientField, BindingFlags.NonPublic | BindingFlags.Static)
+                ?? throw new MissingFieldException(nameof(WebServer), clientField);
+            _original = _field.GetValue(null);
+            _field.SetValue(null, new HttpClient(new Handler(request =>
+            {
+                string body = request.Content == null ? null : Convert.ToBase64String(request.Content.ReadAsByteArrayAsync().Result);
+                lock (_sent) _sent.Add((request, body));
+                return reply(request);
+            })));
+        }
+
+        /// <summary>The requests the connector sent, in order.</summary>
+        public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.Select(s => s.Request).ToList(); } }
+
+        /// <summary>The body of the i-th request as bytes (null without one).</summary>
+        public byte[] Bytes(int i) { lock (_sent) return _sent[i].Body == null ? null : Convert.FromBase64String(_sent[i].Body); }
+
+        /// <summary>The body of the i-th request as UTF-8 text.</summary>
+        public string Body(int i) => Encoding.UTF8.GetString(Bytes(i) ?? new byte[0]);
+
+        public static HttpResponseMessage Text(HttpStatusCode status, string body, string mediaType) =>
+            new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
+
+        public static HttpResponseMessage Bytes(HttpStatusCode status, byte[] body, string mediaType)
+        {
+            var response = new HttpResponseMessage(status) { Content = new ByteArrayContent(body) };
+            response.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(mediaType);
+            return response;
+        }
+
+        public void Dispose() => _field.SetValue(null, _original);
+
+        internal sealed class Handler : HttpMessageHandler
+        {
+            private readonly Func<HttpRequestMessage, HttpResponseMessage> _reply;
+            public Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) { _reply = reply; }
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                Task.FromResult(_reply(request));
+        }
+    }
+
+    /// <summary>The access code a signed-in connector holds in memory (Main keeps it); cleared on Dispose.</summary>
+    internal sealed class SignedInSession : IDisposable
+    {
+        public const string Code = "test-access-code";
+        public SignedInSession() { Program.accessCode = Code; }
+        public void Dispose() => Program.accessCode = "";
+    }
+}

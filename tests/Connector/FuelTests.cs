@@ -1,0 +1,581 @@
+/*
+ * Tests of the connector's fuel jobs against the in-process connector: F1 fuel ordering
+ * (/lanronor/fuel/set, /lanronor/simdata/setfuel, check-order, getfuel, fuelingstatus,
+ * cancelfueling, resetuplift) through the generic tank route, F3 the fuelling plan and the final
+ * loadsheet, F4 the safe aircraft reset and F5 the Fenix A320 routes (the Fenix server on
+ * localhost:8083 cannot be had, so those tests cover the connector's own checks and its error
+ * replies). The simulator is the SimConnect stand-in playing the fixture's state file; FuelSim
+ * loads an aircraft of the shipped aircraft profiles into it, issues the data requests of Main's
+ * poll loop that the fixture's receive poll leaves out, and reads the tank and station variables
+ * back as a second simulator client.
+ */
+using System.Net;
+using System.Reflection;
+using Microsoft.FlightSimulator.SimConnect;
+using Newtonsoft.Json.Linq;
+using ralveRio;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The simulator side of the fuel and payload tests: an airliner parked at a gate with three
+    /// tanks and five payload stations, loaded into the stand-in and identified by the connector.
+    /// </summary>
+    internal static class FuelSim
+    {
+        public const string GenericFolder = "Asobo_A320_NEO";
+        public const string GenericTitle = "Airbus A320 Neo Asobo";
+        public const string FenixFolder = "FNX_320_CFM";
+        public const string FenixTitle = "FenixA320 CFM";
+
+        /// <summary>Kilograms per US gallon, the density the connector converts tank levels with.</summary>
+        public const double KgPerGallon = 0.8 * 3.78541;
+        public const double KgPerPound = 0.45359237;
+
+        /// <summary>Tank capacities in gallons: 1000 in each wing, 2000 in the centre.</summary>
+        public const double WingCapacityGal = 1000, CenterCapacityGal = 2000;
+        public const double TotalCapacityKg = (2 * WingCapacityGal + CenterCapacityGal) * KgPerGallon;
+        public const double EmptyWeightLb = 93000;
+
+        public const string Left = "FUEL TANK LEFT MAIN QUANTITY", Right = "FUEL TANK RIGHT MAIN QUANTITY", Center = "FUEL TANK CENTER QUANTITY";
+
+        private static Task _poll;
+
+        private enum ProbeId { Definition = 7101, Request = 7101 }
+
+        /// <summary>
+        /// The state of the parked airliner: engines off, parking brake set, the given fuel in each
+        /// wing (gallons, centre empty) and five stations (pilot, two cabin, two hold), all empty
+        /// but the pilot, with the total weights the simulator reports for that load.
+        /// </summary>
+        public static JObject Parked(string folder = GenericFolder, string title = GenericTitle, double wingFuelGal = 100)
+        {
+            var state = new JObject
+            {
+                ["TITLE"] = title,
+                ["AircraftLoaded"] = "SimObjects\\Airplanes\\" + folder + "\\aircraft.cfg",
+                ["PLANE LATITUDE"] = 51.47,
+                ["PLANE LONGITUDE"] = -0.45,
+                ["SIM ON GROUND"] = 1,
+                ["GROUND VELOCITY"] = 0,
+                ["BRAKE PARKING POSITION"] = 1,
+                ["ENG COMBUSTION:1"] = 0,
+                ["ENG COMBUSTION:2"] = 0,
+                ["EMPTY WEIGHT"] = EmptyWeightLb,
+                ["FUEL TOTAL QUANTITY WEIGHT"] = 2 * wingFuelGal * KgPerGallon / KgPerPound,
+                ["TOTAL WEIGHT"] = EmptyWeightLb + 170 + 2 * wingFuelGal * KgPerGallon / KgPerPound,
+                ["FUEL TANK LEFT MAIN CAPACITY"] = WingCapacityGal,
+                ["FUEL TANK RIGHT MAIN CAPACITY"] = WingCapacityGal,
+                ["FUEL TANK CENTER CAPACITY"] = CenterCapacityGal,
+                [Left] = wingFuelGal,
+                [Right] = wingFuelGal,
+                [Center] = 0,
+                ["PAYLOAD STATION COUNT"] = 5,
+                ["PAYLOAD STATION NAME:1"] = "Pilot",
+                ["PAYLOAD STATION NAME:2"] = "Forward Passengers",
+                ["PAYLOAD STATION NAME:3"] = "Aft Passengers",
+                ["PAYLOAD STATION NAME:4"] = "Forward Cargo",
+                ["PAYLOAD STATION NAME:5"] = "Aft Cargo",
+                ["PAYLOAD STATION WEIGHT:1"] = 170,
+            };
+            for (int i = 2; i <= 5; i++) state["PAYLOAD STATION WEIGHT:" + i] = 0;
+            return state;
+        }
+
+        /// <summary>
+        /// Plays the state and waits until the connector has identified the aircraft, parked and
+        /// safe, and read back its tanks, so every test starts from the levels its state names.
+        /// </summary>
+        public static void Load(ConnectorFixture fixture, JObject state)
+        {
+            // The test runner loads the connector from a shadow copy; its Windows API stand-in
+            // belongs beside it, as it lies beside lanroNor.exe in the install folder.
+            string shadow = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            string native = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwindowsapi.so");
+            if (File.Exists(native) && !File.Exists(Path.Combine(shadow, "libwindowsapi.so")))
+                File.Copy(native, Path.Combine(shadow, "libwindowsapi.so"));
+
+            fixture.SetSimState(state);
+            fixture.EnsureSimulatorConnected();
+            StartMainPoll();
+            string title = (string)state["TITLE"];
+            string folder = Program.GetAircraftFolderFromLoadedPath((string)state["AircraftLoaded"]);
+            double wingKg = (double)state[Left] * KgPerGallon;
+            ConnectorFixture.WaitUntil(() =>
+                    Location.title == title &&
+                    Program.GetAircraftIdentitySnapshot().AircraftFolder == folder &&
+                    Program.SimOperationDataReady && Location.Connected && Location.OnGround &&
+                    Math.Abs(Location.groundspeed) < 0.5 && Location.EnginesRunning?.Any(running => running) == false &&
+                    Math.Abs(Data.FuelTanksStatus[Data.FuelTank.CENTER].Capacity - CenterCapacityGal * KgPerGallon) < 0.1 &&
+                    Math.Abs(Data.FuelTanksStatus[Data.FuelTank.LEFT].Level - wingKg) < 0.1 &&
+                    Math.Abs(Data.FuelTanksStatus[Data.FuelTank.CENTER].Level) < 0.1 &&
+                    Location.PayloadStations?.Count == 5 &&
+                    Location.PayloadStations.Skip(1).All(s => s.WeightLb == 0),
+                TimeSpan.FromSeconds(30), "the connector to identify " + folder);
+        }
+
+        /// <summary>Reads one simulation variable from the simulator as another client.</summary>
+        public static double Read(string name)
+        {
+            using var probe = new SimConnect("fuel tests probe", IntPtr.Zero, 0, null, 0);
+            double? value = null;
+            probe.OnRecvSimobjectData += (_, data) => value = (double)data.dwData[0];
+            probe.AddToDataDefinition(ProbeId.Definition, name, "number", SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
+            probe.RegisterDataDefineStruct<double>(ProbeId.Definition);
+            probe.RequestDataOnSimObject(ProbeId.Request, ProbeId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER,
+                SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (value == null && DateTime.UtcNow < deadline)
+            {
+                probe.ReceiveMessage();
+                if (value == null) Thread.Sleep(20);
+            }
+            return value ?? throw new TimeoutException("the simulator did not answer for " + name);
+        }
+
+        /// <summary>A tank's level in the simulator, in kilograms.</summary>
+        public static double TankKg(string variable) => Read(variable) * KgPerGallon;
+
+        /// <summary>The fuel in the three tanks in the simulator, in kilograms.</summary>
+        public static double TotalKg() => TankKg(Left) + TankKg(Right) + TankKg(Center);
+
+        /// <summary>A payload station's weight in the simulator, in kilograms.</summary>
+        public static double StationKg(int index) => Read("PAYLOAD STATION WEIGHT:" + index) * KgPerPound;
+
+        /// <summary>Sets the connector's SimBrief plan cache, as a fetched plan leaves it.</summary>
+        public static void SetSimBriefPlan(JObject plan)
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            lock (typeof(WebServer).GetField("_simBriefCacheLock", flags).GetValue(null))
+                typeof(WebServer).GetField("_simBriefCache", flags).SetValue(null, plan);
+        }
+
+        /// <summary>
+        /// The data requests Main's poll loop makes every cycle (aircraft data and fuel); the
+        /// fixture's poll only receives.
+        /// </summary>
+        private static void StartMainPoll()
+        {
+            lock (typeof(FuelSim))
+            {
+                if (_poll != null) return;
+                var flags = BindingFlags.NonPublic | BindingFlags.Static;
+                var session = typeof(Program).GetField("_simConnect", flags);
+                var sync = typeof(Program).GetField("_simConnectLifecycleLock", flags).GetValue(null);
+                var loaded = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", flags);
+                _poll = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        try
+                        {
+                            if (Data.IsConnected && Data.IsRunning)
+                            {
+                                loaded.Invoke(null, null);
+                                lock (sync)
+                                {
+                                    var simConnect = (SimConnect)session.GetValue(null);
+                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                }
+                            }
+                        }
+                        catch (Exception) { }
+                        await Task.Delay(300);
+                    }
+                });
+            }
+        }
+    }
+
+    [Collection(ConnectorCollection.Name)]
+    public class FuelTests : IDisposable
+    {
+        private readonly ConnectorFixture _c;
+
+        public FuelTests(ConnectorFixture fixture)
+        {
+            _c = fixture;
+        }
+
+        /// <summary>Leaves no order running into the next test.</summary>
+        public void Dispose()
+        {
+            _c.GetAsync("/lanronor/simdata/cancelfueling").Wait();
+            _c.GetAsync("/lanronor/simdata/resetuplift").Wait();
+        }
+
+        private static void WaitFor(Func<bool> condition, string what, int seconds = 20) =>
+            ConnectorFixture.WaitUntil(condition, TimeSpan.FromSeconds(seconds), what);
+
+        private Task<JObject> Status() => _c.GetJsonAsync("/lanronor/simdata/fuelingstatus");
+
+        // ---- F1 fuel ordering ----
+
+        [Fact]
+        public async Task Instant_order_fills_the_wing_tanks_first_and_the_rest_into_the_centre()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+
+            var reply = await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 8000, method = "instant" });
+
+            Assert.Equal("genericMsfsTanks", (string)reply["strategy"]);
+            Assert.Equal(8000, (double)reply["targetFuelKg"], 0);
+            double wingFull = FuelSim.WingCapacityGal * FuelSim.KgPerGallon;
+            Assert.Equal(wingFull, FuelSim.TankKg(FuelSim.Left), 0);
+            Assert.Equal(wingFull, FuelSim.TankKg(FuelSim.Right), 0);
+            Assert.Equal(8000 - 2 * wingFull, FuelSim.TankKg(FuelSim.Center), 0);
+
+            // The tablet's tank page reads the levels the simulator reports back.
+            var tanks = await _c.GetJsonAsync("/lanronor/simdata/getfuel");
+            Assert.Equal(8000, tanks.Properties().Sum(p => (double)p.Value["Level"]), 0);
+            var status = await Status();
+            Assert.False((bool)status["Active"]);
+            Assert.Equal(8000, (double)status["meterOrdered"], 0);
+            Assert.Equal(8000 - 2 * 100 * FuelSim.KgPerGallon, (double)status["UpliftedKg"], 0);
+        }
+
+        [Fact]
+        public async Task Order_below_the_fuel_aboard_defuels_to_the_total()
+        {
+            FuelSim.Load(_c, FuelSim.Parked(wingFuelGal: 800));
+
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 3000, method = "instant" });
+
+            Assert.Equal(1500, FuelSim.TankKg(FuelSim.Left), 0);
+            Assert.Equal(1500, FuelSim.TankKg(FuelSim.Right), 0);
+            Assert.Equal(0, FuelSim.TankKg(FuelSim.Center), 0);
+        }
+
+        [Fact]
+        public async Task Progressive_order_raises_the_tanks_over_its_duration_and_then_reports_completion()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            double start = FuelSim.TotalKg();
+
+            var reply = await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 5000, method = "progressive", durationSeconds = 4 });
+
+            Assert.Equal("progressive", (string)reply["mode"]);
+            Assert.True((bool)(await Status())["Active"]);
+            WaitFor(() => FuelSim.TotalKg() > start + 100, "the first progressive step");
+            Assert.True(FuelSim.TotalKg() < 5000 - 100, "the whole order arrived at once");
+            WaitFor(() => !(bool)Status().Result["Active"], "the progressive order to finish");
+            Assert.Equal(5000, FuelSim.TotalKg(), 0);
+            Assert.Equal(5000 - start, (double)(await Status())["UpliftedKg"], 0);
+        }
+
+        [Fact]
+        public async Task Cancel_stops_a_progressive_order_where_it_is()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            double start = FuelSim.TotalKg();
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 9000, method = "progressive", durationSeconds = 60 });
+            WaitFor(() => FuelSim.TotalKg() > start + 50, "the first progressive step");
+
+            var cancel = await _c.GetJsonAsync("/lanronor/simdata/cancelfueling");
+
+            Assert.True((bool)cancel["cancelled"]);
+            Assert.False((bool)(await Status())["Active"]);
+            double stopped = FuelSim.TotalKg();
+            await Task.Delay(2500);
+            Assert.Equal(stopped, FuelSim.TotalKg(), 1);
+            Assert.True(stopped < 9000 - 500);
+        }
+
+        [Fact]
+        public async Task Reset_uplift_clears_the_meter_and_plan_of_a_finished_order()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 4000, method = "instant", request_id = "F1-RESET" });
+            var before = await Status();
+            Assert.Equal(4000, (double)before["meterOrdered"], 0);
+            Assert.Equal("F1-RESET", (string)before["request_id"]);
+
+            var reset = await _c.GetJsonAsync("/lanronor/simdata/resetuplift");
+
+            Assert.True((bool)reset["reset"]);
+            var status = await Status();
+            Assert.Equal(0, (double)status["meterOrdered"]);
+            Assert.Equal(0, (double)status["UpliftedKg"]);
+            Assert.Equal("", (string)status["request_id"]);
+            Assert.Equal(4000, FuelSim.TotalKg(), 0);
+        }
+
+        [Fact]
+        public async Task Legacy_per_tank_order_sets_each_named_tank_capped_at_its_capacity()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+
+            var (status, body) = await _c.PostAsync("/lanronor/simdata/setfuel",
+                "{\"duration\":0,\"LEFT\":{\"Level\":5000},\"RIGHT\":{\"Level\":1000}}");
+
+            Assert.True(status == HttpStatusCode.OK, body);
+            Assert.Equal(FuelSim.WingCapacityGal * FuelSim.KgPerGallon, FuelSim.TankKg(FuelSim.Left), 0);
+            Assert.Equal(1000, FuelSim.TankKg(FuelSim.Right), 0);
+            Assert.Equal(0, FuelSim.TankKg(FuelSim.Center), 0);
+        }
+
+        [Fact]
+        public async Task Order_check_asks_for_instant_fuelling_only_when_more_fuel_is_aboard_than_ordered()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            double aboard = 2 * 100 * FuelSim.KgPerGallon;
+
+            var over = await _c.PostJsonAsync("/lanronor/fuel/check-order", new { totalKg = aboard - 100 });
+            var under = await _c.PostJsonAsync("/lanronor/fuel/check-order", new { totalKg = aboard });
+
+            Assert.Equal(new[] { "Fuel" }, over["overItems"].ToObject<string[]>());
+            Assert.True((bool)over["requiresInstant"]);
+            Assert.Empty(under["overItems"]);
+            Assert.False((bool)under["requiresInstant"]);
+        }
+
+        [Theory]
+        [InlineData("", 400, "missing_body")]
+        [InlineData("[1]", 400, "invalid_json")]
+        [InlineData("{\"method\":\"instant\"}", 400, "missing_or_invalid_fuel")]
+        [InlineData("{\"totalKg\":-5}", 400, "missing_or_invalid_fuel")]
+        public async Task Fuel_order_without_a_valid_total_is_refused_and_changes_nothing(string body, int code, string error)
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+
+            var (status, text) = await _c.PostAsync("/lanronor/fuel/set", body);
+
+            Assert.Equal(code, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+            Assert.Equal(2 * 100 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
+        }
+
+        [Fact]
+        public async Task Fuel_order_for_an_aircraft_without_a_profile_is_refused()
+        {
+            FuelSim.Load(_c, FuelSim.Parked("Unlisted_Glider", "Unlisted Glider"));
+
+            var (status, text) = await _c.PostAsync("/lanronor/fuel/set", new { totalKg = 5000, method = "instant" });
+
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Equal("fuel_orchestrator_failed", (string)JObject.Parse(text)["error"]);
+            Assert.Equal(2 * 100 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
+        }
+
+        // ---- F3 fuelling plan and final loadsheet ----
+
+        private static JObject Plan(string requestId) => new JObject
+        {
+            ["params"] = new JObject { ["request_id"] = requestId, ["units"] = "kgs" },
+            ["general"] = new JObject { ["flight_number"] = "123" },
+            ["api_params"] = new JObject { ["airline"] = "TST", ["fltnum"] = "123" },
+            ["atc"] = new JObject { ["callsign"] = "TST123" },
+            ["origin"] = new JObject { ["icao_code"] = "EGLL" },
+            ["destination"] = new JObject { ["icao_code"] = "LFPG" },
+            ["aircraft"] = new JObject { ["icao_code"] = "A20N", ["reg"] = "G-TEST" },
+            ["fuel"] = new JObject { ["taxi"] = 200, ["enroute_burn"] = 2500, ["plan_ramp"] = 6000 },
+            ["weights"] = new JObject { ["pax_count"] = 100, ["cargo"] = 2000, ["max_zfw"] = 64300 },
+        };
+
+        [Fact]
+        public async Task Final_loadsheet_is_issued_for_the_linked_plan_once_fuel_and_boarding_are_complete()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            FuelSim.SetSimBriefPlan(Plan("F3-PLAN-1"));
+            try
+            {
+                var link = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-PLAN-1" });
+                Assert.Equal("F3-PLAN-1", (string)link["request_id"]);
+
+                await _c.PostJsonAsync("/lanronor/fuel/set", new
+                {
+                    totalKg = 6000, method = "instant", request_id = "F3-PLAN-1",
+                    loadPassengersCargo = true, passengerCount = 100, cargoKg = 2000, passengerWeightPerPersonKg = 80,
+                });
+                var pending = await _c.GetJsonAsync("/lanronor/simdata/finalloadsheet");
+                Assert.Equal("F3-PLAN-1", (string)pending["request_id"]);
+                Assert.True((bool)pending["FuelOrdered"]);
+                Assert.True((bool)pending["PassengersComplete"]);
+                Assert.True((bool)pending["CargoComplete"]);
+
+                // The simulator's own weights follow the loading: 6000 kg of fuel, 10000 kg of
+                // traffic load on the empty weight.
+                var after = FuelSim.Parked();
+                foreach (var name in new[] { FuelSim.Left, FuelSim.Right, FuelSim.Center }) after.Remove(name);
+                for (int i = 1; i <= 5; i++) after.Remove("PAYLOAD STATION WEIGHT:" + i);
+                double emptyKg = FuelSim.EmptyWeightLb * FuelSim.KgPerPound;
+                after["FUEL TOTAL QUANTITY WEIGHT"] = 6000 / FuelSim.KgPerPound;
+                after["TOTAL WEIGHT"] = (emptyKg + 10000 + 6000) / FuelSim.KgPerPound;
+                _c.SetSimState(after);
+
+                JObject sheet = null;
+                WaitFor(() => (bool)(sheet = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["Issued"], "the final loadsheet");
+                var snapshot = sheet["Snapshot"];
+                Assert.Equal("F3-PLAN-1", (string)sheet["request_id"]);
+                Assert.Equal("TST123", (string)snapshot["FlightNumber"]);
+                Assert.Equal(6000, (double)snapshot["BlockFuel"], 0);
+                Assert.Equal(5800, (double)snapshot["TakeoffFuel"], 0);
+                Assert.Equal(emptyKg + 10000, (double)snapshot["ZeroFuelWeight"], 0);
+            }
+            finally
+            {
+                FuelSim.SetSimBriefPlan(null);
+            }
+        }
+
+        [Fact]
+        public async Task Linking_another_plan_resets_the_order_of_the_previous_one()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-OLD" });
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 3000, method = "instant", request_id = "F3-OLD" });
+
+            var same = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-OLD", action = "reset_if_different" });
+            Assert.False((bool)same["reset"]);
+            Assert.Equal(3000, (double)(await Status())["meterOrdered"], 0);
+
+            var changed = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-NEW", action = "reset_if_different" });
+
+            Assert.True((bool)changed["reset"]);
+            Assert.Equal("F3-OLD", (string)changed["previous_request_id"]);
+            var status = await Status();
+            Assert.Equal(0, (double)status["meterOrdered"]);
+            Assert.Equal("", (string)status["request_id"]);
+            var sheet = await _c.GetJsonAsync("/lanronor/simdata/finalloadsheet");
+            Assert.Equal("F3-NEW", (string)sheet["request_id"]);
+            Assert.False((bool)sheet["FuelOrdered"]);
+        }
+
+        [Theory]
+        [InlineData("{}", "missing_request_id")]
+        [InlineData("{\"request_id\":\"F3-X\",\"action\":\"forget\"}", "invalid_action")]
+        public async Task Fuelling_plan_request_without_a_plan_or_with_an_unknown_action_is_refused(string body, string error)
+        {
+            var (status, text) = await _c.PostAsync("/lanronor/simdata/fuelingplan", body);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        // ---- F4 safe aircraft reset ----
+
+        [Fact]
+        public async Task Safe_reset_of_a_parked_aircraft_empties_the_payload_and_leaves_five_percent_fuel()
+        {
+            var state = FuelSim.Parked(wingFuelGal: 900);
+            state["PAYLOAD STATION WEIGHT:2"] = 4000;
+            state["PAYLOAD STATION WEIGHT:5"] = 1500;
+            state["PAYLOAD STATION COUNT"] = 5;
+            FuelSim.Load(_c, FuelSim.Parked(wingFuelGal: 900));
+            _c.SetSimState(state);
+            WaitFor(() => Location.PayloadStations[1].WeightLb == 4000, "the loaded stations");
+
+            var reply = await _c.PostJsonAsync("/lanronor/fuel/reset-aircraft", new { });
+
+            Assert.True((bool)reply["aircraftReset"], reply.ToString());
+            double target = Math.Round(FuelSim.TotalCapacityKg * 0.05, 1);
+            Assert.Equal(target, (double)reply["targetFuelKg"], 1);
+            Assert.Equal(target, FuelSim.TotalKg(), 0);
+            for (int i = 2; i <= 5; i++) Assert.Equal(0, FuelSim.StationKg(i), 1);
+            Assert.Equal(170, FuelSim.Read("PAYLOAD STATION WEIGHT:1"), 1);
+        }
+
+        [Theory]
+        [InlineData("SIM ON GROUND", 0, "not on the ground")]
+        [InlineData("GROUND VELOCITY", 12, "moving")]
+        [InlineData("ENG COMBUSTION:1", 1, "engines are running")]
+        public async Task Reset_is_refused_unless_the_aircraft_is_parked_and_safe(string variable, double value, string reason)
+        {
+            var state = FuelSim.Parked(wingFuelGal: 900);
+            FuelSim.Load(_c, state);
+            state[variable] = value;
+            _c.SetSimState(state);
+            WaitFor(() => variable switch
+            {
+                "SIM ON GROUND" => !Location.OnGround,
+                "GROUND VELOCITY" => Math.Abs(Location.groundspeed) > 0.5,
+                _ => Location.EnginesRunning.Any(running => running),
+            }, "the connector to see " + variable);
+
+            var (status, text) = await _c.PostAsync("/lanronor/fuel/reset-aircraft", new { });
+
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            var reply = JObject.Parse(text);
+            Assert.Equal("aircraft_reset_not_safe", (string)reply["error"]);
+            Assert.Contains(reason, (string)reply["detail"]);
+            Assert.Equal(2 * 900 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
+        }
+
+        // ---- F5 Fenix A320 ----
+
+        [Theory]
+        [InlineData("GET", "/lanronor/fenix/fuel/capacity", "fenix_not_detected")]
+        [InlineData("POST", "/lanronor/fenix/fuel/planned", "fenix_not_detected")]
+        [InlineData("POST", "/lanronor/fenix/simbrief/apply", "fenix_not_detected")]
+        [InlineData("POST", "/lanronor/fenix/simbrief/import", "fenix_not_detected")]
+        [InlineData("GET", "/lanronor/doors/fenix/state", "fenix_not_ready")]
+        public async Task Fenix_routes_refuse_another_aircraft(string method, string path, string error)
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+
+            var (status, text) = method == "GET" ? await _c.GetAsync(path) : await _c.PostAsync(path, "{\"requestId\":\"X\",\"fuelKg\":5000}");
+
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Theory]
+        [InlineData("/lanronor/fenix/fuel/capacity", "fenix_fuel_capacity_unavailable")]
+        [InlineData("/lanronor/doors/fenix/state", "fenix_door_states_unavailable")]
+        public async Task Fenix_reads_report_unavailable_while_the_Fenix_server_does_not_answer(string path, string error)
+        {
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
+
+            var (status, text) = await _c.GetAsync(path);
+
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Theory]
+        [InlineData("{\"requestId\":\"F5-OTHER\",\"fuelKg\":5000}", 409, "simbrief_plan_changed")]
+        [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":5000.5}", 400, "invalid_planned_fuel")]
+        [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":5000}", 503, "fenix_fuel_capacity_unavailable")]
+        public async Task Fenix_planned_fuel_is_written_only_for_the_current_plan_within_the_capacity(string body, int code, string error)
+        {
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
+            FuelSim.SetSimBriefPlan(Plan("F5-PLAN"));
+            try
+            {
+                var (status, text) = await _c.PostAsync("/lanronor/fenix/fuel/planned", body);
+
+                Assert.Equal(code, (int)status);
+                Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+            }
+            finally
+            {
+                FuelSim.SetSimBriefPlan(null);
+            }
+        }
+
+        [Fact]
+        public async Task Fenix_SimBrief_import_needs_a_cached_plan_and_a_SimBrief_account()
+        {
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
+
+            var (noPlan, noPlanText) = await _c.PostAsync("/lanronor/fenix/simbrief/import", new { });
+            FuelSim.SetSimBriefPlan(Plan("F5-PLAN"));
+            try
+            {
+                var (noUser, noUserText) = await _c.PostAsync("/lanronor/fenix/simbrief/apply", new { });
+
+                Assert.Equal(HttpStatusCode.Conflict, noPlan);
+                Assert.Equal("no_cached_simbrief_plan", (string)JObject.Parse(noPlanText)["error"]);
+                Assert.Equal(HttpStatusCode.Conflict, noUser);
+                Assert.Equal("simbrief_user_not_configured", (string)JObject.Parse(noUserText)["error"]);
+            }
+            finally
+            {
+                FuelSim.SetSimBriefPlan(null);
+            }
+        }
+    }
+}

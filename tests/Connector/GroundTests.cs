@@ -1,0 +1,455 @@
+/*
+ * Tests of the connector's aircraft-side ground jobs (G1 door control, G2 ground equipment: GPU,
+ * ELDADEX external service release and the simulator's jetways; H5 arrival disembarkation and H6
+ * turnaround panel), run against the in-process connector over its HTTP routes. The simulator is
+ * the SimConnect stand-in playing the fixture's state file: each test loads an aircraft of the
+ * shipped aircraft profiles into it, and reads back what the connector wrote into the simulator
+ * through a second SimConnect client, as an observer of the simulator would. GroundSim also issues
+ * the periodic data requests of Main's poll loop, which the fixture's receive poll leaves out.
+ */
+using System.Net;
+using System.Reflection;
+using Microsoft.FlightSimulator.SimConnect;
+using Newtonsoft.Json.Linq;
+using ralveRio;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// Loads aircraft into the simulator the connector is joined to, and reads simulation variables
+    /// back from it.
+    /// </summary>
+    internal static class GroundSim
+    {
+        public const string A320Folder = "Asobo_A320_NEO";
+        public const string A350Folder = "inibuilds-aircraft-a350";
+        public const string Eldadex737Folder = "eldadex-aircraft-737-800";
+
+        private static Task _poll;
+
+        private enum ProbeId { Definition = 7001, Request = 7001 }
+
+        /// <summary>
+        /// Plays an aircraft parked on the ground (plus the extra state entries) and waits until the
+        /// connector has identified it.
+        /// </summary>
+        public static void Load(ConnectorFixture fixture, string folder, string title, JObject extra = null)
+        {
+            var state = new JObject
+            {
+                ["TITLE"] = title,
+                ["AircraftLoaded"] = "SimObjects\\Airplanes\\" + folder + "\\aircraft.cfg",
+                ["PLANE LATITUDE"] = 51.47,
+                ["PLANE LONGITUDE"] = -0.45,
+                ["SIM ON GROUND"] = 1,
+                ["GROUND VELOCITY"] = 0,
+                ["BRAKE PARKING POSITION"] = 1,
+                ["APPLICATION NAME"] = "KittyHawk",
+                ["APPLICATION VERSION"] = "11.0.282174.999"
+            };
+            if (extra != null) state.Merge(extra);
+            WriteState(fixture, state);
+            fixture.EnsureSimulatorConnected();
+            StartMainPoll();
+            ConnectorFixture.WaitUntil(() =>
+                    Location.title == title &&
+                    Program.GetAircraftIdentitySnapshot().AircraftFolder == folder &&
+                    Program.SimOperationDataReady && Location.Connected && Location.OnGround,
+                TimeSpan.FromSeconds(30), "the connector to identify " + folder);
+        }
+
+        /// <summary>
+        /// Replaces the state file in one step, so the simulator never finds it missing (which it
+        /// takes for having quit) while the new state is written.
+        /// </summary>
+        private static void WriteState(ConnectorFixture fixture, JObject state)
+        {
+            string temp = fixture.SimStateFile + ".ground";
+            File.WriteAllText(temp, state.ToString());
+            if (File.Exists(fixture.SimStateFile)) File.Replace(temp, fixture.SimStateFile, null);
+            else File.Move(temp, fixture.SimStateFile);
+        }
+
+        /// <summary>Reads one simulation variable from the simulator as another client.</summary>
+        public static double Read(string name, string units = "number")
+        {
+            using var probe = new SimConnect("ground tests probe", IntPtr.Zero, 0, null, 0);
+            double? value = null;
+            probe.OnRecvSimobjectData += (_, data) => value = (double)data.dwData[0];
+            probe.AddToDataDefinition(ProbeId.Definition, name, units, SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
+            probe.RegisterDataDefineStruct<double>(ProbeId.Definition);
+            probe.RequestDataOnSimObject(ProbeId.Request, ProbeId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER,
+                SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (value == null && DateTime.UtcNow < deadline)
+            {
+                probe.ReceiveMessage();
+                if (value == null) Thread.Sleep(50);
+            }
+            return value ?? throw new TimeoutException("the simulator did not answer for " + name);
+        }
+
+        /// <summary>Waits until a simulation variable reads the value.</summary>
+        public static void WaitFor(string name, double expected, TimeSpan timeout) =>
+            ConnectorFixture.WaitUntil(() => Math.Abs(Read(name) - expected) < 0.001, timeout, name + " = " + expected);
+
+        /// <summary>
+        /// The data requests Main's poll loop makes every cycle (aircraft data, fuel, the GSX
+        /// variables and the interactive points); the fixture's poll only receives.
+        /// </summary>
+        private static void StartMainPoll()
+        {
+            lock (typeof(GroundSim))
+            {
+                if (_poll != null) return;
+                var flags = BindingFlags.NonPublic | BindingFlags.Static;
+                var session = typeof(Program).GetField("_simConnect", flags);
+                var sync = typeof(Program).GetField("_simConnectLifecycleLock", flags).GetValue(null);
+                var loaded = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", flags);
+                var gsxReady = typeof(Program).GetField("_gsxLVarStatusDefinitionReady", flags);
+                var pointsReady = typeof(Program).GetField("_msfs2024InteractivePointsDefinitionReady", flags);
+                _poll = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        try
+                        {
+                            if (Data.IsConnected && Data.IsRunning)
+                            {
+                                loaded.Invoke(null, null);
+                                lock (sync)
+                                {
+                                    var simConnect = (SimConnect)session.GetValue(null);
+                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                    if ((bool)gsxReady.GetValue(null))
+                                        simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestGsxLVarStatus, Program.Definitions.GsxLVarStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                    if ((bool)pointsReady.GetValue(null))
+                                        simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestMsfs2024InteractivePoints, Program.Definitions.Msfs2024InteractivePoints, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                }
+                            }
+                        }
+                        catch (Exception) { }
+                        await Task.Delay(500);
+                    }
+                });
+            }
+        }
+    }
+
+    [Collection(ConnectorCollection.Name)]
+    public class GroundTests
+    {
+        private readonly ConnectorFixture _fixture;
+
+        public GroundTests(ConnectorFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        private static object DoorRequest(string section, object open, string title, string folder = GroundSim.A320Folder) =>
+            new { section, open, aircraftTitle = title, aircraftFolder = folder };
+
+        // G1: the doors page opens a door of the aircraft's profile; the command reaches the
+        // simulator and the operation confirms once the door has moved.
+        [Fact]
+        public async Task Doors_page_opens_a_profile_door_in_the_simulator()
+        {
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320",
+                new JObject { ["INTERACTIVE POINT GOAL:0"] = 0, ["INTERACTIVE POINT OPEN:0"] = 0 });
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/doors/set", DoorRequest("point_0", true, "Doors A320"));
+
+            Assert.True(status == HttpStatusCode.Accepted, body);
+            Assert.Equal("point_0", (string)JObject.Parse(body)["section"]);
+            GroundSim.WaitFor("INTERACTIVE POINT GOAL:0", 1, TimeSpan.FromSeconds(10));
+
+            // While the door has not reached its goal the section stays busy.
+            (status, body) = await _fixture.PostAsync("/lanronor/doors/set", DoorRequest("point_0", false, "Doors A320"));
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Contains("currently being operated", body);
+
+            // The simulator moves the door; the connector confirms it and frees the section.
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320", new JObject { ["INTERACTIVE POINT OPEN:0"] = 100 });
+            ConnectorFixture.WaitUntil(() => _fixture.PostAsync("/lanronor/doors/set", DoorRequest("point_0", false, "Doors A320")).Result.Status == HttpStatusCode.Accepted,
+                TimeSpan.FromSeconds(20), "the door section to be free again");
+            GroundSim.WaitFor("INTERACTIVE POINT GOAL:0", 0, TimeSpan.FromSeconds(10));
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320", new JObject { ["INTERACTIVE POINT OPEN:0"] = 0 });
+        }
+
+        // G1: requests the doors page must refuse before anything is sent.
+        [Theory]
+        [InlineData("point_0", "true", "Doors A320", HttpStatusCode.BadRequest, "boolean open value")]
+        [InlineData("point_0", true, "Another aircraft", HttpStatusCode.Conflict, "Aircraft changed")]
+        [InlineData("point_9", true, "Doors A320", HttpStatusCode.Conflict, "no supported control mapping")]
+        public async Task Doors_page_refuses_malformed_stale_or_unmapped_requests(string section, object open, string title, HttpStatusCode expected, string error)
+        {
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320",
+                new JObject { ["INTERACTIVE POINT GOAL:1"] = 0, ["INTERACTIVE POINT GOAL:9"] = 0 });
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/doors/set", DoorRequest(section, open, title));
+
+            Assert.Equal(expected, status);
+            Assert.Contains(error, body);
+            Assert.Equal(0, GroundSim.Read("INTERACTIVE POINT GOAL:9"));
+        }
+
+        // G2: the GPU button writes the profile's ground-power variable with its connected value.
+        [Fact]
+        public async Task Gpu_button_connects_ground_power_through_the_profile_variable()
+        {
+            GroundSim.Load(_fixture, GroundSim.A350Folder, "GPU A350", new JObject { ["L:INI_GROUNDCONNECTION_L"] = 0 });
+
+            JObject reply = JObject.Parse((await _fixture.PostAsync("/lanronor/ground-equipment/gpu",
+                new { connected = true, aircraftTitle = "GPU A350", aircraftFolder = GroundSim.A350Folder })).Body);
+
+            Assert.True((bool)reply["accepted"], reply.ToString());
+            Assert.Equal("L:INI_GROUNDCONNECTION_L", (string)reply["monitor"]);
+            Assert.Equal(1, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+        }
+
+        // G2: the GPU route needs a boolean request for the loaded aircraft and a profile GPU monitor.
+        [Theory]
+        [InlineData(GroundSim.A350Folder, null, "connected must be true or false")]
+        [InlineData(GroundSim.A320Folder, true, "GPU control is unavailable")]
+        public async Task Gpu_button_refuses_without_a_state_or_a_monitored_gpu(string folder, bool? connected, string error)
+        {
+            GroundSim.Load(_fixture, folder, "GPU refusal", new JObject { ["L:INI_GROUNDCONNECTION_L"] = 0 });
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/ground-equipment/gpu",
+                new { connected, aircraftTitle = "GPU refusal", aircraftFolder = folder });
+
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Contains(error, body);
+            Assert.Equal(0, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+        }
+
+        /// <summary>An airport whose stand 12 has a simulator jetway at rest, with the aircraft parked on it.</summary>
+        private void LoadJetwayStand(int jetwayStatus)
+        {
+            EnsureAirportKnown("EGLL", 51.4706, -0.4619);
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Jetway A320", new JObject
+            {
+                ["PLANE LATITUDE"] = 51.4706,
+                ["PLANE LONGITUDE"] = -0.4619,
+                ["AIRPORT:EGLL"] = new JObject
+                {
+                    ["LATITUDE"] = 51.4706,
+                    ["LONGITUDE"] = -0.4619,
+                    ["TAXI_PARKING"] = new JArray(
+                        new JObject { ["TYPE"] = 8, ["NAME"] = 12, ["SUFFIX"] = 0, ["NUMBER"] = 12, ["HEADING"] = 90, ["RADIUS"] = 30, ["BIAS_X"] = 0, ["BIAS_Z"] = 0 },
+                        new JObject { ["TYPE"] = 8, ["NAME"] = 12, ["SUFFIX"] = 0, ["NUMBER"] = 14, ["HEADING"] = 90, ["RADIUS"] = 30, ["BIAS_X"] = 200, ["BIAS_Z"] = 0 }),
+                    ["JETWAYS"] = new JArray(
+                        new JObject { ["PARKING_INDEX"] = 0, ["STATUS"] = jetwayStatus, ["DOOR"] = 0, ["LATITUDE"] = 51.4707, ["LONGITUDE"] = -0.4619 })
+                }
+            });
+        }
+
+        /// <summary>
+        /// The nearest-airport lookup is built from the navigation cache at startup; a test process
+        /// without that cache gets the one airport it needs.
+        /// </summary>
+        private static void EnsureAirportKnown(string icao, double latitude, double longitude)
+        {
+            if (WebServer.FindNearestAirportIdent(new[] { latitude, longitude }, 1) == icao) return;
+            typeof(WebServer).GetMethod("BuildAirportLookupFromCsv", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { "ident,type,name,latitude_deg,longitude_deg,iso_country\n" +
+                    icao + ",large_airport,Test airport," + latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," +
+                    longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",GB\n" });
+        }
+
+        // G2: the jetway at the aircraft's stand is reported and docked with the simulator's toggle.
+        [Fact]
+        public async Task Jetway_at_the_stand_docks_on_request()
+        {
+            LoadJetwayStand(0);
+
+            JObject before = await _fixture.GetJsonAsync("/lanronor/msfs/jetway");
+            Assert.Equal("detached", (string)before["state"]);
+            Assert.Equal("EGLL", (string)before["airportIcao"]);
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/msfs/jetway", new { direction = "attach" });
+            Assert.True(status == HttpStatusCode.Accepted, body);
+            Assert.True((bool)JObject.Parse(body)["toggled"]);
+
+            ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/msfs/jetway").Result["state"] == "attached",
+                TimeSpan.FromSeconds(10), "the jetway to read attached");
+        }
+
+        // G2: the toggle is only sent from a settled state towards the other one.
+        [Theory]
+        [InlineData(7, "attach", HttpStatusCode.OK, "already_in_requested_state")]
+        [InlineData(2, "attach", HttpStatusCode.Accepted, "already_moving_toward_requested_state")]
+        [InlineData(5, "attach", HttpStatusCode.Conflict, "moving_opposite_direction")]
+        [InlineData(0, "sideways", HttpStatusCode.BadRequest, "invalid_direction")]
+        public async Task Jetway_toggle_is_not_sent_unless_it_moves_towards_the_request(int jetwayStatus, string direction, HttpStatusCode expected, string reason)
+        {
+            LoadJetwayStand(jetwayStatus);
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/msfs/jetway", new { direction });
+
+            Assert.Equal(expected, status);
+            Assert.Contains(reason, body);
+            await Task.Delay(1000);
+            Assert.Equal(jetwayStatus, (int)(await _fixture.GetJsonAsync("/lanronor/msfs/jetway"))["statusCode"]);
+        }
+
+        // G2: a release for the ELDADEX 737's external stairs or loaders goes through only for that
+        // aircraft; with nothing attached there is nothing to release.
+        [Fact]
+        public async Task Eldadex_external_equipment_release_answers_for_the_eldadex_737_only()
+        {
+            GroundSim.Load(_fixture, GroundSim.Eldadex737Folder, "ELDADEX 737-800", new JObject { ["L:Baggage_Loader_Lift_Fwd"] = 0 });
+
+            JObject released = await _fixture.PostJsonAsync("/lanronor/doors/equipment/release",
+                new { equipment = "loader_forward", aircraftTitle = "ELDADEX 737-800", aircraftFolder = GroundSim.Eldadex737Folder });
+            Assert.True((bool)released["success"]);
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/doors/equipment/release",
+                new { equipment = "loader_sideways", aircraftTitle = "ELDADEX 737-800", aircraftFolder = GroundSim.Eldadex737Folder });
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Contains("Unknown external equipment item", body);
+
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Release A320");
+            (status, body) = await _fixture.PostAsync("/lanronor/doors/equipment/release",
+                new { equipment = "loader_forward", aircraftTitle = "Release A320", aircraftFolder = GroundSim.A320Folder });
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Contains("ELDADEX 737 is not ready", body);
+        }
+
+        /// <summary>A parked A320 with payload aboard, and the arrival offer FlightTracker makes at block-in.</summary>
+        private void ArriveWithPayload(string flightId, string title, JObject extra = null)
+        {
+            var state = new JObject
+            {
+                ["PAYLOAD STATION COUNT"] = 2,
+                ["PAYLOAD STATION WEIGHT:1"] = 2000,
+                ["PAYLOAD STATION WEIGHT:2"] = 800,
+                ["INTERACTIVE POINT GOAL:0"] = 1,
+                ["INTERACTIVE POINT OPEN:0"] = 100
+            };
+            if (extra != null) state.Merge(extra);
+            GroundSim.Load(_fixture, GroundSim.A320Folder, title, state);
+            WebServer.OfferDisembarkation(flightId, "");
+        }
+
+        private static void EndArrival() => WebServer.OfferDisembarkation("", "test finished");
+
+        // H5: an offered arrival is disembarked instantly (payload cleared, fuel kept) and then
+        // secured (passenger doors closed).
+        [Fact]
+        public async Task Arrival_is_disembarked_and_the_aircraft_secured()
+        {
+            ArriveWithPayload("arrival-h5", "Arrival A320");
+            try
+            {
+                JObject offered = await _fixture.GetJsonAsync("/lanronor/disembarkation/status");
+                Assert.Equal("offered", (string)offered["phase"]);
+                Assert.Equal("arrival-h5", (string)offered["id"]);
+
+                JObject started = await _fixture.PostJsonAsync("/lanronor/disembarkation/start", new { id = "arrival-h5", method = "msfs_instant" });
+                Assert.Equal("completed", (string)started["phase"]);
+                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
+
+                var secure = _fixture.PostAsync("/lanronor/disembarkation/secure-aircraft", new { id = "arrival-h5" });
+                GroundSim.WaitFor("INTERACTIVE POINT GOAL:0", 0, TimeSpan.FromSeconds(20));
+                GroundSim.Load(_fixture, GroundSim.A320Folder, "Arrival A320", new JObject { ["INTERACTIVE POINT OPEN:0"] = 0 });
+                var (status, body) = await secure;
+                Assert.True(status == HttpStatusCode.OK, body);
+                Assert.Equal("completed", (string)(await _fixture.GetJsonAsync("/lanronor/disembarkation/status"))["securePhase"]);
+            }
+            finally
+            {
+                EndArrival();
+            }
+        }
+
+        // H5: the disembarkation routes act only on the current, parked arrival and in order.
+        [Theory]
+        [InlineData("/lanronor/disembarkation/start", "arrival-other", "msfs_instant", 0, "no longer current")]
+        [InlineData("/lanronor/disembarkation/start", "arrival-rules", "walk", 0, "Choose GSX or MSFS Instant")]
+        [InlineData("/lanronor/disembarkation/start", "arrival-rules", "msfs_instant", 5, "The aircraft is moving")]
+        [InlineData("/lanronor/disembarkation/complete", "arrival-rules", "", 0, "not currently active")]
+        [InlineData("/lanronor/disembarkation/secure-aircraft", "arrival-rules", "", 0, "no longer current")]
+        public async Task Disembarkation_refuses_out_of_turn_requests(string route, string id, string method, double groundSpeed, string error)
+        {
+            ArriveWithPayload("arrival-rules", "Rules A320");
+            try
+            {
+                if (groundSpeed > 0)
+                    GroundSim.Load(_fixture, GroundSim.A320Folder, "Rules A320", new JObject { ["GROUND VELOCITY"] = groundSpeed });
+                var (status, body) = await _fixture.PostAsync(route, new { id, method });
+
+                Assert.Equal(HttpStatusCode.Conflict, status);
+                Assert.Contains(error, body);
+                Assert.Equal(2000, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+            }
+            finally
+            {
+                EndArrival();
+            }
+        }
+
+        // H6: the turnaround panel offers disembarkation for the arrival and runs it from its button.
+        [Fact]
+        public async Task Turnaround_panel_commences_disembarkation_of_the_arrival()
+        {
+            FakeGsxRemote.GoOffline(_fixture);
+            ArriveWithPayload("arrival-h6", "Turnaround A320");
+            try
+            {
+                JObject status = await _fixture.GetJsonAsync("/lanronor/turnaround/status");
+                Assert.Equal("ARRIVAL_READY", (string)status["phase"]);
+                Assert.Equal("disembarkation.start", (string)status["actions"]["right"]["action"]);
+
+                JObject reply = await _fixture.PostJsonAsync("/lanronor/turnaround/action", new
+                {
+                    action = "disembarkation.start",
+                    revision = (long)status["revision"],
+                    flightId = (string)status["flightId"]
+                });
+
+                Assert.True((bool)reply["success"]);
+                Assert.Equal("ARRIVAL_CLEANUP", (string)reply["status"]["phase"]);
+                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+            }
+            finally
+            {
+                EndArrival();
+            }
+        }
+
+        // H6: a click drawn from an older status or for another flight is refused with the fresh status.
+        [Theory]
+        [InlineData(-1, "arrival-turn", "Flight status changed")]
+        [InlineData(0, "arrival-elsewhere", "no longer active")]
+        public async Task Turnaround_panel_refuses_stale_clicks(long revisionOffset, string flightId, string error)
+        {
+            FakeGsxRemote.GoOffline(_fixture);
+            ArriveWithPayload("arrival-turn", "Turnaround A320");
+            try
+            {
+                JObject status = await _fixture.GetJsonAsync("/lanronor/turnaround/status");
+
+                var (code, body) = await _fixture.PostAsync("/lanronor/turnaround/action", new
+                {
+                    action = "disembarkation.start",
+                    revision = (long)status["revision"] + revisionOffset,
+                    flightId
+                });
+
+                Assert.Equal(HttpStatusCode.Conflict, code);
+                Assert.Contains(error, body);
+                Assert.Equal("ARRIVAL_READY", (string)JObject.Parse(body)["status"]["phase"]);
+                Assert.Equal(2000, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+            }
+            finally
+            {
+                EndArrival();
+            }
+        }
+    }
+}

@@ -1,0 +1,571 @@
+/*
+ * Settings and account jobs of the connector, run against the in-process connector over its HTTP
+ * routes as the front end calls them: the settings store with its read route and live event
+ * stream, the app list and ids, the per-app private store, backups, the user profile routes,
+ * privacy consent, billing, developer keys and the admin console, and usage analytics. The remote
+ * account, billing and developer services cannot be reached here, so their routes are tested on the
+ * connector's side: the checks before the call, and the answer when the service is unreachable.
+ * Each test puts back the settings, consent and backup files it changes.
+ */
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using ralveRio;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    [Collection(ConnectorCollection.Name)]
+    public sealed class SettingsTests : IDisposable
+    {
+        private readonly ConnectorFixture _c;
+        private readonly ConnectorFileSnapshot _files;
+
+        public SettingsTests(ConnectorFixture c)
+        {
+            _c = c;
+            _files = new ConnectorFileSnapshot(ConnectorFiles.Settings, ConnectorFiles.PrivacyConsent, ConnectorFiles.BackupPreference);
+        }
+
+        public void Dispose() => _files.Dispose();
+
+        // ── C1 settings store, live sync and per-app data ───────────────────────────────────
+
+        [Fact]
+        public async Task Stored_settings_are_read_back_and_pushed_to_every_open_event_stream()
+        {
+            string marker = "theme-" + Guid.NewGuid().ToString("N");
+            using var stream = await SettingsEventStream.OpenAsync(_c);
+            await stream.NextAsync(message => (string)message["type"] == "settings_stream_connected");
+
+            var (status, _) = await _c.PostAsync("/lanronor/settings/store", new JObject { ["root"] = new JObject { ["theme"] = marker } });
+            Assert.Equal(HttpStatusCode.OK, status);
+
+            var settings = await _c.GetJsonAsync("/lanronor/settings/get");
+            Assert.Equal(marker, (string)settings["root"]["theme"]);
+            Assert.NotNull(settings["privacyConsent"]);
+            var pushed = await stream.NextAsync(message =>
+                (string)message["type"] == "settings_json_changed" && (string)message["settings"]?["root"]?["theme"] == marker);
+            Assert.NotNull(pushed["changedAt"]);
+        }
+
+        [Theory]
+        [InlineData("[1,2,3]")]
+        [InlineData("{\"root\": ")]
+        [InlineData("   ")]
+        public async Task A_settings_body_that_is_not_a_json_object_is_refused_and_the_file_kept(string body)
+        {
+            ConnectorFiles.WriteSettings(new JObject { ["root"] = new JObject { ["kept"] = "yes" } });
+            var before = File.ReadAllText(ConnectorFiles.Settings);
+
+            var (status, _) = await _c.PostAsync("/lanronor/settings/store", body);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(before, File.ReadAllText(ConnectorFiles.Settings));
+        }
+
+        [Fact]
+        public async Task Refresh_credentials_never_reach_clients_and_a_client_save_cannot_replace_them()
+        {
+            ConnectorFiles.WriteSettings(new JObject
+            {
+                ["root"] = new JObject { ["refreshToken"] = "kept-secret", ["vatsimRefreshToken"] = "vatsim-secret", ["theme"] = "light" }
+            });
+
+            var read = await _c.GetAsync("/lanronor/settings/get");
+            Assert.DoesNotContain("secret", read.Body);
+
+            var (status, _) = await _c.PostAsync("/lanronor/settings/store",
+                new JObject { ["root"] = new JObject { ["refreshToken"] = "from-client", ["theme"] = "dark" } });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var root = (JObject)ConnectorFiles.ReadSettings()["root"];
+            Assert.Equal("kept-secret", (string)root["refreshToken"]);
+            Assert.Equal("dark", (string)root["theme"]);
+        }
+
+        [Fact]
+        public async Task The_app_list_and_its_ids_come_from_the_accounts_loaded_apps()
+        {
+            var saved = AppPrograms.Items;
+            try
+            {
+                AppPrograms.LoadJsonData("{\"WGE2Y4D\":{\"FolderName\":\"routemanual\",\"AppName\":\"Route Manual\"},\"CHT1\":{\"FolderName\":\"charts\",\"AppName\":\"Charts\"}}");
+
+                var apps = await _c.GetJsonAsync("/lanronor/settings/apps");
+                Assert.Equal("charts", (string)apps["CHT1"]["FolderName"]);
+                var (status, ids) = await _c.GetAsync("/lanronor/settings/appids");
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal(new[] { "WGE2Y4D", "CHT1" }, JArray.Parse(ids).Values<string>());
+            }
+            finally
+            {
+                AppPrograms.Items = saved;
+            }
+        }
+
+        [Fact]
+        public async Task Each_app_keeps_its_own_private_store()
+        {
+            string key = "k" + Guid.NewGuid().ToString("N");
+            var set = await _c.SendAsync(HttpMethod.Post, "/lanronor/private-store",
+                new JObject { ["action"] = "set", ["key"] = key, ["value"] = new JObject { ["n"] = 7 } },
+                ("Referer", ConnectorFixture.Base + "storeone/index.html"));
+            Assert.Equal(HttpStatusCode.OK, set.Status);
+
+            var own = JObject.Parse((await _c.SendAsync(HttpMethod.Post, "/lanronor/private-store",
+                new JObject { ["action"] = "get", ["key"] = key }, ("Referer", ConnectorFixture.Base + "storeone/main.html"))).Body);
+            Assert.True((bool)own["found"]);
+            Assert.Equal(7, (int)own["value"]["n"]);
+
+            var other = JObject.Parse((await _c.SendAsync(HttpMethod.Post, "/lanronor/private-store",
+                new JObject { ["action"] = "get", ["key"] = key }, ("Referer", ConnectorFixture.Base + "storetwo/index.html"))).Body);
+            Assert.False((bool)other["found"]);
+
+            var deleted = await _c.SendAsync(HttpMethod.Post, "/lanronor/private-store",
+                new JObject { ["action"] = "delete", ["key"] = key }, ("Referer", ConnectorFixture.Base + "storeone/index.html"));
+            Assert.Equal(HttpStatusCode.OK, deleted.Status);
+            var gone = JObject.Parse((await _c.SendAsync(HttpMethod.Post, "/lanronor/private-store",
+                new JObject { ["action"] = "get" }, ("Referer", ConnectorFixture.Base + "storeone/index.html"))).Body);
+            Assert.Null(gone["values"][key]);
+        }
+
+        [Theory]
+        [InlineData(null, "{\"action\":\"get\"}", 403, "app_unknown")]
+        [InlineData("http://elsewhere.example/storeone/index.html", "{\"action\":\"get\"}", 403, "app_unknown")]
+        [InlineData("/storeone/index.html", "{\"action\":\"set\",\"value\":1}", 400, "missing_key")]
+        [InlineData("/storeone/index.html", "{\"action\":\"list\"}", 400, "invalid_action")]
+        [InlineData("/storeone/index.html", "{\"action\":", 400, "invalid_json")]
+        public async Task The_private_store_refuses_unknown_callers_and_bad_requests(string referer, string body, int expected, string error)
+        {
+            var headers = referer == null ? new (string, string)[0]
+                : new[] { ("Referer", referer.StartsWith("/") ? ConnectorFixture.Base + referer.Substring(1) : referer) };
+            var (status, text, _) = await _c.SendAsync(HttpMethod.Post, "/lanronor/private-store", body, headers);
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        // ── C2 backups ──────────────────────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task A_chosen_backup_folder_is_reported_seeded_with_the_settings_and_can_be_reset()
+        {
+            string folder = Path.Combine(_c.Root, "backup-" + Guid.NewGuid().ToString("N"));
+            ConnectorFiles.WriteSettings(new JObject { ["root"] = new JObject { ["theme"] = "seeded" } });
+            // The folder picker needs the desktop window; the choice it returns is stored as
+            // POST /lanronor/settings/backups stores it, followed by its settings seed.
+            string root = BackupStorage.SetConfiguredRoot(folder);
+            WebServer.SeedSettingsBackupAtConfiguredLocation();
+
+            var backups = await _c.GetJsonAsync("/lanronor/settings/backups");
+            Assert.True((bool)backups["custom"]);
+            Assert.Equal(root, (string)backups["location"]);
+            Assert.Equal(Path.Combine(root, "Settings"), (string)backups["settingsMirrorFolder"]);
+            var mirrored = JObject.Parse(File.ReadAllText(Path.Combine(root, "Settings", "Settings.backup.json")));
+            Assert.Equal("seeded", (string)mirrored["root"]["theme"]);
+            Assert.Single(Directory.GetFiles(Path.Combine(root, "Settings", "History"), "Settings_*.json"));
+
+            var reset = await _c.PostJsonAsync("/lanronor/settings/backups", new JObject { ["action"] = " Reset " });
+            Assert.False((bool)reset["custom"]);
+            backups = await _c.GetJsonAsync("/lanronor/settings/backups");
+            Assert.False((bool)backups["custom"]);
+            Assert.Equal("Not enabled", (string)backups["settingsMirrorFolder"]);
+        }
+
+        [Theory]
+        [InlineData("{\"action\":\"select\"}", 503, "gui_not_available")]
+        [InlineData("", 503, "gui_not_available")]
+        [InlineData("{\"action\":\"move\"}", 400, "invalid_action")]
+        [InlineData("[\"reset\"]", 400, "invalid_json")]
+        public async Task Choosing_a_backup_folder_needs_the_desktop_window_and_a_known_action(string body, int expected, string error)
+        {
+            string folder = BackupStorage.SetConfiguredRoot(Path.Combine(_c.Root, "backup-" + Guid.NewGuid().ToString("N")));
+
+            var (status, text) = await _c.PostAsync("/lanronor/settings/backups", body);
+
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+            Assert.Equal(folder, BackupStorage.ConfiguredRoot);
+        }
+
+        // ── C3 user profile and account ─────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task Create_user_adds_the_account_entry_once()
+        {
+            string id = new Random().Next(100000, 999999).ToString();
+            var (status, _) = await _c.PostAsync("/lanronor/settings/createuser", "\"" + id + "\"\n");
+            Assert.Equal(HttpStatusCode.OK, status);
+            var entry = ConnectorFiles.ReadSettings()[id];
+            Assert.Equal(id, (string)entry["index"]["userID"]);
+            Assert.Equal("temp", (string)entry["index"]["username"]);
+
+            var settings = ConnectorFiles.ReadSettings();
+            settings[id]["index"]["username"] = "pilot.one";
+            ConnectorFiles.WriteSettings(settings);
+            (status, _) = await _c.PostAsync("/lanronor/settings/createuser", id);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("pilot.one", (string)ConnectorFiles.ReadSettings()[id]["index"]["username"]);
+
+            (status, _) = await _c.PostAsync("/lanronor/settings/createuser", " \n");
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+        }
+
+        [Theory]
+        [InlineData("{\"username\":\"ab\"}", false, 400, "invalid_username")]
+        [InlineData("{\"username\":", true, 400, "invalid_json")]
+        [InlineData("{\"username\":\"pilot.one\"}", false, 401, "signed_in_user_unavailable")]
+        [InlineData("{\"username\":\"pilot.one\"}", true, 503, "username_service_unavailable")]
+        public async Task A_username_change_is_checked_before_it_goes_to_the_account(string body, bool signedIn, int expected, string error)
+        {
+            if (signedIn) ConnectorFiles.SetAccessCode();
+
+            var (status, text) = await _c.PostAsync("/lanronor/settings/username", body);
+
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Theory]
+        [InlineData("{}", true, 400, "missing_or_oversized_image")]
+        [InlineData("{\"dataUrl\":", true, 400, "invalid_json")]
+        [InlineData("{\"dataUrl\":\"data:image/png;base64,iVBORw0KGgo=\"}", false, 401, "signed_in_user_unavailable")]
+        [InlineData("{\"dataUrl\":\"data:image/png;base64,iVBORw0KGgo=\"}", true, 500, "profile_image_upload_failed")]
+        public async Task A_profile_image_is_checked_before_it_goes_to_the_account(string body, bool signedIn, int expected, string error)
+        {
+            if (signedIn) ConnectorFiles.SetAccessCode();
+
+            var (status, text) = await _c.PostAsync("/lanronor/settings/profileimage", body);
+
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Fact]
+        public async Task Profile_details_need_a_verified_session()
+        {
+            var (status, text) = await _c.PostAsync("/lanronor/settings/user", "42");
+
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+            Assert.Equal("sign_in_required", (string)JObject.Parse(text)["error"]);
+        }
+
+        // ── C4 privacy consent ──────────────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task Privacy_consent_is_written_and_read_by_the_connectors_own_pages()
+        {
+            var write = await _c.SendAsync(HttpMethod.Post, "/lanronor/privacy",
+                new JObject { ["aggregateUsage"] = true, ["crashDiagnostics"] = false, ["licenceChecks"] = false },
+                ("Origin", ConnectorFixture.Base.GetLeftPart(UriPartial.Authority)), ("X-LANRONOR-Privacy", "1"));
+            Assert.Equal(HttpStatusCode.OK, write.Status);
+            Assert.False(write.Headers.Contains("Access-Control-Allow-Origin"));
+
+            var stored = JObject.Parse(File.ReadAllText(ConnectorFiles.PrivacyConsent));
+            Assert.True((bool)stored["aggregateUsage"]);
+            Assert.False((bool)stored["crashDiagnostics"]);
+            Assert.True((bool)stored["licenceChecks"]);
+
+            var read = await _c.SendAsync(HttpMethod.Get, "/lanronor/privacy", null,
+                ("Referer", ConnectorFixture.Base + "settingsapp/index.html"));
+            Assert.Equal(HttpStatusCode.OK, read.Status);
+            Assert.Contains("aggregateUsage", read.Body);
+            var settings = await _c.GetJsonAsync("/lanronor/settings/get");
+            Assert.True((bool)settings["privacyConsent"]["analytics"]);
+        }
+
+        [Theory]
+        [InlineData("GET", null, false, "{}", 403)]
+        [InlineData("POST", "http://127.0.0.1:35810", false, "{\"aggregateUsage\":true}", 403)]
+        [InlineData("POST", "http://localhost:35810", true, "{\"aggregateUsage\":true}", 403)]
+        [InlineData("POST", "http://127.0.0.1:35810", true, "{\"aggregateUsage\":\"true\"}", 400)]
+        [InlineData("POST", "http://127.0.0.1:35810", true, "{\"aggregateUsage\":", 400)]
+        public async Task Privacy_consent_refuses_other_origins_and_writes_without_the_header(string method, string origin, bool header, string body, int expected)
+        {
+            File.WriteAllText(ConnectorFiles.PrivacyConsent, "{\"aggregateUsage\":false}");
+            var headers = new List<(string, string)>();
+            if (origin != null) headers.Add(("Origin", origin));
+            if (header) headers.Add(("X-LANRONOR-Privacy", "1"));
+
+            var (status, _, _) = await _c.SendAsync(new HttpMethod(method), "/lanronor/privacy", method == "POST" ? body : null, headers.ToArray());
+
+            Assert.Equal(expected, (int)status);
+            Assert.False((bool)JObject.Parse(File.ReadAllText(ConnectorFiles.PrivacyConsent))["aggregateUsage"]);
+        }
+
+        // ── C5 billing and subscription ─────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task The_plan_is_read_from_the_billing_service_and_an_unreachable_service_grants_nothing()
+        {
+            ConnectorFiles.SetAccessCode();
+
+            foreach (var path in new[] { "/lanronor/billing/summary", "/lanronor/billing/revision" })
+            {
+                var (status, text) = await _c.GetAsync(path);
+                Assert.Equal(HttpStatusCode.BadGateway, status);
+                Assert.Equal("billing_unavailable", (string)JObject.Parse(text)["error"]);
+            }
+            var refresh = await _c.PostAsync("/lanronor/billing/refresh-apps", "{}");
+            Assert.NotEqual(HttpStatusCode.OK, refresh.Status);
+
+            Assert.False(Program.IsPremiumUser);
+            Assert.Null(ConnectorFiles.ReadSettings()["root"]["billing"]);
+        }
+
+        [Theory]
+        [InlineData("/lanronor/billing/checkout", "{\"plan\":\"premium_monthly\"}", false, 401, "Not signed in")]
+        [InlineData("/lanronor/billing/checkout", "{\"plan\":\" \"}", true, 400, "invalid_plan")]
+        [InlineData("/lanronor/billing/checkout", "{\"plan\":", true, 400, "invalid_json")]
+        [InlineData("/lanronor/billing/upgrade-preview", "{\"plan\":\"lifetime\"}", true, 400, "invalid_plan")]
+        [InlineData("/lanronor/billing/payment-method-portal", "{\"flow\":\"refund\"}", true, 400, "invalid_portal_flow")]
+        [InlineData("/lanronor/billing/payment-method-portal", "{}", false, 401, "Not signed in")]
+        public async Task Billing_actions_are_checked_before_they_reach_the_billing_service(string path, string body, bool signedIn, int expected, string error)
+        {
+            if (signedIn) ConnectorFiles.SetAccessCode();
+
+            var (status, text) = await _c.PostAsync(path, body);
+
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Fact]
+        public async Task Billing_reads_need_a_sign_in()
+        {
+            var (status, text) = await _c.GetAsync("/lanronor/billing/summary");
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+            Assert.Equal("Not signed in", (string)JObject.Parse(text)["error"]);
+        }
+
+        // ── C6 developer keys and admin console ─────────────────────────────────────────────
+
+        [Theory]
+        [InlineData("GET", null, false, false, 403, "same_origin_request_required")]
+        [InlineData("POST", "http://127.0.0.1:35810", false, true, 403, "same_origin_request_required")]
+        [InlineData("DELETE", "http://elsewhere.example", true, true, 403, "same_origin_request_required")]
+        [InlineData("GET", "http://127.0.0.1:35810", false, false, 401, "not_signed_in")]
+        [InlineData("DELETE", "http://127.0.0.1:35810", true, true, 502, "developer_service_unavailable")]
+        public async Task Developer_keys_are_managed_only_from_the_connectors_pages(string method, string origin, bool header, bool signedIn, int expected, string error)
+        {
+            if (signedIn) ConnectorFiles.SetAccessCode();
+            var headers = new List<(string, string)>();
+            if (origin != null) headers.Add(("Origin", origin));
+            if (header) headers.Add(("X-LANRONOR-Developer-Key", "1"));
+
+            var (status, text, _) = await _c.SendAsync(new HttpMethod(method), "/lanronor/developer/key", method == "POST" ? "{}" : null, headers.ToArray());
+
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        [Theory]
+        [InlineData("POST", "/lanronor/admin/billing-action", "/monitor/index.html", true, 503, "billing_action_unavailable")]
+        [InlineData("POST", "/lanronor/admin/billing-action", "/monitor/index.html", false, 403, "local_dev_app_required")]
+        [InlineData("POST", "/lanronor/admin/developer-action", "/settingsapp/index.html", true, 403, "local_dev_app_required")]
+        [InlineData("POST", "/lanronor/admin/developer-action", "/monitor/index.html", true, 503, "developer_approval_unavailable")]
+        [InlineData("GET", "/lanronor/admin/data", "/monitor/index.html", false, 503, "admin_data_unavailable")]
+        [InlineData("GET", "/lanronor/admin/data", "/charts/index.html", false, 403, "local_dev_app_required")]
+        public async Task The_admin_console_answers_only_its_local_monitor_page(string method, string path, string page, bool devHeader, int expected, string error)
+        {
+            ConnectorFiles.SetAccessCode();
+            var headers = new List<(string, string)> { ("Referer", ConnectorFixture.Base + page.Substring(1)) };
+            if (devHeader) headers.Add(("X-lanroNor-Dev-Data", "1"));
+
+            var (status, text, _) = await _c.SendAsync(new HttpMethod(method), path, method == "POST" ? "{\"action\":\"grant_premium\"}" : null, headers.ToArray());
+
+            Assert.Equal(expected, (int)status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+            Assert.False(Program.IsPremiumUser);
+        }
+
+        // ── C7 usage analytics ──────────────────────────────────────────────────────────────
+
+        [Fact]
+        public async Task The_foreground_app_is_counted_with_consent_and_collection_ends_at_the_shutdown_flush()
+        {
+            ConnectorFiles.WritePrivacyConsent(aggregateUsage: true);
+            string app = "app" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+            var active = await _c.PostJsonAsync("/lanronor/analytics/app-active", new JObject { ["app"] = app });
+            Assert.True((bool)active["recorded"]);
+            Assert.Equal(1, UsageTotal("app_opens", app));
+            await _c.PostJsonAsync("/lanronor/analytics/app-active", new JObject { ["appId"] = app });
+            Assert.Equal(1, UsageTotal("app_opens", app));
+
+            ConnectorFiles.WritePrivacyConsent(aggregateUsage: false);
+            var refused = await _c.PostJsonAsync("/lanronor/analytics/app-active", new JObject { ["app"] = "other" });
+            Assert.False((bool)refused["recorded"]);
+            Assert.Equal(0, UsageTotal("app_opens", "other"));
+
+            // The shutdown flush ends collection for the rest of the run (the unreachable
+            // analytics service only costs the totals).
+            ConnectorFiles.WritePrivacyConsent(aggregateUsage: true);
+            await WebServer.FlushAggregateUsageOnShutdownAsync(0);
+            Assert.Equal(0, UsageTotal("app_opens", app));
+            active = await _c.PostJsonAsync("/lanronor/analytics/app-active", new JObject { ["app"] = app });
+            Assert.False((bool)active["recorded"]);
+        }
+
+        [Fact]
+        public async Task Withdrawing_consent_drops_the_usage_gathered_so_far()
+        {
+            ConnectorFiles.WritePrivacyConsent(aggregateUsage: true);
+            string app = "app" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var totals = UsageTotals();
+            lock (UsageLock()) totals[("app_opens", app)] = 1;
+
+            var write = await _c.SendAsync(HttpMethod.Post, "/lanronor/privacy", new JObject { ["aggregateUsage"] = false },
+                ("Origin", ConnectorFixture.Base.GetLeftPart(UriPartial.Authority)), ("X-LANRONOR-Privacy", "1"));
+
+            Assert.Equal(HttpStatusCode.OK, write.Status);
+            Assert.Equal(0, UsageTotal("app_opens", app));
+        }
+
+        [Theory]
+        [InlineData("{\"app\":\"bad app/id\"}", "invalid_app")]
+        [InlineData("{\"app\":", "invalid_json")]
+        public async Task The_active_app_report_is_checked(string body, string error)
+        {
+            var (status, text) = await _c.PostAsync("/lanronor/analytics/app-active", body);
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        private static Dictionary<(string Metric, string Bucket), int> UsageTotals() =>
+            (Dictionary<(string Metric, string Bucket), int>)typeof(WebServer)
+                .GetField("UsageTotals", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        private static object UsageLock() =>
+            typeof(WebServer).GetField("UsageLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        private static int UsageTotal(string metric, string bucket)
+        {
+            lock (UsageLock()) return UsageTotals().TryGetValue((metric, bucket), out int value) ? value : 0;
+        }
+    }
+
+    /// <summary>
+    /// The connector's own files in its AppData, at the paths the connector computes for them.
+    /// </summary>
+    internal static class ConnectorFiles
+    {
+        public static string Settings => Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\Settings.json");
+        public static string PrivacyConsent => Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\PrivacyConsent.json");
+        public static string BackupPreference => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "lanroNor", "BackupPreferences.json");
+
+        public static JObject ReadSettings() =>
+            File.Exists(Settings) ? JObject.Parse(File.ReadAllText(Settings)) : new JObject();
+
+        public static void WriteSettings(JObject settings) => File.WriteAllText(Settings, settings.ToString());
+
+        /// <summary>Saves an access code as the sign-in does, so routes call the account services.</summary>
+        public static void SetAccessCode()
+        {
+            var settings = ReadSettings();
+            if (settings["root"] is not JObject root) settings["root"] = root = new JObject();
+            root["accessCode"] = "test-access-code";
+            WriteSettings(settings);
+        }
+
+        public static void WritePrivacyConsent(bool aggregateUsage) =>
+            File.WriteAllText(PrivacyConsent, new JObject { ["aggregateUsage"] = aggregateUsage }.ToString());
+    }
+
+    /// <summary>
+    /// Keeps the given files as they were and puts them back (or removes them) on Dispose.
+    /// </summary>
+    internal sealed class ConnectorFileSnapshot : IDisposable
+    {
+        private readonly Dictionary<string, byte[]> _saved = new Dictionary<string, byte[]>();
+
+        public ConnectorFileSnapshot(params string[] paths)
+        {
+            foreach (var path in paths) _saved[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in _saved)
+            {
+                if (pair.Value != null) File.WriteAllBytes(pair.Key, pair.Value);
+                else if (File.Exists(pair.Key)) File.Delete(pair.Key);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Requests with the headers a page of the front end sends (Origin, Referer, a Host naming the
+    /// connector's local origin, custom X- headers).
+    /// </summary>
+    internal static class ConnectorRequests
+    {
+        public static Task<(HttpStatusCode Status, string Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> SendAsync(
+            this ConnectorFixture c, HttpMethod method, string path, JToken body, params (string Name, string Value)[] headers) =>
+            c.SendAsync(method, path, body?.ToString(), headers);
+
+        public static async Task<(HttpStatusCode Status, string Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> SendAsync(
+            this ConnectorFixture c, HttpMethod method, string path, string body, params (string Name, string Value)[] headers)
+        {
+            using var request = new HttpRequestMessage(method, path.TrimStart('/'));
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            foreach (var (name, value) in headers)
+            {
+                if (name == "Host") request.Headers.Host = value;
+                else if (name == "Referer") request.Headers.Referrer = new Uri(value);
+                else request.Headers.TryAddWithoutValidation(name, value);
+            }
+            using var response = await c.Http.SendAsync(request);
+            return (response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers);
+        }
+    }
+
+    /// <summary>
+    /// An open GET /lanronor/settings/events stream, read message by message.
+    /// </summary>
+    internal sealed class SettingsEventStream : IDisposable
+    {
+        private readonly HttpResponseMessage _response;
+        private readonly StreamReader _reader;
+
+        private SettingsEventStream(HttpResponseMessage response, Stream stream)
+        {
+            _response = response;
+            _reader = new StreamReader(stream, Encoding.UTF8);
+        }
+
+        public static async Task<SettingsEventStream> OpenAsync(ConnectorFixture c)
+        {
+            var response = await c.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, "lanronor/settings/events"), HttpCompletionOption.ResponseHeadersRead);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.StartsWith("text/event-stream", response.Content.Headers.ContentType?.MediaType ?? "");
+            return new SettingsEventStream(response, await response.Content.ReadAsStreamAsync());
+        }
+
+        /// <summary>The next data message that matches, within ten seconds.</summary>
+        public async Task<JObject> NextAsync(Func<JObject, bool> match)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (true)
+            {
+                var read = _reader.ReadLineAsync();
+                var remaining = deadline - DateTime.UtcNow;
+                if (remaining <= TimeSpan.Zero || await Task.WhenAny(read, Task.Delay(remaining)) != read)
+                    throw new TimeoutException("no matching settings event arrived");
+                var line = await read;
+                if (line == null) throw new EndOfStreamException("the settings event stream ended");
+                if (!line.StartsWith("data: ")) continue;
+                var message = JObject.Parse(line.Substring(6));
+                if (match(message)) return message;
+            }
+        }
+
+        public void Dispose()
+        {
+            _reader.Dispose();
+            _response.Dispose();
+        }
+    }
+}
