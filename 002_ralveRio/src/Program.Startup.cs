@@ -175,7 +175,13 @@ namespace ralveRio
                 }
 
                 Console.WriteLine($"Waiting for the previous lanroNor (pid {previousPid}) to exit before restarting...");
-                if (previous.WaitForExit((int)PreviousInstanceExitTimeout.TotalMilliseconds))
+                // Polled: Mono's WaitForExit returns at once for a process this one did not start.
+                DateTime deadline = DateTime.UtcNow + PreviousInstanceExitTimeout;
+                while (!previous.HasExited && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(250);
+                }
+                if (previous.HasExited)
                 {
                     Log.WriteLog($"[Startup] Previous instance {previousPid} exited; restart continues.");
                     return true;

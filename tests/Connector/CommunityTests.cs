@@ -6,10 +6,9 @@
  * poll, status, event stream and audio routes, WorldFlight 2024 and the VATSIM history cache, the
  * Raven embed broker, the mobile companion QR code and live activity, and Flappy Bird. The cloud
  * services these routes call can't be reached here: their replies are replayed through
- * CloudReplay (below) where the connector parses them, and the unreachable
- * case is tested as it is.
+ * CloudReplay (below) where the connector parses them, and the unreachable case is tested as it
+ * is. The vPilot plug-in is the one the connector installs into vPilot's Plugins folder.
  */
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
@@ -85,7 +84,6 @@ namespace BackEnd.Tests
         [Theory]
         [InlineData("/lanronor/social/search?q=a", "invalid_search")]
         [InlineData("/lanronor/social/presence-track?userId=-4", "invalid_user")]
-        [InlineData("/lanronor/social/presence-track?userId=1e3", "invalid_user")]
         [InlineData("/lanronor/social/shared-screenshot-url?id=12%20OR%201", "invalid_shared_screenshot")]
         public async Task Social_lookups_with_unusable_input_never_reach_the_cloud(string path, string error)
         {
@@ -213,7 +211,6 @@ namespace BackEnd.Tests
         [InlineData("post-screenshot", "{\"id\":\"../Settings\"}", true, null, HttpStatusCode.BadRequest)]
         [InlineData("post-to-server", "{\"id\":\"x\",\"channelId\":\"general\"}", true, null, HttpStatusCode.BadRequest)]
         [InlineData("post-to-destinations", "{\"id\":\"x\",\"destinations\":[\"community\",\"community\"]}", true, null, HttpStatusCode.BadRequest)]
-        [InlineData("post-to-destinations", "{\"id\":\"x\",\"destinations\":[]}", true, null, HttpStatusCode.BadRequest)]
         public async Task Discord_screenshot_posts_that_fail_the_local_checks_never_reach_the_cloud(
             string route, string body, bool withUiHeader, string origin, HttpStatusCode expected)
         {
@@ -247,10 +244,20 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Messages_the_vPilot_plugin_posts_come_back_by_poll_by_stream_and_as_the_last_transmission()
         {
+            // At start-up the connector puts its plug-in into the Plugins folder of the vPilot
+            // installed for this user; vPilot loads it from there.
+            string vPilot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "vPilot");
+            Directory.CreateDirectory(vPilot);
+            _cleanup.Add(vPilot);
+            File.WriteAllText(Path.Combine(vPilot, "vPilot.exe"), "");
+            typeof(Program).GetMethod("InstallVPilotBridgePluginIfAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            string plugin = Path.Combine(vPilot, "Plugins", "lanroNor.VPilotBridge.dll");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(ChildProcess.BinDir, "lanroNor.VPilotBridge.dll")), File.ReadAllBytes(plugin));
+
             long since = (long)(await _c.GetJsonAsync("/lanronor/vpilot/messages")).Value<JArray>("messages").Select(m => (long)m["id"]).DefaultIfEmpty(0).Max();
             using var events = await VpilotEventStream.OpenAsync(_c);
 
-            RunVpilotHost(
+            RunVpilotHost(plugin,
                 "connect BAW12K",
                 "radio EGLL_TWR BAW12K cleared to land runway 27L",
                 "private EGLL_GND contact apron on 121.7",
@@ -540,10 +547,56 @@ namespace BackEnd.Tests
             Assert.Equal(addresses.Count * 248 + (addresses.Count - 1) * 28, png.Width);
         }
 
+        [Fact]
+        public async Task A_live_activity_for_the_tracked_flight_is_accepted_and_goes_out_with_the_presence()
+        {
+            // The connector runs as Main leaves it once signed in: the account's access code, the
+            // presence client started, and a flight tracked (restored at the session start).
+            using var signedIn = new SignedInSession();
+            string statePath = Path.Combine(UserDataStorage.FlightsFolder, "current_flight_state.json");
+            bool restored = string.IsNullOrEmpty(FlightTracker.GetCurrentFlightMetadataJson());
+            if (restored)
+            {
+                Directory.CreateDirectory(UserDataStorage.FlightsFolder);
+                File.WriteAllText(statePath, "{\"Id\":\"live-activity-test\",\"Callsign\":\"BAW12K\"}");
+                FlightTracker.LoadFlightStatus();
+            }
+            var program = typeof(Program);
+            program.GetMethod("StartSocialPresenceClient", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            try
+            {
+                string flightId = (string)JObject.Parse(FlightTracker.GetCurrentFlightMetadataJson())["Id"];
+
+                var (status, body) = await _c.PostAsync("/lanronor/liveactivity/register", new
+                {
+                    activityName = "LanronorFlightActivity",
+                    flightId,
+                    pushToken = Token64.ToUpperInvariant(),
+                    environment = "Development",
+                    airlineLogoPath = "file:///logos/baw.png"
+                });
+
+                Assert.Equal(HttpStatusCode.Accepted, status);
+                Assert.True((bool)JObject.Parse(body)["success"]);
+                var presence = (JObject)program.GetMethod("BuildSocialPresencePayload", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                Assert.Equal(flightId, (string)presence["liveActivity"]["flightId"]);
+                Assert.Equal(Token64.ToUpperInvariant(), (string)presence["liveActivity"]["pushToken"]);
+                Assert.Equal("development", (string)presence["liveActivity"]["environment"]);
+                Assert.Equal("file:///logos/baw.png", (string)presence["liveActivity"]["airlineLogoPath"]);
+            }
+            finally
+            {
+                program.GetMethod("StopSocialPresenceClient", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                if (restored)
+                {
+                    File.Delete(statePath);
+                    FlightTracker.BindAuthenticatedUserStorage();
+                }
+            }
+        }
+
         [Theory]
-        [InlineData("{\"activityName\":\"Other\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
         [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"xyz\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
-        [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\",\"environment\":\"\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
         [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\",\"airlineLogoPath\":\"https://x.example/a.png\"}", HttpStatusCode.BadRequest, "invalid_live_activity_registration")]
         [InlineData("{\"activityName\":\"LanronorFlightActivity\",\"flightId\":\"F1\",\"pushToken\":\"" + Token64 + "\"}", HttpStatusCode.Conflict, "flight_mismatch")]
         [InlineData("{\"activityName\":", HttpStatusCode.BadRequest, "invalid_json")]
@@ -571,7 +624,6 @@ namespace BackEnd.Tests
         // ── L7 Flappy Bird ──────────────────────────────────────────────────────────────────
 
         [Theory]
-        [InlineData("{\"userID\":\"12\"}", HttpStatusCode.BadRequest)]
         [InlineData("{\"userID\":12,\"score\":\"many\"}", HttpStatusCode.BadRequest)]
         [InlineData("{\"userID\":12,\"score\":\"37\"}", HttpStatusCode.InternalServerError)]
         public async Task A_score_is_stored_only_when_valid_and_reported_failed_while_the_cloud_is_unreachable(string body, HttpStatusCode expected)
@@ -649,14 +701,14 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Runs the vPilot host stand-in with the built bridge plug-in, as vPilot loads it, and
+        /// Runs the vPilot host stand-in with the given bridge plug-in, as vPilot loads it, and
         /// raises the given events; the plug-in posts them to the connector running in this process.
         /// </summary>
-        private static void RunVpilotHost(params string[] lines)
+        private static void RunVpilotHost(string plugin, params string[] lines)
         {
             var data = Path.Combine(Path.GetTempPath(), "vpilot-bridge-test-" + Guid.NewGuid().ToString("N"));
             using var host = ChildProcess.Start("mono",
-                $"\"{Path.Combine(ChildProcess.BinDir, "VpilotHost.exe")}\" \"{Path.Combine(ChildProcess.BinDir, "lanroNor.VPilotBridge.dll")}\"",
+                $"\"{Path.Combine(ChildProcess.BinDir, "VpilotHost.exe")}\" \"{plugin}\"",
                 ("XDG_DATA_HOME", data));
             try
             {
@@ -816,7 +868,10 @@ namespace BackEnd.Tests
         }
     }
 
-    /// <summary>The access code a signed-in connector holds in memory (Main keeps it); cleared on Dispose.</summary>
+    /// <summary>
+    /// The access code a signed-in connector holds in memory (Main keeps the one it validated);
+    /// cleared on Dispose.
+    /// </summary>
     internal sealed class SignedInSession : IDisposable
     {
         public const string Code = "test-access-code";

@@ -32,7 +32,7 @@ namespace BackEnd.Tests
         /// <summary>%AppData%\lanroNor of the test account's machine.</summary>
         public string AppData => Path.Combine(Root, "AppData", "lanroNor");
         /// <summary>The per-account folder UserDataStorage binds.</summary>
-        public string UserFolder => Path.Combine(AppData, UserId);
+        public string UserFolder => UserDataStorage.UserRoot;
         public string SimStateFile => Path.Combine(Root, "sim-state.json");
         public HttpClient Http { get; } = new HttpClient { BaseAddress = Base, Timeout = TimeSpan.FromSeconds(60) };
 
@@ -66,18 +66,22 @@ namespace BackEnd.Tests
             WaitUntil(() => TryGet("/lanronor/version"), TimeSpan.FromSeconds(60), "the connector port to answer");
         }
 
-        /// <summary>Replaces the simulator's state (simulation variable name to value).</summary>
+        /// <summary>
+        /// Replaces the simulator's state (simulation variable name to value) in one step: the
+        /// stand-in reads a missing file as the simulator quitting.
+        /// </summary>
         public void SetSimState(JObject state)
         {
             var temp = SimStateFile + ".tmp";
             File.WriteAllText(temp, state.ToString());
-            if (File.Exists(SimStateFile)) File.Delete(SimStateFile);
-            File.Move(temp, SimStateFile);
+            if (File.Exists(SimStateFile)) File.Replace(temp, SimStateFile, null);
+            else File.Move(temp, SimStateFile);
         }
 
         /// <summary>
         /// Joins the simulator once: ManageConnection on its own task, as Main starts it, and the
-        /// receive poll Main runs every half second while connected. Waits until the session is open.
+        /// poll Main runs every half second while connected (receive, then the loaded-aircraft,
+        /// aircraft and fuel requests). Waits until the session is open.
         /// </summary>
         public void EnsureSimulatorConnected()
         {
@@ -95,15 +99,30 @@ namespace BackEnd.Tests
 
         private static async Task PollAsync()
         {
-            var sessionField = typeof(Program).GetField("_simConnect", BindingFlags.NonPublic | BindingFlags.Static);
-            var lockField = typeof(Program).GetField("_simConnectLifecycleLock", BindingFlags.NonPublic | BindingFlags.Static);
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+            var sessionField = typeof(Program).GetField("_simConnect", Private);
+            var lockField = typeof(Program).GetField("_simConnectLifecycleLock", Private);
+            var requestLoaded = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", Private);
+            var requests = new[]
+            {
+                (Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus),
+                (Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo),
+                (Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel),
+            };
             while (true)
             {
                 try
                 {
                     if (Data.IsConnected && Data.IsRunning)
-                        lock (lockField.GetValue(null))
-                            ((Microsoft.FlightSimulator.SimConnect.SimConnect)sessionField.GetValue(null))?.ReceiveMessage();
+                    {
+                        var session = (Microsoft.FlightSimulator.SimConnect.SimConnect)sessionField.GetValue(null);
+                        lock (lockField.GetValue(null)) session?.ReceiveMessage();
+                        requestLoaded.Invoke(null, null);
+                        foreach (var (request, definition) in requests)
+                            lock (lockField.GetValue(null))
+                                session?.RequestDataOnSimObjectType(request, definition, 0,
+                                    Microsoft.FlightSimulator.SimConnect.SIMCONNECT_SIMOBJECT_TYPE.USER);
+                    }
                 }
                 catch (Exception) { }
                 await Task.Delay(500);

@@ -26,6 +26,8 @@ namespace BackEnd.Tests
     {
         public const string GenericFolder = "Asobo_A320_NEO";
         public const string GenericTitle = "Airbus A320 Neo Asobo";
+        public const string FbwFolder = "FlyByWire_A320_NEO";
+        public const string FbwTitle = "FlyByWire A320neo";
         public const string FenixFolder = "FNX_320_CFM";
         public const string FenixTitle = "FenixA320 CFM";
 
@@ -96,7 +98,7 @@ namespace BackEnd.Tests
             if (File.Exists(native) && !File.Exists(Path.Combine(shadow, "libwindowsapi.so")))
                 File.Copy(native, Path.Combine(shadow, "libwindowsapi.so"));
 
-            fixture.SetSimState(state);
+            Play(fixture, state);
             fixture.EnsureSimulatorConnected();
             StartMainPoll();
             string title = (string)state["TITLE"];
@@ -115,13 +117,50 @@ namespace BackEnd.Tests
                 TimeSpan.FromSeconds(30), "the connector to identify " + folder);
         }
 
-        /// <summary>Reads one simulation variable from the simulator as another client.</summary>
-        public static double Read(string name)
+        /// <summary>
+        /// Rewrites the state file in one rename, so the simulator never finds it missing (which
+        /// it takes for quitting), and waits until the simulator has taken it in (a client that
+        /// connects reads a changed file), so values the connector writes afterwards are not
+        /// replaced by the file's. A serial number in the state tells the new file from the old.
+        /// </summary>
+        public static void Play(ConnectorFixture fixture, JObject state)
+        {
+            double serial = Interlocked.Increment(ref _serial);
+            state[SerialVariable] = serial;
+            Write(fixture, state);
+            if (!Data.IsConnected) return;
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (Read(SerialVariable) != serial)
+            {
+                if (DateTime.UtcNow > deadline) throw new TimeoutException("the simulator did not read the new state");
+                Thread.Sleep(100);
+                // A file rewritten within the same time stamp and length looks unchanged.
+                Write(fixture, state);
+            }
+        }
+
+        private static void Write(ConnectorFixture fixture, JObject state)
+        {
+            if (!File.Exists(fixture.SimStateFile))
+            {
+                fixture.SetSimState(state);
+                return;
+            }
+            string temp = fixture.SimStateFile + ".fuel-tests";
+            File.WriteAllText(temp, state.ToString());
+            File.Replace(temp, fixture.SimStateFile, null);
+        }
+
+        private const string SerialVariable = "FUEL TESTS STATE SERIAL";
+        private static long _serial;
+
+        /// <summary>Reads one simulation variable, in the given units, from the simulator as another client.</summary>
+        public static double Read(string name, string units = "number")
         {
             using var probe = new SimConnect("fuel tests probe", IntPtr.Zero, 0, null, 0);
             double? value = null;
             probe.OnRecvSimobjectData += (_, data) => value = (double)data.dwData[0];
-            probe.AddToDataDefinition(ProbeId.Definition, name, "number", SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
+            probe.AddToDataDefinition(ProbeId.Definition, name, units, SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
             probe.RegisterDataDefineStruct<double>(ProbeId.Definition);
             probe.RequestDataOnSimObject(ProbeId.Request, ProbeId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER,
                 SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
@@ -135,13 +174,13 @@ namespace BackEnd.Tests
         }
 
         /// <summary>A tank's level in the simulator, in kilograms.</summary>
-        public static double TankKg(string variable) => Read(variable) * KgPerGallon;
+        public static double TankKg(string variable) => Read(variable, "gallons") * KgPerGallon;
 
         /// <summary>The fuel in the three tanks in the simulator, in kilograms.</summary>
         public static double TotalKg() => TankKg(Left) + TankKg(Right) + TankKg(Center);
 
         /// <summary>A payload station's weight in the simulator, in kilograms.</summary>
-        public static double StationKg(int index) => Read("PAYLOAD STATION WEIGHT:" + index) * KgPerPound;
+        public static double StationKg(int index) => Read("PAYLOAD STATION WEIGHT:" + index, "kilograms");
 
         /// <summary>Sets the connector's SimBrief plan cache, as a fetched plan leaves it.</summary>
         public static void SetSimBriefPlan(JObject plan)
@@ -318,6 +357,21 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task FlyByWire_order_hands_the_total_to_the_aircraft_refuel_system_instead_of_the_tanks()
+        {
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FbwFolder, FuelSim.FbwTitle));
+
+            var reply = await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 8000, method = "instant" });
+
+            Assert.Equal("fbwA32nxDistributedFuelTargetLvars", (string)reply["strategy"]);
+            Assert.Equal(8000, FuelSim.Read("L:A32NX_FUEL_DESIRED"), 1);
+            Assert.Equal(8000 / FuelSim.KgPerGallon, FuelSim.Read("L:A32NX_FUEL_TOTAL_DESIRED"), 0);
+            Assert.Equal(2, FuelSim.Read("L:A32NX_EFB_REFUEL_RATE_SETTING"));
+            Assert.Equal(1, FuelSim.Read("L:A32NX_REFUEL_STARTED_BY_USR"));
+            Assert.Equal(2 * 100 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
+        }
+
+        [Fact]
         public async Task Order_check_asks_for_instant_fuelling_only_when_more_fuel_is_aboard_than_ordered()
         {
             FuelSim.Load(_c, FuelSim.Parked());
@@ -404,7 +458,7 @@ namespace BackEnd.Tests
                 double emptyKg = FuelSim.EmptyWeightLb * FuelSim.KgPerPound;
                 after["FUEL TOTAL QUANTITY WEIGHT"] = 6000 / FuelSim.KgPerPound;
                 after["TOTAL WEIGHT"] = (emptyKg + 10000 + 6000) / FuelSim.KgPerPound;
-                _c.SetSimState(after);
+                FuelSim.Play(_c, after);
 
                 JObject sheet = null;
                 WaitFor(() => (bool)(sheet = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["Issued"], "the final loadsheet");
@@ -463,10 +517,10 @@ namespace BackEnd.Tests
             var state = FuelSim.Parked(wingFuelGal: 900);
             state["PAYLOAD STATION WEIGHT:2"] = 4000;
             state["PAYLOAD STATION WEIGHT:5"] = 1500;
-            state["PAYLOAD STATION COUNT"] = 5;
             FuelSim.Load(_c, FuelSim.Parked(wingFuelGal: 900));
-            _c.SetSimState(state);
+            FuelSim.Play(_c, state);
             WaitFor(() => Location.PayloadStations[1].WeightLb == 4000, "the loaded stations");
+            double pilot = FuelSim.StationKg(1);
 
             var reply = await _c.PostJsonAsync("/lanronor/fuel/reset-aircraft", new { });
 
@@ -475,7 +529,7 @@ namespace BackEnd.Tests
             Assert.Equal(target, (double)reply["targetFuelKg"], 1);
             Assert.Equal(target, FuelSim.TotalKg(), 0);
             for (int i = 2; i <= 5; i++) Assert.Equal(0, FuelSim.StationKg(i), 1);
-            Assert.Equal(170, FuelSim.Read("PAYLOAD STATION WEIGHT:1"), 1);
+            Assert.Equal(pilot, FuelSim.StationKg(1), 1);
         }
 
         [Theory]
@@ -487,7 +541,7 @@ namespace BackEnd.Tests
             var state = FuelSim.Parked(wingFuelGal: 900);
             FuelSim.Load(_c, state);
             state[variable] = value;
-            _c.SetSimState(state);
+            FuelSim.Play(_c, state);
             WaitFor(() => variable switch
             {
                 "SIM ON GROUND" => !Location.OnGround,

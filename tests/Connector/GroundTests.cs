@@ -49,6 +49,8 @@ namespace BackEnd.Tests
                 ["APPLICATION VERSION"] = "11.0.282174.999"
             };
             if (extra != null) state.Merge(extra);
+            WriteGsxProfile(folder);
+            DateTime written = DateTime.UtcNow;
             WriteState(fixture, state);
             fixture.EnsureSimulatorConnected();
             StartMainPoll();
@@ -57,6 +59,23 @@ namespace BackEnd.Tests
                     Program.GetAircraftIdentitySnapshot().AircraftFolder == folder &&
                     Program.SimOperationDataReady && Location.Connected && Location.OnGround,
                 TimeSpan.FromSeconds(30), "the connector to identify " + folder);
+            // The aircraft data of a poll that began after the write (the second sample since).
+            ConnectorFixture.WaitUntil(() => Location.UpdateTime > written, TimeSpan.FromSeconds(10), "fresh aircraft data");
+            DateTime first = Location.UpdateTime;
+            ConnectorFixture.WaitUntil(() => Location.UpdateTime > first, TimeSpan.FromSeconds(10), "fresh aircraft data");
+        }
+
+        /// <summary>
+        /// The pilot's GSX profile of the native-door aircraft (under %AppData%\Virtuali\Airplanes),
+        /// whose first exit is the aircraft's interactive point 0.
+        /// </summary>
+        private static void WriteGsxProfile(string folder)
+        {
+            if (folder != A320Folder) return;
+            string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Virtuali", "Airplanes", folder);
+            Directory.CreateDirectory(directory);
+            File.WriteAllText(Path.Combine(directory, "gsx.cfg"),
+                "[exit1]\nname = Door 1L\ncode = (A:INTERACTIVE POINT OPEN:0, percent over 100) 0.9 >\n");
         }
 
         /// <summary>
@@ -325,6 +344,8 @@ namespace BackEnd.Tests
             var state = new JObject
             {
                 ["PAYLOAD STATION COUNT"] = 2,
+                ["PAYLOAD STATION NAME:1"] = "Passengers",
+                ["PAYLOAD STATION NAME:2"] = "Forward cargo",
                 ["PAYLOAD STATION WEIGHT:1"] = 2000,
                 ["PAYLOAD STATION WEIGHT:2"] = 800,
                 ["INTERACTIVE POINT GOAL:0"] = 1,
@@ -376,11 +397,9 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/disembarkation/secure-aircraft", "arrival-rules", "", 0, "no longer current")]
         public async Task Disembarkation_refuses_out_of_turn_requests(string route, string id, string method, double groundSpeed, string error)
         {
-            ArriveWithPayload("arrival-rules", "Rules A320");
+            ArriveWithPayload("arrival-rules", "Rules A320", new JObject { ["GROUND VELOCITY"] = groundSpeed });
             try
             {
-                if (groundSpeed > 0)
-                    GroundSim.Load(_fixture, GroundSim.A320Folder, "Rules A320", new JObject { ["GROUND VELOCITY"] = groundSpeed });
                 var (status, body) = await _fixture.PostAsync(route, new { id, method });
 
                 Assert.Equal(HttpStatusCode.Conflict, status);
@@ -413,7 +432,8 @@ namespace BackEnd.Tests
                 });
 
                 Assert.True((bool)reply["success"]);
-                Assert.Equal("ARRIVAL_CLEANUP", (string)reply["status"]["phase"]);
+                ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/turnaround/status").Result["phase"] == "ARRIVAL_CLEANUP",
+                    TimeSpan.FromSeconds(5), "the panel to move on to the arrival clean-up");
                 Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
             }
             finally
@@ -422,9 +442,9 @@ namespace BackEnd.Tests
             }
         }
 
-        // H6: a click drawn from an older status or for another flight is refused with the fresh status.
+        // H6: a click drawn for another panel state or another flight is refused with the fresh status.
         [Theory]
-        [InlineData(-1, "arrival-turn", "Flight status changed")]
+        [InlineData(1, "arrival-turn", "Flight status changed")]
         [InlineData(0, "arrival-elsewhere", "no longer active")]
         public async Task Turnaround_panel_refuses_stale_clicks(long revisionOffset, string flightId, string error)
         {

@@ -13,6 +13,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using ralveRio;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -371,6 +372,371 @@ namespace BackEnd.Tests
             Assert.Equal("ui_verbosity", (string)result["Payload"]["echo"]);
             JObject sent = gsx.WaitForCommand("settings.get", TimeSpan.FromSeconds(5));
             Assert.Equal("ui_verbosity", (string)sent["args"]["key"]);
+        }
+
+        // H1: snapshot patches from the add-on are applied to the state the connector shows.
+        [Fact]
+        public async Task Gsx_state_follows_the_addons_patches()
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            JObject snapshot = FakeGsxRemote.NewSnapshot();
+            snapshot["services"] = new JArray(new JObject { ["id"] = "Refueling", ["state"] = "available" });
+            gsx.SetSnapshot(snapshot);
+
+            gsx.Patch("/services/0/state", "performing");
+            gsx.Patch("/gateProperties/1", "No Pushback");
+
+            ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result["Refueling"]?["state"] == "performing",
+                TimeSpan.FromSeconds(10), "the patch to reach the connector");
+            JObject state = await _fixture.GetJsonAsync("/lanronor/gsx/v2/state");
+            Assert.Equal(new JArray(null, "No Pushback"), state["Snapshot"]["gateProperties"]);
+        }
+
+        // H1: a command GSX refuses comes back as 409 with its code; without the link it is 503.
+        [Fact]
+        public async Task Gsx_command_refused_or_unlinked_gives_409_or_503()
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            gsx.Answer(_ => new JObject { ["ok"] = false, ["error"] = new JObject { ["code"] = "menu_busy", ["message"] = "A menu is already open." } });
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/gsx/v2/command", new { verb = "menu.open" });
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            JObject refused = JObject.Parse(body);
+            Assert.Equal("menu_busy", (string)refused["Code"]);
+            Assert.Equal("A menu is already open.", (string)refused["Error"]);
+
+            gsx.Disconnect(_fixture);
+            (status, body) = await _fixture.PostAsync("/lanronor/gsx/v2/command", new { verb = "menu.open" });
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
+            Assert.Equal("not_connected", (string)JObject.Parse(body)["Code"]);
+        }
+
+        // H1: the menu, menu pick and refuel routes send their own verbs and arguments.
+        [Theory]
+        [InlineData("/lanronor/gsx/v2/menu", "{\"action\":\" Close \"}", "menu.close", "{}")]
+        [InlineData("/lanronor/gsx/v2/menu/pick", "3", "menu.pick", "{\"index\":3}")]
+        [InlineData("/lanronor/gsx/v2/refuel", "{}", "service.trigger", "{\"service\":\"Refueling\"}")]
+        public async Task Gsx_menu_and_refuel_routes_send_their_commands(string route, string body, string verb, string args)
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+
+            JObject result = await _fixture.PostJsonAsync(route, body);
+
+            Assert.True((bool)result["Success"]);
+            JObject sent = gsx.WaitForCommand(verb, TimeSpan.FromSeconds(5));
+            Assert.Equal(JObject.Parse(args), sent["args"]);
+        }
+
+        // H1: a menu pick needs a non-negative index; nothing is sent otherwise.
+        [Theory]
+        [InlineData("-1", "invalid_index")]
+        [InlineData("{\"index\":", "invalid_json")]
+        public async Task Gsx_menu_pick_refuses_a_bad_index(string body, string error)
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+
+            var (status, text) = await _fixture.PostAsync("/lanronor/gsx/v2/menu/pick", body);
+
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+            Assert.Empty(gsx.Commands("menu.pick"));
+        }
+
+        /// <summary>GSX's published airport: two stands (one of them not a parking) and the profile it read them from.</summary>
+        private void PublishAirport(FakeGsxRemote gsx, string profileIni)
+        {
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            // GSX names its data sources with the Windows %APPDATA% variable (written here with
+            // forward slashes, which both Windows and this test machine read as separators).
+            Environment.SetEnvironmentVariable("APPDATA", appData);
+            string profiles = Path.Combine(appData, "Virtuali", "GSX", "MSFS");
+            Directory.CreateDirectory(profiles);
+            File.WriteAllText(Path.Combine(profiles, "egll-lanronor.ini"), profileIni);
+
+            JObject snapshot = FakeGsxRemote.NewSnapshot();
+            snapshot["handlerData"] = new JObject
+            {
+                ["airport"] = new JObject
+                {
+                    ["icao"] = "EGLL",
+                    ["name"] = "London Heathrow",
+                    ["dataSourcesAvailable"] = new JArray("Profile: %APPDATA%/Virtuali/GSX/MSFS/egll-lanronor.ini"),
+                    ["parkings"] = new JArray(
+                        new JObject { ["index"] = 0, ["uiGateName"] = "Stand 501", ["uiName"] = "Stand 501", ["type"] = 8, ["lat"] = 51.4700, ["lon"] = -0.4500, ["hasJetway"] = true },
+                        new JObject { ["index"] = 1, ["uiName"] = "Runway hold", ["isParking"] = false, ["lat"] = 51.4800, ["lon"] = -0.4600 })
+                }
+            };
+            gsx.SetSnapshot(snapshot);
+        }
+
+        // H3: the stands GSX publishes for the aircraft's airport are listed, matched to the
+        // pilot's GSX airport profile.
+        [Fact]
+        public async Task Gsx_stands_list_the_airports_parkings_with_their_profile_names()
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            PublishAirport(gsx, "[gate 501]\r\ntype = 8\r\nthis_parking_pos = 51.47001 -0.45001 0\r\n");
+
+            JObject stands = await _fixture.GetJsonAsync("/lanronor/gsx/stands?icao=egll");
+
+            Assert.True((bool)stands["listOk"]);
+            Assert.Equal(1, (int)stands["count"]);
+            JObject stand = (JObject)stands["stands"][0];
+            Assert.Equal("gate 501", (string)stand["profileKey"]);
+            Assert.Equal("gate 501", (string)stand["identifier"]);
+            Assert.True((bool)stand["hasJetway"]);
+            Assert.NotEmpty(gsx.Commands("state.get"));
+        }
+
+        // H3: only a valid ICAO of the airport GSX has loaded is listed.
+        [Theory]
+        [InlineData("E-LL", HttpStatusCode.BadRequest, "invalid_airport")]
+        [InlineData("LFPG", HttpStatusCode.Conflict, "airport_not_loaded")]
+        public async Task Gsx_stands_refuse_other_airports(string icao, HttpStatusCode expected, string error)
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            PublishAirport(gsx, "");
+
+            var (status, body) = await _fixture.GetAsync("/lanronor/gsx/stands?icao=" + icao);
+
+            Assert.Equal(expected, status);
+            JObject document = JObject.Parse(body);
+            Assert.Equal(error, (string)document["error"]);
+            Assert.Empty((JArray)document["stands"] ?? new JArray());
+        }
+
+        /// <summary>
+        /// A parked A350 whose loadsheet was issued before the connector (re)started, at a GSX stand
+        /// with or without the no-pushback marking; departure tracking starts afresh.
+        /// </summary>
+        private FakeGsxRemote ReadyForDeparture(bool noPushbackStand)
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            JObject snapshot = FakeGsxRemote.NewSnapshot();
+            snapshot["gateProperties"] = noPushbackStand ? new JArray("No_Pushback") : new JArray();
+            gsx.SetSnapshot(snapshot);
+            ConnectorFixture.WaitUntil(() => _fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result["Snapshot"]?["gateProperties"] != null,
+                TimeSpan.FromSeconds(10), "the stand's properties");
+            GroundSim.Load(_fixture, GroundSim.A350Folder, "Departure A350", new JObject { ["L:INI_GROUNDCONNECTION_L"] = 1 });
+            File.WriteAllText(UserDataStorage.FinalLoadsheetStatePath,
+                new JObject { ["PlanId"] = "departure-h4", ["Snapshot"] = new JObject() }.ToString());
+            WebServer.BindAuthenticatedUserLoadsheetState();
+            Program.ResetGsxDepartureProgressForFlightCycle("departure test");
+            return gsx;
+        }
+
+        private void EndDeparture()
+        {
+            File.WriteAllText(UserDataStorage.FinalLoadsheetStatePath, "{}");
+            WebServer.BindAuthenticatedUserLoadsheetState();
+            Program.ResetGsxDepartureProgressForFlightCycle("departure test finished");
+        }
+
+        // H4: from a no-pushback stand the departure is confirmed without a tug: the profile's
+        // ground equipment is removed and the departure completes.
+        [Fact]
+        public async Task Self_manoeuvring_departure_removes_ground_equipment_and_completes()
+        {
+            ReadyForDeparture(true);
+            try
+            {
+                JObject equipment = await _fixture.GetJsonAsync("/lanronor/gsx/v2/departure-equipment");
+                Assert.True((bool)equipment["automaticRemoval"]);
+                Assert.True((bool)equipment["selfManoeuvring"]);
+                Assert.Equal("DEPARTURE_READY", (string)(await _fixture.GetJsonAsync("/lanronor/turnaround/status"))["phase"]);
+
+                JObject confirmed = await _fixture.PostJsonAsync("/lanronor/gsx/v2/self-manoeuvring-departure", new { });
+
+                Assert.True((bool)confirmed["automaticRemoval"]);
+                Assert.Equal("DEPARTURE_COMPLETED", (string)confirmed["status"]["phase"]);
+                Assert.Equal(0, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+            }
+            finally
+            {
+                EndDeparture();
+            }
+        }
+
+        // H4: handing the departure to the simulator's own pushback completes it as well.
+        [Fact]
+        public async Task Msfs_pushback_handover_completes_the_departure()
+        {
+            ReadyForDeparture(false);
+            try
+            {
+                JObject handedOver = await _fixture.PostJsonAsync("/lanronor/gsx/v2/msfs-departure-handover", new { });
+
+                Assert.Equal("DEPARTURE_COMPLETED", (string)handedOver["status"]["phase"]);
+                Assert.Equal(1, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+            }
+            finally
+            {
+                EndDeparture();
+            }
+        }
+
+        // H4: no departure is confirmed from a pushback stand, or before the aircraft is ready.
+        [Theory]
+        [InlineData("/lanronor/gsx/v2/self-manoeuvring-departure", false, true, "no longer marked as no pushback")]
+        [InlineData("/lanronor/gsx/v2/self-manoeuvring-departure", true, false, "no longer ready for departure")]
+        [InlineData("/lanronor/gsx/v2/msfs-departure-handover", false, false, "no longer ready for departure")]
+        public async Task Departure_confirmations_refuse_when_the_stand_or_aircraft_is_not_ready(string route, bool noPushbackStand, bool loadsheetIssued, string error)
+        {
+            ReadyForDeparture(noPushbackStand);
+            try
+            {
+                if (!loadsheetIssued) EndDeparture();
+
+                var (status, body) = await _fixture.PostAsync(route, new { });
+
+                Assert.Equal(HttpStatusCode.Conflict, status);
+                Assert.Contains(error, body);
+                Assert.NotEqual("DEPARTURE_COMPLETED", (string)JObject.Parse(body)["status"]["phase"]);
+                Assert.Equal(1, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+            }
+            finally
+            {
+                EndDeparture();
+            }
+        }
+
+        /// <summary>
+        /// An A320 at the gate with 1000 kg of fuel and its door open, and a GSX that is at the
+        /// aircraft with Refueling available; GSX accepts a Refueling trigger and completes it, and
+        /// echoes handler settings, as the add-on does.
+        /// </summary>
+        private FakeGsxRemote ReadyForOrder(string title, string stateOnTrigger = "completed", string folder = GroundSim.A320Folder)
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            JObject snapshot = FakeGsxRemote.NewSnapshot();
+            snapshot["menu"] = new JObject { ["items"] = new JArray(new JObject { ["id"] = 80002, ["selected"] = true }) };
+            snapshot["services"] = new JArray(new JObject { ["id"] = "Refueling", ["state"] = "available", ["canTrigger"] = true });
+            snapshot["handlerData"] = new JObject { ["aircraft"] = new JObject { ["refueling"] = true } };
+            gsx.SetSnapshot(snapshot);
+            gsx.Answer(command =>
+            {
+                string verb = (string)command["verb"];
+                if (verb == "handler.set")
+                    gsx.Patch("/handlerData/" + command["args"]["target"] + "/" + command["args"]["name"], command["args"]["value"]);
+                if (verb == "service.trigger" && (string)command["args"]["menu"] == "Refueling")
+                    gsx.Patch("/services/0/state", stateOnTrigger);
+                return null;
+            });
+            GroundSim.Load(_fixture, folder, title, new JObject
+            {
+                ["INTERACTIVE POINT GOAL:0"] = 1,
+                ["INTERACTIVE POINT OPEN:0"] = 100,
+                ["FUEL TANK LEFT MAIN CAPACITY"] = 1000,
+                ["FUEL TANK RIGHT MAIN CAPACITY"] = 1000,
+                ["FUEL TANK CENTER CAPACITY"] = 2000,
+                ["FUEL TANK LEFT MAIN QUANTITY"] = 166,
+                ["FUEL TANK RIGHT MAIN QUANTITY"] = 166,
+                ["FUEL TANK CENTER QUANTITY"] = 0
+            });
+            return gsx;
+        }
+
+        private static object Order(double targetFuelKg) => new
+        {
+            requestSource = "eBrief",
+            requestId = "order-h2",
+            targetFuelKg,
+            orderedFuelValue = targetFuelKg,
+            orderedFuelUnits = "KG",
+            loadPassengersCargo = false
+        };
+
+        /// <summary>The fuel on board as the connector's fuel page shows it, in kilograms.</summary>
+        private async Task<double> FuelOnBoardKg()
+        {
+            JObject tanks = await _fixture.GetJsonAsync("/lanronor/simdata/getfuel");
+            return tanks.Properties().Sum(tank => (double)tank.Value["Level"]);
+        }
+
+        private static void WaitForOrderToEnd(ConnectorFixture fixture, out JObject status)
+        {
+            JObject last = null;
+            ConnectorFixture.WaitUntil(() => !(bool)(last = fixture.GetJsonAsync("/lanronor/gsx/fuel/status").Result)["active"],
+                TimeSpan.FromSeconds(90), "the GSX order to end");
+            status = last;
+        }
+
+        // H2: an eBrief order makes GSX refuel the aircraft to the ordered fuel and completes.
+        [Fact]
+        public async Task Gsx_order_refuels_the_aircraft_to_the_ordered_fuel()
+        {
+            FakeGsxRemote gsx = ReadyForOrder("Order A320");
+
+            JObject started = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", Order(3000));
+            Assert.True((bool)started["active"], started.ToString());
+
+            WaitForOrderToEnd(_fixture, out JObject status);
+            Assert.Equal("completed", (string)status["phase"]);
+            Assert.Equal("order-h2", (string)status["request_id"]);
+            Assert.Equal(JObject.Parse("{\"menu\":\"Refueling\"}"), gsx.WaitForCommand("service.trigger", TimeSpan.Zero)["args"]);
+            Assert.InRange(await FuelOnBoardKg(), 2990, 3010);
+        }
+
+        // H2: an order is taken only from eBrief, with a valid fuel figure, for a supported aircraft.
+        [Theory]
+        [InlineData(GroundSim.A320Folder, "Tablet", 3000, "KG", HttpStatusCode.Forbidden, "ebrief_source_required")]
+        [InlineData(GroundSim.A320Folder, "eBrief", -5, "KG", HttpStatusCode.BadRequest, "missing_or_invalid_fuel")]
+        [InlineData(GroundSim.A320Folder, "eBrief", 3000, "GAL", HttpStatusCode.BadRequest, "invalid_ordered_fuel")]
+        [InlineData("Unlisted_Aircraft", "eBrief", 3000, "KG", HttpStatusCode.InternalServerError, "gsx_fuel_order_failed")]
+        public async Task Gsx_order_refuses_invalid_orders(string folder, string requestSource, double targetFuelKg, string units, HttpStatusCode expected, string error)
+        {
+            FakeGsxRemote gsx = ReadyForOrder("Refused order", folder: folder);
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/gsx/fuel/order", new
+            {
+                requestSource,
+                targetFuelKg,
+                orderedFuelValue = targetFuelKg,
+                orderedFuelUnits = units
+            });
+
+            Assert.Equal(expected, status);
+            Assert.Equal(error, (string)JObject.Parse(body)["error"]);
+            Assert.False((bool)(await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status"))["active"]);
+            Assert.Empty(gsx.Commands("service.trigger"));
+        }
+
+        // H2: while an order runs, a second one is refused and the stall monitor follows the
+        // running one; the order completes once GSX finishes refuelling.
+        [Fact]
+        public async Task Gsx_order_runs_one_at_a_time_under_the_stall_monitor()
+        {
+            FakeGsxRemote gsx = ReadyForOrder("Queued A320", stateOnTrigger: "requested");
+            JObject first = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", Order(2500));
+            gsx.WaitForCommand("service.trigger", TimeSpan.FromSeconds(30));
+
+            JObject second = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", Order(4000));
+            Assert.False((bool)second["success"]);
+            Assert.Equal("lanronor_job_active", (string)second["error"]);
+            JObject health = await _fixture.GetJsonAsync("/lanronor/gsx/timeout-health");
+            Assert.True((bool)health["active"]);
+            Assert.Equal((string)first["jobId"], (string)health["jobId"]);
+
+            gsx.Patch("/services/0/state", "completed");
+            WaitForOrderToEnd(_fixture, out JObject status);
+            Assert.Equal("completed", (string)status["phase"]);
+            Assert.Equal(2500, (double)status["targetFuelKg"]);
+            ConnectorFixture.WaitUntil(() => !(bool)_fixture.GetJsonAsync("/lanronor/gsx/timeout-health").Result["active"],
+                TimeSpan.FromSeconds(15), "the stall monitor to stop with the order");
+        }
+
+        // H2: Complete Now and Abort act only on the running order's id.
+        [Theory]
+        [InlineData("/lanronor/gsx/order/cancel")]
+        [InlineData("/lanronor/gsx/fuel/abort")]
+        public async Task Gsx_order_stop_routes_refuse_another_job(string route)
+        {
+            FakeGsxRemote.Connect(_fixture);
+
+            var (status, body) = await _fixture.PostAsync(route, new { jobId = "not-the-running-order" });
+
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Contains("unavailable", body);
         }
     }
 }

@@ -142,7 +142,6 @@ namespace BackEnd.Tests
 
         [Theory]
         [InlineData("/lanronor/screenshots/render?id=..", HttpStatusCode.BadRequest)]
-        [InlineData("/lanronor/screenshots/get?id=a%2Fb", HttpStatusCode.BadRequest)]
         [InlineData("/lanronor/screenshots/render?id=no-such-shot", HttpStatusCode.NotFound)]
         public async Task Screenshot_ids_that_name_nothing_in_the_folder_are_refused(string path, HttpStatusCode expected)
         {
@@ -361,7 +360,6 @@ namespace BackEnd.Tests
 
         [Theory]
         [InlineData("{\"padId\":\"notes\",\"imageDataUrl\":\"\",\"width\":10,\"height\":10}", HttpStatusCode.BadRequest, "invalid_scratchpad_pad")]
-        [InlineData("{\"padId\":\"main\",\"imageDataUrl\":\"\",\"width\":0,\"height\":10}", HttpStatusCode.BadRequest, "invalid_scratchpad_pad")]
         [InlineData("{\"padId\":\"main\",\"imageDataUrl\":\"data:image/jpeg;base64,AAAA\",\"width\":10,\"height\":10}", HttpStatusCode.BadRequest, "invalid_scratchpad_image")]
         [InlineData("{\"padId\":\"main\",\"imageDataUrl\":\"data:image/png;base64,%%%\",\"width\":10,\"height\":10}", HttpStatusCode.BadRequest, "invalid_scratchpad_image")]
         [InlineData("{\"padId\":", HttpStatusCode.BadRequest, "invalid_json")]

@@ -56,20 +56,34 @@ namespace BackEnd.Tests
             };
         }
 
+        /// <summary>
+        /// Replaces the simulator's state file in one step (the stand-in reads a missing file as
+        /// the simulator quitting, so the file is never deleted first).
+        /// </summary>
+        internal static void WriteState(ConnectorFixture fx, JObject state)
+        {
+            string temp = fx.SimStateFile + ".next";
+            File.WriteAllText(temp, state.ToString());
+            if (File.Exists(fx.SimStateFile))
+                File.Replace(temp, fx.SimStateFile, null);
+            else
+                File.Move(temp, fx.SimStateFile);
+        }
+
         [Fact]
         public void Connecting_opens_the_session_and_the_telemetry_loop_reads_the_simulator_state()
         {
             string title = "E1 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            _fx.SetSimState(Aircraft(title, 47.2620, 11.3440));
+            WriteState(_fx, Aircraft(title, 47.2631, 11.3452));
             _fx.EnsureSimulatorConnected();
 
             Assert.True(Data.IsConnected && Data.IsRunning);
             // The telemetry connection of ManageConnection reads the title and the position block.
             ConnectorFixture.WaitUntil(() => Program.GlobalAircraftTitle == title
-                && Math.Abs((Program.PositionData?.Latitude ?? 0) - 47.2620) < 1e-6, TimeSpan.FromSeconds(20), "the telemetry loop to read the state");
+                && Math.Abs((Program.PositionData?.Latitude ?? 0) - 47.2631) < 1e-6, TimeSpan.FromSeconds(20), "the telemetry loop to read the state");
 
             // A later state (the aircraft moved) reaches it as well.
-            _fx.SetSimState(Aircraft(title, 47.2700, 11.3500));
+            WriteState(_fx, Aircraft(title, 47.2700, 11.3500));
             ConnectorFixture.WaitUntil(() => Math.Abs((Program.PositionData?.Latitude ?? 0) - 47.2700) < 1e-6
                 && Math.Abs(Program.PositionData.Longitude - 11.3500) < 1e-6, TimeSpan.FromSeconds(20), "the telemetry loop to follow the state");
         }
@@ -78,7 +92,7 @@ namespace BackEnd.Tests
         public async Task When_the_simulator_quits_the_session_closes_and_opens_again_when_it_returns()
         {
             var state = Aircraft("E1 Reconnect Jet", 47.2620, 11.3440);
-            _fx.SetSimState(state);
+            WriteState(_fx, state);
             SimulatorPoll.EnsureStarted(_fx);
             ConnectorFixture.WaitUntil(() => _fx.GetAsync("/lanronor/simdata").Result.Status == HttpStatusCode.OK,
                 TimeSpan.FromSeconds(20), "the snapshot to be served");
@@ -94,7 +108,7 @@ namespace BackEnd.Tests
             }
             finally
             {
-                _fx.SetSimState(state);
+                WriteState(_fx, state);
             }
 
             // ManageConnection keeps retrying and reopens the shared session once the simulator is back.
@@ -110,7 +124,7 @@ namespace BackEnd.Tests
         {
             string title = "E2 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var state = Aircraft(title, 50.0333, 8.5706, altFt: 364);
-            _fx.SetSimState(state);
+            WriteState(_fx, state);
             SimulatorPoll.EnsureStarted(_fx);
 
             JObject snapshot = null;
@@ -156,7 +170,7 @@ namespace BackEnd.Tests
             // connector finds the package and reads the livery's section of aircraft.cfg.
             var state = Aircraft(FakeMsfsInstall.LiveryTitle, 48.3538, 11.7861);
             state["AircraftLoaded"] = @"SimObjects\Airplanes\" + FakeMsfsInstall.AircraftFolder + @"\aircraft.cfg";
-            _fx.SetSimState(state);
+            WriteState(_fx, state);
             SimulatorPoll.EnsureStarted(_fx);
 
             JObject identity = null;
@@ -172,6 +186,9 @@ namespace BackEnd.Tests
             Assert.Equal("D-ATJA", (string)identity["AtcId"]);
             Assert.Equal("Lufthansa", (string)identity["UiVariation"]);
             Assert.Equal("TJ10", (string)identity["IcaoTypeDesignator"]);
+            // The folder is looked up in the aircraft profiles; this one has none.
+            var (_, body) = await _fx.GetAsync("/lanronor/simdata");
+            Assert.False((bool)JObject.Parse(body)["AircraftProfile"]["Supported"]);
         }
 
         [Fact]
@@ -181,6 +198,7 @@ namespace BackEnd.Tests
             var scan = await _fx.GetJsonAsync("/scenery/installed/rescan");
             Assert.True((bool)scan["Success"], scan.ToString());
             Assert.Equal(FakeMsfsInstall.UserCfgPath(_fx), (string)scan["UserCfgPath"]);
+            Assert.Contains(Path.Combine(FakeMsfsInstall.PackagesPath(_fx), "Community"), scan["SimDirectories"]["MSFS"]["CommunityPaths"].Values<string>());
             var scenery = scan["Items"].Single(item => (string)item["FolderName"] == FakeMsfsInstall.SceneryPackage);
             Assert.Equal("LOWI", ((JObject)scenery["DetectedAirports"]).Properties().Single().Name);
             // Aircraft and other non-scenery packages are not listed.
@@ -217,8 +235,9 @@ namespace BackEnd.Tests
             Assert.NotNull((string)current["OffUtc"]);
             Assert.Equal("climbing", (string)current["flightPhase"]);
             // The running flight is saved for recovery.
-            string statePath = Path.Combine(_fx.UserFolder, "Flights", "current_flight_state.json");
+            string statePath = Path.Combine(UserDataStorage.FlightsFolder, "current_flight_state.json");
             ConnectorFixture.WaitUntil(() => File.Exists(statePath) && File.ReadAllText(statePath).Contains(id), TimeSpan.FromSeconds(10), "the flight to be saved");
+            var trackInClimb = await _fx.GetJsonAsync("/lanronor/flights/current/track");
 
             flight.Move(groundSpeedKt: 250, seconds: 1.5, altFt: 9000, onGround: false);
             Assert.Equal("cruising", (string)Current()["flightPhase"]);
@@ -228,7 +247,7 @@ namespace BackEnd.Tests
             // Touchdown: the simulator reports a new touchdown point and normal velocity.
             flight.Move(groundSpeedKt: 140, seconds: 1.0, altFt: 30, vsFps: -3, onGround: false);
             flight.Touchdown(normalVelocityFps: 2.5);
-            flight.Move(groundSpeedKt: 60, seconds: 3.5);
+            flight.Move(groundSpeedKt: 60, seconds: 4.5);
             Assert.Equal("landed", (string)Current()["Status"]);
             var landing = current["landingEvents"].Single();
             Assert.Equal("sim_touchdown_position", (string)landing["DetectionMethod"]);
@@ -236,6 +255,15 @@ namespace BackEnd.Tests
             var track = await _fx.GetJsonAsync("/lanronor/flights/current/track");
             Assert.Equal(id, (string)track["flightId"]);
             Assert.True(((JArray)track["points"]).Count >= 5, track.ToString());
+            // A map holding the climb's revision gets just the samples recorded since; one
+            // holding an unknown revision gets the whole track again.
+            var delta = await _fx.GetJsonAsync($"/lanronor/flights/current/track?delta=1&flightId={id}&baseRevision={Uri.EscapeDataString((string)trackInClimb["revision"])}");
+            Assert.False((bool)delta["reset"]);
+            int climbSamples = int.Parse(((string)trackInClimb["revision"]).Split(':')[1]);
+            int samplesNow = ((JArray)current["Samples"]).Count;
+            Assert.InRange(((JArray)delta["points"]).Count, 1, samplesNow - climbSamples + 2);
+            var unknown = await _fx.GetJsonAsync($"/lanronor/flights/current/track?delta=1&flightId={id}&baseRevision=elsewhere");
+            Assert.True((bool)unknown["reset"]);
 
             // Park with the engines off: 20 s below 1 kt is block-in, then the flight completes.
             flight.Move(groundSpeedKt: 0, seconds: 23, enginesOn: false);
@@ -256,7 +284,7 @@ namespace BackEnd.Tests
 
     /// <summary>
     /// Flies the user's aircraft by rewriting the simulator state twice a second along a northbound
-    /// path. Each rewrite replaces the file in one step, so the simulator never sees it missing.
+    /// path.
     /// </summary>
     internal sealed class SimulatedFlight
     {
@@ -308,12 +336,7 @@ namespace BackEnd.Tests
             _normalVelocityFps = normalVelocityFps;
         }
 
-        private void Write(JObject state)
-        {
-            string temp = _fx.SimStateFile + ".flight";
-            File.WriteAllText(temp, state.ToString());
-            File.Replace(temp, _fx.SimStateFile, null);
-        }
+        private void Write(JObject state) => SimulatorTests.WriteState(_fx, state);
     }
 
     /// <summary>
@@ -331,9 +354,11 @@ namespace BackEnd.Tests
         public static string UserCfgPath(ConnectorFixture fx) =>
             Path.Combine(fx.Root, "AppData", "Microsoft Flight Simulator", "UserCfg.opt");
 
+        public static string PackagesPath(ConnectorFixture fx) => Path.Combine(fx.Root, "MSFS", "Packages");
+
         public static void Ensure(ConnectorFixture fx)
         {
-            string packages = Path.Combine(fx.Root, "MSFS", "Packages");
+            string packages = PackagesPath(fx);
             string community = Path.Combine(packages, "Community");
             Directory.CreateDirectory(Path.Combine(packages, "Official", "OneStore"));
 
