@@ -47,6 +47,15 @@ namespace ralveRio
         /// </summary>
         private static readonly TimeSpan NavigationRetryDelay = TimeSpan.FromSeconds(1);
 
+        /// <summary>
+        /// The first window is built once the tray is (see Program.WaitForTrayThreadReady); the
+        /// wait is bounded, so a tray that never comes up delays the window by a few seconds only.
+        /// </summary>
+        static EfbBrowserWindow()
+        {
+            Program.WaitForTrayThreadReady(TimeSpan.FromSeconds(5));
+        }
+
         public EfbBrowserWindow()
         {
             Text = Program.WindowsStartupRegistryValueName;

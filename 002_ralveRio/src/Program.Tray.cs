@@ -3,7 +3,8 @@
  * synchronisation context through which other threads post tray work, the window instance the GUI
  * thread publishes, and the toast identity. Also the tray-thread halves of the notifications (the
  * flight tracker's toast with its balloon fallback) and the icon's disposal, plus the window-title
- * helpers the screenshot capture uses to find the simulator's window.
+ * helpers the screenshot capture uses to find the simulator's window, and the wait with which the
+ * first window lets the tray thread finish building the tray.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -97,6 +98,35 @@ namespace ralveRio
             catch (Exception ex)
             {
                 Console.WriteLine("[Tray] Failed to show flight notification: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Waits, at most the given time, until the tray thread has built the tray and runs its
+        /// message loop (a post to _traySync is then handled). Under Mono every new form measures
+        /// text through one shared drawing context that two threads must not use at once, and the
+        /// tray icon's hidden form is built on the tray thread just as the first window is built on
+        /// the GUI thread, so the window waits for the tray first.
+        /// </summary>
+        internal static void WaitForTrayThreadReady(TimeSpan timeout)
+        {
+            DateTime deadline = DateTime.UtcNow + timeout;
+            while (_traySync == null && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(20);
+            }
+
+            // Not disposed: a post handled after the timeout still sets it.
+            var handled = new ManualResetEventSlim(false);
+            try
+            {
+                _traySync?.Post(_ => handled.Set(), null);
+                TimeSpan left = deadline - DateTime.UtcNow;
+                handled.Wait(left > TimeSpan.Zero ? left : TimeSpan.Zero);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
+            {
+                // The tray thread has ended; nothing to wait for.
             }
         }
 

@@ -5,9 +5,8 @@
  * loadsheet, F4 the safe aircraft reset and F5 the Fenix A320 routes (the Fenix server on
  * localhost:8083 cannot be had, so those tests cover the connector's own checks and its error
  * replies). The simulator is the SimConnect stand-in playing the fixture's state file; FuelSim
- * loads an aircraft of the shipped aircraft profiles into it, issues the data requests of Main's
- * poll loop that the fixture's receive poll leaves out, and reads the tank and station variables
- * back as a second simulator client.
+ * loads an aircraft of the shipped aircraft profiles into it and reads the tank and station
+ * variables back as a second simulator client.
  */
 using System.Net;
 using System.Reflection;
@@ -41,8 +40,6 @@ namespace BackEnd.Tests
         public const double EmptyWeightLb = 93000;
 
         public const string Left = "FUEL TANK LEFT MAIN QUANTITY", Right = "FUEL TANK RIGHT MAIN QUANTITY", Center = "FUEL TANK CENTER QUANTITY";
-
-        private static Task _poll;
 
         private enum ProbeId { Definition = 7101, Request = 7101 }
 
@@ -91,16 +88,8 @@ namespace BackEnd.Tests
         /// </summary>
         public static void Load(ConnectorFixture fixture, JObject state)
         {
-            // The test runner loads the connector from a shadow copy; its Windows API stand-in
-            // belongs beside it, as it lies beside lanroNor.exe in the install folder.
-            string shadow = Path.GetDirectoryName(typeof(Program).Assembly.Location);
-            string native = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libwindowsapi.so");
-            if (File.Exists(native) && !File.Exists(Path.Combine(shadow, "libwindowsapi.so")))
-                File.Copy(native, Path.Combine(shadow, "libwindowsapi.so"));
-
             Play(fixture, state);
             fixture.EnsureSimulatorConnected();
-            StartMainPoll();
             string title = (string)state["TITLE"];
             string folder = Program.GetAircraftFolderFromLoadedPath((string)state["AircraftLoaded"]);
             double wingKg = (double)state[Left] * KgPerGallon;
@@ -118,8 +107,7 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Rewrites the state file in one rename, so the simulator never finds it missing (which
-        /// it takes for quitting), and waits until the simulator has taken it in (a client that
+        /// Rewrites the state file and waits until the simulator has taken it in (a client that
         /// connects reads a changed file), so values the connector writes afterwards are not
         /// replaced by the file's. A serial number in the state tells the new file from the old.
         /// </summary>
@@ -127,7 +115,7 @@ namespace BackEnd.Tests
         {
             double serial = Interlocked.Increment(ref _serial);
             state[SerialVariable] = serial;
-            Write(fixture, state);
+            fixture.SetSimState(state);
             if (!Data.IsConnected) return;
             var deadline = DateTime.UtcNow.AddSeconds(5);
             while (Read(SerialVariable) != serial)
@@ -135,20 +123,8 @@ namespace BackEnd.Tests
                 if (DateTime.UtcNow > deadline) throw new TimeoutException("the simulator did not read the new state");
                 Thread.Sleep(100);
                 // A file rewritten within the same time stamp and length looks unchanged.
-                Write(fixture, state);
-            }
-        }
-
-        private static void Write(ConnectorFixture fixture, JObject state)
-        {
-            if (!File.Exists(fixture.SimStateFile))
-            {
                 fixture.SetSimState(state);
-                return;
             }
-            string temp = fixture.SimStateFile + ".fuel-tests";
-            File.WriteAllText(temp, state.ToString());
-            File.Replace(temp, fixture.SimStateFile, null);
         }
 
         private const string SerialVariable = "FUEL TESTS STATE SERIAL";
@@ -188,44 +164,6 @@ namespace BackEnd.Tests
             var flags = BindingFlags.NonPublic | BindingFlags.Static;
             lock (typeof(WebServer).GetField("_simBriefCacheLock", flags).GetValue(null))
                 typeof(WebServer).GetField("_simBriefCache", flags).SetValue(null, plan);
-        }
-
-        /// <summary>
-        /// The data requests Main's poll loop makes every cycle (aircraft data and fuel); the
-        /// fixture's poll only receives.
-        /// </summary>
-        private static void StartMainPoll()
-        {
-            lock (typeof(FuelSim))
-            {
-                if (_poll != null) return;
-                var flags = BindingFlags.NonPublic | BindingFlags.Static;
-                var session = typeof(Program).GetField("_simConnect", flags);
-                var sync = typeof(Program).GetField("_simConnectLifecycleLock", flags).GetValue(null);
-                var loaded = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", flags);
-                _poll = Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        try
-                        {
-                            if (Data.IsConnected && Data.IsRunning)
-                            {
-                                loaded.Invoke(null, null);
-                                lock (sync)
-                                {
-                                    var simConnect = (SimConnect)session.GetValue(null);
-                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                }
-                            }
-                        }
-                        catch (Exception) { }
-                        await Task.Delay(300);
-                    }
-                });
-            }
         }
     }
 

@@ -5,7 +5,8 @@
  * the SimConnect stand-in playing the fixture's state file: each test loads an aircraft of the
  * shipped aircraft profiles into it, and reads back what the connector wrote into the simulator
  * through a second SimConnect client, as an observer of the simulator would. GroundSim also issues
- * the periodic data requests of Main's poll loop, which the fixture's receive poll leaves out.
+ * the two periodic requests of Main's poll loop that the fixture's poll leaves out (GSX variables
+ * with the door positions, and the interactive points).
  */
 using System.Net;
 using System.Reflection;
@@ -51,7 +52,7 @@ namespace BackEnd.Tests
             if (extra != null) state.Merge(extra);
             WriteGsxProfile(folder);
             DateTime written = DateTime.UtcNow;
-            WriteState(fixture, state);
+            fixture.SetSimState(state);
             fixture.EnsureSimulatorConnected();
             StartMainPoll();
             ConnectorFixture.WaitUntil(() =>
@@ -78,18 +79,6 @@ namespace BackEnd.Tests
                 "[exit1]\nname = Door 1L\ncode = (A:INTERACTIVE POINT OPEN:0, percent over 100) 0.9 >\n");
         }
 
-        /// <summary>
-        /// Replaces the state file in one step, so the simulator never finds it missing (which it
-        /// takes for having quit) while the new state is written.
-        /// </summary>
-        private static void WriteState(ConnectorFixture fixture, JObject state)
-        {
-            string temp = fixture.SimStateFile + ".ground";
-            File.WriteAllText(temp, state.ToString());
-            if (File.Exists(fixture.SimStateFile)) File.Replace(temp, fixture.SimStateFile, null);
-            else File.Move(temp, fixture.SimStateFile);
-        }
-
         /// <summary>Reads one simulation variable from the simulator as another client.</summary>
         public static double Read(string name, string units = "number")
         {
@@ -114,8 +103,9 @@ namespace BackEnd.Tests
             ConnectorFixture.WaitUntil(() => Math.Abs(Read(name) - expected) < 0.001, timeout, name + " = " + expected);
 
         /// <summary>
-        /// The data requests Main's poll loop makes every cycle (aircraft data, fuel, the GSX
-        /// variables and the interactive points); the fixture's poll only receives.
+        /// The two requests Main's poll loop adds once their definitions are registered (the GSX
+        /// variables, which carry the door positions, and the MSFS 2024 interactive points); the
+        /// fixture's poll makes the others.
         /// </summary>
         private static void StartMainPoll()
         {
@@ -125,7 +115,6 @@ namespace BackEnd.Tests
                 var flags = BindingFlags.NonPublic | BindingFlags.Static;
                 var session = typeof(Program).GetField("_simConnect", flags);
                 var sync = typeof(Program).GetField("_simConnectLifecycleLock", flags).GetValue(null);
-                var loaded = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", flags);
                 var gsxReady = typeof(Program).GetField("_gsxLVarStatusDefinitionReady", flags);
                 var pointsReady = typeof(Program).GetField("_msfs2024InteractivePointsDefinitionReady", flags);
                 _poll = Task.Run(async () =>
@@ -136,17 +125,13 @@ namespace BackEnd.Tests
                         {
                             if (Data.IsConnected && Data.IsRunning)
                             {
-                                loaded.Invoke(null, null);
                                 lock (sync)
                                 {
                                     var simConnect = (SimConnect)session.GetValue(null);
-                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                    simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
                                     if ((bool)gsxReady.GetValue(null))
-                                        simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestGsxLVarStatus, Program.Definitions.GsxLVarStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                        simConnect?.RequestDataOnSimObjectType(Program.DataRequests.RequestGsxLVarStatus, Program.Definitions.GsxLVarStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
                                     if ((bool)pointsReady.GetValue(null))
-                                        simConnect.RequestDataOnSimObjectType(Program.DataRequests.RequestMsfs2024InteractivePoints, Program.Definitions.Msfs2024InteractivePoints, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
+                                        simConnect?.RequestDataOnSimObjectType(Program.DataRequests.RequestMsfs2024InteractivePoints, Program.Definitions.Msfs2024InteractivePoints, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
                                 }
                             }
                         }

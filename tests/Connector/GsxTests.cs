@@ -52,9 +52,9 @@ namespace BackEnd.Tests
                 if (_instance == null)
                 {
                     _instance = new FakeGsxRemote(fixture);
-                    _instance.StartProcesses();
                     AppDomain.CurrentDomain.ProcessExit += (_, _) => _instance.StopProcesses();
                 }
+                _instance.StartProcesses();
             }
             _instance.Reset();
             _instance.Listen();
@@ -131,6 +131,13 @@ namespace BackEnd.Tests
         /// <summary>Stops listening and drops the connector's socket, as when Couatl quits.</summary>
         public void Disconnect(ConnectorFixture fixture)
         {
+            CloseListener();
+            ConnectorFixture.WaitUntil(() => !(bool)fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result["Connected"],
+                TimeSpan.FromSeconds(30), "the GSX remote link to drop");
+        }
+
+        private void CloseListener()
+        {
             lock (_sync)
             {
                 _listener?.Stop();
@@ -138,8 +145,6 @@ namespace BackEnd.Tests
                 try { _client?.Close(); } catch (IOException) { }
                 _client = null;
             }
-            ConnectorFixture.WaitUntil(() => !(bool)fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result["Connected"],
-                TimeSpan.FromSeconds(30), "the GSX remote link to drop");
         }
 
         private bool LinkReady(ConnectorFixture fixture)
@@ -148,8 +153,23 @@ namespace BackEnd.Tests
             return (bool)state["Available"] && (bool)state["GsxRunning"] && (int)state["Port"] == Port;
         }
 
+        /// <summary>
+        /// Stops listening, drops the connector's socket and ends the idle simulator and Couatl
+        /// processes; the connector's link then stays down.
+        /// </summary>
+        public static void Shutdown()
+        {
+            lock (InstanceLock)
+            {
+                if (_instance == null) return;
+                _instance.CloseListener();
+                _instance.StopProcesses();
+            }
+        }
+
         private void StartProcesses()
         {
+            if (_processes.Count > 0) return;
             // Idle programs under the names the connector looks for before linking.
             string folder = Path.Combine(_fixture.Root, "processes");
             Directory.CreateDirectory(folder);
@@ -167,7 +187,9 @@ namespace BackEnd.Tests
             foreach (Process process in _processes)
             {
                 try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
+                process.Dispose();
             }
+            _processes.Clear();
         }
 
         private void Listen()
@@ -340,8 +362,17 @@ namespace BackEnd.Tests
     }
 
     [Collection(ConnectorCollection.Name)]
-    public class GsxTests
+    public class GsxTests : IClassFixture<GsxTests.AddOnShutdown>
     {
+        /// <summary>
+        /// Takes the fake add-on and its processes away once the class has run, so later tests
+        /// find a machine without GSX.
+        /// </summary>
+        public sealed class AddOnShutdown : IDisposable
+        {
+            public void Dispose() => FakeGsxRemote.Shutdown();
+        }
+
         private readonly ConnectorFixture _fixture;
 
         public GsxTests(ConnectorFixture fixture)

@@ -84,6 +84,29 @@ namespace BackEnd.Tests
                 }
             }
 
+            /// <summary>
+            /// Starts the connector and waits for its sign-in page. Mono's drawing library now and
+            /// then crashes natively while the tray and the window are first drawn on their two
+            /// threads; a start that ends that way before serving is made once more.
+            /// </summary>
+            public static StartedConnector StartServing(string home, out string page, bool keepDisplay = false)
+            {
+                var connector = new StartedConnector(home, keepDisplay);
+                try
+                {
+                    page = connector.WaitForPage(TimeSpan.FromSeconds(120));
+                    return connector;
+                }
+                catch (Xunit.Sdk.XunitException) when (connector.Output.Contains("Native Crash Reporting"))
+                {
+                    connector.Dispose();
+                    Directory.CreateDirectory(home);
+                    connector = new StartedConnector(home, keepDisplay);
+                    page = connector.WaitForPage(TimeSpan.FromSeconds(120));
+                    return connector;
+                }
+            }
+
             /// <summary>Runs the test's steps, adding the connector's output to any failure.</summary>
             public async Task CheckAsync(Func<Task> steps)
             {
@@ -158,11 +181,10 @@ namespace BackEnd.Tests
             try
             {
                 string macEnt = null;
-                using (var connector = new StartedConnector(home))
+                using (var connector = StartedConnector.StartServing(home, out string page))
                 {
                     await connector.CheckAsync(async () =>
                     {
-                        string page = connector.WaitForPage(TimeSpan.FromSeconds(120));
                         Assert.Contains("/lanronor/auth/retry", page);
 
                         // The account site reads the identity across origins, after a preflight.
@@ -210,11 +232,10 @@ namespace BackEnd.Tests
                 }
 
                 // The same installation keeps its identity from run to run.
-                using (var again = new StartedConnector(home))
+                using (var again = StartedConnector.StartServing(home, out _))
                 {
                     await again.CheckAsync(async () =>
                     {
-                        again.WaitForPage(TimeSpan.FromSeconds(120));
                         var (_, body, _) = await SendAsync(HttpMethod.Get, "/lanronor/admin/macent");
                         Assert.Equal(macEnt, (string)JObject.Parse(body)["macEnt"]);
                     });
@@ -236,10 +257,9 @@ namespace BackEnd.Tests
             string home = NewHome();
             try
             {
-                using var connector = new StartedConnector(home, keepDisplay: true);
+                using var connector = StartedConnector.StartServing(home, out string page, keepDisplay: true);
                 await connector.CheckAsync(async () =>
                 {
-                    string page = connector.WaitForPage(TimeSpan.FromSeconds(120));
                     string firstPid = Regex.Match(connector.Output, @"\[Startup\] lanroNor version=[^\n]*pid=(\d+)").Groups[1].Value;
 
                     // Bad hand-overs are answered 400 and the server keeps listening for the next.
