@@ -1,7 +1,8 @@
 /*
  * Stand-in for the simulator's managed client library (there is no simulator here), written from the
  * connector's calls. The SimConnect class is one client connection to the simulator that
- * SimulatorState plays from its JSON state file. Calls only record what the client asks for; each
+ * SimulatorState plays from its JSON state file. Each variable is read and written in the unit its
+ * data definition names, converted from and to the state's canonical units (SimulationUnits.cs). Calls only record what the client asks for; each
  * answer comes through the OnRecv* events on a later ReceiveMessage, on the caller's thread: the open
  * message first, then queued events, exceptions and system states, then facility and jetway
  * answers, then the data requests that are due. Data definitions are lists of simulation variables; an answer lays their values out in
@@ -123,13 +124,16 @@ namespace Microsoft.FlightSimulator.SimConnect
             }
         }
 
-        /// <summary>Appends a simulation variable to a data definition; the struct's next field receives it.</summary>
+        /// <summary>
+        /// Appends a simulation variable to a data definition; the struct's next field receives it,
+        /// in the named unit (SimulationUnits.cs).
+        /// </summary>
         public void AddToDataDefinition(Enum DefineID, string DatumName, string UnitsName, SIMCONNECT_DATATYPE DatumType, float fEpsilon, uint DatumID)
         {
             lock (SimulatorState.Sync)
             {
                 Begin();
-                DefinitionOf(_definitions, DefineID).Add(new Datum((DatumName ?? "").Trim(), DatumType));
+                DefinitionOf(_definitions, DefineID).Add(new Datum((DatumName ?? "").Trim(), (UnitsName ?? "").Trim(), DatumType));
             }
         }
 
@@ -212,6 +216,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         /// <summary>
         /// Writes a value into the state: a number or string goes to the definition's first
         /// variable, a struct is laid out as bytes and split over the variables in definition order.
+        /// Numbers are taken in the units the definition names and stored in the canonical ones.
         /// </summary>
         public void SetDataOnSimObject(Enum DefineID, uint ObjectID, SIMCONNECT_DATA_SET_FLAG Flags, object pDataSet)
         {
@@ -230,7 +235,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                     Datum first = datums[0];
                     _sim.Write(first.Name, first.Type == SIMCONNECT_DATATYPE.STRING256 || first.Type == SIMCONNECT_DATATYPE.STRING8
                         ? Convert.ToString(pDataSet, System.Globalization.CultureInfo.InvariantCulture)
-                        : (object)Convert.ToDouble(pDataSet, System.Globalization.CultureInfo.InvariantCulture));
+                        : (object)SimulationUnits.ToCanonical(Convert.ToDouble(pDataSet, System.Globalization.CultureInfo.InvariantCulture), first.Units));
                     return;
                 }
 
@@ -238,7 +243,8 @@ namespace Microsoft.FlightSimulator.SimConnect
                 int offset = 0;
                 foreach (Datum datum in datums)
                 {
-                    _sim.Write(datum.Name, datum.Decode(bytes, offset));
+                    object value = datum.Decode(bytes, offset);
+                    _sim.Write(datum.Name, value is double number ? SimulationUnits.ToCanonical(number, datum.Units) : value);
                     offset += datum.Size;
                 }
             }
@@ -792,13 +798,16 @@ namespace Microsoft.FlightSimulator.SimConnect
         /// <summary>One simulation variable of a data definition and its place in the data block.</summary>
         private sealed class Datum
         {
-            public Datum(string name, SIMCONNECT_DATATYPE type)
+            public Datum(string name, string units, SIMCONNECT_DATATYPE type)
             {
                 Name = name;
+                Units = units;
                 Type = type;
             }
 
             public string Name { get; }
+            /// <summary>The unit the client reads and writes the variable in.</summary>
+            public string Units { get; }
             public SIMCONNECT_DATATYPE Type { get; }
 
             public int Size => Type switch
@@ -815,13 +824,13 @@ namespace Microsoft.FlightSimulator.SimConnect
                 switch (Type)
                 {
                     case SIMCONNECT_DATATYPE.INT32:
-                        double number = sim.ReadNumber(Name);
+                        double number = sim.ReadNumber(Name, Units);
                         int whole = double.IsNaN(number) ? 0 : (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Truncate(number)));
                         BitConverter.GetBytes(whole).CopyTo(block, offset);
                         break;
                     case SIMCONNECT_DATATYPE.STRING8:
                     case SIMCONNECT_DATATYPE.STRING256:
-                        IntPtr text = Marshal.StringToHGlobalAnsi(sim.ReadString(Name));
+                        IntPtr text = Marshal.StringToHGlobalAnsi(sim.ReadString(Name, Units));
                         try
                         {
                             for (int i = 0; i < Size - 1; i++)
@@ -840,7 +849,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                         }
                         break;
                     default:
-                        BitConverter.GetBytes(sim.ReadNumber(Name)).CopyTo(block, offset);
+                        BitConverter.GetBytes(sim.ReadNumber(Name, Units)).CopyTo(block, offset);
                         break;
                 }
             }

@@ -9,7 +9,11 @@
  *                         "RADIUS": 30, "BIAS_X": 10, "BIAS_Z": -20 } ],
  *     "JETWAYS": [ { "PARKING_INDEX": 0, "STATUS": 0, "DOOR": 0, "LATITUDE": 51.4701,
  *                    "LONGITUDE": -0.4501 } ] }
- * (SimConnect.Facilities.cs says how they are read). The file is read again whenever its time stamp or length
+ * (SimConnect.Facilities.cs says how they are read). Numbers are kept in the canonical units of
+ * SimulationUnits.cs (pounds, US gallons, feet, degrees, knots, percent, millibars, celsius), which
+ * clients read and write in the units they name. FUEL TOTAL QUANTITY WEIGHT and TOTAL WEIGHT are
+ * derived from the tanks, the empty weight and the payload stations whenever the state holds any
+ * of those (see Derive). The file is read again whenever its time stamp or length
  * changes, so a run can move the aircraft by rewriting it; values that clients write stand until the
  * file names that variable again. A missing file is a simulator that is not running.
  */
@@ -34,6 +38,17 @@ namespace Microsoft.FlightSimulator.SimConnect
 
         /// <summary>One lock for the simulator and all its connections.</summary>
         internal static readonly object Sync = new object();
+
+        /// <summary>The derived variables and their inputs (see Derive).</summary>
+        private const string FuelWeightVariable = "FUEL TOTAL QUANTITY WEIGHT";
+        private const string TotalWeightVariable = "TOTAL WEIGHT";
+        private const string EmptyWeightVariable = "EMPTY WEIGHT";
+        private const string FuelWeightPerGallonVariable = "FUEL WEIGHT PER GALLON";
+        private const string StationWeightPrefix = "PAYLOAD STATION WEIGHT:";
+        private const string TankPrefix = "FUEL TANK ";
+        private const string TankQuantitySuffix = " QUANTITY";
+        /// <summary>Pounds per US gallon of fuel when the state names no FUEL WEIGHT PER GALLON.</summary>
+        private const double DefaultFuelWeightPerGallon = 6.7;
 
         private static SimulatorState _current;
 
@@ -158,10 +173,23 @@ namespace Microsoft.FlightSimulator.SimConnect
             return values;
         }
 
-        /// <summary>The value of a variable (double or string), or null when the state has none.</summary>
+        /// <summary>
+        /// The value of a variable (double or string), or null when the state has none. A derived
+        /// variable whose inputs the state holds is worked out from them (see Derive).
+        /// </summary>
         internal object Get(string name)
         {
-            return name != null && _values.TryGetValue(name.Trim(), out object value) ? value : null;
+            if (name == null)
+            {
+                return null;
+            }
+            name = name.Trim();
+            double? derived = Derive(name);
+            if (derived.HasValue)
+            {
+                return derived.Value;
+            }
+            return _values.TryGetValue(name, out object value) ? value : null;
         }
 
         /// <summary>A variable as a number: strings are parsed, anything missing or unparsable reads 0.</summary>
@@ -175,15 +203,72 @@ namespace Microsoft.FlightSimulator.SimConnect
             };
         }
 
+        /// <summary>A variable as a number in the named unit (SimulationUnits converts from the stored unit).</summary>
+        internal double ReadNumber(string name, string units)
+        {
+            return SimulationUnits.FromCanonical(ReadNumber(name), units);
+        }
+
         /// <summary>A variable as text: numbers are written invariantly, anything missing reads empty.</summary>
         internal string ReadString(string name)
         {
+            return ReadString(name, null);
+        }
+
+        /// <summary>A variable as text, a number first converted to the named unit.</summary>
+        internal string ReadString(string name, string units)
+        {
             return Get(name) switch
             {
-                double number => number.ToString("R", CultureInfo.InvariantCulture),
+                double number => SimulationUnits.FromCanonical(number, units).ToString("R", CultureInfo.InvariantCulture),
                 string text => text,
                 _ => "",
             };
+        }
+
+        /// <summary>
+        /// The derived variables the simulator keeps from others, in the stored units: FUEL TOTAL
+        /// QUANTITY WEIGHT is the sum of the tank quantities (FUEL TANK ... QUANTITY, gallons)
+        /// times FUEL WEIGHT PER GALLON (pounds per gallon, 6.7 when the state has none); TOTAL
+        /// WEIGHT is EMPTY WEIGHT plus the payload station weights plus that fuel weight. Each is
+        /// worked out only when the state holds at least one of its inputs (a missing input counts
+        /// 0); otherwise null, and a value the state names for it stands.
+        /// </summary>
+        private double? Derive(string name)
+        {
+            if (string.Equals(name, FuelWeightVariable, StringComparison.OrdinalIgnoreCase))
+            {
+                return FuelWeight();
+            }
+            if (!string.Equals(name, TotalWeightVariable, StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+
+            var stations = _values.Keys.Where(key => key.StartsWith(StationWeightPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
+            double? fuel = FuelWeight();
+            if (!_values.ContainsKey(EmptyWeightVariable) && stations.Count == 0 && !fuel.HasValue)
+            {
+                return null;
+            }
+            return ReadNumber(EmptyWeightVariable) + stations.Sum(station => ReadNumber(station)) + (fuel ?? ReadNumber(FuelWeightVariable));
+        }
+
+        /// <summary>The weight of the fuel in the tanks the state holds, in pounds; null when it holds none.</summary>
+        private double? FuelWeight()
+        {
+            var tanks = _values.Keys
+                .Where(key => key.StartsWith(TankPrefix, StringComparison.OrdinalIgnoreCase) &&
+                    key.EndsWith(TankQuantitySuffix, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (tanks.Count == 0)
+            {
+                return null;
+            }
+            double perGallon = _values.ContainsKey(FuelWeightPerGallonVariable)
+                ? ReadNumber(FuelWeightPerGallonVariable)
+                : DefaultFuelWeightPerGallon;
+            return tanks.Sum(tank => ReadNumber(tank)) * perGallon;
         }
 
         /// <summary>

@@ -45,8 +45,9 @@ namespace BackEnd.Tests
 
         /// <summary>
         /// The state of the parked airliner: engines off, parking brake set, the given fuel in each
-        /// wing (gallons, centre empty) and five stations (pilot, two cabin, two hold), all empty
-        /// but the pilot, with the total weights the simulator reports for that load.
+        /// wing (gallons, centre empty) and five stations (pilot, two cabin, two hold, pounds), all
+        /// empty but the pilot. The simulator works the fuel and total weights out from these, with
+        /// the fuel density the connector uses.
         /// </summary>
         public static JObject Parked(string folder = GenericFolder, string title = GenericTitle, double wingFuelGal = 100)
         {
@@ -62,8 +63,7 @@ namespace BackEnd.Tests
                 ["ENG COMBUSTION:1"] = 0,
                 ["ENG COMBUSTION:2"] = 0,
                 ["EMPTY WEIGHT"] = EmptyWeightLb,
-                ["FUEL TOTAL QUANTITY WEIGHT"] = 2 * wingFuelGal * KgPerGallon / KgPerPound,
-                ["TOTAL WEIGHT"] = EmptyWeightLb + 170 + 2 * wingFuelGal * KgPerGallon / KgPerPound,
+                ["FUEL WEIGHT PER GALLON"] = KgPerGallon / KgPerPound,
                 ["FUEL TANK LEFT MAIN CAPACITY"] = WingCapacityGal,
                 ["FUEL TANK RIGHT MAIN CAPACITY"] = WingCapacityGal,
                 ["FUEL TANK CENTER CAPACITY"] = CenterCapacityGal,
@@ -389,14 +389,8 @@ namespace BackEnd.Tests
                 Assert.True((bool)pending["CargoComplete"]);
 
                 // The simulator's own weights follow the loading: 6000 kg of fuel, 10000 kg of
-                // traffic load on the empty weight.
-                var after = FuelSim.Parked();
-                foreach (var name in new[] { FuelSim.Left, FuelSim.Right, FuelSim.Center }) after.Remove(name);
-                for (int i = 1; i <= 5; i++) after.Remove("PAYLOAD STATION WEIGHT:" + i);
-                double emptyKg = FuelSim.EmptyWeightLb * FuelSim.KgPerPound;
-                after["FUEL TOTAL QUANTITY WEIGHT"] = 6000 / FuelSim.KgPerPound;
-                after["TOTAL WEIGHT"] = (emptyKg + 10000 + 6000) / FuelSim.KgPerPound;
-                FuelSim.Play(_c, after);
+                // traffic load on the empty weight and the pilot.
+                double unloadedKg = (FuelSim.EmptyWeightLb + 170) * FuelSim.KgPerPound;
 
                 JObject sheet = null;
                 WaitFor(() => (bool)(sheet = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["Issued"], "the final loadsheet");
@@ -405,7 +399,7 @@ namespace BackEnd.Tests
                 Assert.Equal("TST123", (string)snapshot["FlightNumber"]);
                 Assert.Equal(6000, (double)snapshot["BlockFuel"], 0);
                 Assert.Equal(5800, (double)snapshot["TakeoffFuel"], 0);
-                Assert.Equal(emptyKg + 10000, (double)snapshot["ZeroFuelWeight"], 0);
+                Assert.Equal(unloadedKg + 10000, (double)snapshot["ZeroFuelWeight"], 0);
             }
             finally
             {

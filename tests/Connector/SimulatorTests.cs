@@ -27,6 +27,9 @@ namespace BackEnd.Tests
             _fx = fx;
         }
 
+        /// <summary>Knots per foot per second: the state file gives every speed in knots.</summary>
+        internal const double KnotsPerFps = 0.3048 * 3600 / 1852;
+
         /// <summary>A parked aircraft at a position, as the state file gives it to both connections.</summary>
         internal static JObject Aircraft(string title, double lat, double lon, double altFt = 0, double groundSpeedKt = 0,
             bool onGround = true, double vsFps = 0, bool enginesOn = false)
@@ -42,7 +45,7 @@ namespace BackEnd.Tests
                 ["INDICATED ALTITUDE"] = altFt,
                 ["GROUND VELOCITY"] = groundSpeedKt,
                 ["AIRSPEED INDICATED"] = groundSpeedKt,
-                ["VERTICAL SPEED"] = vsFps,
+                ["VERTICAL SPEED"] = vsFps * KnotsPerFps,
                 ["SIM ON GROUND"] = onGround ? 1 : 0,
                 ["ENG COMBUSTION:1"] = enginesOn ? 1 : 0,
                 ["ENG COMBUSTION:2"] = enginesOn ? 1 : 0,
@@ -292,8 +295,8 @@ namespace BackEnd.Tests
         private readonly string _title;
         private double _lat;
         private readonly double _lon;
-        private double? _touchdownLatRad;
-        private double? _touchdownLonRad;
+        private double? _touchdownLat;
+        private double? _touchdownLon;
         private double _normalVelocityFps;
 
         public SimulatedFlight(ConnectorFixture fx, string title, double lat, double lon)
@@ -321,9 +324,9 @@ namespace BackEnd.Tests
                 last = now;
                 var state = SimulatorTests.Aircraft(_title, _lat, _lon, altFt, groundSpeedKt, onGround, vsFps, enginesOn);
                 state["GPS GROUND TRUE TRACK"] = 0.0;
-                state["PLANE TOUCHDOWN LATITUDE"] = _touchdownLatRad ?? 0.0;
-                state["PLANE TOUCHDOWN LONGITUDE"] = _touchdownLonRad ?? 0.0;
-                state["PLANE TOUCHDOWN NORMAL VELOCITY"] = _normalVelocityFps;
+                state["PLANE TOUCHDOWN LATITUDE"] = _touchdownLat ?? 0.0;
+                state["PLANE TOUCHDOWN LONGITUDE"] = _touchdownLon ?? 0.0;
+                state["PLANE TOUCHDOWN NORMAL VELOCITY"] = _normalVelocityFps * SimulatorTests.KnotsPerFps;
                 Write(state);
             }
         }
@@ -331,8 +334,8 @@ namespace BackEnd.Tests
         /// <summary>From now on the simulator reports a touchdown at the aircraft's position.</summary>
         public void Touchdown(double normalVelocityFps)
         {
-            _touchdownLatRad = _lat * Math.PI / 180.0;
-            _touchdownLonRad = _lon * Math.PI / 180.0;
+            _touchdownLat = _lat;
+            _touchdownLon = _lon;
             _normalVelocityFps = normalVelocityFps;
         }
 
