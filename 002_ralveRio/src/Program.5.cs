@@ -154,6 +154,7 @@ namespace ralveRio
                             // session.
                             _gsxRemoteV2Hello = null;
                             _gsxRemoteV2Snapshot = null;
+                            _gsxRemoteV2LastEvent = "";
                             _gsxRemoteV2LastLoggedUiMessageFingerprint = "";
                             ResetGsxDepartureProgressLocked(true);
                             _gsxRemoteV2GsxRunning = false;

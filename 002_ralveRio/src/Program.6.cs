@@ -148,6 +148,7 @@ namespace ralveRio
                     else if (type.Equals("event", StringComparison.OrdinalIgnoreCase))
                     {
                         string topic = frame["topic"]?.Value<string>() ?? "";
+                        _gsxRemoteV2LastEvent = topic;
                         if (topic.Equals("engine", StringComparison.OrdinalIgnoreCase))
                             _gsxRemoteV2GsxRunning = frame["gsxRunning"]?.Value<bool>() ?? false;
                     }
@@ -248,6 +249,9 @@ namespace ralveRio
                     Receipt = snapshot?["receipt"],
                     Refueling = refueling,
                     departureProgress = GetGsxDepartureProgressLocked(),
+                    IsGsxMenuOpen = snapshot?["menuOpen"]?.Value<bool?>(),
+                    LastEvent = _gsxRemoteV2LastEvent,
+                    MenuTitle = GsxRemoteV2MenuTitle(snapshot),
                     ActivePlanId = activePlanId,
                     Stairs = GsxStairsView.FromSnapshot(snapshot)
                 };

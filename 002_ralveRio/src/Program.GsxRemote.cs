@@ -52,6 +52,11 @@ namespace ralveRio
         /// </summary>
         private static JObject _gsxRemoteV2Snapshot;
         /// <summary>
+        /// The topic of the last event frame of the current session ("" until one arrives); the
+        /// state view reports it as LastEvent.
+        /// </summary>
+        private static string _gsxRemoteV2LastEvent = "";
+        /// <summary>
         /// Counts full snapshots only, so a waiter can tell a fresh snapshot from patches.
         /// </summary>
         private static long _gsxRemoteV2SnapshotVersion;

@@ -3,7 +3,9 @@
  * clones of the hello and snapshot frames, and two views the turnaround panel reads by name. The
  * plan id is the request id of the GSX order the connector is running, and the stairs view
  * carries the snapshot's Deboarding service state and the title of the GSX menu while it is
- * shown, so the panel can tell whether a disembarkation is still active in GSX.
+ * shown, so the panel can tell whether a disembarkation is still active in GSX. The menu-driving
+ * aborts of the GSX order read three more members: the shown menu's title, the topic of the last
+ * event frame, and whether the add-on reports its menu held open elsewhere.
  */
 using Newtonsoft.Json.Linq;
 
@@ -33,6 +35,20 @@ namespace ralveRio
             public JObject Refueling { get; init; }
             public object departureProgress { get; init; }
 
+            /// <summary>
+            /// True while the add-on reports its menu open to another observer (the snapshot's
+            /// menuOpen flag, which no other line of the connector names: read as the plain
+            /// counterpart of menuShown); null when the add-on sends no such flag. It is not
+            /// menuShown: the menu this connector opens and reads is shown while this stays false.
+            /// </summary>
+            public bool? IsGsxMenuOpen { get; init; }
+
+            /// <summary>The topic of the last event frame of this session, or "".</summary>
+            public string LastEvent { get; init; } = "";
+
+            /// <summary>The title of the GSX menu while one is shown, else "".</summary>
+            public string MenuTitle { get; init; } = "";
+
             /// <summary>The request id of the connector's running GSX order, or "".</summary>
             public string ActivePlanId { get; init; } = "";
 
@@ -53,8 +69,7 @@ namespace ralveRio
             internal static GsxStairsView FromSnapshot(JObject snapshot)
             {
                 JObject deboarding = FindGsxRemoteV2Service(snapshot, "Deboarding");
-                bool menuShown = snapshot?["menuShown"]?.Value<bool?>() ?? false;
-                string menuTitle = menuShown ? (snapshot?["menu"] as JObject)?["title"]?.Value<string>() ?? "" : "";
+                string menuTitle = GsxRemoteV2MenuTitle(snapshot);
                 return new GsxStairsView
                 {
                     State = new GsxStairsStateView
@@ -64,6 +79,21 @@ namespace ralveRio
                     }
                 };
             }
+        }
+
+        /// <summary>
+        /// The shown menu's title (its title, else its header, trimmed), read as the fuel job's
+        /// GetGsxFuelJobMenuTitle reads it; "" while no menu is shown.
+        /// </summary>
+        internal static string GsxRemoteV2MenuTitle(JObject snapshot)
+        {
+            if (snapshot?["menuShown"]?.Value<bool?>() != true) return "";
+            JObject menu = snapshot["Menu"] as JObject ?? snapshot["menu"] as JObject;
+            return (menu?["title"]?.Value<string>()
+                ?? menu?["Title"]?.Value<string>()
+                ?? menu?["header"]?.Value<string>()
+                ?? menu?["Header"]?.Value<string>()
+                ?? "").Trim();
         }
 
         public sealed class GsxStairsStateView

@@ -64,12 +64,20 @@ namespace ralveRio
 
         /// <summary>
         /// Proxies GET and HEAD under /lanronor/weather/precipitation/ to the same path on the
-        /// radar host, query included. The path may hold letters, digits, '_', '-', '.' and '/',
-        /// and no "..". Conditional headers are forwarded; status, type, length and caching
-        /// headers come back, and the tile is streamed. An unreachable host gives 502, a timeout
-        /// 504, before any body was sent; after that the transfer is aborted.
+        /// radar host.
         /// </summary>
-        private static async Task HandleWeatherTileProxyRequestAsync(HttpListenerContext context)
+        private static Task HandleWeatherTileProxyRequestAsync(HttpListenerContext context) =>
+            ProxyUpstreamPathAsync(context, "/lanronor/weather/precipitation/", PrecipitationUpstreamOrigin,
+                TimeSpan.FromSeconds(30), "precipitation tile");
+
+        /// <summary>
+        /// Proxies GET and HEAD under the route prefix to the same path on the upstream origin,
+        /// query included, through TileProxyClient. The path may hold letters, digits, '_', '-',
+        /// '.' and '/', and no "..". Conditional headers are forwarded; status, type, length and
+        /// caching headers come back, and the body is streamed. An unreachable host gives 502, a
+        /// timeout 504, before any body was sent; after that the transfer is aborted.
+        /// </summary>
+        private static async Task ProxyUpstreamPathAsync(HttpListenerContext context, string prefix, string origin, TimeSpan timeLimit, string what)
         {
             var request = context.Request;
             var response = context.Response;
@@ -80,22 +88,21 @@ namespace ralveRio
                 return;
             }
 
-            const string prefix = "/lanronor/weather/precipitation/";
             string relativePath = request.Url!.AbsolutePath.Length > prefix.Length
                 ? request.Url.AbsolutePath.Substring(prefix.Length)
                 : "";
             if (!Regex.IsMatch(relativePath, @"\A[A-Za-z0-9_][A-Za-z0-9_./-]*\z") || relativePath.Contains("..", StringComparison.Ordinal))
             {
-                WriteJson(context, 400, new { error = "Invalid precipitation tile path" });
+                WriteJson(context, 400, new { error = "Invalid " + what + " path" });
                 return;
             }
 
-            using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(30));
+            using CancellationTokenSource timeout = new(timeLimit);
             bool started = false;
             try
             {
                 using var upstreamRequest = new HttpRequestMessage(new HttpMethod(request.HttpMethod),
-                    new Uri(PrecipitationUpstreamOrigin + relativePath + request.Url.Query));
+                    new Uri(origin + relativePath + request.Url.Query));
                 foreach (var name in new[] { "If-None-Match", "If-Modified-Since" })
                 {
                     var value = request.Headers[name];
@@ -134,7 +141,7 @@ namespace ralveRio
                 }
                 response.Headers["Cache-Control"] = "no-store";
                 response.SendChunked = false;
-                WriteJson(context, ex is OperationCanceledException ? 504 : 502, new { error = "Precipitation tile server unavailable" });
+                WriteJson(context, ex is OperationCanceledException ? 504 : 502, new { error = char.ToUpperInvariant(what[0]) + what.Substring(1) + " server unavailable" });
             }
         }
 
