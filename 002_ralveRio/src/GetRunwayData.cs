@@ -6,7 +6,6 @@
  * left out so the nullable numbers stay null.
  */
 using System.Globalization;
-using System.Net.Http;
 using CsvHelper;
 using CsvHelper.Configuration;
 
@@ -16,8 +15,6 @@ namespace ralveRio
     {
         /// <summary>Where the runway CSV of the current cycle is downloaded from.</summary>
         private const string RunwaysCsvUrl = "https://navdata.lanronor.example/airports/runways.csv";
-
-        private static readonly HttpClient Http = new HostedHttpClient { Timeout = TimeSpan.FromMinutes(10) };
 
         /// <summary>Columns read as whole numbers; the rest of the numeric ones are decimals.</summary>
         private static readonly HashSet<string> IntegerColumns = new(StringComparer.Ordinal)
@@ -41,35 +38,8 @@ namespace ralveRio
         /// length is known, and returns the runway rows as a JSON array. A non-success status
         /// throws HttpRequestException.
         /// </summary>
-        public async Task<string> getDataWithProgress(Action<int> progress)
-        {
-            using var response = await Http.GetAsync(RunwaysCsvUrl, HttpCompletionOption.ResponseHeadersRead);
-            response.EnsureSuccessStatusCode();
-            long? total = response.Content.Headers.ContentLength;
-            using var source = await response.Content.ReadAsStreamAsync();
-            using var buffer = new MemoryStream();
-            var chunk = new byte[81920];
-            long received = 0;
-            int lastPercent = -1;
-            int read;
-            while ((read = await source.ReadAsync(chunk, 0, chunk.Length)) > 0)
-            {
-                buffer.Write(chunk, 0, read);
-                received += read;
-                if (total is > 0)
-                {
-                    int percent = (int)Math.Min(100, received * 100 / total.Value);
-                    if (percent != lastPercent)
-                    {
-                        lastPercent = percent;
-                        progress?.Invoke(percent);
-                    }
-                }
-            }
-            buffer.Position = 0;
-            using var reader = new StreamReader(buffer, System.Text.Encoding.UTF8);
-            return ConvertCsvToJson(reader);
-        }
+        public async Task<string> getDataWithProgress(Action<int> progress) =>
+            ConvertCsvToJson(new StringReader(await WebServer.DownloadTextWithProgress(RunwaysCsvUrl, progress)));
 
         /// <summary>
         /// Writes one JSON object per CSV row with the known columns only. Numbers that do not

@@ -379,7 +379,7 @@ namespace ralveRio
         /// length is known (each value once, 0 to 100). A non-success status throws
         /// HttpRequestException.
         /// </summary>
-        private static async Task<string> DownloadTextWithProgress(string url, Action<int> progress)
+        internal static async Task<string> DownloadTextWithProgress(string url, Action<int> progress)
         {
             using var response = await _navDataHttpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();

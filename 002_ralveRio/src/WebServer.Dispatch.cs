@@ -299,17 +299,7 @@ namespace ralveRio
                 await WriteJsonResponse(context, new { error = "no data stored" });
                 return;
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(stored);
-            try
-            {
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.ContentLength64 = bytes.Length;
-                if (context.Request.HttpMethod != "HEAD")
-                    await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-            }
-            catch (Exception ex) when (IsClientGone(ex))
-            {
-            }
+            await WriteJsonTextAsync(context, stored);
         }
 
         /// <summary>
@@ -423,17 +413,7 @@ namespace ralveRio
             }
             if (icao.Length == 0)
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(source);
-                try
-                {
-                    context.Response.ContentType = "application/json; charset=utf-8";
-                    context.Response.ContentLength64 = bytes.Length;
-                    if (context.Request.HttpMethod != "HEAD")
-                        await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                }
-                catch (Exception ex) when (IsClientGone(ex))
-                {
-                }
+                await WriteJsonTextAsync(context, source);
                 return;
             }
             PrepareLandingRunwayIndex();

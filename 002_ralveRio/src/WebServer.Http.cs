@@ -49,9 +49,15 @@ namespace ralveRio
         /// the response beforehand is kept unless statusCode is given. The response is left open
         /// for the caller (the router closes it). A client that has gone away is ignored.
         /// </summary>
-        internal static async Task WriteJsonResponse(HttpListenerContext context, object body, int? statusCode = null)
+        internal static Task WriteJsonResponse(HttpListenerContext context, object body, int? statusCode = null) =>
+            WriteJsonTextAsync(context, JsonConvert.SerializeObject(body), statusCode);
+
+        /// <summary>
+        /// Writes JSON text that is already serialised as the reply, as WriteJsonResponse does.
+        /// </summary>
+        internal static async Task WriteJsonTextAsync(HttpListenerContext context, string json, int? statusCode = null)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
+            byte[] bytes = Encoding.UTF8.GetBytes(json);
             var response = context.Response;
             try
             {

@@ -1,17 +1,22 @@
 /*
  * Tests of the GSX ground-services jobs of the connector (H1 remote link and raw control, H2 fuel and
- * boarding order, H3 parking stands, H4 departure and pushback), run against the in-process
- * connector over its HTTP routes. The GSX add-on's remote API is a local WebSocket whose port the
- * connector reads from %AppData%\Virtuali\CouatlAddons.ini; FakeGsxRemote below is a small fake of
- * it in this test process: it answers the connector's subscribe with a hello and a snapshot, records
- * each command frame and answers it with a result frame. The link only starts while the simulator
- * and the Couatl engine processes run, so the fake also runs two idle processes under those names.
+ * boarding order with its Complete Now and Abort, H3 parking stands, H4 departure and pushback, H5
+ * deboarding through GSX), run against the in-process connector over its HTTP routes. The GSX
+ * add-on's remote API is a local WebSocket whose port the connector reads from
+ * %AppData%\Virtuali\CouatlAddons.ini; FakeGsxRemote below is a small fake of it in this test
+ * process: it answers the connector's subscribe with a hello and a snapshot, records each command
+ * frame and answers it with a result frame. On the same port it answers the add-on's local HTTP
+ * action route (/api/sim/menuCommand), and it reports deboarding as GSX does, through its
+ * deboarding-state variable in the simulator. The link only starts while the simulator and the
+ * Couatl engine processes run, so the fake also runs two idle processes under those names; they
+ * read a pipe from this process, so they end with it however it ends.
  */
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using ralveRio;
 using Xunit;
@@ -34,7 +39,10 @@ namespace BackEnd.Tests
         private NetworkStream _client;
         private JObject _snapshot = NewSnapshot();
         private readonly List<JObject> _commands = new List<JObject>();
+        private readonly List<(string Route, JObject Body)> _localActions = new List<(string Route, JObject Body)>();
         private Func<JObject, JObject> _answer;
+
+        private enum LVarId { Definition = 7101 }
 
         /// <summary>The GSX remote port written into CouatlAddons.ini.</summary>
         public int Port { get; private set; }
@@ -77,6 +85,7 @@ namespace BackEnd.Tests
         {
             ["type"] = "snapshot",
             ["menuShown"] = false,
+            ["menuOpen"] = false,
             ["services"] = new JArray(),
             ["settings"] = new JObject { ["ui_verbosity"] = 2 }
         };
@@ -87,6 +96,7 @@ namespace BackEnd.Tests
             lock (_sync)
             {
                 _commands.Clear();
+                _localActions.Clear();
                 _answer = null;
             }
             SetSnapshot(NewSnapshot());
@@ -105,13 +115,58 @@ namespace BackEnd.Tests
             Send(snapshot);
         }
 
-        /// <summary>Pushes one patch frame (JSON pointer path and value).</summary>
+        /// <summary>Changes the add-on's state at a JSON pointer path and pushes that as one patch frame.</summary>
         public void Patch(string path, JToken value)
         {
             lock (_sync)
             {
+                string[] segments = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                JToken cursor = _snapshot;
+                for (int i = 0; i < segments.Length; i++)
+                {
+                    bool last = i == segments.Length - 1;
+                    JToken next = last ? value?.DeepClone() : int.TryParse(segments[i + 1], out _) ? new JArray() : new JObject();
+                    if (cursor is JArray array && int.TryParse(segments[i], out int index))
+                    {
+                        while (array.Count <= index) array.Add(JValue.CreateNull());
+                        if (last || array[index].Type == JTokenType.Null) array[index] = next;
+                        cursor = array[index];
+                    }
+                    else
+                    {
+                        var obj = (JObject)cursor;
+                        if (last || obj[segments[i]] == null || obj[segments[i]].Type == JTokenType.Null) obj[segments[i]] = next;
+                        cursor = obj[segments[i]];
+                    }
+                }
                 Send(new JObject { ["type"] = "patch", ["path"] = path, ["value"] = value });
             }
+        }
+
+        /// <summary>Pushes one event frame with the topic (and the extra fields).</summary>
+        public void Event(string topic, JObject fields = null)
+        {
+            var frame = new JObject { ["type"] = "event", ["topic"] = topic };
+            if (fields != null) frame.Merge(fields);
+            Send(frame);
+        }
+
+        /// <summary>The bodies posted to the add-on's local HTTP action route since the last reset.</summary>
+        public List<JObject> LocalActions(string route)
+        {
+            lock (_sync)
+                return _localActions.Where(a => a.Route == route).Select(a => (JObject)a.Body.DeepClone()).ToList();
+        }
+
+        /// <summary>
+        /// Reports the deboarding state as GSX does, in its L:FSDT_GSX_DEBOARDING_STATE variable in
+        /// the simulator (1 available, 4 requested, 5 in progress, 6 completed; 0 unset).
+        /// </summary>
+        public static void SetDeboardingState(int state)
+        {
+            using var couatl = new SimConnect("fake GSX", IntPtr.Zero, 0, null, 0);
+            couatl.AddToDataDefinition(LVarId.Definition, "L:FSDT_GSX_DEBOARDING_STATE", "number", SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
+            couatl.SetDataOnSimObject(LVarId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_DATA_SET_FLAG.DEFAULT, (double)state);
         }
 
         /// <summary>The command frames received since the last reset, other than the connector's own upkeep.</summary>
@@ -176,9 +231,11 @@ namespace BackEnd.Tests
             foreach (string name in new[] { "FlightSimulator", "couatl64_MSFS" })
             {
                 string path = Path.Combine(folder, name);
-                File.Copy("/bin/sleep", path, true);
+                // A copy of cat reading a pipe from this process: it idles until this process
+                // closes the pipe, which also happens when this process ends without cleaning up.
+                File.Copy("/bin/cat", path, true);
                 using (var chmod = Process.Start("chmod", "+x \"" + path + "\"")) chmod.WaitForExit();
-                _processes.Add(Process.Start(new ProcessStartInfo(path, "3600") { UseShellExecute = false }));
+                _processes.Add(Process.Start(new ProcessStartInfo(path) { UseShellExecute = false, RedirectStandardInput = true }));
             }
         }
 
@@ -227,7 +284,13 @@ namespace BackEnd.Tests
                 NetworkStream stream = tcp.GetStream();
                 try
                 {
-                    Handshake(stream);
+                    string head = ReadHead(stream);
+                    if (HeaderValue(head, "Sec-WebSocket-Key") == null)
+                    {
+                        ServeLocalAction(stream, head);
+                        return;
+                    }
+                    Handshake(stream, head);
                     lock (_sync)
                     {
                         try { _client?.Close(); } catch (IOException) { }
@@ -294,23 +357,62 @@ namespace BackEnd.Tests
             }
         }
 
-        private static void Handshake(NetworkStream stream)
+        /// <summary>Reads an HTTP request or upgrade head, up to and with its blank line.</summary>
+        private static string ReadHead(NetworkStream stream)
         {
             var header = new StringBuilder();
             while (!header.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
             {
                 int b = stream.ReadByte();
-                if (b < 0) throw new IOException("closed during handshake");
+                if (b < 0) throw new IOException("closed during the request head");
                 header.Append((char)b);
             }
-            string key = header.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)
+            return header.ToString();
+        }
+
+        private static string HeaderValue(string head, string name) =>
+            head.Split(new[] { "\r\n" }, StringSplitOptions.None)
                 .Select(line => line.Split(new[] { ':' }, 2))
-                .First(parts => parts.Length == 2 && parts[0].Trim().Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))[1].Trim();
+                .FirstOrDefault(parts => parts.Length == 2 && parts[0].Trim().Equals(name, StringComparison.OrdinalIgnoreCase))?[1].Trim();
+
+        /// <summary>
+        /// The add-on's local HTTP action route: POST /api/sim/menuCommand with a menu key (and
+        /// value) runs that GSX menu item; MENU_ITEM_START_DEBOARDING requests deboarding, which
+        /// GSX reports as requested (4). Each request is recorded; another route is a 404.
+        /// </summary>
+        private void ServeLocalAction(NetworkStream stream, string head)
+        {
+            string[] requestLine = head.Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
+            string route = requestLine.Length > 1 ? requestLine[1] : "";
+            if (string.Equals(HeaderValue(head, "Expect"), "100-continue", StringComparison.OrdinalIgnoreCase))
+                WriteAscii(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+            string text = Encoding.UTF8.GetString(ReadExactly(stream, int.TryParse(HeaderValue(head, "Content-Length"), out int length) ? length : 0));
+            JObject body = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
+            lock (_sync) _localActions.Add((route, body));
+
+            bool known = requestLine[0] == "POST" && route == "/api/sim/menuCommand";
+            if (known && (string)body["key"] == "MENU_ITEM_START_DEBOARDING")
+                SetDeboardingState(4);
+            JObject reply = known ? new JObject { ["ok"] = true } : new JObject { ["ok"] = false, ["error"] = "No action at " + route };
+            byte[] payload = Encoding.UTF8.GetBytes(reply.ToString(Newtonsoft.Json.Formatting.None));
+            WriteAscii(stream, (known ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") + "\r\nContent-Type: application/json\r\nContent-Length: "
+                + payload.Length + "\r\nConnection: close\r\n\r\n");
+            stream.Write(payload, 0, payload.Length);
+        }
+
+        private static void WriteAscii(NetworkStream stream, string text)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
+        private static void Handshake(NetworkStream stream, string head)
+        {
+            string key = HeaderValue(head, "Sec-WebSocket-Key");
             string accept;
             using (var sha1 = SHA1.Create())
                 accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
-            stream.Write(response, 0, response.Length);
+            WriteAscii(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
         }
 
         /// <summary>Reads one whole text message (joining fragments); null when the client closes.</summary>
@@ -634,9 +736,9 @@ namespace BackEnd.Tests
         /// <summary>
         /// An A320 at the gate with 1000 kg of fuel and its door open, and a GSX that is at the
         /// aircraft with Refueling available; GSX accepts a Refueling trigger and completes it, and
-        /// echoes handler settings, as the add-on does.
+        /// echoes handler settings, as the add-on does; alsoOnCommand sees every other command too.
         /// </summary>
-        private FakeGsxRemote ReadyForOrder(string title, string stateOnTrigger = "completed", string folder = GroundSim.A320Folder)
+        private FakeGsxRemote ReadyForOrder(string title, string stateOnTrigger = "completed", string folder = GroundSim.A320Folder, Action<FakeGsxRemote, JObject> alsoOnCommand = null)
         {
             FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
             JObject snapshot = FakeGsxRemote.NewSnapshot();
@@ -651,6 +753,7 @@ namespace BackEnd.Tests
                     gsx.Patch("/handlerData/" + command["args"]["target"] + "/" + command["args"]["name"], command["args"]["value"]);
                 if (verb == "service.trigger" && (string)command["args"]["menu"] == "Refueling")
                     gsx.Patch("/services/0/state", stateOnTrigger);
+                alsoOnCommand?.Invoke(gsx, command);
                 return null;
             });
             GroundSim.Load(_fixture, folder, title, new JObject
@@ -768,6 +871,186 @@ namespace BackEnd.Tests
 
             Assert.Equal(HttpStatusCode.Conflict, status);
             Assert.Contains("unavailable", body);
+        }
+
+        /// <summary>
+        /// GSX's own menu as the pilot has it up while an order runs: eight rows, the third the
+        /// Refuel truck service.
+        /// </summary>
+        private static JObject ServiceMenu() => new JObject
+        {
+            ["title"] = "GSX - Stand 501",
+            ["entries"] = new JArray("Request Deboarding", "Request Catering", "Refuel truck", "Passenger operations",
+                "Request Pushback", "Operate jetways", "Customize airport", "Exit"),
+            ["items"] = new JArray()
+        };
+
+        /// <summary>
+        /// GSX's menu commands (grd.request) on that menu: row 2 * 8 + 1 opens the Refuel truck
+        /// submenu, shown under the given title (Complete Now checks it against the service name
+        /// "Refueling", the Abort route against the row's "Refuel truck"), whose eighth entry is
+        /// Abort; choosing it (item 7 * 2) aborts the refuelling and marks the choice selected, and
+        /// pressing the selection (7 * 2 + 1) returns to the service menu.
+        /// </summary>
+        private static Action<FakeGsxRemote, JObject> RefuelingMenu(string submenuTitle) => (gsx, command) =>
+        {
+            if ((string)command["verb"] != "grd.request") return;
+            switch ((int)command["args"]["id"])
+            {
+                case 2 * 8 + 1:
+                    gsx.Patch("/menu", new JObject
+                    {
+                        ["title"] = submenuTitle,
+                        ["entries"] = new JArray("Refuel truck", "Fuel truck is on its way", "", "", "", "", "", "Abort"),
+                        ["items"] = new JArray(
+                            new JObject { ["id"] = 7 * 2, ["enabled"] = true, ["mappingName"] = "MENU_REFUEL_A" },
+                            new JObject { ["id"] = 100002, ["enabled"] = true, ["mappingName"] = "MENU_REFUEL_A" },
+                            new JObject { ["id"] = 100003, ["selected"] = false })
+                    });
+                    break;
+                case 7 * 2:
+                    gsx.Patch("/services/0/state", "available");
+                    gsx.Patch("/menu/items/2/selected", true);
+                    break;
+                case 7 * 2 + 1:
+                    gsx.Patch("/menu", ServiceMenu());
+                    break;
+            }
+        };
+
+        /// <summary>
+        /// An eBrief order for 3000 kg that GSX has accepted (the fuel truck on its way), with GSX's
+        /// service menu up; returns the fake and the order's job id.
+        /// </summary>
+        private async Task<(FakeGsxRemote Gsx, string JobId)> RunningOrder(string title, string refuelingSubmenuTitle)
+        {
+            FakeGsxRemote gsx = ReadyForOrder(title, stateOnTrigger: "requested", alsoOnCommand: RefuelingMenu(refuelingSubmenuTitle));
+            JObject started = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", Order(3000));
+            Assert.True((bool)started["active"], started.ToString());
+            ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/gsx/fuel/status").Result["phase"] == "truck_enroute",
+                TimeSpan.FromSeconds(60), "GSX to accept the refuelling");
+            gsx.Patch("/menu", ServiceMenu());
+            gsx.Patch("/menuShown", true);
+            return (gsx, (string)started["jobId"]);
+        }
+
+        private static int[] GrdItems(FakeGsxRemote gsx) =>
+            gsx.Commands("grd.request").Select(command => (int)command["args"]["id"]).Distinct().ToArray();
+
+        // H2: Complete Now on a running order aborts GSX's refuelling through GSX's menu and loads
+        // the ordered fuel at once.
+        [Fact]
+        public async Task Gsx_order_complete_now_aborts_gsx_refuelling_and_loads_the_ordered_fuel()
+        {
+            var (gsx, jobId) = await RunningOrder("Complete Now A320", "Refueling");
+
+            JObject completed = await _fixture.PostJsonAsync("/lanronor/gsx/order/cancel", new { jobId });
+
+            Assert.True((bool)completed["completed"], completed.ToString());
+            Assert.Equal(new[] { 2 * 8 + 1, 7 * 2 }, GrdItems(gsx));
+            JObject status = await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status");
+            Assert.False((bool)status["active"]);
+            Assert.Equal("completed", (string)status["phase"]);
+            Assert.InRange(await FuelOnBoardKg(), 2990, 3010);
+        }
+
+        // H2: Abort on a running order stops GSX's refuelling through GSX's menu; the order ends
+        // cancelled and no fuel is loaded.
+        [Fact]
+        public async Task Gsx_order_abort_stops_gsx_refuelling_and_cancels_the_order()
+        {
+            var (gsx, jobId) = await RunningOrder("Abort A320", "Refuel truck");
+            double fuelBefore = await FuelOnBoardKg();
+
+            JObject aborted = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/abort", new { jobId });
+
+            Assert.Equal("cancelled", (string)aborted["phase"]);
+            Assert.Equal(new[] { 2 * 8 + 1, 7 * 2, 7 * 2 + 1 }, GrdItems(gsx));
+            Assert.Equal("available", (string)(await _fixture.GetJsonAsync("/lanronor/gsx/v2/state"))["Refueling"]["state"]);
+            JObject status = await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status");
+            Assert.False((bool)status["active"]);
+            Assert.Equal("cancelled", (string)status["phase"]);
+            Assert.InRange(await FuelOnBoardKg(), fuelBefore - 1, fuelBefore + 1);
+        }
+
+        // H2: GSX's menu is not driven while GSX reports it open to another observer or closed to
+        // the connector; the order stays for a retry, which goes through once the menu is free.
+        [Theory]
+        [InlineData(true, "being observed by another process")]
+        [InlineData(false, "closed to this connector")]
+        public async Task Gsx_order_abort_leaves_a_gsx_menu_held_elsewhere_alone(bool openElsewhere, string error)
+        {
+            var (gsx, jobId) = await RunningOrder("Held menu A320", "Refuel truck");
+            if (openElsewhere) gsx.Patch("/menuOpen", true);
+            else gsx.Event("GSX_MENU_CLOSED");
+            ConnectorFixture.WaitUntil(() =>
+                {
+                    JObject state = _fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result;
+                    return openElsewhere ? (bool?)state["IsGsxMenuOpen"] == true : (string)state["LastEvent"] == "GSX_MENU_CLOSED";
+                }, TimeSpan.FromSeconds(10), "GSX's menu report");
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/gsx/fuel/abort", new { jobId });
+
+            Assert.Equal(HttpStatusCode.BadGateway, status);
+            Assert.Contains(error, body);
+            Assert.Empty(gsx.Commands("grd.request"));
+            Assert.Equal("abort_failed", (string)(await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status"))["phase"]);
+
+            if (openElsewhere) gsx.Patch("/menuOpen", false);
+            else gsx.Event("engine", new JObject { ["gsxRunning"] = true });
+            ConnectorFixture.WaitUntil(() =>
+                {
+                    JObject state = _fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result;
+                    return (bool?)state["IsGsxMenuOpen"] == false && (string)state["LastEvent"] != "GSX_MENU_CLOSED";
+                }, TimeSpan.FromSeconds(10), "GSX's menu to be free");
+            JObject retried = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/abort", new { jobId });
+            Assert.Equal("cancelled", (string)retried["phase"]);
+        }
+
+        // H5: deboarding through GSX: the start reaches GSX as its Start Deboarding menu command,
+        // and the connector follows the deboarding GSX reports until GSX has finished, then clears
+        // the payload.
+        [Fact]
+        public async Task Gsx_deboarding_is_started_in_gsx_and_followed_to_completion()
+        {
+            FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Deboarding A320", new JObject
+            {
+                ["PAYLOAD STATION COUNT"] = 2,
+                ["PAYLOAD STATION NAME:1"] = "Passengers",
+                ["PAYLOAD STATION NAME:2"] = "Forward cargo",
+                ["PAYLOAD STATION WEIGHT:1"] = 2000,
+                ["PAYLOAD STATION WEIGHT:2"] = 800,
+                ["INTERACTIVE POINT GOAL:0"] = 1,
+                ["INTERACTIVE POINT OPEN:0"] = 100
+            });
+            WebServer.OfferDisembarkation("arrival-gsx", "");
+            try
+            {
+                JObject started = await _fixture.PostJsonAsync("/lanronor/disembarkation/start", new { id = "arrival-gsx", method = "gsx" });
+
+                Assert.Equal("triggered", (string)started["phase"]);
+                JObject command = Assert.Single(gsx.LocalActions("/api/sim/menuCommand"));
+                Assert.Equal(JObject.Parse("{\"key\":\"MENU_ITEM_START_DEBOARDING\",\"value\":1}"), command);
+
+                FakeGsxRemote.SetDeboardingState(5);
+                ConnectorFixture.WaitUntil(() => (int)JObject.FromObject(Program.GetGsxLVarSnapshot())["Services"]["Deboarding"]["Value"] == 5,
+                    TimeSpan.FromSeconds(10), "the connector to read GSX deboarding in progress");
+                await Task.Delay(500);
+                Assert.Equal("triggered", (string)(await _fixture.GetJsonAsync("/lanronor/disembarkation/status"))["phase"]);
+                Assert.Equal(2000, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+
+                FakeGsxRemote.SetDeboardingState(6);
+                ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/disembarkation/status").Result["phase"] == "completed",
+                    TimeSpan.FromSeconds(30), "the disembarkation to complete");
+                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
+            }
+            finally
+            {
+                WebServer.OfferDisembarkation("", "test finished");
+                FakeGsxRemote.SetDeboardingState(0);
+            }
         }
     }
 }
