@@ -43,7 +43,10 @@ namespace ralveRio
             /// </summary>
             public bool? IsGsxMenuOpen { get; init; }
 
-            /// <summary>The topic of the last event frame of this session, or "".</summary>
+            /// <summary>
+            /// The topic of the last event frame of this session, or ""; GSX_MENU_CLOSED tells that
+            /// the menu is closed to this connector.
+            /// </summary>
             public string LastEvent { get; init; } = "";
 
             /// <summary>The title of the GSX menu while one is shown, else "".</summary>

@@ -617,6 +617,7 @@ namespace ralveRio
             var entered = false;
             try
             {
+                cancellationSource?.Cancel();
                 // A worker that does not finish within 60 s, or that ends with an exception, goes
                 // to the catch and becomes the error text.
                 await gsxTask.WaitAsync(TimeSpan.FromSeconds(60));
@@ -727,7 +728,7 @@ namespace ralveRio
                 // flag and the _A mapping suffix all match.
                 var serviceIsCurrent =
                     string.Equals(state["MenuTitle"]?.Value<string>(), serviceTitle, StringComparison.OrdinalIgnoreCase)
-                    && actionEntries[serviceIndex].Equals("Abort", StringComparison.OrdinalIgnoreCase)
+                    && actionEntries[abortRefuelingIndex].Equals("Abort", StringComparison.OrdinalIgnoreCase)
                     && serviceItem["enabled"]?.Value<bool?>() == true
                     && (serviceItem["mappingName"]?.Value<string>() ?? "").EndsWith("_A", StringComparison.OrdinalIgnoreCase);
 

@@ -388,9 +388,10 @@ namespace BackEnd.Tests
                 Assert.True((bool)pending["PassengersComplete"]);
                 Assert.True((bool)pending["CargoComplete"]);
 
-                // The simulator's own weights follow the loading: 6000 kg of fuel, 10000 kg of
-                // traffic load on the empty weight and the pilot.
-                double unloadedKg = (FuelSim.EmptyWeightLb + 170) * FuelSim.KgPerPound;
+                // The simulator's own weights follow the loading: 6000 kg of fuel, and the zero
+                // fuel weight the order plans (empty weight and 10000 kg of traffic load), to which
+                // the connector matches the stations.
+                double emptyKg = FuelSim.EmptyWeightLb * FuelSim.KgPerPound;
 
                 JObject sheet = null;
                 WaitFor(() => (bool)(sheet = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["Issued"], "the final loadsheet");
@@ -399,7 +400,7 @@ namespace BackEnd.Tests
                 Assert.Equal("TST123", (string)snapshot["FlightNumber"]);
                 Assert.Equal(6000, (double)snapshot["BlockFuel"], 0);
                 Assert.Equal(5800, (double)snapshot["TakeoffFuel"], 0);
-                Assert.Equal(unloadedKg + 10000, (double)snapshot["ZeroFuelWeight"], 0);
+                Assert.Equal(emptyKg + 10000, (double)snapshot["ZeroFuelWeight"], 0);
             }
             finally
             {

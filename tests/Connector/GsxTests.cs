@@ -981,30 +981,36 @@ namespace BackEnd.Tests
         public async Task Gsx_order_abort_leaves_a_gsx_menu_held_elsewhere_alone(bool openElsewhere, string error)
         {
             var (gsx, jobId) = await RunningOrder("Held menu A320", "Refuel truck");
-            if (openElsewhere) gsx.Patch("/menuOpen", true);
-            else gsx.Event("GSX_MENU_CLOSED");
-            ConnectorFixture.WaitUntil(() =>
-                {
-                    JObject state = _fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result;
-                    return openElsewhere ? (bool?)state["IsGsxMenuOpen"] == true : (string)state["LastEvent"] == "GSX_MENU_CLOSED";
-                }, TimeSpan.FromSeconds(10), "GSX's menu report");
+            void HoldMenu(bool held)
+            {
+                if (openElsewhere) gsx.Patch("/menuOpen", held);
+                else if (held) gsx.Event("GSX_MENU_CLOSED");
+                else gsx.Event("engine", new JObject { ["gsxRunning"] = true });
+                ConnectorFixture.WaitUntil(() =>
+                    {
+                        JObject state = _fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result;
+                        return held == (openElsewhere ? (bool?)state["IsGsxMenuOpen"] == true : (string)state["LastEvent"] == "GSX_MENU_CLOSED");
+                    }, TimeSpan.FromSeconds(10), "GSX's menu report");
+            }
+            HoldMenu(true);
+            try
+            {
+                var (status, body) = await _fixture.PostAsync("/lanronor/gsx/fuel/abort", new { jobId });
 
-            var (status, body) = await _fixture.PostAsync("/lanronor/gsx/fuel/abort", new { jobId });
+                Assert.Equal(HttpStatusCode.BadGateway, status);
+                Assert.Contains(error, body);
+                Assert.Empty(gsx.Commands("grd.request"));
+                Assert.Equal("abort_failed", (string)(await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status"))["phase"]);
 
-            Assert.Equal(HttpStatusCode.BadGateway, status);
-            Assert.Contains(error, body);
-            Assert.Empty(gsx.Commands("grd.request"));
-            Assert.Equal("abort_failed", (string)(await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status"))["phase"]);
-
-            if (openElsewhere) gsx.Patch("/menuOpen", false);
-            else gsx.Event("engine", new JObject { ["gsxRunning"] = true });
-            ConnectorFixture.WaitUntil(() =>
-                {
-                    JObject state = _fixture.GetJsonAsync("/lanronor/gsx/v2/state").Result;
-                    return (bool?)state["IsGsxMenuOpen"] == false && (string)state["LastEvent"] != "GSX_MENU_CLOSED";
-                }, TimeSpan.FromSeconds(10), "GSX's menu to be free");
-            JObject retried = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/abort", new { jobId });
-            Assert.Equal("cancelled", (string)retried["phase"]);
+                HoldMenu(false);
+                JObject retried = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/abort", new { jobId });
+                Assert.Equal("cancelled", (string)retried["phase"]);
+            }
+            finally
+            {
+                HoldMenu(false);
+                await _fixture.PostAsync("/lanronor/gsx/fuel/abort", new { jobId });
+            }
         }
 
         // H5: deboarding through GSX: the start reaches GSX as its Start Deboarding menu command,
