@@ -62,6 +62,8 @@ namespace BackEnd.Tests
                 ["BRAKE PARKING POSITION"] = 1,
                 ["ENG COMBUSTION:1"] = 0,
                 ["ENG COMBUSTION:2"] = 0,
+                ["APPLICATION NAME"] = "KittyHawk",
+                ["APPLICATION VERSION"] = "11.0.282174.999",
                 ["EMPTY WEIGHT"] = EmptyWeightLb,
                 ["FUEL WEIGHT PER GALLON"] = KgPerGallon / KgPerPound,
                 ["FUEL TANK LEFT MAIN CAPACITY"] = WingCapacityGal,

@@ -1,7 +1,8 @@
 /*
  * Tests of the connector's payload job F2 against the in-process connector: POST
- * /lanronor/setpayload in its input modes (passengers and cargo, a total payload, a zero fuel
- * weight) on the generic payload-station route, its refusals, and the timed boarding a fuel order
+ * /lanronor/setpayload in its four input modes (passengers and cargo, a total payload, a zero fuel
+ * weight, and a zero fuel weight with passengers and cargo, matched against the weights the
+ * simulator reports) on the generic payload-station route, its refusals, and the timed boarding a fuel order
  * starts when it asks for passengers and cargo. The airliner and the simulator readback are
  * FuelSim's (FuelTests.cs): five stations (pilot, two cabin, two hold) read back in kilograms as a
  * second simulator client.
@@ -62,6 +63,30 @@ namespace BackEnd.Tests
             Assert.Equal(mode, (string)reply["inputMode"]);
             Assert.Equal(5000, (double)reply["appliedPayloadKg"], 1);
             Assert.All(Stations(), kg => Assert.Equal(1000, kg, 1));
+        }
+
+        [Fact]
+        public async Task Zfw_with_passengers_and_cargo_scales_their_split_until_the_simulator_reports_that_zfw()
+        {
+            FuelSim.Load(_c, FuelSim.Parked());
+            double pilot = FuelSim.StationKg(1);
+            double zfwKg = FuelSim.EmptyWeightLb * FuelSim.KgPerPound + pilot + 8000;
+
+            var reply = await _c.PostJsonAsync("/lanronor/setpayload",
+                new { zfwKg, passengerCount = 100, passengerWeightPerPersonKg = 80, cargoWeightKg = 2000 });
+
+            Assert.Equal("payloadPlan", (string)reply["inputMode"]);
+            Assert.InRange((double)reply["appliedZfwKg"], zfwKg - 1, zfwKg + 1);
+            double simulatorZfwKg = FuelSim.Read("TOTAL WEIGHT", "kilograms") - FuelSim.Read("FUEL TOTAL QUANTITY WEIGHT", "kilograms");
+            Assert.InRange(simulatorZfwKg, zfwKg - 1, zfwKg + 1);
+            // The ordered 8000 kg of passengers and 2000 kg of cargo shrink to the 8000 kg the ZFW
+            // leaves, in the same shares, and the crew keeps its weight.
+            var stations = Stations();
+            Assert.Equal(pilot, stations[0], 1);
+            Assert.Equal(3200, stations[1], 0);
+            Assert.Equal(3200, stations[2], 0);
+            Assert.Equal(800, stations[3], 0);
+            Assert.Equal(800, stations[4], 0);
         }
 
         [Theory]
