@@ -70,12 +70,19 @@ namespace BackEnd.Tests
         }
 
         /// <summary>Runs the host program with the built plug-in and the given input lines, to its end.</summary>
-        private static void RunHost(params string[] lines)
+        private static void RunHost(params string[] lines) =>
+            Assert.Contains("loaded plug-in: lanroNor vPilot Bridge", RunVpilotHost(Path.Combine(ChildProcess.BinDir, "lanroNor.VPilotBridge.dll"), lines));
+
+        /// <summary>
+        /// Runs the host program with the given bridge plug-in, as vPilot loads it, raises the
+        /// events of the input lines and waits for its end; returns what it printed.
+        /// </summary>
+        internal static string RunVpilotHost(string plugin, params string[] lines)
         {
             var data = Path.Combine(Path.GetTempPath(), "vpilot-bridge-test-" + Guid.NewGuid().ToString("N"));
             // The plug-in logs under the local application data folder; this keeps it out of the user's.
             using var host = ChildProcess.Start("mono",
-                $"\"{Path.Combine(ChildProcess.BinDir, "VpilotHost.exe")}\" \"{Path.Combine(ChildProcess.BinDir, "lanroNor.VPilotBridge.dll")}\"",
+                $"\"{Path.Combine(ChildProcess.BinDir, "VpilotHost.exe")}\" \"{plugin}\"",
                 ("XDG_DATA_HOME", data));
             try
             {
@@ -86,7 +93,7 @@ namespace BackEnd.Tests
                 var errors = host.StandardError.ReadToEndAsync();
                 ChildProcess.WaitOrKill(host, TimeSpan.FromSeconds(60), "the vPilot host");
                 Assert.True(host.ExitCode == 0, $"host exited with {host.ExitCode}: {output.Result} {errors.Result}");
-                Assert.Contains("loaded plug-in: lanroNor vPilot Bridge", output.Result);
+                return output.Result;
             }
             finally
             {

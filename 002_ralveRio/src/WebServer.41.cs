@@ -464,8 +464,6 @@ internal partial class WebServer
                 return;
             }
 
-            // The id is assigned only after validation, so rejected posts use no ids.
-            message.id = Interlocked.Increment(ref _vpilotBridgeMessageId);
             // A sender-supplied receivedUtc is kept as given (trimmed); otherwise server UTC time
             // is used in round-trip format.
             if (string.IsNullOrWhiteSpace(message.receivedUtc))
@@ -475,6 +473,10 @@ internal partial class WebServer
 
             lock (_vpilotBridgeMessagesLock)
             {
+                // The id is assigned only after validation, so rejected posts use no ids, and
+                // under the lock, so the buffer and the last-seen fields follow id order and a
+                // poller's cursor never passes a message still being added.
+                message.id = Interlocked.Increment(ref _vpilotBridgeMessageId);
                 _vpilotBridgeSeen = true;
                 _vpilotBridgeLastMessageUtc = DateTime.UtcNow;
                 _vpilotBridgeLastCallsign = message.callsign;

@@ -6,8 +6,9 @@
  * poll, status, event stream and audio routes, WorldFlight 2024 and the VATSIM history cache, the
  * Raven embed broker, the mobile companion QR code and live activity, and Flappy Bird. The cloud
  * services these routes call can't be reached here: their replies are replayed through
- * CloudReplay (below) where the connector parses them, and the unreachable case is tested as it
- * is. The vPilot plug-in is the one the connector installs into vPilot's Plugins folder.
+ * UpstreamReplay (ConnectorTestHelpers.cs) where the connector parses them, and the unreachable
+ * case is tested as it is. The vPilot plug-in is the one the connector installs into vPilot's
+ * Plugins folder.
  */
 using System.IO.Compression;
 using System.Net;
@@ -52,10 +53,10 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Social_reads_and_changes_are_relayed_to_the_cloud_as_the_signed_in_account()
         {
-            using var signedIn = new SignedInSession();
-            using var cloud = new CloudReplay("_socialHttpClient", request => request.RequestUri.AbsolutePath.EndsWith("/sendRequest.php")
-                ? CloudReplay.Text(HttpStatusCode.Conflict, "{\"success\":false,\"error\":\"already_friends\"}", "application/json")
-                : CloudReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"friends\":[{\"userId\":7,\"name\":\"Ann\"}]}", "application/json"));
+            using var signedIn = new SignedInAccessCode();
+            using var cloud = new UpstreamReplay("_socialHttpClient", request => request.RequestUri.AbsolutePath.EndsWith("/sendRequest.php")
+                ? UpstreamReplay.Text(HttpStatusCode.Conflict, "{\"success\":false,\"error\":\"already_friends\"}", "application/json")
+                : UpstreamReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"friends\":[{\"userId\":7,\"name\":\"Ann\"}]}", "application/json"));
 
             var (status, body) = await _c.GetAsync("/lanronor/social/friends");
             var (posted, postedBody) = await _c.PostAsync("/lanronor/social/request", new { friendCode = "ABC123", userId = 99, actingUserID = 98 });
@@ -75,7 +76,7 @@ namespace BackEnd.Tests
                 "https://api.connector-cloud.example/social/sendRequest.php",
                 "https://api.connector-cloud.example/social/search.php?q=Ann%20B"
             }, sent.Select(r => r.RequestUri.AbsoluteUri));
-            Assert.All(sent, r => Assert.Equal("Bearer " + SignedInSession.Code, r.Headers.Authorization.ToString()));
+            Assert.All(sent, r => Assert.Equal("Bearer " + SignedInAccessCode.Code, r.Headers.Authorization.ToString()));
             // Identity comes from the token alone: ids in the body are dropped.
             var forwarded = JObject.Parse(cloud.Body(1));
             Assert.Equal(new JObject { ["friendCode"] = "ABC123" }, forwarded, JToken.EqualityComparer);
@@ -87,8 +88,8 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/social/shared-screenshot-url?id=12%20OR%201", "invalid_shared_screenshot")]
         public async Task Social_lookups_with_unusable_input_never_reach_the_cloud(string path, string error)
         {
-            using var signedIn = new SignedInSession();
-            using var cloud = new CloudReplay("_socialHttpClient", request => CloudReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
+            using var signedIn = new SignedInAccessCode();
+            using var cloud = new UpstreamReplay("_socialHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
 
             var (status, body) = await _c.GetAsync(path);
 
@@ -107,7 +108,7 @@ namespace BackEnd.Tests
             Assert.Equal("not_signed_in", (string)JObject.Parse(getBody)["error"]);
             Assert.Equal(HttpStatusCode.Unauthorized, postStatus);
 
-            using var signedIn = new SignedInSession();
+            using var signedIn = new SignedInAccessCode();
             var (unreachable, body) = await _c.GetAsync("/lanronor/social/presence");
             Assert.Equal(HttpStatusCode.BadGateway, unreachable);
             Assert.Equal("social_api_unavailable", (string)JObject.Parse(body)["error"]);
@@ -119,7 +120,7 @@ namespace BackEnd.Tests
         public async Task Discord_link_actions_are_relayed_with_the_saved_access_code()
         {
             ConnectorFiles.SetAccessCode();
-            using var cloud = new CloudReplay("_discordLinkHttpClient", request => CloudReplay.Text(
+            using var cloud = new UpstreamReplay("_discordLinkHttpClient", request => UpstreamReplay.Text(
                 request.RequestUri.AbsolutePath.EndsWith("/disconnect.php") ? HttpStatusCode.NotFound : HttpStatusCode.OK,
                 "{\"linked\":true,\"username\":\"pilot\"}", "text/plain"));
 
@@ -167,16 +168,16 @@ namespace BackEnd.Tests
             ConnectorFiles.SetAccessCode();
             string id = SaveScreenshot(MediaTests.Jpeg(64, 48));
             byte[] file = File.ReadAllBytes(FindScreenshot(id));
-            using var cloud = new CloudReplay("_discordScreenshotHttpClient", request =>
+            using var cloud = new UpstreamReplay("_discordScreenshotHttpClient", request =>
             {
                 switch (request.RequestUri.AbsolutePath)
                 {
                     case "/discord/prepareScreenshotPost.php":
-                        return CloudReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"ticket\":\"t-1\",\"results\":[]}", "application/json");
+                        return UpstreamReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"ticket\":\"t-1\",\"results\":[]}", "application/json");
                     case "/reserve":
                         return new HttpResponseMessage(HttpStatusCode.NoContent);
                     default:
-                        return CloudReplay.Text(HttpStatusCode.OK, "{\"results\":[{\"success\":true,\"destination\":\"123456789012345678\"},{\"success\":false,\"destination\":\"community\"}]}", "application/json");
+                        return UpstreamReplay.Text(HttpStatusCode.OK, "{\"results\":[{\"success\":true,\"destination\":\"123456789012345678\"},{\"success\":false,\"destination\":\"community\"}]}", "application/json");
                 }
             });
 
@@ -216,7 +217,7 @@ namespace BackEnd.Tests
         {
             if (expected == HttpStatusCode.Unauthorized) ClearAccessCode();
             else ConnectorFiles.SetAccessCode();
-            using var cloud = new CloudReplay("_discordScreenshotHttpClient", request => CloudReplay.Text(HttpStatusCode.OK, "{\"success\":true}", "application/json"));
+            using var cloud = new UpstreamReplay("_discordScreenshotHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK, "{\"success\":true}", "application/json"));
             var headers = new List<(string, string)>();
             if (withUiHeader || origin != null) headers.Add((DiscordUi, "1"));
             if (origin != null) headers.Add(("Origin", origin));
@@ -255,9 +256,10 @@ namespace BackEnd.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(ChildProcess.BinDir, "lanroNor.VPilotBridge.dll")), File.ReadAllBytes(plugin));
 
             long since = (long)(await _c.GetJsonAsync("/lanronor/vpilot/messages")).Value<JArray>("messages").Select(m => (long)m["id"]).DefaultIfEmpty(0).Max();
-            using var events = await VpilotEventStream.OpenAsync(_c);
+            using var events = await ConnectorEventStream.OpenAsync(_c, "/lanronor/vpilot/events");
+            Assert.Equal("vpilot_bridge_stream_connected", (string)(await events.NextAsync(_ => true, 20))["type"]);
 
-            RunVpilotHost(plugin,
+            VPilotBridgeTests.RunVpilotHost(plugin,
                 "connect BAW12K",
                 "radio EGLL_TWR BAW12K cleared to land runway 27L",
                 "private EGLL_GND contact apron on 121.7",
@@ -274,8 +276,12 @@ namespace BackEnd.Tests
             Assert.Equal(polled.Select(m => (long)m["id"]).OrderBy(i => i), polled.Select(m => (long)m["id"]));
             Assert.Matches(@"\A\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{7}Z\z", (string)radio["receivedUtc"]);
 
-            var pushed = await events.TakeMessagesAsync(5);
-            Assert.Equal(polled.Select(m => (long)m["id"]), pushed.Select(m => (long)m["id"]));
+            // Each post is pushed from its own request as it is handled, so posts that arrive
+            // together may be pushed in another order than their ids.
+            var pushed = new List<JObject>();
+            while (pushed.Count < 5)
+                pushed.Add((JObject)(await events.NextAsync(m => (string)m["type"] == "vpilot_bridge_message", 20))["message"]);
+            Assert.Equal(polled.Select(m => (long)m["id"]), pushed.Select(m => (long)m["id"]).OrderBy(i => i));
 
             var status = await _c.GetJsonAsync("/lanronor/vpilot/status");
             var newest = (JObject)polled.Last;
@@ -368,8 +374,8 @@ namespace BackEnd.Tests
             string name = "1-" + Hex(SHA256.Create().ComputeHash(chunk)) + ".json";
             string manifest = "{\"version\":1,\"chunks\":[{\"path\":\"chunks/" + name + "\",\"first\":1,\"last\":4}]}";
             using var history = new HistoryReplay(this, request => request.RequestUri.AbsolutePath.EndsWith("/manifest.json")
-                ? CloudReplay.Text(HttpStatusCode.OK, manifest, "application/json")
-                : CloudReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
+                ? UpstreamReplay.Text(HttpStatusCode.OK, manifest, "application/json")
+                : UpstreamReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
 
             var (status, body) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json");
             Assert.Equal(HttpStatusCode.OK, status);
@@ -394,8 +400,8 @@ namespace BackEnd.Tests
             string name = "2-" + Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("other"))) + ".json";
             string unlisted = "3-" + Hex(SHA256.Create().ComputeHash(chunk)) + ".json";
             using var history = new HistoryReplay(this, request => request.RequestUri.AbsolutePath.EndsWith("/manifest.json")
-                ? CloudReplay.Text(HttpStatusCode.OK, "{\"version\":1,\"chunks\":[{\"path\":\"chunks/" + name + "\",\"first\":5,\"last\":5}]}", "application/json")
-                : CloudReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
+                ? UpstreamReplay.Text(HttpStatusCode.OK, "{\"version\":1,\"chunks\":[{\"path\":\"chunks/" + name + "\",\"first\":5,\"last\":5}]}", "application/json")
+                : UpstreamReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
             Assert.Equal(HttpStatusCode.OK, (await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json")).Status);
 
             var (mismatch, _) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
@@ -415,7 +421,7 @@ namespace BackEnd.Tests
         [InlineData(HttpStatusCode.ServiceUnavailable, "{}")]
         public async Task Without_a_valid_manifest_the_history_answers_503(HttpStatusCode upstream, string reply)
         {
-            using var history = new HistoryReplay(this, request => CloudReplay.Text(upstream, reply, "application/json"));
+            using var history = new HistoryReplay(this, request => UpstreamReplay.Text(upstream, reply, "application/json"));
 
             var (status, body) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json");
 
@@ -428,7 +434,7 @@ namespace BackEnd.Tests
         public async Task A_saved_manifest_is_served_as_stale_when_the_origin_fails()
         {
             string manifest = "{\"version\":1,\"chunks\":[{\"path\":\"chunks/1-" + new string('a', 64) + ".json\",\"first\":1,\"last\":1}]}";
-            using var history = new HistoryReplay(this, request => CloudReplay.Text(HttpStatusCode.BadGateway, "", "text/plain"));
+            using var history = new HistoryReplay(this, request => UpstreamReplay.Text(HttpStatusCode.BadGateway, "", "text/plain"));
             Directory.CreateDirectory(history.Directory);
             string path = Path.Combine(history.Directory, "manifest.json");
             File.WriteAllText(path, manifest);
@@ -448,10 +454,10 @@ namespace BackEnd.Tests
         {
             ConnectorFiles.SetAccessCode();
             string challenge = new string('c', 43);
-            using var broker = new CloudReplay("RavenHttp", request =>
+            using var broker = new UpstreamReplay("RavenHttp", request =>
             {
                 var action = (string)JObject.Parse(request.Content.ReadAsStringAsync().Result)["action"];
-                return CloudReplay.Text(HttpStatusCode.OK, action switch
+                return UpstreamReplay.Text(HttpStatusCode.OK, action switch
                 {
                     "status" => "{\"configured\":true,\"linked\":false,\"code\":\"4711\",\"url\":\"https://raven.partner.example/connect\"}",
                     "connect" => "{\"configured\":true,\"linked\":false,\"code\":\"4711\",\"url\":\"https://elsewhere.example/connect\"}",
@@ -489,7 +495,7 @@ namespace BackEnd.Tests
         public async Task Raven_actions_outside_the_route_or_with_a_bad_challenge_are_refused(string route, string body)
         {
             ConnectorFiles.SetAccessCode();
-            using var broker = new CloudReplay("RavenHttp", request => CloudReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
+            using var broker = new UpstreamReplay("RavenHttp", request => UpstreamReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
 
             var (status, text) = await _c.PostAsync("/lanronor/raven/" + route, body);
 
@@ -502,7 +508,7 @@ namespace BackEnd.Tests
         public async Task Raven_reports_an_unconfigured_broker_an_expired_session_and_a_signed_out_connector()
         {
             var reply = HttpStatusCode.NotFound;
-            using var broker = new CloudReplay("RavenHttp", request => CloudReplay.Text(reply, "", "text/plain"));
+            using var broker = new UpstreamReplay("RavenHttp", request => UpstreamReplay.Text(reply, "", "text/plain"));
 
             ClearAccessCode();
             var signedOut = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "mode" });
@@ -552,7 +558,7 @@ namespace BackEnd.Tests
         {
             // The connector runs as Main leaves it once signed in: the account's access code, the
             // presence client started, and a flight tracked (restored at the session start).
-            using var signedIn = new SignedInSession();
+            using var signedIn = new SignedInAccessCode();
             string statePath = Path.Combine(UserDataStorage.FlightsFolder, "current_flight_state.json");
             bool restored = string.IsNullOrEmpty(FlightTracker.GetCurrentFlightMetadataJson());
             if (restored)
@@ -701,88 +707,6 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Runs the vPilot host stand-in with the given bridge plug-in, as vPilot loads it, and
-        /// raises the given events; the plug-in posts them to the connector running in this process.
-        /// </summary>
-        private static void RunVpilotHost(string plugin, params string[] lines)
-        {
-            var data = Path.Combine(Path.GetTempPath(), "vpilot-bridge-test-" + Guid.NewGuid().ToString("N"));
-            using var host = ChildProcess.Start("mono",
-                $"\"{Path.Combine(ChildProcess.BinDir, "VpilotHost.exe")}\" \"{plugin}\"",
-                ("XDG_DATA_HOME", data));
-            try
-            {
-                foreach (var line in lines)
-                    host.StandardInput.WriteLine(line);
-                host.StandardInput.Close();
-                var output = host.StandardOutput.ReadToEndAsync();
-                var errors = host.StandardError.ReadToEndAsync();
-                ChildProcess.WaitOrKill(host, TimeSpan.FromSeconds(60), "the vPilot host");
-                Assert.True(host.ExitCode == 0, $"host exited with {host.ExitCode}: {output.Result} {errors.Result}");
-            }
-            finally
-            {
-                if (Directory.Exists(data)) Directory.Delete(data, true);
-            }
-        }
-
-        /// <summary>An open GET /lanronor/vpilot/events stream, read message by message.</summary>
-        private sealed class VpilotEventStream : IDisposable
-        {
-            private readonly HttpResponseMessage _response;
-            private readonly StreamReader _reader;
-
-            private VpilotEventStream(HttpResponseMessage response, Stream stream)
-            {
-                _response = response;
-                _reader = new StreamReader(stream, Encoding.UTF8);
-            }
-
-            public static async Task<VpilotEventStream> OpenAsync(ConnectorFixture c)
-            {
-                var response = await c.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, "lanronor/vpilot/events"), HttpCompletionOption.ResponseHeadersRead);
-                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-                Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
-                var stream = new VpilotEventStream(response, await response.Content.ReadAsStreamAsync());
-                Assert.Equal("vpilot_bridge_stream_connected", (string)(await stream.NextAsync())["type"]);
-                return stream;
-            }
-
-            /// <summary>The next count bridge messages pushed, within 20 seconds.</summary>
-            public async Task<List<JObject>> TakeMessagesAsync(int count)
-            {
-                var messages = new List<JObject>();
-                while (messages.Count < count)
-                {
-                    var next = await NextAsync();
-                    if ((string)next["type"] == "vpilot_bridge_message") messages.Add((JObject)next["message"]);
-                }
-                return messages;
-            }
-
-            private async Task<JObject> NextAsync()
-            {
-                var deadline = DateTime.UtcNow.AddSeconds(20);
-                while (true)
-                {
-                    var read = _reader.ReadLineAsync();
-                    var remaining = deadline - DateTime.UtcNow;
-                    if (remaining <= TimeSpan.Zero || await Task.WhenAny(read, Task.Delay(remaining)) != read)
-                        throw new TimeoutException("no vPilot bridge event arrived");
-                    var line = await read;
-                    if (line == null) throw new EndOfStreamException("the vPilot event stream ended");
-                    if (line.StartsWith("data: ")) return JObject.Parse(line.Substring(6));
-                }
-            }
-
-            public void Dispose()
-            {
-                _reader.Dispose();
-                _response.Dispose();
-            }
-        }
-
-        /// <summary>
         /// Gives the history routes a fresh cache, as a new run of the connector has, in a folder of
         /// its own, whose origin answers with the given replies; the connector's own cache is put
         /// back on Dispose.
@@ -798,7 +722,7 @@ namespace BackEnd.Tests
                 Directory = Path.Combine(Path.GetTempPath(), "vatsim-history-" + Guid.NewGuid().ToString("N"));
                 owner._cleanup.Add(Directory);
                 _original = Field.GetValue(null);
-                var client = new HttpClient(new CloudReplay.Handler(request =>
+                var client = new HttpClient(new UpstreamReplay.Handler(request =>
                 {
                     lock (_sent) _sent.Add(request);
                     return reply(request);
@@ -812,70 +736,5 @@ namespace BackEnd.Tests
 
             public void Dispose() => Field.SetValue(null, _original);
         }
-    }
-
-    /// <summary>
-    /// Stands in for one of the connector's static HttpClient fields for the length of a test:
-    /// each request sent through it is recorded with its body (read before the connector disposes
-    /// it) and answered with a saved reply. The connector's own client comes back on Dispose.
-    /// </summary>
-    internal sealed class CloudReplay : IDisposable
-    {
-        private readonly FieldInfo _field;
-        private readonly object _original;
-        private readonly List<(HttpRequestMessage Request, string Body)> _sent = new List<(HttpRequestMessage, string)>();
-
-        public CloudReplay(string clientField, Func<HttpRequestMessage, HttpResponseMessage> reply)
-        {
-            _field = typeof(WebServer).GetField(clientField, BindingFlags.NonPublic | BindingFlags.Static)
-                ?? throw new MissingFieldException(nameof(WebServer), clientField);
-            _original = _field.GetValue(null);
-            _field.SetValue(null, new HttpClient(new Handler(request =>
-            {
-                string body = request.Content == null ? null : Convert.ToBase64String(request.Content.ReadAsByteArrayAsync().Result);
-                lock (_sent) _sent.Add((request, body));
-                return reply(request);
-            })));
-        }
-
-        /// <summary>The requests the connector sent, in order.</summary>
-        public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.Select(s => s.Request).ToList(); } }
-
-        /// <summary>The body of the i-th request as bytes (null without one).</summary>
-        public byte[] Bytes(int i) { lock (_sent) return _sent[i].Body == null ? null : Convert.FromBase64String(_sent[i].Body); }
-
-        /// <summary>The body of the i-th request as UTF-8 text.</summary>
-        public string Body(int i) => Encoding.UTF8.GetString(Bytes(i) ?? new byte[0]);
-
-        public static HttpResponseMessage Text(HttpStatusCode status, string body, string mediaType) =>
-            new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
-
-        public static HttpResponseMessage Bytes(HttpStatusCode status, byte[] body, string mediaType)
-        {
-            var response = new HttpResponseMessage(status) { Content = new ByteArrayContent(body) };
-            response.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(mediaType);
-            return response;
-        }
-
-        public void Dispose() => _field.SetValue(null, _original);
-
-        internal sealed class Handler : HttpMessageHandler
-        {
-            private readonly Func<HttpRequestMessage, HttpResponseMessage> _reply;
-            public Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) { _reply = reply; }
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-                Task.FromResult(_reply(request));
-        }
-    }
-
-    /// <summary>
-    /// The access code a signed-in connector holds in memory (Main keeps the one it validated);
-    /// cleared on Dispose.
-    /// </summary>
-    internal sealed class SignedInSession : IDisposable
-    {
-        public const string Code = "test-access-code";
-        public SignedInSession() { Program.accessCode = Code; }
-        public void Dispose() => Program.accessCode = "";
     }
 }

@@ -81,7 +81,8 @@ namespace BackEnd.Tests
         /// <summary>
         /// Joins the simulator once: ManageConnection on its own task, as Main starts it, and the
         /// poll Main runs every half second while connected (receive, then the loaded-aircraft,
-        /// aircraft and fuel requests). Waits until the session is open.
+        /// aircraft and fuel requests, and the GSX-variable and interactive-point requests once
+        /// their definitions are registered). Waits until the session is open.
         /// </summary>
         public void EnsureSimulatorConnected()
         {
@@ -103,11 +104,16 @@ namespace BackEnd.Tests
             var sessionField = typeof(Program).GetField("_simConnect", Private);
             var lockField = typeof(Program).GetField("_simConnectLifecycleLock", Private);
             var requestLoaded = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", Private);
+            // Each request with the flag of Main's that holds it back until its definition is registered.
             var requests = new[]
             {
-                (Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus),
-                (Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo),
-                (Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel),
+                (Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus, (FieldInfo)null),
+                (Program.DataRequests.RequestFuelCapacityInfo, Program.Definitions.FuelCapacityInfo, null),
+                (Program.DataRequests.RequestFuelFillLevel, Program.Definitions.FuelFillLevel, null),
+                (Program.DataRequests.RequestGsxLVarStatus, Program.Definitions.GsxLVarStatus,
+                    typeof(Program).GetField("_gsxLVarStatusDefinitionReady", Private)),
+                (Program.DataRequests.RequestMsfs2024InteractivePoints, Program.Definitions.Msfs2024InteractivePoints,
+                    typeof(Program).GetField("_msfs2024InteractivePointsDefinitionReady", Private)),
             };
             while (true)
             {
@@ -118,10 +124,11 @@ namespace BackEnd.Tests
                         var session = (Microsoft.FlightSimulator.SimConnect.SimConnect)sessionField.GetValue(null);
                         lock (lockField.GetValue(null)) session?.ReceiveMessage();
                         requestLoaded.Invoke(null, null);
-                        foreach (var (request, definition) in requests)
-                            lock (lockField.GetValue(null))
-                                session?.RequestDataOnSimObjectType(request, definition, 0,
-                                    Microsoft.FlightSimulator.SimConnect.SIMCONNECT_SIMOBJECT_TYPE.USER);
+                        foreach (var (request, definition, ready) in requests)
+                            if (ready == null || (bool)ready.GetValue(null))
+                                lock (lockField.GetValue(null))
+                                    session?.RequestDataOnSimObjectType(request, definition, 0,
+                                        Microsoft.FlightSimulator.SimConnect.SIMCONNECT_SIMOBJECT_TYPE.USER);
                     }
                 }
                 catch (Exception) { }

@@ -10,7 +10,6 @@
  */
 using System.Net;
 using System.Reflection;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using ralveRio;
 using Xunit;
@@ -40,8 +39,6 @@ namespace BackEnd.Tests
         public const double EmptyWeightLb = 93000;
 
         public const string Left = "FUEL TANK LEFT MAIN QUANTITY", Right = "FUEL TANK RIGHT MAIN QUANTITY", Center = "FUEL TANK CENTER QUANTITY";
-
-        private enum ProbeId { Definition = 7101, Request = 7101 }
 
         /// <summary>
         /// The state of the parked airliner: engines off, parking brake set, the given fuel in each
@@ -120,7 +117,7 @@ namespace BackEnd.Tests
             fixture.SetSimState(state);
             if (!Data.IsConnected) return;
             var deadline = DateTime.UtcNow.AddSeconds(5);
-            while (Read(SerialVariable) != serial)
+            while (SimulatorProbe.Read(SerialVariable) != serial)
             {
                 if (DateTime.UtcNow > deadline) throw new TimeoutException("the simulator did not read the new state");
                 Thread.Sleep(100);
@@ -132,33 +129,21 @@ namespace BackEnd.Tests
         private const string SerialVariable = "FUEL TESTS STATE SERIAL";
         private static long _serial;
 
-        /// <summary>Reads one simulation variable, in the given units, from the simulator as another client.</summary>
-        public static double Read(string name, string units = "number")
-        {
-            using var probe = new SimConnect("fuel tests probe", IntPtr.Zero, 0, null, 0);
-            double? value = null;
-            probe.OnRecvSimobjectData += (_, data) => value = (double)data.dwData[0];
-            probe.AddToDataDefinition(ProbeId.Definition, name, units, SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
-            probe.RegisterDataDefineStruct<double>(ProbeId.Definition);
-            probe.RequestDataOnSimObject(ProbeId.Request, ProbeId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER,
-                SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
-            var deadline = DateTime.UtcNow.AddSeconds(5);
-            while (value == null && DateTime.UtcNow < deadline)
-            {
-                probe.ReceiveMessage();
-                if (value == null) Thread.Sleep(20);
-            }
-            return value ?? throw new TimeoutException("the simulator did not answer for " + name);
-        }
-
         /// <summary>A tank's level in the simulator, in kilograms.</summary>
-        public static double TankKg(string variable) => Read(variable, "gallons") * KgPerGallon;
+        public static double TankKg(string variable) => SimulatorProbe.Read(variable, "gallons") * KgPerGallon;
 
         /// <summary>The fuel in the three tanks in the simulator, in kilograms.</summary>
         public static double TotalKg() => TankKg(Left) + TankKg(Right) + TankKg(Center);
 
         /// <summary>A payload station's weight in the simulator, in kilograms.</summary>
-        public static double StationKg(int index) => Read("PAYLOAD STATION WEIGHT:" + index, "kilograms");
+        public static double StationKg(int index) => SimulatorProbe.Read("PAYLOAD STATION WEIGHT:" + index, "kilograms");
+
+        /// <summary>Cancels any fuel or payload order still running and resets the uplift, so none runs into the next test.</summary>
+        public static void EndOrders(ConnectorFixture fixture)
+        {
+            fixture.GetAsync("/lanronor/simdata/cancelfueling").Wait();
+            fixture.GetAsync("/lanronor/simdata/resetuplift").Wait();
+        }
 
         /// <summary>Sets the connector's SimBrief plan cache, as a fetched plan leaves it.</summary>
         public static void SetSimBriefPlan(JObject plan)
@@ -180,11 +165,7 @@ namespace BackEnd.Tests
         }
 
         /// <summary>Leaves no order running into the next test.</summary>
-        public void Dispose()
-        {
-            _c.GetAsync("/lanronor/simdata/cancelfueling").Wait();
-            _c.GetAsync("/lanronor/simdata/resetuplift").Wait();
-        }
+        public void Dispose() => FuelSim.EndOrders(_c);
 
         private static void WaitFor(Func<bool> condition, string what, int seconds = 20) =>
             ConnectorFixture.WaitUntil(condition, TimeSpan.FromSeconds(seconds), what);
@@ -304,10 +285,10 @@ namespace BackEnd.Tests
             var reply = await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 8000, method = "instant" });
 
             Assert.Equal("fbwA32nxDistributedFuelTargetLvars", (string)reply["strategy"]);
-            Assert.Equal(8000, FuelSim.Read("L:A32NX_FUEL_DESIRED"), 1);
-            Assert.Equal(8000 / FuelSim.KgPerGallon, FuelSim.Read("L:A32NX_FUEL_TOTAL_DESIRED"), 0);
-            Assert.Equal(2, FuelSim.Read("L:A32NX_EFB_REFUEL_RATE_SETTING"));
-            Assert.Equal(1, FuelSim.Read("L:A32NX_REFUEL_STARTED_BY_USR"));
+            Assert.Equal(8000, SimulatorProbe.Read("L:A32NX_FUEL_DESIRED"), 1);
+            Assert.Equal(8000 / FuelSim.KgPerGallon, SimulatorProbe.Read("L:A32NX_FUEL_TOTAL_DESIRED"), 0);
+            Assert.Equal(2, SimulatorProbe.Read("L:A32NX_EFB_REFUEL_RATE_SETTING"));
+            Assert.Equal(1, SimulatorProbe.Read("L:A32NX_REFUEL_STARTED_BY_USR"));
             Assert.Equal(2 * 100 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
         }
 

@@ -4,13 +4,10 @@
  * turnaround panel), run against the in-process connector over its HTTP routes. The simulator is
  * the SimConnect stand-in playing the fixture's state file: each test loads an aircraft of the
  * shipped aircraft profiles into it, and reads back what the connector wrote into the simulator
- * through a second SimConnect client, as an observer of the simulator would. GroundSim also issues
- * the two periodic requests of Main's poll loop that the fixture's poll leaves out (GSX variables
- * with the door positions, and the interactive points).
+ * through a second SimConnect client (SimulatorProbe), as an observer of the simulator would.
  */
 using System.Net;
 using System.Reflection;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using ralveRio;
 using Xunit;
@@ -18,18 +15,14 @@ using Xunit;
 namespace BackEnd.Tests
 {
     /// <summary>
-    /// Loads aircraft into the simulator the connector is joined to, and reads simulation variables
-    /// back from it.
+    /// Loads aircraft into the simulator the connector is joined to, and waits for simulation
+    /// variables to read back a value.
     /// </summary>
     internal static class GroundSim
     {
         public const string A320Folder = "Asobo_A320_NEO";
         public const string A350Folder = "inibuilds-aircraft-a350";
         public const string Eldadex737Folder = "eldadex-aircraft-737-800";
-
-        private static Task _poll;
-
-        private enum ProbeId { Definition = 7001, Request = 7001 }
 
         /// <summary>
         /// Plays an aircraft parked on the ground (plus the extra state entries) and waits until the
@@ -54,7 +47,6 @@ namespace BackEnd.Tests
             DateTime written = DateTime.UtcNow;
             fixture.SetSimState(state);
             fixture.EnsureSimulatorConnected();
-            StartMainPoll();
             ConnectorFixture.WaitUntil(() =>
                     Location.title == title &&
                     Program.GetAircraftIdentitySnapshot().AircraftFolder == folder &&
@@ -79,68 +71,24 @@ namespace BackEnd.Tests
                 "[exit1]\nname = Door 1L\ncode = (A:INTERACTIVE POINT OPEN:0, percent over 100) 0.9 >\n");
         }
 
-        /// <summary>Reads one simulation variable from the simulator as another client.</summary>
-        public static double Read(string name, string units = "number")
-        {
-            using var probe = new SimConnect("ground tests probe", IntPtr.Zero, 0, null, 0);
-            double? value = null;
-            probe.OnRecvSimobjectData += (_, data) => value = (double)data.dwData[0];
-            probe.AddToDataDefinition(ProbeId.Definition, name, units, SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
-            probe.RegisterDataDefineStruct<double>(ProbeId.Definition);
-            probe.RequestDataOnSimObject(ProbeId.Request, ProbeId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER,
-                SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
-            var deadline = DateTime.UtcNow.AddSeconds(5);
-            while (value == null && DateTime.UtcNow < deadline)
-            {
-                probe.ReceiveMessage();
-                if (value == null) Thread.Sleep(50);
-            }
-            return value ?? throw new TimeoutException("the simulator did not answer for " + name);
-        }
-
         /// <summary>Waits until a simulation variable reads the value.</summary>
         public static void WaitFor(string name, double expected, TimeSpan timeout) =>
-            ConnectorFixture.WaitUntil(() => Math.Abs(Read(name) - expected) < 0.001, timeout, name + " = " + expected);
+            ConnectorFixture.WaitUntil(() => Math.Abs(SimulatorProbe.Read(name) - expected) < 0.001, timeout, name + " = " + expected);
 
         /// <summary>
-        /// The two requests Main's poll loop adds once their definitions are registered (the GSX
-        /// variables, which carry the door positions, and the MSFS 2024 interactive points); the
-        /// fixture's poll makes the others.
+        /// An A320 arrived at the gate with payload aboard (passengers and forward cargo) and its
+        /// first door open, as the disembarkation takes it over.
         /// </summary>
-        private static void StartMainPoll()
+        public static JObject ArrivalWithPayload() => new JObject
         {
-            lock (typeof(GroundSim))
-            {
-                if (_poll != null) return;
-                var flags = BindingFlags.NonPublic | BindingFlags.Static;
-                var session = typeof(Program).GetField("_simConnect", flags);
-                var sync = typeof(Program).GetField("_simConnectLifecycleLock", flags).GetValue(null);
-                var gsxReady = typeof(Program).GetField("_gsxLVarStatusDefinitionReady", flags);
-                var pointsReady = typeof(Program).GetField("_msfs2024InteractivePointsDefinitionReady", flags);
-                _poll = Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        try
-                        {
-                            if (Data.IsConnected && Data.IsRunning)
-                            {
-                                lock (sync)
-                                {
-                                    var simConnect = (SimConnect)session.GetValue(null);
-                                    if ((bool)gsxReady.GetValue(null))
-                                        simConnect?.RequestDataOnSimObjectType(Program.DataRequests.RequestGsxLVarStatus, Program.Definitions.GsxLVarStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                    if ((bool)pointsReady.GetValue(null))
-                                        simConnect?.RequestDataOnSimObjectType(Program.DataRequests.RequestMsfs2024InteractivePoints, Program.Definitions.Msfs2024InteractivePoints, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                                }
-                            }
-                        }
-                        catch (Exception) { }
-                        await Task.Delay(500);
-                    }
-                });
-            }
-        }
+            ["PAYLOAD STATION COUNT"] = 2,
+            ["PAYLOAD STATION NAME:1"] = "Passengers",
+            ["PAYLOAD STATION NAME:2"] = "Forward cargo",
+            ["PAYLOAD STATION WEIGHT:1"] = 2000,
+            ["PAYLOAD STATION WEIGHT:2"] = 800,
+            ["INTERACTIVE POINT GOAL:0"] = 1,
+            ["INTERACTIVE POINT OPEN:0"] = 100
+        };
     }
 
     [Collection(ConnectorCollection.Name)]
@@ -197,7 +145,7 @@ namespace BackEnd.Tests
 
             Assert.Equal(expected, status);
             Assert.Contains(error, body);
-            Assert.Equal(0, GroundSim.Read("INTERACTIVE POINT GOAL:9"));
+            Assert.Equal(0, SimulatorProbe.Read("INTERACTIVE POINT GOAL:9"));
         }
 
         // G2: the GPU button writes the profile's ground-power variable with its connected value.
@@ -211,7 +159,7 @@ namespace BackEnd.Tests
 
             Assert.True((bool)reply["accepted"], reply.ToString());
             Assert.Equal("L:INI_GROUNDCONNECTION_L", (string)reply["monitor"]);
-            Assert.Equal(1, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+            Assert.Equal(1, SimulatorProbe.Read("L:INI_GROUNDCONNECTION_L"));
         }
 
         // G2: the GPU route needs a boolean request for the loaded aircraft and a profile GPU monitor.
@@ -227,7 +175,7 @@ namespace BackEnd.Tests
 
             Assert.Equal(HttpStatusCode.Conflict, status);
             Assert.Contains(error, body);
-            Assert.Equal(0, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+            Assert.Equal(0, SimulatorProbe.Read("L:INI_GROUNDCONNECTION_L"));
         }
 
         /// <summary>An airport whose stand 12 has a simulator jetway at rest, with the aircraft parked on it.</summary>
@@ -326,16 +274,7 @@ namespace BackEnd.Tests
         /// <summary>A parked A320 with payload aboard, and the arrival offer FlightTracker makes at block-in.</summary>
         private void ArriveWithPayload(string flightId, string title, JObject extra = null)
         {
-            var state = new JObject
-            {
-                ["PAYLOAD STATION COUNT"] = 2,
-                ["PAYLOAD STATION NAME:1"] = "Passengers",
-                ["PAYLOAD STATION NAME:2"] = "Forward cargo",
-                ["PAYLOAD STATION WEIGHT:1"] = 2000,
-                ["PAYLOAD STATION WEIGHT:2"] = 800,
-                ["INTERACTIVE POINT GOAL:0"] = 1,
-                ["INTERACTIVE POINT OPEN:0"] = 100
-            };
+            var state = GroundSim.ArrivalWithPayload();
             if (extra != null) state.Merge(extra);
             GroundSim.Load(_fixture, GroundSim.A320Folder, title, state);
             WebServer.OfferDisembarkation(flightId, "");
@@ -357,8 +296,8 @@ namespace BackEnd.Tests
 
                 JObject started = await _fixture.PostJsonAsync("/lanronor/disembarkation/start", new { id = "arrival-h5", method = "msfs_instant" });
                 Assert.Equal("completed", (string)started["phase"]);
-                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
-                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
+                Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
 
                 var secure = _fixture.PostAsync("/lanronor/disembarkation/secure-aircraft", new { id = "arrival-h5" });
                 GroundSim.WaitFor("INTERACTIVE POINT GOAL:0", 0, TimeSpan.FromSeconds(20));
@@ -377,7 +316,9 @@ namespace BackEnd.Tests
         [Theory]
         [InlineData("/lanronor/disembarkation/start", "arrival-other", "msfs_instant", 0, "no longer current")]
         [InlineData("/lanronor/disembarkation/start", "arrival-rules", "walk", 0, "Choose GSX or MSFS Instant")]
-        [InlineData("/lanronor/disembarkation/start", "arrival-rules", "msfs_instant", 5, "The aircraft is moving")]
+        // Rolling at 1.5 kt: moving for the disembarkation (above 0.5 kt) but below the 2 kt of
+        // block-out, so the tracker starts no flight that the next aircraft would end and log.
+        [InlineData("/lanronor/disembarkation/start", "arrival-rules", "msfs_instant", 1.5, "The aircraft is moving")]
         [InlineData("/lanronor/disembarkation/complete", "arrival-rules", "", 0, "not currently active")]
         [InlineData("/lanronor/disembarkation/secure-aircraft", "arrival-rules", "", 0, "no longer current")]
         public async Task Disembarkation_refuses_out_of_turn_requests(string route, string id, string method, double groundSpeed, string error)
@@ -389,7 +330,7 @@ namespace BackEnd.Tests
 
                 Assert.Equal(HttpStatusCode.Conflict, status);
                 Assert.Contains(error, body);
-                Assert.Equal(2000, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(2000, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
             }
             finally
             {
@@ -419,7 +360,7 @@ namespace BackEnd.Tests
                 Assert.True((bool)reply["success"]);
                 ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/turnaround/status").Result["phase"] == "ARRIVAL_CLEANUP",
                     TimeSpan.FromSeconds(5), "the panel to move on to the arrival clean-up");
-                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
             }
             finally
             {
@@ -449,7 +390,7 @@ namespace BackEnd.Tests
                 Assert.Equal(HttpStatusCode.Conflict, code);
                 Assert.Contains(error, body);
                 Assert.Equal("ARRIVAL_READY", (string)JObject.Parse(body)["status"]["phase"]);
-                Assert.Equal(2000, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(2000, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
             }
             finally
             {

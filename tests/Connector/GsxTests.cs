@@ -682,7 +682,7 @@ namespace BackEnd.Tests
 
                 Assert.True((bool)confirmed["automaticRemoval"]);
                 Assert.Equal("DEPARTURE_COMPLETED", (string)confirmed["status"]["phase"]);
-                Assert.Equal(0, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+                Assert.Equal(0, SimulatorProbe.Read("L:INI_GROUNDCONNECTION_L"));
             }
             finally
             {
@@ -700,7 +700,7 @@ namespace BackEnd.Tests
                 JObject handedOver = await _fixture.PostJsonAsync("/lanronor/gsx/v2/msfs-departure-handover", new { });
 
                 Assert.Equal("DEPARTURE_COMPLETED", (string)handedOver["status"]["phase"]);
-                Assert.Equal(1, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+                Assert.Equal(1, SimulatorProbe.Read("L:INI_GROUNDCONNECTION_L"));
             }
             finally
             {
@@ -725,7 +725,7 @@ namespace BackEnd.Tests
                 Assert.Equal(HttpStatusCode.Conflict, status);
                 Assert.Contains(error, body);
                 Assert.NotEqual("DEPARTURE_COMPLETED", (string)JObject.Parse(body)["status"]["phase"]);
-                Assert.Equal(1, GroundSim.Read("L:INI_GROUNDCONNECTION_L"));
+                Assert.Equal(1, SimulatorProbe.Read("L:INI_GROUNDCONNECTION_L"));
             }
             finally
             {
@@ -1020,16 +1020,7 @@ namespace BackEnd.Tests
         public async Task Gsx_deboarding_is_started_in_gsx_and_followed_to_completion()
         {
             FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
-            GroundSim.Load(_fixture, GroundSim.A320Folder, "Deboarding A320", new JObject
-            {
-                ["PAYLOAD STATION COUNT"] = 2,
-                ["PAYLOAD STATION NAME:1"] = "Passengers",
-                ["PAYLOAD STATION NAME:2"] = "Forward cargo",
-                ["PAYLOAD STATION WEIGHT:1"] = 2000,
-                ["PAYLOAD STATION WEIGHT:2"] = 800,
-                ["INTERACTIVE POINT GOAL:0"] = 1,
-                ["INTERACTIVE POINT OPEN:0"] = 100
-            });
+            GroundSim.Load(_fixture, GroundSim.A320Folder, "Deboarding A320", GroundSim.ArrivalWithPayload());
             WebServer.OfferDisembarkation("arrival-gsx", "");
             try
             {
@@ -1044,13 +1035,13 @@ namespace BackEnd.Tests
                     TimeSpan.FromSeconds(10), "the connector to read GSX deboarding in progress");
                 await Task.Delay(500);
                 Assert.Equal("triggered", (string)(await _fixture.GetJsonAsync("/lanronor/disembarkation/status"))["phase"]);
-                Assert.Equal(2000, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(2000, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
 
                 FakeGsxRemote.SetDeboardingState(6);
                 ConnectorFixture.WaitUntil(() => (string)_fixture.GetJsonAsync("/lanronor/disembarkation/status").Result["phase"] == "completed",
                     TimeSpan.FromSeconds(30), "the disembarkation to complete");
-                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
-                Assert.Equal(0, GroundSim.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
+                Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
+                Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
             }
             finally
             {

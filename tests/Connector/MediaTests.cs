@@ -4,7 +4,7 @@
  * simulator window to capture is not here, and the capture's error path), the document library
  * and the custom background image, the scratchpad with its session expiry, and the aircraft
  * photo, airline logo and background-preset lookups. The photo and logo services can't be
- * reached here, so they are given saved replies through CloudReplay (see CommunityTests.cs).
+ * reached here, so they are given saved replies through UpstreamReplay (see ConnectorTestHelpers.cs).
  */
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -414,7 +414,7 @@ namespace BackEnd.Tests
         public async Task An_aircraft_photo_is_looked_up_once_and_then_served_from_the_cache()
         {
             string registration = "G-T" + Guid.NewGuid().ToString("N").Substring(0, 4).ToUpperInvariant();
-            using var photos = new CloudReplay("_aircraftImageHttpClient", request => CloudReplay.Text(HttpStatusCode.OK,
+            using var photos = new UpstreamReplay("_aircraftImageHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK,
                 "{\"success\":true,\"image_src\":\"\",\"thumbnail_large\":{\"src\":\"https://t.plnspttrs.net/1/2_280.jpg\"},\"photographer\":\"A. Spotter\"}",
                 "application/json"));
 
@@ -438,7 +438,7 @@ namespace BackEnd.Tests
         public async Task A_photo_lookup_with_no_usable_answer_and_nothing_cached_answers_502(HttpStatusCode upstream, string reply)
         {
             string registration = "N" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
-            using var photos = new CloudReplay("_aircraftImageHttpClient", request => CloudReplay.Text(upstream, reply, "application/json"));
+            using var photos = new UpstreamReplay("_aircraftImageHttpClient", request => UpstreamReplay.Text(upstream, reply, "application/json"));
 
             var (status, body) = await _c.GetAsync("/lanronor/aircraft/image?registration=" + registration);
 
@@ -450,7 +450,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task A_photo_lookup_for_an_invalid_registration_never_reaches_the_service()
         {
-            using var photos = new CloudReplay("_aircraftImageHttpClient", request => CloudReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
+            using var photos = new UpstreamReplay("_aircraftImageHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK, "{}", "application/json"));
             var (status, body) = await _c.GetAsync("/lanronor/aircraft/image?registration=" + Uri.EscapeDataString("G/ABCD"));
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal("invalid_registration", (string)JObject.Parse(body)["error"]);
@@ -466,7 +466,7 @@ namespace BackEnd.Tests
             byte[] logo = mimeType == "image/png"
                 ? Png(200, 50)
                 : Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"200\" height=\"50\"><rect x=\"10\" y=\"10\" width=\"180\" height=\"30\" fill=\"#c00\"/></svg>");
-            using var logos = new CloudReplay("_airlineLogoHttpClient", request => CloudReplay.Text(HttpStatusCode.OK,
+            using var logos = new UpstreamReplay("_airlineLogoHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK,
                 new JObject { ["success"] = true, ["found"] = true, ["icao"] = icao, ["mimeType"] = mimeType, ["base64"] = Convert.ToBase64String(logo) }.ToString(),
                 "application/json"));
 
@@ -494,7 +494,7 @@ namespace BackEnd.Tests
         public async Task A_logo_lookup_the_service_did_not_answer_successfully_answers_502(string reply)
         {
             string icao = "Z" + Guid.NewGuid().ToString("N").Substring(0, 2).ToUpperInvariant();
-            using var logos = new CloudReplay("_airlineLogoHttpClient", request => CloudReplay.Text(HttpStatusCode.OK, reply, "application/json"));
+            using var logos = new UpstreamReplay("_airlineLogoHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK, reply, "application/json"));
 
             var (status, body) = await _c.GetAsync("/lanronor/airlines/logo?icao=" + icao);
 

@@ -949,67 +949,6 @@ namespace BackEnd.Tests
     }
 
     /// <summary>
-    /// Stands in for one of the connector's static HttpClient fields for the length of a test:
-    /// requests sent through it are recorded and answered by the given function with a saved
-    /// reply. The connector's own client comes back on Dispose.
-    /// </summary>
-    internal sealed class UpstreamReplay : IDisposable
-    {
-        private readonly FieldInfo _field;
-        private readonly object _original;
-        private readonly List<HttpRequestMessage> _sent = new List<HttpRequestMessage>();
-
-        public UpstreamReplay(string clientField, Func<HttpRequestMessage, HttpResponseMessage> reply)
-        {
-            _field = typeof(WebServer).GetField(clientField, BindingFlags.NonPublic | BindingFlags.Static)
-                ?? throw new MissingFieldException(nameof(WebServer), clientField);
-            _original = _field.GetValue(null);
-            _field.SetValue(null, new HttpClient(new Handler(request =>
-            {
-                lock (_sent) _sent.Add(request);
-                return reply(request);
-            })));
-        }
-
-        /// <summary>The requests the connector sent, in order.</summary>
-        public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.ToList(); } }
-
-        public IEnumerable<Uri> Requests => Sent.Select(request => request.RequestUri);
-
-        public static HttpResponseMessage Text(HttpStatusCode status, string body, string mediaType) =>
-            new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
-
-        public static HttpResponseMessage Bytes(HttpStatusCode status, byte[] body, string mediaType)
-        {
-            var response = new HttpResponseMessage(status) { Content = new ByteArrayContent(body) };
-            response.Content.Headers.ContentType = new MediaTypeHeaderValue(mediaType);
-            return response;
-        }
-
-        public void Dispose() => _field.SetValue(null, _original);
-
-        private sealed class Handler : HttpMessageHandler
-        {
-            private readonly Func<HttpRequestMessage, HttpResponseMessage> _reply;
-            public Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) { _reply = reply; }
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-                Task.FromResult(_reply(request));
-        }
-    }
-
-    /// <summary>
-    /// The access code a signed-in connector holds (Main keeps the one it validated); the chart
-    /// and flight-connection relays send it upstream. The previous value comes back on Dispose.
-    /// </summary>
-    internal sealed class SignedInAccessCode : IDisposable
-    {
-        public const string Code = "test-access-code";
-        private readonly string _previous = Program.accessCode;
-        public SignedInAccessCode() { Program.accessCode = Code; }
-        public void Dispose() => Program.accessCode = _previous;
-    }
-
-    /// <summary>
     /// Edits the connector's Settings.json (where the program itself resolves it) for one test and
     /// puts the previous text back after.
     /// </summary>

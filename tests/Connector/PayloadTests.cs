@@ -24,11 +24,7 @@ namespace BackEnd.Tests
         }
 
         /// <summary>Leaves no boarding running into the next test.</summary>
-        public void Dispose()
-        {
-            _c.GetAsync("/lanronor/simdata/cancelfueling").Wait();
-            _c.GetAsync("/lanronor/simdata/resetuplift").Wait();
-        }
+        public void Dispose() => FuelSim.EndOrders(_c);
 
         private static double[] Stations() => Enumerable.Range(1, 5).Select(FuelSim.StationKg).ToArray();
 
@@ -77,7 +73,7 @@ namespace BackEnd.Tests
 
             Assert.Equal("payloadPlan", (string)reply["inputMode"]);
             Assert.InRange((double)reply["appliedZfwKg"], zfwKg - 1, zfwKg + 1);
-            double simulatorZfwKg = FuelSim.Read("TOTAL WEIGHT", "kilograms") - FuelSim.Read("FUEL TOTAL QUANTITY WEIGHT", "kilograms");
+            double simulatorZfwKg = SimulatorProbe.Read("TOTAL WEIGHT", "kilograms") - SimulatorProbe.Read("FUEL TOTAL QUANTITY WEIGHT", "kilograms");
             Assert.InRange(simulatorZfwKg, zfwKg - 1, zfwKg + 1);
             // The ordered 8000 kg of passengers and 2000 kg of cargo shrink to the 8000 kg the ZFW
             // leaves, in the same shares, and the crew keeps its weight.

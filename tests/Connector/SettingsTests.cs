@@ -37,7 +37,7 @@ namespace BackEnd.Tests
         public async Task Stored_settings_are_read_back_and_pushed_to_every_open_event_stream()
         {
             string marker = "theme-" + Guid.NewGuid().ToString("N");
-            using var stream = await SettingsEventStream.OpenAsync(_c);
+            using var stream = await ConnectorEventStream.OpenAsync(_c, "/lanronor/settings/events");
             await stream.NextAsync(message => (string)message["type"] == "settings_stream_connected");
 
             var (status, _) = await _c.PostAsync("/lanronor/settings/store", new JObject { ["root"] = new JObject { ["theme"] = marker } });
@@ -519,53 +519,6 @@ namespace BackEnd.Tests
             }
             using var response = await c.Http.SendAsync(request);
             return (response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers);
-        }
-    }
-
-    /// <summary>
-    /// An open GET /lanronor/settings/events stream, read message by message.
-    /// </summary>
-    internal sealed class SettingsEventStream : IDisposable
-    {
-        private readonly HttpResponseMessage _response;
-        private readonly StreamReader _reader;
-
-        private SettingsEventStream(HttpResponseMessage response, Stream stream)
-        {
-            _response = response;
-            _reader = new StreamReader(stream, Encoding.UTF8);
-        }
-
-        public static async Task<SettingsEventStream> OpenAsync(ConnectorFixture c)
-        {
-            var response = await c.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, "lanronor/settings/events"), HttpCompletionOption.ResponseHeadersRead);
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.StartsWith("text/event-stream", response.Content.Headers.ContentType?.MediaType ?? "");
-            return new SettingsEventStream(response, await response.Content.ReadAsStreamAsync());
-        }
-
-        /// <summary>The next data message that matches, within ten seconds.</summary>
-        public async Task<JObject> NextAsync(Func<JObject, bool> match)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (true)
-            {
-                var read = _reader.ReadLineAsync();
-                var remaining = deadline - DateTime.UtcNow;
-                if (remaining <= TimeSpan.Zero || await Task.WhenAny(read, Task.Delay(remaining)) != read)
-                    throw new TimeoutException("no matching settings event arrived");
-                var line = await read;
-                if (line == null) throw new EndOfStreamException("the settings event stream ended");
-                if (!line.StartsWith("data: ")) continue;
-                var message = JObject.Parse(line.Substring(6));
-                if (match(message)) return message;
-            }
-        }
-
-        public void Dispose()
-        {
-            _reader.Dispose();
-            _response.Dispose();
         }
     }
 }

@@ -4,13 +4,10 @@
  * reconnect after the simulator quits, the live sim-data snapshot and the legacy last-state store,
  * the aircraft identity resolved from the title and the aircraft.cfg of an installed package, the
  * installed aircraft and scenery found through UserCfg.opt in the test AppData, and a flight flown
- * through a sequence of simulator states into the tracker and the logbook. Main's poll pass asks
- * the shared session for the aircraft block every half second; the fixture only pumps that
- * session, so SimulatorPoll below sends the same requests.
+ * through a sequence of simulator states into the tracker and the logbook. The fixture's poll
+ * sends the requests Main's poll pass sends on the shared session every half second.
  */
 using System.Net;
-using System.Reflection;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using ralveRio;
 using Xunit;
@@ -59,25 +56,11 @@ namespace BackEnd.Tests
             };
         }
 
-        /// <summary>
-        /// Replaces the simulator's state file in one step (the stand-in reads a missing file as
-        /// the simulator quitting, so the file is never deleted first).
-        /// </summary>
-        internal static void WriteState(ConnectorFixture fx, JObject state)
-        {
-            string temp = fx.SimStateFile + ".next";
-            File.WriteAllText(temp, state.ToString());
-            if (File.Exists(fx.SimStateFile))
-                File.Replace(temp, fx.SimStateFile, null);
-            else
-                File.Move(temp, fx.SimStateFile);
-        }
-
         [Fact]
         public void Connecting_opens_the_session_and_the_telemetry_loop_reads_the_simulator_state()
         {
             string title = "E1 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            WriteState(_fx, Aircraft(title, 47.2631, 11.3452));
+            _fx.SetSimState(Aircraft(title, 47.2631, 11.3452));
             _fx.EnsureSimulatorConnected();
 
             Assert.True(Data.IsConnected && Data.IsRunning);
@@ -86,7 +69,7 @@ namespace BackEnd.Tests
                 && Math.Abs((Program.PositionData?.Latitude ?? 0) - 47.2631) < 1e-6, TimeSpan.FromSeconds(20), "the telemetry loop to read the state");
 
             // A later state (the aircraft moved) reaches it as well.
-            WriteState(_fx, Aircraft(title, 47.2700, 11.3500));
+            _fx.SetSimState(Aircraft(title, 47.2700, 11.3500));
             ConnectorFixture.WaitUntil(() => Math.Abs((Program.PositionData?.Latitude ?? 0) - 47.2700) < 1e-6
                 && Math.Abs(Program.PositionData.Longitude - 11.3500) < 1e-6, TimeSpan.FromSeconds(20), "the telemetry loop to follow the state");
         }
@@ -95,8 +78,8 @@ namespace BackEnd.Tests
         public async Task When_the_simulator_quits_the_session_closes_and_opens_again_when_it_returns()
         {
             var state = Aircraft("E1 Reconnect Jet", 47.2620, 11.3440);
-            WriteState(_fx, state);
-            SimulatorPoll.EnsureStarted(_fx);
+            _fx.SetSimState(state);
+            _fx.EnsureSimulatorConnected();
             ConnectorFixture.WaitUntil(() => _fx.GetAsync("/lanronor/simdata").Result.Status == HttpStatusCode.OK,
                 TimeSpan.FromSeconds(20), "the snapshot to be served");
 
@@ -111,7 +94,7 @@ namespace BackEnd.Tests
             }
             finally
             {
-                WriteState(_fx, state);
+                _fx.SetSimState(state);
             }
 
             // ManageConnection keeps retrying and reopens the shared session once the simulator is back.
@@ -127,8 +110,8 @@ namespace BackEnd.Tests
         {
             string title = "E2 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var state = Aircraft(title, 50.0333, 8.5706, altFt: 364);
-            WriteState(_fx, state);
-            SimulatorPoll.EnsureStarted(_fx);
+            _fx.SetSimState(state);
+            _fx.EnsureSimulatorConnected();
 
             JObject snapshot = null;
             ConnectorFixture.WaitUntil(() =>
@@ -173,8 +156,8 @@ namespace BackEnd.Tests
             // connector finds the package and reads the livery's section of aircraft.cfg.
             var state = Aircraft(FakeMsfsInstall.LiveryTitle, 48.3538, 11.7861);
             state["AircraftLoaded"] = @"SimObjects\Airplanes\" + FakeMsfsInstall.AircraftFolder + @"\aircraft.cfg";
-            WriteState(_fx, state);
-            SimulatorPoll.EnsureStarted(_fx);
+            _fx.SetSimState(state);
+            _fx.EnsureSimulatorConnected();
 
             JObject identity = null;
             ConnectorFixture.WaitUntil(() =>
@@ -215,10 +198,13 @@ namespace BackEnd.Tests
         [Fact]
         public async Task A_flight_flown_from_taxi_to_park_is_tracked_through_its_phases_and_logged()
         {
+            // Until a new flight really starts, the current-flight route shows a finished flight
+            // kept for presence; this test follows its flight from the preflight on.
+            FlightTracker.ClearRetainedPresenceFlight();
             string title = "J1 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var flight = new SimulatedFlight(_fx, title, 47.2602, 11.3439);
             flight.Hold(1.0);
-            SimulatorPoll.EnsureStarted(_fx);
+            _fx.EnsureSimulatorConnected();
 
             JObject current = null;
             JObject Current() => current = _fx.GetJsonAsync("/lanronor/flights/current").Result;
@@ -339,7 +325,7 @@ namespace BackEnd.Tests
             _normalVelocityFps = normalVelocityFps;
         }
 
-        private void Write(JObject state) => SimulatorTests.WriteState(_fx, state);
+        private void Write(JObject state) => _fx.SetSimState(state);
     }
 
     /// <summary>
@@ -385,44 +371,6 @@ namespace BackEnd.Tests
 
             Directory.CreateDirectory(Path.GetDirectoryName(UserCfgPath(fx)));
             File.WriteAllText(UserCfgPath(fx), "Version 80\nInstalledPackagesPath \"" + packages + "\"\n");
-        }
-    }
-
-    /// <summary>
-    /// The requests Main's poll pass sends on the shared session every half second while it is
-    /// open (the loaded-aircraft state and the aircraft block); the fixture's poll answers them.
-    /// </summary>
-    internal static class SimulatorPoll
-    {
-        private static Task _loop;
-
-        public static void EnsureStarted(ConnectorFixture fx)
-        {
-            fx.EnsureSimulatorConnected();
-            lock (typeof(SimulatorPoll))
-            {
-                _loop ??= Task.Run(async () =>
-                {
-                    var session = typeof(Program).GetField("_simConnect", BindingFlags.NonPublic | BindingFlags.Static);
-                    var sync = typeof(Program).GetField("_simConnectLifecycleLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                    var loadedState = typeof(Program).GetMethod("RequestAircraftLoadedSystemState", BindingFlags.NonPublic | BindingFlags.Static);
-                    while (true)
-                    {
-                        try
-                        {
-                            if (Data.IsConnected && Data.IsRunning)
-                            {
-                                loadedState.Invoke(null, null);
-                                lock (sync)
-                                    ((SimConnect)session.GetValue(null))?.RequestDataOnSimObjectType(
-                                        Program.DataRequests.AircraftData, Program.Definitions.AircraftStatus, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
-                            }
-                        }
-                        catch (Exception) { }
-                        await Task.Delay(500);
-                    }
-                });
-            }
         }
     }
 }

@@ -1,0 +1,161 @@
+/*
+ * Helpers the in-process connector tests of several areas share: a reader for the connector's
+ * event streams, the stand-in for one of the connector's static HttpClient fields that replays
+ * saved upstream replies, the access code a signed-in connector holds, and a second simulator
+ * client that reads simulation variables back from the SimConnect stand-in, as an observer of the
+ * simulator would.
+ */
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Text;
+using Microsoft.FlightSimulator.SimConnect;
+using Newtonsoft.Json.Linq;
+using ralveRio;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>An open event stream of the connector (a text/event-stream GET route), read message by message.</summary>
+    internal sealed class ConnectorEventStream : IDisposable
+    {
+        private readonly HttpResponseMessage _response;
+        private readonly StreamReader _reader;
+        private readonly string _path;
+
+        private ConnectorEventStream(HttpResponseMessage response, Stream stream, string path)
+        {
+            _response = response;
+            _reader = new StreamReader(stream, Encoding.UTF8);
+            _path = path;
+        }
+
+        public static async Task<ConnectorEventStream> OpenAsync(ConnectorFixture c, string path)
+        {
+            var response = await c.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, path.TrimStart('/')), HttpCompletionOption.ResponseHeadersRead);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
+            return new ConnectorEventStream(response, await response.Content.ReadAsStreamAsync(), path);
+        }
+
+        /// <summary>The next data message that matches, within the given seconds.</summary>
+        public async Task<JObject> NextAsync(Func<JObject, bool> match, int seconds = 10)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                var read = _reader.ReadLineAsync();
+                var remaining = deadline - DateTime.UtcNow;
+                if (remaining <= TimeSpan.Zero || await Task.WhenAny(read, Task.Delay(remaining)) != read)
+                    throw new TimeoutException("no matching event arrived on " + _path);
+                var line = await read;
+                if (line == null) throw new EndOfStreamException("the event stream " + _path + " ended");
+                if (!line.StartsWith("data: ")) continue;
+                var message = JObject.Parse(line.Substring(6));
+                if (match(message)) return message;
+            }
+        }
+
+        public void Dispose()
+        {
+            _reader.Dispose();
+            _response.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Stands in for one of the connector's static HttpClient fields for the length of a test:
+    /// each request sent through it is recorded with its body (read before the connector disposes
+    /// it) and answered by the given function with a saved reply. The connector's own client comes
+    /// back on Dispose.
+    /// </summary>
+    internal sealed class UpstreamReplay : IDisposable
+    {
+        private readonly FieldInfo _field;
+        private readonly object _original;
+        private readonly List<(HttpRequestMessage Request, byte[] Body)> _sent = new List<(HttpRequestMessage, byte[])>();
+
+        public UpstreamReplay(string clientField, Func<HttpRequestMessage, HttpResponseMessage> reply)
+        {
+            _field = typeof(WebServer).GetField(clientField, BindingFlags.NonPublic | BindingFlags.Static)
+                ?? throw new MissingFieldException(nameof(WebServer), clientField);
+            _original = _field.GetValue(null);
+            _field.SetValue(null, new HttpClient(new Handler(request =>
+            {
+                byte[] body = request.Content?.ReadAsByteArrayAsync().Result;
+                lock (_sent) _sent.Add((request, body));
+                return reply(request);
+            })));
+        }
+
+        /// <summary>The requests the connector sent, in order.</summary>
+        public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.Select(s => s.Request).ToList(); } }
+
+        public IEnumerable<Uri> Requests => Sent.Select(request => request.RequestUri);
+
+        /// <summary>The body of the i-th request as bytes (null without one).</summary>
+        public byte[] Bytes(int i) { lock (_sent) return _sent[i].Body; }
+
+        /// <summary>The body of the i-th request as UTF-8 text.</summary>
+        public string Body(int i) => Encoding.UTF8.GetString(Bytes(i) ?? new byte[0]);
+
+        public static HttpResponseMessage Text(HttpStatusCode status, string body, string mediaType) =>
+            new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
+
+        public static HttpResponseMessage Bytes(HttpStatusCode status, byte[] body, string mediaType)
+        {
+            var response = new HttpResponseMessage(status) { Content = new ByteArrayContent(body) };
+            response.Content.Headers.ContentType = new MediaTypeHeaderValue(mediaType);
+            return response;
+        }
+
+        public void Dispose() => _field.SetValue(null, _original);
+
+        /// <summary>Answers each request with the given function, without a network.</summary>
+        internal sealed class Handler : HttpMessageHandler
+        {
+            private readonly Func<HttpRequestMessage, HttpResponseMessage> _reply;
+            public Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) { _reply = reply; }
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                Task.FromResult(_reply(request));
+        }
+    }
+
+    /// <summary>
+    /// The access code a signed-in connector holds (Main keeps the one it validated); the cloud
+    /// relays send it upstream. The previous value comes back on Dispose.
+    /// </summary>
+    internal sealed class SignedInAccessCode : IDisposable
+    {
+        public const string Code = "test-access-code";
+        private readonly string _previous = Program.accessCode;
+        public SignedInAccessCode() { Program.accessCode = Code; }
+        public void Dispose() => Program.accessCode = _previous;
+    }
+
+    /// <summary>Reads simulation variables from the simulator as a client of its own.</summary>
+    internal static class SimulatorProbe
+    {
+        private enum ProbeId { Definition = 7001, Request = 7001 }
+
+        /// <summary>Reads one simulation variable, in the given units.</summary>
+        public static double Read(string name, string units = "number")
+        {
+            using var probe = new SimConnect("tests probe", IntPtr.Zero, 0, null, 0);
+            double? value = null;
+            probe.OnRecvSimobjectData += (_, data) => value = (double)data.dwData[0];
+            probe.AddToDataDefinition(ProbeId.Definition, name, units, SIMCONNECT_DATATYPE.FLOAT64, 0f, SimConnect.SIMCONNECT_UNUSED);
+            probe.RegisterDataDefineStruct<double>(ProbeId.Definition);
+            probe.RequestDataOnSimObject(ProbeId.Request, ProbeId.Definition, SimConnect.SIMCONNECT_OBJECT_ID_USER,
+                SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (value == null && DateTime.UtcNow < deadline)
+            {
+                probe.ReceiveMessage();
+                if (value == null) Thread.Sleep(20);
+            }
+            return value ?? throw new TimeoutException("the simulator did not answer for " + name);
+        }
+    }
+}
