@@ -1,6 +1,6 @@
 /*
  * Keeps the airport lists the simulator sends on the telemetry connection (OnRecvAirportList):
- * the last list received, when it arrived and how many have arrived.
+ * the last list received and when it arrived.
  */
 using System;
 using System.Threading;
@@ -13,21 +13,16 @@ namespace ralveRio
         internal static class AirportCache
         {
             private static SIMCONNECT_RECV_AIRPORT_LIST? _latestList;
-            private static long _listsReceived;
 
             /// <summary>The last airport list and when it arrived (MinValue before the first).</summary>
             internal static SIMCONNECT_RECV_AIRPORT_LIST? LatestList => Volatile.Read(ref _latestList);
             internal static DateTime LatestListUtc { get; private set; } = DateTime.MinValue;
-
-            /// <summary>Number of airport lists received since the connector started.</summary>
-            internal static long ListsReceived => Interlocked.Read(ref _listsReceived);
 
             /// <summary>Keeps an airport list the simulator sent.</summary>
             internal static void ApplySimConnectAirportList(SIMCONNECT_RECV_AIRPORT_LIST data)
             {
                 Volatile.Write(ref _latestList, data);
                 LatestListUtc = DateTime.UtcNow;
-                Interlocked.Increment(ref _listsReceived);
             }
         }
     }

@@ -20,18 +20,6 @@ namespace ralveRio
         private readonly Dictionary<AppStartupPhase, TaskCompletionSource<bool>> _reached =
             new Dictionary<AppStartupPhase, TaskCompletionSource<bool>>();
 
-        /// <summary>The phase start-up has reached.</summary>
-        public AppStartupPhase CurrentPhase
-        {
-            get
-            {
-                lock (_gate)
-                {
-                    return _phase;
-                }
-            }
-        }
-
         /// <summary>
         /// Records that start-up has reached the phase (and so every earlier one) and releases
         /// their waiters. An earlier phase than the current one changes nothing.

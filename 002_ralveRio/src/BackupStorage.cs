@@ -96,21 +96,31 @@ internal static class BackupStorage
         {
             if (!File.Exists(sourcePath)) return;
             Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
-            var temporaryPath = destinationPath + ".tmp." + Guid.NewGuid().ToString("N");
-            try
-            {
-                File.Copy(sourcePath, temporaryPath, true);
-                File.Move(temporaryPath, destinationPath, true);
-            }
-            finally
-            {
-                try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
-                catch { }
-            }
+            CopyFileAtomically(sourcePath, destinationPath);
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[Backups] Could not mirror {label}: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Copies the file to a uniquely named temporary file beside the destination and moves it
+    /// over the destination, so a reader sees either the old or the complete new file. Failures
+    /// are thrown; the temporary file is deleted if anything fails.
+    /// </summary>
+    internal static void CopyFileAtomically(string sourcePath, string destinationPath)
+    {
+        var temporaryPath = destinationPath + ".tmp." + Guid.NewGuid().ToString("N");
+        try
+        {
+            File.Copy(sourcePath, temporaryPath, true);
+            File.Move(temporaryPath, destinationPath, true);
+        }
+        finally
+        {
+            try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
+            catch { }
         }
     }
 

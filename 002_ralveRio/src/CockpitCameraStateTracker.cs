@@ -13,11 +13,6 @@ namespace ralveRio
         {
             private const int CockpitCameraState = 2;
 
-            /// <summary>CAMERA STATE and CAMERA SUBSTATE of the last packet, and when it arrived.</summary>
-            internal static int CameraState { get; private set; }
-            internal static int CameraSubstate { get; private set; }
-            internal static DateTime UpdatedUtc { get; private set; } = DateTime.MinValue;
-
             /// <summary>True while the cockpit view is shown; null before the first packet.</summary>
             internal static bool? IsCockpitView { get; private set; }
 
@@ -29,10 +24,7 @@ namespace ralveRio
                     return;
                 }
 
-                CameraState = (int)Math.Round(state.CameraState);
-                CameraSubstate = (int)Math.Round(state.CameraSubstate);
-                IsCockpitView = CameraState == CockpitCameraState;
-                UpdatedUtc = DateTime.UtcNow;
+                IsCockpitView = (int)Math.Round(state.CameraState) == CockpitCameraState;
             }
         }
     }

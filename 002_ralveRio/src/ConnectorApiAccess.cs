@@ -215,12 +215,8 @@ namespace ralveRio
 
         private static void Refuse(HttpListenerContext context, string error)
         {
-            byte[] body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { success = false, error }));
-            context.Response.StatusCode = 403;
-            context.Response.ContentType = "application/json; charset=utf-8";
             context.Response.Headers["Cache-Control"] = "no-store";
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
+            WebServer.WriteJson(context, 403, new { success = false, error });
         }
 
         private static byte[] NewKey()

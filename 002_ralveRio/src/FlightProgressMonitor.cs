@@ -13,9 +13,6 @@ namespace ralveRio
     {
         internal static class FlightProgressMonitor
         {
-            /// <summary>Mean earth radius in nautical miles.</summary>
-            private const double EarthRadiusNm = 3440.065;
-
             /// <summary>Distance the aircraft must move before the nearest airport is searched again.</summary>
             private const double ResearchDistanceNm = 0.5;
 
@@ -72,16 +69,12 @@ namespace ralveRio
                        $"ALT {data.Altitude:F0} ft, HDG {((data.Heading % 360) + 360) % 360:000}";
             }
 
-            /// <summary>Great-circle distance in nautical miles between two points given in degrees.</summary>
-            internal static double HaversineNM(double latitude1, double longitude1, double latitude2, double longitude2)
-            {
-                const double Rad = Math.PI / 180d;
-                double dLat = (latitude2 - latitude1) * Rad;
-                double dLon = (longitude2 - longitude1) * Rad;
-                double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) +
-                           Math.Cos(latitude1 * Rad) * Math.Cos(latitude2 * Rad) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-                return 2 * EarthRadiusNm * Math.Asin(Math.Min(1d, Math.Sqrt(a)));
-            }
+            /// <summary>
+            /// Great-circle distance in nautical miles between two points given in degrees, latitude
+            /// first (WebServer.HaversineDistanceNm takes longitude first).
+            /// </summary>
+            internal static double HaversineNM(double latitude1, double longitude1, double latitude2, double longitude2) =>
+                WebServer.HaversineDistanceNm(longitude1, latitude1, longitude2, latitude2);
 
             /// <summary>The airport with the identifier (any case), or null when it is unknown or blank.</summary>
             internal static AirportPosition? GetAirport(string icao)

@@ -7,9 +7,7 @@
  * replaced.
  */
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -34,8 +32,8 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// Drops the current flight without logging it and clears the per-flight debounce, touchdown
-        /// and live-track state, so nothing carries over to the next flight. With deleteModel the
+        /// Drops the current flight without logging it and clears the per-flight state as
+        /// ResetTrackerState does, so nothing carries over to the next flight. With deleteModel the
         /// saved state files are deleted too; without it they stay until the next flight replaces
         /// them, which StartNewFlight does straight away.
         /// </summary>
@@ -46,19 +44,8 @@ namespace ralveRio
                 Log.WriteLog($"[FlightTracker] Discarded preflight flight {_currentFlight.Id} without a logbook entry.");
             }
 
-            _currentFlight = null;
-            _pendingTouchdown = null;
-            _stationarySinceUtc = null;
-            _belowOutSpeedSinceUtc = null;
-            _belowInSpeedSinceUtc = null;
-            _offCandidateSinceUtc = null;
-            _onCandidateSinceUtc = null;
+            ResetTrackerState();
             _lastPersistUtc = DateTime.MinValue;
-            _lastSampleWrittenUtc = DateTime.MinValue;
-            _liveTrackCacheRevision = "";
-            _liveTrackCachedResponse = null;
-            _liveTrackRevisions.Clear();
-            _liveTrackCachePoints.Clear();
 
             if (deleteModel)
             {
@@ -74,28 +61,7 @@ namespace ralveRio
         /// </summary>
         private static void TryRestoreCurrentFlight()
         {
-            TrackedFlight? restored = null;
-            foreach (string path in new[] { CurrentStatePath, CurrentStateBackupPath })
-            {
-                try
-                {
-                    if (!File.Exists(path))
-                    {
-                        continue;
-                    }
-                    var candidate = JsonConvert.DeserializeObject<TrackedFlight>(File.ReadAllText(path, Encoding.UTF8));
-                    if (candidate != null && !string.IsNullOrWhiteSpace(candidate.Id))
-                    {
-                        restored = candidate;
-                        break;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteLog($"[FlightTracker] Could not read saved flight {Path.GetFileName(path)}: {ex.Message}");
-                }
-            }
-
+            TrackedFlight? restored = ReadSavedFlight(CurrentStatePath, CurrentStateBackupPath);
             if (restored == null)
             {
                 return;

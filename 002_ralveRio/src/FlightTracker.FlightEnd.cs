@@ -5,7 +5,6 @@
  * cache clears with the rest.
  */
 using System;
-using System.IO;
 using System.Threading;
 
 namespace ralveRio
@@ -27,21 +26,7 @@ namespace ralveRio
         private static void DeleteCurrentFlightStateFiles()
         {
             Interlocked.Increment(ref _recoveryVersion);
-            lock (_recoveryFileSync)
-            {
-                foreach (string path in new[] { CurrentStatePath, CurrentStateBackupPath })
-                {
-                    try
-                    {
-                        if (File.Exists(path))
-                            File.Delete(path);
-                    }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                    {
-                        Log.WriteLog($"[FlightTracker] Could not delete {Path.GetFileName(path)}: {ex.Message}");
-                    }
-                }
-            }
+            DeleteStateFiles(CurrentStatePath, CurrentStateBackupPath);
         }
 
         /// <summary>

@@ -81,40 +81,20 @@ namespace ralveRio
             lock (_sync)
             {
                 CurrentFlightTrackResponse full = GetCurrentFlightTrack();
-                if (!full.active || _currentFlight == null)
-                {
-                    return new
-                    {
-                        full.active,
-                        full.flightId,
-                        full.revision,
-                        full.status,
-                        full.flightPhase,
-                        reset = true,
-                        points = new List<object[]>()
-                    };
-                }
-
-                int sampleCount = _currentFlight.Samples.Count;
-                if (!string.IsNullOrEmpty(baseRevision) &&
+                bool reset = true;
+                List<object[]> points = full.points;
+                if (full.active && _currentFlight != null &&
+                    !string.IsNullOrEmpty(baseRevision) &&
                     string.Equals(flightId, _currentFlight.Id, StringComparison.Ordinal) &&
                     _liveTrackRevisions.TryGetValue(baseRevision, out int baseCount) &&
-                    baseCount <= sampleCount)
+                    baseCount <= _currentFlight.Samples.Count)
                 {
-                    return new
-                    {
-                        full.active,
-                        full.flightId,
-                        full.revision,
-                        full.status,
-                        full.flightPhase,
-                        reset = false,
-                        points = _currentFlight.Samples
-                            .Skip(baseCount)
-                            .Where(sample => sample != null && IsValidLatLong(sample.Lat, sample.Lon))
-                            .Select(sample => ToLiveTrackPoint(CloneRoundedSample(sample)))
-                            .ToList()
-                    };
+                    reset = false;
+                    points = _currentFlight.Samples
+                        .Skip(baseCount)
+                        .Where(sample => sample != null && IsValidLatLong(sample.Lat, sample.Lon))
+                        .Select(sample => ToLiveTrackPoint(CloneRoundedSample(sample)))
+                        .ToList();
                 }
 
                 return new
@@ -124,8 +104,8 @@ namespace ralveRio
                     full.revision,
                     full.status,
                     full.flightPhase,
-                    reset = true,
-                    points = full.points
+                    reset,
+                    points
                 };
             }
         }

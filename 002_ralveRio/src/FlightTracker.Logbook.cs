@@ -176,7 +176,7 @@ namespace ralveRio
                 {
                     if (!backupReadable)
                     {
-                        CopyFileAtomically(LogbookPath, LogbookRollingBackupPath);
+                        BackupStorage.CopyFileAtomically(LogbookPath, LogbookRollingBackupPath);
                     }
                     return;
                 }
@@ -198,7 +198,7 @@ namespace ralveRio
                     Log.WriteLog("[FlightTracker] Unreadable logbook kept as " + Path.GetFileName(quarantine) + ".");
                 }
 
-                CopyFileAtomically(LogbookRollingBackupPath, LogbookPath);
+                BackupStorage.CopyFileAtomically(LogbookRollingBackupPath, LogbookPath);
                 InvalidateLogbookCache();
                 Log.WriteLog("[FlightTracker] logbook.json was restored from its rolling backup.");
             }
@@ -266,21 +266,6 @@ namespace ralveRio
             {
                 File.WriteAllText(temporaryPath, text, new UTF8Encoding(false));
                 File.Move(temporaryPath, path, true);
-            }
-            finally
-            {
-                try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
-                catch { }
-            }
-        }
-
-        private static void CopyFileAtomically(string sourcePath, string destinationPath)
-        {
-            string temporaryPath = destinationPath + ".tmp." + Guid.NewGuid().ToString("N");
-            try
-            {
-                File.Copy(sourcePath, temporaryPath, true);
-                File.Move(temporaryPath, destinationPath, true);
             }
             finally
             {

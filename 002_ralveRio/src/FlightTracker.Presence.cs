@@ -6,8 +6,6 @@
  * with the tracker's _sync lock held by the caller.
  */
 using System;
-using System.IO;
-using System.Text;
 using Newtonsoft.Json;
 
 namespace ralveRio
@@ -54,23 +52,7 @@ namespace ralveRio
                 return;
             }
 
-            lock (_recoveryFileSync)
-            {
-                foreach (string path in new[] { RetainedPresenceStatePath, RetainedPresenceStateBackupPath })
-                {
-                    try
-                    {
-                        if (File.Exists(path))
-                        {
-                            File.Delete(path);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.WriteLog($"[FlightTracker] Could not delete {Path.GetFileName(path)}: {ex.Message}");
-                    }
-                }
-            }
+            DeleteStateFiles(RetainedPresenceStatePath, RetainedPresenceStateBackupPath);
         }
 
         /// <summary>
@@ -79,26 +61,11 @@ namespace ralveRio
         /// </summary>
         private static void TryRestoreRetainedPresenceFlight()
         {
-            foreach (string path in new[] { RetainedPresenceStatePath, RetainedPresenceStateBackupPath })
+            TrackedFlight? restored = ReadSavedFlight(RetainedPresenceStatePath, RetainedPresenceStateBackupPath);
+            if (restored != null)
             {
-                try
-                {
-                    if (!File.Exists(path))
-                    {
-                        continue;
-                    }
-                    var candidate = JsonConvert.DeserializeObject<TrackedFlight>(File.ReadAllText(path, Encoding.UTF8));
-                    if (candidate != null && !string.IsNullOrWhiteSpace(candidate.Id))
-                    {
-                        _retainedPresenceFlight = candidate;
-                        Log.WriteLog($"[FlightTracker] Restored flight {candidate.Id} kept for presence.");
-                        return;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteLog($"[FlightTracker] Could not read {Path.GetFileName(path)}: {ex.Message}");
-                }
+                _retainedPresenceFlight = restored;
+                Log.WriteLog($"[FlightTracker] Restored flight {restored.Id} kept for presence.");
             }
         }
     }

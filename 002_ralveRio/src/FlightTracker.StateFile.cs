@@ -1,12 +1,14 @@
 /*
- * Crash-safe writes of the tracked flight's state file. The new JSON goes to a temporary file
- * beside the target and is moved over it, and the copy that was there before becomes the backup,
- * so a crash mid-write leaves either the old file or the new one, and the backup still holds the
- * previous good state for TryRestoreCurrentFlight to fall back on.
+ * Crash-safe state files of the tracker (the current flight's and the flight kept for presence).
+ * The new JSON goes to a temporary file beside the target and is moved over it, and the copy that
+ * was there before becomes the backup, so a crash mid-write leaves either the old file or the new
+ * one, and the backup still holds the previous good state to fall back on when the file is read
+ * back after a restart.
  */
 using System;
 using System.IO;
 using System.Text;
+using Newtonsoft.Json;
 
 namespace ralveRio
 {
@@ -36,22 +38,62 @@ namespace ralveRio
                 Directory.CreateDirectory(directory);
             }
 
-            string temporaryPath = path + ".tmp." + Guid.NewGuid().ToString("N");
-            string temporaryBackupPath = backupPath + ".tmp." + Guid.NewGuid().ToString("N");
-            try
+            if (!string.IsNullOrEmpty(backupPath) && File.Exists(path))
             {
-                File.WriteAllText(temporaryPath, json, new UTF8Encoding(false));
-                if (!string.IsNullOrEmpty(backupPath) && File.Exists(path))
-                {
-                    File.Copy(path, temporaryBackupPath, true);
-                    File.Move(temporaryBackupPath, backupPath, true);
-                }
-                File.Move(temporaryPath, path, true);
+                BackupStorage.CopyFileAtomically(path, backupPath);
             }
-            finally
+            WriteTextAtomically(path, json);
+        }
+
+        /// <summary>
+        /// Reads the flight saved in a state file, or in its backup when the file is missing or
+        /// unreadable; null when neither holds a flight with an id. A file that cannot be read is
+        /// logged.
+        /// </summary>
+        private static TrackedFlight? ReadSavedFlight(string path, string backupPath)
+        {
+            foreach (string candidatePath in new[] { path, backupPath })
             {
-                try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); } catch { }
-                try { if (File.Exists(temporaryBackupPath)) File.Delete(temporaryBackupPath); } catch { }
+                try
+                {
+                    if (!File.Exists(candidatePath))
+                    {
+                        continue;
+                    }
+                    var candidate = JsonConvert.DeserializeObject<TrackedFlight>(File.ReadAllText(candidatePath, Encoding.UTF8));
+                    if (candidate != null && !string.IsNullOrWhiteSpace(candidate.Id))
+                    {
+                        return candidate;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteLog($"[FlightTracker] Could not read saved flight {Path.GetFileName(candidatePath)}: {ex.Message}");
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Deletes a state file and its backup under the recovery file lock the writer holds. A
+        /// file that cannot be deleted is logged and left.
+        /// </summary>
+        private static void DeleteStateFiles(string path, string backupPath)
+        {
+            lock (_recoveryFileSync)
+            {
+                foreach (string candidatePath in new[] { path, backupPath })
+                {
+                    try
+                    {
+                        if (File.Exists(candidatePath))
+                            File.Delete(candidatePath);
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        Log.WriteLog($"[FlightTracker] Could not delete {Path.GetFileName(candidatePath)}: {ex.Message}");
+                    }
+                }
             }
         }
     }

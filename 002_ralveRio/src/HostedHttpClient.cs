@@ -14,7 +14,7 @@ namespace ralveRio
         /// A client over a default HttpClientHandler.
         /// </summary>
         public HostedHttpClient()
-            : this(new HttpClientHandler(), true)
+            : this(new HttpClientHandler())
         {
         }
 
@@ -22,12 +22,7 @@ namespace ralveRio
         /// A client over the caller's handler, which is disposed with the client as HttpClient does.
         /// </summary>
         public HostedHttpClient(HttpMessageHandler handler)
-            : this(handler, true)
-        {
-        }
-
-        public HostedHttpClient(HttpMessageHandler handler, bool disposeHandler)
-            : base(new HostedRequestHandler(handler), disposeHandler)
+            : base(new HostedRequestHandler(handler), true)
         {
         }
     }

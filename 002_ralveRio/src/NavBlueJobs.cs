@@ -8,33 +8,36 @@ using Newtonsoft.Json.Linq;
 
 namespace ralveRio
 {
-    internal static class NavBlueJobs
+    internal partial class WebServer
     {
-        /// <summary>
-        /// The id of the first service in the state's snapshot that is requested or allocated, in
-        /// the add-on's service order, or null when none is (or the state has no snapshot). The
-        /// state is the object Program.GetGsxRemoteV2State returns, or its snapshot as a JObject.
-        /// </summary>
-        internal static string? NextRequest(object? gsxState)
+        private static class NavBlueJobs
         {
-            if (gsxState == null)
-                return null;
-            JObject state = gsxState as JObject ?? JObject.FromObject(gsxState);
-            JObject? snapshot = state["Snapshot"] as JObject ?? state["snapshot"] as JObject ?? (state["services"] != null ? state : null);
-            if (snapshot?["services"] is not JArray services)
-                return null;
-            foreach (JObject service in services.OfType<JObject>())
+            /// <summary>
+            /// The id of the first service in the state's service list (found as
+            /// GetEbriefGsxServiceArray finds it) that is requested or allocated, in the add-on's
+            /// service order, or null when none is (or the state has no service list). The state
+            /// is the object Program.GetGsxRemoteV2State returns, or its snapshot as a JObject.
+            /// </summary>
+            internal static string? NextRequest(object? gsxState)
             {
-                string serviceState = ((service["state"] ?? service["State"])?.Type == JTokenType.String
-                    ? (service["state"] ?? service["State"])!.Value<string>() ?? ""
-                    : "").Trim();
-                if (serviceState.Equals("requested", StringComparison.OrdinalIgnoreCase) ||
-                    serviceState.Equals("allocated", StringComparison.OrdinalIgnoreCase))
+                if (gsxState == null)
+                    return null;
+                JArray? services = GetEbriefGsxServiceArray(gsxState as JObject ?? JObject.FromObject(gsxState));
+                if (services == null)
+                    return null;
+                foreach (JObject service in services.OfType<JObject>())
                 {
-                    return (service["id"] ?? service["Id"])?.ToString() ?? "";
+                    string serviceState = ((service["state"] ?? service["State"])?.Type == JTokenType.String
+                        ? (service["state"] ?? service["State"])!.Value<string>() ?? ""
+                        : "").Trim();
+                    if (serviceState.Equals("requested", StringComparison.OrdinalIgnoreCase) ||
+                        serviceState.Equals("allocated", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return (service["id"] ?? service["Id"])?.ToString() ?? "";
+                    }
                 }
+                return null;
             }
-            return null;
         }
     }
 }

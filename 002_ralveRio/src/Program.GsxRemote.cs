@@ -18,7 +18,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -326,9 +325,10 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// Writes gsx_aural_cues (0 or 1) into CouatlAddons.ini the way SetCouatlAddonsUiVerbosity
-        /// writes ui_verbosity: the first key line is rewritten or a new one appended, a byte-order
-        /// mark is dropped, and success needs the reread value to equal the request.
+        /// Writes gsx_aural_cues (0 or 1) into CouatlAddons.ini through the same read, key rewrite
+        /// and write steps as SetCouatlAddonsUiVerbosity: the first key line is rewritten or a new
+        /// one appended, a byte-order mark is dropped, and success needs the reread value to equal
+        /// the request.
         /// </summary>
         public static bool TrySetCouatlAddonsGsxAuralCues(int gsxAuralCues, out string error)
         {
@@ -349,40 +349,12 @@ namespace ralveRio
             try
             {
                 bool hadUtf8Bom = CouatlAddonsIniHasUtf8Bom(path);
-                string content;
-                using (var readStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var reader = new StreamReader(readStream, Encoding.UTF8, true))
-                {
-                    content = StripLeadingBomText(reader.ReadToEnd());
-                }
-
+                string content = ReadCouatlAddonsIniText(path);
                 string valueText = gsxAuralCues.ToString(CultureInfo.InvariantCulture);
-                bool replaced = false;
-                string updated = Regex.Replace(
-                    content,
-                    @"^(?<prefix>\s*gsx_aural_cues\s*=\s*)(?<value>[^;#\r\n]*)(?<suffix>\s*(?:[;#][^\r\n]*)?)$",
-                    match =>
-                    {
-                        if (replaced) return match.Value;
-                        replaced = true;
-                        return match.Groups["prefix"].Value + valueText + match.Groups["suffix"].Value;
-                    },
-                    RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                if (!replaced)
-                {
-                    string newLine = content.Contains("\r\n") ? "\r\n" : "\n";
-                    if (content.Length > 0 && !content.EndsWith("\n", StringComparison.Ordinal) && !content.EndsWith("\r", StringComparison.Ordinal))
-                        updated += newLine;
-                    updated += "gsx_aural_cues=" + valueText + newLine;
-                }
-
+                string updated = SetCouatlAddonsIniKeyText(content, "gsx_aural_cues", valueText, null, out _);
                 if (hadUtf8Bom || !string.Equals(content, updated, StringComparison.Ordinal))
                 {
-                    using (var writeStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete))
-                    using (var writer = new StreamWriter(writeStream, CouatlAddonsIniWriteEncoding))
-                    {
-                        writer.Write(updated);
-                    }
+                    WriteCouatlAddonsIniText(path, updated);
                 }
 
                 CouatlAddonsIniSnapshot snapshot = GetCouatlAddonsIniSnapshot();
@@ -468,7 +440,7 @@ namespace ralveRio
         private static void BroadcastGsxRequirementsStatus(bool missing, GsxDependencyResult result)
         {
             Log.WriteLog("[GSX] Requirements " + (missing ? "missing: " : "met: ") + (result?.StatusDetail ?? ""));
-            WebServer.PublishGsxRequirementsStatus(new
+            WebServer.PublishSimulatorStatus(new
             {
                 type = "gsx_requirements",
                 missing,

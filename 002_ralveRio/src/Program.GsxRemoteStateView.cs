@@ -85,19 +85,11 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// The shown menu's title (its title, else its header, trimmed), read as the fuel job's
-        /// GetGsxFuelJobMenuTitle reads it; "" while no menu is shown.
+        /// The shown menu's title as the fuel job's GetGsxFuelJobMenuTitle reads it; "" while no
+        /// menu is shown or there is no snapshot.
         /// </summary>
-        internal static string GsxRemoteV2MenuTitle(JObject snapshot)
-        {
-            if (snapshot?["menuShown"]?.Value<bool?>() != true) return "";
-            JObject menu = snapshot["Menu"] as JObject ?? snapshot["menu"] as JObject;
-            return (menu?["title"]?.Value<string>()
-                ?? menu?["Title"]?.Value<string>()
-                ?? menu?["header"]?.Value<string>()
-                ?? menu?["Header"]?.Value<string>()
-                ?? "").Trim();
-        }
+        internal static string GsxRemoteV2MenuTitle(JObject snapshot) =>
+            snapshot == null ? "" : WebServer.GetGsxFuelJobMenuTitle(snapshot);
 
         public sealed class GsxStairsStateView
         {

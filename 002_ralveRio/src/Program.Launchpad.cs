@@ -473,21 +473,10 @@ namespace ralveRio
                 return;
             }
 
-            Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
-            try
+            if (IsNamedProcessRunning(Path.GetFileNameWithoutExtension(path)))
             {
-                if (running.Length > 0)
-                {
-                    Console.WriteLine($"[Launchpad] {entry.name} is already running.");
-                    return;
-                }
-            }
-            finally
-            {
-                foreach (Process process in running)
-                {
-                    process.Dispose();
-                }
+                Console.WriteLine($"[Launchpad] {entry.name} is already running.");
+                return;
             }
 
             try

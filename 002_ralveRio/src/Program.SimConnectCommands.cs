@@ -10,6 +10,7 @@ using Microsoft.FlightSimulator.SimConnect;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ralveRio
 {
@@ -40,15 +41,10 @@ namespace ralveRio
 
         /// <summary>The session the command events are mapped on, and the client event id of each command name.</summary>
         private static SimConnect? _commandEventConnection;
-        private static readonly Dictionary<string, uint> _commandEventIds = new Dictionary<string, uint>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, Events> _commandEventIds = new Dictionary<string, Events>(StringComparer.Ordinal);
 
         /// <summary>First client event id for mapped commands ("SC" tag), clear of every fixed event id.</summary>
         private const uint FirstCommandEventId = 0x53430000;
-
-        /// <summary>Client event ids of mapped commands; values are handed out from FirstCommandEventId.</summary>
-        private enum SimConnectCommandEvent : uint
-        {
-        }
 
         /// <summary>
         /// Asks the session once for every variable of the group. The group's definitions and the
@@ -62,7 +58,7 @@ namespace ralveRio
                 return;
             }
 
-            VarValues.GetOrAdd(group, _ => CreateUnreadValues(names.Length));
+            VarValues.GetOrAdd(group, _ => Enumerable.Repeat(double.NaN, names.Length).ToArray());
             lock (_simConnectLifecycleLock)
             {
                 lock (_simConnectCommandLock)
@@ -113,17 +109,6 @@ namespace ralveRio
             }
         }
 
-        /// <summary>A value array of the given length with every slot unread (NaN).</summary>
-        private static double[] CreateUnreadValues(int length)
-        {
-            var values = new double[length];
-            for (int i = 0; i < length; i++)
-            {
-                values[i] = double.NaN;
-            }
-            return values;
-        }
-
         /// <summary>
         /// Fires the simulator event named by command on the session. The name is mapped to a
         /// client event id the first time this session sends it.
@@ -137,7 +122,7 @@ namespace ralveRio
 
             lock (_simConnectLifecycleLock)
             {
-                SimConnectCommandEvent eventId;
+                Events eventId;
                 lock (_simConnectCommandLock)
                 {
                     if (!ReferenceEquals(_commandEventConnection, simConnect))
@@ -146,14 +131,12 @@ namespace ralveRio
                         _commandEventIds.Clear();
                     }
 
-                    if (!_commandEventIds.TryGetValue(command, out uint id))
+                    if (!_commandEventIds.TryGetValue(command, out eventId))
                     {
-                        id = FirstCommandEventId + (uint)_commandEventIds.Count;
-                        simConnect.MapClientEventToSimEvent((SimConnectCommandEvent)id, command);
-                        _commandEventIds[command] = id;
+                        eventId = (Events)(int)(FirstCommandEventId + (uint)_commandEventIds.Count);
+                        simConnect.MapClientEventToSimEvent(eventId, command);
+                        _commandEventIds[command] = eventId;
                     }
-
-                    eventId = (SimConnectCommandEvent)id;
                 }
 
                 simConnect.TransmitClientEvent(

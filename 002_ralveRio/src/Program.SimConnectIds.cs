@@ -130,7 +130,8 @@ namespace ralveRio
         /// <summary>
         /// Client events of the main connection. AircraftIdentityLoaded is subscribed to the
         /// AircraftLoaded system event and must stay 41, the id its filename handler checks; the
-        /// others follow it. Door events resolved at run time are numbered from 0x72000000.
+        /// others follow it. Door events resolved at run time are numbered from 0x72000000, and
+        /// the commands SendCommand maps from 0x53430000.
         /// </summary>
         internal enum Events
         {

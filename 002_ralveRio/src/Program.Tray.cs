@@ -7,7 +7,6 @@
  * first window lets the tray thread finish building the tray.
  */
 using System;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,12 +128,6 @@ namespace ralveRio
                 // The tray thread has ended; nothing to wait for.
             }
         }
-
-        [DllImport("user32.dll", EntryPoint = "GetWindowTextLengthW")]
-        private static extern int GetWindowTextLength(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "GetWindowTextW", CharSet = CharSet.Unicode)]
-        private static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int maxCount);
 
         /// <summary>
         /// The title bar text of a top-level window, or an empty string when it has none or cannot

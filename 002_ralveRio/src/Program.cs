@@ -859,75 +859,31 @@ namespace ralveRio
                 var hadUtf8Bom = CouatlAddonsIniHasUtf8Bom(path);
                 result.Utf8BomRemoved = hadUtf8Bom;
 
-                string content;
-                using (var readStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var reader = new StreamReader(readStream, Encoding.UTF8, true))
-                {
-                    // Any leading mark left in the text is removed so a ui_verbosity key on the
-                    // first line still matches the pattern's '^\s*' start.
-                    content = StripLeadingBomText(reader.ReadToEnd());
-                }
+                string content = ReadCouatlAddonsIniText(path);
 
                 var valueText = uiVerbosity.ToString(CultureInfo.InvariantCulture);
-                // Multiline makes ^ and $ match at each line, and $ matches only before '\n'. So
-                // in a CRLF file the '\r' falls into the suffix's \s* and is written back
-                // unchanged. For '  UI_Verbosity = 1\r\n' with 2 requested, the groups are prefix
-                // '  UI_Verbosity = ', value '1' and suffix '\r', giving '  UI_Verbosity = 2\r\n'.
-                const string pattern = @"^(?<prefix>\s*ui_verbosity\s*=\s*)(?<value>[^;#\r\n]*)(?<suffix>\s*(?:[;#][^\r\n]*)?)$";
-                var replaced = false;
-
-                var updated = Regex.Replace(
+                var updated = SetCouatlAddonsIniKeyText(
                     content,
-                    pattern,
-                    match =>
+                    "ui_verbosity",
+                    valueText,
+                    previousValueText =>
                     {
-                        // Later matches are returned unchanged, so only the first ui_verbosity
-                        // line is rewritten.
-                        if (replaced)
-                        {
-                            return match.Value;
-                        }
-
-                        replaced = true;
                         result.KeyFound = true;
 
-                        var previousValueText = match.Groups["value"].Value.Trim();
                         result.PreviousUiVerbosityRaw = previousValueText;
                         if (int.TryParse(previousValueText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var previousValue))
                         {
                             result.PreviousUiVerbosity = previousValue;
                         }
-
-                        return match.Groups["prefix"].Value + valueText + match.Groups["suffix"].Value;
                     },
-                    RegexOptions.IgnoreCase | RegexOptions.Multiline);
-
-                if (!replaced)
-                {
-                    // Uses CRLF if the file contains any CRLF, otherwise LF. A missing final line
-                    // break is added first so the new key starts on its own line; 'a=1' becomes
-                    // 'a=1\nui_verbosity=2\n'.
-                    var newLine = content.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
-                    if (content.Length > 0 && !content.EndsWith("\r\n", StringComparison.Ordinal) && !content.EndsWith("\n", StringComparison.Ordinal) && !content.EndsWith("\r", StringComparison.Ordinal))
-                    {
-                        updated += newLine;
-                    }
-
-                    updated += "ui_verbosity=" + valueText + newLine;
-                    result.KeyAdded = true;
-                }
+                    out var keyAdded);
+                result.KeyAdded = keyAdded;
 
                 result.Changed = hadUtf8Bom || !string.Equals(content, updated, StringComparison.Ordinal);
 
                 if (result.Changed)
                 {
-                    // FileMode.Create truncates the file and rewrites it in place using
-                    // CouatlAddonsIniWriteEncoding.
-                    using (var writeStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete))
-                    using (var writer = new StreamWriter(writeStream, CouatlAddonsIniWriteEncoding))
-                    {
-                        writer.Write(updated);
-                    }
+                    WriteCouatlAddonsIniText(path, updated);
                 }
 
                 // Verification reads the file again through the snapshot parser rather than
@@ -962,6 +918,85 @@ namespace ralveRio
                 result.Success = false;
                 Console.WriteLine("[CouatlAddons.ini] Failed to set ui_verbosity: " + ex.Message);
                 return result;
+            }
+        }
+
+        /// <summary>
+        /// Reads CouatlAddons.ini as text, without a leading byte-order mark.
+        /// </summary>
+        private static string ReadCouatlAddonsIniText(string path)
+        {
+            using (var readStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(readStream, Encoding.UTF8, true))
+            {
+                // Any leading mark left in the text is removed so a key on the first line still
+                // matches the pattern's '^\s*' start.
+                return StripLeadingBomText(reader.ReadToEnd());
+            }
+        }
+
+        /// <summary>
+        /// Sets key to valueText in the ini text: only the first key line is rewritten, and
+        /// onFirstMatch receives the value it held (trimmed). If none exists, a new key line is
+        /// appended using the text's own line-ending style and keyAdded is set.
+        /// </summary>
+        private static string SetCouatlAddonsIniKeyText(string content, string key, string valueText, Action<string>? onFirstMatch, out bool keyAdded)
+        {
+            // Multiline makes ^ and $ match at each line, and $ matches only before '\n'. So
+            // in a CRLF file the '\r' falls into the suffix's \s* and is written back
+            // unchanged. For '  UI_Verbosity = 1\r\n' with 2 requested, the groups are prefix
+            // '  UI_Verbosity = ', value '1' and suffix '\r', giving '  UI_Verbosity = 2\r\n'.
+            string pattern = @"^(?<prefix>\s*" + Regex.Escape(key) + @"\s*=\s*)(?<value>[^;#\r\n]*)(?<suffix>\s*(?:[;#][^\r\n]*)?)$";
+            var replaced = false;
+
+            var updated = Regex.Replace(
+                content,
+                pattern,
+                match =>
+                {
+                    // Later matches are returned unchanged, so only the first key line is
+                    // rewritten.
+                    if (replaced)
+                    {
+                        return match.Value;
+                    }
+
+                    replaced = true;
+                    onFirstMatch?.Invoke(match.Groups["value"].Value.Trim());
+
+                    return match.Groups["prefix"].Value + valueText + match.Groups["suffix"].Value;
+                },
+                RegexOptions.IgnoreCase | RegexOptions.Multiline);
+
+            keyAdded = !replaced;
+            if (!replaced)
+            {
+                // Uses CRLF if the file contains any CRLF, otherwise LF. A missing final line
+                // break is added first so the new key starts on its own line; 'a=1' becomes
+                // 'a=1\nui_verbosity=2\n'.
+                var newLine = content.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
+                if (content.Length > 0 && !content.EndsWith("\r\n", StringComparison.Ordinal) && !content.EndsWith("\n", StringComparison.Ordinal) && !content.EndsWith("\r", StringComparison.Ordinal))
+                {
+                    updated += newLine;
+                }
+
+                updated += key + "=" + valueText + newLine;
+            }
+
+            return updated;
+        }
+
+        /// <summary>
+        /// Replaces the whole of CouatlAddons.ini with the text.
+        /// </summary>
+        private static void WriteCouatlAddonsIniText(string path, string text)
+        {
+            // FileMode.Create truncates the file and rewrites it in place using
+            // CouatlAddonsIniWriteEncoding.
+            using (var writeStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete))
+            using (var writer = new StreamWriter(writeStream, CouatlAddonsIniWriteEncoding))
+            {
+                writer.Write(text);
             }
         }
     }

@@ -24,10 +24,6 @@ namespace ralveRio
                 }
             }
 
-            /// <summary>The callback id of the last capture and the file it produced (null when it failed).</summary>
-            internal static string? LastCallbackId { get; private set; }
-            internal static string? LastFramePath { get; private set; }
-
             /// <summary>
             /// Captures the simulator window for the event source and callback id. The screenshot
             /// path saves a JPEG at quality 95; a request for another format or quality is logged
@@ -41,8 +37,6 @@ namespace ralveRio
                 }
 
                 string path = await CaptureMSFSWindowViaWindowsGraphicsCapture();
-                LastCallbackId = callbackId;
-                LastFramePath = path;
                 Console.WriteLine(path == null
                     ? $"[FrameCapture] {source}: no frame captured for callbackId={callbackId}."
                     : $"[FrameCapture] {source}: captured {path} for callbackId={callbackId}.");

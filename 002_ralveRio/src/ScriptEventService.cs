@@ -33,15 +33,10 @@ namespace ralveRio
                     .Concat(new[] { CockpitVisibilityEvent })
                     .ToList();
 
-            /// <summary>The notification group the received events are put in, and the priority sent events carry.</summary>
+            /// <summary>The notification group the received events are put in.</summary>
             private enum ScriptEventGroups
             {
                 ScriptEvents = 0x53435250
-            }
-
-            private enum ScriptEventPriority
-            {
-                Highest = 1
             }
 
             private static SimConnect? _connection;
@@ -93,7 +88,7 @@ namespace ralveRio
                     SimConnect.SIMCONNECT_OBJECT_ID_USER,
                     (EVENTS)(BaseEventId + EventDefs.Count - 1),
                     visible.Value ? 1u : 0u,
-                    ScriptEventPriority.Highest,
+                    SimConnectEventPriority.Highest,
                     SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                 _lastCockpitVisible = visible;
                 _lastFiredSecond = timeInSeconds;

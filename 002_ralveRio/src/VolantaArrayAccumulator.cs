@@ -37,15 +37,12 @@ namespace ralveRio
         /// </summary>
         public VolantaArrayCandidate ToCandidate(int sampled)
         {
-            int confidence = sampled <= 0
-                ? 0
-                : (int)Math.Round(Math.Min(Present, sampled) * 100.0 / sampled, MidpointRounding.AwayFromZero);
             return new VolantaArrayCandidate
             {
                 path = Path,
                 present = Present,
                 sampled = sampled,
-                confidence = confidence,
+                confidence = VolantaCandidateAccumulator.Confidence(Present, sampled),
                 fields = Fields.Values
                     .Select(field => field.ToCandidate(Present))
                     .OrderByDescending(field => field.present)

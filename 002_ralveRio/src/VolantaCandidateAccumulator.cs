@@ -79,20 +79,28 @@ namespace ralveRio
         /// </summary>
         public VolantaFieldCandidate ToCandidate(int sampled)
         {
-            int confidence = sampled <= 0
-                ? 0
-                : (int)Math.Round(Math.Min(Present, sampled) * 100.0 / sampled, MidpointRounding.AwayFromZero);
             return new VolantaFieldCandidate
             {
                 path = Path,
                 type = DescribeTypes(),
                 present = Present,
                 sampled = sampled,
-                confidence = confidence,
+                confidence = Confidence(Present, sampled),
                 minValue = _minValue,
                 maxValue = _maxValue,
                 examples = Examples.ToList()
             };
+        }
+
+        /// <summary>
+        /// The share of sampled that present is, as a whole percentage (present counted at most
+        /// sampled times); 0 when nothing was sampled.
+        /// </summary>
+        internal static int Confidence(int present, int sampled)
+        {
+            return sampled <= 0
+                ? 0
+                : (int)Math.Round(Math.Min(present, sampled) * 100.0 / sampled, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -101,17 +109,12 @@ namespace ralveRio
         /// </summary>
         private string DescribeTypes()
         {
-            if (Types.Count == 0)
+            if (Types.Count <= 1)
             {
-                return "";
+                return Types.Count == 0 ? "" : Types.First().ToString().ToLowerInvariant();
             }
 
-            if (Types.All(type => type == JTokenType.Integer || type == JTokenType.Float))
-            {
-                return Types.Count == 1 ? Types.First().ToString().ToLowerInvariant() : "number";
-            }
-
-            return Types.Count == 1 ? Types.First().ToString().ToLowerInvariant() : "mixed";
+            return Types.All(type => type == JTokenType.Integer || type == JTokenType.Float) ? "number" : "mixed";
         }
     }
 }

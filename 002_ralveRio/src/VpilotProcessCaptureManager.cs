@@ -81,7 +81,7 @@ namespace ralveRio
         /// The id of a running vPilot process (the lowest, so the choice stays stable while several
         /// run), or 0 when none runs.
         /// </summary>
-        private static int FindVpilotProcessId()
+        internal static int FindVpilotProcessId()
         {
             Process[] processes = Process.GetProcessesByName(VpilotProcessName);
             try

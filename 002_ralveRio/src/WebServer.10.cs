@@ -92,16 +92,12 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// Starts the chosen method for the current offer. Only the request that moves Phase from
-        /// "offered" to "requesting" does the work; a repeat request with the same id finds another
-        /// phase, leaves pending null, and just gets the current status back.
+        /// Starts the chosen method for the current offer through CommenceDisembarkationAsync and
+        /// answers with the current status; a repeat request with the same id just gets the status
+        /// back, and a refused or failed start answers 409 with the error and the status.
         /// </summary>
         private static async Task HandleDisembarkationAsync(HttpListenerContext context)
         {
-            DisembarkOffer pending = null;
-            // Tracks whether the semaphore was actually acquired, so the finally block releases it
-            // only then.
-            bool enteredGsxGate = false;
             try
             {
                 RequireSupportedAircraft();
@@ -110,6 +106,36 @@ namespace ralveRio
                 string method = (body["method"]?.Value<string>() ?? "").Trim().ToLowerInvariant();
                 if (method != "gsx" && method != "msfs_instant")
                     throw new InvalidOperationException("Choose GSX or MSFS Instant to commence disembarkation.");
+                await CommenceDisembarkationAsync(body["id"]?.Value<string>(), method);
+                await WriteJsonResponse(context, GetDisembarkationStatus());
+            }
+            catch (Exception ex)
+            {
+                context.Response.StatusCode = 409;
+                await WriteJsonResponse(context, new
+                {
+                    success = false,
+                    code = ex is GsxStandNotDetectedException ? "gsx_stand_not_detected" : "disembarkation_start_failed",
+                    error = ex.Message,
+                    status = GetDisembarkationStatus()
+                });
+            }
+        }
+
+        /// <summary>
+        /// Starts the method for the offer with this id, for the disembarkation endpoint and the
+        /// turnaround panel. Only the call that moves Phase from "offered" to "requesting" does the
+        /// work and returns true; a repeat call with the same id finds another phase, leaves pending
+        /// null, and returns false. A start that fails is rolled back and rethrown.
+        /// </summary>
+        private static async Task<bool> CommenceDisembarkationAsync(string id, string method)
+        {
+            DisembarkOffer pending = null;
+            // Tracks whether the semaphore was actually acquired, so the finally block releases it
+            // only then.
+            bool enteredGsxGate = false;
+            try
+            {
                 if (TryGetAircraftResetBlockReason(out var aircraftBlock))
                     throw new InvalidOperationException(aircraftBlock);
 
@@ -119,7 +145,7 @@ namespace ralveRio
                     // match, which rejects clicks on an offer that was replaced or belongs to
                     // another aircraft.
                     if (_disembarkOffer == null ||
-                        _disembarkOffer.Id != body["id"]?.Value<string>() ||
+                        _disembarkOffer.Id != id ||
                         _disembarkOffer.Aircraft != (Location.title ?? ""))
                         throw new InvalidOperationException("This arrival is no longer current.");
                     if (_disembarkOffer.Phase == "offered")
@@ -170,7 +196,7 @@ namespace ralveRio
                     }
                 }
 
-                await WriteJsonResponse(context, GetDisembarkationStatus());
+                return pending != null;
             }
             catch (Exception ex)
             {
@@ -185,14 +211,7 @@ namespace ralveRio
                             pending.Phase = "offered";
                             pending.Error = ex.Message;
                         }
-                context.Response.StatusCode = 409;
-                await WriteJsonResponse(context, new
-                {
-                    success = false,
-                    code = ex is GsxStandNotDetectedException ? "gsx_stand_not_detected" : "disembarkation_start_failed",
-                    error = ex.Message,
-                    status = GetDisembarkationStatus()
-                });
+                throw;
             }
             finally
             {

@@ -819,22 +819,9 @@ namespace ralveRio
 
             try
             {
-                string[] parts = jwt.Split('.');
-                if (parts.Length != 3)
+                string json = ReadJwtPayloadJson(jwt);
+                if (json == null)
                     return false;
-
-                // Converts the base64url alphabet to standard base64 so Convert.FromBase64String
-                // can read it.
-                string payload = parts[1]
-                    .Replace('-', '+')
-                    .Replace('_', '/');
-
-                // Pads to a multiple of four. A 10-character segment gets (4 - 2) % 4 = 2 equals
-                // signs, and a 12-character one gets (4 - 0) % 4 = 0, not 4.
-                payload += new string('=', (4 - payload.Length % 4) % 4);
-
-                byte[] bytes = Convert.FromBase64String(payload);
-                string json = Encoding.UTF8.GetString(bytes);
 
                 using var doc = JsonDocument.Parse(json);
 
@@ -853,6 +840,30 @@ namespace ralveRio
                 Console.WriteLine("Could not read access token expiry: " + ex.Message);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The JSON text in the middle segment of a three-part token, or null when the token does
+        /// not have three segments. A segment that is not base64url throws a FormatException.
+        /// </summary>
+        private static string ReadJwtPayloadJson(string jwt)
+        {
+            string[] parts = jwt.Split('.');
+            if (parts.Length != 3)
+                return null;
+
+            // Converts the base64url alphabet to standard base64 so Convert.FromBase64String
+            // can read it.
+            string payload = parts[1]
+                .Replace('-', '+')
+                .Replace('_', '/');
+
+            // Pads to a multiple of four. A 10-character segment gets (4 - 2) % 4 = 2 equals
+            // signs, and a 12-character one gets (4 - 0) % 4 = 0, not 4.
+            payload += new string('=', (4 - payload.Length % 4) % 4);
+
+            byte[] bytes = Convert.FromBase64String(payload);
+            return Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>

@@ -639,22 +639,40 @@ internal partial class WebServer
         var pathEnd = relativePath.IndexOf('/');
         var upstreamUri = new Uri("https://tiles.flight-connector.example/" +
             relativePath[..(pathEnd + 1)] + Uri.EscapeDataString(relativePath[(pathEnd + 1)..]) + request.Url.Query);
-        using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(90));
+        using var upstreamRequest = new HttpRequestMessage(new HttpMethod(request.HttpMethod), upstreamUri);
+        // Only these four headers are forwarded, which is enough for ranged and conditional
+        // reads.
+        foreach (var name in new[] { "Range", "If-Range", "If-None-Match", "If-Modified-Since" })
+        {
+            var value = request.Headers[name];
+            if (!string.IsNullOrEmpty(value))
+                upstreamRequest.Headers.TryAddWithoutValidation(name, value);
+        }
+        // Asks for an uncompressed body so that Content-Length and Content-Range describe the
+        // archive's own bytes.
+        upstreamRequest.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
+        // Exposing these headers lets browser script reading the archive across origins see
+        // the range and length headers.
+        response.Headers["Access-Control-Expose-Headers"] = "Accept-Ranges, Content-Range, Content-Length, ETag, Last-Modified";
+        await RelayUpstreamResponseAsync(context, upstreamRequest, TimeSpan.FromSeconds(90),
+            new[] { "Accept-Ranges", "Content-Range", "ETag", "Last-Modified", "Cache-Control", "Expires", "Content-Encoding", "Vary" },
+            "Tile server unavailable");
+    }
+
+    /// <summary>
+    /// Sends the upstream request through TileProxyClient within the time limit and streams its
+    /// reply back: status, type, length and the named headers, then the body. An unreachable
+    /// host gives 502 and a timeout 504 with the error, before any body was sent; after that the
+    /// transfer is aborted.
+    /// </summary>
+    static async Task RelayUpstreamResponseAsync(HttpListenerContext context, HttpRequestMessage upstreamRequest, TimeSpan timeLimit, string[] replyHeaders, string error)
+    {
+        var request = context.Request;
+        var response = context.Response;
+        using CancellationTokenSource timeout = new(timeLimit);
         var started = false;
         try
         {
-            using var upstreamRequest = new HttpRequestMessage(new HttpMethod(request.HttpMethod), upstreamUri);
-            // Only these four headers are forwarded, which is enough for ranged and conditional
-            // reads.
-            foreach (var name in new[] { "Range", "If-Range", "If-None-Match", "If-Modified-Since" })
-            {
-                var value = request.Headers[name];
-                if (!string.IsNullOrEmpty(value))
-                    upstreamRequest.Headers.TryAddWithoutValidation(name, value);
-            }
-            // Asks for an uncompressed body so that Content-Length and Content-Range describe the
-            // archive's own bytes.
-            upstreamRequest.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
             // ResponseHeadersRead returns as soon as the headers arrive, so the body can be
             // streamed rather than buffered.
             using var upstreamResponse = await TileProxyClient.SendAsync(
@@ -662,12 +680,9 @@ internal partial class WebServer
                 HttpCompletionOption.ResponseHeadersRead,
                 timeout.Token);
             response.StatusCode = (int)upstreamResponse.StatusCode;
-            // Exposing these headers lets browser script reading the archive across origins see
-            // the range and length headers.
-            response.Headers["Access-Control-Expose-Headers"] = "Accept-Ranges, Content-Range, Content-Length, ETag, Last-Modified";
             // HttpClient splits headers between the response and its content, so both collections
             // are searched. Multiple values are joined with ", ".
-            foreach (var name in new[] { "Accept-Ranges", "Content-Range", "ETag", "Last-Modified", "Cache-Control", "Expires", "Content-Encoding", "Vary" })
+            foreach (var name in replyHeaders)
             {
                 if (upstreamResponse.Headers.TryGetValues(name, out var values) ||
                     upstreamResponse.Content.Headers.TryGetValues(name, out values))
@@ -708,7 +723,7 @@ internal partial class WebServer
             response.Headers.Remove("Content-Range");
             response.Headers["Cache-Control"] = "no-store";
             response.SendChunked = false;
-            WriteJson(context, ex is OperationCanceledException ? 504 : 502, new { error = "Tile server unavailable" });
+            WriteJson(context, ex is OperationCanceledException ? 504 : 502, new { error });
         }
     }
 

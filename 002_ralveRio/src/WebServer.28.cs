@@ -66,7 +66,7 @@ namespace ralveRio
         /// state itself and then in its snapshot, under both capitalisations. A "title" key wins
         /// over "header", and the result is trimmed.
         /// </summary>
-        private static string GetGsxFuelJobMenuTitle(JObject state)
+        internal static string GetGsxFuelJobMenuTitle(JObject state)
         {
             if (!IsGsxFuelJobMenuShown(state)) return "";
             JObject snapshot = state["Snapshot"] as JObject ?? state["snapshot"] as JObject;

@@ -609,7 +609,7 @@ namespace ralveRio
         /// 60.04 NM. Max(0, 1 - a) keeps rounding error from taking the square root of a negative
         /// number.
         /// </summary>
-        private static double HaversineDistanceNm(double startLongitude, double startLatitude, double endLongitude, double endLatitude)
+        internal static double HaversineDistanceNm(double startLongitude, double startLatitude, double endLongitude, double endLatitude)
         {
             const double earthRadiusNm = 3440.065;
             double startLatRad = startLatitude * Math.PI / 180;

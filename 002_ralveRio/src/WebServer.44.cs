@@ -97,7 +97,7 @@ namespace ralveRio {
             public Dictionary<string, int> Destinations { get; } = new(StringComparer.OrdinalIgnoreCase);
         }
 
-        private sealed class LocalIPv4AddressItem {
+        internal sealed class LocalIPv4AddressItem {
             public string InterfaceName { get; set; } = "";
             public string InterfaceDescription { get; set; } = "";
             public string InterfaceType { get; set; } = "";

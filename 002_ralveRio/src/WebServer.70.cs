@@ -33,24 +33,7 @@ namespace ralveRio
                         await ResetTfdiMd11ProgressiveReadyHistoryAsync(token);
                     }
 
-                    // Station-based routes other than Fenix get a plan that spreads total
-                    // passenger weight and cargo across the route's stations, for example 150
-                    // passengers at 84 kg each giving 12600 kg; every other route gets null, and
-                    // PreparePayloadZfwTarget can still replace the plan through ref.
-                    var genericPlan = request.Route.Route != "fenix_graphql" && UsesPayloadStations(request.Route.Route)
-                        ? CapturePassengerCargoPayloadLoadPlan(request.PassengerCount * request.PassengerWeightPerPersonKg, request.CargoKg, request.Route.PassengerStationIndices, request.Route.CargoStationIndices)
-                        : null;
-                    int? fenixCapacity = null;
-                    FenixSeatLoadingOrder fenixSeatOrder = null;
-                    // Fenix boards by seat capacity and a planned seat order instead of stations.
-                    if (request.Route.Route == "fenix_graphql")
-                    {
-                        fenixCapacity = await GetFenixPassengerCapacityAsync(token);
-                        fenixSeatOrder = await GetFenixPlannedSeatLoadingOrderAsync(fenixCapacity.Value, request.PassengerCount, token);
-                    }
-
-                    PreparePayloadZfwTarget(request, ref genericPlan);
-                    await ResetEldadexPayloadForBoardingAsync(request, token, false);
+                    var (genericPlan, fenixCapacity, fenixSeatOrder) = await PreparePayloadLoadAsync(request, token);
 
                     // Method 2 loads in 60 seconds, otherwise passengers take 1200 seconds and
                     // cargo MaximumGsxTimeoutHealthSeconds; an empty part takes 0, and the whole
@@ -205,6 +188,34 @@ namespace ralveRio
                     Console.WriteLine("[PayloadLoading] Progressive payload loading failed: " + ex.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// The steps before a payload load writes anything, shared by the timed loader above and
+        /// the instant loader: the station plan (or the Fenix capacity and seat order), the ZFW
+        /// target and the ELDADEX payload reset.
+        /// </summary>
+        private static async Task<(PayloadLoadPlan Plan, int? FenixCapacity, FenixSeatLoadingOrder FenixSeatOrder)> PreparePayloadLoadAsync(ProgressivePayloadRequest request, CancellationToken token)
+        {
+            // Station-based routes other than Fenix get a plan that spreads total
+            // passenger weight and cargo across the route's stations, for example 150
+            // passengers at 84 kg each giving 12600 kg; every other route gets null, and
+            // PreparePayloadZfwTarget can still replace the plan through ref.
+            var genericPlan = request.Route.Route != "fenix_graphql" && UsesPayloadStations(request.Route.Route)
+                ? CapturePassengerCargoPayloadLoadPlan(request.PassengerCount * request.PassengerWeightPerPersonKg, request.CargoKg, request.Route.PassengerStationIndices, request.Route.CargoStationIndices)
+                : null;
+            int? fenixCapacity = null;
+            FenixSeatLoadingOrder fenixSeatOrder = null;
+            // Fenix boards by seat capacity and a planned seat order instead of stations.
+            if (request.Route.Route == "fenix_graphql")
+            {
+                fenixCapacity = await GetFenixPassengerCapacityAsync(token);
+                fenixSeatOrder = await GetFenixPlannedSeatLoadingOrderAsync(fenixCapacity.Value, request.PassengerCount, token);
+            }
+
+            PreparePayloadZfwTarget(request, ref genericPlan);
+            await ResetEldadexPayloadForBoardingAsync(request, token, false);
+            return (genericPlan, fenixCapacity, fenixSeatOrder);
         }
     }
 }

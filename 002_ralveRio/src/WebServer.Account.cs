@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -246,8 +247,7 @@ namespace ralveRio
                             }
                         }
 
-                        context.Response.StatusCode = (int)response.StatusCode;
-                        await WriteRawJsonAsync(context, text);
+                        await WriteJsonTextAsync(context, text, (int)response.StatusCode);
                     }
                 }
             }
@@ -259,45 +259,14 @@ namespace ralveRio
             }
         }
 
-        /// <summary>Writes text that is already JSON as the reply body.</summary>
-        private static async Task WriteRawJsonAsync(HttpListenerContext context, string json)
-        {
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(json ?? "");
-            try
-            {
-                context.Response.ContentType = "application/json; charset=utf-8";
-                context.Response.ContentLength64 = bytes.Length;
-                if (context.Request.HttpMethod != "HEAD")
-                {
-                    await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-                }
-            }
-            catch (Exception ex) when (IsClientGone(ex))
-            {
-            }
-        }
-
         /// <summary>
         /// Reads an app catalogue entry's premium flag under any of the names the catalogue uses.
         /// False when the entry has none; otherwise isPremiumApp is the flag's value.
         /// </summary>
-        private static bool TryReadPremiumFlagFromObject(JObject obj, out bool isPremiumApp)
-        {
-            isPremiumApp = false;
-            foreach (var key in new[] { "isPrem", "isPremium", "premium", "appIsPrem", "appIsPremium" })
-            {
-                JToken value = obj[key];
-                if (value == null || value.Type == JTokenType.Null)
-                {
-                    continue;
-                }
-                isPremiumApp = Program.IsPremiumAppFlagValueSet(value.Type == JTokenType.Boolean
-                    ? ((bool)value ? "true" : "false")
-                    : value.ToString());
-                return true;
-            }
-            return false;
-        }
+        private static bool TryReadPremiumFlagFromObject(JObject obj, out bool isPremiumApp) =>
+            TryReadPremiumFlagFromInstallPayload(
+                obj.Properties().Where(p => p.Value.Type != JTokenType.Null).ToDictionary(p => p.Name, p => p.Value.ToString()),
+                out isPremiumApp);
 
         /// <summary>The token's JSON path from its root, e.g. "tables[2].name".</summary>
         private static string GetTokenPath(JToken token) => token?.Path ?? "";

@@ -16,46 +16,15 @@ namespace ralveRio
         };
 
         /// <summary>The airport with the identifier (any case), or null when the lookup has none.</summary>
-        internal static Program.FlightProgressMonitor.AirportPosition? FindAirportPosition(string icao)
-        {
-            lock (_airportLookupLock)
-            {
-                foreach (var airport in _airportLookup)
-                {
-                    if (string.Equals(airport.Ident, icao, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return ToPosition(airport);
-                    }
-                }
-            }
-
-            return null;
-        }
+        internal static Program.FlightProgressMonitor.AirportPosition? FindAirportPosition(string icao) =>
+            TryGetAirport(icao, out var airport) ? ToPosition(airport) : null;
 
         /// <summary>The airfield nearest to the point, or null while the lookup is empty.</summary>
         internal static Program.FlightProgressMonitor.AirportPosition? FindNearestAirportPosition(double latitude, double longitude)
         {
-            AirportLookupItem? nearest = null;
-            double nearestDistance = double.MaxValue;
-            lock (_airportLookupLock)
-            {
-                foreach (var airport in _airportLookup)
-                {
-                    if (string.IsNullOrWhiteSpace(airport.Ident) || NonAirfieldTypes.Contains(airport.AirportType ?? ""))
-                    {
-                        continue;
-                    }
-
-                    double distance = Program.FlightProgressMonitor.HaversineNM(latitude, longitude, airport.Latitude, airport.Longitude);
-                    if (distance < nearestDistance)
-                    {
-                        nearestDistance = distance;
-                        nearest = airport;
-                    }
-                }
-            }
-
-            return nearest == null ? null : ToPosition(nearest);
+            var nearest = FindNearestAirport(latitude, longitude, double.PositiveInfinity,
+                airport => !NonAirfieldTypes.Contains(airport.AirportType ?? ""));
+            return nearest == null ? null : ToPosition(nearest.Value.Airport);
         }
 
         private static Program.FlightProgressMonitor.AirportPosition ToPosition(AirportLookupItem airport) =>

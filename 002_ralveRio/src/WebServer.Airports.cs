@@ -232,7 +232,7 @@ namespace ralveRio
                     continue;
                 if (accept != null && !accept(airport))
                     continue;
-                double nm = GreatCircleNm(latitude, longitude, airport.Latitude, airport.Longitude);
+                double nm = HaversineDistanceNm(longitude, latitude, airport.Longitude, airport.Latitude);
                 if (nm <= maxNm && nm < bestNm)
                 {
                     best = airport;
@@ -261,17 +261,6 @@ namespace ralveRio
             string airportIcao, CancellationToken cancellationToken)
         {
             return Program.ReadAirportParkingsAsync(airportIcao, cancellationToken);
-        }
-
-        /// <summary>Haversine distance in nautical miles (earth radius 3440.065 NM).</summary>
-        private static double GreatCircleNm(double lat1, double lon1, double lat2, double lon2)
-        {
-            const double radiusNm = 3440.065;
-            double dLat = (lat2 - lat1) * Math.PI / 180.0;
-            double dLon = (lon2 - lon1) * Math.PI / 180.0;
-            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
-                + Math.Cos(lat1 * Math.PI / 180.0) * Math.Cos(lat2 * Math.PI / 180.0) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-            return 2 * radiusNm * Math.Asin(Math.Min(1.0, Math.Sqrt(a)));
         }
 
         /// <summary>
@@ -324,6 +313,18 @@ namespace ralveRio
         }
 
         /// <summary>
+        /// Reads a point from the query's lat (or latitude) and lon (or lng, longitude) values;
+        /// false unless both are numbers that form a coordinate.
+        /// </summary>
+        private static bool TryReadQueryCoordinate(System.Collections.Specialized.NameValueCollection query, out double latitude, out double longitude)
+        {
+            longitude = double.NaN;
+            return double.TryParse(query["lat"] ?? query["latitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out latitude) &&
+                double.TryParse(query["lon"] ?? query["lng"] ?? query["longitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out longitude) &&
+                IsCoordinate(latitude, longitude);
+        }
+
+        /// <summary>
         /// GET /lanronor/airports/nearest?lat=&amp;lon=[&amp;maxNm=]: the nearest open airport
         /// within maxNm (default 25, at most 500) nautical miles with its distance. Bad coordinates
         /// give 400, no airport data 503 and no airport in range 404.
@@ -332,9 +333,7 @@ namespace ralveRio
         {
             var query = context.Request.QueryString;
             context.Response.Headers["Cache-Control"] = "no-store";
-            if (!double.TryParse(query["lat"] ?? query["latitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude) ||
-                !double.TryParse(query["lon"] ?? query["lng"] ?? query["longitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude) ||
-                !IsCoordinate(latitude, longitude))
+            if (!TryReadQueryCoordinate(query, out double latitude, out double longitude))
             {
                 await WriteJsonResponse(context, new { error = "invalid_coordinates" }, 400);
                 return;
@@ -381,18 +380,28 @@ namespace ralveRio
         /// </summary>
         internal static async Task<string> DownloadTextWithProgress(string url, Action<int> progress)
         {
-            using var response = await _navDataHttpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            using var buffer = new MemoryStream();
+            await DownloadWithProgressAsync(_navDataHttpClient, url, buffer, progress);
+            return Encoding.UTF8.GetString(buffer.GetBuffer(), 0, (int)buffer.Length);
+        }
+
+        /// <summary>
+        /// Downloads url into target, reporting whole percentages through progress as
+        /// DownloadTextWithProgress does. A non-success status throws HttpRequestException.
+        /// </summary>
+        private static async Task DownloadWithProgressAsync(HttpClient client, string url, Stream target, Action<int> progress)
+        {
+            using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
             long? total = response.Content.Headers.ContentLength;
             using var source = await response.Content.ReadAsStreamAsync();
-            using var buffer = new MemoryStream();
             var chunk = new byte[81920];
             long received = 0;
             int lastPercent = -1;
             int read;
             while ((read = await source.ReadAsync(chunk, 0, chunk.Length)) > 0)
             {
-                buffer.Write(chunk, 0, read);
+                await target.WriteAsync(chunk, 0, read);
                 received += read;
                 if (total is > 0)
                 {
@@ -404,7 +413,6 @@ namespace ralveRio
                     }
                 }
             }
-            return Encoding.UTF8.GetString(buffer.GetBuffer(), 0, (int)buffer.Length);
         }
 
         /// <summary>

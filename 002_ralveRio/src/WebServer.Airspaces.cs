@@ -88,30 +88,9 @@ namespace ralveRio
             try
             {
                 AirspaceLog($"[{pack.Id}] Downloading {url}", null);
-                using (var response = await _airspacePackHttpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+                using (var target = new FileStream(downloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
                 {
-                    response.EnsureSuccessStatusCode();
-                    long? total = response.Content.Headers.ContentLength;
-                    using var source = await response.Content.ReadAsStreamAsync();
-                    using var target = new FileStream(downloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
-                    var buffer = new byte[64 * 1024];
-                    long received = 0;
-                    int lastPercent = -1;
-                    int read;
-                    while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                    {
-                        await target.WriteAsync(buffer, 0, read);
-                        received += read;
-                        if (total is > 0)
-                        {
-                            int percent = (int)Math.Min(100, received * 100 / total.Value);
-                            if (percent != lastPercent)
-                            {
-                                lastPercent = percent;
-                                progress?.Invoke(percent);
-                            }
-                        }
-                    }
+                    await DownloadWithProgressAsync(_airspacePackHttpClient, url, target, progress);
                 }
 
                 ValidateAirspaceDownloadLightweight(downloadPath);

@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,10 +71,11 @@ namespace ralveRio
 
         /// <summary>
         /// Proxies GET and HEAD under the route prefix to the same path on the upstream origin,
-        /// query included, through TileProxyClient. The path may hold letters, digits, '_', '-',
-        /// '.' and '/', and no "..". Conditional headers are forwarded; status, type, length and
-        /// caching headers come back, and the body is streamed. An unreachable host gives 502, a
-        /// timeout 504, before any body was sent; after that the transfer is aborted.
+        /// query included, through the tile proxy's RelayUpstreamResponseAsync. The path may hold
+        /// letters, digits, '_', '-', '.' and '/', and no "..". Conditional headers are forwarded;
+        /// status, type, length and caching headers come back, and the body is streamed. An
+        /// unreachable host gives 502, a timeout 504, before any body was sent; after that the
+        /// transfer is aborted.
         /// </summary>
         private static async Task ProxyUpstreamPathAsync(HttpListenerContext context, string prefix, string origin, TimeSpan timeLimit, string what)
         {
@@ -97,52 +97,17 @@ namespace ralveRio
                 return;
             }
 
-            using CancellationTokenSource timeout = new(timeLimit);
-            bool started = false;
-            try
+            using var upstreamRequest = new HttpRequestMessage(new HttpMethod(request.HttpMethod),
+                new Uri(origin + relativePath + request.Url.Query));
+            foreach (var name in new[] { "If-None-Match", "If-Modified-Since" })
             {
-                using var upstreamRequest = new HttpRequestMessage(new HttpMethod(request.HttpMethod),
-                    new Uri(origin + relativePath + request.Url.Query));
-                foreach (var name in new[] { "If-None-Match", "If-Modified-Since" })
-                {
-                    var value = request.Headers[name];
-                    if (!string.IsNullOrEmpty(value))
-                        upstreamRequest.Headers.TryAddWithoutValidation(name, value);
-                }
-
-                using var upstreamResponse = await TileProxyClient.SendAsync(upstreamRequest, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
-                response.StatusCode = (int)upstreamResponse.StatusCode;
-                foreach (var name in new[] { "ETag", "Last-Modified", "Cache-Control", "Expires" })
-                {
-                    if (upstreamResponse.Headers.TryGetValues(name, out IEnumerable<string>? values) ||
-                        upstreamResponse.Content.Headers.TryGetValues(name, out values))
-                        response.Headers[name] = string.Join(", ", values);
-                }
-                response.ContentType = upstreamResponse.Content.Headers.ContentType?.ToString() ?? "application/octet-stream";
-                if (upstreamResponse.Content.Headers.ContentLength is long contentLength)
-                    response.ContentLength64 = contentLength;
-                else if (request.HttpMethod != "HEAD" && response.StatusCode != (int)HttpStatusCode.NotModified
-                    && response.StatusCode != (int)HttpStatusCode.NoContent)
-                    response.SendChunked = true;
-                if (request.HttpMethod == "HEAD" || response.StatusCode == (int)HttpStatusCode.NotModified
-                    || response.StatusCode == (int)HttpStatusCode.NoContent)
-                    return;
-
-                started = true;
-                using var upstreamStream = await upstreamResponse.Content.ReadAsStreamAsync();
-                await upstreamStream.CopyToAsync(response.OutputStream, 64 * 1024, timeout.Token);
+                var value = request.Headers[name];
+                if (!string.IsNullOrEmpty(value))
+                    upstreamRequest.Headers.TryAddWithoutValidation(name, value);
             }
-            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException or HttpListenerException)
-            {
-                if (started)
-                {
-                    response.Abort();
-                    return;
-                }
-                response.Headers["Cache-Control"] = "no-store";
-                response.SendChunked = false;
-                WriteJson(context, ex is OperationCanceledException ? 504 : 502, new { error = char.ToUpperInvariant(what[0]) + what.Substring(1) + " server unavailable" });
-            }
+            await RelayUpstreamResponseAsync(context, upstreamRequest, timeLimit,
+                new[] { "ETag", "Last-Modified", "Cache-Control", "Expires" },
+                char.ToUpperInvariant(what[0]) + what.Substring(1) + " server unavailable");
         }
 
         /// <summary>
@@ -231,19 +196,8 @@ namespace ralveRio
                 + "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">"
                 + "<style>html,body{margin:0;height:100%;background:#000}iframe{border:0;width:100%;height:100%;display:block}</style>"
                 + "</head><body><iframe src=\"" + WebUtility.HtmlEncode(source) + "\" allowfullscreen></iframe></body></html>";
-            byte[] bytes = Encoding.UTF8.GetBytes(html);
-            try
-            {
-                context.Response.StatusCode = 200;
-                context.Response.ContentType = "text/html; charset=utf-8";
-                context.Response.Headers["Cache-Control"] = "no-store";
-                context.Response.ContentLength64 = bytes.Length;
-                if (context.Request.HttpMethod != "HEAD")
-                    await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
-            }
-            catch (Exception ex) when (IsClientGone(ex))
-            {
-            }
+            context.Response.Headers["Cache-Control"] = "no-store";
+            WriteHtml(context, 200, html);
         }
     }
 }

@@ -8,7 +8,6 @@
  * follows, a restart of its monitor, and the last radio transmission the bridge plug-in reported.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -208,8 +207,7 @@ namespace ralveRio
                 using (var response = await client.GetAsync("https://lanronor.example/php/flappybirdLeaderboard.php"))
                 {
                     string text = await response.Content.ReadAsStringAsync();
-                    context.Response.StatusCode = (int)response.StatusCode;
-                    await WriteRawJsonAsync(context, text);
+                    await WriteJsonTextAsync(context, text, (int)response.StatusCode);
                 }
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
@@ -272,20 +270,7 @@ namespace ralveRio
 
         private static object BuildVpilotCaptureStatus(bool restarted)
         {
-            int processId = 0;
-            Process[] processes = Process.GetProcessesByName("vPilot");
-            try
-            {
-                processId = processes.Select(p => p.Id).OrderBy(id => id).FirstOrDefault();
-            }
-            finally
-            {
-                foreach (Process process in processes)
-                {
-                    process.Dispose();
-                }
-            }
-
+            int processId = VpilotProcessCaptureManager.FindVpilotProcessId();
             return new
             {
                 success = true,

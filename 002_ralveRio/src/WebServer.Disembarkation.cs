@@ -9,7 +9,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -69,71 +68,23 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// Commences disembarkation of the offered arrival flightId from the turnaround panel. With
-        /// GSX running it requests GSX deboarding and leaves its completion to the background
-        /// monitor; otherwise it clears the payload at once (MSFS instant). A start that fails puts
-        /// the offer back to offered with the error and rethrows. An offer already past offered is
-        /// left as it is.
+        /// Commences disembarkation of the offered arrival flightId from the turnaround panel,
+        /// through the disembarkation endpoint's CommenceDisembarkationAsync: with GSX running it
+        /// requests GSX deboarding and leaves its completion to the background monitor; otherwise
+        /// it clears the payload at once (MSFS instant). A start that fails puts the offer back to
+        /// offered with the error and rethrows. An offer already past offered is left as it is.
         /// </summary>
         private static async Task<JObject> StartArrivalDisembarkationAsync(string flightId)
         {
             RequireSupportedAircraft();
-            if (TryGetAircraftResetBlockReason(out string block))
-                throw new InvalidOperationException(block);
             string method = Program.IsGsxRemoteV2Connected && Program.IsGsxRemoteV2GsxRunning ? "gsx" : "msfs_instant";
-
-            DisembarkOffer pending;
-            lock (_disembarkLock)
+            if (!await CommenceDisembarkationAsync(flightId, method))
+                return new JObject { ["success"] = true, ["message"] = "Disembarkation is already under way." };
+            return new JObject
             {
-                if (_disembarkOffer == null ||
-                    !string.Equals(_disembarkOffer.Id, flightId, StringComparison.Ordinal) ||
-                    _disembarkOffer.Aircraft != (Location.title ?? ""))
-                    throw new InvalidOperationException("This arrival is no longer current.");
-                if (_disembarkOffer.Phase != "offered")
-                    return new JObject { ["success"] = true, ["message"] = "Disembarkation is already under way." };
-                _disembarkOffer.Phase = "requesting";
-                _disembarkOffer.Method = method;
-                _disembarkOffer.PayloadOperationId = Interlocked.Read(ref _payloadWeightOperationId);
-                _disembarkOffer.RequestedUtc = DateTime.UtcNow;
-                _disembarkOffer.Error = "";
-                pending = _disembarkOffer;
-            }
-
-            bool enteredGsxGate = false;
-            try
-            {
-                ClearIflyAirplaneStairsForGsxCycle("new disembarkation cycle started");
-                if (method == "gsx")
-                {
-                    using var gsxBusyCts = new CancellationTokenSource(TimeSpan.FromSeconds(45));
-                    enteredGsxGate = await _gsxOrderExecutionGate.WaitAsync(TimeSpan.FromSeconds(30), gsxBusyCts.Token);
-                    if (!enteredGsxGate)
-                        throw new TimeoutException("GSX is busy with another lanroNor menu operation.");
-                    await StartVerifiedGsxDeboardingAsync(pending, gsxBusyCts.Token);
-                    lock (_disembarkLock) pending.Phase = "triggered";
-                    _ = MonitorDisembarkationCompletionAsync(pending);
-                    return new JObject { ["success"] = true, ["message"] = "GSX deboarding started." };
-                }
-
-                lock (_disembarkLock) pending.Phase = "completing";
-                await CompleteDisembarkationPayloadResetAsync(pending);
-                Console.WriteLine("[Disembarkation] MSFS Instant completed from the turnaround panel; passenger/cargo payload cleared. Fuel unchanged.");
-                return new JObject { ["success"] = true, ["message"] = "Passengers and cargo disembarked instantly." };
-            }
-            catch (Exception ex)
-            {
-                lock (_disembarkLock)
-                    if (pending.Phase == "requesting" || (pending.Method == "msfs_instant" && pending.Phase == "completing"))
-                    {
-                        pending.Phase = "offered";
-                        pending.Error = ex.Message;
-                    }
-                throw;
-            }
-            finally
-            {
-                if (enteredGsxGate) _gsxOrderExecutionGate.Release();
-            }
+                ["success"] = true,
+                ["message"] = method == "gsx" ? "GSX deboarding started." : "Passengers and cargo disembarked instantly."
+            };
         }
 
         /// <summary>

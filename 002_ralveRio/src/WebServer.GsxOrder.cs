@@ -581,13 +581,5 @@ namespace ralveRio
             }
             return builder.ToString();
         }
-
-        /// <summary>
-        /// Pushes a GSX requirements event to the tablet's settings event stream without waiting.
-        /// </summary>
-        internal static void PublishGsxRequirementsStatus(object payload)
-        {
-            _ = BroadcastSettingsPayloadAsync(payload);
-        }
     }
 }

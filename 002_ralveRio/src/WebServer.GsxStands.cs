@@ -27,7 +27,6 @@ namespace ralveRio
         /// Version of the remote-control API the bridge speaks to GSX (Couatl Remote API v2).
         /// </summary>
         private const int GsxRemoteControlApiVersion = 2;
-        private const double GsxEarthRadiusMeters = 6371008.8;
 
         /// <summary>
         /// Guards the profile-parking cache pair below, so the signature and the array always
@@ -358,38 +357,14 @@ namespace ralveRio
         /// Reads a number (or numeric text) from the object; null when it is missing, not a
         /// number or not finite.
         /// </summary>
-        private static double? ReadFiniteGsxStandNumber(JObject source, string key)
-        {
-            JToken token = source?[key];
-            if (token == null) return null;
-            double value;
-            switch (token.Type)
-            {
-                case JTokenType.Integer:
-                case JTokenType.Float:
-                    value = token.Value<double>();
-                    break;
-                case JTokenType.String:
-                    if (!double.TryParse(token.Value<string>(), NumberStyles.Float, CultureInfo.InvariantCulture, out value)) return null;
-                    break;
-                default:
-                    return null;
-            }
-            return double.IsFinite(value) ? value : null;
-        }
+        private static double? ReadFiniteGsxStandNumber(JObject source, string key) => ReadFiniteDouble(source?[key]);
 
         /// <summary>
-        /// Great-circle (haversine) distance in metres between two latitude/longitude points.
+        /// Great-circle (haversine) distance in metres between two latitude/longitude points, the
+        /// one the native jetway lookup measures.
         /// </summary>
         private static double GsxStandDistanceMeters(double latitude1, double longitude1, double latitude2, double longitude2)
-        {
-            double toRadians = Math.PI / 180.0;
-            double dLat = (latitude2 - latitude1) * toRadians;
-            double dLon = (longitude2 - longitude1) * toRadians;
-            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
-                + Math.Cos(latitude1 * toRadians) * Math.Cos(latitude2 * toRadians) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-            return 2 * GsxEarthRadiusMeters * Math.Asin(Math.Min(1.0, Math.Sqrt(a)));
-        }
+            => NativeJetwayDistanceMeters(latitude1, longitude1, latitude2, longitude2);
 
         /// <summary>
         /// The first value that is not blank, trimmed; "" when all are blank.

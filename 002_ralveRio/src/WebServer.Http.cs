@@ -629,20 +629,7 @@ namespace ralveRio
                 "<p>This part of lanroNor needs an active Premium subscription.</p>\n" +
                 "<p><a style='color:#5fd4c4' href='https://account.lanronor.example/' target='_blank' rel='noopener'>Manage your subscription</a></p>\n" +
                 "</body></html>";
-            byte[] bytes = Encoding.UTF8.GetBytes(html);
-            try
-            {
-                response.StatusCode = 402;
-                response.ContentType = "text/html; charset=utf-8";
-                response.ContentLength64 = bytes.Length;
-                if (context.Request.HttpMethod != "HEAD")
-                {
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
-            }
-            catch (Exception ex) when (IsClientGone(ex))
-            {
-            }
+            WriteHtml(context, 402, html);
         }
     }
 }

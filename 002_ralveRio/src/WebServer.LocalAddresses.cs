@@ -18,10 +18,28 @@ namespace ralveRio
         /// <summary>
         /// Lists the local IPv4 addresses, best first (private with a gateway, then other private,
         /// then the rest, link-local last), and names the first as the preferred address; the
-        /// preferred address is null when there is none. Interfaces that cannot be read are
-        /// skipped.
+        /// preferred address is null when there is none.
         /// </summary>
         private static object BuildLocalIPv4Payload()
+        {
+            var ordered = ListLocalIPv4Addresses()
+                .OrderBy(item => item.IsLinkLocal)
+                .ThenByDescending(item => item.IsPrivate && item.HasDefaultGateway)
+                .ThenByDescending(item => item.IsPrivate)
+                .ToList();
+            return new
+            {
+                success = true,
+                preferredAddress = ordered.FirstOrDefault()?.IPv4Address,
+                addresses = ordered
+            };
+        }
+
+        /// <summary>
+        /// The unicast IPv4 addresses of the interfaces that are up, other than loopback and
+        /// tunnels, in interface order; interfaces that cannot be read are skipped.
+        /// </summary>
+        internal static List<LocalIPv4AddressItem> ListLocalIPv4Addresses()
         {
             var items = new List<LocalIPv4AddressItem>();
             NetworkInterface[] interfaces;
@@ -75,17 +93,7 @@ namespace ralveRio
                 }
             }
 
-            var ordered = items
-                .OrderBy(item => item.IsLinkLocal)
-                .ThenByDescending(item => item.IsPrivate && item.HasDefaultGateway)
-                .ThenByDescending(item => item.IsPrivate)
-                .ToList();
-            return new
-            {
-                success = true,
-                preferredAddress = ordered.FirstOrDefault()?.IPv4Address,
-                addresses = ordered
-            };
+            return items;
         }
     }
 }

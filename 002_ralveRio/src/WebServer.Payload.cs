@@ -149,10 +149,10 @@ namespace ralveRio
 
         /// <summary>
         /// Loads the passengers and cargo of an instant fuel order at once, before the fuel, when
-        /// the order asks for them. It takes the same steps as one pass of the timed loader: the
-        /// station plan (or the Fenix seat order), the ZFW target, the ELDADEX CDU reset, one
-        /// snapshot with the full load and the ZFW completion, then publishes the finished
-        /// progress. A failure clears progress and publishes a failed ZFW status while this load is
+        /// the order asks for them. It takes the same steps as one pass of the timed loader:
+        /// PreparePayloadLoadAsync (the station plan or the Fenix seat order, the ZFW target, the
+        /// ELDADEX CDU reset), one snapshot with the full load and the ZFW completion, then
+        /// publishes the finished progress. A failure clears progress and publishes a failed ZFW status while this load is
         /// still current, and is passed on to the fuel order.
         /// </summary>
         private static async Task LoadInstantPayloadIfRequestedAsync(JObject payload, FuelDeliverySelection delivery)
@@ -177,23 +177,7 @@ namespace ralveRio
                 SetPayloadLoadingProgress(request, delivery, 0, 0.0, active: true);
                 await Program.SimOperationRecovery.CheckpointAsync();
 
-                Program.PayloadLoadPlan stationPlan = request.Route.Route != "fenix_graphql" && UsesPayloadStations(request.Route.Route)
-                    ? Program.CapturePassengerCargoPayloadLoadPlan(
-                        request.PassengerCount * request.PassengerWeightPerPersonKg,
-                        request.CargoKg,
-                        request.Route.PassengerStationIndices,
-                        request.Route.CargoStationIndices)
-                    : null;
-                int? fenixCapacity = null;
-                FenixSeatLoadingOrder fenixSeatOrder = null;
-                if (request.Route.Route == "fenix_graphql")
-                {
-                    fenixCapacity = await GetFenixPassengerCapacityAsync(token);
-                    fenixSeatOrder = await GetFenixPlannedSeatLoadingOrderAsync(fenixCapacity.Value, request.PassengerCount, token);
-                }
-
-                PreparePayloadZfwTarget(request, ref stationPlan);
-                await ResetEldadexPayloadForBoardingAsync(request, token, false);
+                var (stationPlan, fenixCapacity, fenixSeatOrder) = await PreparePayloadLoadAsync(request, token);
                 await ApplyProgressivePayloadSnapshotAsync(request, request.PassengerCount, request.CargoKg, stationPlan, fenixCapacity, fenixSeatOrder, token);
                 await CompletePayloadZfwAsync(request, stationPlan, token);
                 SetPayloadLoadingProgress(request, delivery, request.PassengerCount, request.CargoKg, active: false);

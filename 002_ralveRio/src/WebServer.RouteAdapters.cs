@@ -142,12 +142,7 @@ namespace ralveRio
             }
 
             double declination = WorldMagneticModel2025.GetDeclination(latitude.Value, longitude.Value, altitude * 0.0003048, when);
-            double? magneticTrack = null;
-            if (trueTrack.HasValue)
-            {
-                double track = (trueTrack.Value - declination) % 360.0;
-                magneticTrack = Math.Round(track < 0 ? track + 360.0 : track, 2);
-            }
+            double? magneticTrack = trueTrack.HasValue ? Math.Round(NormaliseHeading(trueTrack.Value - declination), 2) : null;
 
             error = null;
             return new

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -61,9 +60,7 @@ namespace ralveRio
         {
             var query = context.Request.QueryString;
             context.Response.Headers["Cache-Control"] = "no-store";
-            if (!double.TryParse(query["lat"] ?? query["latitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude) ||
-                !double.TryParse(query["lon"] ?? query["lng"] ?? query["longitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude) ||
-                !IsCoordinate(latitude, longitude))
+            if (!TryReadQueryCoordinate(query, out double latitude, out double longitude))
             {
                 await WriteJsonResponse(context, new { error = "invalid_coordinates" }, 400);
                 return;

@@ -6,12 +6,7 @@
  * and streaming the reply back, as the tile proxy does for map tiles.
  */
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Http;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace ralveRio

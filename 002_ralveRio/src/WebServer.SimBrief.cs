@@ -7,7 +7,6 @@
  */
 using System;
 using System.Globalization;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -93,15 +92,8 @@ namespace ralveRio
         /// A plan coordinate in degrees when it reads as a finite number within minimum..maximum,
         /// otherwise null: "51.4775" gives 51.4775 and 95 for a latitude gives null.
         /// </summary>
-        private static double? TryParseSimBriefCoordinate(JToken? token, int minimum, int maximum)
-        {
-            if (!Program.TryReadJsonNumberInvariant(token, out double value)
-                || !double.IsFinite(value)
-                || value < minimum
-                || value > maximum)
-                return null;
-            return value;
-        }
+        private static double? TryParseSimBriefCoordinate(JToken? token, int minimum, int maximum) =>
+            ReadFiniteDouble(token) is double value && value >= minimum && value <= maximum ? value : null;
 
         /// <summary>
         /// Compares an imported plan's pilot id with the SimBrief account the linked Navigraph
@@ -132,14 +124,10 @@ namespace ralveRio
         /// </summary>
         private static JObject? ReadJwtClaims(string token)
         {
-            string[] parts = (token ?? "").Split('.');
-            if (parts.Length != 3)
-                return null;
             try
             {
-                string payload = parts[1].Replace('-', '+').Replace('_', '/');
-                payload += new string('=', (4 - payload.Length % 4) % 4);
-                return JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
+                string json = ReadJwtPayloadJson(token ?? "");
+                return json == null ? null : JObject.Parse(json);
             }
             catch (Exception)
             {

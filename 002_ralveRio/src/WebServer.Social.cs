@@ -118,26 +118,7 @@ namespace ralveRio
         /// A coordinate from the plan (number or numeric text) when it is finite and within
         /// minimum..maximum; null otherwise.
         /// </summary>
-        private static double? TryReadPresenceCoordinate(JToken token, int minimum, int maximum)
-        {
-            if (token == null || token.Type == JTokenType.Null)
-            {
-                return null;
-            }
-            double value;
-            if (token.Type == JTokenType.Float || token.Type == JTokenType.Integer)
-            {
-                value = token.Value<double>();
-            }
-            else if (!double.TryParse(token.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
-            {
-                return null;
-            }
-            if (double.IsNaN(value) || double.IsInfinity(value) || value < minimum || value > maximum)
-            {
-                return null;
-            }
-            return value;
-        }
+        private static double? TryReadPresenceCoordinate(JToken token, int minimum, int maximum) =>
+            TryParseSimBriefCoordinate(token, minimum, maximum);
     }
 }

@@ -9,7 +9,6 @@
  * taken up once the arrival and the loading are over.
  */
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 

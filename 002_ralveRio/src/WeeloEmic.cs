@@ -28,18 +28,14 @@ namespace ralveRio
                 internal static int cumNum;
             }
 
-            /// <summary>The record of one dispatch: when it started and ended, and its result or error.</summary>
+            /// <summary>What the loop hands to one dispatch; the query receives it as its argument.</summary>
             internal sealed class DispatchableItems
             {
-                public DateTime? StartedUtc;
-                public DateTime? CompletedUtc;
-                public object? Result;
-                public string? Error;
             }
 
             /// <summary>
-            /// Runs the query in the background with the dispatch record, unless a query is still
-            /// running, and fills the record in; a failure is logged and kept in the record.
+            /// Runs the query in the background with the dispatch's items, unless a query is still
+            /// running; a failure is logged.
             /// </summary>
             internal static void InvokeDispatchQuery<TResult>(DispatchableItems items, Func<DispatchableItems, Task<TResult>> query)
             {
@@ -48,18 +44,15 @@ namespace ralveRio
                     return;
                 }
 
-                items.StartedUtc = DateTime.UtcNow;
                 _ = Task.Run(async () =>
                 {
                     try
                     {
-                        items.Result = await query(items);
-                        items.CompletedUtc = DateTime.UtcNow;
+                        await query(items);
                         Interlocked.Increment(ref Incr.cumNum);
                     }
                     catch (Exception ex)
                     {
-                        items.Error = ex.Message;
                         Console.WriteLine("[Weather] Wind capture dispatch failed: " + ex.Message);
                     }
                     finally

@@ -690,7 +690,6 @@ namespace Microsoft.FlightSimulator.SimConnect
         /// <summary>The marshalling of BytesToStruct, over a zero-padded copy of the block.</summary>
         private static object MarshalBlock(byte[] bytes, Type type)
         {
-
             int size = Math.Max(bytes.Length, type == typeof(string) ? 1 : Marshal.SizeOf(type));
             byte[] buffer = new byte[size + 1];
             Array.Copy(bytes, buffer, bytes.Length);

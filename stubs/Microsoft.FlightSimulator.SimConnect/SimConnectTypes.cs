@@ -173,7 +173,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         public object[] dwData;
     }
 
-    /// <summary>An airport list; this simulator has no facility database, so none is ever sent.</summary>
+    /// <summary>An airport list; this simulator never sends one.</summary>
     public class SIMCONNECT_RECV_AIRPORT_LIST : SIMCONNECT_RECV
     {
     }

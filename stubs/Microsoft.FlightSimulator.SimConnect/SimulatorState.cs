@@ -192,31 +192,25 @@ namespace Microsoft.FlightSimulator.SimConnect
             return _values.TryGetValue(name, out object value) ? value : null;
         }
 
-        /// <summary>A variable as a number: strings are parsed, anything missing or unparsable reads 0.</summary>
-        internal double ReadNumber(string name)
+        /// <summary>
+        /// A variable as a number, in the named unit when one is given (SimulationUnits converts from
+        /// the stored unit): strings are parsed, anything missing or unparsable reads 0.
+        /// </summary>
+        internal double ReadNumber(string name, string units = null)
         {
-            return Get(name) switch
+            return SimulationUnits.FromCanonical(Get(name) switch
             {
                 double number => number,
                 string text when double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) => parsed,
                 _ => 0.0,
-            };
+            }, units);
         }
 
-        /// <summary>A variable as a number in the named unit (SimulationUnits converts from the stored unit).</summary>
-        internal double ReadNumber(string name, string units)
-        {
-            return SimulationUnits.FromCanonical(ReadNumber(name), units);
-        }
-
-        /// <summary>A variable as text: numbers are written invariantly, anything missing reads empty.</summary>
-        internal string ReadString(string name)
-        {
-            return ReadString(name, null);
-        }
-
-        /// <summary>A variable as text, a number first converted to the named unit.</summary>
-        internal string ReadString(string name, string units)
+        /// <summary>
+        /// A variable as text: a number is first converted to the named unit when one is given and
+        /// written invariantly; anything missing reads empty.
+        /// </summary>
+        internal string ReadString(string name, string units = null)
         {
             return Get(name) switch
             {

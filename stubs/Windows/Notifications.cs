@@ -37,9 +37,10 @@ namespace Windows.UI.Notifications
 
     public sealed class ToastNotification
     {
-        public ToastNotification(XmlDocument content) => Content = content ?? throw new ArgumentNullException(nameof(content));
-
-        public XmlDocument Content { get; }
+        public ToastNotification(XmlDocument content)
+        {
+            if (content == null) throw new ArgumentNullException(nameof(content));
+        }
 
         public event TypedEventHandler<ToastNotification, object> Activated;
         public event TypedEventHandler<ToastNotification, ToastDismissedEventArgs> Dismissed;

@@ -9,8 +9,5 @@ namespace Windows.Data.Xml.Dom
         private readonly System.Xml.XmlDocument _document = new System.Xml.XmlDocument();
 
         public void LoadXml(string xml) => _document.LoadXml(xml);
-
-        /// <summary>The document as XML text.</summary>
-        public string GetXml() => _document.OuterXml;
     }
 }
