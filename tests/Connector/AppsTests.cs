@@ -26,7 +26,6 @@ namespace BackEnd.Tests
         private const string LocalOrigin = "http://localhost:35810";
         private readonly ConnectorFixture _c;
         private readonly ConnectorFileSnapshot _files;
-        private readonly List<string> _cleanup = new List<string>();
 
         public AppsTests(ConnectorFixture c)
         {
@@ -34,19 +33,7 @@ namespace BackEnd.Tests
             _files = new ConnectorFileSnapshot(ConnectorFiles.Settings, UserDataStorage.LaunchpadSettingsPath, OnboardingJournalPath);
         }
 
-        public void Dispose()
-        {
-            _files.Dispose();
-            foreach (var path in _cleanup)
-            {
-                try
-                {
-                    if (Directory.Exists(path)) Directory.Delete(path, true);
-                    else if (File.Exists(path)) File.Delete(path);
-                }
-                catch (IOException) { }
-            }
-        }
+        public void Dispose() => _files.Dispose();
 
         private static string WebRoot => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WebServer.WebRootFolder);
 
@@ -57,7 +44,7 @@ namespace BackEnd.Tests
         private string InstallPackage(string folder, params (string Name, string Text)[] entries)
         {
             string directory = Path.Combine(WebRoot, folder);
-            _cleanup.Add(directory);
+            _files.DeleteOnDispose(directory);
             Directory.CreateDirectory(directory);
             using (var zip = ZipFile.Open(Path.Combine(directory, "app.bin"), ZipArchiveMode.Create))
                 foreach (var (name, text) in entries)
@@ -165,7 +152,7 @@ namespace BackEnd.Tests
         {
             await WaitForInstallToEndAsync();
             string folder = NewFolderName();
-            _cleanup.Add(Path.Combine(WebRoot, folder));
+            _files.DeleteOnDispose(Path.Combine(WebRoot, folder));
 
             var (status, body) = await _c.PostAsync("/lanronor/apps/install", new JObject { ["folderName"] = folder, ["repoId"] = "REPO1" });
             Assert.Equal(HttpStatusCode.Accepted, status);
@@ -197,12 +184,12 @@ namespace BackEnd.Tests
         }
 
         [Theory]
-        [InlineData("/lanronor/apps/catalogue", false, 401)]
-        [InlineData("/lanronor/apps/catalogue", true, 503)]
-        public async Task The_catalogue_comes_from_the_store_for_a_signed_in_account(string path, bool signedIn, int expected)
+        [InlineData(false, 401)]
+        [InlineData(true, 503)]
+        public async Task The_catalogue_comes_from_the_store_for_a_signed_in_account(bool signedIn, int expected)
         {
             if (signedIn) ConnectorFiles.SetAccessCode();
-            var (status, _) = await _c.GetAsync(path);
+            var (status, _) = await _c.GetAsync("/lanronor/apps/catalogue");
             Assert.Equal(expected, (int)status);
         }
 
@@ -285,7 +272,7 @@ namespace BackEnd.Tests
                 ["apps"] = new JArray()
             }.ToString());
             string folder = NewFolderName();
-            _cleanup.Add(Path.Combine(WebRoot, folder));
+            _files.DeleteOnDispose(Path.Combine(WebRoot, folder));
 
             var (status, _) = await _c.PostAsync("/lanronor/apps/onboarding/install", new JObject { ["folderName"] = folder, ["repoId"] = "REPO2" });
 

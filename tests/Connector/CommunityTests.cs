@@ -30,7 +30,6 @@ namespace BackEnd.Tests
         private const string DiscordUi = "X-LANRONOR-Discord-UI";
         private readonly ConnectorFixture _c;
         private readonly ConnectorFileSnapshot _files;
-        private readonly List<string> _cleanup = new List<string>();
 
         public CommunityTests(ConnectorFixture c)
         {
@@ -38,15 +37,7 @@ namespace BackEnd.Tests
             _files = new ConnectorFileSnapshot(ConnectorFiles.Settings);
         }
 
-        public void Dispose()
-        {
-            foreach (var path in _cleanup)
-            {
-                if (Directory.Exists(path)) Directory.Delete(path, true);
-                else if (File.Exists(path)) File.Delete(path);
-            }
-            _files.Dispose();
-        }
+        public void Dispose() => _files.Dispose();
 
         // ── L1 friends and social presence ──────────────────────────────────────────────────
 
@@ -249,7 +240,7 @@ namespace BackEnd.Tests
             // installed for this user; vPilot loads it from there.
             string vPilot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "vPilot");
             Directory.CreateDirectory(vPilot);
-            _cleanup.Add(vPilot);
+            _files.DeleteOnDispose(vPilot);
             File.WriteAllText(Path.Combine(vPilot, "vPilot.exe"), "");
             typeof(Program).GetMethod("InstallVPilotBridgePluginIfAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             string plugin = Path.Combine(vPilot, "Plugins", "lanroNor.VPilotBridge.dll");
@@ -381,8 +372,8 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(manifest, body);
 
-            var (plain, plainBody, _) = await GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
-            var (zipped, zippedBody, headers) = await GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name, ("Accept-Encoding", "gzip"));
+            var (plain, plainBody, _) = await _c.GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
+            var (zipped, zippedBody, _) = await _c.GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name, ("Accept-Encoding", "gzip"));
 
             Assert.Equal(HttpStatusCode.OK, plain);
             Assert.Equal(chunk, plainBody);
@@ -655,7 +646,7 @@ namespace BackEnd.Tests
             Directory.CreateDirectory(UserDataStorage.ScreenshotsFolder);
             string path = Path.Combine(UserDataStorage.ScreenshotsFolder, id + ".jpg");
             File.WriteAllBytes(path, jpeg);
-            _cleanup.Add(path);
+            _files.DeleteOnDispose(path);
             return id;
         }
 
@@ -681,15 +672,6 @@ namespace BackEnd.Tests
             using var output = new MemoryStream();
             input.CopyTo(output);
             return output.ToArray();
-        }
-
-        private async Task<(HttpStatusCode Status, byte[] Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> GetBytesAsync(
-            string path, params (string Name, string Value)[] headers)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, path.TrimStart('/'));
-            foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
-            using var response = await _c.Http.SendAsync(request);
-            return (response.StatusCode, await response.Content.ReadAsByteArrayAsync(), response.Headers);
         }
 
         /// <summary>Polls the bridge messages after the cursor until at least count are there.</summary>
@@ -720,7 +702,7 @@ namespace BackEnd.Tests
             public HistoryReplay(CommunityTests owner, Func<HttpRequestMessage, HttpResponseMessage> reply)
             {
                 Directory = Path.Combine(Path.GetTempPath(), "vatsim-history-" + Guid.NewGuid().ToString("N"));
-                owner._cleanup.Add(Directory);
+                owner._files.DeleteOnDispose(Directory);
                 _original = Field.GetValue(null);
                 var client = new HttpClient(new UpstreamReplay.Handler(request =>
                 {

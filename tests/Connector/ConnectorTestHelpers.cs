@@ -1,9 +1,10 @@
 /*
- * Helpers the in-process connector tests of several areas share: a reader for the connector's
- * event streams, the stand-in for one of the connector's static HttpClient fields that replays
- * saved upstream replies, the access code a signed-in connector holds, and a second simulator
- * client that reads simulation variables back from the SimConnect stand-in, as an observer of the
- * simulator would.
+ * Helpers the in-process connector tests of several areas share: the connector's own files and a
+ * snapshot that puts them back after a test, requests with the headers and bodies the front end
+ * sends, a reader for the connector's event streams, the stand-in for one of the connector's
+ * static HttpClient fields that replays saved upstream replies, the access code a signed-in
+ * connector holds, and a second simulator client that reads simulation variables back from the
+ * SimConnect stand-in, as an observer of the simulator would.
  */
 using System.Net;
 using System.Net.Http;
@@ -17,6 +18,120 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
+    /// <summary>
+    /// The connector's own files in its AppData, at the paths the connector computes for them.
+    /// </summary>
+    internal static class ConnectorFiles
+    {
+        public static string Settings => Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\Settings.json");
+        public static string PrivacyConsent => Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\PrivacyConsent.json");
+        public static string BackupPreference => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "lanroNor", "BackupPreferences.json");
+
+        public static JObject ReadSettings() =>
+            File.Exists(Settings) ? JObject.Parse(File.ReadAllText(Settings)) : new JObject();
+
+        public static void WriteSettings(JObject settings) => File.WriteAllText(Settings, settings.ToString());
+
+        /// <summary>Saves an access code as the sign-in does, so routes call the account services.</summary>
+        public static void SetAccessCode()
+        {
+            var settings = ReadSettings();
+            if (settings["root"] is not JObject root) settings["root"] = root = new JObject();
+            root["accessCode"] = SignedInAccessCode.Code;
+            WriteSettings(settings);
+        }
+
+        public static void WritePrivacyConsent(bool aggregateUsage) =>
+            File.WriteAllText(PrivacyConsent, new JObject { ["aggregateUsage"] = aggregateUsage }.ToString());
+    }
+
+    /// <summary>
+    /// Keeps the given files as they were and puts them back (or removes them) on Dispose; files
+    /// and folders a test creates elsewhere are deleted then too.
+    /// </summary>
+    internal sealed class ConnectorFileSnapshot : IDisposable
+    {
+        private readonly Dictionary<string, byte[]> _saved = new Dictionary<string, byte[]>();
+        private readonly List<string> _created = new List<string>();
+
+        public ConnectorFileSnapshot(params string[] paths)
+        {
+            foreach (var path in paths) _saved[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        }
+
+        /// <summary>Deletes the file or folder (with its contents) on Dispose.</summary>
+        public void DeleteOnDispose(string path) => _created.Add(path);
+
+        public void Dispose()
+        {
+            foreach (var path in _created)
+            {
+                try
+                {
+                    if (Directory.Exists(path)) Directory.Delete(path, true);
+                    else if (File.Exists(path)) File.Delete(path);
+                }
+                catch (IOException) { }
+            }
+            foreach (var pair in _saved)
+            {
+                if (pair.Value != null) File.WriteAllBytes(pair.Key, pair.Value);
+                else if (File.Exists(pair.Key)) File.Delete(pair.Key);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Requests with the headers a page of the front end sends (Origin, Referer, a Host naming the
+    /// connector's local origin, custom X- headers) and binary bodies and replies.
+    /// </summary>
+    internal static class ConnectorRequests
+    {
+        public static Task<(HttpStatusCode Status, string Body, HttpResponseHeaders Headers)> SendAsync(
+            this ConnectorFixture c, HttpMethod method, string path, JToken body, params (string Name, string Value)[] headers) =>
+            c.SendAsync(method, path, body?.ToString(), headers);
+
+        public static async Task<(HttpStatusCode Status, string Body, HttpResponseHeaders Headers)> SendAsync(
+            this ConnectorFixture c, HttpMethod method, string path, string body, params (string Name, string Value)[] headers)
+        {
+            using var response = await c.RequestAsync(method, path, body == null ? null : new StringContent(body, Encoding.UTF8, "application/json"), headers);
+            return (response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers);
+        }
+
+        /// <summary>A GET whose reply is read as bytes.</summary>
+        public static async Task<(HttpStatusCode Status, byte[] Body, HttpResponseHeaders Headers)> GetBytesAsync(
+            this ConnectorFixture c, string path, params (string Name, string Value)[] headers)
+        {
+            using var response = await c.RequestAsync(HttpMethod.Get, path, null, headers);
+            return (response.StatusCode, await response.Content.ReadAsByteArrayAsync(), response.Headers);
+        }
+
+        /// <summary>A POST of raw bytes of the given content type.</summary>
+        public static async Task<(HttpStatusCode Status, string Body)> PostBytesAsync(
+            this ConnectorFixture c, string path, byte[] body, string contentType, params (string Name, string Value)[] headers)
+        {
+            var content = new ByteArrayContent(body);
+            content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+            using var response = await c.RequestAsync(HttpMethod.Post, path, content, headers);
+            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>Sends the request and returns the whole reply, its content read.</summary>
+        public static async Task<HttpResponseMessage> RequestAsync(
+            this ConnectorFixture c, HttpMethod method, string path, HttpContent content, params (string Name, string Value)[] headers)
+        {
+            using var request = new HttpRequestMessage(method, path.TrimStart('/')) { Content = content };
+            foreach (var (name, value) in headers)
+            {
+                if (name == "Host") request.Headers.Host = value;
+                else if (name == "Referer") request.Headers.Referrer = new Uri(value);
+                else request.Headers.TryAddWithoutValidation(name, value);
+            }
+            return await c.Http.SendAsync(request);
+        }
+    }
+
     /// <summary>An open event stream of the connector (a text/event-stream GET route), read message by message.</summary>
     internal sealed class ConnectorEventStream : IDisposable
     {

@@ -48,19 +48,11 @@ namespace BackEnd.Tests
         /// </summary>
         public static JObject Parked(string folder = GenericFolder, string title = GenericTitle, double wingFuelGal = 100)
         {
-            var state = new JObject
+            var state = GroundSim.Parked(folder, title);
+            state.Merge(new JObject
             {
-                ["TITLE"] = title,
-                ["AircraftLoaded"] = "SimObjects\\Airplanes\\" + folder + "\\aircraft.cfg",
-                ["PLANE LATITUDE"] = 51.47,
-                ["PLANE LONGITUDE"] = -0.45,
-                ["SIM ON GROUND"] = 1,
-                ["GROUND VELOCITY"] = 0,
-                ["BRAKE PARKING POSITION"] = 1,
                 ["ENG COMBUSTION:1"] = 0,
                 ["ENG COMBUSTION:2"] = 0,
-                ["APPLICATION NAME"] = "KittyHawk",
-                ["APPLICATION VERSION"] = "11.0.282174.999",
                 ["EMPTY WEIGHT"] = EmptyWeightLb,
                 ["FUEL WEIGHT PER GALLON"] = KgPerGallon / KgPerPound,
                 ["FUEL TANK LEFT MAIN CAPACITY"] = WingCapacityGal,
@@ -76,7 +68,7 @@ namespace BackEnd.Tests
                 ["PAYLOAD STATION NAME:4"] = "Forward Cargo",
                 ["PAYLOAD STATION NAME:5"] = "Aft Cargo",
                 ["PAYLOAD STATION WEIGHT:1"] = 170,
-            };
+            });
             for (int i = 2; i <= 5; i++) state["PAYLOAD STATION WEIGHT:" + i] = 0;
             return state;
         }

@@ -24,24 +24,27 @@ namespace BackEnd.Tests
         public const string A350Folder = "inibuilds-aircraft-a350";
         public const string Eldadex737Folder = "eldadex-aircraft-737-800";
 
+        /// <summary>The state of an aircraft of the package folder parked on the ground, parking brake set.</summary>
+        public static JObject Parked(string folder, string title) => new JObject
+        {
+            ["TITLE"] = title,
+            ["AircraftLoaded"] = "SimObjects\\Airplanes\\" + folder + "\\aircraft.cfg",
+            ["PLANE LATITUDE"] = 51.47,
+            ["PLANE LONGITUDE"] = -0.45,
+            ["SIM ON GROUND"] = 1,
+            ["GROUND VELOCITY"] = 0,
+            ["BRAKE PARKING POSITION"] = 1,
+            ["APPLICATION NAME"] = "KittyHawk",
+            ["APPLICATION VERSION"] = "11.0.282174.999"
+        };
+
         /// <summary>
         /// Plays an aircraft parked on the ground (plus the extra state entries) and waits until the
         /// connector has identified it.
         /// </summary>
         public static void Load(ConnectorFixture fixture, string folder, string title, JObject extra = null)
         {
-            var state = new JObject
-            {
-                ["TITLE"] = title,
-                ["AircraftLoaded"] = "SimObjects\\Airplanes\\" + folder + "\\aircraft.cfg",
-                ["PLANE LATITUDE"] = 51.47,
-                ["PLANE LONGITUDE"] = -0.45,
-                ["SIM ON GROUND"] = 1,
-                ["GROUND VELOCITY"] = 0,
-                ["BRAKE PARKING POSITION"] = 1,
-                ["APPLICATION NAME"] = "KittyHawk",
-                ["APPLICATION VERSION"] = "11.0.282174.999"
-            };
+            var state = Parked(folder, title);
             if (extra != null) state.Merge(extra);
             WriteGsxProfile(folder);
             DateTime written = DateTime.UtcNow;

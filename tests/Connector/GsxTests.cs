@@ -243,7 +243,7 @@ namespace BackEnd.Tests
         {
             foreach (Process process in _processes)
             {
-                try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
+                ChildProcess.Kill(process);
                 process.Dispose();
             }
             _processes.Clear();

@@ -187,10 +187,8 @@ namespace BackEnd.Tests
                 Assert.Equal(new[] { "AT", "DE" }, outlined.OrderBy(c => c));
 
                 // The client's copy is revalidated by its ETag while the logbook is unchanged.
-                var again = new HttpRequestMessage(HttpMethod.Get, "lanronor/flights/logbook/countries/map");
-                again.Headers.TryAddWithoutValidation("If-None-Match", response.Headers.ETag.ToString());
-                using var notModified = await _fx.Http.SendAsync(again);
-                Assert.Equal(HttpStatusCode.NotModified, notModified.StatusCode);
+                var (notModified, _, _) = await _fx.GetBytesAsync("/lanronor/flights/logbook/countries/map", ("If-None-Match", response.Headers.ETag.ToString()));
+                Assert.Equal(HttpStatusCode.NotModified, notModified);
             }
         }
 
@@ -203,16 +201,10 @@ namespace BackEnd.Tests
                 Entry("00000000003", "DLH300", "LOWI", "EDDF", "12:00"));
 
             // The route is for premium accounts; the signed-in test account is not one.
-            var request = new HttpRequestMessage(HttpMethod.Post, "lanronor/flights/logbook/repair")
-            {
-                Content = new StringContent("{\"ids\":[\"00000000001\",\"00000000002\"]}", Encoding.UTF8, "application/json")
-            };
-            request.Headers.Add("X-LANRONOR-Logbook-Repair", "1");
-            using (var refused = await _fx.Http.SendAsync(request))
-            {
-                Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
-                Assert.Contains("premium_apps_required", await refused.Content.ReadAsStringAsync());
-            }
+            var (refused, refusal, _) = await _fx.SendAsync(HttpMethod.Post, "/lanronor/flights/logbook/repair",
+                "{\"ids\":[\"00000000001\",\"00000000002\"]}", ("X-LANRONOR-Logbook-Repair", "1"));
+            Assert.Equal(HttpStatusCode.Forbidden, refused);
+            Assert.Contains("premium_apps_required", refusal);
 
             var ids = new[] { "00000000002", "00000000001" };
             var preview = JObject.FromObject(FlightTracker.RepairLogbookFlights(ids, commit: false, expectedRevision: null));
@@ -289,11 +281,9 @@ namespace BackEnd.Tests
 
         private async Task<(HttpStatusCode Status, JObject Body)> Upload(string route, byte[] bytes, string jobId = null)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, route.TrimStart('/')) { Content = new ByteArrayContent(bytes) };
-            request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
-            if (jobId != null) request.Headers.Add("X-Import-Job-Id", jobId);
-            using var response = await _fx.Http.SendAsync(request);
-            return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
+            var (status, body) = await _fx.PostBytesAsync(route, bytes, "application/zip",
+                jobId == null ? new (string, string)[0] : new[] { ("X-Import-Job-Id", jobId) });
+            return (status, JObject.Parse(body));
         }
 
         [Fact]

@@ -21,7 +21,6 @@ namespace BackEnd.Tests
     public sealed class MediaTests : IDisposable
     {
         private readonly ConnectorFixture _c;
-        private readonly List<string> _cleanup = new List<string>();
         private readonly ConnectorFileSnapshot _files;
 
         public MediaTests(ConnectorFixture c)
@@ -32,15 +31,7 @@ namespace BackEnd.Tests
                 UserDataStorage.ScratchpadStatePath, UserDataStorage.CustomBackgroundJsonPath);
         }
 
-        public void Dispose()
-        {
-            foreach (var path in _cleanup)
-            {
-                if (Directory.Exists(path)) Directory.Delete(path, true);
-                else if (File.Exists(path)) File.Delete(path);
-            }
-            _files.Dispose();
-        }
+        public void Dispose() => _files.Dispose();
 
         private static string ScreenshotMetadataPath => Path.Combine(UserDataStorage.ScreenshotsFolder, "metadata.json");
 
@@ -61,7 +52,7 @@ namespace BackEnd.Tests
             byte[] untaggedImage = Png(1920, 1080);
             string untagged = SaveScreenshot(untaggedImage, ".png");
 
-            var (status, body, headers) = await GetBytesAsync("/lanronor/screenshots/get");
+            var (status, body, headers) = await _c.GetBytesAsync("/lanronor/screenshots/get");
             Assert.Equal(HttpStatusCode.OK, status);
             var items = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(body),
                 new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None })["items"];
@@ -73,18 +64,18 @@ namespace BackEnd.Tests
             Assert.Equal("Unknown", (string)items[untagged]["Aircraft"]);
 
             // An unchanged catalogue is only revalidated.
-            var (revalidated, _, _) = await GetBytesAsync("/lanronor/screenshots/get", ("If-None-Match", headers.ETag.ToString()));
+            var (revalidated, _, _) = await _c.GetBytesAsync("/lanronor/screenshots/get", ("If-None-Match", headers.ETag.ToString()));
             Assert.Equal(HttpStatusCode.NotModified, revalidated);
 
-            var (imageStatus, image, _) = await GetBytesAsync("/lanronor/screenshots/get?id=" + untagged);
+            var (imageStatus, image, _) = await _c.GetBytesAsync("/lanronor/screenshots/get?id=" + untagged);
             Assert.Equal(HttpStatusCode.OK, imageStatus);
             Assert.Equal(untaggedImage, image);
 
             // The thumbnail embedded in the metadata moved into the thumbnail cache; an image
             // without one gets a thumbnail 300 pixels wide.
-            var (_, migrated, _) = await GetBytesAsync("/lanronor/screenshots/render?id=" + tagged + "&thumb=1");
+            var (_, migrated, _) = await _c.GetBytesAsync("/lanronor/screenshots/render?id=" + tagged + "&thumb=1");
             Assert.Equal(embeddedThumb, migrated);
-            var (_, made, _) = await GetBytesAsync("/lanronor/screenshots/render?id=" + untagged + "&thumb=1");
+            var (_, made, _) = await _c.GetBytesAsync("/lanronor/screenshots/render?id=" + untagged + "&thumb=1");
             using (var thumb = new Bitmap(new MemoryStream(made)))
             {
                 Assert.Equal(new Size(300, 169), thumb.Size);
@@ -108,7 +99,7 @@ namespace BackEnd.Tests
             Assert.True((bool)saved["saved"]);
             Assert.StartsWith(id + "_edit_", editId);
             string editPath = Path.Combine(UserDataStorage.ScreenshotsFolder, editId + ".jpg");
-            _cleanup.Add(editPath);
+            _files.DeleteOnDispose(editPath);
             using (var edited = new Bitmap(editPath))
                 Assert.Equal(new Size(600, 300), edited.Size);
             Assert.True(File.Exists(Path.Combine(UserDataStorage.ScreenshotsFolder, id + ".jpg")));
@@ -127,7 +118,7 @@ namespace BackEnd.Tests
             string id = SaveScreenshot(Jpeg(64, 64), ".jpg");
             File.WriteAllBytes(Path.Combine(UserDataStorage.ScreenshotsFolder, id + ".png"), Png(64, 64));
             WriteScreenshotMetadata(id, new JObject { ["Aircraft"] = "C172" });
-            Assert.Equal(HttpStatusCode.OK, (await GetBytesAsync("/lanronor/screenshots/render?id=" + id + "&thumb=1")).Status);
+            Assert.Equal(HttpStatusCode.OK, (await _c.GetBytesAsync("/lanronor/screenshots/render?id=" + id + "&thumb=1")).Status);
 
             var deleted = await _c.PostJsonAsync("/lanronor/screenshots/delete", new { id });
 
@@ -137,7 +128,7 @@ namespace BackEnd.Tests
             Assert.False(File.Exists(Path.Combine(UserDataStorage.ScreenshotsFolder, ".thumb-cache", id + ".jpg")));
             Assert.Null(JObject.Parse(File.ReadAllText(ScreenshotMetadataPath))[id]);
             Assert.Null((await _c.GetJsonAsync("/lanronor/screenshots/get"))["items"][id]);
-            Assert.Equal(HttpStatusCode.NotFound, (await GetBytesAsync("/lanronor/screenshots/render?id=" + id)).Status);
+            Assert.Equal(HttpStatusCode.NotFound, (await _c.GetBytesAsync("/lanronor/screenshots/render?id=" + id)).Status);
         }
 
         [Theory]
@@ -145,7 +136,7 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/screenshots/render?id=no-such-shot", HttpStatusCode.NotFound)]
         public async Task Screenshot_ids_that_name_nothing_in_the_folder_are_refused(string path, HttpStatusCode expected)
         {
-            Assert.Equal(expected, (await GetBytesAsync(path)).Status);
+            Assert.Equal(expected, (await _c.GetBytesAsync(path)).Status);
         }
 
         [Theory]
@@ -185,7 +176,7 @@ namespace BackEnd.Tests
             string whole = File.ReadAllText(ScreenshotMetadataPath);
             File.WriteAllText(ScreenshotMetadataPath, whole.Substring(0, whole.Length - 3));
 
-            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await GetBytesAsync("/lanronor/screenshots/get")).Status);
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await _c.GetBytesAsync("/lanronor/screenshots/get")).Status);
 
             File.WriteAllText(ScreenshotMetadataPath, whole);
             Assert.Equal("DA62", (string)(await _c.GetJsonAsync("/lanronor/screenshots/get"))["items"][id]["Aircraft"]);
@@ -293,7 +284,7 @@ namespace BackEnd.Tests
         public async Task An_uploaded_background_image_is_kept_as_the_custom_background()
         {
             byte[] png = Png(40, 20);
-            var raw = await PostBytesAsync("/lanronor/image/upload", png, "application/octet-stream", ("X-LANRONOR-File-Name", "my%20bg.png"));
+            var raw = await _c.PostBytesAsync("/lanronor/image/upload", png, "application/octet-stream", ("X-LANRONOR-File-Name", "my%20bg.png"));
             Assert.Equal(HttpStatusCode.OK, raw.Status);
             Assert.Equal("image/png", (string)JObject.Parse(raw.Body)["mimeType"]);
 
@@ -322,10 +313,10 @@ namespace BackEnd.Tests
         [InlineData("plain text, not an image", "unsupported_image_type")]
         public async Task An_upload_that_is_not_an_image_keeps_the_saved_background(string body, string error)
         {
-            await PostBytesAsync("/lanronor/image/upload", Png(8, 8), "application/octet-stream");
+            await _c.PostBytesAsync("/lanronor/image/upload", Png(8, 8), "application/octet-stream");
             string saved = File.ReadAllText(UserDataStorage.CustomBackgroundJsonPath);
 
-            var (status, text) = await PostBytesAsync("/lanronor/image/upload", Encoding.UTF8.GetBytes(body), "application/octet-stream");
+            var (status, text) = await _c.PostBytesAsync("/lanronor/image/upload", Encoding.UTF8.GetBytes(body), "application/octet-stream");
 
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
@@ -427,7 +418,7 @@ namespace BackEnd.Tests
             Assert.Equal("https://t.plnspttrs.net/1/2_280.jpg", (string)photo["image_src"]);
             Assert.Equal("A. Spotter", (string)photo["photographer"]);
             Assert.Equal(photo.ToString(), again.ToString());
-            var sent = Assert.Single(photos.Sent);
+            Assert.Single(photos.Sent);
             Assert.Equal("dataReg=" + normalised, photos.Body(0));
         }
 
@@ -508,12 +499,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task The_background_state_follows_the_profiles_chosen_preset()
         {
-            string bgs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WebServer.WebRootFolder, "img", "bgs");
-            string created = CreatedRoot(bgs);
-            Directory.CreateDirectory(bgs);
-            File.WriteAllBytes(Path.Combine(bgs, "klm.jpg"), Jpeg(16, 9));
-            if (created != null) _cleanup.Add(created);
-            else _cleanup.Add(Path.Combine(bgs, "klm.jpg"));
+            ShipPreset("klm.jpg", Jpeg(16, 9));
 
             var custom = await SelectBackgroundAsync("/img/custom-upload.jpg");
             Assert.Null((string)custom["preset"]);
@@ -533,12 +519,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task A_preset_whose_image_is_not_a_jpeg_is_never_reported_ready()
         {
-            string bgs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WebServer.WebRootFolder, "img", "bgs");
-            string created = CreatedRoot(bgs);
-            Directory.CreateDirectory(bgs);
-            File.WriteAllBytes(Path.Combine(bgs, "delta.jpg"), Png(16, 9));
-            if (created != null) _cleanup.Add(created);
-            else _cleanup.Add(Path.Combine(bgs, "delta.jpg"));
+            ShipPreset("delta.jpg", Png(16, 9));
 
             var state = await SelectBackgroundAsync("/img/bgs/delta.jpg", expectReady: false);
 
@@ -575,13 +556,19 @@ namespace BackEnd.Tests
             return await _c.GetJsonAsync("/lanronor/backgrounds/state");
         }
 
-        /// <summary>The outermost folder of path that does not exist yet, or null.</summary>
-        private static string CreatedRoot(string path)
+        /// <summary>
+        /// Puts a background preset image into the web root's img/bgs folder, where the program
+        /// ships its presets; it goes again after the test, with the folders it needed.
+        /// </summary>
+        private void ShipPreset(string fileName, byte[] image)
         {
+            string bgs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WebServer.WebRootFolder, "img", "bgs");
             string missing = null;
-            for (var dir = new DirectoryInfo(path); dir != null && !dir.Exists; dir = dir.Parent)
+            for (var dir = new DirectoryInfo(bgs); dir != null && !dir.Exists; dir = dir.Parent)
                 missing = dir.FullName;
-            return missing;
+            Directory.CreateDirectory(bgs);
+            File.WriteAllBytes(Path.Combine(bgs, fileName), image);
+            _files.DeleteOnDispose(missing ?? Path.Combine(bgs, fileName));
         }
 
         private string SaveScreenshot(byte[] bytes, string extension)
@@ -593,8 +580,8 @@ namespace BackEnd.Tests
             // connector's own file system (NTFS) keeps every tick it compares.
             var now = DateTime.UtcNow;
             File.SetLastWriteTimeUtc(path, new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc));
-            _cleanup.Add(path);
-            _cleanup.Add(Path.Combine(UserDataStorage.ScreenshotsFolder, ".thumb-cache", id + ".jpg"));
+            _files.DeleteOnDispose(path);
+            _files.DeleteOnDispose(Path.Combine(UserDataStorage.ScreenshotsFolder, ".thumb-cache", id + ".jpg"));
             return id;
         }
 
@@ -608,7 +595,7 @@ namespace BackEnd.Tests
         private string ManualTopFolder()
         {
             string top = "t-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            _cleanup.Add(Path.Combine(UserDataStorage.ManualsFolder, top));
+            _files.DeleteOnDispose(Path.Combine(UserDataStorage.ManualsFolder, top));
             return top;
         }
 
@@ -617,25 +604,6 @@ namespace BackEnd.Tests
             var library = await _c.GetJsonAsync("/lanronor/manuals/get");
             Assert.True((bool)library["ok"]);
             return (JObject)library["items"].Single(item => (string)item["relativePath"] == top);
-        }
-
-        private async Task<(HttpStatusCode Status, byte[] Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> GetBytesAsync(
-            string path, params (string Name, string Value)[] headers)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, path.TrimStart('/'));
-            foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
-            using var response = await _c.Http.SendAsync(request);
-            return (response.StatusCode, await response.Content.ReadAsByteArrayAsync(), response.Headers);
-        }
-
-        private async Task<(HttpStatusCode Status, string Body)> PostBytesAsync(
-            string path, byte[] body, string contentType, params (string Name, string Value)[] headers)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Post, path.TrimStart('/')) { Content = new ByteArrayContent(body) };
-            request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
-            foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
-            using var response = await _c.Http.SendAsync(request);
-            return (response.StatusCode, await response.Content.ReadAsStringAsync());
         }
 
         internal static byte[] Jpeg(int width, int height) => Image(width, height, ImageFormat.Jpeg);

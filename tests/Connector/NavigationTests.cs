@@ -52,10 +52,23 @@ namespace BackEnd.Tests
             "<?xml version=\"1.0\" encoding=\"utf-8\"?><OFP><params><request_id>" + requestId +
             "</request_id></params><origin><icao_code>EGLL</icao_code></origin></OFP>";
 
+        /// <summary>The signed-in user's SimBrief id, where the refresh looks it up; the settings come back on Dispose.</summary>
+        private static ConnectorFileSnapshot WithSimBriefUser(string simBriefId)
+        {
+            var snapshot = new ConnectorFileSnapshot(ConnectorFiles.Settings);
+            var settings = ConnectorFiles.ReadSettings();
+            if (settings["root"] is not JObject root)
+                settings["root"] = root = new JObject();
+            root["loggedInUserID"] = ConnectorFixture.UserId;
+            settings[ConnectorFixture.UserId] = new JObject { ["index"] = new JObject { ["simbriefID"] = simBriefId } };
+            ConnectorFiles.WriteSettings(settings);
+            return snapshot;
+        }
+
         [Fact]
         public async Task SimBrief_refresh_caches_the_saved_plan_and_serves_it_as_json_xml_and_request_id()
         {
-            using var settings = ConnectorSettings.WithSimBriefUser(SimBriefPilotId);
+            using var settings = WithSimBriefUser(SimBriefPilotId);
             using var simBrief = new UpstreamReplay("_simBriefHttpClient", request =>
                 request.RequestUri.Query.Contains("json=1")
                     ? UpstreamReplay.Text(HttpStatusCode.OK, SavedOfpJson("170000001"), "application/json")
@@ -115,7 +128,7 @@ namespace BackEnd.Tests
         public async Task SimBrief_refresh_keeps_the_cache_empty_when_the_fetched_plan_is_refused(
             HttpStatusCode upstreamStatus, string xmlReply, HttpStatusCode expectedStatus, string expectedError)
         {
-            using var settings = ConnectorSettings.WithSimBriefUser(SimBriefPilotId);
+            using var settings = WithSimBriefUser(SimBriefPilotId);
             using var simBrief = new UpstreamReplay("_simBriefHttpClient", request =>
                 request.RequestUri.Query.Contains("json=1")
                     ? UpstreamReplay.Text(upstreamStatus, SavedOfpJson("170000001"), "application/json")
@@ -131,7 +144,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task SimBrief_refresh_answers_502_when_simbrief_cannot_be_reached()
         {
-            using var settings = ConnectorSettings.WithSimBriefUser(SimBriefPilotId);
+            using var settings = WithSimBriefUser(SimBriefPilotId);
             using var cache = new SimBriefCacheReset();
             var (status, body) = await _connector.PostAsync("/lanronor/simbrief/refresh", new { });
             Assert.Equal(HttpStatusCode.BadGateway, status);
@@ -551,13 +564,13 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await _connector.GetAsync("/lanronor/navdata/airways.pmtiles")).Status);
             using var pack = new InstalledNavigationPack(("airways", 70000));
 
-            using var head = await SendAsync(HttpMethod.Head, "lanronor/navdata/airways.pmtiles", "bytes=65530-65545");
+            using var head = await _connector.RequestAsync(HttpMethod.Head, "lanronor/navdata/airways.pmtiles", null, ("Range", "bytes=65530-65545"));
             Assert.Equal(HttpStatusCode.PartialContent, head.StatusCode);
             Assert.Equal("bytes 65530-65545/70000", head.Content.Headers.ContentRange.ToString());
             Assert.Equal(16, head.Content.Headers.ContentLength);
             Assert.Equal("bytes", head.Headers.AcceptRanges.Single());
 
-            using var whole = await SendAsync(HttpMethod.Head, "lanronor/navdata/airways.pmtiles", null);
+            using var whole = await _connector.RequestAsync(HttpMethod.Head, "lanronor/navdata/airways.pmtiles", null);
             Assert.Equal(HttpStatusCode.OK, whole.StatusCode);
             Assert.Equal(70000, whole.Content.Headers.ContentLength);
 
@@ -565,7 +578,7 @@ namespace BackEnd.Tests
             // fails, and the connector drops the connection instead of sending a short body.
             await Assert.ThrowsAnyAsync<Exception>(async () =>
             {
-                using var body = await SendAsync(HttpMethod.Get, "lanronor/navdata/airways.pmtiles", "bytes=0-99");
+                using var body = await _connector.RequestAsync(HttpMethod.Get, "lanronor/navdata/airways.pmtiles", null, ("Range", "bytes=0-99"));
                 await body.Content.ReadAsByteArrayAsync();
             });
         }
@@ -579,7 +592,7 @@ namespace BackEnd.Tests
         public async Task Navigation_pack_refuses_ranges_outside_the_archive_and_unknown_archives(string archive, string range, HttpStatusCode expected)
         {
             using var pack = new InstalledNavigationPack(("airways", 70000));
-            using var response = await SendAsync(HttpMethod.Get, "lanronor/navdata/" + archive + ".pmtiles", range);
+            using var response = await _connector.RequestAsync(HttpMethod.Get, "lanronor/navdata/" + archive + ".pmtiles", null, ("Range", range));
             Assert.Equal(expected, response.StatusCode);
             if (expected == HttpStatusCode.RequestedRangeNotSatisfiable)
                 Assert.Equal("bytes */70000", response.Content.Headers.ContentRange.ToString());
@@ -733,7 +746,7 @@ namespace BackEnd.Tests
                 return reply;
             });
 
-            using var archive = await SendAsync(HttpMethod.Get, "lanronor/tiles/pmtiles3/world.pmtiles?v=2", "bytes=0-3");
+            using var archive = await _connector.RequestAsync(HttpMethod.Get, "lanronor/tiles/pmtiles3/world.pmtiles?v=2", null, ("Range", "bytes=0-3"));
             Assert.Equal(HttpStatusCode.PartialContent, archive.StatusCode);
             Assert.Equal("bytes 0-3/1000", archive.Content.Headers.ContentRange.ToString());
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, await archive.Content.ReadAsByteArrayAsync());
@@ -741,7 +754,7 @@ namespace BackEnd.Tests
             Assert.Equal("https://tiles.flight-connector.example/pmtiles3/world.pmtiles?v=2", forwarded.RequestUri.ToString());
             Assert.Equal("bytes=0-3", forwarded.Headers.Range.ToString());
 
-            using var radar = await SendAsync(HttpMethod.Get, "lanronor/weather/precipitation/5/16/10.png", null);
+            using var radar = await _connector.RequestAsync(HttpMethod.Get, "lanronor/weather/precipitation/5/16/10.png", null);
             Assert.Equal(HttpStatusCode.OK, radar.StatusCode);
             Assert.Equal("\"tile-1\"", radar.Headers.ETag.ToString());
             Assert.Equal("https://radar.flight-connector.example/5/16/10.png", tiles.Sent.Last().RequestUri.ToString());
@@ -938,45 +951,6 @@ namespace BackEnd.Tests
             query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(pair => pair.Split(new[] { '=' }, 2))
                 .ToDictionary(pair => Uri.UnescapeDataString(pair[0]), pair => pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "");
-
-        private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string range)
-        {
-            var request = new HttpRequestMessage(method, path);
-            if (range != null)
-                request.Headers.TryAddWithoutValidation("Range", range);
-            return await _connector.Http.SendAsync(request);
-        }
-    }
-
-    /// <summary>
-    /// Edits the connector's Settings.json (where the program itself resolves it) for one test and
-    /// puts the previous text back after.
-    /// </summary>
-    internal sealed class ConnectorSettings : IDisposable
-    {
-        private readonly string _path;
-        private readonly string _original;
-
-        private ConnectorSettings(Action<JObject> edit)
-        {
-            _path = (string)typeof(WebServer).GetMethod("GetSettingsPath", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            _original = File.ReadAllText(_path);
-            var settings = JObject.Parse(_original);
-            edit(settings);
-            File.WriteAllText(_path, settings.ToString());
-        }
-
-        /// <summary>The signed-in user's SimBrief id, where the refresh looks it up.</summary>
-        public static ConnectorSettings WithSimBriefUser(string simBriefId) =>
-            new ConnectorSettings(settings =>
-            {
-                if (settings["root"] is not JObject root)
-                    settings["root"] = root = new JObject();
-                root["loggedInUserID"] = ConnectorFixture.UserId;
-                settings[ConnectorFixture.UserId] = new JObject { ["index"] = new JObject { ["simbriefID"] = simBriefId } };
-            });
-
-        public void Dispose() => File.WriteAllText(_path, _original);
     }
 
     /// <summary>Empties the connector's SimBrief plan cache before and after a test.</summary>

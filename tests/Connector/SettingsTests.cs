@@ -10,7 +10,6 @@
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using ralveRio;
 using Xunit;
@@ -443,82 +442,6 @@ namespace BackEnd.Tests
         private static int UsageTotal(string metric, string bucket)
         {
             lock (UsageLock()) return UsageTotals().TryGetValue((metric, bucket), out int value) ? value : 0;
-        }
-    }
-
-    /// <summary>
-    /// The connector's own files in its AppData, at the paths the connector computes for them.
-    /// </summary>
-    internal static class ConnectorFiles
-    {
-        public static string Settings => Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\Settings.json");
-        public static string PrivacyConsent => Environment.ExpandEnvironmentVariables(@"%AppData%\lanroNor\PrivacyConsent.json");
-        public static string BackupPreference => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "lanroNor", "BackupPreferences.json");
-
-        public static JObject ReadSettings() =>
-            File.Exists(Settings) ? JObject.Parse(File.ReadAllText(Settings)) : new JObject();
-
-        public static void WriteSettings(JObject settings) => File.WriteAllText(Settings, settings.ToString());
-
-        /// <summary>Saves an access code as the sign-in does, so routes call the account services.</summary>
-        public static void SetAccessCode()
-        {
-            var settings = ReadSettings();
-            if (settings["root"] is not JObject root) settings["root"] = root = new JObject();
-            root["accessCode"] = "test-access-code";
-            WriteSettings(settings);
-        }
-
-        public static void WritePrivacyConsent(bool aggregateUsage) =>
-            File.WriteAllText(PrivacyConsent, new JObject { ["aggregateUsage"] = aggregateUsage }.ToString());
-    }
-
-    /// <summary>
-    /// Keeps the given files as they were and puts them back (or removes them) on Dispose.
-    /// </summary>
-    internal sealed class ConnectorFileSnapshot : IDisposable
-    {
-        private readonly Dictionary<string, byte[]> _saved = new Dictionary<string, byte[]>();
-
-        public ConnectorFileSnapshot(params string[] paths)
-        {
-            foreach (var path in paths) _saved[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
-        }
-
-        public void Dispose()
-        {
-            foreach (var pair in _saved)
-            {
-                if (pair.Value != null) File.WriteAllBytes(pair.Key, pair.Value);
-                else if (File.Exists(pair.Key)) File.Delete(pair.Key);
-            }
-        }
-    }
-
-    /// <summary>
-    /// Requests with the headers a page of the front end sends (Origin, Referer, a Host naming the
-    /// connector's local origin, custom X- headers).
-    /// </summary>
-    internal static class ConnectorRequests
-    {
-        public static Task<(HttpStatusCode Status, string Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> SendAsync(
-            this ConnectorFixture c, HttpMethod method, string path, JToken body, params (string Name, string Value)[] headers) =>
-            c.SendAsync(method, path, body?.ToString(), headers);
-
-        public static async Task<(HttpStatusCode Status, string Body, System.Net.Http.Headers.HttpResponseHeaders Headers)> SendAsync(
-            this ConnectorFixture c, HttpMethod method, string path, string body, params (string Name, string Value)[] headers)
-        {
-            using var request = new HttpRequestMessage(method, path.TrimStart('/'));
-            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-            foreach (var (name, value) in headers)
-            {
-                if (name == "Host") request.Headers.Host = value;
-                else if (name == "Referer") request.Headers.Referrer = new Uri(value);
-                else request.Headers.TryAddWithoutValidation(name, value);
-            }
-            using var response = await c.Http.SendAsync(request);
-            return (response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers);
         }
     }
 }

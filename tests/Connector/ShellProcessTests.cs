@@ -19,8 +19,6 @@ namespace BackEnd.Tests
 {
     public class ShellProcessTests
     {
-        private static readonly Uri Base = new Uri("http://127.0.0.1:35810/");
-
         /// <summary>
         /// One start of the connector under xvfb-run in its own process group, with its home folder
         /// and its console output.
@@ -67,7 +65,7 @@ namespace BackEnd.Tests
                 {
                     if (_session.HasExited)
                         throw new Xunit.Sdk.XunitException("the connector ended; its output:\n" + Output);
-                    try { return client.DownloadString(new Uri(Base, "/")); }
+                    try { return client.DownloadString(ConnectorFixture.Base); }
                     catch (WebException) { Thread.Sleep(500); }
                 }
                 throw new TimeoutException("the connector port did not answer; connector output:\n" + Output);
@@ -162,7 +160,7 @@ namespace BackEnd.Tests
 
         private static async Task<(HttpStatusCode Status, string Body, HttpResponseMessage Response)> SendAsync(HttpMethod method, string path, string body = null)
         {
-            using var client = new HttpClient { BaseAddress = Base, Timeout = TimeSpan.FromSeconds(30) };
+            using var client = new HttpClient { BaseAddress = ConnectorFixture.Base, Timeout = TimeSpan.FromSeconds(30) };
             var request = new HttpRequestMessage(method, path.TrimStart('/'));
             if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             var response = await client.SendAsync(request);

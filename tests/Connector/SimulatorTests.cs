@@ -291,7 +291,7 @@ namespace BackEnd.Tests
             _title = title;
             _lat = lat;
             _lon = lon;
-            Write(SimulatorTests.Aircraft(title, lat, lon, enginesOn: true));
+            _fx.SetSimState(SimulatorTests.Aircraft(title, lat, lon, enginesOn: true));
         }
 
         /// <summary>Keeps the current state for the given time.</summary>
@@ -313,7 +313,7 @@ namespace BackEnd.Tests
                 state["PLANE TOUCHDOWN LATITUDE"] = _touchdownLat ?? 0.0;
                 state["PLANE TOUCHDOWN LONGITUDE"] = _touchdownLon ?? 0.0;
                 state["PLANE TOUCHDOWN NORMAL VELOCITY"] = _normalVelocityFps * SimulatorTests.KnotsPerFps;
-                Write(state);
+                _fx.SetSimState(state);
             }
         }
 
@@ -324,8 +324,6 @@ namespace BackEnd.Tests
             _touchdownLon = _lon;
             _normalVelocityFps = normalVelocityFps;
         }
-
-        private void Write(JObject state) => _fx.SetSimState(state);
     }
 
     /// <summary>

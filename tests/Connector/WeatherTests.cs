@@ -2,7 +2,7 @@
  * Tests of the connector's weather and ATIS job, run against the in-process connector over the
  * routes the weather apps call: the METAR relay, VATSIM and FAA ATIS, sunrise and sunset, and the
  * Windy embed page. The weather services can't be reached here, so the relay is given saved
- * replies through UpstreamReplay (see NavigationTests.cs) to test its per-request cache and its
+ * replies through UpstreamReplay (see ConnectorTestHelpers.cs) to test its per-request cache and its
  * checks of what the service sends back, and the unreachable case is tested as it is.
  */
 using System.Net;
