@@ -51,7 +51,7 @@ internal partial class WebServer
     /// One shared client for every relay fetch, so connections are reused across requests instead
     /// of opened per call.
     /// </summary>
-    private static readonly HttpClient _avwxExternalHttpClient = new HttpClient();
+    private static readonly HttpClient _avwxExternalHttpClient = new HostedHttpClient();
     /// <summary>
     /// Guards the message list and the last-seen status fields, which the post handler updates
     /// together.

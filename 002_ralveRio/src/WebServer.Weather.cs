@@ -17,7 +17,7 @@ namespace ralveRio
             { 1000, 975, 950, 925, 900, 850, 800, 700, 600, 500, 400, 300, 250, 200, 150, 100, 70, 50, 30 };
 
         /// <summary>One client for all wind forecast calls, so connections are reused.</summary>
-        private static readonly HttpClient _weatherForecastHttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        private static readonly HttpClient _weatherForecastHttpClient = new HostedHttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
         /// <summary>
         /// The Open-Meteo pressure levels just below (higher pressure) and just above (lower

@@ -1,10 +1,12 @@
 /*
- * The connector's full server, started in this test process the way Program.Main starts it once the
- * sign-in check has passed (the tests begin behind that check): settings, flight tracker, the
- * per-account storage binds of a signed-in, non-premium account, then CreateWebServer. Its AppData
- * and local data live in a temporary folder, and the simulator is the SimConnect stand-in playing
- * a state file in that folder, joined on first use by ManageConnection plus the same receive poll
- * Main runs. Requests go to the connector port over loopback, as the front end sends them.
+ * The connector's full server, started in this test process the way Program.Main starts it: its
+ * remote services are the hosted-services stand-in (stubs/HostedServices, started as a program with
+ * a data folder in the test's temporary folder and reached through the LANRONOR_HOSTED_SERVICES
+ * setting), an account signs in there as the sign-in page does, and Main's own sign-in check
+ * (ValidateAccessCodeAsync) binds the signed-in, non-premium account before CreateWebServer. Its
+ * AppData and local data live in a temporary folder, and the simulator is the SimConnect stand-in
+ * playing a state file in that folder, joined on first use by ManageConnection plus the same receive
+ * poll Main runs. Requests go to the connector port over loopback, as the front end sends them.
  */
 using System.Net;
 using System.Net.Http;
@@ -22,10 +24,15 @@ namespace BackEnd.Tests
         public const string Name = "Connector in-process";
     }
 
-    public sealed class ConnectorFixture
+    public sealed class ConnectorFixture : IDisposable
     {
-        public const string UserId = "test-user";
+        public const string UserName = "fixture-pilot";
         public static readonly Uri Base = new Uri("http://127.0.0.1:35810/");
+
+        /// <summary>The numeric id the sign-in stand-in gave the signed-in account.</summary>
+        public static string UserId { get; private set; }
+        /// <summary>The access token the connector validated at the start.</summary>
+        public static string AccessCode { get; private set; }
 
         /// <summary>The temporary folder standing in for the user's profile.</summary>
         public string Root { get; }
@@ -35,8 +42,13 @@ namespace BackEnd.Tests
         public string UserFolder => UserDataStorage.UserRoot;
         public string SimStateFile => Path.Combine(Root, "sim-state.json");
         public HttpClient Http { get; } = new HttpClient { BaseAddress = Base, Timeout = TimeSpan.FromSeconds(60) };
+        /// <summary>The hosted-services stand-in's data folder, where tests put what it serves.</summary>
+        public string HostedData => Path.Combine(Root, "hosted");
+        /// <summary>The hosted-services stand-in's base address (the connector's setting).</summary>
+        public Uri Hosted { get; }
 
         private Task _simulator;
+        private readonly System.Diagnostics.Process _hostedServices;
 
         public ConnectorFixture()
         {
@@ -48,23 +60,77 @@ namespace BackEnd.Tests
             SetSimState(new JObject());
             Environment.SetEnvironmentVariable("SIMCONNECT_STATE_FILE", SimStateFile);
 
+            (_hostedServices, Hosted) = StartHostedServices(HostedData);
+            Environment.SetEnvironmentVariable("LANRONOR_HOSTED_SERVICES", Hosted.ToString());
+
             ConnectorApiAccess.WriteAudit = message => Log.WriteLog(message);
+            HostedRequestHandler.WriteAudit = message => Log.WriteLog(message);
             Log.Initialise();
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(Program).GetProperty("MachineEntropy").SetValue(null, typeof(Program).GetMethod("GetMachineEntropy", Private).Invoke(null, null));
             WebServer.EnsureSettingsHealthyOnStartup();
             FlightTracker.Initialize();
-            typeof(Program).GetProperty("AuthenticatedUserId", BindingFlags.Public | BindingFlags.Static)
-                .SetValue(null, UserId);
-            UserDataStorage.BindAuthenticatedUser(UserId);
-            WebServer.InitialiseScratchpadSession();
-            WebServer.BindAuthenticatedUserNavigraphCredentials();
-            WebServer.BindAuthenticatedUserVatsimCredentials();
-            WebServer.BindAuthenticatedUserLoadsheetState();
-            FlightTracker.BindAuthenticatedUserStorage();
-            Program.ValidateScreenshotMetadata();
-            ConnectorApiAccess.BindAccount(UserId);
+
+            // Signed in on the stand-in's page as a user does: the tokens land in the settings
+            // as POST /auth saves them, and Main's own check validates them.
+            var account = SignIn(UserName, Program.MachineEntropy);
+            AccessCode = (string)account["token"];
+            UserId = (string)account["userId"];
+            var save = typeof(WebServer).GetMethod("SaveAccessCodeToSettings", Private);
+            save.Invoke(null, new object[] { "accessCode", AccessCode });
+            save.Invoke(null, new object[] { "refreshToken", (string)account["refresh_token"] });
+            Program.accessCode = AccessCode;
+            WebServer.LoadPersistedRefreshTokenIntoMemory();
+            var validate = typeof(Program).GetMethod("ValidateAccessCodeAsync", Private);
+            if (!((Task<bool>)validate.Invoke(null, new object[] { AccessCode, false })).Result)
+                throw new InvalidOperationException("the connector did not accept the stand-in's sign-in");
             WebServer.CreateWebServer();
             WaitUntil(() => TryGet("/lanronor/version"), TimeSpan.FromSeconds(60), "the connector port to answer");
         }
+
+        /// <summary>
+        /// Starts the hosted-services stand-in on a free local port with the given data folder and
+        /// waits until it answers.
+        /// </summary>
+        public static (System.Diagnostics.Process Process, Uri Base) StartHostedServices(string dataFolder)
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var process = ChildProcess.Start("mono", "'" + Path.Combine(ChildProcess.BinDir, "HostedServices.exe") + "' '" + dataFolder + "' " + port);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine("[hosted services] " + e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            var hosted = new Uri("http://127.0.0.1:" + port + "/");
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            WaitUntil(() =>
+            {
+                try { return client.GetAsync(hosted).Wait(5000); }
+                catch (AggregateException) { return false; }
+            }, TimeSpan.FromSeconds(60), "the hosted-services stand-in to answer");
+            return (process, hosted);
+        }
+
+        /// <summary>
+        /// Signs in on the stand-in as the sign-in page does (user name, password, this device's
+        /// identity) and returns its answer: token, refresh_token, userId.
+        /// </summary>
+        public JObject SignIn(string userName, string device)
+        {
+            using var client = new HttpClient { BaseAddress = Hosted };
+            var form = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["username"] = userName, ["password"] = userName + "-password", ["macEnt"] = device,
+            });
+            var response = client.PostAsync("api.flight-connector.example/auth/login.php", form).Result;
+            string body = response.Content.ReadAsStringAsync().Result;
+            if (!response.IsSuccessStatusCode) throw new InvalidOperationException("sign-in on the stand-in failed: " + body);
+            return JObject.Parse(body);
+        }
+
+        public void Dispose() => ChildProcess.Kill(_hostedServices);
 
         /// <summary>
         /// Replaces the simulator's state (simulation variable name to value) in one step: the

@@ -243,7 +243,7 @@ namespace BackEnd.Tests
     /// </summary>
     internal sealed class SignedInAccessCode : IDisposable
     {
-        public const string Code = "test-access-code";
+        public static string Code => ConnectorFixture.AccessCode;
         private readonly string _previous = Program.accessCode;
         public SignedInAccessCode() { Program.accessCode = Code; }
         public void Dispose() => Program.accessCode = _previous;
