@@ -236,7 +236,8 @@ namespace ralveRio
                 return new { error = (string?)result["error"] ?? "temporarily_unavailable" };
             // The pairing code and URL are passed on only when the URL is on RavenOrigin with path
             // exactly /connect; otherwise both become null, while the linked flags still pass
-            // through.
+            // through. The browser opens the URL, so it goes where the hosted-services setting
+            // sends the partner's host.
             string? url = (string?)result["url"];
             bool sayIntentions = IsRavenUrl(url, "/connect");
             return new
@@ -247,7 +248,7 @@ namespace ralveRio
                 linked = (bool?)result["linked"] == true,
                 needsReconnect = (bool?)result["needsReconnect"] == true,
                 code = sayIntentions ? (string?)result["code"] : null,
-                url = sayIntentions ? url : null,
+                url = sayIntentions ? HostedRequestHandler.Redirect(new Uri(url)).AbsoluteUri : null,
                 error = (string?)result["error"]
             };
         }
@@ -285,7 +286,7 @@ namespace ralveRio
             string? frameToken = (string?)response["frame_token"];
 
             // A valid broker request must not receive arbitrary redirect/content metadata.
-            if (action == "address" && IsRavenUrl(url, "/f/")) return new { url };
+            if (action == "address" && IsRavenUrl(url, "/f/")) return new { url = HostedRequestHandler.Redirect(new Uri(url)).AbsoluteUri };
             // credential succeeds on any non-blank frame_token, and the broker URL is never passed
             // back on this path.
             if (action == "credential" && !string.IsNullOrWhiteSpace(frameToken)) return new { frame_token = frameToken };

@@ -441,41 +441,22 @@ namespace BackEnd.Tests
         // ── L5 Raven embed ──────────────────────────────────────────────────────────────────
 
         [Fact]
-        public async Task Raven_settings_and_embed_answer_from_the_broker_with_only_what_they_may_pass_on()
+        public async Task Raven_pairs_the_account_and_the_embed_gets_a_frame_address_and_a_credential_from_the_broker()
         {
-            ConnectorFiles.SetAccessCode();
             string challenge = new string('c', 43);
-            using var broker = new UpstreamReplay("RavenHttp", request =>
-            {
-                var action = (string)JObject.Parse(request.Content.ReadAsStringAsync().Result)["action"];
-                return UpstreamReplay.Text(HttpStatusCode.OK, action switch
-                {
-                    "status" => "{\"configured\":true,\"linked\":false,\"code\":\"4711\",\"url\":\"https://raven.partner.example/connect\"}",
-                    "connect" => "{\"configured\":true,\"linked\":false,\"code\":\"4711\",\"url\":\"https://elsewhere.example/connect\"}",
-                    "address" => "{\"url\":\"https://raven.partner.example/f/abc\"}",
-                    _ => "{\"frame_token\":\"ft-1\",\"url\":\"https://raven.partner.example/f/abc\"}"
-                }, "application/json");
-            });
-
-            var status = await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "status" });
+            await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "disconnect" });
+            var unpaired = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "address" });
             var connect = await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "connect" });
             var address = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "address" });
             var credential = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "credential", challenge });
 
-            Assert.True((bool)status["configured"]);
-            Assert.Equal("4711", (string)status["code"]);
-            Assert.Equal("https://raven.partner.example/connect", (string)status["url"]);
-            // A pairing address off the partner's origin is not passed on.
-            Assert.Equal(JTokenType.Null, connect["url"].Type);
-            Assert.Equal(JTokenType.Null, connect["code"].Type);
-            Assert.Equal("https://raven.partner.example/f/abc", (string)address["url"]);
-            Assert.Equal(new JObject { ["frame_token"] = "ft-1" }, credential, JToken.EqualityComparer);
-
-            var sent = Enumerable.Range(0, 4).Select(i => JObject.Parse(broker.Body(i))).ToList();
-            Assert.All(broker.Sent, r => Assert.Equal("https://api2.lanronor.example/raven/broker.php", r.RequestUri.AbsoluteUri));
-            Assert.StartsWith("lanroNor - ", (string)sent[1]["device_name"]);
-            Assert.Equal(challenge, (string)sent[3]["challenge"]);
-            Assert.Null(sent[2]["challenge"]);
+            Assert.Equal("not_connected", (string)unpaired["error"]);
+            Assert.True((bool)connect["linked"]);
+            Assert.False(string.IsNullOrEmpty((string)connect["code"]));
+            Assert.Equal(_c.Hosted + "raven.partner.example/connect", (string)connect["url"]);
+            Assert.StartsWith(_c.Hosted + "raven.partner.example/f/", (string)address["url"]);
+            Assert.Equal(HttpStatusCode.OK, (await _c.Http.GetAsync((string)address["url"])).StatusCode);
+            Assert.False(string.IsNullOrEmpty((string)credential["frame_token"]));
         }
 
         [Theory]
@@ -620,22 +601,27 @@ namespace BackEnd.Tests
 
         // ── L7 Flappy Bird ──────────────────────────────────────────────────────────────────
 
+        [Fact]
+        public async Task Stored_scores_are_ranked_on_the_leaderboard_by_each_players_best()
+        {
+            string rival = (string)_c.SignIn("flappy-rival", Program.MachineEntropy)["userId"];
+            foreach (var (user, score) in new[] { (ConnectorFixture.UserId, 20), (rival, 30), (ConnectorFixture.UserId, 40), (ConnectorFixture.UserId, 5) })
+                Assert.True((bool)(await _c.PostJsonAsync("/lanronor/flappybird/storescore", new { userID = user, score }))["stored"]);
+
+            var board = (JArray)(await _c.GetJsonAsync("/lanronor/flappybird/leaderboard"))["leaderboard"];
+            Assert.Equal(new[] { ConnectorFixture.UserId, rival }, board.Select(e => (string)e["userID"]));
+            Assert.Equal(new[] { 40, 30 }, board.Select(e => (int)e["score"]));
+            Assert.Equal(ConnectorFixture.UserName, (string)board[0]["username"]);
+        }
+
         [Theory]
         [InlineData("{\"userID\":12,\"score\":\"many\"}", HttpStatusCode.BadRequest)]
         [InlineData("{\"userID\":12,\"score\":\"37\"}", HttpStatusCode.InternalServerError)]
-        public async Task A_score_is_stored_only_when_valid_and_reported_failed_while_the_cloud_is_unreachable(string body, HttpStatusCode expected)
+        public async Task A_score_is_stored_only_when_valid_and_reported_failed_when_the_service_refuses_it(string body, HttpStatusCode expected)
         {
             var (status, text) = await _c.PostAsync("/lanronor/flappybird/storescore", body);
             Assert.Equal(expected, status);
             Assert.DoesNotContain("stored", text);
-        }
-
-        [Fact]
-        public async Task The_leaderboard_answers_502_while_the_cloud_is_unreachable()
-        {
-            var (status, body) = await _c.GetAsync("/lanronor/flappybird/leaderboard");
-            Assert.Equal(HttpStatusCode.BadGateway, status);
-            Assert.Equal("leaderboard_unavailable", (string)JObject.Parse(body)["error"]);
         }
 
         // ── helpers ─────────────────────────────────────────────────────────────────────────

@@ -3,9 +3,9 @@
  * routes as the front end calls them: the settings store with its read route and live event
  * stream, the app list and ids, the per-app private store, backups, the user profile routes,
  * privacy consent, billing, developer keys and the admin console, and usage analytics. The remote
- * account, billing and developer services cannot be reached here, so their routes are tested on the
- * connector's side: the checks before the call, and the answer when the service is unreachable.
- * Each test puts back the settings, consent and backup files it changes.
+ * account, billing, developer, admin and analytics services are the hosted-services stand-in, where
+ * the fixture's account is signed in: a free account that is no admin. Each test puts back the
+ * settings, consent and backup files it changes, and the access code it clears to sign out.
  */
 using System.Net;
 using System.Net.Http;
@@ -28,7 +28,11 @@ namespace BackEnd.Tests
             _files = new ConnectorFileSnapshot(ConnectorFiles.Settings, ConnectorFiles.PrivacyConsent, ConnectorFiles.BackupPreference);
         }
 
-        public void Dispose() => _files.Dispose();
+        public void Dispose()
+        {
+            _files.Dispose();
+            Program.accessCode = ConnectorFixture.AccessCode;
+        }
 
         // ── C1 settings store, live sync and per-app data ───────────────────────────────────
 
@@ -211,14 +215,43 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.BadRequest, status);
         }
 
+        [Fact]
+        public async Task A_new_username_and_profile_image_go_to_the_account_and_come_back_with_its_validation()
+        {
+            string png = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+            try
+            {
+                var renamed = await _c.PostJsonAsync("/lanronor/settings/username", new { username = " pilot.renamed " });
+                var image = await _c.PostJsonAsync("/lanronor/settings/profileimage", new { dataUrl = png });
+
+                var session = await _c.PostJsonAsync("/lanronor/auth/retry", "{}");
+                Assert.Equal("pilot.renamed", (string)renamed["username"]);
+                Assert.Equal("pilot.renamed", (string)session["username"]);
+                var index = ConnectorFiles.ReadSettings()[ConnectorFixture.UserId]["index"];
+                Assert.Equal("pilot.renamed", (string)index["username"]);
+                Assert.StartsWith("data:image/png;base64,", (string)index["userImg"]);
+                Assert.Equal((string)image["userImg"], (string)index["userImg"]);
+
+                // A name another account holds is refused by the account service, and its answer passed on.
+                _c.SignIn("pilot.taken", Program.MachineEntropy);
+                var (status, text) = await _c.PostAsync("/lanronor/settings/username", new { username = "PILOT.TAKEN" });
+                Assert.Equal(HttpStatusCode.Conflict, status);
+                Assert.Equal("username_taken", (string)JObject.Parse(text)["error"]);
+            }
+            finally
+            {
+                await _c.PostAsync("/lanronor/settings/username", new { username = ConnectorFixture.UserName });
+                await _c.PostAsync("/lanronor/auth/retry", "{}");
+            }
+        }
+
         [Theory]
-        [InlineData("{\"username\":\"ab\"}", false, 400, "invalid_username")]
+        [InlineData("{\"username\":\"  \"}", true, 400, "invalid_username")]
         [InlineData("{\"username\":", true, 400, "invalid_json")]
         [InlineData("{\"username\":\"pilot.one\"}", false, 401, "signed_in_user_unavailable")]
-        [InlineData("{\"username\":\"pilot.one\"}", true, 503, "username_service_unavailable")]
         public async Task A_username_change_is_checked_before_it_goes_to_the_account(string body, bool signedIn, int expected, string error)
         {
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            if (!signedIn) SignOut();
 
             var (status, text) = await _c.PostAsync("/lanronor/settings/username", body);
 
@@ -233,7 +266,7 @@ namespace BackEnd.Tests
         [InlineData("{\"dataUrl\":\"data:image/png;base64,iVBORw0KGgo=\"}", true, 500, "profile_image_upload_failed")]
         public async Task A_profile_image_is_checked_before_it_goes_to_the_account(string body, bool signedIn, int expected, string error)
         {
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            if (!signedIn) SignOut();
 
             var (status, text) = await _c.PostAsync("/lanronor/settings/profileimage", body);
 
@@ -242,12 +275,12 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Profile_details_need_a_verified_session()
+        public async Task Profile_details_are_fetched_only_for_the_signed_in_user()
         {
             var (status, text) = await _c.PostAsync("/lanronor/settings/user", "42");
 
             Assert.Equal(HttpStatusCode.Unauthorized, status);
-            Assert.Equal("sign_in_required", (string)JObject.Parse(text)["error"]);
+            Assert.Equal("session_user_mismatch", (string)JObject.Parse(text)["error"]);
         }
 
         // ── C4 privacy consent ──────────────────────────────────────────────────────────────
@@ -296,21 +329,25 @@ namespace BackEnd.Tests
         // ── C5 billing and subscription ─────────────────────────────────────────────────────
 
         [Fact]
-        public async Task The_plan_is_read_from_the_billing_service_and_an_unreachable_service_grants_nothing()
+        public async Task An_unpaid_account_reads_its_free_plan_and_gets_a_checkout_a_portal_and_a_price()
         {
-            ConnectorFiles.SetAccessCode();
+            Directory.CreateDirectory(Path.Combine(_c.HostedData, "billing"));
+            File.WriteAllText(Path.Combine(_c.HostedData, "billing", "plans.json"),
+                "{\"premium_monthly\":{\"price\":\"4.99\",\"currency\":\"EUR\",\"interval\":\"month\"}}");
 
-            foreach (var path in new[] { "/lanronor/billing/summary", "/lanronor/billing/revision" })
-            {
-                var (status, text) = await _c.GetAsync(path);
-                Assert.Equal(HttpStatusCode.BadGateway, status);
-                Assert.Equal("billing_unavailable", (string)JObject.Parse(text)["error"]);
-            }
-            var refresh = await _c.PostAsync("/lanronor/billing/refresh-apps", "{}");
-            Assert.NotEqual(HttpStatusCode.OK, refresh.Status);
+            var checkout = await _c.PostJsonAsync("/lanronor/billing/checkout", new { plan = "premium_monthly" });
+            var preview = await _c.PostJsonAsync("/lanronor/billing/upgrade-preview", new { plan = "premium_monthly" });
+            var portal = await _c.PostJsonAsync("/lanronor/billing/payment-method-portal", new { flow = "manage" });
+            var summary = await _c.GetJsonAsync("/lanronor/billing/summary");
+            var revision = await _c.GetJsonAsync("/lanronor/billing/revision");
 
+            Assert.StartsWith(_c.Hosted.ToString(), (string)checkout["checkoutUrl"]);
+            Assert.Equal("4.99", (string)preview["dueNow"]);
+            Assert.StartsWith(_c.Hosted.ToString(), (string)portal["url"]);
+            Assert.Equal("free", (string)summary["plan"]);
+            Assert.Equal((int)summary["revision"], (int)revision["revision"]);
+            Assert.Equal("free", (string)ConnectorFiles.ReadSettings()["root"]["billing"]["plan"]);
             Assert.False(Program.IsPremiumUser);
-            Assert.Null(ConnectorFiles.ReadSettings()["root"]["billing"]);
         }
 
         [Theory]
@@ -322,7 +359,7 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/billing/payment-method-portal", "{}", false, 401, "Not signed in")]
         public async Task Billing_actions_are_checked_before_they_reach_the_billing_service(string path, string body, bool signedIn, int expected, string error)
         {
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            if (!signedIn) SignOut();
 
             var (status, text) = await _c.PostAsync(path, body);
 
@@ -333,6 +370,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Billing_reads_need_a_sign_in()
         {
+            SignOut();
             var (status, text) = await _c.GetAsync("/lanronor/billing/summary");
             Assert.Equal(HttpStatusCode.Unauthorized, status);
             Assert.Equal("Not signed in", (string)JObject.Parse(text)["error"]);
@@ -340,15 +378,31 @@ namespace BackEnd.Tests
 
         // ── C6 developer keys and admin console ─────────────────────────────────────────────
 
+        [Fact]
+        public async Task A_developer_key_is_created_listed_and_revoked_for_the_account()
+        {
+            var page = new[] { ("Origin", "http://127.0.0.1:35810"), ("X-LANRONOR-Developer-Key", "1") };
+
+            var created = JObject.Parse((await _c.SendAsync(HttpMethod.Post, "/lanronor/developer/key", "{}", page)).Body);
+            var listed = JObject.Parse((await _c.SendAsync(HttpMethod.Get, "/lanronor/developer/key", null, page)).Body);
+            var revoked = await _c.SendAsync(HttpMethod.Delete, "/lanronor/developer/key", null, page);
+            var after = JObject.Parse((await _c.SendAsync(HttpMethod.Get, "/lanronor/developer/key", null, page)).Body);
+
+            Assert.StartsWith((string)created["prefix"], (string)created["key"]);
+            Assert.Equal("pending", (string)listed["keys"].First(k => (string)k["id"] == (string)created["id"])["status"]);
+            Assert.Equal(HttpStatusCode.OK, revoked.Status);
+            Assert.Equal("revoked", (string)after["keys"].First(k => (string)k["id"] == (string)created["id"])["status"]);
+            Assert.DoesNotContain((string)created["key"], after.ToString());
+        }
+
         [Theory]
-        [InlineData("GET", null, false, false, 403, "same_origin_request_required")]
+        [InlineData("GET", null, false, true, 403, "same_origin_request_required")]
         [InlineData("POST", "http://127.0.0.1:35810", false, true, 403, "same_origin_request_required")]
         [InlineData("DELETE", "http://elsewhere.example", true, true, 403, "same_origin_request_required")]
         [InlineData("GET", "http://127.0.0.1:35810", false, false, 401, "not_signed_in")]
-        [InlineData("DELETE", "http://127.0.0.1:35810", true, true, 502, "developer_service_unavailable")]
         public async Task Developer_keys_are_managed_only_from_the_connectors_pages(string method, string origin, bool header, bool signedIn, int expected, string error)
         {
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            if (!signedIn) SignOut();
             var headers = new List<(string, string)>();
             if (origin != null) headers.Add(("Origin", origin));
             if (header) headers.Add(("X-LANRONOR-Developer-Key", "1"));
@@ -360,15 +414,14 @@ namespace BackEnd.Tests
         }
 
         [Theory]
-        [InlineData("POST", "/lanronor/admin/billing-action", "/monitor/index.html", true, 503, "billing_action_unavailable")]
+        [InlineData("POST", "/lanronor/admin/billing-action", "/monitor/index.html", true, 403, "admin_required")]
         [InlineData("POST", "/lanronor/admin/billing-action", "/monitor/index.html", false, 403, "local_dev_app_required")]
         [InlineData("POST", "/lanronor/admin/developer-action", "/settingsapp/index.html", true, 403, "local_dev_app_required")]
-        [InlineData("POST", "/lanronor/admin/developer-action", "/monitor/index.html", true, 503, "developer_approval_unavailable")]
-        [InlineData("GET", "/lanronor/admin/data", "/monitor/index.html", false, 503, "admin_data_unavailable")]
+        [InlineData("POST", "/lanronor/admin/developer-action", "/monitor/index.html", true, 403, "admin_required")]
+        [InlineData("GET", "/lanronor/admin/data", "/monitor/index.html", false, 403, "admin_required")]
         [InlineData("GET", "/lanronor/admin/data", "/charts/index.html", false, 403, "local_dev_app_required")]
-        public async Task The_admin_console_answers_only_its_local_monitor_page(string method, string path, string page, bool devHeader, int expected, string error)
+        public async Task The_admin_console_answers_only_its_local_monitor_page_and_an_admin_account(string method, string path, string page, bool devHeader, int expected, string error)
         {
-            ConnectorFiles.SetAccessCode();
             var headers = new List<(string, string)> { ("Referer", ConnectorFixture.Base + page.Substring(1)) };
             if (devHeader) headers.Add(("X-lanroNor-Dev-Data", "1"));
 
@@ -398,11 +451,13 @@ namespace BackEnd.Tests
             Assert.False((bool)refused["recorded"]);
             Assert.Equal(0, UsageTotal("app_opens", "other"));
 
-            // The shutdown flush ends collection for the rest of the run (the unreachable
-            // analytics service only costs the totals).
+            // The shutdown flush sends the totals to the analytics service and ends collection for
+            // the rest of the run.
             ConnectorFiles.WritePrivacyConsent(aggregateUsage: true);
             await WebServer.FlushAggregateUsageOnShutdownAsync(0);
             Assert.Equal(0, UsageTotal("app_opens", app));
+            var sent = JObject.Parse(File.ReadAllText(Path.Combine(_c.HostedData, "state", "usage.json")));
+            Assert.Equal(1, (int)sent["totals"]["app_opens"][app]);
             active = await _c.PostJsonAsync("/lanronor/analytics/app-active", new JObject { ["app"] = app });
             Assert.False((bool)active["recorded"]);
         }
@@ -430,6 +485,15 @@ namespace BackEnd.Tests
             var (status, text) = await _c.PostAsync("/lanronor/analytics/app-active", body);
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+        }
+
+        /// <summary>Signs the connector out for one test: no access code in memory or in the settings.</summary>
+        private static void SignOut()
+        {
+            Program.accessCode = null;
+            var settings = ConnectorFiles.ReadSettings();
+            settings["root"]["accessCode"] = "";
+            ConnectorFiles.WriteSettings(settings);
         }
 
         private static Dictionary<(string Metric, string Bucket), int> UsageTotals() =>
