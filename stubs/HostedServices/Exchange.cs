@@ -119,6 +119,8 @@ namespace HostedServices
         /// <summary>
         /// Serves a file with its type, answering a single byte range ("bytes=a-b", "bytes=a-",
         /// "bytes=-n") with 206 and a range past the end with 416; 404 when the file is missing.
+        /// A request whose If-None-Match or If-Modified-Since still holds gets 304, and a Range
+        /// whose If-Range names another version gets the whole file.
         /// </summary>
         public void File(string path, string contentType)
         {
@@ -128,9 +130,23 @@ namespace HostedServices
                 return;
             }
             byte[] content = System.IO.File.ReadAllBytes(path);
-            string etag = "\"" + content.Length.ToString("x") + "-" + System.IO.File.GetLastWriteTimeUtc(path).Ticks.ToString("x") + "\"";
+            DateTime written = System.IO.File.GetLastWriteTimeUtc(path);
+            string etag = "\"" + content.Length.ToString("x") + "-" + written.Ticks.ToString("x") + "\"";
+            string lastModified = written.ToString("R");
+            string ifNoneMatch = Header("If-None-Match");
+            bool unchanged = ifNoneMatch != null
+                ? ifNoneMatch.Split(',').Any(tag => tag.Trim() == etag || tag.Trim() == "*")
+                : DateTime.TryParse(Header("If-Modified-Since"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime since)
+                    && written.AddTicks(-(written.Ticks % TimeSpan.TicksPerSecond)) <= since;
+            if (unchanged)
+            {
+                Bytes(new byte[0], contentType, 304, ("ETag", etag), ("Last-Modified", lastModified));
+                return;
+            }
             string range = Header("Range");
-            if (range != null && range.StartsWith("bytes=", StringComparison.OrdinalIgnoreCase) && !range.Contains(","))
+            string ifRange = Header("If-Range");
+            if (range != null && range.StartsWith("bytes=", StringComparison.OrdinalIgnoreCase) && !range.Contains(",")
+                && (ifRange == null || ifRange == etag || ifRange == lastModified))
             {
                 string[] bounds = range.Substring(6).Split('-');
                 long length = content.Length, start, end;
@@ -143,10 +159,10 @@ namespace HostedServices
                 }
                 byte[] part = new byte[end - start + 1];
                 Array.Copy(content, start, part, 0, part.Length);
-                Bytes(part, contentType, 206, ("Content-Range", $"bytes {start}-{end}/{length}"), ("Accept-Ranges", "bytes"), ("ETag", etag));
+                Bytes(part, contentType, 206, ("Content-Range", $"bytes {start}-{end}/{length}"), ("Accept-Ranges", "bytes"), ("ETag", etag), ("Last-Modified", lastModified));
                 return;
             }
-            Bytes(content, contentType, 200, ("Accept-Ranges", "bytes"), ("ETag", etag));
+            Bytes(content, contentType, 200, ("Accept-Ranges", "bytes"), ("ETag", etag), ("Last-Modified", lastModified));
         }
 
         public void Close()

@@ -84,6 +84,7 @@ namespace BackEnd.Tests
             var validate = typeof(Program).GetMethod("ValidateAccessCodeAsync", Private);
             if (!((Task<bool>)validate.Invoke(null, new object[] { AccessCode, false })).Result)
                 throw new InvalidOperationException("the connector did not accept the stand-in's sign-in");
+            NavigationData.Publish(HostedData);
             WebServer.CreateWebServer();
             WaitUntil(() => TryGet("/lanronor/version"), TimeSpan.FromSeconds(60), "the connector port to answer");
         }

@@ -249,6 +249,30 @@ namespace BackEnd.Tests
         public void Dispose() => Program.accessCode = _previous;
     }
 
+    /// <summary>
+    /// A connector that holds no sign-in: no access code in memory or in the settings. The
+    /// fixture's sign-in comes back on Dispose.
+    /// </summary>
+    internal sealed class SignedOut : IDisposable
+    {
+        private readonly ConnectorFileSnapshot _settings = new ConnectorFileSnapshot(ConnectorFiles.Settings);
+        private readonly string _previous = Program.accessCode;
+
+        public SignedOut()
+        {
+            var settings = ConnectorFiles.ReadSettings();
+            (settings["root"] as JObject)?.Remove("accessCode");
+            ConnectorFiles.WriteSettings(settings);
+            Program.accessCode = null;
+        }
+
+        public void Dispose()
+        {
+            _settings.Dispose();
+            Program.accessCode = _previous;
+        }
+    }
+
     /// <summary>Reads simulation variables from the simulator as a client of its own.</summary>
     internal static class SimulatorProbe
     {

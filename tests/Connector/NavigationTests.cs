@@ -5,18 +5,17 @@
  * airspace packs, the navigation data pack served by byte range, magnetic track, winds aloft and
  * grid MORA, the map tile proxies, charts and flight connections.
  *
- * The remote services these jobs rest on can't be reached here, so the tests hold the connector's
- * own side: its caches, its parsing of a saved upstream reply, and its answer when the host is
- * unreachable. A saved reply reaches the connector through UpstreamReplay, which stands in for the
- * HttpClient a route sends through for the length of one test. Data the program loads at startup
- * or reads from the files it ships (runway table, airport list, FIR boundaries, grid MORA, the
- * intersection cache, the navigation pack) is seeded where the code keeps it and removed after.
+ * The navigation data, map tile and chart services are the hosted-services stand-in: what it
+ * serves is put in its data folder (the navigation data before the connector starts, as the
+ * connector downloads it at its start; tiles and charts by the test that reads them). The other
+ * remote services are reached through UpstreamReplay, which stands in for the HttpClient a route
+ * sends through for the length of one test. Files the program ships (FIR boundaries, grid MORA)
+ * are seeded where the code reads them and removed after.
  */
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using ralveRio;
@@ -361,27 +360,10 @@ namespace BackEnd.Tests
 
         // ---- I4 Airports, runways, FIRs and runway intersections ---------------------------
 
-        private const string RunwayRowEgll27 =
-            "{\"id\":1,\"airport_ref\":2434,\"airport_ident\":\"EGLL\",\"length_ft\":12802,\"width_ft\":164,\"surface\":\"ASP\",\"lighted\":1,\"closed\":0," +
-            "\"le_ident\":\"09L\",\"le_latitude_deg\":51.4775,\"le_longitude_deg\":-0.4850,\"le_elevation_ft\":79,\"le_heading_degT\":89.6," +
-            "\"he_ident\":\"27R\",\"he_latitude_deg\":51.4777,\"he_longitude_deg\":-0.4332,\"he_elevation_ft\":78,\"he_heading_degT\":269.6}";
-        private const string RunwayRowEgkk =
-            "{\"id\":2,\"airport_ref\":2429,\"airport_ident\":\"EGKK\",\"length_ft\":10879,\"width_ft\":148,\"surface\":\"ASP\",\"lighted\":1,\"closed\":0," +
-            "\"le_ident\":\"08R\",\"le_latitude_deg\":51.1476,\"le_longitude_deg\":-0.2106,\"le_elevation_ft\":196,\"le_heading_degT\":77.3," +
-            "\"he_ident\":\"26L\",\"he_latitude_deg\":51.1544,\"he_longitude_deg\":-0.1658,\"he_elevation_ft\":202,\"he_heading_degT\":257.3}";
-        private const string RunwayTable = "[" + RunwayRowEgll27 + "," + RunwayRowEgkk + "]";
-
-        private const string AirportList =
-            "id,ident,type,name,latitude_deg,longitude_deg,elevation_ft,continent,iso_country,iso_region,municipality,scheduled_service,gps_code,iata_code\n" +
-            "2434,EGLL,large_airport,London Heathrow Airport,51.4706,-0.461941,83,EU,GB,GB-ENG,London,yes,EGLL,LHR\n" +
-            "2429,EGKK,large_airport,London Gatwick Airport,51.148102,-0.190278,202,EU,GB,GB-ENG,London,yes,EGKK,LGW\n" +
-            "9999,EGXX,closed,Closed Field Next To Heathrow,51.4690,-0.4500,80,EU,GB,GB-ENG,London,no,,\n";
-
         [Fact]
         public async Task Airports_and_runways_of_the_navigation_data_are_served_by_ident_and_position()
         {
-            using var data = new NavigationDataSeed(RunwayTable, AirportList);
-
+            // The fixture's start downloaded NavigationData's tables from the navigation data service.
             var heathrow = await _connector.GetJsonAsync("/lanronor/airports?icao=egll");
             Assert.Equal("LHR", heathrow.Value<string>("iata_code"));
             Assert.Equal("London Heathrow Airport", heathrow.Value<string>("name"));
@@ -398,7 +380,8 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.OK, runwayStatus);
             var gatwick = Assert.Single(JArray.Parse(runways));
             Assert.Equal("26L", gatwick.Value<string>("he_ident"));
-            Assert.Equal(RunwayTable, (await _connector.GetAsync("/lanronor/runways")).Body);
+            Assert.Equal(257.3, gatwick.Value<double>("he_heading_degT"));
+            Assert.Equal(2, JArray.Parse((await _connector.GetAsync("/lanronor/runways")).Body).Count);
         }
 
         [Theory]
@@ -410,7 +393,6 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/runways/intersections?icao=EGLL&runway=18", HttpStatusCode.NotFound, "runway_not_found")]
         public async Task Airport_and_runway_lookups_answer_unknown_or_invalid_requests(string path, HttpStatusCode expectedStatus, string expectedError)
         {
-            using var data = new NavigationDataSeed(RunwayTable, AirportList);
             var (status, body) = await _connector.GetAsync(path);
             Assert.Equal(expectedStatus, status);
             Assert.Equal(expectedError, JObject.Parse(body).Value<string>("error"));
@@ -423,44 +405,60 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/runways/intersections?icao=EGLL&runway=27R")]
         public async Task Airport_and_runway_routes_answer_503_until_the_navigation_data_is_loaded(string path)
         {
+            using var unloaded = new NavigationDataUnloaded();
             var (status, _) = await _connector.GetAsync(path);
             Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
         }
 
         [Fact]
-        public async Task Runway_intersections_come_from_the_intersection_cache_with_the_airport_name()
+        public async Task Runway_intersections_are_found_where_a_taxiway_of_the_map_tiles_meets_the_runway()
         {
-            using var data = new NavigationDataSeed(RunwayTable, AirportList);
-            // The service keys its cache by the airport's runway rows, as it reads them from the table.
-            string fingerprint;
-            using (var sha = SHA256.Create())
-                fingerprint = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(RunwayRowEgll27))).Replace("-", "");
-            string cacheFile = Path.Combine(_connector.AppData, "cache", "intersections", "EGLL-" + fingerprint.Substring(0, 32) + ".json");
-            Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
-            File.WriteAllText(cacheFile, new JObject
+            // Taxiway A10 runs from 200 m north of runway 09L/27R onto its centre line, 803 m from
+            // the 27R end as drawn, or 874 m along the longer published length, in the newest tile
+            // set of the map tile service.
+            var (tile, from) = TilePoint(51.4795, -0.4448);
+            var (_, to) = TilePoint(51.47766, -0.4448, tile);
+            string file = Path.Combine(_connector.HostedData, "openfreemap", "planet", "20260101_001", "14", tile.X.ToString(), tile.Y + ".pbf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, AerowayTile("taxiway", "A10", from, to));
+
+            var runway = await _connector.GetJsonAsync("/lanronor/runways/intersections?icao=egll&runway=27R");
+            Assert.Equal("London Heathrow Airport", runway.Value<string>("airportName"));
+            Assert.Equal("09L", runway.Value<string>("reciprocalRunway"));
+            var intersection = Assert.Single(runway["intersections"]);
+            Assert.Equal("A10", intersection["taxiways"][0].ToString());
+            Assert.InRange(intersection.Value<int>("distanceM"), 860, 890);
+            Assert.Equal("right", intersection.Value<string>("side"));
+        }
+
+        /// <summary>The zoom-14 tile holding a point (or the given one) and the point in its units (extent 4096).</summary>
+        private static ((int X, int Y) Tile, (long X, long Y) Point) TilePoint(double latitude, double longitude, (int X, int Y)? tile = null)
+        {
+            double x = (longitude + 180) / 360 * 16384;
+            double y = (1 - Math.Log(Math.Tan(latitude * Math.PI / 180) + 1 / Math.Cos(latitude * Math.PI / 180)) / Math.PI) / 2 * 16384;
+            var at = tile ?? ((int)x, (int)y);
+            return (at, ((long)Math.Round((x - at.X) * 4096), (long)Math.Round((y - at.Y) * 4096)));
+        }
+
+        /// <summary>A vector tile whose aeroway layer holds one line of the given class and ref.</summary>
+        private static byte[] AerowayTile(string kind, string reference, params (long X, long Y)[] points)
+        {
+            static IEnumerable<byte> Varint(ulong value) { for (; value >= 0x80; value >>= 7) yield return (byte)(value | 0x80); yield return (byte)value; }
+            static IEnumerable<byte> Field(int number, IEnumerable<byte> body) { var bytes = body.ToArray(); return Varint((ulong)(number << 3 | 2)).Concat(Varint((ulong)bytes.Length)).Concat(bytes); }
+            static IEnumerable<byte> Text(int number, string text) => Field(number, Encoding.UTF8.GetBytes(text));
+            static ulong Zigzag(long value) => (ulong)((value << 1) ^ (value >> 63));
+
+            var geometry = new List<ulong> { 9 };
+            for (int i = 0; i < points.Length; i++)
             {
-                ["Icao"] = "EGLL",
-                ["Version"] = 5,
-                ["Fingerprint"] = fingerprint,
-                ["GeneratedUtc"] = "2026-01-01T00:00:00Z",
-                ["GeometryRevision"] = "",
-                ["Runways"] = new JArray(
-                    new JObject { ["Runway"] = "27R", ["ReciprocalRunway"] = "09L", ["LengthM"] = 3902, ["HeadingDeg"] = 269.6,
-                        ["Intersections"] = new JArray(new JObject { ["Taxiways"] = new JArray("A10"), ["DistanceM"] = 800, ["Lat"] = 51.4776, ["Lon"] = -0.4448, ["Side"] = "left" }) },
-                    new JObject { ["Runway"] = "09L", ["ReciprocalRunway"] = "27R", ["LengthM"] = 3902, ["HeadingDeg"] = 89.6 })
-            }.ToString());
-            try
-            {
-                var runway = await _connector.GetJsonAsync("/lanronor/runways/intersections?icao=egll&runway=27R");
-                Assert.Equal("London Heathrow Airport", runway.Value<string>("airportName"));
-                Assert.Equal("09L", runway.Value<string>("reciprocalRunway"));
-                Assert.Equal(1, runway.Value<int>("intersectionCount"));
-                Assert.Equal("A10", runway["intersections"][0]["taxiways"][0].ToString());
+                if (i == 1) geometry.Add((ulong)(2 | (points.Length - 1) << 3));
+                geometry.Add(Zigzag(points[i].X - (i == 0 ? 0 : points[i - 1].X)));
+                geometry.Add(Zigzag(points[i].Y - (i == 0 ? 0 : points[i - 1].Y)));
             }
-            finally
-            {
-                File.Delete(cacheFile);
-            }
+            var feature = Field(2, new ulong[] { 0, 0, 1, 1 }.SelectMany(Varint)).Concat(new byte[] { 3 << 3, 2 }).Concat(Field(4, geometry.SelectMany(Varint)));
+            var layer = Text(1, "aeroway").Concat(Field(2, feature)).Concat(Text(3, "class")).Concat(Text(3, "ref"))
+                .Concat(Field(4, Text(1, kind))).Concat(Field(4, Text(1, reference))).Concat(new byte[] { 15 << 3, 2 });
+            return Field(3, layer).ToArray();
         }
 
         [Fact]
@@ -472,10 +470,10 @@ namespace BackEnd.Tests
                 ["type"] = "FeatureCollection",
                 ["features"] = new JArray(
                     Feature("EGTT", "London", "Polygon", new JArray(
-                        Ring((-6, 49), (2, 49), (2, 55), (-6, 55)),
-                        Ring((-1, 52), (-0.5, 52), (-0.5, 52.5), (-1, 52.5)))),
+                        NavigationData.Ring((-6, 49), (2, 49), (2, 55), (-6, 55)),
+                        NavigationData.Ring((-1, 52), (-0.5, 52), (-0.5, 52.5), (-1, 52.5)))),
                     Feature("EGPX", "Scottish", "MultiPolygon", new JArray(
-                        (object)new JArray((object)Ring((-10, 55), (0, 55), (0, 61), (-10, 61))))))
+                        (object)new JArray((object)NavigationData.Ring((-10, 55), (0, 55), (0, 61), (-10, 61))))))
             };
             using var shipped = new ShippedRouteManualFile("firboundaries.geojson", boundaries.ToString());
 
@@ -497,35 +495,29 @@ namespace BackEnd.Tests
             };
         }
 
-        private static JArray Ring(params (double Lon, double Lat)[] corners)
-        {
-            var ring = new JArray(corners.Select(c => new JArray(c.Lon, c.Lat)));
-            ring.Add(new JArray(corners[0].Lon, corners[0].Lat));
-            return ring;
-        }
-
         // ---- I5 Airspaces ------------------------------------------------------------------
 
         [Fact]
         public async Task Airspace_list_and_status_report_every_pack_and_its_readiness()
         {
+            // Of the packs the fixture's start asked for, the service had only Europe's.
             var list = await _connector.GetJsonAsync("/lanronor/airspaces/list");
             var packs = (JArray)list["packs"];
             Assert.Equal(new[] { "europe", "north-america", "south-america", "africa", "asia", "oceania" }, packs.Select(p => p.Value<string>("id")));
             Assert.All(packs, pack => Assert.Equal("/lanronor/airspaces/" + pack.Value<string>("id"), pack.Value<string>("url")));
-            // No pack could be downloaded here, so none is ready, and neither is the whole set.
-            Assert.All(packs, pack => Assert.False(pack.Value<bool>("ready")));
-            Assert.False(list.Value<bool>("ready"));
+            Assert.Equal(new[] { "europe" }, packs.Where(p => p.Value<bool>("ready")).Select(p => p.Value<string>("id")));
+            Assert.Contains("404", packs.Single(p => p.Value<string>("id") == "africa").Value<string>("error"));
+            Assert.True(list.Value<bool>("ready"));
             Assert.True(JToken.DeepEquals(list, await _connector.GetJsonAsync("/lanronor/airspaces")));
 
             var status = await _connector.GetJsonAsync("/lanronor/airspaces/status");
-            Assert.False(status.Value<bool>("ready"));
+            Assert.True(status.Value<bool>("ready"));
             Assert.False(status.Value<bool>("refreshing"));
         }
 
         [Theory]
         [InlineData("/lanronor/airspaces/atlantis", HttpStatusCode.NotFound, "airspace_pack_not_found")]
-        [InlineData("/lanronor/airspaces/europe", HttpStatusCode.ServiceUnavailable, "airspace_pack_not_ready")]
+        [InlineData("/lanronor/airspaces/africa", HttpStatusCode.ServiceUnavailable, "airspace_pack_not_ready")]
         public async Task Airspace_pack_route_refuses_unknown_and_unready_packs(string path, HttpStatusCode expectedStatus, string expectedError)
         {
             var (status, body) = await _connector.GetAsync(path);
@@ -534,12 +526,15 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Airspace_point_query_without_ready_packs_finds_no_airspace()
+        public async Task Airspace_pack_is_served_and_queried_without_the_firs_it_was_downloaded_with()
         {
-            var result = await _connector.PostJsonAsync("/lanronor/airspaces/query", new { mode = "point", point = new[] { -0.45, 51.47 } });
-            Assert.True(result.Value<bool>("success"));
-            Assert.Equal(0, result.Value<int>("matchedFeatureCount"));
-            Assert.Equal("FeatureCollection", result["geoJson"].Value<string>("type"));
+            var pack = await _connector.GetJsonAsync("/lanronor/airspaces/europe");
+            Assert.Equal("LONDON CTR", Assert.Single(pack["features"])["properties"].Value<string>("name"));
+
+            var inside = await _connector.PostJsonAsync("/lanronor/airspaces/query", new { mode = "point", point = new[] { -0.45, 51.47 } });
+            Assert.Equal("LONDON CTR", Assert.Single(inside["geoJson"]["features"])["properties"].Value<string>("name"));
+            var outside = await _connector.PostJsonAsync("/lanronor/airspaces/query", new { mode = "point", point = new[] { -1.5, 52.5 } });
+            Assert.Equal(0, outside.Value<int>("matchedFeatureCount"));
         }
 
         [Theory]
@@ -559,28 +554,23 @@ namespace BackEnd.Tests
         // ---- I6 Navigation data packs and search -------------------------------------------
 
         [Fact]
-        public async Task Navigation_pack_archive_is_served_by_byte_range()
+        public async Task Navigation_pack_of_the_cycle_is_downloaded_and_its_archives_served_by_byte_range()
         {
-            Assert.Equal(HttpStatusCode.NotFound, (await _connector.GetAsync("/lanronor/navdata/airways.pmtiles")).Status);
-            using var pack = new InstalledNavigationPack(("airways", 70000));
+            // The fixture's start fetches the cycle's pack in the background and installs it once
+            // every chunk decrypts with the session's data key.
+            ConnectorFixture.WaitUntil(() => _connector.GetAsync("/lanronor/navdata/airways.pmtiles").Result.Status == HttpStatusCode.OK,
+                TimeSpan.FromSeconds(60), "the navigation pack to be installed");
+            byte[] airways = File.ReadAllBytes(Path.Combine(_connector.HostedData, "navdata", "navpack", "airways.pmtiles"));
 
-            using var head = await _connector.RequestAsync(HttpMethod.Head, "lanronor/navdata/airways.pmtiles", null, ("Range", "bytes=65530-65545"));
-            Assert.Equal(HttpStatusCode.PartialContent, head.StatusCode);
-            Assert.Equal("bytes 65530-65545/70000", head.Content.Headers.ContentRange.ToString());
-            Assert.Equal(16, head.Content.Headers.ContentLength);
-            Assert.Equal("bytes", head.Headers.AcceptRanges.Single());
+            using var range = await _connector.RequestAsync(HttpMethod.Get, "lanronor/navdata/airways.pmtiles", null, ("Range", "bytes=65530-65545"));
+            Assert.Equal(HttpStatusCode.PartialContent, range.StatusCode);
+            Assert.Equal("bytes 65530-65545/" + NavigationData.AirwaysSize, range.Content.Headers.ContentRange.ToString());
+            Assert.Equal("bytes", range.Headers.AcceptRanges.Single());
+            Assert.Equal(airways.Skip(65530).Take(16), await range.Content.ReadAsByteArrayAsync());
 
-            using var whole = await _connector.RequestAsync(HttpMethod.Head, "lanronor/navdata/airways.pmtiles", null);
+            using var whole = await _connector.RequestAsync(HttpMethod.Get, "lanronor/navdata/navaids.pmtiles", null);
             Assert.Equal(HttpStatusCode.OK, whole.StatusCode);
-            Assert.Equal(70000, whole.Content.Headers.ContentLength);
-
-            // The pack's key comes with a signed-in session, which the tests don't hold: the read
-            // fails, and the connector drops the connection instead of sending a short body.
-            await Assert.ThrowsAnyAsync<Exception>(async () =>
-            {
-                using var body = await _connector.RequestAsync(HttpMethod.Get, "lanronor/navdata/airways.pmtiles", null, ("Range", "bytes=0-99"));
-                await body.Content.ReadAsByteArrayAsync();
-            });
+            Assert.Equal(File.ReadAllBytes(Path.Combine(_connector.HostedData, "navdata", "navpack", "navaids.pmtiles")), await whole.Content.ReadAsByteArrayAsync());
         }
 
         [Theory]
@@ -735,46 +725,39 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Tile_proxies_pass_ranges_and_caching_headers_between_the_map_and_the_tile_hosts()
         {
-            using var tiles = new UpstreamReplay("TileProxyClient", request =>
-            {
-                var reply = UpstreamReplay.Bytes(
-                    request.Headers.Range != null ? HttpStatusCode.PartialContent : HttpStatusCode.OK,
-                    new byte[] { 1, 2, 3, 4 }, "application/octet-stream");
-                if (request.Headers.Range != null)
-                    reply.Content.Headers.ContentRange = new ContentRangeHeaderValue(0, 3, 1000);
-                reply.Headers.ETag = new EntityTagHeaderValue("\"tile-1\"");
-                return reply;
-            });
+            byte[] world = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
+            Directory.CreateDirectory(Path.Combine(_connector.HostedData, "tiles", "pmtiles3"));
+            File.WriteAllBytes(Path.Combine(_connector.HostedData, "tiles", "pmtiles3", "world.pmtiles"), world);
+            Directory.CreateDirectory(Path.Combine(_connector.HostedData, "sigwx", "charts"));
+            File.WriteAllBytes(Path.Combine(_connector.HostedData, "sigwx", "charts", "latest.png"), new byte[] { 5, 6, 7 });
 
             using var archive = await _connector.RequestAsync(HttpMethod.Get, "lanronor/tiles/pmtiles3/world.pmtiles?v=2", null, ("Range", "bytes=0-3"));
             Assert.Equal(HttpStatusCode.PartialContent, archive.StatusCode);
             Assert.Equal("bytes 0-3/1000", archive.Content.Headers.ContentRange.ToString());
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, await archive.Content.ReadAsByteArrayAsync());
-            var forwarded = tiles.Sent.Single();
-            Assert.Equal("https://tiles.flight-connector.example/pmtiles3/world.pmtiles?v=2", forwarded.RequestUri.ToString());
-            Assert.Equal("bytes=0-3", forwarded.Headers.Range.ToString());
+            Assert.Equal(new byte[] { 0, 1, 2, 3 }, await archive.Content.ReadAsByteArrayAsync());
 
+            using var sigwx = await _connector.RequestAsync(HttpMethod.Get, "lanronor/sigwx/charts/latest.png", null);
+            Assert.Equal(new byte[] { 5, 6, 7 }, await sigwx.Content.ReadAsByteArrayAsync());
+            using var unchanged = await _connector.RequestAsync(HttpMethod.Get, "lanronor/sigwx/charts/latest.png", null, ("If-None-Match", sigwx.Headers.ETag.ToString()));
+            Assert.Equal(HttpStatusCode.NotModified, unchanged.StatusCode);
+
+            // The radar host has no imagery for this tile: a blank one comes through.
             using var radar = await _connector.RequestAsync(HttpMethod.Get, "lanronor/weather/precipitation/5/16/10.png", null);
             Assert.Equal(HttpStatusCode.OK, radar.StatusCode);
-            Assert.Equal("\"tile-1\"", radar.Headers.ETag.ToString());
-            Assert.Equal("https://radar.flight-connector.example/5/16/10.png", tiles.Sent.Last().RequestUri.ToString());
+            Assert.Equal("image/png", radar.Content.Headers.ContentType.MediaType);
         }
 
         [Theory]
-        [InlineData("/lanronor/tiles/pmtiles3/world.pmtiles", HttpStatusCode.BadGateway)]
-        [InlineData("/lanronor/sigwx/charts/latest.png", HttpStatusCode.BadGateway)]
-        [InlineData("/lanronor/weather/precipitation/5/16/10.png", HttpStatusCode.BadGateway)]
+        [InlineData("/lanronor/tiles/pmtiles3/missing.pmtiles", HttpStatusCode.NotFound)]
         [InlineData("/lanronor/tiles/pmtiles3/sub/world.pmtiles", HttpStatusCode.BadRequest)]
         [InlineData("/lanronor/tiles/pmtiles3/world.mbtiles", HttpStatusCode.BadRequest)]
         [InlineData("/lanronor/sigwx/.hidden", HttpStatusCode.BadRequest)]
         [InlineData("/lanronor/weather/precipitation/-5/16.png", HttpStatusCode.BadRequest)]
-        public async Task Tile_proxies_refuse_bad_paths_and_report_an_unreachable_host(string path, HttpStatusCode expected)
+        public async Task Tile_proxies_refuse_bad_paths_and_pass_on_a_missing_archive(string path, HttpStatusCode expected)
         {
             using var response = await _connector.Http.GetAsync(path.TrimStart('/'));
             Assert.Equal(expected, response.StatusCode);
             Assert.Contains("error", await response.Content.ReadAsStringAsync());
-            if (expected == HttpStatusCode.BadGateway)
-                Assert.Equal("no-store", response.Headers.CacheControl.ToString());
         }
 
         // ---- I9 Charts ---------------------------------------------------------------------
@@ -844,10 +827,10 @@ namespace BackEnd.Tests
         public async Task Chart_night_theme_refuses_requests_it_cannot_convert()
         {
             byte[] chart = ChartPdf();
+            using (new SignedOut())
             using (var anonymous = await PostPdfAsync("/lanronor/charts/theme", chart))
                 Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
-            using var signedIn = new SignedInAccessCode();
             using (var notPdf = await PostPdfAsync("/lanronor/charts/theme", chart, "application/octet-stream"))
                 Assert.Equal(HttpStatusCode.UnsupportedMediaType, notPdf.StatusCode);
             using (var broken = await PostPdfAsync("/lanronor/charts/theme", Encoding.ASCII.GetBytes("%PDF-1.4 broken")))
@@ -881,32 +864,33 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Chart_files_are_fetched_once_and_then_served_from_the_file_cache()
+        public async Task Charts_are_listed_and_their_files_fetched_once_and_then_served_from_the_file_cache()
         {
-            using var signedIn = new SignedInAccessCode();
             byte[] chart = ChartPdf();
-            using var provider = new UpstreamReplay("_chartProxyHttpClient", request =>
-                UpstreamReplay.Bytes(HttpStatusCode.OK, chart, "application/pdf"));
+            string file = Path.Combine(_connector.HostedData, "charts", "EGLL", "10-1.pdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, chart);
 
-            using var first = await _connector.Http.GetAsync("lanronor/charts?endpoint=chartFile&id=egll-10-1");
+            var list = await _connector.GetJsonAsync("/lanronor/charts?endpoint=listCharts&icao=EGLL");
+            string id = Assert.Single(list["charts"]).Value<string>("id");
+            using var first = await _connector.Http.GetAsync("lanronor/charts?endpoint=chartFile&id=" + Uri.EscapeDataString(id));
             Assert.Equal("Miss", first.Headers.GetValues("X-lanroNor-Chart-File-Cache").Single());
             Assert.Equal(chart, await first.Content.ReadAsByteArrayAsync());
-            using var second = await _connector.Http.GetAsync("lanronor/charts?endpoint=chartFile&id=egll-10-1");
+
+            // Gone from the chart service, the file still comes from the connector's cache.
+            File.Delete(file);
+            using var second = await _connector.Http.GetAsync("lanronor/charts?endpoint=chartFile&id=" + Uri.EscapeDataString(id));
             Assert.Equal("Hit", second.Headers.GetValues("X-lanroNor-Chart-File-Cache").Single());
             Assert.Equal(chart, await second.Content.ReadAsByteArrayAsync());
-
-            var sent = Assert.Single(provider.Sent);
-            Assert.Equal("Bearer " + SignedInAccessCode.Code, sent.Headers.Authorization.ToString());
-            Assert.EndsWith("?endpoint=chartFile&id=egll-10-1", sent.RequestUri.ToString());
         }
 
         [Theory]
         [InlineData(false, "endpoint=listCharts", HttpStatusCode.Unauthorized)]
         [InlineData(true, "endpoint=deleteCharts", HttpStatusCode.BadRequest)]
-        [InlineData(true, "endpoint=listCharts&icao=EGLL", HttpStatusCode.BadGateway)]
-        public async Task Chart_proxy_needs_a_signed_in_user_a_known_endpoint_and_the_chart_service(bool signedIn, string query, HttpStatusCode expected)
+        [InlineData(true, "endpoint=chartFile&id=EGLL%2Fnone", HttpStatusCode.NotFound)]
+        public async Task Chart_proxy_needs_a_signed_in_user_a_known_endpoint_and_a_known_chart(bool signedIn, string query, HttpStatusCode expected)
         {
-            using var session = signedIn ? new SignedInAccessCode() : null;
+            using var session = signedIn ? null : new SignedOut();
             var (status, _) = await _connector.GetAsync("/lanronor/charts?" + query);
             Assert.Equal(expected, status);
         }
@@ -967,27 +951,86 @@ namespace BackEnd.Tests
     }
 
     /// <summary>
-    /// The runway table and airport list as startup leaves them once read from the navigation
-    /// cache (the in-process connector started without them); back to not loaded on Dispose.
+    /// What the navigation data service offers the connector at its start (the fixture publishes
+    /// it before starting the server): a few airports and runways in the columns the parsers read,
+    /// the Europe airspace pack with a control zone inside a FIR, and the three archives of the
+    /// cycle's navigation pack, each a PMTiles header followed by filler.
     /// </summary>
-    internal sealed class NavigationDataSeed : IDisposable
+    internal static class NavigationData
+    {
+        public const string Airports =
+            "id,ident,type,name,latitude_deg,longitude_deg,elevation_ft,continent,iso_country,iso_region,municipality,scheduled_service,gps_code,iata_code\n" +
+            "2434,EGLL,large_airport,London Heathrow Airport,51.4706,-0.461941,83,EU,GB,GB-ENG,London,yes,EGLL,LHR\n" +
+            "2429,EGKK,large_airport,London Gatwick Airport,51.148102,-0.190278,202,EU,GB,GB-ENG,London,yes,EGKK,LGW\n" +
+            "9999,EGXX,closed,Closed Field Next To Heathrow,51.4690,-0.4500,80,EU,GB,GB-ENG,London,no,,\n";
+
+        public const string Runways =
+            "id,airport_ref,airport_ident,length_ft,width_ft,surface,lighted,closed,le_ident,le_latitude_deg,le_longitude_deg,le_elevation_ft,le_heading_degT,he_ident,he_latitude_deg,he_longitude_deg,he_elevation_ft,he_heading_degT\n" +
+            "1,2434,EGLL,12802,164,ASP,1,0,09L,51.4775,-0.4850,79,89.6,27R,51.4777,-0.4332,78,269.6\n" +
+            "2,2429,EGKK,10879,148,ASP,1,0,08R,51.1476,-0.2106,196,77.3,26L,51.1544,-0.1658,202,257.3\n";
+
+        /// <summary>Size of the airways archive: two encrypted chunks, the second one short.</summary>
+        public const int AirwaysSize = 70000;
+
+        public static void Publish(string hostedData)
+        {
+            string folder = Path.Combine(hostedData, "navdata");
+            Directory.CreateDirectory(Path.Combine(folder, "airspaces"));
+            Directory.CreateDirectory(Path.Combine(folder, "navpack"));
+            File.WriteAllText(Path.Combine(folder, "airports.csv"), Airports);
+            File.WriteAllText(Path.Combine(folder, "runways.csv"), Runways);
+            File.WriteAllText(Path.Combine(folder, "airspaces", "airspaces_europe.geojson"), new JObject
+            {
+                ["type"] = "FeatureCollection",
+                ["features"] = new JArray(
+                    Airspace("LONDON FIR", 10, (-6, 49), (2, 49), (2, 55), (-6, 55)),
+                    Airspace("LONDON CTR", 4, (-0.7, 51.3), (-0.2, 51.3), (-0.2, 51.65), (-0.7, 51.65)))
+            }.ToString());
+            foreach (var (name, size) in new[] { ("airways", AirwaysSize), ("waypoints", 5000), ("navaids", 3000) })
+            {
+                byte[] archive = Enumerable.Range(0, size).Select(i => (byte)(i * 7 + name.Length)).ToArray();
+                Encoding.ASCII.GetBytes("PMTiles\u0003").CopyTo(archive, 0);
+                File.WriteAllBytes(Path.Combine(folder, "navpack", name + ".pmtiles"), archive);
+            }
+
+            static JObject Airspace(string name, int type, params (double Lon, double Lat)[] corners) => new JObject
+            {
+                ["type"] = "Feature",
+                ["properties"] = new JObject { ["name"] = name, ["type"] = type, ["country"] = "GB", ["icaoClass"] = 3 },
+                ["geometry"] = new JObject { ["type"] = "Polygon", ["coordinates"] = new JArray((object)Ring(corners)) }
+            };
+        }
+
+        public static JArray Ring(params (double Lon, double Lat)[] corners)
+        {
+            var ring = new JArray(corners.Select(c => new JArray(c.Lon, c.Lat)));
+            ring.Add(new JArray(corners[0].Lon, corners[0].Lat));
+            return ring;
+        }
+    }
+
+    /// <summary>
+    /// The runway table and airport lookup as they are before startup has loaded them; the
+    /// downloaded ones (the table in memory, the lookup from the connector's airport cache) come
+    /// back on Dispose.
+    /// </summary>
+    internal sealed class NavigationDataUnloaded : IDisposable
     {
         private static readonly MethodInfo BuildAirportLookup =
             typeof(WebServer).GetMethod("BuildAirportLookupFromCsv", BindingFlags.NonPublic | BindingFlags.Static);
+        private readonly string _runwayJson = WebServer._runwayJson;
 
-        public NavigationDataSeed(string runwayJson, string airportCsv)
+        public NavigationDataUnloaded()
         {
-            // A new string each time: the landing index is rebuilt only for a new runway table.
-            WebServer._runwayJson = new string(runwayJson.ToCharArray());
-            BuildAirportLookup.Invoke(null, new object[] { airportCsv });
+            WebServer._runwayJson = null;
+            BuildAirportLookup.Invoke(null, new object[] { "" });
         }
 
         public void Dispose()
         {
-            WebServer._runwayJson = null;
-            lock (WebServer.LandingRunwayIndexLock)
-                WebServer._landingRunwaysByAirport = new Dictionary<string, List<Runway>>(StringComparer.OrdinalIgnoreCase);
-            BuildAirportLookup.Invoke(null, new object[] { "" });
+            WebServer._runwayJson = _runwayJson;
+            string cache = (string)typeof(WebServer).GetField("AirportCachePath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            BuildAirportLookup.Invoke(null, new object[] { File.ReadAllText(cache) });
         }
     }
 
