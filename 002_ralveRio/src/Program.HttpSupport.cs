@@ -25,8 +25,9 @@ namespace ralveRio
 
         /// <summary>
         /// Starts a VATSIM sign-in: keeps a new PKCE verifier and state for the callback and
-        /// returns the authorisation URL to send the browser to. The callback URL is
-        /// ConnectorOAuthCallback, the same one the code exchange sends.
+        /// returns the authorisation URL to send the browser to (on the hosted services when the
+        /// setting points there). The callback URL is ConnectorOAuthCallback, the same one the
+        /// code exchange sends.
         /// </summary>
         internal static string BeginVatsimAuthorization()
         {
@@ -36,14 +37,14 @@ namespace ralveRio
             string state = Base64UrlEncode(stateBytes);
             PendingVatsimCodeVerifier = verifier;
             PendingVatsimState = state;
-            return "https://auth.vatsim.net/oauth/authorize" +
+            return HostedRequestHandler.Redirect(new Uri("https://auth.vatsim.net/oauth/authorize" +
                 "?response_type=code" +
                 "&client_id=" + Uri.EscapeDataString("YOUR_VATSIM_CLIENT_ID") +
                 "&redirect_uri=" + Uri.EscapeDataString(ConnectorOAuthCallback) +
                 "&scope=" + Uri.EscapeDataString("full_name vatsim_details") +
                 "&state=" + Uri.EscapeDataString(state) +
                 "&code_challenge=" + Uri.EscapeDataString(GenerateCodeChallenge(verifier)) +
-                "&code_challenge_method=S256";
+                "&code_challenge_method=S256")).AbsoluteUri;
         }
     }
 }

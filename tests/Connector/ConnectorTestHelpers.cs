@@ -3,7 +3,8 @@
  * snapshot that puts them back after a test, requests with the headers and bodies the front end
  * sends, a reader for the connector's event streams, the stand-in for one of the connector's
  * static HttpClient fields that replays saved upstream replies, the access code a signed-in
- * connector holds, and a second simulator client that reads simulation variables back from the
+ * connector holds (or a signed-out connector), input files for the hosted-services stand-in, and a
+ * second simulator client that reads simulation variables back from the
  * SimConnect stand-in, as an observer of the simulator would.
  */
 using System.Net;
@@ -271,6 +272,44 @@ namespace BackEnd.Tests
                 if (value == null) Thread.Sleep(20);
             }
             return value ?? throw new TimeoutException("the simulator did not answer for " + name);
+        }
+    }
+
+    /// <summary>Input for the hosted-services stand-in, put into its data folder for the length of a test.</summary>
+    internal static class HostedInput
+    {
+        /// <summary>Writes the files (paths relative to the data folder); on Dispose they are as they were before.</summary>
+        public static ConnectorFileSnapshot PutHosted(this ConnectorFixture c, params (string Path, string Content)[] files)
+        {
+            var snapshot = new ConnectorFileSnapshot(files.Select(file => Path.Combine(c.HostedData, file.Path)).ToArray());
+            foreach (var (path, content) in files)
+            {
+                string full = Path.Combine(c.HostedData, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(full));
+                File.WriteAllText(full, content);
+            }
+            return snapshot;
+        }
+    }
+
+    /// <summary>A connector without an access code, in memory or in its settings, for the length of a test.</summary>
+    internal sealed class SignedOut : IDisposable
+    {
+        private readonly ConnectorFileSnapshot _settings = new ConnectorFileSnapshot(ConnectorFiles.Settings);
+        private readonly SignedInAccessCode _session = new SignedInAccessCode();
+
+        public SignedOut()
+        {
+            Program.accessCode = null;
+            var settings = ConnectorFiles.ReadSettings();
+            (settings["root"] as JObject)?.Remove("accessCode");
+            ConnectorFiles.WriteSettings(settings);
+        }
+
+        public void Dispose()
+        {
+            _session.Dispose();
+            _settings.Dispose();
         }
     }
 }

@@ -346,9 +346,12 @@ namespace BackEnd.Tests
         public async Task Final_loadsheet_is_issued_for_the_linked_plan_once_fuel_and_boarding_are_complete()
         {
             FuelSim.Load(_c, FuelSim.Parked());
-            FuelSim.SetSimBriefPlan(Plan("F3-PLAN-1"));
+            // The plan comes from SimBrief as the user's latest, through the connector's refresh.
+            using var user = NavigationTests.WithSimBriefUser("4242");
+            using var ofp = _c.PutHosted(("simbrief/4242/F3-PLAN-1.json", Plan("F3-PLAN-1").ToString()));
             try
             {
+                Assert.Equal("F3-PLAN-1", (string)(await _c.PostJsonAsync("/lanronor/simbrief/refresh", new { }))["requestId"]);
                 var link = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-PLAN-1" });
                 Assert.Equal("F3-PLAN-1", (string)link["request_id"]);
 

@@ -5,10 +5,11 @@
  * airspace packs, the navigation data pack served by byte range, magnetic track, winds aloft and
  * grid MORA, the map tile proxies, charts and flight connections.
  *
- * The remote services these jobs rest on can't be reached here, so the tests hold the connector's
- * own side: its caches, its parsing of a saved upstream reply, and its answer when the host is
- * unreachable. A saved reply reaches the connector through UpstreamReplay, which stands in for the
- * HttpClient a route sends through for the length of one test. Data the program loads at startup
+ * The remote services these jobs rest on are the hosted-services stand-in, given its input in its
+ * data folder (SimBrief plans, the wind grid, flight routes) and signed in to on its approve pages
+ * as a user does (Navigraph, VATSIM). A reply the stand-in never gives (a malformed one) reaches the
+ * connector through UpstreamReplay, which stands in for the HttpClient a route sends through for
+ * the length of one test. Data the program loads at startup
  * or reads from the files it ships (runway table, airport list, FIR boundaries, grid MORA, the
  * intersection cache, the navigation pack) is seeded where the code keeps it and removed after.
  */
@@ -48,12 +49,8 @@ namespace BackEnd.Tests
             ["crew"] = new JObject { ["fo"] = "Jane  Doe" }
         }.ToString();
 
-        private static string SavedOfpXml(string requestId) =>
-            "<?xml version=\"1.0\" encoding=\"utf-8\"?><OFP><params><request_id>" + requestId +
-            "</request_id></params><origin><icao_code>EGLL</icao_code></origin></OFP>";
-
         /// <summary>The signed-in user's SimBrief id, where the refresh looks it up; the settings come back on Dispose.</summary>
-        private static ConnectorFileSnapshot WithSimBriefUser(string simBriefId)
+        internal static ConnectorFileSnapshot WithSimBriefUser(string simBriefId)
         {
             var snapshot = new ConnectorFileSnapshot(ConnectorFiles.Settings);
             var settings = ConnectorFiles.ReadSettings();
@@ -66,30 +63,28 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task SimBrief_refresh_caches_the_saved_plan_and_serves_it_as_json_xml_and_request_id()
+        public async Task SimBrief_refresh_caches_the_users_latest_plan_and_serves_it_as_json_xml_and_request_id()
         {
             using var settings = WithSimBriefUser(SimBriefPilotId);
-            using var simBrief = new UpstreamReplay("_simBriefHttpClient", request =>
-                request.RequestUri.Query.Contains("json=1")
-                    ? UpstreamReplay.Text(HttpStatusCode.OK, SavedOfpJson("170000001"), "application/json")
-                    : UpstreamReplay.Text(HttpStatusCode.OK, SavedOfpXml("170000001"), "application/xml"));
+            using var plan = _connector.PutHosted(("simbrief/" + SimBriefPilotId + "/ofp.json", SavedOfpJson("170000001")));
             using var cache = new SimBriefCacheReset();
 
             var refreshed = await _connector.PostJsonAsync("/lanronor/simbrief/refresh", new { });
             Assert.True(refreshed.Value<bool>("success"));
             Assert.Equal("170000001", refreshed.Value<string>("requestId"));
             Assert.Equal("userid", refreshed.Value<string>("lookupType"));
-            Assert.All(simBrief.Requests, uri => Assert.Contains("userid=" + SimBriefPilotId, uri.Query));
 
             using (var json = await _connector.Http.GetAsync("lanronor/simbrief/json"))
             {
                 Assert.Equal(HttpStatusCode.OK, json.StatusCode);
-                Assert.True(JToken.DeepEquals(JObject.Parse(SavedOfpJson("170000001")), JObject.Parse(await json.Content.ReadAsStringAsync())));
+                var served = JObject.Parse(await json.Content.ReadAsStringAsync());
+                Assert.Equal("170000001", (string)served["params"]["request_id"]);
+                Assert.Equal("G-XWBA", (string)served["aircraft"]["reg"]);
                 Assert.Equal(SimBriefPilotId, json.Headers.GetValues("X-lanroNor-SimBrief-User").Single());
             }
             var (xmlStatus, xml) = await _connector.GetAsync("/lanronor/simbrief/xml");
             Assert.Equal(HttpStatusCode.OK, xmlStatus);
-            Assert.Equal(SavedOfpXml("170000001"), xml);
+            Assert.Contains("<request_id>170000001</request_id>", xml);
 
             var requestId = await _connector.GetJsonAsync("/lanronor/simbrief/request-id");
             Assert.True(requestId.Value<bool>("cached"));
@@ -113,41 +108,33 @@ namespace BackEnd.Tests
             Assert.Null(requestId.Value<string>("requestId"));
         }
 
-        public static IEnumerable<object[]> RejectedSimBriefReplies => new[]
-        {
-            // The JSON and XML forms describe different plans.
-            new object[] { HttpStatusCode.OK, SavedOfpXml("170000002"), HttpStatusCode.BadGateway, "simbrief_format_plan_mismatch" },
-            // A DOCTYPE is refused instead of expanding entities.
-            new object[] { HttpStatusCode.OK, "<!DOCTYPE OFP [<!ENTITY id \"170000001\">]><OFP><params><request_id>&id;</request_id></params></OFP>", HttpStatusCode.BadGateway, "simbrief_invalid_xml" },
-            // SimBrief's own refusal (unknown user) passes its status through.
-            new object[] { HttpStatusCode.BadRequest, SavedOfpXml("170000001"), HttpStatusCode.BadRequest, "simbrief_request_failed" },
-        };
-
+        // What SimBrief's two forms can hold that the refresh refuses: forms of two different plans
+        // (a plan made between the two fetches), and a DOCTYPE, refused instead of expanding entities.
         [Theory]
-        [MemberData(nameof(RejectedSimBriefReplies))]
-        public async Task SimBrief_refresh_keeps_the_cache_empty_when_the_fetched_plan_is_refused(
-            HttpStatusCode upstreamStatus, string xmlReply, HttpStatusCode expectedStatus, string expectedError)
+        [InlineData("<OFP><params><request_id>170000002</request_id></params></OFP>", "simbrief_format_plan_mismatch")]
+        [InlineData("<!DOCTYPE OFP [<!ENTITY id \"170000001\">]><OFP><params><request_id>&id;</request_id></params></OFP>", "simbrief_invalid_xml")]
+        public async Task SimBrief_refresh_keeps_the_cache_empty_when_the_fetched_plan_is_refused(string xmlReply, string expectedError)
         {
             using var settings = WithSimBriefUser(SimBriefPilotId);
             using var simBrief = new UpstreamReplay("_simBriefHttpClient", request =>
                 request.RequestUri.Query.Contains("json=1")
-                    ? UpstreamReplay.Text(upstreamStatus, SavedOfpJson("170000001"), "application/json")
+                    ? UpstreamReplay.Text(HttpStatusCode.OK, SavedOfpJson("170000001"), "application/json")
                     : UpstreamReplay.Text(HttpStatusCode.OK, xmlReply, "application/xml"));
             using var cache = new SimBriefCacheReset();
 
             var (status, body) = await _connector.PostAsync("/lanronor/simbrief/refresh", new { });
-            Assert.Equal(expectedStatus, status);
+            Assert.Equal(HttpStatusCode.BadGateway, status);
             Assert.Equal(expectedError, JObject.Parse(body).Value<string>("error"));
             Assert.Equal(HttpStatusCode.NotFound, (await _connector.GetAsync("/lanronor/simbrief/json")).Status);
         }
 
         [Fact]
-        public async Task SimBrief_refresh_answers_502_when_simbrief_cannot_be_reached()
+        public async Task SimBrief_refresh_passes_on_simbriefs_refusal_of_an_unknown_user()
         {
-            using var settings = WithSimBriefUser(SimBriefPilotId);
+            using var settings = WithSimBriefUser("555");
             using var cache = new SimBriefCacheReset();
             var (status, body) = await _connector.PostAsync("/lanronor/simbrief/refresh", new { });
-            Assert.Equal(HttpStatusCode.BadGateway, status);
+            Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal("simbrief_request_failed", JObject.Parse(body).Value<string>("error"));
         }
 
@@ -166,11 +153,10 @@ namespace BackEnd.Tests
 
         // ---- I2 Navigraph account link -----------------------------------------------------
 
-        private static string Jwt(JObject claims)
-        {
-            static string Segment(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            return Segment("{\"alg\":\"none\"}") + "." + Segment(claims.ToString()) + ".sig";
-        }
+        private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        private static string Jwt(JObject claims) =>
+            Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"none\"}")) + "." + Base64Url(Encoding.UTF8.GetBytes(claims.ToString())) + ".sig";
 
         private static void SeedNavigraphConnection(string owner, string accessToken)
         {
@@ -183,34 +169,6 @@ namespace BackEnd.Tests
                 ["simbrief_token_type"] = "Bearer",
                 ["simbrief_expires_in"] = "3600"
             }.ToString());
-        }
-
-        [Fact]
-        public async Task Navigraph_session_reports_the_linked_account_and_disconnect_removes_it()
-        {
-            string accessToken = Jwt(new JObject { ["simbrief_id"] = SimBriefPilotId, ["preferred_username"] = "jdoe", ["exp"] = 4102444800L });
-            SeedNavigraphConnection(ConnectorFixture.UserId, accessToken);
-            try
-            {
-                var (status, text) = await _connector.GetAsync("/lanronor/navigraph/session");
-                Assert.Equal(HttpStatusCode.OK, status);
-                var session = JObject.Parse(text);
-                Assert.True(session.Value<bool>("connected"));
-                Assert.Equal(accessToken, session.Value<string>("access_token"));
-                Assert.Equal(SimBriefPilotId, session.Value<string>("simbriefId"));
-                Assert.Equal("jdoe", session.Value<string>("name"));
-                Assert.Equal(new DateTime(2100, 1, 1, 0, 0, 0, DateTimeKind.Utc), session.Value<DateTime>("expiresAtUtc").ToUniversalTime());
-                Assert.DoesNotContain("navigraph-refresh-token", text);
-
-                var disconnected = await _connector.PostJsonAsync("/lanronor/navigraph/disconnect", new { });
-                Assert.False(disconnected.Value<bool>("connected"));
-                Assert.False(File.Exists(UserDataStorage.NavigraphCredentialsPath));
-                Assert.False((await _connector.GetJsonAsync("/lanronor/navigraph/session")).Value<bool>("connected"));
-            }
-            finally
-            {
-                File.Delete(UserDataStorage.NavigraphCredentialsPath);
-            }
         }
 
         [Fact]
@@ -230,16 +188,52 @@ namespace BackEnd.Tests
             }
         }
 
-        [Fact]
-        public async Task Navigraph_refresh_keeps_the_connection_when_the_identity_service_is_unreachable()
+        /// <summary>
+        /// Approves a sign-in on the stand-in's approve page as a user does (the page's form holds
+        /// the request's fields and the account typed in) and returns where the browser is sent.
+        /// </summary>
+        private static async Task<Uri> ApproveSignInAsync(Uri authorize, string accountId, string accountName)
         {
-            SeedNavigraphConnection(ConnectorFixture.UserId, Jwt(new JObject { ["simbrief_id"] = SimBriefPilotId }));
+            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            var fields = ParseQuery(authorize.Query);
+            fields["account_id"] = accountId;
+            fields["account_name"] = accountName;
+            using var approved = await browser.PostAsync(authorize, new FormUrlEncodedContent(fields));
+            Assert.Equal(HttpStatusCode.Found, approved.StatusCode);
+            return approved.Headers.Location;
+        }
+
+        [Fact]
+        public async Task Navigraph_links_from_a_finished_sign_in_refreshes_and_disconnects()
+        {
+            string verifier = "navigraph-verifier-" + Guid.NewGuid().ToString("N");
+            string challenge = Base64Url(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(verifier)));
+            var authorize = new Uri(_connector.Hosted, "identity.api.navigraph.com/connect/authorize?response_type=code&client_id=YOUR_NAVIGRAPH_CLIENT_ID" +
+                "&redirect_uri=" + Uri.EscapeDataString(Program.ConnectorOAuthCallback) + "&code_challenge=" + challenge + "&code_challenge_method=S256");
+            string code = ParseQuery((await ApproveSignInAsync(authorize, SimBriefPilotId, "jdoe")).Query)["code"];
             try
             {
-                var (status, body) = await _connector.PostAsync("/lanronor/navigraph/refresh", new { });
-                Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
-                Assert.Equal("navigraph_unavailable", JObject.Parse(body).Value<string>("error"));
-                Assert.True((await _connector.GetJsonAsync("/lanronor/navigraph/session")).Value<bool>("connected"));
+                var linked = await _connector.PostJsonAsync("/lanronor/navigraph/auth", new { code, code_verifier = verifier });
+                Assert.True(linked.Value<bool>("connected"));
+                Assert.Equal(SimBriefPilotId, linked.Value<string>("simbriefId"));
+                Assert.Equal("jdoe", linked.Value<string>("name"));
+                Assert.InRange(linked.Value<DateTime>("expiresAtUtc").ToUniversalTime(), DateTime.UtcNow.AddMinutes(55), DateTime.UtcNow.AddMinutes(65));
+                string refreshToken = (string)JObject.Parse(File.ReadAllText(UserDataStorage.NavigraphCredentialsPath))["simbrief_refresh_token"];
+                Assert.DoesNotContain(refreshToken, (await _connector.GetAsync("/lanronor/navigraph/session")).Body);
+
+                // The code was used up by the link.
+                var (replayed, replayBody) = await _connector.PostAsync("/lanronor/navigraph/auth", new { code, code_verifier = verifier });
+                Assert.Equal(HttpStatusCode.Unauthorized, replayed);
+                Assert.Equal("navigraph_authorization_required", JObject.Parse(replayBody).Value<string>("error"));
+
+                var refreshed = await _connector.PostJsonAsync("/lanronor/navigraph/refresh", new { });
+                Assert.Equal(SimBriefPilotId, refreshed.Value<string>("simbriefId"));
+                Assert.NotEqual(linked.Value<string>("access_token"), refreshed.Value<string>("access_token"));
+
+                var disconnected = await _connector.PostJsonAsync("/lanronor/navigraph/disconnect", new { });
+                Assert.False(disconnected.Value<bool>("connected"));
+                Assert.False(File.Exists(UserDataStorage.NavigraphCredentialsPath));
+                Assert.False((await _connector.GetJsonAsync("/lanronor/navigraph/session")).Value<bool>("connected"));
             }
             finally
             {
@@ -261,29 +255,52 @@ namespace BackEnd.Tests
         // ---- I3 VATSIM account link --------------------------------------------------------
 
         [Fact]
-        public async Task Vatsim_login_redirects_with_pkce_and_the_callback_accepts_only_the_pending_state_once()
+        public async Task Vatsim_links_through_the_sign_in_page_with_pkce_refreshes_and_disconnects()
         {
             using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = ConnectorFixture.Base };
             using var login = await client.GetAsync("oauth/login");
             Assert.True((int)login.StatusCode is >= 300 and < 400, "login gave " + login.StatusCode);
             Uri authorize = login.Headers.Location;
-            Assert.Equal("auth.vatsim.net", authorize.Host);
+            Assert.StartsWith(_connector.Hosted + "auth.vatsim.net/oauth/authorize?", authorize.AbsoluteUri);
             var query = ParseQuery(authorize.Query);
-            Assert.Equal("code", query["response_type"]);
             Assert.Equal("S256", query["code_challenge_method"]);
-            Assert.False(string.IsNullOrEmpty(query["code_challenge"]));
             Assert.Equal("http://localhost:35810/oauth/callback", query["redirect_uri"]);
-            string state = query["state"];
 
-            var (wrongState, _) = await _connector.GetAsync("/oauth/callback?code=abc&state=not-" + state);
+            var (wrongState, _) = await _connector.GetAsync("/oauth/callback?code=abc&state=not-" + query["state"]);
             Assert.Equal(HttpStatusCode.BadRequest, wrongState);
 
-            // VATSIM can't be reached here, so the exchange of the code fails; the pending sign-in
-            // is used up all the same.
-            var (exchanged, _) = await _connector.GetAsync("/oauth/callback?code=abc&state=" + Uri.EscapeDataString(state));
-            Assert.Equal(HttpStatusCode.BadGateway, exchanged);
-            var (replayed, _) = await _connector.GetAsync("/oauth/callback?code=abc&state=" + Uri.EscapeDataString(state));
-            Assert.Equal(HttpStatusCode.BadRequest, replayed);
+            Uri callback = await ApproveSignInAsync(authorize, "1234567", "Jane Doe");
+            Assert.Equal(query["redirect_uri"], callback.GetLeftPart(UriPartial.Path));
+            try
+            {
+                var (linked, page) = await _connector.GetAsync(callback.PathAndQuery);
+                Assert.Equal(HttpStatusCode.OK, linked);
+                Assert.Contains("VATSIM account linked", page);
+                // The pending sign-in was used up.
+                Assert.Equal(HttpStatusCode.BadRequest, (await _connector.GetAsync(callback.PathAndQuery)).Status);
+
+                var stored = JObject.Parse(File.ReadAllText(UserDataStorage.VatsimCredentialsPath));
+                Assert.Equal("1234567", (string)stored["vatsimUser"]["data"]["cid"]);
+                var (_, settings) = await _connector.GetAsync("/lanronor/settings/get");
+                Assert.Equal((string)stored["vatsimAccessToken"], (string)JObject.Parse(settings)["root"]["vatsimAccessToken"]);
+                Assert.DoesNotContain((string)stored["vatsimRefreshToken"], settings);
+
+                var validated = await _connector.PostJsonAsync("/oauth/vatsim/validate", new { accessToken = (string)stored["vatsimAccessToken"] });
+                Assert.True(validated.Value<bool>("valid"));
+                var refreshed = await _connector.PostJsonAsync("/oauth/vatsim/refresh", new { refreshToken = (string)stored["vatsimRefreshToken"] });
+                Assert.True(refreshed.Value<bool>("success"));
+                Assert.NotEqual((string)stored["vatsimAccessToken"], refreshed.Value<string>("accessToken"));
+                Assert.Equal("1234567", (string)refreshed["user"]["data"]["cid"]);
+
+                var disconnected = await _connector.PostJsonAsync("/lanronor/vatsim/disconnect", new { });
+                Assert.False(disconnected.Value<bool>("connected"));
+                Assert.False(File.Exists(UserDataStorage.VatsimCredentialsPath));
+                Assert.Null(JObject.Parse((await _connector.GetAsync("/lanronor/settings/get")).Body)["root"]?["vatsimAccessToken"]);
+            }
+            finally
+            {
+                File.Delete(UserDataStorage.VatsimCredentialsPath);
+            }
 
             var (closeStatus, closePage) = await _connector.GetAsync("/oauth/close");
             Assert.Equal(HttpStatusCode.OK, closeStatus);
@@ -300,29 +317,6 @@ namespace BackEnd.Tests
                 ["vatsimRefreshToken"] = "vatsim-refresh-token",
                 ["vatsimUser"] = new JObject { ["data"] = new JObject { ["cid"] = "1234567" } }
             }.ToString());
-        }
-
-        [Fact]
-        public async Task Vatsim_disconnect_removes_the_linked_account_from_the_client_settings()
-        {
-            SeedVatsimConnection();
-            try
-            {
-                var (_, before) = await _connector.GetAsync("/lanronor/settings/get");
-                var root = JObject.Parse(before)["root"];
-                Assert.Equal("vatsim-access-token", root.Value<string>("vatsimAccessToken"));
-                Assert.DoesNotContain("vatsim-refresh-token", before);
-
-                var disconnected = await _connector.PostJsonAsync("/lanronor/vatsim/disconnect", new { });
-                Assert.False(disconnected.Value<bool>("connected"));
-                Assert.False(File.Exists(UserDataStorage.VatsimCredentialsPath));
-                var (_, after) = await _connector.GetAsync("/lanronor/settings/get");
-                Assert.Null(JObject.Parse(after)["root"]?["vatsimAccessToken"]);
-            }
-            finally
-            {
-                File.Delete(UserDataStorage.VatsimCredentialsPath);
-            }
         }
 
         [Fact]
@@ -653,32 +647,36 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Winds_aloft_interpolate_each_leg_between_pressure_levels_from_the_forecast()
         {
-            using var openMeteo = new UpstreamReplay("_weatherForecastHttpClient", request =>
-                request.RequestUri.Query.Contains("700hPa")
-                    ? UpstreamReplay.Text(HttpStatusCode.OK, new JObject
-                    {
-                        ["current"] = new JObject
-                        {
-                            ["time"] = "2026-01-01T12:00",
-                            ["wind_speed_700hPa"] = 20, ["wind_direction_700hPa"] = 350, ["geopotential_height_700hPa"] = 2848, ["temperature_700hPa"] = -4,
-                            ["wind_speed_600hPa"] = 20, ["wind_direction_600hPa"] = 10, ["geopotential_height_600hPa"] = 3248, ["temperature_600hPa"] = -10
-                        }
-                    }.ToString(), "application/json")
-                    : UpstreamReplay.Text(HttpStatusCode.InternalServerError, "{}", "application/json"));
+            static JObject Level(int speed, int direction, int height, int temperature) => new JObject
+            {
+                ["wind_speed"] = speed, ["wind_direction"] = direction, ["geopotential_height"] = height, ["temperature"] = temperature
+            };
+            using var grid = _connector.PutHosted(("winds/grid.json", new JObject
+            {
+                ["time"] = "2026-01-01T12:00",
+                ["step"] = 1,
+                ["points"] = new JArray(
+                    new JObject { ["latitude"] = 51, ["longitude"] = 0, ["levels"] = new JObject { ["700"] = Level(20, 350, 2848, -4), ["600"] = Level(20, 10, 3248, -10) } },
+                    new JObject { ["latitude"] = 41, ["longitude"] = -74, ["levels"] = new JObject { ["700"] = Level(40, 270, 2848, -6), ["600"] = Level(40, 270, 3248, -12) } })
+            }.ToString()));
 
             var winds = await _connector.PostJsonAsync("/lanronor/navigation/winds", new
             {
                 legs = new[]
                 {
                     new { latitude = 51.0, longitude = 0.0, altitudeFeet = 38000.0 },
-                    new { latitude = 51.0, longitude = 0.0, altitudeFeet = 10000.0 }
+                    new { latitude = 51.0, longitude = 0.0, altitudeFeet = 10000.0 },
+                    new { latitude = 40.64, longitude = -73.78, altitudeFeet = 10000.0 },
+                    new { latitude = -30.0, longitude = 100.0, altitudeFeet = 10000.0 }
                 }
             });
             Assert.True(winds.Value<bool>("ok"));
             var results = (JArray)winds["results"];
-            // The leg whose forecast call failed is marked on its own, in its place.
+            // Legs the forecast has no values for (a level or a place off the grid) are marked on
+            // their own, in their place.
             Assert.False(results[0].Value<bool>("ok"));
             Assert.Equal(0, results[0].Value<int>("index"));
+            Assert.False(results[3].Value<bool>("ok"));
             var tenThousand = results[1];
             Assert.True(tenThousand.Value<bool>("ok"));
             Assert.Equal(700, tenThousand.Value<int>("lowerPressureHpa"));
@@ -687,6 +685,7 @@ namespace BackEnd.Tests
             Assert.Equal(0, tenThousand.Value<double>("windDirection"));
             Assert.Equal(19.7, tenThousand.Value<double>("windSpeed"));
             Assert.Equal(-7.0, tenThousand.Value<double>("temperatureC"));
+            Assert.Equal(270, results[2].Value<double>("windDirection"));
         }
 
         [Theory]
@@ -914,34 +913,33 @@ namespace BackEnd.Tests
         // ---- I11 Flight connections --------------------------------------------------------
 
         [Fact]
-        public async Task Flight_connections_relay_the_lookup_with_normalised_parameters()
+        public async Task Flight_connections_are_looked_up_with_normalised_parameters()
         {
-            using var signedIn = new SignedInAccessCode();
-            const string connections = "{\"connections\":[{\"flight\":\"BA283\",\"departureUtc\":\"2026-03-01T16:00:00Z\"}]}";
-            using var service = new UpstreamReplay("_flightDataProxyHttpClient", request =>
-                UpstreamReplay.Text(HttpStatusCode.OK, connections, "application/json"));
+            using var routes = _connector.PutHosted(("connections/routes.json", new JArray(
+                new JObject { ["flight"] = "BA117", ["from"] = "EGLL", ["to"] = "KJFK", ["departs"] = "14:00" },
+                new JObject { ["flight"] = "BA283", ["from"] = "EGLL", ["to"] = "KLAX", ["departs"] = "16:00" },
+                new JObject { ["flight"] = "BA9", ["from"] = "EGLL", ["to"] = "VTBS", ["departs"] = "21:25" },
+                new JObject { ["flight"] = "BA15", ["from"] = "EGLL", ["to"] = "WSSS", ["departs"] = "21:35" },
+                new JObject { ["flight"] = "AF1681", ["from"] = "LFPG", ["to"] = "EGLL", ["departs"] = "16:00" }).ToString()));
 
+            // Arriving 13:30 UTC: the default 60-minute minimum leaves out BA117, and the window
+            // of 600 minutes is cut to 480 (until 21:30), which leaves out BA15.
             using var response = await _connector.Http.GetAsync("lanronor/flight/connections?airport=%20egll%20&arrivalUtc=2026-03-01T14:30:00%2B01:00&windowMinutes=600");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal(connections, await response.Content.ReadAsStringAsync());
+            var connections = JObject.Parse(await response.Content.ReadAsStringAsync())["connections"];
+            Assert.Equal(new[] { "BA283", "BA9" }, connections.Select(c => (string)c["flight"]));
+            Assert.Equal(new DateTime(2026, 3, 1, 16, 0, 0, DateTimeKind.Utc), connections[0].Value<DateTime>("departureUtc").ToUniversalTime());
             Assert.True(response.Headers.CacheControl.Private);
             Assert.Equal(TimeSpan.FromMinutes(5), response.Headers.CacheControl.MaxAge);
-            var query = ParseQuery(service.Sent.Single().RequestUri.Query);
-            Assert.Equal("EGLL", query["airport"]);
-            Assert.Equal("2026-03-01T13:30:00.0000000+00:00", query["arrivalUtc"]);
-            Assert.Equal("60", query["minimumMinutes"]);
-            Assert.Equal("480", query["windowMinutes"]);
-            Assert.Equal("Bearer " + SignedInAccessCode.Code, service.Sent.Single().Headers.Authorization.ToString());
         }
 
         [Theory]
         [InlineData(true, "airport=EGL1&arrivalUtc=2026-03-01T14:30:00Z", HttpStatusCode.BadRequest)]
         [InlineData(true, "airport=EGLL&arrivalUtc=soon", HttpStatusCode.BadRequest)]
         [InlineData(false, "airport=EGLL&arrivalUtc=2026-03-01T14:30:00Z", HttpStatusCode.Unauthorized)]
-        [InlineData(true, "airport=EGLL&arrivalUtc=2026-03-01T14:30:00Z", HttpStatusCode.BadGateway)]
-        public async Task Flight_connections_refuse_bad_lookups_and_report_an_unreachable_service(bool signedIn, string query, HttpStatusCode expected)
+        public async Task Flight_connections_refuse_bad_lookups_and_a_signed_out_connector(bool signedIn, string query, HttpStatusCode expected)
         {
-            using var session = signedIn ? new SignedInAccessCode() : null;
+            using var session = signedIn ? null : new SignedOut();
             using var response = await _connector.Http.GetAsync("lanronor/flight/connections?" + query);
             Assert.Equal(expected, response.StatusCode);
             Assert.Equal("no-store", response.Headers.CacheControl.ToString());

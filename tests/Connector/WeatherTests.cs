@@ -1,10 +1,11 @@
 /*
  * Tests of the connector's weather and ATIS job, run against the in-process connector over the
  * routes the weather apps call: the METAR relay, VATSIM and FAA ATIS, sunrise and sunset, and the
- * Windy embed page. The weather services can't be reached here, so the relay is given saved
- * replies through UpstreamReplay (see ConnectorTestHelpers.cs) to test its per-request cache and its
- * checks of what the service sends back, and the unreachable case is tested as it is.
+ * Windy embed page. The weather sources are the hosted-services stand-in, whose reports and ATIS
+ * entries a test puts into its data folder; its refusals of stations it has no data for test the
+ * relay's answer to a failed source, and changing the data tests the relay's per-request cache.
  */
+using System.Globalization;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -24,52 +25,55 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Metar_relay_serves_the_reports_of_the_stations_and_reuses_them_for_a_minute()
         {
-            const string reports = "[{\"icaoId\":\"EGLL\",\"rawOb\":\"EGLL 011150Z 24012KT 9999 FEW030 12/06 Q1018\"},{\"icaoId\":\"EGKK\",\"rawOb\":\"EGKK 011150Z 23010KT CAVOK 13/05 Q1018\"}]";
-            using var aviationWeather = new UpstreamReplay("_avwxExternalHttpClient", request =>
-                UpstreamReplay.Text(HttpStatusCode.OK, reports, "application/json"));
+            const string egll = "{\"icaoId\":\"EGLL\",\"rawOb\":\"EGLL 011150Z 24012KT 9999 FEW030 12/06 Q1018\"}";
+            const string egkk = "{\"icaoId\":\"EGKK\",\"rawOb\":\"EGKK 011150Z 23010KT CAVOK 13/05 Q1018\"}";
+            using var reports = _connector.PutHosted(("weather/metar/EGLL.json", egll), ("weather/metar/EGKK.json", egkk));
 
-            var (status, body) = await _connector.PostAsync("/lanronor/weather/metar", new { ids = "egll, EGKK egll" });
+            // A station without a report (EGZZ) is left out of the list.
+            var (status, body) = await _connector.PostAsync("/lanronor/weather/metar", new { ids = "egll, EGKK egll egzz" });
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal(reports, body);
-            var sent = Assert.Single(aviationWeather.Sent);
-            Assert.EndsWith("&ids=" + Uri.EscapeDataString("EGLL,EGKK"), sent.RequestUri.AbsoluteUri);
+            Assert.Equal("[" + egll + "," + egkk + "]", body);
 
             // The same station list within the minute is answered from the cache.
-            var (again, againBody) = await _connector.PostAsync("/lanronor/weather/metar", new { stations = new[] { "EGLL", "EGKK" } });
+            File.Delete(Path.Combine(_connector.HostedData, "weather/metar/EGKK.json"));
+            var (again, againBody) = await _connector.PostAsync("/lanronor/weather/metar", new { stations = new[] { "EGLL", "EGKK", "EGZZ" } });
             Assert.Equal(HttpStatusCode.OK, again);
-            Assert.Equal(reports, againBody);
-            Assert.Single(aviationWeather.Sent);
+            Assert.Equal(body, againBody);
         }
 
         [Fact]
-        public async Task Atis_relay_caches_only_replies_of_the_expected_shape()
+        public async Task Atis_relay_serves_the_network_and_digital_atis_and_keeps_no_refusal()
         {
-            var reply = "{\"error\":\"station offline\"}";
-            using var atis = new UpstreamReplay("_avwxExternalHttpClient", request =>
-                UpstreamReplay.Text(HttpStatusCode.OK, reply, "application/json"));
+            using var entries = _connector.PutHosted(
+                ("weather/vatsim-atis/EGLL_ATIS.json", "{\"callsign\":\"EGLL_ATIS\",\"atis_code\":\"B\"}"),
+                ("weather/vatsim-atis/EGKK_ATIS.json", "{\"callsign\":\"EGKK_ATIS\",\"atis_code\":\"K\"}"),
+                ("weather/d-atis/KLAX.json", "[{\"airport\":\"KLAX\",\"type\":\"combined\",\"datis\":\"LAX ATIS INFO C\"}]"));
+            var network = JArray.Parse((await _connector.GetAsync("/lanronor/weather/vatsim-atis")).Body);
+            Assert.Equal(new[] { "EGKK_ATIS", "EGLL_ATIS" }, network.Select(entry => (string)entry["callsign"]));
+            Assert.Equal("LAX ATIS INFO C", (string)JArray.Parse((await _connector.GetAsync("/lanronor/weather/faa-atis?icao=klax")).Body)[0]["datis"]);
 
-            // An object where the ATIS list is expected is refused and not kept.
+            // A station the source has no D-ATIS for is refused, and the refusal is not kept.
             var (refused, refusedBody) = await _connector.GetAsync("/lanronor/weather/faa-atis?icao=kjfk");
             Assert.Equal(HttpStatusCode.BadGateway, refused);
             Assert.Equal("avwx_upstream_unavailable", JObject.Parse(refusedBody).Value<string>("error"));
-
-            reply = "[{\"airport\":\"KJFK\",\"type\":\"arr\",\"datis\":\"JFK ARR INFO B\"}]";
+            const string reply = "[{\"airport\":\"KJFK\",\"type\":\"arr\",\"datis\":\"JFK ARR INFO B\"}]";
+            using var jfk = _connector.PutHosted(("weather/d-atis/KJFK.json", reply));
             var (status, body) = await _connector.GetAsync("/lanronor/weather/faa-atis?icao=KJFK");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(reply, body);
-            Assert.Equal(2, atis.Sent.Count);
-            Assert.Equal("https://atis.info/api/KJFK", atis.Sent[1].RequestUri.AbsoluteUri);
         }
 
-        [Theory]
-        [InlineData("/lanronor/weather/vatsim-atis")]
-        [InlineData("/lanronor/weather/faa-atis?icao=EDDF")]
-        [InlineData("/lanronor/weather/daylight?lat=51.4706&lng=-0.4619")]
-        public async Task Weather_relay_answers_502_when_the_service_cannot_be_reached(string path)
+        [Fact]
+        public async Task Daylight_gives_todays_sunrise_and_sunset_at_the_place()
         {
-            var (status, body) = await _connector.GetAsync(path);
-            Assert.Equal(HttpStatusCode.BadGateway, status);
-            Assert.Equal("avwx_upstream_unavailable", JObject.Parse(body).Value<string>("error"));
+            var (status, body) = await _connector.GetAsync("/lanronor/weather/daylight?lat=51.4706&lng=-0.4619");
+            Assert.Equal(HttpStatusCode.OK, status);
+            var results = JObject.Parse(body)["results"];
+            Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), (string)results["date"]);
+            TimeSpan At(string name) => DateTime.Parse((string)results[name], CultureInfo.InvariantCulture).TimeOfDay;
+            // Heathrow's solar noon is within 20 minutes of 12:02 UTC all year, between sunrise and sunset.
+            Assert.InRange(At("solar_noon"), TimeSpan.FromHours(11.7), TimeSpan.FromHours(12.4));
+            Assert.InRange(At("solar_noon"), At("sunrise"), At("sunset"));
         }
 
         [Theory]
