@@ -625,7 +625,9 @@ namespace ralveRio
                             SourceFolderName = packageRoot.SourceFolderName,
                             SourceCommunityPath = packageRoot.PackageFolder,
                             SourceType = packageRoot.SourceType,
-                            SourceSim = new List<string> { packageRoot.SimName }
+                            SourceSim = new List<string> { packageRoot.SimName },
+                            FoundInMsfs2020 = packageRoot.SimName.Equals("MSFS2020", StringComparison.OrdinalIgnoreCase),
+                            FoundInMsfs2024 = packageRoot.SimName.Equals("MSFS2024", StringComparison.OrdinalIgnoreCase)
                         };
 
                         using var manifestDoc = JsonDocument.Parse(System.IO.File.ReadAllText(manifestPath));
@@ -700,6 +702,8 @@ namespace ralveRio
                         {
                             if (!existing.SourceSim.Contains(packageRoot.SimName, StringComparer.OrdinalIgnoreCase))
                                 existing.SourceSim.Add(packageRoot.SimName);
+                            existing.FoundInMsfs2020 |= item.FoundInMsfs2020;
+                            existing.FoundInMsfs2024 |= item.FoundInMsfs2024;
 
                             if (!string.Equals(existing.SourceType, packageRoot.SourceType, StringComparison.OrdinalIgnoreCase))
                             {

@@ -682,9 +682,9 @@ namespace ralveRio
             }
             catch (Exception ex)
             {
-                // Any exception above, including not-ready, unmapped and busy doors, is reported
-                // as 409 with its message.
-                context.Response.StatusCode = 409;
+                // A malformed body is reported as 400, and any other exception above, including
+                // not-ready, unmapped and busy doors, as 409 with its message.
+                context.Response.StatusCode = ex is JsonReaderException ? 400 : 409;
                 await WriteJsonResponse(context, new { success = false, error = ex.Message });
             }
         }

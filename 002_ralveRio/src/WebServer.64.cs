@@ -600,7 +600,7 @@ namespace ralveRio
                 // When the server sends no new refresh token, the old one is kept: a response with
                 // only access_token stores the new access token together with the refresh token
                 // the client sent.
-                WebServer.SaveVatsimTokens(TokenResult.Token.access_token, TokenResult.Token.refresh_token ?? refreshToken);
+                WebServer.SaveVatsimTokens(TokenResult.Token.access_token, string.IsNullOrWhiteSpace(TokenResult.Token.refresh_token) ? refreshToken : TokenResult.Token.refresh_token);
               // The user lookup is best effort. If it fails, user stays null in the reply, but
               // success stays true because the tokens themselves were refreshed.
               WebServer.VatsimUserResult UserResult = await WebServer.GetVatsimUser(TokenResult.Token.access_token);
@@ -1821,12 +1821,13 @@ namespace ralveRio
               return;
             }
 
-            // The full path is resolved, which collapses any .. segments. It is then compared with
-            // the resolved manuals root as a case-insensitive prefix, and paths outside get 403.
+            // The full path is resolved, which collapses any .. segments. Both it and the resolved
+            // manuals root get a trailing separator before the case-insensitive prefix test, so a
+            // sibling such as ManualsX is outside; paths outside get 403.
             string fullPath = Path.GetFullPath(Path.Combine(manualsRoot, relativePath));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!fullPath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden path.");
@@ -1980,7 +1981,7 @@ namespace ralveRio
             string rootFull = Path.GetFullPath(manualsRoot);
 
             // A resolved path outside the manuals root is answered 403 before any existence check.
-            if (!fullPath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden path.");
@@ -2071,7 +2072,7 @@ namespace ralveRio
             string destFolder = Path.GetFullPath(Path.Combine(manualsRoot, rel));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!destFolder.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!(destFolder + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden destination folder.");
@@ -2226,7 +2227,7 @@ namespace ralveRio
             string parentFull = Path.GetFullPath(Path.Combine(manualsRoot, relParent));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!parentFull.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!(parentFull + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden destination folder.");
@@ -2278,7 +2279,7 @@ namespace ralveRio
             // checks.
             string newFolderFull = Path.GetFullPath(Path.Combine(parentFull, folderName));
 
-            if (!newFolderFull.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!(newFolderFull + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden folder path.");
@@ -2358,8 +2359,8 @@ namespace ralveRio
             string fullTargetFolderPath = Path.GetFullPath(Path.Combine(manualsRoot, targetFolderPath));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!fullSourcePath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) ||
-                !fullTargetFolderPath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            if (!(fullSourcePath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                !(fullTargetFolderPath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
               context.Response.StatusCode = 403;
               context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("Forbidden path."));

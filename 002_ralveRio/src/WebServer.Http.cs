@@ -109,7 +109,7 @@ namespace ralveRio
 
         /// <summary>
         /// Reads the request body as UTF-8 JSON. An empty body gives an empty object; anything but
-        /// one JSON object throws a JsonException. Date-like strings stay strings.
+        /// one whole JSON object throws a JsonReaderException. Date-like strings stay strings.
         /// </summary>
         internal static async Task<JObject> ReadJsonBodyObjectAsync(HttpListenerContext context)
         {
@@ -122,11 +122,11 @@ namespace ralveRio
             {
                 return new JObject();
             }
-            var body = JsonConvert.DeserializeObject<JObject>(text, new JsonSerializerSettings
-            {
-                DateParseHandling = DateParseHandling.None
-            });
-            return body ?? new JObject();
+            using var json = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None };
+            var body = JObject.Load(json);
+            // Text after the object throws as well.
+            json.Read();
+            return body;
         }
 
         /// <summary>Wraps a string as a JSON value; null becomes JSON null.</summary>

@@ -134,9 +134,11 @@ namespace BackEnd.Tests
             GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320", new JObject { ["INTERACTIVE POINT OPEN:0"] = 0 });
         }
 
-        // G1: requests the doors page must refuse before anything is sent.
+        // G1: requests the doors page must refuse before anything is sent. A null section sends
+        // the title as the whole body.
         [Theory]
         [InlineData("point_0", "true", "Doors A320", HttpStatusCode.BadRequest, "boolean open value")]
+        [InlineData(null, true, "{\"section\":\"point_9\"", HttpStatusCode.BadRequest, "Unexpected end")]
         [InlineData("point_0", true, "Another aircraft", HttpStatusCode.Conflict, "Aircraft changed")]
         [InlineData("point_9", true, "Doors A320", HttpStatusCode.Conflict, "no supported control mapping")]
         public async Task Doors_page_refuses_malformed_stale_or_unmapped_requests(string section, object open, string title, HttpStatusCode expected, string error)
@@ -144,7 +146,7 @@ namespace BackEnd.Tests
             GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320",
                 new JObject { ["INTERACTIVE POINT GOAL:1"] = 0, ["INTERACTIVE POINT GOAL:9"] = 0 });
 
-            var (status, body) = await _fixture.PostAsync("/lanronor/doors/set", DoorRequest(section, open, title));
+            var (status, body) = await _fixture.PostAsync("/lanronor/doors/set", section == null ? title : DoorRequest(section, open, title));
 
             Assert.Equal(expected, status);
             Assert.Contains(error, body);

@@ -560,19 +560,22 @@ namespace BackEnd.Tests
             Assert.Equal(JObject.Parse(args), sent["args"]);
         }
 
-        // H1: a menu pick needs a non-negative index; nothing is sent otherwise.
+        // H1: a menu pick needs a non-negative index, and the command, menu and pick routes need
+        // a whole JSON body; nothing is sent otherwise.
         [Theory]
-        [InlineData("-1", "invalid_index")]
-        [InlineData("{\"index\":", "invalid_json")]
-        public async Task Gsx_menu_pick_refuses_a_bad_index(string body, string error)
+        [InlineData("/lanronor/gsx/v2/menu/pick", "-1", "invalid_index")]
+        [InlineData("/lanronor/gsx/v2/menu/pick", "{\"index\":", "invalid_json")]
+        [InlineData("/lanronor/gsx/v2/menu", "{\"action\":", "invalid_json")]
+        [InlineData("/lanronor/gsx/v2/command", "{\"verb\":\"menu.open\"", "invalid_json")]
+        public async Task Gsx_menu_routes_refuse_a_bad_index_or_body(string route, string body, string error)
         {
             FakeGsxRemote gsx = FakeGsxRemote.Connect(_fixture);
 
-            var (status, text) = await _fixture.PostAsync("/lanronor/gsx/v2/menu/pick", body);
+            var (status, text) = await _fixture.PostAsync(route, body);
 
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
-            Assert.Empty(gsx.Commands("menu.pick"));
+            Assert.DoesNotContain(gsx.Commands(), c => ((string)c["verb"]).StartsWith("menu."));
         }
 
         /// <summary>GSX's published airport: two stands (one of them not a parking) and the profile it read them from.</summary>

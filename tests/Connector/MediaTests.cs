@@ -237,6 +237,12 @@ namespace BackEnd.Tests
         [InlineData("move", "{\"relativePath\":\"some-folder\",\"targetFolderPath\":\"\",\"itemType\":\"folder\"}", HttpStatusCode.BadRequest)]
         [InlineData("delete", "{\"relativePath\":\".\",\"itemType\":\"folder\"}", HttpStatusCode.BadRequest)]
         [InlineData("delete", "{\"relativePath\":\"../Settings.json\",\"itemType\":\"pdf\"}", HttpStatusCode.Forbidden)]
+        // A sibling folder whose name begins with the library's is outside it too.
+        [InlineData("upload", "{\"folderPath\":\"../ManualsX\",\"fileName\":\"x.pdf\",\"fileBase64\":\"JVBERg==\"}", HttpStatusCode.Forbidden)]
+        [InlineData("createfolder", "{\"parentFolderPath\":\"../ManualsX\",\"folderName\":\"x\"}", HttpStatusCode.Forbidden)]
+        [InlineData("rename", "{\"relativePath\":\"../ManualsX/x.pdf\",\"itemType\":\"pdf\",\"newName\":\"y\"}", HttpStatusCode.Forbidden)]
+        [InlineData("move", "{\"relativePath\":\"x.pdf\",\"targetFolderPath\":\"../ManualsX\",\"itemType\":\"pdf\"}", HttpStatusCode.Forbidden)]
+        [InlineData("delete", "{\"relativePath\":\"../ManualsX/x.pdf\",\"itemType\":\"pdf\"}", HttpStatusCode.Forbidden)]
         public async Task Library_changes_outside_the_rules_are_refused_and_change_nothing(string route, string body, HttpStatusCode expected)
         {
             Directory.CreateDirectory(UserDataStorage.ManualsFolder);

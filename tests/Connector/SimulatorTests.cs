@@ -193,6 +193,29 @@ namespace BackEnd.Tests
             // The plain GET serves the cached scan.
             var cached = await _fx.GetJsonAsync("/scenery/installed");
             Assert.Equal((string)scan["ScannedAtUtc"], (string)cached["ScannedAtUtc"]);
+
+            // An MSFS 2024 install with its own copy of the package finds it too; the package then
+            // says so and is listed before a package found only there.
+            string packages2024 = Path.Combine(_fx.Root, "MSFS2024", "Packages");
+            string userCfg2024 = Path.Combine(_fx.Root, "AppData", "Microsoft Flight Simulator 2024", "UserCfg.opt");
+            foreach (string package in new[] { FakeMsfsInstall.SceneryPackage, "aaa-airport-only2024" })
+            {
+                Directory.CreateDirectory(Path.Combine(packages2024, "Community", package));
+                File.WriteAllText(Path.Combine(packages2024, "Community", package, "manifest.json"), "{ \"title\": \"" + package + "\", \"creator\": \"" + package + "\", \"content_type\": \"SCENERY\" }");
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(userCfg2024));
+            File.WriteAllText(userCfg2024, "InstalledPackagesPath \"" + packages2024 + "\"\n");
+            try
+            {
+                var first = (await _fx.GetJsonAsync("/scenery/installed/rescan"))["Items"][0];
+                Assert.Equal(FakeMsfsInstall.SceneryPackage, (string)first["FolderName"]);
+                Assert.True((bool)first["FoundInMsfs2020"] && (bool)first["FoundInMsfs2024"], first.ToString());
+            }
+            finally
+            {
+                File.Delete(userCfg2024);
+                Directory.Delete(packages2024, true);
+            }
         }
 
         [Fact]
