@@ -4,8 +4,9 @@
  * account to link, a SimBrief pilot id and user name for Navigraph, a VATSIM CID and name for
  * VATSIM; approving redirects to the caller's redirect_uri with a one-time code bound to the PKCE
  * challenge (S256), the client, the redirect address and that account. The token endpoint trades
- * the code, when the verifier hashes to its challenge, or a refresh token (used up, a new one is
- * issued) for tokens. Navigraph's access token is JWT-shaped and carries simbrief_id,
+ * the code, when the verifier hashes to its challenge, or a refresh token for tokens: Navigraph's
+ * refresh token is used up and a new one issued, VATSIM's lasts as long as the link and its refresh
+ * reply carries none. Navigraph's access token is JWT-shaped and carries simbrief_id,
  * preferred_username and exp; VATSIM's is opaque and api/user answers the approved account for it.
  * Codes and tokens are kept in state/oauth.json.
  */
@@ -135,8 +136,9 @@ namespace HostedServices
         /// <summary>
         /// Trades a code (grant_type authorization_code, with client_id, redirect_uri and
         /// code_verifier as at the approval) or a refresh token (grant_type refresh_token) for a
-        /// new token pair. A code and a refresh token are used up by the attempt; anything that
-        /// does not match answers 400 invalid_grant.
+        /// new token pair. A code and a Navigraph refresh token are used up by the attempt, a VATSIM
+        /// refresh token is kept and no new one is issued; anything that does not match answers 400
+        /// invalid_grant.
         /// </summary>
         private static Task Token(Exchange x, Provider provider)
         {
@@ -148,12 +150,13 @@ namespace HostedServices
                 return Task.CompletedTask;
             }
             string presented = (grant == "authorization_code" ? form["code"] : form["refresh_token"]) ?? "";
+            bool keepsRefreshToken = grant == "refresh_token" && provider == Vatsim;
             JObject granted = Store.Update("oauth", state =>
             {
                 var grants = (JObject)(state[grant == "authorization_code" ? "codes" : "refresh"] ??= new JObject());
                 var found = grants[presented] as JObject;
                 if ((string)found?["provider"] != provider.Name) return null;
-                grants.Remove(presented);
+                if (!keepsRefreshToken) grants.Remove(presented);
                 return found;
             });
             string problem = granted == null ? "The " + (grant == "authorization_code" ? "code" : "refresh token") + " is not known."
@@ -170,20 +173,21 @@ namespace HostedServices
 
             DateTime expires = DateTime.UtcNow + AccessTokenLifetime;
             string accessToken = provider == Navigraph ? NavigraphAccessToken(granted, expires) : SignIn.Random(32);
-            string refreshToken = SignIn.Random(32);
+            string refreshToken = keepsRefreshToken ? null : SignIn.Random(32);
             var account = new JObject { ["provider"] = provider.Name, ["id"] = granted["id"], ["name"] = granted["name"], ["scope"] = granted["scope"] };
             Store.Update("oauth", state =>
             {
                 var access = (JObject)(state["access"] ??= new JObject());
                 access[accessToken] = new JObject(account) { ["expires"] = expires };
-                ((JObject)(state["refresh"] ??= new JObject()))[refreshToken] = account;
+                if (refreshToken != null) ((JObject)(state["refresh"] ??= new JObject()))[refreshToken] = account;
                 return true;
             });
             var reply = new JObject
             {
-                ["access_token"] = accessToken, ["refresh_token"] = refreshToken, ["token_type"] = "Bearer",
+                ["access_token"] = accessToken, ["token_type"] = "Bearer",
                 ["expires_in"] = (int)AccessTokenLifetime.TotalSeconds,
             };
+            if (refreshToken != null) reply["refresh_token"] = refreshToken;
             if (provider == Vatsim)
                 reply["scopes"] = new JArray(((string)granted["scope"]).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             x.Json(reply);

@@ -292,6 +292,8 @@ namespace BackEnd.Tests
                 Assert.True(refreshed.Value<bool>("success"));
                 Assert.NotEqual((string)stored["vatsimAccessToken"], refreshed.Value<string>("accessToken"));
                 Assert.Equal("1234567", (string)refreshed["user"]["data"]["cid"]);
+                // VATSIM's refresh reply has no new refresh token: the stored one is kept.
+                Assert.Equal((string)stored["vatsimRefreshToken"], (string)JObject.Parse(File.ReadAllText(UserDataStorage.VatsimCredentialsPath))["vatsimRefreshToken"]);
 
                 var disconnected = await _connector.PostJsonAsync("/lanronor/vatsim/disconnect", new { });
                 Assert.False(disconnected.Value<bool>("connected"));
@@ -333,45 +335,6 @@ namespace BackEnd.Tests
             }
             finally
             {
-                File.Delete(UserDataStorage.VatsimCredentialsPath);
-            }
-        }
-
-        // I3: VATSIM's reply (from a listener the remote hosts are pointed at for this test) has
-        // no new refresh token, so the stored one is kept.
-        [Fact]
-        public async Task Vatsim_refresh_without_a_new_refresh_token_keeps_the_stored_one()
-        {
-            SeedVatsimConnection();
-            string hosted = Environment.GetEnvironmentVariable("LANRONOR_HOSTED_SERVICES");
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string vatsimBase = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            using var vatsim = new HttpListener { Prefixes = { vatsimBase } };
-            vatsim.Start();
-            _ = Task.Run(async () =>
-            {
-                while (vatsim.IsListening)
-                {
-                    var context = await vatsim.GetContextAsync();
-                    byte[] reply = Encoding.UTF8.GetBytes("{\"access_token\":\"vatsim-access-2\",\"token_type\":\"Bearer\"}");
-                    context.Response.OutputStream.Write(reply, 0, reply.Length);
-                    context.Response.Close();
-                }
-            });
-            try
-            {
-                Environment.SetEnvironmentVariable("LANRONOR_HOSTED_SERVICES", vatsimBase);
-                var refreshed = await _connector.PostJsonAsync("/oauth/vatsim/refresh", new { refreshToken = "vatsim-refresh-token" });
-                Assert.True(refreshed.Value<bool>("success"), refreshed.ToString());
-                var stored = JObject.Parse(File.ReadAllText(UserDataStorage.VatsimCredentialsPath));
-                Assert.Equal("vatsim-access-2", (string)stored["vatsimAccessToken"]);
-                Assert.Equal("vatsim-refresh-token", (string)stored["vatsimRefreshToken"]);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("LANRONOR_HOSTED_SERVICES", hosted);
                 File.Delete(UserDataStorage.VatsimCredentialsPath);
             }
         }
