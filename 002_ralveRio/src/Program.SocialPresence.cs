@@ -234,7 +234,7 @@ namespace ralveRio
                             using (var connectCts = CancellationTokenSource.CreateLinkedTokenSource(token))
                             {
                                 connectCts.CancelAfter(TimeSpan.FromSeconds(15));
-                                await socket.ConnectAsync(new Uri(SocialPresenceSocketUrl), connectCts.Token);
+                                await socket.ConnectAsync(HostedRequestHandler.Redirect(new Uri(SocialPresenceSocketUrl)), connectCts.Token);
                             }
                             IncrementNetworkDiagnosticCounter(ref _diagnosticSocialSocketSuccesses);
                             Console.WriteLine("[Presence] Connected to the social presence service.");

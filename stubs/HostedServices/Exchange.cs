@@ -1,10 +1,14 @@
 /*
  * Part of the hosted-services stand-in: one request to it and its reply. The original host is the
  * first segment of the path the connector sends; the rest is the host's own path. Replies are
- * written once: JSON, text, bytes, or a file from the data folder with byte ranges.
+ * written once: JSON, text, bytes, or a file from the data folder with byte ranges; or the request
+ * is taken over as a WebSocket.
  */
 using System.Collections.Specialized;
 using System.Net;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using Newtonsoft.Json;
@@ -17,6 +21,7 @@ namespace HostedServices
         private readonly HttpListenerContext _context;
         private byte[] _body;
         private bool _replied;
+        private bool _upgraded;
 
         public Exchange(HttpListenerContext context)
         {
@@ -149,8 +154,35 @@ namespace HostedServices
             Bytes(content, contentType, 200, ("Accept-Ranges", "bytes"), ("ETag", etag));
         }
 
+        /// <summary>
+        /// Takes the request over as a WebSocket (the presence socket). Mono's HttpListener has no
+        /// WebSocket accept, so there the upgrade is answered on the connection's own stream and the
+        /// runtime's managed WebSocket (WebSocket.CreateFromStream) runs over it; a listener that
+        /// accepts WebSockets itself is left to do so.
+        /// </summary>
+        public async Task<WebSocket> AcceptWebSocketAsync()
+        {
+            _replied = _upgraded = true;
+            const BindingFlags Internal = BindingFlags.NonPublic | BindingFlags.Instance;
+            object connection = typeof(HttpListenerContext).GetField("cnc", Internal)?.GetValue(_context);
+            var stream = connection?.GetType().GetField("stream", Internal)?.GetValue(connection) as Stream;
+            MethodInfo fromStream = typeof(WebSocket).GetMethod("CreateFromStream", new[] { typeof(Stream), typeof(bool), typeof(string), typeof(TimeSpan) });
+            if (stream == null || fromStream == null) return (await _context.AcceptWebSocketAsync(null)).WebSocket;
+            using var sha1 = SHA1.Create();
+            string accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(Header("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+            await stream.WriteAsync(head, 0, head.Length);
+            return (WebSocket)fromStream.Invoke(null, new object[] { stream, true, null, TimeSpan.FromSeconds(30) });
+        }
+
         public void Close()
         {
+            if (_upgraded)
+            {
+                // The connection was a WebSocket: it ends here, with no HTTP reply after it.
+                try { _context.Response.Abort(); } catch (Exception) { }
+                return;
+            }
             if (!_replied) Status(204);
             try { _context.Response.Close(); } catch (Exception) { }
         }

@@ -5,10 +5,9 @@
  * (the 001 plug-in loaded by the vPilot host stand-in posts to the running connector) with its
  * poll, status, event stream and audio routes, WorldFlight 2024 and the VATSIM history cache, the
  * Raven embed broker, the mobile companion QR code and live activity, and Flappy Bird. The cloud
- * services these routes call can't be reached here: their replies are replayed through
- * UpstreamReplay (ConnectorTestHelpers.cs) where the connector parses them, and the unreachable
- * case is tested as it is. The vPilot plug-in is the one the connector installs into vPilot's
- * Plugins folder.
+ * services these routes call are the hosted-services stand-in the fixture starts; replies it never
+ * gives are replayed through UpstreamReplay (ConnectorTestHelpers.cs) where the connector parses
+ * them. The vPilot plug-in is the one the connector installs into vPilot's Plugins folder.
  */
 using System.IO.Compression;
 using System.Net;
@@ -42,35 +41,43 @@ namespace BackEnd.Tests
         // ── L1 friends and social presence ──────────────────────────────────────────────────
 
         [Fact]
-        public async Task Social_reads_and_changes_are_relayed_to_the_cloud_as_the_signed_in_account()
+        public async Task A_friend_request_is_sent_and_accepted_and_the_friend_sees_the_presence_the_connector_posts()
         {
-            using var signedIn = new SignedInAccessCode();
-            using var cloud = new UpstreamReplay("_socialHttpClient", request => request.RequestUri.AbsolutePath.EndsWith("/sendRequest.php")
-                ? UpstreamReplay.Text(HttpStatusCode.Conflict, "{\"success\":false,\"error\":\"already_friends\"}", "application/json")
-                : UpstreamReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"friends\":[{\"userId\":7,\"name\":\"Ann\"}]}", "application/json"));
-
-            var (status, body) = await _c.GetAsync("/lanronor/social/friends");
-            var (posted, postedBody) = await _c.PostAsync("/lanronor/social/request", new { friendCode = "ABC123", userId = 99, actingUserID = 98 });
-            var (searched, _) = await _c.GetAsync("/lanronor/social/search?q=" + Uri.EscapeDataString("  Ann B "));
-
-            Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal("Ann", (string)JObject.Parse(body)["friends"][0]["name"]);
-            // The cloud's own status and body come back unchanged.
-            Assert.Equal(HttpStatusCode.Conflict, posted);
-            Assert.Equal("already_friends", (string)JObject.Parse(postedBody)["error"]);
-            Assert.Equal(HttpStatusCode.OK, searched);
-
-            var sent = cloud.Sent;
-            Assert.Equal(new[]
+            DateTime started = DateTime.UtcNow;
+            // A second account, signed in on another device, finds this one and asks it.
+            string friendName = "friend-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string friendCode = (string)_c.SignIn(friendName, "friend-device")["token"];
+            using (new SignedInAccessCode(friendCode))
             {
-                "https://api.connector-cloud.example/social/friends.php",
-                "https://api.connector-cloud.example/social/sendRequest.php",
-                "https://api.connector-cloud.example/social/search.php?q=Ann%20B"
-            }, sent.Select(r => r.RequestUri.AbsoluteUri));
-            Assert.All(sent, r => Assert.Equal("Bearer " + SignedInAccessCode.Code, r.Headers.Authorization.ToString()));
-            // Identity comes from the token alone: ids in the body are dropped.
-            var forwarded = JObject.Parse(cloud.Body(1));
-            Assert.Equal(new JObject { ["friendCode"] = "ABC123" }, forwarded, JToken.EqualityComparer);
+                var found = await _c.GetJsonAsync("/lanronor/social/search?q=" + Uri.EscapeDataString(" " + ConnectorFixture.UserName + " "));
+                Assert.Equal(ConnectorFixture.UserId, (string)found["results"].Single()["userId"]);
+                await _c.PostJsonAsync("/lanronor/social/request", new { targetUserId = ConnectorFixture.UserId });
+            }
+            using var signedIn = new SignedInAccessCode();
+            var request = (await _c.GetJsonAsync("/lanronor/social/requests"))["incoming"].Single(r => (string)r["username"] == friendName);
+            await _c.PostJsonAsync("/lanronor/social/respond", new { requestId = (long)request["requestId"], action = "accept" });
+            Assert.Contains(friendName, (await _c.GetJsonAsync("/lanronor/social/friends"))["friends"].Select(f => (string)f["username"]));
+
+            // The presence client, as Main starts it once signed in, posts this account's presence
+            // over its socket; the friend then sees it.
+            var program = typeof(Program);
+            program.GetMethod("StartSocialPresenceClient", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            try
+            {
+                for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(200))
+                    if ((DateTime?)(await _c.GetJsonAsync("/lanronor/social/summary"))["presenceUpdatedUtc"] > started) break;
+            }
+            finally
+            {
+                program.GetMethod("StopSocialPresenceClient", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            }
+            using (new SignedInAccessCode(friendCode))
+            {
+                var presence = (await _c.GetJsonAsync("/lanronor/social/presence"))["presence"].Single();
+                Assert.Equal(ConnectorFixture.UserName, (string)presence["username"]);
+                Assert.True((DateTime)presence["sentUtc"] > started);
+                Assert.Equal(JTokenType.Boolean, presence["sim"]["connected"].Type);
+            }
         }
 
         [Theory]
@@ -90,110 +97,71 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Social_routes_answer_401_while_signed_out_and_502_while_the_cloud_is_unreachable()
+        public async Task Social_routes_answer_401_while_signed_out_and_pass_on_what_the_service_refuses()
         {
             ClearAccessCode();
-            var (getStatus, getBody) = await _c.GetAsync("/lanronor/social/summary");
-            var (postStatus, _) = await _c.PostAsync("/lanronor/social/block", new { userId = 5 });
-            Assert.Equal(HttpStatusCode.Unauthorized, getStatus);
-            Assert.Equal("not_signed_in", (string)JObject.Parse(getBody)["error"]);
-            Assert.Equal(HttpStatusCode.Unauthorized, postStatus);
+            using (new SignedInAccessCode(""))
+            {
+                var (getStatus, getBody) = await _c.GetAsync("/lanronor/social/summary");
+                var (postStatus, _) = await _c.PostAsync("/lanronor/social/block", new { targetUserId = 5 });
+                Assert.Equal(HttpStatusCode.Unauthorized, getStatus);
+                Assert.Equal("not_signed_in", (string)JObject.Parse(getBody)["error"]);
+                Assert.Equal(HttpStatusCode.Unauthorized, postStatus);
+            }
 
             using var signedIn = new SignedInAccessCode();
-            var (unreachable, body) = await _c.GetAsync("/lanronor/social/presence");
-            Assert.Equal(HttpStatusCode.BadGateway, unreachable);
-            Assert.Equal("social_api_unavailable", (string)JObject.Parse(body)["error"]);
+            var (refused, body) = await _c.PostAsync("/lanronor/social/request", new { targetUserId = ConnectorFixture.UserId });
+            Assert.Equal(HttpStatusCode.BadRequest, refused);
+            Assert.Equal("cannot_befriend_self", (string)JObject.Parse(body)["error"]);
         }
 
         // ── L2 Discord ──────────────────────────────────────────────────────────────────────
 
         [Fact]
-        public async Task Discord_link_actions_are_relayed_with_the_saved_access_code()
+        public async Task A_linked_Discord_account_gets_a_screenshot_posted_and_its_image_stored()
         {
             ConnectorFiles.SetAccessCode();
-            using var cloud = new UpstreamReplay("_discordLinkHttpClient", request => UpstreamReplay.Text(
-                request.RequestUri.AbsolutePath.EndsWith("/disconnect.php") ? HttpStatusCode.NotFound : HttpStatusCode.OK,
-                "{\"linked\":true,\"username\":\"pilot\"}", "text/plain"));
+            async Task<JObject> Discord(HttpMethod method, string route) => JObject.Parse((await _c.SendAsync(method,
+                "/lanronor/discord/" + route, method == HttpMethod.Post ? "{}" : null, (DiscordUi, "1"))).Body);
+            var connect = await Discord(HttpMethod.Post, "connect");
+            // The user confirms the link on the page the service hands out, in the browser.
+            using (var browser = new HttpClient())
+                Assert.True((await browser.PostAsync((string)connect["url"],
+                    new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "pilot_one" }))).IsSuccessStatusCode);
+            var status = await Discord(HttpMethod.Get, "status");
+            Assert.True((bool)status["linked"]);
+            Assert.Equal("pilot_one", (string)status["username"]);
+            Assert.Equal(new[] { "community" }, (await Discord(HttpMethod.Get, "screenshot-destinations"))["destinations"].Select(d => (string)d["id"]));
 
-            var status = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null, (DiscordUi, "1"));
-            var destinations = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/screenshot-destinations?guild=123456789012345678", (string)null, (DiscordUi, "1"));
-            var connect = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/connect", "{\"ignored\":1}", (DiscordUi, "1"));
-            var disconnect = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/disconnect", "{}", (DiscordUi, "1"));
+            string id = SaveScreenshot(MediaTests.Jpeg(64, 48));
+            var posted = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/post-to-destinations",
+                new JObject { ["id"] = id, ["caption"] = "  Final approach  ", ["destinations"] = new JArray("123456789012345678", "community") },
+                (DiscordUi, "1"), ("Origin", ConnectorFixture.Base.GetLeftPart(UriPartial.Authority)));
 
-            Assert.Equal(HttpStatusCode.OK, status.Status);
-            Assert.Equal("pilot", (string)JObject.Parse(status.Body)["username"]);
-            Assert.Equal(HttpStatusCode.OK, connect.Status);
-            Assert.Equal(HttpStatusCode.NotFound, disconnect.Status);
-            var sent = cloud.Sent;
-            Assert.Equal(new[]
-            {
-                "GET https://api2.cloud.example/discord/status.php",
-                "GET https://api2.cloud.example/discord/screenshotDestinations.php?guild=123456789012345678",
-                "POST https://api2.cloud.example/discord/connect.php",
-                "POST https://api2.cloud.example/discord/disconnect.php"
-            }, sent.Select(r => r.Method + " " + r.RequestUri.AbsoluteUri));
-            Assert.All(sent, r => Assert.Equal("Bearer test-access-code", r.Headers.Authorization.ToString()));
-            Assert.Equal("{}", cloud.Body(2));
+            // The channel the service does not know fails at once; the community post took the file.
+            Assert.Equal(HttpStatusCode.OK, posted.Status);
+            var results = (JArray)JObject.Parse(posted.Body)["results"];
+            Assert.Equal(new[] { false, true }, results.Select(r => (bool)r["success"]));
+            Assert.Equal(File.ReadAllBytes(FindScreenshot(id)), File.ReadAllBytes(Path.Combine(_c.HostedData, "discord-posts", results[1]["postId"] + ".jpg")));
+            Assert.True((bool)(await Discord(HttpMethod.Post, "disconnect"))["success"]);
+            Assert.False((bool)(await Discord(HttpMethod.Get, "status"))["linked"]);
         }
 
         [Fact]
-        public async Task Discord_link_routes_refuse_foreign_or_signed_out_callers_and_report_an_unreachable_cloud()
+        public async Task Discord_link_routes_refuse_foreign_or_signed_out_callers_and_pass_on_what_the_service_refuses()
         {
             ClearAccessCode();
             var noHeader = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null);
             var signedOut = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null, (DiscordUi, "1"));
             ConnectorFiles.SetAccessCode();
             var badGuild = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/screenshot-destinations?guild=12ab", (string)null, (DiscordUi, "1"));
-            var unreachable = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/open", "{}", (DiscordUi, "1"));
+            var unlinked = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/open", "{}", (DiscordUi, "1"));
 
             Assert.Equal(HttpStatusCode.Forbidden, noHeader.Status);
             Assert.Equal(HttpStatusCode.Unauthorized, signedOut.Status);
             Assert.Equal(HttpStatusCode.BadRequest, badGuild.Status);
-            Assert.Equal(HttpStatusCode.BadGateway, unreachable.Status);
-            Assert.Equal("Discord cloud API unavailable", (string)JObject.Parse(unreachable.Body)["error"]);
-        }
-
-        [Fact]
-        public async Task A_screenshot_is_posted_to_Discord_through_a_ticket_and_the_file_itself_is_uploaded()
-        {
-            ConnectorFiles.SetAccessCode();
-            string id = SaveScreenshot(MediaTests.Jpeg(64, 48));
-            byte[] file = File.ReadAllBytes(FindScreenshot(id));
-            using var cloud = new UpstreamReplay("_discordScreenshotHttpClient", request =>
-            {
-                switch (request.RequestUri.AbsolutePath)
-                {
-                    case "/discord/prepareScreenshotPost.php":
-                        return UpstreamReplay.Text(HttpStatusCode.OK, "{\"success\":true,\"ticket\":\"t-1\",\"results\":[]}", "application/json");
-                    case "/reserve":
-                        return new HttpResponseMessage(HttpStatusCode.NoContent);
-                    default:
-                        return UpstreamReplay.Text(HttpStatusCode.OK, "{\"results\":[{\"success\":true,\"destination\":\"123456789012345678\"},{\"success\":false,\"destination\":\"community\"}]}", "application/json");
-                }
-            });
-
-            var posted = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/post-to-destinations",
-                new JObject { ["id"] = id, ["caption"] = "  Final approach  ", ["destinations"] = new JArray("123456789012345678", "community") },
-                (DiscordUi, "1"), ("Origin", ConnectorFixture.Base.GetLeftPart(UriPartial.Authority)));
-
-            Assert.Equal(HttpStatusCode.OK, posted.Status);
-            var results = (JArray)JObject.Parse(posted.Body)["results"];
-            Assert.Equal(new[] { true, false }, results.Select(r => (bool)r["success"]));
-            var sent = cloud.Sent;
-            Assert.Equal(new[]
-            {
-                "https://api.flightbag.example/discord/prepareScreenshotPost.php",
-                "https://screenshots.flightbag.example/reserve",
-                "https://screenshots.flightbag.example/upload"
-            }, sent.Select(r => r.RequestUri.AbsoluteUri));
-            var metadata = JObject.Parse(cloud.Body(0));
-            Assert.Equal("Final approach", (string)metadata["caption"]);
-            Assert.Equal(file.Length, (long)metadata["size"]);
-            Assert.Equal("image/jpeg", (string)metadata["mime"]);
-            Assert.Equal("Bearer test-access-code", sent[0].Headers.Authorization.ToString());
-            // From the reservation on, the ticket is the credential, and the upload is the file.
-            Assert.Equal("Bearer t-1", sent[2].Headers.Authorization.ToString());
-            Assert.Equal(file, cloud.Bytes(2));
+            Assert.Equal(HttpStatusCode.Conflict, unlinked.Status);
+            Assert.Equal("Link your Discord account first", (string)JObject.Parse(unlinked.Body)["error"]);
         }
 
         [Theory]
@@ -359,20 +327,22 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task The_VATSIM_history_manifest_and_its_chunks_are_fetched_once_verified_and_served_from_the_disk_cache()
+        public async Task The_VATSIM_history_manifest_and_its_chunks_are_fetched_verified_and_served_from_the_disk_cache()
         {
             byte[] chunk = Encoding.UTF8.GetBytes("[{\"cid\":1,\"callsign\":\"WF01\"}]");
+            string source = Path.Combine(_c.HostedData, "vatsim-history", "1-4.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(source));
+            File.WriteAllBytes(source, chunk);
+            _files.DeleteOnDispose(source);
             string name = "1-" + Hex(SHA256.Create().ComputeHash(chunk)) + ".json";
-            string manifest = "{\"version\":1,\"chunks\":[{\"path\":\"chunks/" + name + "\",\"first\":1,\"last\":4}]}";
-            using var history = new HistoryReplay(this, request => request.RequestUri.AbsolutePath.EndsWith("/manifest.json")
-                ? UpstreamReplay.Text(HttpStatusCode.OK, manifest, "application/json")
-                : UpstreamReplay.Bytes(HttpStatusCode.OK, chunk, "application/json"));
+            using var history = new HistoryReplay(this);
 
-            var (status, body) = await _c.GetAsync("/lanronor/wf2024/vatsim-history/manifest.json");
-            Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal(manifest, body);
+            var manifest = await _c.GetJsonAsync("/lanronor/wf2024/vatsim-history/manifest.json");
+            Assert.Equal(new JObject { ["path"] = "chunks/" + name, ["first"] = 1, ["last"] = 4 }, manifest["chunks"].Single(), JToken.EqualityComparer);
 
             var (plain, plainBody, _) = await _c.GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
+            // From here on the chunk can only come from the connector's disk cache.
+            File.Delete(source);
             var (zipped, zippedBody, _) = await _c.GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name, ("Accept-Encoding", "gzip"));
 
             Assert.Equal(HttpStatusCode.OK, plain);
@@ -380,8 +350,6 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.OK, zipped);
             Assert.Equal(chunk, Gunzip(zippedBody));
             Assert.Equal(File.ReadAllBytes(Path.Combine(history.Directory, name + ".gz")), zippedBody);
-            Assert.Equal(new[] { "/history/v1/manifest.json", "/history/v1/chunks/" + name },
-                history.Sent.Select(r => r.RequestUri.AbsolutePath));
         }
 
         [Fact]
@@ -690,8 +658,8 @@ namespace BackEnd.Tests
 
         /// <summary>
         /// Gives the history routes a fresh cache, as a new run of the connector has, in a folder of
-        /// its own, whose origin answers with the given replies; the connector's own cache is put
-        /// back on Dispose.
+        /// its own, whose origin answers with the given replies (the hosted-services stand-in
+        /// without them); the connector's own cache is put back on Dispose.
         /// </summary>
         private sealed class HistoryReplay : IDisposable
         {
@@ -699,12 +667,12 @@ namespace BackEnd.Tests
             private readonly object _original;
             private readonly List<HttpRequestMessage> _sent = new List<HttpRequestMessage>();
 
-            public HistoryReplay(CommunityTests owner, Func<HttpRequestMessage, HttpResponseMessage> reply)
+            public HistoryReplay(CommunityTests owner, Func<HttpRequestMessage, HttpResponseMessage> reply = null)
             {
                 Directory = Path.Combine(Path.GetTempPath(), "vatsim-history-" + Guid.NewGuid().ToString("N"));
                 owner._files.DeleteOnDispose(Directory);
                 _original = Field.GetValue(null);
-                var client = new HttpClient(new UpstreamReplay.Handler(request =>
+                var client = reply == null ? new HostedHttpClient() : new HttpClient(new UpstreamReplay.Handler(request =>
                 {
                     lock (_sent) _sent.Add(request);
                     return reply(request);

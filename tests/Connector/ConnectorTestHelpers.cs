@@ -238,14 +238,15 @@ namespace BackEnd.Tests
     }
 
     /// <summary>
-    /// The access code a signed-in connector holds (Main keeps the one it validated); the cloud
-    /// relays send it upstream. The previous value comes back on Dispose.
+    /// The access code a signed-in connector holds (Main keeps the one it validated), or the given
+    /// one (another account's, or none); the cloud relays send it upstream. The previous value
+    /// comes back on Dispose.
     /// </summary>
     internal sealed class SignedInAccessCode : IDisposable
     {
         public static string Code => ConnectorFixture.AccessCode;
         private readonly string _previous = Program.accessCode;
-        public SignedInAccessCode() { Program.accessCode = Code; }
+        public SignedInAccessCode(string code = null) { Program.accessCode = code ?? Code; }
         public void Dispose() => Program.accessCode = _previous;
     }
 

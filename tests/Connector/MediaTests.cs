@@ -3,8 +3,9 @@
  * front end calls: the screenshot catalogue (images saved where the capture keeps them, as the
  * simulator window to capture is not here, and the capture's error path), the document library
  * and the custom background image, the scratchpad with its session expiry, and the aircraft
- * photo, airline logo and background-preset lookups. The photo and logo services can't be
- * reached here, so they are given saved replies through UpstreamReplay (see ConnectorTestHelpers.cs).
+ * photo, airline logo and background-preset lookups. The photo and logo services are the
+ * hosted-services stand-in, answering from files put into its data folder; answers it never gives
+ * are replayed through UpstreamReplay (see ConnectorTestHelpers.cs).
  */
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -405,21 +406,20 @@ namespace BackEnd.Tests
         public async Task An_aircraft_photo_is_looked_up_once_and_then_served_from_the_cache()
         {
             string registration = "G-T" + Guid.NewGuid().ToString("N").Substring(0, 4).ToUpperInvariant();
-            using var photos = new UpstreamReplay("_aircraftImageHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK,
-                "{\"success\":true,\"image_src\":\"\",\"thumbnail_large\":{\"src\":\"https://t.plnspttrs.net/1/2_280.jpg\"},\"photographer\":\"A. Spotter\"}",
-                "application/json"));
-
-            var photo = await _c.GetJsonAsync("/lanronor/aircraft/image?registration=" + Uri.EscapeDataString(" " + registration.ToLowerInvariant()));
-            var again = await _c.GetJsonAsync("/lanronor/aircraft/image?registration=" + registration.Replace("-", ""));
-
             string normalised = registration.Replace("-", "");
-            Assert.True((bool)photo["success"]);
-            Assert.Equal(normalised, (string)photo["regNo"]);
-            Assert.Equal("https://t.plnspttrs.net/1/2_280.jpg", (string)photo["image_src"]);
-            Assert.Equal("A. Spotter", (string)photo["photographer"]);
-            Assert.Equal(photo.ToString(), again.ToString());
-            Assert.Single(photos.Sent);
-            Assert.Equal("dataReg=" + normalised, photos.Body(0));
+            string photo = HostedFile("aircraft-images", normalised + ".jpg", Jpeg(16, 9));
+            HostedFile("aircraft-images", normalised + ".txt", Encoding.UTF8.GetBytes("A. Spotter"));
+
+            var found = await _c.GetJsonAsync("/lanronor/aircraft/image?registration=" + Uri.EscapeDataString(" " + registration.ToLowerInvariant()));
+            // Gone from the service, the photo still comes from the connector's cache.
+            File.Delete(photo);
+            var again = await _c.GetJsonAsync("/lanronor/aircraft/image?registration=" + normalised);
+
+            Assert.True((bool)found["success"]);
+            Assert.Equal(normalised, (string)found["regNo"]);
+            Assert.Equal("https://t.plnspttrs.net/" + normalised + ".jpg", (string)found["image_src"]);
+            Assert.Equal("A. Spotter", (string)found["photographer"]);
+            Assert.Equal(found.ToString(), again.ToString());
         }
 
         [Theory]
@@ -457,12 +457,11 @@ namespace BackEnd.Tests
             byte[] logo = mimeType == "image/png"
                 ? Png(200, 50)
                 : Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"200\" height=\"50\"><rect x=\"10\" y=\"10\" width=\"180\" height=\"30\" fill=\"#c00\"/></svg>");
-            using var logos = new UpstreamReplay("_airlineLogoHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK,
-                new JObject { ["success"] = true, ["found"] = true, ["icao"] = icao, ["mimeType"] = mimeType, ["base64"] = Convert.ToBase64String(logo) }.ToString(),
-                "application/json"));
+            string file = HostedFile("airline-logos", icao + (mimeType == "image/png" ? ".png" : ".svg"), logo);
 
             var found = await _c.GetJsonAsync("/lanronor/airlines/logo?icao=" + icao.ToLowerInvariant());
-            await _c.GetJsonAsync("/lanronor/airlines/logo?icao=" + icao);
+            File.Delete(file);
+            var again = await _c.GetJsonAsync("/lanronor/airlines/logo?icao=" + icao);
 
             Assert.Equal(Convert.ToBase64String(logo), (string)found["base64"]);
             Assert.Equal("image/png", (string)found["silverMimeType"]);
@@ -475,8 +474,7 @@ namespace BackEnd.Tests
                 Assert.Equal(255, middle.A);
                 Assert.InRange(Math.Abs(middle.R - middle.B), 0, 20);
             }
-            Assert.Single(logos.Sent);
-            Assert.EndsWith("icao=" + icao, logos.Sent[0].RequestUri.AbsoluteUri);
+            Assert.Equal(found.ToString(), again.ToString());
         }
 
         [Theory]
@@ -528,6 +526,16 @@ namespace BackEnd.Tests
         }
 
         // ── helpers ─────────────────────────────────────────────────────────────────────────
+
+        /// <summary>Puts a file into a folder of the hosted-services stand-in's data, removed again on Dispose.</summary>
+        private string HostedFile(string folder, string name, byte[] content)
+        {
+            string path = Path.Combine(_c.HostedData, folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, content);
+            _files.DeleteOnDispose(path);
+            return path;
+        }
 
         /// <summary>
         /// Stores a background choice in the signed-in profile as the settings page does, then
