@@ -99,8 +99,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Social_routes_answer_401_while_signed_out_and_pass_on_what_the_service_refuses()
         {
-            ClearAccessCode();
-            using (new SignedInAccessCode(""))
+            using (new SignedOut())
             {
                 var (getStatus, getBody) = await _c.GetAsync("/lanronor/social/summary");
                 var (postStatus, _) = await _c.PostAsync("/lanronor/social/block", new { targetUserId = 5 });

@@ -28,11 +28,7 @@ namespace BackEnd.Tests
             _files = new ConnectorFileSnapshot(ConnectorFiles.Settings, ConnectorFiles.PrivacyConsent, ConnectorFiles.BackupPreference);
         }
 
-        public void Dispose()
-        {
-            _files.Dispose();
-            Program.accessCode = ConnectorFixture.AccessCode;
-        }
+        public void Dispose() => _files.Dispose();
 
         // ── C1 settings store, live sync and per-app data ───────────────────────────────────
 
@@ -251,7 +247,7 @@ namespace BackEnd.Tests
         [InlineData("{\"username\":\"pilot.one\"}", false, 401, "signed_in_user_unavailable")]
         public async Task A_username_change_is_checked_before_it_goes_to_the_account(string body, bool signedIn, int expected, string error)
         {
-            if (!signedIn) SignOut();
+            using var session = signedIn ? null : new SignedOut();
 
             var (status, text) = await _c.PostAsync("/lanronor/settings/username", body);
 
@@ -266,7 +262,7 @@ namespace BackEnd.Tests
         [InlineData("{\"dataUrl\":\"data:image/png;base64,iVBORw0KGgo=\"}", true, 500, "profile_image_upload_failed")]
         public async Task A_profile_image_is_checked_before_it_goes_to_the_account(string body, bool signedIn, int expected, string error)
         {
-            if (!signedIn) SignOut();
+            using var session = signedIn ? null : new SignedOut();
 
             var (status, text) = await _c.PostAsync("/lanronor/settings/profileimage", body);
 
@@ -359,7 +355,7 @@ namespace BackEnd.Tests
         [InlineData("/lanronor/billing/payment-method-portal", "{}", false, 401, "Not signed in")]
         public async Task Billing_actions_are_checked_before_they_reach_the_billing_service(string path, string body, bool signedIn, int expected, string error)
         {
-            if (!signedIn) SignOut();
+            using var session = signedIn ? null : new SignedOut();
 
             var (status, text) = await _c.PostAsync(path, body);
 
@@ -370,7 +366,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Billing_reads_need_a_sign_in()
         {
-            SignOut();
+            using var session = new SignedOut();
             var (status, text) = await _c.GetAsync("/lanronor/billing/summary");
             Assert.Equal(HttpStatusCode.Unauthorized, status);
             Assert.Equal("Not signed in", (string)JObject.Parse(text)["error"]);
@@ -402,7 +398,7 @@ namespace BackEnd.Tests
         [InlineData("GET", "http://127.0.0.1:35810", false, false, 401, "not_signed_in")]
         public async Task Developer_keys_are_managed_only_from_the_connectors_pages(string method, string origin, bool header, bool signedIn, int expected, string error)
         {
-            if (!signedIn) SignOut();
+            using var session = signedIn ? null : new SignedOut();
             var headers = new List<(string, string)>();
             if (origin != null) headers.Add(("Origin", origin));
             if (header) headers.Add(("X-LANRONOR-Developer-Key", "1"));
@@ -485,15 +481,6 @@ namespace BackEnd.Tests
             var (status, text) = await _c.PostAsync("/lanronor/analytics/app-active", body);
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
-        }
-
-        /// <summary>Signs the connector out for one test: no access code in memory or in the settings.</summary>
-        private static void SignOut()
-        {
-            Program.accessCode = null;
-            var settings = ConnectorFiles.ReadSettings();
-            settings["root"]["accessCode"] = "";
-            ConnectorFiles.WriteSettings(settings);
         }
 
         private static Dictionary<(string Metric, string Bucket), int> UsageTotals() =>
