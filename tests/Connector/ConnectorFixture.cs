@@ -49,6 +49,7 @@ namespace BackEnd.Tests
 
         private Task _simulator;
         private readonly System.Diagnostics.Process _hostedServices;
+        private readonly AddOnProgram _fenixEfb;
 
         public ConnectorFixture()
         {
@@ -62,6 +63,8 @@ namespace BackEnd.Tests
 
             (_hostedServices, Hosted) = StartHostedServices(HostedData);
             Environment.SetEnvironmentVariable("LANRONOR_HOSTED_SERVICES", Hosted.ToString());
+            // Before CreateWebServer, whose own browser server would otherwise take the EFB's port.
+            _fenixEfb = AddOnProgram.Start("FenixEfb", 8083);
 
             ConnectorApiAccess.WriteAudit = message => Log.WriteLog(message);
             HostedRequestHandler.WriteAudit = message => Log.WriteLog(message);
@@ -130,7 +133,11 @@ namespace BackEnd.Tests
             return JObject.Parse(body);
         }
 
-        public void Dispose() => ChildProcess.Kill(_hostedServices);
+        public void Dispose()
+        {
+            ChildProcess.Kill(_hostedServices);
+            _fenixEfb.Dispose();
+        }
 
         /// <summary>
         /// Replaces the simulator's state (simulation variable name to value) in one step: the

@@ -2,9 +2,9 @@
  * Tests of the connector's fuel jobs against the in-process connector: F1 fuel ordering
  * (/lanronor/fuel/set, /lanronor/simdata/setfuel, check-order, getfuel, fuelingstatus,
  * cancelfueling, resetuplift) through the generic tank route, F3 the fuelling plan and the final
- * loadsheet, F4 the safe aircraft reset and F5 the Fenix A320 routes (the Fenix server on
- * localhost:8083 cannot be had, so those tests cover the connector's own checks and its error
- * replies). The simulator is the SimConnect stand-in playing the fixture's state file; FuelSim
+ * loadsheet, F4 the safe aircraft reset and F5 the Fenix A320 routes, with the fuel orders of the
+ * aircraft that take fuel through their own local server (the Fenix EFB and FSLabs stand-ins,
+ * AddOnProgram). The simulator is the SimConnect stand-in playing the fixture's state file; FuelSim
  * loads an aircraft of the shipped aircraft profiles into it and reads the tank and station
  * variables back as a second simulator client.
  */
@@ -28,6 +28,8 @@ namespace BackEnd.Tests
         public const string FbwTitle = "FlyByWire A320neo";
         public const string FenixFolder = "FNX_320_CFM";
         public const string FenixTitle = "FenixA320 CFM";
+        public const string FslabsFolder = "FSLabs_A320";
+        public const string FslabsTitle = "FSLabs A320";
 
         /// <summary>Kilograms per US gallon, the density the connector converts tank levels with.</summary>
         public const double KgPerGallon = 0.8 * 3.78541;
@@ -285,6 +287,33 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task Fenix_fuel_order_sets_the_total_through_the_EFB()
+        {
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
+
+            var reply = await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 8000, method = "instant" });
+
+            Assert.Equal("fenixGraphQlFuel", (string)reply["strategy"]);
+            Assert.Equal(2 * 100 * FuelSim.KgPerGallon, (double)reply["currentFuelKg"], 0);
+            Assert.Equal(8000, FuelSim.TotalKg(), 0);
+        }
+
+        [Fact]
+        public async Task FSLabs_fuel_order_sets_the_total_through_the_aircraft_server()
+        {
+            using var server = AddOnProgram.Start("FslabsSimServer", 8080);
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FslabsFolder, FuelSim.FslabsTitle));
+
+            var reply = await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 8000, method = "instant" });
+
+            Assert.Equal("fslabsSetFuelEndpoint", (string)reply["strategy"]);
+            Assert.Equal(8000, FuelSim.TotalKg(), 0);
+            // The tablet's tank page shows the levels the connector reads back from the simulator.
+            WaitFor(() => Math.Abs(_c.GetJsonAsync("/lanronor/simdata/getfuel").Result.Properties().Sum(p => (double)p.Value["Level"]) - 8000) < 1,
+                "the connector to read the new fuel");
+        }
+
+        [Fact]
         public async Task Order_check_asks_for_instant_fuelling_only_when_more_fuel_is_aboard_than_ordered()
         {
             FuelSim.Load(_c, FuelSim.Parked());
@@ -376,6 +405,29 @@ namespace BackEnd.Tests
                 Assert.Equal(6000, (double)snapshot["BlockFuel"], 0);
                 Assert.Equal(5800, (double)snapshot["TakeoffFuel"], 0);
                 Assert.Equal(emptyKg + 10000, (double)snapshot["ZeroFuelWeight"], 0);
+            }
+            finally
+            {
+                FuelSim.SetSimBriefPlan(null);
+            }
+        }
+
+        [Fact]
+        public async Task Fenix_final_loadsheet_carries_the_preliminary_sheet_the_EFB_generates_for_the_applied_plan()
+        {
+            FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
+            FuelSim.SetSimBriefPlan(Plan("F5-SHEET"));
+            try
+            {
+                // The pilot has imported the plan in the EFB.
+                AddOnProgram.SetFenixText("fenix.efb.ui.appliedSimbriefPlanId", "F5-SHEET");
+
+                JObject payload = null;
+                WaitFor(() => (payload = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["FenixPreliminary"] is JObject,
+                    "the Fenix preliminary loadsheet");
+
+                Assert.Equal("Preliminary", (string)payload["FenixPreliminary"]["type"]);
+                Assert.Equal(Math.Round((FuelSim.EmptyWeightLb + 170) * FuelSim.KgPerPound), (double)payload["FenixPreliminary"]["zfw"]["value"]);
             }
             finally
             {
@@ -484,23 +536,31 @@ namespace BackEnd.Tests
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
         }
 
-        [Theory]
-        [InlineData("/lanronor/fenix/fuel/capacity", "fenix_fuel_capacity_unavailable")]
-        [InlineData("/lanronor/doors/fenix/state", "fenix_door_states_unavailable")]
-        public async Task Fenix_reads_report_unavailable_while_the_Fenix_server_does_not_answer(string path, string error)
+        [Fact]
+        public async Task Fenix_capacity_is_read_from_the_EFB_and_planned_fuel_written_to_it()
         {
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
+            FuelSim.SetSimBriefPlan(Plan("F5-PLAN"));
+            try
+            {
+                var capacity = await _c.GetJsonAsync("/lanronor/fenix/fuel/capacity");
+                var planned = await _c.PostJsonAsync("/lanronor/fenix/fuel/planned", new { requestId = "F5-PLAN", fuelKg = 5400 });
 
-            var (status, text) = await _c.GetAsync(path);
-
-            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
-            Assert.Equal(error, (string)JObject.Parse(text)["error"]);
+                Assert.Equal("A320", (string)capacity["typeCode"]);
+                Assert.Equal(19004, (int)capacity["maxFuelCapacityKg"]);
+                Assert.True((bool)planned["verified"], planned.ToString());
+                Assert.Equal(5400, (int)planned["fuelKg"]);
+            }
+            finally
+            {
+                FuelSim.SetSimBriefPlan(null);
+            }
         }
 
         [Theory]
         [InlineData("{\"requestId\":\"F5-OTHER\",\"fuelKg\":5000}", 409, "simbrief_plan_changed")]
         [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":5000.5}", 400, "invalid_planned_fuel")]
-        [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":5000}", 503, "fenix_fuel_capacity_unavailable")]
+        [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":19005}", 409, "fenix_fuel_over_capacity")]
         public async Task Fenix_planned_fuel_is_written_only_for_the_current_plan_within_the_capacity(string body, int code, string error)
         {
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));

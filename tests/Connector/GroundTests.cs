@@ -4,7 +4,8 @@
  * turnaround panel), run against the in-process connector over its HTTP routes. The simulator is
  * the SimConnect stand-in playing the fixture's state file: each test loads an aircraft of the
  * shipped aircraft profiles into it, and reads back what the connector wrote into the simulator
- * through a second SimConnect client (SimulatorProbe), as an observer of the simulator would.
+ * through a second SimConnect client (SimulatorProbe), as an observer of the simulator would. The
+ * Fenix A320 and the iFly 737 MAX are driven through their EFBs' stand-ins (AddOnProgram).
  */
 using System.Net;
 using System.Reflection;
@@ -23,6 +24,7 @@ namespace BackEnd.Tests
         public const string A320Folder = "Asobo_A320_NEO";
         public const string A350Folder = "inibuilds-aircraft-a350";
         public const string Eldadex737Folder = "eldadex-aircraft-737-800";
+        public const string Ifly737MaxFolder = "iFly_737MAX8";
 
         /// <summary>The state of an aircraft of the package folder parked on the ground, parking brake set.</summary>
         public static JObject Parked(string folder, string title) => new JObject
@@ -163,6 +165,67 @@ namespace BackEnd.Tests
             Assert.True((bool)reply["accepted"], reply.ToString());
             Assert.Equal("L:INI_GROUNDCONNECTION_L", (string)reply["monitor"]);
             Assert.Equal(1, SimulatorProbe.Read("L:INI_GROUNDCONNECTION_L"));
+        }
+
+        /// <summary>The doors page's entries (Doors.Mappings of the connector's simulator data) by control id.</summary>
+        private double? DoorState(string controlId) =>
+            (double?)(_fixture.GetJsonAsync("/lanronor/simdata").Result["Doors"]?["Mappings"] as JArray)
+                ?.FirstOrDefault(door => (string)door["control"]["Id"] == controlId)?["state"];
+
+        // G1 (Fenix): a door of the Fenix A320 is opened and closed through its EFB, and the
+        // doors page reads its state back from there.
+        [Fact]
+        public async Task Doors_page_opens_and_closes_a_Fenix_door_through_the_EFB()
+        {
+            GroundSim.Load(_fixture, FuelSim.FenixFolder, FuelSim.FenixTitle);
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/doors/set", DoorRequest("point_0", true, FuelSim.FenixTitle, FuelSim.FenixFolder));
+
+            Assert.True(status == HttpStatusCode.Accepted, body);
+            ConnectorFixture.WaitUntil(() => DoorState("point_0") == 1, TimeSpan.FromSeconds(20), "door 1L to read open");
+            ConnectorFixture.WaitUntil(() => _fixture.PostAsync("/lanronor/doors/set", DoorRequest("point_0", false, FuelSim.FenixTitle, FuelSim.FenixFolder)).Result.Status == HttpStatusCode.Accepted,
+                TimeSpan.FromSeconds(20), "the door section to be free again");
+            ConnectorFixture.WaitUntil(() => DoorState("point_0") == 0, TimeSpan.FromSeconds(20), "door 1L to read closed");
+        }
+
+        // G2 (Fenix): the GPU button connects ground power through the Fenix EFB; the connector
+        // reads it connected from the simulator.
+        [Fact]
+        public async Task Gpu_button_connects_Fenix_ground_power_through_the_EFB()
+        {
+            GroundSim.Load(_fixture, FuelSim.FenixFolder, "GPU Fenix", new JObject { ["L:FNX_GROUND_POWER_CONNECTED"] = 0 });
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/ground-equipment/gpu",
+                new { connected = true, aircraftTitle = "GPU Fenix", aircraftFolder = FuelSim.FenixFolder });
+
+            Assert.True(status == HttpStatusCode.Accepted, body);
+            Assert.Equal("fenix_graphql", (string)JObject.Parse(body)["provider"]);
+            ConnectorFixture.WaitUntil(() => (bool?)_fixture.GetJsonAsync("/lanronor/simdata").Result["GroundEquipmentConnections"]?["Gpu"]?["Connected"] == true,
+                TimeSpan.FromSeconds(20), "ground power to read connected");
+        }
+
+        // G1 (iFly 737 MAX): the doors page extends the built-in airstairs through the iFly EFB,
+        // whose address the pilot has set, and reads them extended from there.
+        [Fact]
+        public async Task Doors_page_extends_the_iFly_airstairs_through_the_EFB()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var efb = AddOnProgram.Start("Ifly737MaxEfb", port, port.ToString());
+            using var settings = new ConnectorFileSnapshot(ConnectorFiles.Settings);
+            var current = ConnectorFiles.ReadSettings();
+            if (current["root"] is not JObject root) current["root"] = root = new JObject();
+            root["iflyEfbUrl"] = "http://localhost:" + port + "/";
+            ConnectorFiles.WriteSettings(current);
+            GroundSim.Load(_fixture, GroundSim.Ifly737MaxFolder, "iFly 737 MAX 8",
+                new JObject { ["L:VC_Airstair_Display_VAL"] = 1, ["L:Animation_FWD_Entry_VAL"] = 0 });
+
+            var (status, body) = await _fixture.PostAsync("/lanronor/doors/set", DoorRequest("airstairs", true, "iFly 737 MAX 8", GroundSim.Ifly737MaxFolder));
+
+            Assert.True(status == HttpStatusCode.Accepted, body);
+            ConnectorFixture.WaitUntil(() => DoorState("airstairs") == 1, TimeSpan.FromSeconds(20), "the airstairs to read extended");
         }
 
         // G2: the GPU route needs a boolean request for the loaded aircraft and a profile GPU monitor.
