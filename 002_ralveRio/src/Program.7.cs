@@ -749,12 +749,13 @@ namespace ralveRio
                 {
                     // If the process is still alive 30 s after shutdown began, it is killed. If
                     // Kill throws, FailFast ends the process instead. IsBackground keeps this
-                    // thread from holding the process open.
+                    // thread from holding the process open; the abort the runtime sends it when
+                    // the process exits in time is not a failure.
                     Thread.Sleep(TimeSpan.FromSeconds(30));
                     Console.WriteLine("Shutdown exceeded 30 seconds — forcing lanroNor process termination.");
                     Process.GetCurrentProcess().Kill();
                 }
-                catch
+                catch (Exception ex) when (ex is not ThreadAbortException)
                 {
                     Environment.FailFast("lanroNor shutdown watchdog timeout.");
                 }
