@@ -2,11 +2,12 @@
  * App, launcher and picker jobs of the connector, run against the in-process connector over its
  * HTTP routes as the front end calls them: the EFB app store (serving an installed app's package,
  * install, uninstall, reorder, the catalogue, the retired lite app), onboarding app selection,
- * the Launchpad and the simulator launcher, and the native pickers and path checks. Apps are
- * installed as the store leaves them (an app.bin package in the web root beside the program);
- * programs to launch are small shell scripts that leave a marker file when they run. The app
- * repository, the account and the desktop window are not available here, so those steps are
- * tested on the connector's side: its checks, its error answers and what it leaves on disk.
+ * the Launchpad and the simulator launcher, and the native pickers and path checks. The store's
+ * apps come from the hosted-services stand-in's repository (the fixture's data folder), where a
+ * test puts an app as the store installs it (its app.bin package); the account's apps and order
+ * are kept there. Apps served from the web root are installed as the store leaves them; programs
+ * to launch are small shell scripts that leave a marker file when they run. The desktop window is
+ * not available here, so its steps are tested on the connector's side.
  */
 using System.Diagnostics;
 using System.IO.Compression;
@@ -45,13 +46,60 @@ namespace BackEnd.Tests
         {
             string directory = Path.Combine(WebRoot, folder);
             _files.DeleteOnDispose(directory);
+            WritePackage(directory, entries);
+            return directory;
+        }
+
+        /// <summary>Writes folder\app.bin, the zip of an app's pages.</summary>
+        private static void WritePackage(string directory, (string Name, string Text)[] entries)
+        {
             Directory.CreateDirectory(directory);
             using (var zip = ZipFile.Open(Path.Combine(directory, "app.bin"), ZipArchiveMode.Create))
                 foreach (var (name, text) in entries)
                     using (var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false)))
                         writer.Write(text);
-            return directory;
         }
+
+        /// <summary>
+        /// Puts an app into the stand-in's repository as the store installs it (repository\folder\
+        /// app.bin) and names it in repository\apps.json under its id. Its installed copy in the web
+        /// root is removed after the test.
+        /// </summary>
+        private void AddRepositoryApp(string id, string folder, params (string Name, string Text)[] pages)
+        {
+            string repository = Path.Combine(_c.HostedData, "repository");
+            WritePackage(Path.Combine(repository, folder), pages);
+            string catalogue = Path.Combine(repository, "apps.json");
+            var apps = File.Exists(catalogue) ? JObject.Parse(File.ReadAllText(catalogue)) : new JObject();
+            apps[id] = new JObject { ["folderName"] = folder, ["appName"] = "App " + id };
+            File.WriteAllText(catalogue, apps.ToString());
+            _files.DeleteOnDispose(Path.Combine(WebRoot, folder));
+        }
+
+        /// <summary>Installs a repository app through the store and waits for the install to succeed.</summary>
+        private async Task InstallFromRepositoryAsync(string id, string folder)
+        {
+            await WaitForInstallToEndAsync();
+            var (status, _) = await _c.PostAsync("/lanronor/apps/install", new JObject { ["folderName"] = folder, ["repoId"] = id });
+            Assert.Equal(HttpStatusCode.Accepted, status);
+            var ended = await WaitForInstallToEndAsync();
+            Assert.True((bool)ended["succeeded"], "the install failed: " + ended);
+        }
+
+        /// <summary>
+        /// An app the account keeps for the whole run, installed once through the store: the
+        /// connector refuses an empty app list, so removing an app needs another one to stay.
+        /// </summary>
+        private static Task _keptApp;
+        private Task KeepAnAppAsync() =>
+            LazyInitializer.EnsureInitialized(ref _keptApp, () =>
+            {
+                AddRepositoryApp("KEPT1", "testappkept", ("index.html", "<html></html>"));
+                return InstallFromRepositoryAsync("KEPT1", "testappkept");
+            });
+
+        private async Task<string[]> AccountAppIdsAsync() =>
+            (await _c.GetJsonAsync("/lanronor/settings/apps")).Properties().Select(app => app.Name).ToArray();
 
         private static string NewFolderName() => "testapp" + Guid.NewGuid().ToString("N").Substring(0, 10);
 
@@ -113,21 +161,36 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Uninstalling_removes_the_package_and_its_served_copy_even_when_the_account_record_fails()
+        public async Task A_repository_app_is_installed_reordered_and_uninstalled_through_the_store()
         {
-            string folder = NewFolderName();
-            string directory = InstallPackage(folder, ("index.html", "<html><head></head><body>installed</body></html>"));
-            Assert.Contains("installed", (await _c.GetAsync("/" + folder + "/")).Body);
-            ConnectorFiles.SetAccessCode();
+            await KeepAnAppAsync();
+            string folder = NewFolderName(), id = folder.ToUpperInvariant();
+            AddRepositoryApp(id, folder, ("index.html", "<html><head></head><body>from the repository</body></html>"));
+            var catalogue = await _c.GetJsonAsync("/lanronor/apps/catalogue");
+            Assert.Contains(catalogue["apps"], app => (string)app["id"] == id && (string)app["folderName"] == folder);
 
-            var (status, body) = await _c.PostAsync("/lanronor/apps/uninstall", new JObject { ["folderName"] = folder, ["repoId"] = "REPO1" });
+            // Installed: the package is served from the web root and the account lists the app last.
+            await InstallFromRepositoryAsync(id, folder);
+            Assert.Contains("from the repository", (await _c.GetAsync("/" + folder + "/")).Body);
+            Assert.Equal(id, (await AccountAppIdsAsync()).Last());
 
-            // The account service cannot be reached, so the change is not confirmed ...
-            Assert.Equal(HttpStatusCode.InternalServerError, status);
-            Assert.StartsWith("Uninstall failed", body);
-            // ... but the files and the copy kept in memory are gone.
-            Assert.False(Directory.Exists(directory));
+            // Reordered at once, kept as a draft and saved to the account as the connector shuts down.
+            string draft = Path.Combine(UserDataStorage.UserRoot, "app-order.pending.json");
+            await _c.PostJsonAsync("/lanronor/apps/reorder", new JObject { ["appOrder"] = new JArray(id) });
+            Assert.Equal(id, (await AccountAppIdsAsync()).First());
+            Assert.True(File.Exists(draft));
+            await WebServer.FlushAppOrderOnShutdownAsync();
+            Assert.False(File.Exists(draft));
+            await _c.PostJsonAsync("/lanronor/settings/user", ConnectorFixture.UserId);
+            Assert.Equal(id, (await AccountAppIdsAsync()).First());
+
+            // Uninstalled: the files and the served copy are gone and the account no longer lists it.
+            var (status, body) = await _c.PostAsync("/lanronor/apps/uninstall", new JObject { ["folderName"] = folder, ["repoId"] = id });
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("{\"uninstalled\":true}", body);
+            Assert.False(Directory.Exists(Path.Combine(WebRoot, folder)));
             Assert.Equal(HttpStatusCode.NotFound, (await _c.GetAsync("/" + folder + "/")).Status);
+            Assert.DoesNotContain(id, await AccountAppIdsAsync());
         }
 
         [Theory]
@@ -138,7 +201,7 @@ namespace BackEnd.Tests
         {
             string folder = NewFolderName();
             string directory = InstallPackage(folder, ("index.html", "<html></html>"));
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            using var signedOut = signedIn ? null : new SignedOut();
 
             var (status, _) = await _c.PostAsync("/lanronor/apps/uninstall", body.Replace("KEEP", folder));
 
@@ -183,23 +246,21 @@ namespace BackEnd.Tests
             Assert.False((bool)(await _c.GetJsonAsync("/lanronor/apps/install/status"))["active"]);
         }
 
-        [Theory]
-        [InlineData(false, 401)]
-        [InlineData(true, 503)]
-        public async Task The_catalogue_comes_from_the_store_for_a_signed_in_account(bool signedIn, int expected)
+        [Fact]
+        public async Task The_catalogue_needs_a_sign_in()
         {
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            using var signedOut = new SignedOut();
             var (status, _) = await _c.GetAsync("/lanronor/apps/catalogue");
-            Assert.Equal(expected, (int)status);
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
         }
 
         [Theory]
         [InlineData("/lanronor/apps/reorder", "{\"order\":[]}", true, 400)]
         [InlineData("/lanronor/apps/reorder", "{\"appOrder\":[\"CHT1\"]}", false, 401)]
-        [InlineData("/lanronor/apps/draft-order", "{\"appOrder\":[\"CHT1\"]}", true, 401)]
-        public async Task A_reorder_needs_the_signed_in_accounts_app_list(string path, string body, bool signedIn, int expected)
+        [InlineData("/lanronor/apps/draft-order", "{\"appOrder\":[\" \"]}", true, 400)]
+        public async Task A_reorder_needs_a_sign_in_and_an_order_of_app_ids(string path, string body, bool signedIn, int expected)
         {
-            if (signedIn) ConnectorFiles.SetAccessCode();
+            using var signedOut = signedIn ? null : new SignedOut();
             var saved = AppPrograms.Items;
             AppPrograms.LoadJsonData("{\"WGE2Y4D\":{\"FolderName\":\"routemanual\"},\"CHT1\":{\"FolderName\":\"charts\"}}");
             try
@@ -216,49 +277,51 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Retiring_the_lite_app_removes_it_before_the_account_is_told()
+        public async Task Retiring_the_lite_app_removes_it_and_tells_the_account()
         {
-            var (status, _) = await _c.PostAsync("/lanronor/apps/retire-routemanual-lite", "{}");
-            Assert.Equal(HttpStatusCode.Unauthorized, status);
+            using (new SignedOut())
+                Assert.Equal(HttpStatusCode.Unauthorized, (await _c.PostAsync("/lanronor/apps/retire-routemanual-lite", "{}")).Status);
 
+            await KeepAnAppAsync();
             string directory = InstallPackage("routemanuallite", ("index.html", "<html></html>"));
-            ConnectorFiles.SetAccessCode();
-            (status, _) = await _c.PostAsync("/lanronor/apps/retire-routemanual-lite", "{}");
+            var retired = await _c.PostJsonAsync("/lanronor/apps/retire-routemanual-lite", "{}");
 
-            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
+            Assert.True((bool)retired["removed"]);
             Assert.False(Directory.Exists(directory));
         }
 
         // ── D2 onboarding app selection ─────────────────────────────────────────────────────
 
         [Fact]
-        public async Task Onboarding_choices_stay_queued_until_the_account_can_take_them()
+        public async Task An_onboarding_choice_is_installed_queued_and_then_saved_to_the_account()
         {
-            string folder = NewFolderName();
-            InstallPackage(folder, ("index.html", "<html></html>"));
-            File.WriteAllText(OnboardingJournalPath, new JObject
-            {
-                ["userId"] = ConnectorFixture.UserId,
-                ["stream"] = "public",
-                ["apps"] = new JArray(new JObject { ["id"] = "APP1", ["folder"] = folder })
-            }.ToString());
+            string folder = NewFolderName(), id = folder.ToUpperInvariant();
+            AddRepositoryApp(id, folder, ("index.html", "<html></html>"));
+            await WaitForInstallToEndAsync();
+            var (status, body) = await _c.PostAsync("/lanronor/apps/onboarding/install", new JObject { ["folderName"] = folder, ["repoId"] = id });
+            Assert.Equal(HttpStatusCode.Accepted, status);
+            Assert.True((bool)(await WaitForInstallToEndAsync())["succeeded"]);
+            var journal = JObject.Parse(File.ReadAllText(OnboardingJournalPath));
+            Assert.Equal(new[] { id }, journal["apps"].Select(app => (string)app["id"]));
 
-            // Not signed in, then the account service unreachable: the journal stays for the retry
-            // at the next start, which keeps it too.
-            var (status, body) = await _c.PostAsync("/lanronor/apps/onboarding/commit", "{}");
+            // An app the repository does not have is refused by the account: the choices stay
+            // queued, also through the retry at the next start.
+            string unknown = NewFolderName();
+            InstallPackage(unknown, ("index.html", "<html></html>"));
+            ((JArray)journal["apps"]).Add(new JObject { ["id"] = "NOSUCHAPP", ["folder"] = unknown });
+            File.WriteAllText(OnboardingJournalPath, journal.ToString());
+            (status, body) = await _c.PostAsync("/lanronor/apps/onboarding/commit", "{}");
             Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
             Assert.Equal("onboarding_apps_save_pending", (string)JObject.Parse(body)["error"]);
-            ConnectorFiles.SetAccessCode();
-            (status, _) = await _c.PostAsync("/lanronor/apps/onboarding/commit", "{}");
-            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
             await WebServer.RetryOnboardingAppsAtStartupAsync();
             Assert.True(File.Exists(OnboardingJournalPath));
 
-            // An app whose package is gone is not saved; with none left the journal is done.
-            Directory.Delete(Path.Combine(WebRoot, folder), true);
+            // An app whose package is gone is not saved; the rest is, and the account lists it.
+            Directory.Delete(Path.Combine(WebRoot, unknown), true);
             var committed = await _c.PostJsonAsync("/lanronor/apps/onboarding/commit", "{}");
-            Assert.Empty((JArray)committed["committed"]);
+            Assert.Equal(new[] { id }, committed["committed"].Values<string>());
             Assert.False(File.Exists(OnboardingJournalPath));
+            Assert.Contains(id, await AccountAppIdsAsync());
         }
 
         [Fact]

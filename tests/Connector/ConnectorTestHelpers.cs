@@ -3,8 +3,8 @@
  * snapshot that puts them back after a test, requests with the headers and bodies the front end
  * sends, a reader for the connector's event streams, the stand-in for one of the connector's
  * static HttpClient fields that replays saved upstream replies, the access code a signed-in
- * connector holds, and a second simulator client that reads simulation variables back from the
- * SimConnect stand-in, as an observer of the simulator would.
+ * connector holds (or none, signed out), and a second simulator client that reads simulation
+ * variables back from the SimConnect stand-in, as an observer of the simulator would.
  */
 using System.Net;
 using System.Net.Http;
@@ -247,6 +247,30 @@ namespace BackEnd.Tests
         private readonly string _previous = Program.accessCode;
         public SignedInAccessCode() { Program.accessCode = Code; }
         public void Dispose() => Program.accessCode = _previous;
+    }
+
+    /// <summary>
+    /// A connector that holds no access code, neither in memory nor in its settings, for the length
+    /// of a test (the fixture's is signed in); both come back on Dispose.
+    /// </summary>
+    internal sealed class SignedOut : IDisposable
+    {
+        private readonly string _previous = Program.accessCode;
+        private readonly ConnectorFileSnapshot _settings = new ConnectorFileSnapshot(ConnectorFiles.Settings);
+
+        public SignedOut()
+        {
+            Program.accessCode = "";
+            var settings = ConnectorFiles.ReadSettings();
+            (settings["root"] as JObject)?.Remove("accessCode");
+            ConnectorFiles.WriteSettings(settings);
+        }
+
+        public void Dispose()
+        {
+            Program.accessCode = _previous;
+            _settings.Dispose();
+        }
     }
 
     /// <summary>Reads simulation variables from the simulator as a client of its own.</summary>

@@ -1,11 +1,13 @@
 /*
- * The connector (002) started as a program, as the README starts it (Mono under xvfb-run, with the
- * launcher's argument), in a temporary home folder with no saved sign-in: the boot into the desktop
- * window and the sign-in server, the device identity the account site reads from it and its
- * stability from run to run, and the sign-in page's token hand-over, which saves the tokens and
- * restarts the program into the sign-in check again. Each test starts the program in its own
- * session (setsid), so the program, the copies it restarts into, xvfb-run and Xvfb are one process
- * group, ended as a whole when the test is done.
+ * The connector (002) started as a program, as the README starts it (Mono on a virtual X display,
+ * with the launcher's argument), in a temporary home folder with no saved sign-in: the boot into the desktop
+ * window and the sign-in server with no sign-in service, the device identity the account site reads
+ * from it and its stability from run to run; and, with the hosted-services stand-in as its remote
+ * services (the LANRONOR_HOSTED_SERVICES setting) and the simulator stand-in's state file, the
+ * sign-in as the page makes it, whose token hand-over restarts the program into the sign-in check,
+ * its startup checks and the full server joined to the simulator. Each test starts the program in
+ * its own session (setsid), so the program, the copies it restarts into, xvfb-run and Xvfb are one
+ * process group, ended as a whole when the test is done.
  */
 using System.Diagnostics;
 using System.Net;
@@ -39,7 +41,11 @@ namespace BackEnd.Tests
             /// restarts into finds one (xvfb-run ends Xvfb when its command ends, and Xvfb resets
             /// when its last client leaves).
             /// </param>
-            public StartedConnector(string home, bool keepDisplay = false)
+            /// <param name="environment">
+            /// Further environment, such as the setting that points the remote services at the
+            /// stand-in (none is set otherwise, so no sign-in service answers).
+            /// </param>
+            public StartedConnector(string home, bool keepDisplay = false, params (string Name, string Value)[] environment)
             {
                 Home = home;
                 Directory.CreateDirectory(home);
@@ -49,7 +55,8 @@ namespace BackEnd.Tests
                 // reset when its last client leaves, just as the restarted copy connects.
                 string server = keepDisplay ? "-s \"-screen 0 1280x1024x24 -noreset\" " : "";
                 _session = ChildProcess.Start("setsid", "xvfb-run -a " + server + "sh -c \"" + command + "\"",
-                    ("HOME", home), ("AppData", Path.Combine(home, ".config")), ("MONO_IOMAP", "all"), ("TMPDIR", home));
+                    new[] { ("HOME", home), ("AppData", Path.Combine(home, ".config")), ("MONO_IOMAP", "all"), ("TMPDIR", home),
+                        ("LANRONOR_HOSTED_SERVICES", "") }.Concat(environment).ToArray());
                 _session.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
                 _session.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
                 _session.BeginOutputReadLine();
@@ -87,9 +94,10 @@ namespace BackEnd.Tests
             /// then crashes natively while the tray and the window are first drawn on their two
             /// threads; a start that ends that way before serving is made once more.
             /// </summary>
-            public static StartedConnector StartServing(string home, out string page, bool keepDisplay = false)
+            public static StartedConnector StartServing(string home, out string page, bool keepDisplay = false,
+                params (string Name, string Value)[] environment)
             {
-                var connector = new StartedConnector(home, keepDisplay);
+                var connector = new StartedConnector(home, keepDisplay, environment);
                 try
                 {
                     page = connector.WaitForPage(TimeSpan.FromSeconds(120));
@@ -99,7 +107,7 @@ namespace BackEnd.Tests
                 {
                     connector.Dispose();
                     Directory.CreateDirectory(home);
-                    connector = new StartedConnector(home, keepDisplay);
+                    connector = new StartedConnector(home, keepDisplay, environment);
                     page = connector.WaitForPage(TimeSpan.FromSeconds(120));
                     return connector;
                 }
@@ -247,54 +255,80 @@ namespace BackEnd.Tests
             }
         }
 
-        [Theory]
-        [InlineData("YES", true)]
-        [InlineData("on", false)]
-        public async Task The_sign_in_page_hands_over_its_tokens_and_the_connector_restarts_into_the_sign_in_check(string remember, bool remembered)
+        /// <summary>The sign-in page's form post to the sign-in service: user name, password and this device.</summary>
+        private static async Task<(HttpStatusCode Status, JObject Body)> LogInAsync(Uri hosted, string userName, string macEnt)
+        {
+            using var client = new HttpClient { BaseAddress = hosted };
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = userName, ["password"] = "secret", ["macEnt"] = macEnt });
+            using var response = await client.PostAsync("api.flight-connector.example/auth/login.php", form);
+            return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
+        }
+
+        [Fact]
+        public async Task Signing_in_on_the_page_restarts_the_connector_into_the_full_server_joined_to_the_simulator()
         {
             string home = NewHome();
+            string simState = Path.Combine(home, "sim-state.json");
+            Directory.CreateDirectory(home);
+            File.WriteAllText(simState, SimulatorTests.Aircraft("Shell Process Jet", 47.26, 11.34).ToString());
+            var (hostedServices, hosted) = ConnectorFixture.StartHostedServices(Path.Combine(home, "hosted"));
+            // The signed-in start installs the repository's folders into the web root beside the
+            // program; what it adds or replaces there is put back afterwards.
+            string webRoot = Path.Combine(ChildProcess.BinDir, "efbFiles");
+            var before = Directory.Exists(webRoot) ? Directory.GetFileSystemEntries(webRoot) : new string[0];
+            var pages = new ConnectorFileSnapshot(Path.Combine(webRoot, "index.html"), Path.Combine(webRoot, "index_login.html"));
             try
             {
-                using var connector = StartedConnector.StartServing(home, out string page, keepDisplay: true);
+                using var connector = StartedConnector.StartServing(home, out string page, keepDisplay: true,
+                    ("LANRONOR_HOSTED_SERVICES", hosted.ToString()), ("SIMCONNECT_STATE_FILE", simState));
                 await connector.CheckAsync(async () =>
                 {
-                    string firstPid = Regex.Match(connector.Output, @"\[Startup\] lanroNor version=[^\n]*pid=(\d+)").Groups[1].Value;
+                    // The sign-in page is the service's, posting its form to the service.
+                    Assert.Contains("/auth/login.php", page);
+                    var (_, identity, _) = await SendAsync(HttpMethod.Get, "/lanronor/admin/macent");
+                    string macEnt = (string)JObject.Parse(identity)["macEnt"];
+                    Assert.Equal(HttpStatusCode.BadRequest, (await LogInAsync(hosted, " ", macEnt)).Status);
 
-                    // Bad hand-overs are answered 400 and the server keeps listening for the next.
-                    var (invalid, invalidBody, _) = await SendAsync(HttpMethod.Post, "/auth", "{\"token\":");
-                    Assert.Equal(HttpStatusCode.BadRequest, invalid);
-                    Assert.Equal("Invalid JSON format.", invalidBody);
-                    var (missing, missingBody, _) = await SendAsync(HttpMethod.Post, "/auth", "{\"remember\":\"yes\"}");
-                    Assert.Equal(HttpStatusCode.BadRequest, missing);
-                    Assert.Equal("Missing 'token' in JSON.", missingBody);
-
-                    var (saved, savedBody, _) = await SendAsync(HttpMethod.Post, "/auth",
-                        "{\"token\":\"access-1\",\"refresh_token\":\"refresh-1\",\"remember\":\"" + remember + "\"}");
-                    Assert.Equal(HttpStatusCode.OK, saved);
-                    Assert.Equal("Access token saved. Restarting app...", savedBody);
-
-                    // A new copy starts (told to wait for this one while it still runs), finds the
-                    // saved token, cannot have it checked here (no sign-in service) and serves the
-                    // sign-in page again.
-                    ConnectorFixture.WaitUntil(() => Regex.Matches(connector.Output, @"\[Startup\] lanroNor version=[^\n]*pid=(\d+)")
-                        .Cast<Match>().Any(m => m.Groups[1].Value != firstPid), TimeSpan.FromSeconds(60), "the restarted copy");
-                    connector.WaitForOutput("Saved access code found.", TimeSpan.FromSeconds(90));
+                    // A garbled token is handed over: the restarted copy cannot validate it (nor
+                    // refresh it) and serves the sign-in page again; the refresh token, not to be
+                    // remembered, lasted for that one restart.
+                    await SendAsync(HttpMethod.Post, "/auth", "{\"token\":\"garbled\",\"refresh_token\":\"garbled\",\"remember\":\"on\"}");
                     ConnectorFixture.WaitUntil(() => Regex.Matches(connector.Output, "Redirect server started\\.").Count == 2,
-                        TimeSpan.FromSeconds(90), "the restarted sign-in server");
+                        TimeSpan.FromSeconds(150), "the restarted sign-in server");
                     Assert.Equal(page, connector.WaitForPage(TimeSpan.FromSeconds(30)));
+                    Assert.Equal("", (string)JObject.Parse(File.ReadAllText(connector.SettingsFile))["root"]["refreshToken"]);
 
-                    // A remembered refresh token is kept; otherwise it lasts for this one restart:
-                    // the new copy has taken it into memory and removed it from the settings.
-                    JObject root = (JObject)JObject.Parse(File.ReadAllText(connector.SettingsFile))["root"];
-                    Assert.Equal("access-1", (string)root["accessCode"]);
-                    Assert.Equal(remembered ? "refresh-1" : "", (string)root["refreshToken"]);
-                    Assert.Equal("", (string)root["temp_refreshToken"] ?? "");
-                    Assert.Contains(remembered ? "Persisted refresh token loaded into memory." : "Temporary refresh token loaded into memory and cleared from settings.",
-                        connector.Output);
+                    // Signed in as the page does: the restarted copy validates the token, passes its
+                    // startup checks, serves the full API and reads the aircraft through Main's loop.
+                    var (status, account) = await LogInAsync(hosted, "shell-pilot", macEnt);
+                    Assert.Equal(HttpStatusCode.OK, status);
+                    await SendAsync(HttpMethod.Post, "/auth", new JObject
+                    {
+                        ["token"] = account["token"], ["refresh_token"] = account["refresh_token"], ["remember"] = "YES",
+                    }.ToString());
+                    connector.WaitForOutput("Standard Server Started...", TimeSpan.FromSeconds(240));
+                    JObject simData = null;
+                    ConnectorFixture.WaitUntil(() =>
+                    {
+                        try
+                        {
+                            var (simStatus, simBody, _) = SendAsync(HttpMethod.Get, "/lanronor/simdata").Result;
+                            simData = simStatus == HttpStatusCode.OK ? JObject.Parse(simBody) : null;
+                        }
+                        catch (AggregateException) { }
+                        return simData != null;
+                    }, TimeSpan.FromSeconds(90), "the aircraft in /lanronor/simdata");
+                    Assert.Equal("Shell Process Jet", (string)simData["Title"]);
+                    Assert.Equal("shell-pilot", (string)JObject.Parse((await SendAsync(HttpMethod.Get, "/lanronor/auth/session")).Body)["username"]);
+                    Assert.Equal((string)account["refresh_token"], (string)JObject.Parse(File.ReadAllText(connector.SettingsFile))["root"]["refreshToken"]);
                 });
             }
             finally
             {
+                ChildProcess.Kill(hostedServices);
+                pages.Dispose();
+                foreach (string added in Directory.Exists(webRoot) ? Directory.GetFileSystemEntries(webRoot).Except(before) : before.Take(0))
+                    try { if (Directory.Exists(added)) Directory.Delete(added, true); } catch (IOException) { }
                 DeleteHome(home);
             }
         }
