@@ -33,6 +33,22 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>
+        /// Hands each line the process writes to its output and error streams to the handlers, read
+        /// on threads of their own: Mono's asynchronous reads (BeginOutputReadLine) each hold a
+        /// thread-pool thread while the program runs, and the in-process connector needs the pool.
+        /// </summary>
+        public static void ReadLines(Process process, Action<string> output, Action<string> error)
+        {
+            foreach (var (reader, handler) in new[] { (process.StandardOutput, output), (process.StandardError, error) })
+            {
+                new Thread(() =>
+                {
+                    for (string line; (line = reader.ReadLine()) != null;) handler(line);
+                }) { IsBackground = true }.Start();
+            }
+        }
+
         /// <summary>Waits for the process to end, killing it and failing after the timeout.</summary>
         public static void WaitOrKill(Process process, TimeSpan timeout, string what)
         {

@@ -495,6 +495,7 @@ namespace ralveRio
 
                 // Each service name maps to the label prefix its row uses in the top-level menu.
                 var expected = serviceName.Equals("Boarding", StringComparison.OrdinalIgnoreCase)
+                    || serviceName.Equals("Deboarding", StringComparison.OrdinalIgnoreCase)
                     ? "Passenger operations"
                     : "Refuel truck";
                 var serviceIndex = -1;

@@ -15,7 +15,9 @@
  * derived from the tanks, the empty weight and the payload stations whenever the state holds any
  * of those (see Derive). The file is read again whenever its time stamp or length
  * changes, so a run can move the aircraft by rewriting it; values that clients write stand until the
- * file names that variable again. A missing file is a simulator that is not running.
+ * file names that variable again. Client writes also go into the file (see Persist), so programs that
+ * play the same simulator from their own processes, as add-ons do, read each other's writes. A
+ * missing file is a simulator that is not running.
  */
 using System.Globalization;
 using System.Runtime.InteropServices;
@@ -302,6 +304,7 @@ namespace Microsoft.FlightSimulator.SimConnect
             if (_values.TryGetValue(name, out object value))
             {
                 _written[name] = value;
+                Persist(name, value);
             }
         }
 
@@ -311,6 +314,64 @@ namespace Microsoft.FlightSimulator.SimConnect
             name = name.Trim();
             _values[name] = value;
             _written[name] = value;
+            Persist(name, value);
+        }
+
+        /// <summary>
+        /// Writes a client's change into the state file too, so another program playing the same
+        /// simulator sees it, and a program that rewrites the file for its own variables keeps it.
+        /// One program at a time changes the file: it holds a lock file beside it (created
+        /// exclusively; one left by a program that ended is taken over after two seconds), reads
+        /// the file, sets the entry and replaces the file, unless the file changed meanwhile, when
+        /// it starts again. A file that cannot be changed just now keeps the write in this program.
+        /// </summary>
+        private void Persist(string name, object value)
+        {
+            string lockPath = _path + ".lock";
+            var stale = DateTime.UtcNow.AddSeconds(2);
+            FileStream held = null;
+            while (held == null)
+            {
+                try
+                {
+                    held = new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+                }
+                catch (IOException) when (DateTime.UtcNow < stale)
+                {
+                    Thread.Sleep(5);
+                }
+                catch (IOException)
+                {
+                    File.Delete(lockPath);
+                    stale = DateTime.UtcNow.AddSeconds(2);
+                }
+            }
+
+            using (held)
+            {
+                for (int attempt = 0; attempt < 3; attempt++)
+                {
+                    try
+                    {
+                        var before = new FileInfo(_path);
+                        JObject state = JObject.Parse(File.ReadAllText(_path));
+                        state[name] = value as JToken ?? JToken.FromObject(value);
+                        string temp = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                        File.WriteAllText(temp, state.ToString());
+                        var now = new FileInfo(_path);
+                        if (now.Exists && now.LastWriteTimeUtc == before.LastWriteTimeUtc && now.Length == before.Length)
+                        {
+                            File.Replace(temp, _path, null);
+                            return;
+                        }
+                        File.Delete(temp);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+                    {
+                        return;
+                    }
+                }
+            }
         }
     }
 }

@@ -99,10 +99,7 @@ namespace BackEnd.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             var process = ChildProcess.Start("mono", "'" + Path.Combine(ChildProcess.BinDir, "HostedServices.exe") + "' '" + dataFolder + "' " + port);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine("[hosted services] " + e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            ChildProcess.ReadLines(process, line => { }, line => Console.Error.WriteLine("[hosted services] " + line));
             var hosted = new Uri("http://127.0.0.1:" + port + "/");
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             WaitUntil(() =>

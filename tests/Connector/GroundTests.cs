@@ -345,7 +345,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Turnaround_panel_commences_disembarkation_of_the_arrival()
         {
-            FakeGsxRemote.GoOffline(_fixture);
+            GsxStandIn.GoOffline(_fixture);
             ArriveWithPayload("arrival-h6", "Turnaround A320");
             try
             {
@@ -377,7 +377,7 @@ namespace BackEnd.Tests
         [InlineData(0, "arrival-elsewhere", "no longer active")]
         public async Task Turnaround_panel_refuses_stale_clicks(long revisionOffset, string flightId, string error)
         {
-            FakeGsxRemote.GoOffline(_fixture);
+            GsxStandIn.GoOffline(_fixture);
             ArriveWithPayload("arrival-turn", "Turnaround A320");
             try
             {
