@@ -15,9 +15,9 @@
  * derived from the tanks, the empty weight and the payload stations whenever the state holds any
  * of those (see Derive). The file is read again whenever its time stamp or length
  * changes, so a run can move the aircraft by rewriting it; values that clients write stand until the
- * file names that variable again. Client writes also go into the file (see Persist), so programs that
- * play the same simulator from their own processes, as add-ons do, read each other's writes. A
- * missing file is a simulator that is not running.
+ * file names that variable with another value. Client writes also go into the file (see Persist), so
+ * programs that play the same simulator from their own processes, as add-ons do, read each other's
+ * writes. A missing file is a simulator that is not running.
  */
 using System.Globalization;
 using System.Runtime.InteropServices;
@@ -133,7 +133,13 @@ namespace Microsoft.FlightSimulator.SimConnect
             _length = info.Length;
             foreach (string name in fresh.Keys)
             {
-                _written.Remove(name);
+                // A write the file now holds as it was written (this program's own, put there by
+                // Persist) still stands.
+                if (!_written.TryGetValue(name, out object written) || !(written is JToken token && fresh[name] is JToken held
+                    ? JToken.DeepEquals(token, held) : Equals(written, fresh[name])))
+                {
+                    _written.Remove(name);
+                }
             }
             foreach (var written in _written)
             {
