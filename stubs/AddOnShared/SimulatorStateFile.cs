@@ -4,7 +4,9 @@
  * SIMCONNECT_STATE_FILE environment variable names (simulation variable names to numbers, in the
  * simulator's units: US gallons, pounds), where the connector reads it back through SimConnect.
  * Each change reads the file, changes it and writes it back in one step (a temporary file, then a
- * replace), so the simulator never reads half a file and takes the change as the file's new state.
+ * replace), so the simulator never reads half a file and takes the change as the file's new state;
+ * it holds the lock file the simulator's clients hold while they write into the file (FILE.lock,
+ * created exclusively), so no one's change is lost.
  */
 using Newtonsoft.Json.Linq;
 
@@ -40,12 +42,38 @@ namespace AddOnStandIns
         public static void Update(Action<JObject> change)
         {
             lock (Gate)
+            using (HoldFileLock(Environment.GetEnvironmentVariable("SIMCONNECT_STATE_FILE")?.Trim() + ".lock"))
             {
                 JObject state = Read();
                 change(state);
                 string path = Environment.GetEnvironmentVariable("SIMCONNECT_STATE_FILE").Trim();
                 File.WriteAllText(path + ".tmp", state.ToString());
                 File.Replace(path + ".tmp", path, null);
+            }
+        }
+
+        /// <summary>
+        /// Creates the lock file exclusively, waiting while another program holds it; one left by a
+        /// program that ended is taken over after two seconds. It goes when the stream is closed.
+        /// </summary>
+        private static FileStream HoldFileLock(string lockPath)
+        {
+            var stale = DateTime.UtcNow.AddSeconds(2);
+            while (true)
+            {
+                try
+                {
+                    return new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+                }
+                catch (IOException) when (DateTime.UtcNow < stale)
+                {
+                    Thread.Sleep(5);
+                }
+                catch (IOException)
+                {
+                    File.Delete(lockPath);
+                    stale = DateTime.UtcNow.AddSeconds(2);
+                }
             }
         }
 
