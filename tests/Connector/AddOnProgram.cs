@@ -1,9 +1,10 @@
 /*
- * The add-on programs' stand-ins (stubs/FenixEfb, stubs/Ifly737MaxEfb, stubs/FslabsSimServer) as
- * the tests start them: separate programs on their loopback ports, playing the aircraft of the
- * fixture's simulator state file (they inherit SIMCONNECT_STATE_FILE). The Fenix EFB runs for the
- * whole fixture, since its port is one the connector would otherwise take; the others run for the
- * test that needs them.
+ * The stand-in programs (stubs/HostedServices and the add-on programs' stubs/FenixEfb,
+ * stubs/Ifly737MaxEfb, stubs/FslabsSimServer) as the tests start them: separate programs on their
+ * loopback ports; the add-on programs play the aircraft of the fixture's simulator state file (they
+ * inherit SIMCONNECT_STATE_FILE). The hosted services and the Fenix EFB run for the whole fixture
+ * (the EFB's port is one the connector would otherwise take); the others run for the test that
+ * needs them.
  */
 using System.Diagnostics;
 using System.Net.Http;
@@ -26,13 +27,20 @@ namespace BackEnd.Tests
         public static AddOnProgram Start(string program, int port, string arguments = "")
         {
             var process = ChildProcess.Start("mono", "'" + Path.Combine(ChildProcess.BinDir, program + ".exe") + "' " + arguments);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine("[" + program + "] " + e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            ChildProcess.ReadLines(process, line => { }, line => Console.Error.WriteLine("[" + program + "] " + line));
             ConnectorFixture.WaitUntil(() => process.HasExited || Listens(port), TimeSpan.FromSeconds(60), program + " to listen on port " + port);
             if (process.HasExited) throw new InvalidOperationException(program + " ended at start; is port " + port + " taken?");
             return new AddOnProgram(process);
+        }
+
+        /// <summary>A local port nothing listens on just now.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private static bool Listens(int port)

@@ -48,7 +48,7 @@ namespace BackEnd.Tests
         public Uri Hosted { get; }
 
         private Task _simulator;
-        private readonly System.Diagnostics.Process _hostedServices;
+        private readonly AddOnProgram _hostedServices;
         private readonly AddOnProgram _fenixEfb;
 
         public ConnectorFixture()
@@ -94,24 +94,12 @@ namespace BackEnd.Tests
 
         /// <summary>
         /// Starts the hosted-services stand-in on a free local port with the given data folder and
-        /// waits until it answers.
+        /// waits until it listens.
         /// </summary>
-        public static (System.Diagnostics.Process Process, Uri Base) StartHostedServices(string dataFolder)
+        internal static (AddOnProgram Program, Uri Base) StartHostedServices(string dataFolder)
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var process = ChildProcess.Start("mono", "'" + Path.Combine(ChildProcess.BinDir, "HostedServices.exe") + "' '" + dataFolder + "' " + port);
-            ChildProcess.ReadLines(process, line => { }, line => Console.Error.WriteLine("[hosted services] " + line));
-            var hosted = new Uri("http://127.0.0.1:" + port + "/");
-            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            WaitUntil(() =>
-            {
-                try { return client.GetAsync(hosted).Wait(5000); }
-                catch (AggregateException) { return false; }
-            }, TimeSpan.FromSeconds(60), "the hosted-services stand-in to answer");
-            return (process, hosted);
+            int port = AddOnProgram.FreePort();
+            return (AddOnProgram.Start("HostedServices", port, "'" + dataFolder + "' " + port), new Uri("http://127.0.0.1:" + port + "/"));
         }
 
         /// <summary>
@@ -133,7 +121,7 @@ namespace BackEnd.Tests
 
         public void Dispose()
         {
-            ChildProcess.Kill(_hostedServices);
+            _hostedServices.Dispose();
             _fenixEfb.Dispose();
         }
 

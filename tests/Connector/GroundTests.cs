@@ -211,10 +211,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Doors_page_extends_the_iFly_airstairs_through_the_EFB()
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = AddOnProgram.FreePort();
             using var efb = AddOnProgram.Start("Ifly737MaxEfb", port, port.ToString());
             using var settings = new ConnectorFileSnapshot(ConnectorFiles.Settings);
             var current = ConnectorFiles.ReadSettings();

@@ -325,7 +325,7 @@ namespace BackEnd.Tests
             }
             finally
             {
-                ChildProcess.Kill(hostedServices);
+                hostedServices.Dispose();
                 pages.Dispose();
                 foreach (string added in Directory.Exists(webRoot) ? Directory.GetFileSystemEntries(webRoot).Except(before) : before.Take(0))
                     try { if (Directory.Exists(added)) Directory.Delete(added, true); } catch (IOException) { }
