@@ -749,13 +749,19 @@ namespace ralveRio
                 {
                     // If the process is still alive 30 s after shutdown began, it is killed. If
                     // Kill throws, FailFast ends the process instead. IsBackground keeps this
-                    // thread from holding the process open; the abort the runtime sends it when
-                    // the process exits in time is not a failure.
+                    // thread from holding the process open.
                     Thread.Sleep(TimeSpan.FromSeconds(30));
                     Console.WriteLine("Shutdown exceeded 30 seconds — forcing lanroNor process termination.");
                     Process.GetCurrentProcess().Kill();
                 }
-                catch (Exception ex) when (ex is not ThreadAbortException)
+                catch (ThreadAbortException)
+                {
+                    // Mono aborts the background threads once the last foreground thread has
+                    // ended, and waits for them all; the GUI's message loop can outlive that
+                    // abort. The process ends here, as it does on Windows at that point.
+                    Process.GetCurrentProcess().Kill();
+                }
+                catch
                 {
                     Environment.FailFast("lanroNor shutdown watchdog timeout.");
                 }
