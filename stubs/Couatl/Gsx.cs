@@ -461,7 +461,7 @@ namespace Couatl
                 case PushbackMenu:
                     return ChooseDirection(index);
                 default:
-                    if (index == AbortEntry) Abort(SubmenuService());
+                    if (index == AbortEntry && SubmenuService() is Service service) Abort(service);
                     _menuPage = TopMenu;
                     return Ok();
             }
