@@ -259,7 +259,7 @@ namespace ralveRio
         /// before the prefix check, so C:\P\AB is not treated as a child of C:\P\A. Both inputs are
         /// expected to be normalised already; blank inputs return false.
         /// </summary>
-        private static bool IsSameOrChildPath(string path, string possibleParentPath)
+        internal static bool IsSameOrChildPath(string path, string possibleParentPath)
         {
             if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(possibleParentPath))
             {

@@ -1821,13 +1821,13 @@ namespace ralveRio
               return;
             }
 
-            // The full path is resolved, which collapses any .. segments. Both it and the resolved
-            // manuals root get a trailing separator before the case-insensitive prefix test, so a
-            // sibling such as ManualsX is outside; paths outside get 403.
+            // The full path is resolved, which collapses any .. segments. It must then be the
+            // resolved manuals root or lie under it (a sibling such as ManualsX is outside), and
+            // paths outside get 403.
             string fullPath = Path.GetFullPath(Path.Combine(manualsRoot, relativePath));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!Program.IsSameOrChildPath(fullPath, rootFull))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden path.");
@@ -1981,7 +1981,7 @@ namespace ralveRio
             string rootFull = Path.GetFullPath(manualsRoot);
 
             // A resolved path outside the manuals root is answered 403 before any existence check.
-            if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!Program.IsSameOrChildPath(fullPath, rootFull))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden path.");
@@ -2072,7 +2072,7 @@ namespace ralveRio
             string destFolder = Path.GetFullPath(Path.Combine(manualsRoot, rel));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!(destFolder + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!Program.IsSameOrChildPath(destFolder, rootFull))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden destination folder.");
@@ -2227,7 +2227,7 @@ namespace ralveRio
             string parentFull = Path.GetFullPath(Path.Combine(manualsRoot, relParent));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!(parentFull + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!Program.IsSameOrChildPath(parentFull, rootFull))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden destination folder.");
@@ -2279,7 +2279,7 @@ namespace ralveRio
             // checks.
             string newFolderFull = Path.GetFullPath(Path.Combine(parentFull, folderName));
 
-            if (!(newFolderFull + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!Program.IsSameOrChildPath(newFolderFull, rootFull))
             {
               context.Response.StatusCode = 403;
               byte[] bytes = Encoding.UTF8.GetBytes("Forbidden folder path.");
@@ -2359,8 +2359,8 @@ namespace ralveRio
             string fullTargetFolderPath = Path.GetFullPath(Path.Combine(manualsRoot, targetFolderPath));
             string rootFull = Path.GetFullPath(manualsRoot);
 
-            if (!(fullSourcePath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-                !(fullTargetFolderPath + Path.DirectorySeparatorChar).StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!Program.IsSameOrChildPath(fullSourcePath, rootFull) ||
+                !Program.IsSameOrChildPath(fullTargetFolderPath, rootFull))
             {
               context.Response.StatusCode = 403;
               context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("Forbidden path."));

@@ -1,5 +1,6 @@
 /*
- * Shared by the add-on program stand-ins (FenixEfb, FslabsSimServer, Ifly737MaxEfb): the aircraft
+ * Shared by the add-on program stand-ins (FenixEfb, FslabsSimServer, Ifly737MaxEfb, Couatl), and its
+ * lock by the SimConnect stand-in: the aircraft
  * state an add-on program changes lives in the simulator stand-in's state file, the JSON object the
  * SIMCONNECT_STATE_FILE environment variable names (simulation variable names to numbers, in the
  * simulator's units: US gallons, pounds), where the connector reads it back through SimConnect.
@@ -41,12 +42,12 @@ namespace AddOnStandIns
         /// <summary>Applies the change to the simulator's state and writes the state back in one step.</summary>
         public static void Update(Action<JObject> change)
         {
+            string path = Environment.GetEnvironmentVariable("SIMCONNECT_STATE_FILE")?.Trim();
             lock (Gate)
-            using (HoldFileLock(Environment.GetEnvironmentVariable("SIMCONNECT_STATE_FILE")?.Trim() + ".lock"))
+            using (HoldFileLock(path + ".lock"))
             {
                 JObject state = Read();
                 change(state);
-                string path = Environment.GetEnvironmentVariable("SIMCONNECT_STATE_FILE").Trim();
                 File.WriteAllText(path + ".tmp", state.ToString());
                 File.Replace(path + ".tmp", path, null);
             }
@@ -56,7 +57,7 @@ namespace AddOnStandIns
         /// Creates the lock file exclusively, waiting while another program holds it; one left by a
         /// program that ended is taken over after two seconds. It goes when the stream is closed.
         /// </summary>
-        private static FileStream HoldFileLock(string lockPath)
+        internal static FileStream HoldFileLock(string lockPath)
         {
             var stale = DateTime.UtcNow.AddSeconds(2);
             while (true)
@@ -79,8 +80,8 @@ namespace AddOnStandIns
 
         /// <summary>A number of the state; 0 when the state has none, as the simulator reads it.</summary>
         public static double Number(JObject state, string name) =>
-            state[name]?.Type is JTokenType.Integer or JTokenType.Float ? state[name].Value<double>() :
-            state[name]?.Type == JTokenType.Boolean && state[name].Value<bool>() ? 1 : 0;
+            state?[name]?.Type is JTokenType.Integer or JTokenType.Float ? state[name].Value<double>() :
+            state?[name]?.Type == JTokenType.Boolean && state[name].Value<bool>() ? 1 : 0;
 
         /// <summary>The fuel in the aircraft's tanks (FUEL TANK ... QUANTITY, gallons), in kilograms.</summary>
         public static double FuelKg(JObject state) =>

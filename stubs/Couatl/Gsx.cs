@@ -18,6 +18,7 @@
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using AddOnStandIns;
 
 namespace Couatl
 {
@@ -285,7 +286,7 @@ namespace Couatl
                     break;
                 case "Boarding":
                 case "Deboarding":
-                    service.Passengers = Math.Max(0, Math.Round(Simulator.Number(_state, "L:FSDT_GSX_NUMPASSENGERS")));
+                    service.Passengers = Math.Max(0, Math.Round(SimulatorStateFile.Number(_state, "L:FSDT_GSX_NUMPASSENGERS")));
                     service.Done = service.Bags = 0;
                     Stage(service, "requested", "Waiting for the passengers", 1, now + _stage);
                     string prefix = "L:FSDT_GSX_" + service.Id.ToUpperInvariant();
@@ -319,7 +320,7 @@ namespace Couatl
             if (service.Id == "Boarding" || service.Id == "Deboarding") Count(service, now);
             if (now < service.Next) return;
             string upper = service.Id.ToUpperInvariant();
-            bool brakeSet = Simulator.Number(_state, "BRAKE PARKING POSITION") >= 0.5;
+            bool brakeSet = SimulatorStateFile.Number(_state, "BRAKE PARKING POSITION") >= 0.5;
             switch ((service.Id, service.Step))
             {
                 case ("Refueling", 1):

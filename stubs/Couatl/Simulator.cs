@@ -6,11 +6,12 @@
  * operates jetways as a SimConnect client, and the stand-in keeps those writes in the same file,
  * where the connector reads them.
  */
-using System.Globalization;
 using System.Runtime.InteropServices;
 using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using AddOnStandIns;
+using static AddOnStandIns.SimulatorStateFile;
 
 namespace Couatl
 {
@@ -44,22 +45,15 @@ namespace Couatl
         /// <summary>The simulator's state, or null while it is not running (no file, or one being written).</summary>
         public JObject Read()
         {
-            string path = Environment.GetEnvironmentVariable("SIMCONNECT_STATE_FILE");
             try
             {
-                return string.IsNullOrWhiteSpace(path) || !File.Exists(path) ? null : JObject.Parse(File.ReadAllText(path));
+                return SimulatorStateFile.Read();
             }
-            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is IOException || ex is JsonException || ex is UnauthorizedAccessException)
             {
                 return null;
             }
         }
-
-        /// <summary>A number of the state (0 when missing or not a number).</summary>
-        public static double Number(JObject state, string name) =>
-            state?[name] is JValue value && (value.Type == JTokenType.Integer || value.Type == JTokenType.Float || value.Type == JTokenType.Boolean)
-                ? Convert.ToDouble(value.Value, CultureInfo.InvariantCulture)
-                : 0;
 
         /// <summary>
         /// The airport whose reference point is nearest the aircraft, within 10 km, with its parking

@@ -6,8 +6,6 @@
  * characters shown to their owner. Admin requests need an account whose admin flag the owner of
  * the data folder has set in state/accounts.json; any other account is refused with 403.
  */
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace HostedServices
@@ -38,13 +36,12 @@ namespace HostedServices
             JObject account = Account.SignedIn(x);
             if (account == null) return Task.CompletedTask;
             string secret = "lnk_" + SignIn.Random(24);
-            using var sha = SHA256.Create();
             var key = new JObject
             {
                 ["id"] = "key_" + SignIn.Random(8),
                 ["userId"] = (string)account["userId"],
                 ["prefix"] = secret.Substring(0, 10),
-                ["hash"] = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(secret))),
+                ["hash"] = SignIn.Hash(secret),
                 ["status"] = "pending",
                 ["createdAt"] = DateTime.UtcNow.ToString("o"),
             };

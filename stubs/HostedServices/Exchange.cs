@@ -89,11 +89,11 @@ namespace HostedServices
             return JsonBody() is JObject json && json[name] is JValue field ? (string)field : null;
         }
 
-        public void Json(object value, int status = 200) =>
-            Text(value is JToken token ? token.ToString(Formatting.None) : JsonConvert.SerializeObject(value), "application/json", status);
+        public void Json(object value, int status = 200, params (string Name, string Value)[] headers) =>
+            Text(value is JToken token ? token.ToString(Formatting.None) : JsonConvert.SerializeObject(value), "application/json", status, headers);
 
-        public void Text(string text, string contentType = "text/plain", int status = 200) =>
-            Bytes(Encoding.UTF8.GetBytes(text ?? ""), contentType + "; charset=utf-8", status);
+        public void Text(string text, string contentType = "text/plain", int status = 200, params (string Name, string Value)[] headers) =>
+            Bytes(Encoding.UTF8.GetBytes(text ?? ""), contentType + "; charset=utf-8", status, headers);
 
         public void Bytes(byte[] bytes, string contentType, int status = 200, params (string Name, string Value)[] headers)
         {
@@ -134,9 +134,9 @@ namespace HostedServices
                 Json(new { error = "not_found" }, 404);
                 return;
             }
-            byte[] content = System.IO.File.ReadAllBytes(path);
-            DateTime written = System.IO.File.GetLastWriteTimeUtc(path);
-            string etag = "\"" + content.Length.ToString("x") + "-" + written.Ticks.ToString("x") + "\"";
+            var file = new FileInfo(path);
+            DateTime written = file.LastWriteTimeUtc;
+            string etag = "\"" + file.Length.ToString("x") + "-" + written.Ticks.ToString("x") + "\"";
             string lastModified = written.ToString("R");
             string ifNoneMatch = Header("If-None-Match");
             bool unchanged = ifNoneMatch != null
@@ -148,6 +148,7 @@ namespace HostedServices
                 Bytes(new byte[0], contentType, 304, ("ETag", etag), ("Last-Modified", lastModified));
                 return;
             }
+            byte[] content = System.IO.File.ReadAllBytes(path);
             string range = Header("Range");
             string ifRange = Header("If-Range");
             if (range != null && range.StartsWith("bytes=", StringComparison.OrdinalIgnoreCase) && !range.Contains(",")

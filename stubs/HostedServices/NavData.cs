@@ -26,16 +26,10 @@ namespace HostedServices
         private const int ChunkSize = 65536;
 
         [Route("GET", "navdata.lanronor.example/airports/airports.csv")]
-        private static Task Airports(Exchange x)
-        {
-            x.File(Store.Path("navdata", "airports.csv"), "text/csv");
-            return Task.CompletedTask;
-        }
-
         [Route("GET", "navdata.lanronor.example/airports/runways.csv")]
-        private static Task Runways(Exchange x)
+        private static Task Table(Exchange x)
         {
-            x.File(Store.Path("navdata", "runways.csv"), "text/csv");
+            x.File(Store.Path("navdata", x.Path.Substring("/airports/".Length).ToLowerInvariant()), "text/csv");
             return Task.CompletedTask;
         }
 
@@ -143,9 +137,7 @@ namespace HostedServices
             }
             x.Json(new JObject
             {
-                ["tilejson"] = "3.0.0",
                 ["tiles"] = new JArray("https://tiles.openfreemap.org/planet/" + version + "/{z}/{x}/{y}.pbf"),
-                ["minzoom"] = 0,
                 ["maxzoom"] = 14,
             });
             return Task.CompletedTask;

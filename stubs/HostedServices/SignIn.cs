@@ -276,7 +276,7 @@ form.onsubmit = async event => {
                 return (string)state[name];
             });
 
-        private static string Hash(string password)
+        public static string Hash(string password)
         {
             using var sha = SHA256.Create();
             return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password)));

@@ -91,16 +91,10 @@ namespace HostedServices
             });
         });
 
-        /// <summary>A token for the account's realtime channel, valid for an hour; it is kept so it can be checked.</summary>
+        /// <summary>A token for the account's realtime channel, valid for an hour.</summary>
         [Route("GET", Api + "realtimeToken.php")]
         private static Task RealtimeToken(Exchange x) => Answer(x, (me, state) =>
-        {
-            var tokens = (JObject)(state["realtimeTokens"] ??= new JObject());
-            foreach (JProperty expired in tokens.Properties().Where(p => (DateTime)p.Value["expiresUtc"] < DateTime.UtcNow).ToList()) expired.Remove();
-            string token = SignIn.Random(24);
-            tokens[token] = new JObject { ["userId"] = me, ["expiresUtc"] = DateTime.UtcNow.AddHours(1) };
-            return Ok(new JObject { ["token"] = token, ["userId"] = me, ["expiresUtc"] = tokens[token]["expiresUtc"] });
-        });
+            Ok(new JObject { ["token"] = SignIn.Random(24), ["userId"] = me, ["expiresUtc"] = DateTime.UtcNow.AddHours(1) }));
 
         /// <summary>The last presence of each friend who shares it, with whether their socket is open now.</summary>
         [Route("GET", Api + "presence.php")]
@@ -357,18 +351,13 @@ namespace HostedServices
         [Route("GET", Api + "presence")]
         private static async Task PresenceSocket(Exchange x)
         {
-            JObject account = SignIn.Account(x.Bearer, out _);
-            if (account == null)
-            {
-                x.Json(new { success = false, error = "not_signed_in" }, 401);
-                return;
-            }
+            string me = SignedInUser(x);
+            if (me == null) return;
             if (!string.Equals(x.Header("Upgrade"), "websocket", StringComparison.OrdinalIgnoreCase))
             {
                 x.Json(new { success = false, error = "websocket_required" }, 426);
                 return;
             }
-            string me = (string)account["userId"];
             using WebSocket socket = await x.AcceptWebSocketAsync();
             OpenSockets.AddOrUpdate(me, 1, (_, open) => open + 1);
             try
@@ -448,15 +437,19 @@ namespace HostedServices
         /// </summary>
         internal static Task Answer(Exchange x, Func<string, JObject, (int Status, JObject Body)> action, string stateName = "social")
         {
-            JObject account = SignIn.Account(x.Bearer, out _);
-            if (account == null)
-            {
-                x.Json(new { success = false, error = "not_signed_in" }, 401);
-                return Task.CompletedTask;
-            }
-            var (status, body) = Store.Update(stateName, state => action((string)account["userId"], state));
+            string me = SignedInUser(x);
+            if (me == null) return Task.CompletedTask;
+            var (status, body) = Store.Update(stateName, state => action(me, state));
             x.Json(body, status);
             return Task.CompletedTask;
+        }
+
+        /// <summary>The bearer token's user id; null once 401 is answered for a call without one.</summary>
+        private static string SignedInUser(Exchange x)
+        {
+            string me = (string)SignIn.Account(x.Bearer, out _)?["userId"];
+            if (me == null) x.Json(new { success = false, error = "not_signed_in" }, 401);
+            return me;
         }
 
         internal static (int Status, JObject Body) Ok(JObject body)

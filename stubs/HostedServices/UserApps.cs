@@ -66,7 +66,7 @@ namespace HostedServices
             if (account == null) return Task.CompletedTask;
             var folders = new JObject();
             foreach (var (id, details) in Installed(account, out _))
-                folders[(string)details["folderName"]] = new JObject { ["appID"] = id, ["appName"] = (string)details["appName"] ?? "" };
+                folders[(string)details["folderName"]] = new JObject { ["appID"] = id };
             x.Json(folders);
             return Task.CompletedTask;
         }
@@ -89,8 +89,7 @@ namespace HostedServices
                     ["autoOpen"] = details["autoOpen"] ?? "0",
                     ["appHash"] = Repository.FolderHash((string)details["folderName"]),
                 };
-            string body = new JObject { ["apps"] = map, ["appOrder"] = new JArray(apps.Select(app => app.Id)) }.ToString(Formatting.None);
-            x.Bytes(System.Text.Encoding.UTF8.GetBytes(body), "application/json; charset=utf-8", 200, (RevisionHeader, revision.ToString()));
+            x.Json(new JObject { ["apps"] = map, ["appOrder"] = new JArray(apps.Select(app => app.Id)) }, 200, (RevisionHeader, revision.ToString()));
             return Task.CompletedTask;
         }
 
@@ -119,7 +118,7 @@ namespace HostedServices
                 stored["appOrderRevision"] = saved = revision + 1;
             });
             if (saved == null) x.Json(new { success = false, error = "app_order_changed" }, 409);
-            else x.Bytes(System.Text.Encoding.UTF8.GetBytes("{\"success\":true}"), "application/json; charset=utf-8", 200, (RevisionHeader, saved.ToString()));
+            else x.Json(new { success = true }, 200, (RevisionHeader, saved.ToString()));
             return Task.CompletedTask;
         }
 

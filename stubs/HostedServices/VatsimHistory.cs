@@ -32,14 +32,17 @@ namespace HostedServices
         private static Task Chunk(Exchange x)
         {
             string name = x.Path.Substring("/history/v1/chunks/".Length);
-            var chunk = Chunks().FirstOrDefault(c => c.Name == name);
+            var chunk = Chunks(name.Split('-')[0]).FirstOrDefault(c => c.Name == name);
             if (chunk.Name == null) x.Json(new { error = "not_found" }, 404);
             else x.Bytes(chunk.Content, "application/json");
             return Task.CompletedTask;
         }
 
-        /// <summary>Each chunk file of the data folder: its record numbers, its content and the name that carries the content's hash.</summary>
-        private static IEnumerable<(string Name, long First, long Last, byte[] Content)> Chunks()
+        /// <summary>
+        /// Each chunk file of the data folder (or those whose first record number is written as
+        /// first): its record numbers, its content and the name that carries the content's hash.
+        /// </summary>
+        private static IEnumerable<(string Name, long First, long Last, byte[] Content)> Chunks(string first = null)
         {
             string folder = Store.Path("vatsim-history");
             if (!Directory.Exists(folder)) yield break;
@@ -47,6 +50,7 @@ namespace HostedServices
             {
                 Match match = ChunkFile.Match(System.IO.Path.GetFileName(file));
                 if (!match.Success || long.Parse(match.Groups[1].Value) < 1 || long.Parse(match.Groups[2].Value) < long.Parse(match.Groups[1].Value)) continue;
+                if (first != null && match.Groups[1].Value != first) continue;
                 byte[] content = System.IO.File.ReadAllBytes(file);
                 if (match.Groups[3].Success)
                 {

@@ -4,7 +4,7 @@
  * source's JSON form), the VATSIM network's ATIS list from weather/vatsim-atis/*.json (one entry
  * each), and D-ATIS from weather/d-atis/<ICAO>.json (the station's entries as an array); a station
  * the folder lacks has no METAR and no D-ATIS (404). Sunrise and sunset are computed for the
- * requested place and date (today, UTC, when none is given) with NOAA's solar equations, in UTC.
+ * requested place, today (UTC), with NOAA's solar equations, in UTC.
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -61,23 +61,21 @@ namespace HostedServices
             Regex.IsMatch(id, @"\A[A-Z0-9]{4}\z") ? Store.Path("weather", folder, id + extension) : null;
 
         /// <summary>
-        /// Sunrise, sunset, civil dawn and dusk, solar noon and the day's length at lat, lng on
-        /// date (yyyy-MM-dd, default today in UTC), as h:mm:ss AM/PM in UTC. An event that does not
-        /// happen that day (polar day or night) is null. Missing or invalid values answer 400.
+        /// Sunrise, sunset, civil dawn and dusk, solar noon and the day's length at lat, lng today
+        /// (UTC), as h:mm:ss AM/PM in UTC. An event that does not happen that day (polar day or
+        /// night) is null. Missing or invalid values answer 400.
         /// </summary>
         [Route("GET", "api.sunrisesunset.io/json")]
         private static Task Daylight(Exchange x)
         {
             var invariant = CultureInfo.InvariantCulture;
-            string dateText = x.Query["date"];
             if (!double.TryParse(x.Query["lat"], NumberStyles.Float, invariant, out double lat) || Math.Abs(lat) > 90 ||
-                !double.TryParse(x.Query["lng"], NumberStyles.Float, invariant, out double lng) || Math.Abs(lng) > 180 ||
-                !DateTime.TryParseExact(string.IsNullOrEmpty(dateText) || dateText == "today" ? DateTime.UtcNow.ToString("yyyy-MM-dd", invariant) : dateText,
-                    "yyyy-MM-dd", invariant, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime date))
+                !double.TryParse(x.Query["lng"], NumberStyles.Float, invariant, out double lng) || Math.Abs(lng) > 180)
             {
-                x.Json(new { status = "INVALID_REQUEST", results = "Give lat (-90..90), lng (-180..180) and an optional date (yyyy-MM-dd)." }, 400);
+                x.Json(new { status = "INVALID_REQUEST", results = "Give lat (-90..90) and lng (-180..180)." }, 400);
                 return Task.CompletedTask;
             }
+            DateTime date = DateTime.UtcNow.Date;
 
             // NOAA's general solar position equations, for noon of the day.
             double year = 2 * Math.PI / (DateTime.IsLeapYear(date.Year) ? 366 : 365) * (date.DayOfYear - 1);

@@ -36,6 +36,7 @@ namespace HostedServices
             JObject grid = JObject.Parse(File.ReadAllText(gridFile));
             double halfStep = (double)grid["step"] / 2;
 
+            var requested = variables.Select(variable => Regex.Match(variable, @"\A(.+)_([0-9]+)hPa\z")).ToList();
             var locations = new JArray();
             for (int i = 0; i < latitudes.Length; i++)
             {
@@ -44,10 +45,10 @@ namespace HostedServices
                     return Refuse(x, "Invalid coordinate " + latitudes[i] + "," + longitudes[i]);
                 JObject point = grid["points"].Children<JObject>().FirstOrDefault(p =>
                     Math.Abs((double)p["latitude"] - latitude) <= halfStep && Math.Abs((double)p["longitude"] - longitude) <= halfStep);
-                var values = variables.Select(variable => Regex.Match(variable, @"\A(.+)_([0-9]+)hPa\z"))
+                var values = requested
                     .Select(name => (Name: name.Value, Value: name.Success ? point?["levels"]?[name.Groups[2].Value]?[name.Groups[1].Value] : null))
                     .ToList();
-                var location = new JObject { ["latitude"] = point?["latitude"] ?? latitude, ["longitude"] = point?["longitude"] ?? longitude };
+                var location = new JObject();
                 if (values.All(v => v.Value != null))
                 {
                     var current = new JObject { ["time"] = grid["time"] };

@@ -333,27 +333,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         /// </summary>
         private void Persist(string name, object value)
         {
-            string lockPath = _path + ".lock";
-            var stale = DateTime.UtcNow.AddSeconds(2);
-            FileStream held = null;
-            while (held == null)
-            {
-                try
-                {
-                    held = new FileStream(lockPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
-                }
-                catch (IOException) when (DateTime.UtcNow < stale)
-                {
-                    Thread.Sleep(5);
-                }
-                catch (IOException)
-                {
-                    File.Delete(lockPath);
-                    stale = DateTime.UtcNow.AddSeconds(2);
-                }
-            }
-
-            using (held)
+            using (AddOnStandIns.SimulatorStateFile.HoldFileLock(_path + ".lock"))
             {
                 for (int attempt = 0; attempt < 3; attempt++)
                 {

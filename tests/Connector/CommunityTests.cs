@@ -64,8 +64,8 @@ namespace BackEnd.Tests
             program.GetMethod("StartSocialPresenceClient", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             try
             {
-                for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(200))
-                    if ((DateTime?)(await _c.GetJsonAsync("/lanronor/social/summary"))["presenceUpdatedUtc"] > started) break;
+                ConnectorFixture.WaitUntil(() => (DateTime?)_c.GetJsonAsync("/lanronor/social/summary").Result["presenceUpdatedUtc"] > started,
+                    TimeSpan.FromSeconds(30), "the presence post");
             }
             finally
             {
@@ -149,15 +149,16 @@ namespace BackEnd.Tests
         [Fact]
         public async Task Discord_link_routes_refuse_foreign_or_signed_out_callers_and_pass_on_what_the_service_refuses()
         {
-            ClearAccessCode();
-            var noHeader = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null);
-            var signedOut = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null, (DiscordUi, "1"));
-            ConnectorFiles.SetAccessCode();
+            using (new SignedOut())
+            {
+                var noHeader = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null);
+                var signedOut = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/status", (string)null, (DiscordUi, "1"));
+                Assert.Equal(HttpStatusCode.Forbidden, noHeader.Status);
+                Assert.Equal(HttpStatusCode.Unauthorized, signedOut.Status);
+            }
             var badGuild = await _c.SendAsync(HttpMethod.Get, "/lanronor/discord/screenshot-destinations?guild=12ab", (string)null, (DiscordUi, "1"));
             var unlinked = await _c.SendAsync(HttpMethod.Post, "/lanronor/discord/open", "{}", (DiscordUi, "1"));
 
-            Assert.Equal(HttpStatusCode.Forbidden, noHeader.Status);
-            Assert.Equal(HttpStatusCode.Unauthorized, signedOut.Status);
             Assert.Equal(HttpStatusCode.BadRequest, badGuild.Status);
             Assert.Equal(HttpStatusCode.Conflict, unlinked.Status);
             Assert.Equal("Link your Discord account first", (string)JObject.Parse(unlinked.Body)["error"]);
@@ -173,8 +174,7 @@ namespace BackEnd.Tests
         public async Task Discord_screenshot_posts_that_fail_the_local_checks_never_reach_the_cloud(
             string route, string body, bool withUiHeader, string origin, HttpStatusCode expected)
         {
-            if (expected == HttpStatusCode.Unauthorized) ClearAccessCode();
-            else ConnectorFiles.SetAccessCode();
+            using var session = expected == HttpStatusCode.Unauthorized ? new SignedOut() : null;
             using var cloud = new UpstreamReplay("_discordScreenshotHttpClient", request => UpstreamReplay.Text(HttpStatusCode.OK, "{\"success\":true}", "application/json"));
             var headers = new List<(string, string)>();
             if (withUiHeader || origin != null) headers.Add((DiscordUi, "1"));
@@ -329,10 +329,7 @@ namespace BackEnd.Tests
         public async Task The_VATSIM_history_manifest_and_its_chunks_are_fetched_verified_and_served_from_the_disk_cache()
         {
             byte[] chunk = Encoding.UTF8.GetBytes("[{\"cid\":1,\"callsign\":\"WF01\"}]");
-            string source = Path.Combine(_c.HostedData, "vatsim-history", "1-4.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(source));
-            File.WriteAllBytes(source, chunk);
-            _files.DeleteOnDispose(source);
+            using var input = _c.PutHosted(("vatsim-history/1-4.json", chunk));
             string name = "1-" + Hex(SHA256.Create().ComputeHash(chunk)) + ".json";
             using var history = new HistoryReplay(this);
 
@@ -341,7 +338,7 @@ namespace BackEnd.Tests
 
             var (plain, plainBody, _) = await _c.GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name);
             // From here on the chunk can only come from the connector's disk cache.
-            File.Delete(source);
+            File.Delete(Path.Combine(_c.HostedData, "vatsim-history", "1-4.json"));
             var (zipped, zippedBody, _) = await _c.GetBytesAsync("/lanronor/wf2024/vatsim-history/chunks/" + name, ("Accept-Encoding", "gzip"));
 
             Assert.Equal(HttpStatusCode.OK, plain);
@@ -449,12 +446,13 @@ namespace BackEnd.Tests
             var reply = HttpStatusCode.NotFound;
             using var broker = new UpstreamReplay("RavenHttp", request => UpstreamReplay.Text(reply, "", "text/plain"));
 
-            ClearAccessCode();
-            var signedOut = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "mode" });
-            Assert.Equal("invalid_connector_session", (string)signedOut["error"]);
-            Assert.Empty(broker.Sent);
+            using (new SignedOut())
+            {
+                var signedOut = await _c.PostJsonAsync("/lanronor/raven/embed", new { action = "mode" });
+                Assert.Equal("invalid_connector_session", (string)signedOut["error"]);
+                Assert.Empty(broker.Sent);
+            }
 
-            ConnectorFiles.SetAccessCode();
             var unconfigured = await _c.PostJsonAsync("/lanronor/raven/settings", new { action = "status" });
             Assert.Equal(new JObject { ["configured"] = false }, unconfigured, JToken.EqualityComparer);
             reply = HttpStatusCode.Unauthorized;
@@ -606,14 +604,6 @@ namespace BackEnd.Tests
         /// <summary>Parses JSON leaving date-like strings as they were sent.</summary>
         private static JObject Json(string text) =>
             Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(text, new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
-
-        /// <summary>Removes a saved access code, as signing out does.</summary>
-        private static void ClearAccessCode()
-        {
-            var settings = ConnectorFiles.ReadSettings();
-            (settings["root"] as JObject)?.Remove("accessCode");
-            ConnectorFiles.WriteSettings(settings);
-        }
 
         private static string FindScreenshot(string id) => Path.Combine(UserDataStorage.ScreenshotsFolder, id + ".jpg");
 

@@ -103,20 +103,26 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Signs in on the stand-in as the sign-in page does (user name, password, this device's
-        /// identity) and returns its answer: token, refresh_token, userId.
+        /// Signs in on the stand-in as the sign-in page does and returns its answer: token,
+        /// refresh_token, userId.
         /// </summary>
         public JObject SignIn(string userName, string device)
         {
-            using var client = new HttpClient { BaseAddress = Hosted };
+            var (status, body) = LogInAsync(Hosted, userName, device).Result;
+            if (status != HttpStatusCode.OK) throw new InvalidOperationException("sign-in on the stand-in failed: " + body);
+            return body;
+        }
+
+        /// <summary>The sign-in page's form post to the sign-in service: user name, password and this device's identity.</summary>
+        public static async Task<(HttpStatusCode Status, JObject Body)> LogInAsync(Uri hosted, string userName, string device)
+        {
+            using var client = new HttpClient { BaseAddress = hosted };
             var form = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["username"] = userName, ["password"] = userName + "-password", ["macEnt"] = device,
             });
-            var response = client.PostAsync("api.flight-connector.example/auth/login.php", form).Result;
-            string body = response.Content.ReadAsStringAsync().Result;
-            if (!response.IsSuccessStatusCode) throw new InvalidOperationException("sign-in on the stand-in failed: " + body);
-            return JObject.Parse(body);
+            using var response = await client.PostAsync("api.flight-connector.example/auth/login.php", form);
+            return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
         }
 
         public void Dispose()

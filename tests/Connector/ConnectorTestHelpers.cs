@@ -182,15 +182,14 @@ namespace BackEnd.Tests
 
     /// <summary>
     /// Stands in for one of the connector's static HttpClient fields for the length of a test:
-    /// each request sent through it is recorded with its body (read before the connector disposes
-    /// it) and answered by the given function with a saved reply. The connector's own client comes
-    /// back on Dispose.
+    /// each request sent through it is recorded and answered by the given function with a saved
+    /// reply. The connector's own client comes back on Dispose.
     /// </summary>
     internal sealed class UpstreamReplay : IDisposable
     {
         private readonly FieldInfo _field;
         private readonly object _original;
-        private readonly List<(HttpRequestMessage Request, byte[] Body)> _sent = new List<(HttpRequestMessage, byte[])>();
+        private readonly List<HttpRequestMessage> _sent = new List<HttpRequestMessage>();
 
         public UpstreamReplay(string clientField, Func<HttpRequestMessage, HttpResponseMessage> reply)
         {
@@ -199,22 +198,13 @@ namespace BackEnd.Tests
             _original = _field.GetValue(null);
             _field.SetValue(null, new HttpClient(new Handler(request =>
             {
-                byte[] body = request.Content?.ReadAsByteArrayAsync().Result;
-                lock (_sent) _sent.Add((request, body));
+                lock (_sent) _sent.Add(request);
                 return reply(request);
             })));
         }
 
         /// <summary>The requests the connector sent, in order.</summary>
-        public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.Select(s => s.Request).ToList(); } }
-
-        public IEnumerable<Uri> Requests => Sent.Select(request => request.RequestUri);
-
-        /// <summary>The body of the i-th request as bytes (null without one).</summary>
-        public byte[] Bytes(int i) { lock (_sent) return _sent[i].Body; }
-
-        /// <summary>The body of the i-th request as UTF-8 text.</summary>
-        public string Body(int i) => Encoding.UTF8.GetString(Bytes(i) ?? new byte[0]);
+        public IReadOnlyList<HttpRequestMessage> Sent { get { lock (_sent) return _sent.ToList(); } }
 
         public static HttpResponseMessage Text(HttpStatusCode status, string body, string mediaType) =>
             new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
@@ -304,14 +294,18 @@ namespace BackEnd.Tests
     internal static class HostedInput
     {
         /// <summary>Writes the files (paths relative to the data folder); on Dispose they are as they were before.</summary>
-        public static ConnectorFileSnapshot PutHosted(this ConnectorFixture c, params (string Path, string Content)[] files)
+        public static ConnectorFileSnapshot PutHosted(this ConnectorFixture c, params (string Path, string Content)[] files) =>
+            c.PutHosted(files.Select(file => (file.Path, Encoding.UTF8.GetBytes(file.Content))).ToArray());
+
+        /// <summary>Writes the files as bytes; on Dispose they are as they were before.</summary>
+        public static ConnectorFileSnapshot PutHosted(this ConnectorFixture c, params (string Path, byte[] Content)[] files)
         {
             var snapshot = new ConnectorFileSnapshot(files.Select(file => Path.Combine(c.HostedData, file.Path)).ToArray());
             foreach (var (path, content) in files)
             {
                 string full = Path.Combine(c.HostedData, path);
                 Directory.CreateDirectory(Path.GetDirectoryName(full));
-                File.WriteAllText(full, content);
+                File.WriteAllBytes(full, content);
             }
             return snapshot;
         }

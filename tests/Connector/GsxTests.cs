@@ -85,10 +85,7 @@ namespace BackEnd.Tests
 
         private void Start()
         {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = AddOnProgram.FreePort();
             // GSX names its airport profiles with the Windows %APPDATA% variable, which the
             // connector expands.
             Environment.SetEnvironmentVariable("APPDATA", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));

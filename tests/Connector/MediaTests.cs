@@ -413,8 +413,9 @@ namespace BackEnd.Tests
         {
             string registration = "G-T" + Guid.NewGuid().ToString("N").Substring(0, 4).ToUpperInvariant();
             string normalised = registration.Replace("-", "");
-            string photo = HostedFile("aircraft-images", normalised + ".jpg", Jpeg(16, 9));
-            HostedFile("aircraft-images", normalised + ".txt", Encoding.UTF8.GetBytes("A. Spotter"));
+            using var input = _c.PutHosted(("aircraft-images/" + normalised + ".jpg", Jpeg(16, 9)),
+                ("aircraft-images/" + normalised + ".txt", Encoding.UTF8.GetBytes("A. Spotter")));
+            string photo = Path.Combine(_c.HostedData, "aircraft-images", normalised + ".jpg");
 
             var found = await _c.GetJsonAsync("/lanronor/aircraft/image?registration=" + Uri.EscapeDataString(" " + registration.ToLowerInvariant()));
             // Gone from the service, the photo still comes from the connector's cache.
@@ -463,7 +464,9 @@ namespace BackEnd.Tests
             byte[] logo = mimeType == "image/png"
                 ? Png(200, 50)
                 : Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"200\" height=\"50\"><rect x=\"10\" y=\"10\" width=\"180\" height=\"30\" fill=\"#c00\"/></svg>");
-            string file = HostedFile("airline-logos", icao + (mimeType == "image/png" ? ".png" : ".svg"), logo);
+            string name = "airline-logos/" + icao + (mimeType == "image/png" ? ".png" : ".svg");
+            using var input = _c.PutHosted((name, logo));
+            string file = Path.Combine(_c.HostedData, name);
 
             var found = await _c.GetJsonAsync("/lanronor/airlines/logo?icao=" + icao.ToLowerInvariant());
             File.Delete(file);
@@ -532,16 +535,6 @@ namespace BackEnd.Tests
         }
 
         // ── helpers ─────────────────────────────────────────────────────────────────────────
-
-        /// <summary>Puts a file into a folder of the hosted-services stand-in's data, removed again on Dispose.</summary>
-        private string HostedFile(string folder, string name, byte[] content)
-        {
-            string path = Path.Combine(_c.HostedData, folder, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllBytes(path, content);
-            _files.DeleteOnDispose(path);
-            return path;
-        }
 
         /// <summary>
         /// Stores a background choice in the signed-in profile as the settings page does, then

@@ -416,9 +416,7 @@ namespace BackEnd.Tests
             // set of the map tile service.
             var (tile, from) = TilePoint(51.4795, -0.4448);
             var (_, to) = TilePoint(51.47766, -0.4448, tile);
-            string file = Path.Combine(_connector.HostedData, "openfreemap", "planet", "20260101_001", "14", tile.X.ToString(), tile.Y + ".pbf");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllBytes(file, AerowayTile("taxiway", "A10", from, to));
+            using var tiles = _connector.PutHosted(("openfreemap/planet/20260101_001/14/" + tile.X + "/" + tile.Y + ".pbf", AerowayTile("taxiway", "A10", from, to)));
 
             var runway = await _connector.GetJsonAsync("/lanronor/runways/intersections?icao=egll&runway=27R");
             Assert.Equal("London Heathrow Airport", runway.Value<string>("airportName"));
@@ -729,10 +727,7 @@ namespace BackEnd.Tests
         public async Task Tile_proxies_pass_ranges_and_caching_headers_between_the_map_and_the_tile_hosts()
         {
             byte[] world = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
-            Directory.CreateDirectory(Path.Combine(_connector.HostedData, "tiles", "pmtiles3"));
-            File.WriteAllBytes(Path.Combine(_connector.HostedData, "tiles", "pmtiles3", "world.pmtiles"), world);
-            Directory.CreateDirectory(Path.Combine(_connector.HostedData, "sigwx", "charts"));
-            File.WriteAllBytes(Path.Combine(_connector.HostedData, "sigwx", "charts", "latest.png"), new byte[] { 5, 6, 7 });
+            using var tiles = _connector.PutHosted(("tiles/pmtiles3/world.pmtiles", world), ("sigwx/charts/latest.png", new byte[] { 5, 6, 7 }));
 
             using var archive = await _connector.RequestAsync(HttpMethod.Get, "lanronor/tiles/pmtiles3/world.pmtiles?v=2", null, ("Range", "bytes=0-3"));
             Assert.Equal(HttpStatusCode.PartialContent, archive.StatusCode);
@@ -870,9 +865,7 @@ namespace BackEnd.Tests
         public async Task Charts_are_listed_and_their_files_fetched_once_and_then_served_from_the_file_cache()
         {
             byte[] chart = ChartPdf();
-            string file = Path.Combine(_connector.HostedData, "charts", "EGLL", "10-1.pdf");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllBytes(file, chart);
+            using var charts = _connector.PutHosted(("charts/EGLL/10-1.pdf", chart));
 
             var list = await _connector.GetJsonAsync("/lanronor/charts?endpoint=listCharts&icao=EGLL");
             string id = Assert.Single(list["charts"]).Value<string>("id");
@@ -881,7 +874,7 @@ namespace BackEnd.Tests
             Assert.Equal(chart, await first.Content.ReadAsByteArrayAsync());
 
             // Gone from the chart service, the file still comes from the connector's cache.
-            File.Delete(file);
+            File.Delete(Path.Combine(_connector.HostedData, "charts", "EGLL", "10-1.pdf"));
             using var second = await _connector.Http.GetAsync("lanronor/charts?endpoint=chartFile&id=" + Uri.EscapeDataString(id));
             Assert.Equal("Hit", second.Headers.GetValues("X-lanroNor-Chart-File-Cache").Single());
             Assert.Equal(chart, await second.Content.ReadAsByteArrayAsync());

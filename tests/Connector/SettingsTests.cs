@@ -327,9 +327,8 @@ namespace BackEnd.Tests
         [Fact]
         public async Task An_unpaid_account_reads_its_free_plan_and_gets_a_checkout_a_portal_and_a_price()
         {
-            Directory.CreateDirectory(Path.Combine(_c.HostedData, "billing"));
-            File.WriteAllText(Path.Combine(_c.HostedData, "billing", "plans.json"),
-                "{\"premium_monthly\":{\"price\":\"4.99\",\"currency\":\"EUR\",\"interval\":\"month\"}}");
+            using var plans = _c.PutHosted(("billing/plans.json",
+                "{\"premium_monthly\":{\"price\":\"4.99\",\"currency\":\"EUR\",\"interval\":\"month\"}}"));
 
             var checkout = await _c.PostJsonAsync("/lanronor/billing/checkout", new { plan = "premium_monthly" });
             var preview = await _c.PostJsonAsync("/lanronor/billing/upgrade-preview", new { plan = "premium_monthly" });

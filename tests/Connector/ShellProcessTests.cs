@@ -57,10 +57,8 @@ namespace BackEnd.Tests
                 _session = ChildProcess.Start("setsid", "xvfb-run -a " + server + "sh -c \"" + command + "\"",
                     new[] { ("HOME", home), ("AppData", Path.Combine(home, ".config")), ("MONO_IOMAP", "all"), ("TMPDIR", home),
                         ("LANRONOR_HOSTED_SERVICES", "") }.Concat(environment).ToArray());
-                _session.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
-                _session.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
-                _session.BeginOutputReadLine();
-                _session.BeginErrorReadLine();
+                Action<string> append = line => { lock (_output) _output.AppendLine(line); };
+                ChildProcess.ReadLines(_session, append, append);
             }
 
             /// <summary>Waits until the connector port answers GET / and returns the page.</summary>
@@ -255,15 +253,6 @@ namespace BackEnd.Tests
             }
         }
 
-        /// <summary>The sign-in page's form post to the sign-in service: user name, password and this device.</summary>
-        private static async Task<(HttpStatusCode Status, JObject Body)> LogInAsync(Uri hosted, string userName, string macEnt)
-        {
-            using var client = new HttpClient { BaseAddress = hosted };
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = userName, ["password"] = "secret", ["macEnt"] = macEnt });
-            using var response = await client.PostAsync("api.flight-connector.example/auth/login.php", form);
-            return (response.StatusCode, JObject.Parse(await response.Content.ReadAsStringAsync()));
-        }
-
         [Fact]
         public async Task Signing_in_on_the_page_restarts_the_connector_into_the_full_server_joined_to_the_simulator()
         {
@@ -287,7 +276,7 @@ namespace BackEnd.Tests
                     Assert.Contains("/auth/login.php", page);
                     var (_, identity, _) = await SendAsync(HttpMethod.Get, "/lanronor/admin/macent");
                     string macEnt = (string)JObject.Parse(identity)["macEnt"];
-                    Assert.Equal(HttpStatusCode.BadRequest, (await LogInAsync(hosted, " ", macEnt)).Status);
+                    Assert.Equal(HttpStatusCode.BadRequest, (await ConnectorFixture.LogInAsync(hosted, " ", macEnt)).Status);
 
                     // A garbled token is handed over: the restarted copy cannot validate it (nor
                     // refresh it) and serves the sign-in page again; the refresh token, not to be
@@ -300,7 +289,7 @@ namespace BackEnd.Tests
 
                     // Signed in as the page does: the restarted copy validates the token, passes its
                     // startup checks, serves the full API and reads the aircraft through Main's loop.
-                    var (status, account) = await LogInAsync(hosted, "shell-pilot", macEnt);
+                    var (status, account) = await ConnectorFixture.LogInAsync(hosted, "shell-pilot", macEnt);
                     Assert.Equal(HttpStatusCode.OK, status);
                     await SendAsync(HttpMethod.Post, "/auth", new JObject
                     {
