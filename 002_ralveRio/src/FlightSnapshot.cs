@@ -28,4 +28,6 @@ public sealed class FlightSnapshot
     public double? TouchdownLatitude { get; set; }
     public double? TouchdownLongitude { get; set; }
     public double? TouchdownNormalVelocityFps { get; set; }
+    /// <summary>The simulation rate at this reading (0 where a snapshot was not read live).</summary>
+    public double SimRate { get; set; }
 }

@@ -144,7 +144,8 @@ namespace ralveRio
         /// <summary>
         /// A jump between two snapshots counts as a teleport when the aircraft covers more than
         /// GroundTeleportThresholdNm while on the ground in both, or when the speed the jump implies
-        /// exceeds ImpossibleSpeedThresholdKt (scaled by an accelerated simulation rate). The
+        /// exceeds ImpossibleSpeedThresholdKt (scaled by an accelerated simulation rate: the higher of
+        /// the rates at the two snapshots, since the gap may have been flown at either). The
         /// interval is taken as at least one second so that close snapshots cannot inflate it.
         /// </summary>
         private static bool ShouldStartNewFlightBecauseTeleport(FlightSnapshot snapshot)
@@ -167,7 +168,7 @@ namespace ralveRio
 
             double seconds = Math.Max(1.0, Math.Abs((snapshot.Utc - previous.Utc).TotalSeconds));
             double impliedKt = distanceNm / (seconds / 3600.0);
-            double simRate = Location.SimRate > 1.0 ? Location.SimRate : 1.0;
+            double simRate = Math.Max(1.0, Math.Max(previous.SimRate, snapshot.SimRate));
             return impliedKt > ImpossibleSpeedThresholdKt * simRate;
         }
 

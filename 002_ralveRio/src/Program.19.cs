@@ -577,6 +577,7 @@ namespace ralveRio
                             ? rawAircraftData.ambientWindVelocityKt
                             : null,
                         VisibilityM = Location.VisibilityM,
+                        SimRate = Location.SimRate,
                         TouchdownLatitude = RadiansToDegreesIfValid(rawAircraftData.touchdownLatitudeRad, normalizeHeading: false),
                         TouchdownLongitude = RadiansToDegreesIfValid(rawAircraftData.touchdownLongitudeRad, normalizeHeading: false),
                         TouchdownNormalVelocityFps = double.IsFinite(rawAircraftData.touchdownNormalVelocityFps)

@@ -818,8 +818,8 @@ namespace ralveRio
                         }
                       }
                       catch (JsonReaderException) { }
-                      // The 100 by 100 PNG dimensions in this reply are fixed values, not measured
-                      // from the image.
+                      // The 100 by 100 PNG dimensions in this reply are those of the image that
+                      // NormalizeProfileImageBase64 makes.
                       context.Response.StatusCode = 200;
                       await WebServer.WriteJsonResponse(context, new
                       {

@@ -71,9 +71,10 @@ namespace ralveRio
         private static readonly HttpClient _airlineLogoHttpClient = new HostedHttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
         /// <summary>
-        /// The largest side of a stored profile image, in pixels.
+        /// The side of a stored profile image, in pixels: the 100 by 100 PNG that the profile image
+        /// route's reply describes.
         /// </summary>
-        private const int ProfileImageMaxSide = 512;
+        private const int ProfileImageSide = 100;
 
         private static string CreateUploadPickerKey()
         {
@@ -207,8 +208,8 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// The profile image to store from a data URL (or bare base64): decoded, scaled down to at
-        /// most ProfileImageMaxSide pixels on its longer side, and re-encoded as a PNG data URL.
+        /// The profile image to store from a data URL (or bare base64): decoded, its centred square
+        /// scaled to ProfileImageSide pixels a side, and re-encoded as a PNG data URL.
         /// Throws FormatException for text that is not base64 and ArgumentException for data that
         /// is not an image.
         /// </summary>
@@ -221,16 +222,15 @@ namespace ralveRio
 
             using var input = new MemoryStream(bytes);
             using var source = Image.FromStream(input);
-            double scale = Math.Min(1.0, (double)ProfileImageMaxSide / Math.Max(source.Width, source.Height));
-            int width = Math.Max(1, (int)Math.Round(source.Width * scale));
-            int height = Math.Max(1, (int)Math.Round(source.Height * scale));
+            int side = Math.Min(source.Width, source.Height);
+            var square = new Rectangle((source.Width - side) / 2, (source.Height - side) / 2, side, side);
 
-            using var target = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            using var target = new Bitmap(ProfileImageSide, ProfileImageSide, PixelFormat.Format32bppArgb);
             using (var graphics = Graphics.FromImage(target))
             {
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                graphics.DrawImage(source, 0, 0, width, height);
+                graphics.DrawImage(source, new Rectangle(0, 0, ProfileImageSide, ProfileImageSide), square, GraphicsUnit.Pixel);
             }
 
             using var output = new MemoryStream();

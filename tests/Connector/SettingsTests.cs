@@ -214,7 +214,8 @@ namespace BackEnd.Tests
         [Fact]
         public async Task A_new_username_and_profile_image_go_to_the_account_and_come_back_with_its_validation()
         {
-            string png = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+            // A 3 by 2 image, stored as the 100 by 100 PNG the reply describes.
+            string png = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAMAAAACCAYAAACddGYaAAAAEUlEQVR4nGP4z8DwH4YZkDkAm34L9XKwuTwAAAAASUVORK5CYII=";
             try
             {
                 var renamed = await _c.PostJsonAsync("/lanronor/settings/username", new { username = " pilot.renamed " });
@@ -227,6 +228,9 @@ namespace BackEnd.Tests
                 Assert.Equal("pilot.renamed", (string)index["username"]);
                 Assert.StartsWith("data:image/png;base64,", (string)index["userImg"]);
                 Assert.Equal((string)image["userImg"], (string)index["userImg"]);
+                byte[] stored = Convert.FromBase64String(((string)index["userImg"]).Substring("data:image/png;base64,".Length));
+                // The PNG header's width and height, big-endian at bytes 16 and 20.
+                Assert.Equal(new[] { 100, 100, 100, 100 }, new[] { (int)image["width"], (int)image["height"], stored[18] << 8 | stored[19], stored[22] << 8 | stored[23] });
 
                 // A name another account holds is refused by the account service, and its answer passed on.
                 _c.SignIn("pilot.taken", Program.MachineEntropy);

@@ -292,6 +292,42 @@ namespace BackEnd.Tests
             Assert.NotEmpty((string)entry["routePolyline"]);
             Assert.False(File.Exists(statePath) && File.ReadAllText(statePath).Contains(id), "the finished flight's recovery file is gone");
         }
+
+        [Fact]
+        public void A_flight_back_from_8x_to_1x_in_cruise_stays_one_flight_until_a_jump_across_the_map_ends_it()
+        {
+            FlightTracker.ClearRetainedPresenceFlight();
+            string title = "J1 Rate Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var flight = new SimulatedFlight(_fx, title, 47.2602, 11.3439);
+            flight.Hold(1.0);
+            _fx.EnsureSimulatorConnected();
+            JObject Current() => _fx.GetJsonAsync("/lanronor/flights/current").Result;
+            ConnectorFixture.WaitUntil(() => (string)Current()["AircraftTitle"] == title, TimeSpan.FromSeconds(20), "the flight to start");
+            string id = (string)Current()["Id"];
+            flight.Move(groundSpeedKt: 12, seconds: 6.5);
+
+            // Cruise at 8x, then a reading at 1x whose gap (1.5 s) was flown at 8x: 1.6 nm.
+            flight.Move(groundSpeedKt: 480, seconds: 2, altFt: 35000, onGround: false, simRate: 8);
+            flight.Hold(1.0);
+            flight.Move(groundSpeedKt: 480, seconds: 2, altFt: 35000, onGround: false);
+            JObject cruise = Current();
+            Assert.Equal(id, (string)cruise["Id"]);
+            Assert.False((bool)cruise["TeleportDetected"]);
+
+            // The aircraft put down 600 nm away ends the flight as a teleport (the current-flight
+            // route keeps showing it until another flight really starts).
+            new SimulatedFlight(_fx, title, 57.2602, 11.3439);
+            ConnectorFixture.WaitUntil(() => (string)Current()["BreakReason"] == "TELEPORT", TimeSpan.FromSeconds(10), "the flight to end at the jump");
+            Assert.Equal(id, (string)Current()["Id"]);
+            JObject[] entries = null;
+            ConnectorFixture.WaitUntil(() =>
+            {
+                entries = JArray.Parse(_fx.GetAsync("/lanronor/flights/logbook").Result.Body).OfType<JObject>()
+                    .Where(e => (string)e["aircraftType"] == title).ToArray();
+                return entries.Length > 0;
+            }, TimeSpan.FromSeconds(10), "the flight in the logbook");
+            Assert.Equal("trackedFlightId:" + id, (string)entries.Single()["notes"]);
+        }
     }
 
     /// <summary>
@@ -304,6 +340,8 @@ namespace BackEnd.Tests
         private readonly string _title;
         private double _lat;
         private readonly double _lon;
+        private DateTime _lastWrite = DateTime.UtcNow;
+        private double _simRate = 1;
         private double? _touchdownLat;
         private double? _touchdownLon;
         private double _normalVelocityFps;
@@ -320,18 +358,22 @@ namespace BackEnd.Tests
         /// <summary>Keeps the current state for the given time.</summary>
         public void Hold(double seconds) => Thread.Sleep(TimeSpan.FromSeconds(seconds));
 
-        /// <summary>Moves north at the given ground speed for the given time.</summary>
-        public void Move(double groundSpeedKt, double seconds, double altFt = 0, double vsFps = 0, bool onGround = true, bool enginesOn = true)
+        /// <summary>
+        /// Moves north at the given ground speed and simulation rate for the given time; the time
+        /// since the last state (a Hold's too) is flown at the rate then in force.
+        /// </summary>
+        public void Move(double groundSpeedKt, double seconds, double altFt = 0, double vsFps = 0, bool onGround = true, bool enginesOn = true, double simRate = 1)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
-            var last = DateTime.UtcNow;
             while (DateTime.UtcNow < end)
             {
                 Thread.Sleep(500);
                 var now = DateTime.UtcNow;
-                _lat += groundSpeedKt * (now - last).TotalHours / 60.0;
-                last = now;
+                _lat += groundSpeedKt * _simRate * (now - _lastWrite).TotalHours / 60.0;
+                _lastWrite = now;
+                _simRate = simRate;
                 var state = SimulatorTests.Aircraft(_title, _lat, _lon, altFt, groundSpeedKt, onGround, vsFps, enginesOn);
+                state["SIMULATION RATE"] = simRate;
                 state["GPS GROUND TRUE TRACK"] = 0.0;
                 state["PLANE TOUCHDOWN LATITUDE"] = _touchdownLat ?? 0.0;
                 state["PLANE TOUCHDOWN LONGITUDE"] = _touchdownLon ?? 0.0;
