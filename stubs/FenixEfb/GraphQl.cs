@@ -6,9 +6,12 @@
  *   dataRef { ALIAS: writeInt|writeFloat|writeBool|writeString(name: "N", value: V) }
  *                                                         writes V (a literal or a $variable), answers true
  *   settings { state { settings { key value } } }         the aircraft's settings
+ *   settings { setSetting(setSetting: {key, value, persist}) { success } }
+ *                                                         sets a setting for as long as the EFB runs
  * Answers are {"data": {...}} under the aliases asked for; a request it can't answer gets
  * {"errors": [{"message": ...}]} and changes nothing after the field that failed.
  */
+using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using AddOnStandIns;
 using Newtonsoft.Json.Linq;
@@ -29,6 +32,9 @@ namespace FenixEfb
 
         /// <summary>The tokens of a query: strings, numbers, names and $variables, punctuation; commas and blanks separate.</summary>
         private static readonly Regex Token = new Regex(@"""(?:\\.|[^""\\])*""|-?\d+(?:\.\d+)?(?:[eE][+-]?\d+)?|\$?[_A-Za-z][_0-9A-Za-z]*|[{}():!\[\]=@]");
+
+        /// <summary>The settings set since the EFB started, by key; none persist.</summary>
+        private static readonly ConcurrentDictionary<string, string> Settings = new ConcurrentDictionary<string, string>();
 
         /// <summary>The JSON types each write accepts for its value.</summary>
         private static readonly Dictionary<string, JTokenType[]> Writes = new Dictionary<string, JTokenType[]>
@@ -52,8 +58,7 @@ namespace FenixEfb
                     data[field.Key] = field.Name switch
                     {
                         "dataRef" => DataRefFields(field.Selection),
-                        "settings" when field.Selection.Count == 1 && field.Selection[0].Name == "state" =>
-                            new JObject { [field.Selection[0].Key] = new JObject { ["settings"] = AircraftSettings() } },
+                        "settings" => SettingsFields(field.Selection),
                         _ => throw new FormatException("Cannot query field \"" + field.Name + "\"."),
                     };
                 }
@@ -127,17 +132,43 @@ namespace FenixEfb
             return result;
         }
 
+        /// <summary>Answers the state read and the setSetting writes of a settings selection, in order.</summary>
+        private static JObject SettingsFields(List<Field> fields)
+        {
+            var result = new JObject();
+            foreach (Field field in fields)
+            {
+                if (field.Name == "state")
+                {
+                    result[field.Key] = new JObject { ["settings"] = AircraftSettings() };
+                    continue;
+                }
+                if (field.Name != "setSetting")
+                    throw new FormatException("Cannot query field \"" + field.Name + "\" on type \"Settings\".");
+                if (!field.Arguments.TryGetValue("setSetting", out JToken input) || input is not JObject setting ||
+                    setting["key"]?.Type != JTokenType.String || setting["value"] == null)
+                    throw new FormatException("setSetting needs a key and a value.");
+                Settings[(string)setting["key"]] = (string)setting["value"];
+                result[field.Key] = new JObject { ["success"] = true };
+            }
+            return result;
+        }
+
         /// <summary>
         /// The aircraft's settings the connector reads: type_code, the variant loaded in the
         /// simulator (its package folder FNX_319, FNX_320 or FNX_321, or empty for another
-        /// aircraft), and act_count, the A321's additional centre tanks (none fitted).
+        /// aircraft), act_count, the A321's additional centre tanks (none fitted), and the settings
+        /// set since the EFB started (the SimBrief id, for example).
         /// </summary>
         private static JArray AircraftSettings()
         {
             Match variant = Regex.Match((string)SimulatorStateFile.Read()["AircraftLoaded"] ?? "", @"FNX_(3\d\d)", RegexOptions.IgnoreCase);
-            return new JArray(
-                new JObject { ["key"] = "type_code", ["value"] = variant.Success ? "A" + variant.Groups[1].Value : "" },
-                new JObject { ["key"] = "act_count", ["value"] = "0" });
+            var settings = new Dictionary<string, string>(Settings)
+            {
+                ["type_code"] = variant.Success ? "A" + variant.Groups[1].Value : "",
+                ["act_count"] = "0",
+            };
+            return new JArray(settings.Select(setting => new JObject { ["key"] = setting.Key, ["value"] = setting.Value }));
         }
     }
 }

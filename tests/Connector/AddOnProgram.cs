@@ -64,15 +64,16 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Sets a text data ref in the Fenix EFB as its own pages do (the applied SimBrief plan, for
-        /// example), so a test starts from what the pilot did in the EFB.
+        /// Sets a text or whole-number data ref in the Fenix EFB as its own pages do (the applied
+        /// SimBrief plan, for example), so a test starts from what the pilot did in the EFB.
         /// </summary>
-        public static void SetFenixText(string dataRef, string value)
+        public static void SetFenixDataRef(string dataRef, JToken value)
         {
             using var client = new HttpClient();
+            var (write, type) = value.Type == JTokenType.Integer ? ("writeInt", "Int") : ("writeString", "String");
             var query = new JObject
             {
-                ["query"] = "mutation($name: String!, $value: String!) { dataRef { writeString(name: $name, value: $value) } }",
+                ["query"] = "mutation($name: String!, $value: " + type + "!) { dataRef { " + write + "(name: $name, value: $value) } }",
                 ["variables"] = new JObject { ["name"] = dataRef, ["value"] = value },
             };
             var response = client.PostAsync("http://127.0.0.1:8083/graphql", new StringContent(query.ToString(), Encoding.UTF8, "application/json")).Result;

@@ -423,7 +423,7 @@ namespace BackEnd.Tests
             try
             {
                 // The pilot has imported the plan in the EFB.
-                AddOnProgram.SetFenixText("fenix.efb.ui.appliedSimbriefPlanId", "F5-SHEET");
+                AddOnProgram.SetFenixDataRef("fenix.efb.ui.appliedSimbriefPlanId", "F5-SHEET");
 
                 JObject payload = null;
                 WaitFor(() => (payload = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["FenixPreliminary"] is JObject,
@@ -582,7 +582,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task Fenix_SimBrief_import_needs_a_cached_plan_and_a_SimBrief_account()
+        public async Task Fenix_SimBrief_import_needs_a_cached_plan_and_a_SimBrief_account_and_answers_the_plan_the_EFB_booked()
         {
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
 
@@ -596,6 +596,21 @@ namespace BackEnd.Tests
                 Assert.Equal("no_cached_simbrief_plan", (string)JObject.Parse(noPlanText)["error"]);
                 Assert.Equal(HttpStatusCode.Conflict, noUser);
                 Assert.Equal("simbrief_user_not_configured", (string)JObject.Parse(noUserText)["error"]);
+
+                // The account's plan, refreshed from SimBrief, already imported in the EFB: its
+                // 100 passengers booked in the 100 seats of the cabin.
+                using var user = NavigationTests.WithSimBriefUser("4242");
+                using var ofp = _c.PutHosted(("simbrief/4242/F5-IMPORT.json", Plan("F5-IMPORT").ToString()));
+                await _c.PostJsonAsync("/lanronor/simbrief/refresh", new { });
+                AddOnProgram.SetFenixDataRef("aircraft.passengers.zone1.capacity", 100);
+                AddOnProgram.SetFenixDataRef("fenix.efb.ui.plannedPassengerCount", 100);
+                AddOnProgram.SetFenixDataRef("fenix.efb.passengers.booked.string", string.Join(",", Enumerable.Repeat("true", 100)));
+                AddOnProgram.SetFenixDataRef("fenix.efb.ui.appliedSimbriefPlanId", "F5-IMPORT");
+
+                var imported = await _c.PostJsonAsync("/lanronor/fenix/simbrief/import", new { });
+
+                Assert.Equal("fenix_v3_native_verified", (string)imported["mode"]);
+                Assert.Equal(new[] { 100, 2000, 6000 }, new[] { (int)imported["pax"], (int)imported["cargoKg"], (int)imported["fuelKg"] });
             }
             finally
             {
