@@ -2,12 +2,12 @@
  * Tests of the GSX ground-services jobs of the connector (H1 remote link and raw control, H2 fuel and
  * boarding order with its Complete Now and Abort, H3 parking stands, H4 departure and pushback, H5
  * deboarding through GSX), run against the in-process connector over its HTTP routes. GSX is the
- * Couatl stand-in (stubs/Couatl), started as a program beside the simulator's process stand-in
- * (stubs/FlightSimulator), since the connector links to GSX only while both run: it writes its port
- * to %AppData%\Virtuali\CouatlAddons.ini, plays GSX at the aircraft of the fixture's simulator state
- * and writes its L:vars there. A test that has GSX run services loads its own flight (an aircraft
- * title of its own), for which GSX starts a new session; the stand-in's console lists the commands
- * and actions it received.
+ * Couatl stand-in (stubs/Couatl), started by its boot supervisor (stubs/CouatlBoot) beside the
+ * simulator's process stand-in (stubs/FlightSimulator), since the connector links to GSX only while
+ * both run: it writes its port to %AppData%\Virtuali\CouatlAddons.ini, plays GSX at the aircraft of
+ * the fixture's simulator state and writes its L:vars there. A test that has GSX run services loads
+ * its own flight (an aircraft title of its own), for which GSX starts a new session; the stand-in's
+ * console lists the commands and actions it received.
  */
 using System.Diagnostics;
 using System.Net;
@@ -89,13 +89,14 @@ namespace BackEnd.Tests
             // GSX names its airport profiles with the Windows %APPDATA% variable, which the
             // connector expands.
             Environment.SetEnvironmentVariable("APPDATA", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-            foreach (string program in new[] { "FlightSimulator.exe'", "couatl64_MSFS.exe' " + Port + " " + StageSeconds })
+            foreach (string program in new[] { "FlightSimulator.exe'", "couatl64_boot.exe' " + Port + " " + StageSeconds })
             {
                 // Mono shows a program it started itself, or one it holds a process object of,
                 // under its executable's path, not under the process name others see; so each
-                // stand-in is started from a shell, as from a user's terminal. The shell ends it
-                // when its input closes: on Stop, or when this process ends however it ends.
-                Process shell = ChildProcess.Start("sh", "-c \"mono '" + Path.Combine(ChildProcess.BinDir, program) + " & read _; kill $!; wait\"");
+                // stand-in is started from a shell, as from a user's terminal, GSX through its boot
+                // supervisor. The shell ends the stand-in's process group (the supervisor's engine
+                // too) when its input closes: on Stop, or when this process ends however it ends.
+                Process shell = ChildProcess.Start("sh", "-c \"setsid mono '" + Path.Combine(ChildProcess.BinDir, program) + " & read _; kill -- -$!; wait\"");
                 ChildProcess.ReadLines(shell, line => { lock (_console) _console.Add(line); }, line => Console.Error.WriteLine("[GSX stand-in] " + line));
                 _shells.Add(shell);
             }
@@ -253,6 +254,22 @@ namespace BackEnd.Tests
 
             await _fixture.PostJsonAsync("/lanronor/gsx/v2/command", new { verb = "service.trigger", args = new { service = "Refueling" } });
             WaitForGsx(s => (string)s["Refueling"]?["state"] == "requested", "GSX's refuelling request to reach the connector");
+        }
+
+        // H1: restarting Couatl ends GSX's engine; its boot supervisor starts a new one, which the
+        // link joins again.
+        [Fact]
+        public async Task Restarting_couatl_ends_the_engine_and_the_link_comes_back_to_the_one_its_supervisor_starts()
+        {
+            GsxStandIn gsx = Flight("Restart A320");
+
+            JObject restart = await _fixture.PostJsonAsync("/lanronor/gsx/restart-couatl", "{}");
+
+            Assert.True((bool)restart["restarted"]);
+            Assert.DoesNotContain((int)restart["newPid"], restart["previousPids"].Values<int>());
+            ConnectorFixture.WaitUntil(() => _fixture.PostAsync("/lanronor/gsx/v2/command", new { verb = "menu.open" }).Result.Status == HttpStatusCode.OK,
+                TimeSpan.FromSeconds(30), "the link to the new engine");
+            Assert.Equal(gsx.Port, (int)GsxState()["Port"]);
         }
 
         // H1: a command GSX refuses (a service already in progress) comes back as 409 with its
