@@ -1,10 +1,11 @@
 /*
  * Part of the stand-ins for Couatl (GSX's engine), its boot supervisor and the simulator's process:
  * runs the program under its own process name. The connector looks for those programs by process
- * name (Process.GetProcessesByName, Process.GetProcesses). Windows names a process after its exe, but Mono names another
- * program's process after the executable file it runs, which for "mono X.exe" is the runtime
- * ("mono-sgen"). So under Mono the program starts again in the same process (execv keeps its
- * id) through a copy of the runtime named after the program's assembly, kept beside the exe.
+ * name (Process.GetProcessesByName, Process.GetProcesses). Windows names a process after its exe,
+ * but Mono names another program's process after the executable file it runs, which for
+ * "mono X.exe" is the runtime ("mono-sgen"). So under Mono the program starts again in the same
+ * process (execv keeps its id) through a copy of the runtime named after the program's assembly,
+ * kept beside the exe.
  */
 using System.Diagnostics;
 using System.Reflection;

@@ -29,7 +29,7 @@ namespace BackEnd.Tests
 
         /// <summary>A parked aircraft at a position, as the state file gives it to both connections.</summary>
         internal static JObject Aircraft(string title, double lat, double lon, double altFt = 0, double groundSpeedKt = 0,
-            bool onGround = true, double vsFps = 0, bool enginesOn = false)
+            bool onGround = true, double vsFps = 0, bool enginesOn = false, double simRate = 1)
         {
             return new JObject
             {
@@ -48,7 +48,7 @@ namespace BackEnd.Tests
                 ["ENG COMBUSTION:2"] = enginesOn ? 1 : 0,
                 ["TURB ENG N1:1"] = enginesOn ? 22 : 0,
                 ["TURB ENG N1:2"] = enginesOn ? 22 : 0,
-                ["SIMULATION RATE"] = 1,
+                ["SIMULATION RATE"] = simRate,
                 ["TOTAL WEIGHT"] = 150000,
                 ["FUEL TOTAL QUANTITY WEIGHT"] = 30000,
                 ["APPLICATION NAME"] = "KittyHawk",
@@ -218,6 +218,11 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>The logbook's entries of flights in the aircraft of that title.</summary>
+        private JObject[] Logged(string title) =>
+            JArray.Parse(_fx.GetAsync("/lanronor/flights/logbook").Result.Body).OfType<JObject>()
+                .Where(e => (string)e["aircraftType"] == title).ToArray();
+
         [Fact]
         public async Task A_flight_flown_from_taxi_to_park_is_tracked_through_its_phases_and_logged()
         {
@@ -280,12 +285,8 @@ namespace BackEnd.Tests
             // Park with the engines off: 20 s below 1 kt is block-in, then the flight completes.
             flight.Move(groundSpeedKt: 0, seconds: 23, enginesOn: false);
             JObject entry = null;
-            ConnectorFixture.WaitUntil(() =>
-            {
-                var logbook = JArray.Parse(_fx.GetAsync("/lanronor/flights/logbook").Result.Body);
-                entry = logbook.OfType<JObject>().FirstOrDefault(e => (string)e["notes"] == "trackedFlightId:" + id);
-                return entry != null;
-            }, TimeSpan.FromSeconds(10), "the flight in the logbook");
+            ConnectorFixture.WaitUntil(() => (entry = Logged(title).FirstOrDefault(e => (string)e["notes"] == "trackedFlightId:" + id)) != null,
+                TimeSpan.FromSeconds(10), "the flight in the logbook");
             Assert.Equal(title, (string)entry["aircraftType"]);
             Assert.Equal("ME", (string)entry["engine"]);
             Assert.Equal(-150, (double)entry["landingEvents"].Single()["RateFpm"]);
@@ -320,12 +321,7 @@ namespace BackEnd.Tests
             ConnectorFixture.WaitUntil(() => (string)Current()["BreakReason"] == "TELEPORT", TimeSpan.FromSeconds(10), "the flight to end at the jump");
             Assert.Equal(id, (string)Current()["Id"]);
             JObject[] entries = null;
-            ConnectorFixture.WaitUntil(() =>
-            {
-                entries = JArray.Parse(_fx.GetAsync("/lanronor/flights/logbook").Result.Body).OfType<JObject>()
-                    .Where(e => (string)e["aircraftType"] == title).ToArray();
-                return entries.Length > 0;
-            }, TimeSpan.FromSeconds(10), "the flight in the logbook");
+            ConnectorFixture.WaitUntil(() => (entries = Logged(title)).Length > 0, TimeSpan.FromSeconds(10), "the flight in the logbook");
             Assert.Equal("trackedFlightId:" + id, (string)entries.Single()["notes"]);
         }
     }
@@ -372,8 +368,7 @@ namespace BackEnd.Tests
                 _lat += groundSpeedKt * _simRate * (now - _lastWrite).TotalHours / 60.0;
                 _lastWrite = now;
                 _simRate = simRate;
-                var state = SimulatorTests.Aircraft(_title, _lat, _lon, altFt, groundSpeedKt, onGround, vsFps, enginesOn);
-                state["SIMULATION RATE"] = simRate;
+                var state = SimulatorTests.Aircraft(_title, _lat, _lon, altFt, groundSpeedKt, onGround, vsFps, enginesOn, simRate);
                 state["GPS GROUND TRUE TRACK"] = 0.0;
                 state["PLANE TOUCHDOWN LATITUDE"] = _touchdownLat ?? 0.0;
                 state["PLANE TOUCHDOWN LONGITUDE"] = _touchdownLon ?? 0.0;
