@@ -863,8 +863,8 @@ namespace ralveRio
                 _currentFlight.ExpectedDep = Normalise(departure);
                 _currentFlight.ExpectedArr = Normalise(arrival);
                 _currentFlight.ExpectedCS = Normalise(callsign);
-                _currentFlight.ExpectedFO = NormaliseRegistration(firstOfficer);
-                _currentFlight.ExpectedTailNumber = Normalise(registration);
+                _currentFlight.ExpectedFO = Normalise(firstOfficer);
+                _currentFlight.ExpectedTailNumber = NormaliseRegistration(registration);
                 _currentFlight.SimBriefFetched = true;
 
                 PersistCurrentFlight(finalWrite: false);
