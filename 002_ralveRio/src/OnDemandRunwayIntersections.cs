@@ -338,11 +338,15 @@ internal sealed class OnDemandRunwayIntersections
         await buildSlots.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (File.Exists(cacheFile) && File.GetLastWriteTimeUtc(cacheFile) > DateTime.UtcNow.AddDays(-30))
+            try
             {
-                var cached = JsonSerializer.Deserialize<Airport>(await File.ReadAllTextAsync(cacheFile).ConfigureAwait(false));
-                if (cached?.Version == AlgorithmVersion) return cached;
+                if (File.Exists(cacheFile) && File.GetLastWriteTimeUtc(cacheFile) > DateTime.UtcNow.AddDays(-30))
+                {
+                    var cached = JsonSerializer.Deserialize<Airport>(await File.ReadAllTextAsync(cacheFile).ConfigureAwait(false));
+                    if (cached?.Version == AlgorithmVersion) return cached;
+                }
             }
+            catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { /* malformed local cache is ignored and rebuilt from live geometry */ }
             // One 25-second budget covers the metadata fetch and every tile download of this
             // build, on top of the client's per-request timeout.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25));
