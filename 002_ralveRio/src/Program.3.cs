@@ -447,7 +447,8 @@ internal partial class Program
             {
                 // The entry is read after the uploads. A missing entry sends default values, while
                 // a corrupt metadata.json throws here and fails the share.
-                metadata = JObject.Parse(File.ReadAllText(metadataPath))[clientId] as JObject;
+                metadata = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(metadataPath),
+                    new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })?[clientId] as JObject;
             }
             await PostFriendScreenshotApiAsync("completeScreenshotShare.php", new JObject
             {
