@@ -372,6 +372,14 @@ namespace ralveRio
             lock (_gsxRemoteV2Lock)
             {
                 _gsxDepartureUiVerbosityTriggerPending = false;
+                // A new request after an earlier cycle starts from cleared movement flags.
+                if (_gsxDepartureStage == "INACTIVE" || _gsxDepartureStage == "COMPLETED")
+                {
+                    _gsxDepartureDirectionSelected = false;
+                    _gsxDepartureDirectionKnown = false;
+                    _gsxDepartureMovementSeen = false;
+                    _gsxDeparturePushbackObserved = false;
+                }
                 _gsxDepartureRequestAcceptedUtc = DateTime.UtcNow;
                 SetGsxDepartureStageLocked("REQUESTED", "lanronor-departure-command-accepted");
                 // Re-evaluated at once so a snapshot that already shows the service active moves
