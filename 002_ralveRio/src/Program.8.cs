@@ -1235,6 +1235,12 @@ internal partial class Program
                                         ? "PREFLIGHT_QUIT_RESET_DETECTED"
                                         : null;
 
+                                if (preflightSignal == "LOW_FUEL_SHUTDOWN" ||
+                                    preflightSignal == "SIMULATOR_PROCESS_EXIT")
+                                {
+                                    simDisconnectDuringPreflight = true;
+                                }
+
                                 // Metadata is stamped once per ManageConnection run, because the
                                 // flag lives outside the reconnect loop.
                                 if (!preflightCompletionWasPrepared)
