@@ -130,10 +130,12 @@ internal sealed class VatsimHistoryCache
     internal async Task<Stream?> OpenChunkAsync(string name)
     {
         Manifest? current = manifest;
+        bool waiting;
+        lock (retryChunks)
+            waiting = retryChunks.TryGetValue(name, out DateTimeOffset retryAt) && retryAt > Now;
         // Quick check without the gate: names missing from the manifest, or still waiting out a
         // failed download, return at once.
-        if (current is null || !current.Files.Contains(name) || retryChunks.TryGetValue(name, out DateTimeOffset retryAt)
-            && retryAt > Now)
+        if (current is null || !current.Files.Contains(name) || waiting)
         {
             return null;
         }
@@ -185,14 +187,16 @@ internal sealed class VatsimHistoryCache
             try
             {
                 FileStream remote = await DownloadChunkAsync(name, path);
-                retryChunks.Remove(name);
+                lock (retryChunks)
+                    retryChunks.Remove(name);
                 return remote;
             }
             catch (Exception exception) when (exception is HttpRequestException or IOException
                 or InvalidDataException or OperationCanceledException)
             {
                 // A failed download or checksum mismatch blocks this name for one minute.
-                retryChunks[name] = Now + TimeSpan.FromMinutes(1);
+                lock (retryChunks)
+                    retryChunks[name] = Now + TimeSpan.FromMinutes(1);
                 return null;
             }
         }
@@ -322,13 +326,16 @@ internal sealed class VatsimHistoryCache
     {
         // Drops expired entries, then gives every name in both the old and new manifests five
         // minutes from now.
-        foreach (string key in recentChunks.Where(entry => entry.Value <= Now).Select(entry => entry.Key).ToArray())
-            recentChunks.Remove(key);
-        if (manifest is not null)
-            foreach (string key in manifest.Files)
+        lock (diskGate)
+        {
+            foreach (string key in recentChunks.Where(entry => entry.Value <= Now).Select(entry => entry.Key).ToArray())
+                recentChunks.Remove(key);
+            if (manifest is not null)
+                foreach (string key in manifest.Files)
+                    recentChunks[key] = Now + TimeSpan.FromMinutes(5);
+            foreach (string key in updated.Files)
                 recentChunks[key] = Now + TimeSpan.FromMinutes(5);
-        foreach (string key in updated.Files)
-            recentChunks[key] = Now + TimeSpan.FromMinutes(5);
+        }
     }
 
     private static Manifest ParseManifest(byte[] bytes)
