@@ -310,7 +310,7 @@ namespace ralveRio
                 }
                 await Task.Delay(FenixFuelSettlePollMs);
             }
-            return;
+            throw new TimeoutException("GSX did not confirm that deboarding started.");
         }
 
         /// <summary>
