@@ -735,6 +735,7 @@ internal partial class WebServer
     /// </summary>
     static async Task HandleChartProxyRequestAsync(HttpListenerContext context)
     {
+        var started = false;
         try
         {
             if (!TryGetSocialAccessToken(out var accessCode))
@@ -798,6 +799,7 @@ internal partial class WebServer
                     context.Response.ContentLength64 = response.Content.Headers.ContentLength.Value;
                 else
                     context.Response.SendChunked = true;
+                started = true;
                 await response.Content.CopyToAsync(context.Response.OutputStream);
             }
         }
@@ -806,6 +808,7 @@ internal partial class WebServer
             // If the output stream can no longer be written, nothing more is sent. Otherwise a
             // timeout becomes 504 JSON. This catch sits before the general one so timeouts are not
             // reported as 502.
+            if (started) { context.Response.Abort(); return; }
             if (!context.Response.OutputStream.CanWrite) return;
             context.Response.StatusCode = 504;
             await WriteJsonResponse(context, new { code = "error", message = "Chart service timed out" });
@@ -815,6 +818,7 @@ internal partial class WebServer
             Console.WriteLine("Chart proxy failed: " + ex.Message);
             // Any other failure is logged with its message and, if the stream is still writable,
             // answered as 502.
+            if (started) { context.Response.Abort(); return; }
             if (!context.Response.OutputStream.CanWrite) return;
             context.Response.StatusCode = 502;
             await WriteJsonResponse(context, new { code = "error", message = "Unable to reach chart service" });
