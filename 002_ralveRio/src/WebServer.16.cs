@@ -601,10 +601,9 @@ namespace ralveRio
                     point = 0;
                 }
             }
-            // Both branches end here, where the point must be non-negative and below the
-            // MaxSettingsHistoryFiles bound. A null or empty code never reaches this line, because
-            // the regex fails first.
-            return point >= 0 && point < MaxSettingsHistoryFiles;
+            // Both branches end here, where the point must be non-negative. A null or empty code
+            // never reaches this line, because the regex fails first.
+            return point >= 0;
         }
     }
 }
