@@ -667,13 +667,18 @@ namespace ralveRio
                         return Math.Max(0, tankMap[tankName].Level - Data.FuelTanksStatus[tank].Level);
                     });
 
-                // With nothing to add the method ends here without sending any level, so a request
-                // that only lowers tanks sends nothing.
+                // With nothing to add, every requested level is sent once and the method ends here,
+                // so a request that only lowers tanks still takes effect.
                 if (totalToAdd == 0)
                 {
                     Console.WriteLine("[Fueling] Nothing to add.");
                     if (operationId == Interlocked.Read(ref _fuelingOperationId))
                     {
+                        foreach (var kvp in tankMap)
+                        {
+                            Data.FuelTank tank = Enum.Parse<Data.FuelTank>(kvp.Key);
+                            Data.FuelTanksStatus[tank].SendTankLevel(kvp.Value.Level, tank);
+                        }
                         _currentFuelUpliftKg = 0.0;
                         _lastFuelUpliftKg = 0.0;
                         _isFueling = false;

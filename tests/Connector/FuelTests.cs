@@ -191,13 +191,16 @@ namespace BackEnd.Tests
             Assert.Equal(8000 - 2 * 100 * FuelSim.KgPerGallon, (double)status["UpliftedKg"], 0);
         }
 
-        [Fact]
-        public async Task Order_below_the_fuel_aboard_defuels_to_the_total()
+        [Theory]
+        [InlineData("instant", 0)]
+        [InlineData("progressive", 4)]
+        public async Task Order_below_the_fuel_aboard_defuels_to_the_total(string method, int durationSeconds)
         {
             FuelSim.Load(_c, FuelSim.Parked(wingFuelGal: 800));
 
-            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 3000, method = "instant" });
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 3000, method, durationSeconds });
 
+            WaitFor(() => !(bool)Status().Result["Active"], "the order to finish");
             Assert.Equal(1500, FuelSim.TankKg(FuelSim.Left), 0);
             Assert.Equal(1500, FuelSim.TankKg(FuelSim.Right), 0);
             Assert.Equal(0, FuelSim.TankKg(FuelSim.Center), 0);
