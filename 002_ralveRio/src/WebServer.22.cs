@@ -97,13 +97,13 @@ namespace ralveRio
 
             const double attachValue = 1;
             const double disconnectValue = 0;
-            // Example: ConnectedValue 1 and DisconnectedValue 0 gives requestedAttached; 0 and 1
-            // gives requestedDetached; 1 and 1 gives neither and throws. The 0.001 tolerance
-            // absorbs floating-point noise in profile numbers.
-            bool requestedAttached = Math.Abs(monitor.ConnectedValue - attachValue) < 0.001
+            // Example: ConnectedValue 1 and DisconnectedValue 0 gives requestedAttached for a true
+            // request and requestedDetached for a false one; any other mapping gives neither and
+            // throws. The 0.001 tolerance absorbs floating-point noise in profile numbers.
+            bool standardMapping = Math.Abs(monitor.ConnectedValue - attachValue) < 0.001
                 && Math.Abs(monitor.DisconnectedValue - disconnectValue) < 0.001;
-            bool requestedDetached = Math.Abs(monitor.ConnectedValue - disconnectValue) < 0.001
-                && Math.Abs(monitor.DisconnectedValue - attachValue) < 0.001;
+            bool requestedAttached = standardMapping && connected;
+            bool requestedDetached = standardMapping && !connected;
             if (!requestedAttached && !requestedDetached)
             {
                 throw new InvalidOperationException("A220 GPU route must use 0 for disconnected and 1 for attached.");
@@ -136,9 +136,9 @@ namespace ralveRio
             // The interlock read supplies BeaconLights and the current AutoGpuDisconnect value;
             // that value is what any later restore writes back.
             var attach = await Program.ReadIniA220GpuAttachInterlockAsync(title);
-            // When BeaconLights reads below 0.5, a restore watcher is started and published, and
-            // L:INI_AUTO_GPU_DISCONNECT is set to 0 before the attach write.
-            if (attach.BeaconLights < 0.5)
+            // When BeaconLights reads at or above 0.5, a restore watcher is started and published,
+            // and L:INI_AUTO_GPU_DISCONNECT is set to 0 before the attach write.
+            if (attach.BeaconLights >= 0.5)
             {
                 // The watcher is created before it is stored and any previous one is cancelled
                 // only after the swap, so the fields always hold the newest watcher and its token.
@@ -170,7 +170,7 @@ namespace ralveRio
                 // watcher is detached and cancelled. If no watcher was registered any more, a
                 // one-off restore writes back the original value so the temporary 0 does not stay.
                 // The original exception is rethrown afterwards.
-                if (attach.BeaconLights < 0.5)
+                if (attach.BeaconLights >= 0.5)
                 {
                     CancellationTokenSource? cancel;
                     Task? restoreTask;
@@ -743,11 +743,11 @@ namespace ralveRio
                             {
                                 long current = Interlocked.Read(ref _arrivalEquipmentSnapshotTick);
                                 // The inner loop breaks when the stamp is missing, older than 2500
-                                // ms, or more than 500 ms newer than stableSince; the outer loop
-                                // then looks for a new starting stamp.
+                                // ms, or older than stableSince; the outer loop then looks for a
+                                // new starting stamp.
                                 if (current <= 0 ||
                                     unchecked(Environment.TickCount64 - current) > 2500 ||
-                                    unchecked(current - stableSince) > 500)
+                                    unchecked(current - stableSince) < 0)
                                 {
                                     break;
                                 }
