@@ -74,7 +74,7 @@ namespace ralveRio
                 string revision = request["revision"]?.ToString();
                 bool repairAnyway = request["repairAnyway"]?.Value<bool>() == true;
                 // The repair result object is serialised as the response body unchanged.
-                WriteJson(context, DefaultGsxTimeoutHealthSeconds, FlightTracker.RepairLogbookFlights(ids, commit, revision, repairAnyway));
+                WriteJson(context, 200, FlightTracker.RepairLogbookFlights(ids, commit, revision, repairAnyway));
             }
             catch (ArgumentException ex) { WriteJson(context, 400, new { success = false, error = ex.Message }); }
             catch (InvalidOperationException ex) { WriteJson(context, 409, new { success = false, error = ex.Message }); }
