@@ -33,7 +33,7 @@ internal partial class WebServer
     }
     internal static string NormaliseAsciiUpperDash(string? value, int maximumLength)
     {
-        var normalised = Regex.Replace((value ?? "").Trim().ToUpperInvariant(), "[^A-Z0-9]", "");
+        var normalised = Regex.Replace((value ?? "").Trim().ToUpperInvariant(), "[^A-Z0-9-]", "");
         return normalised.Length <= maximumLength ? normalised : normalised.Substring(0, maximumLength);
     }
     /// <summary>
