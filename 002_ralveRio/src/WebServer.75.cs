@@ -406,6 +406,7 @@ namespace ralveRio
                     }
 
                     settleStarted = null;
+                    rejectionSince = null;
                     UpdateGsxFuelJob(jobId, "awaiting_choice", "GSX Needs a Choice");
                     await Task.Delay(FenixFuelSettlePollMs, token);
                     continue;
