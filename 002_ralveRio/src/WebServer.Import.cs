@@ -162,23 +162,23 @@ namespace ralveRio
                 return _airspaceAlertCandidates!;
             }
 
-            // The box is stored before the scan because the filter lambda below reads it from the
-            // field.
-            _airspaceAlertCandidateBounds = cacheBroad;
+            // The filter lambda below reads the local box, so the cached box field stays matched
+            // to the cached list until the scan has finished.
             var candidates = new List<JObject>();
             ScanReadyAirspacePacks(feature =>
             {
                 if (TryGetAirspaceFeatureBounds(feature, out var featureBounds)
-                    && _airspaceAlertCandidateBounds.Intersects(featureBounds))
+                    && cacheBroad.Intersects(featureBounds))
                 {
                     // A deep copy is kept, so the cached list does not share token objects with
                     // the feature handed to the visitor.
                     candidates.Add((JObject)feature.DeepClone());
                 }
             });
-            // The list, the stamp and the expiry are written together after the scan, and all
-            // three are checked together on the next call.
+            // The list, the box, the stamp and the expiry are written together after the scan, and
+            // are checked together on the next call.
             _airspaceAlertCandidates = candidates;
+            _airspaceAlertCandidateBounds = cacheBroad;
             _airspaceAlertCandidateCacheStamp = stamp;
             _airspaceAlertCandidatesExpiresUtc = DateTime.UtcNow.AddMinutes(3);
             return _airspaceAlertCandidates;
