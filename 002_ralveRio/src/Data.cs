@@ -3,8 +3,8 @@
  * session is open), IsRunning (the simulator is delivering data) and FuelTanksStatus, the capacity
  * and level of every fuel tank in kilograms, keyed by the FuelTank names the fuel routes use. An
  * instance of Data is the position packet of the legacy message loop (DataRequests.POSITION in
- * Program.8): a sequential record that SimConnect fills field by field, so the POSITION data
- * definition must add its variables in the order of the instance fields below.
+ * Program.SimConnectLoop): a sequential record that SimConnect fills field by field, so the
+ * POSITION data definition must add its variables in the order of the instance fields below.
  */
 using System;
 using System.Collections.Generic;

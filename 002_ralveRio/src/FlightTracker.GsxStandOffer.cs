@@ -1,9 +1,9 @@
 /*
- * The arrival stand offer that the tablet's stand-offer route (WebServer.62) asks about. A flight
- * has one offer: it is pending from touchdown (OnUtc) until block-in (InUtc) when the flight has
- * a planned destination, and it can be claimed once, for that destination only. The claim is
- * remembered per flight id and written to the community flight log, where the stand chosen in
- * RouteManual is added later.
+ * The arrival stand offer that the tablet's stand-offer route (WebServer.GsxStandOfferRoutes) asks
+ * about. A flight has one offer: it is pending from touchdown (OnUtc) until block-in (InUtc) when
+ * the flight has a planned destination, and it can be claimed once, for that destination only. The
+ * claim is remembered per flight id and written to the community flight log, where the stand chosen
+ * in RouteManual is added later.
  */
 using System;
 using System.Threading.Tasks;

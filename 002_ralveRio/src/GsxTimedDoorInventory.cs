@@ -1,8 +1,8 @@
 /*
  * GsxTimedDoorInventory takes stock of the aircraft doors GSX is reporting: it pairs the door
- * mapping of the loaded aircraft (ResolveGsxTimedDoors, WebServer.17) with GSX's door request
- * slots in the LVar snapshot (Program.GetGsxLVarSnapshot, DoorRequests). Each captured door is a
- * copy that carries its request slot (DoorIndex) and GSX's request level (Openness, a request
+ * mapping of the loaded aircraft (ResolveGsxTimedDoors, WebServer.GsxTimedDoors) with GSX's door
+ * request slots in the LVar snapshot (Program.GetGsxLVarSnapshot, DoorRequests). Each captured door
+ * is a copy that carries its request slot (DoorIndex) and GSX's request level (Openness, a request
  * counting as active from 0.5 as in ObserveGsxDoorRequests), so a caller can drive every door to
  * the state GSX wants. The file also holds the derived members of the two door types.
  */

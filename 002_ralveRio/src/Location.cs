@@ -1,10 +1,10 @@
 /*
  * The latest live state of the user's aircraft as the simulator reports it. The aircraft-data
- * callback (Program.19) writes every field on each SimConnect delivery and stamps UpdateTime, and
- * the HTTP handlers, the flight tracker and the ground-service jobs read them; readers judge
- * freshness from UpdateTime. Weights are in pounds, angles in degrees, speeds in knots, altitudes
- * in feet and the CG values are fractions of the reference chord, all as the simulator sends them.
- * Connected is cleared when the SimConnect session drops.
+ * callback (Program.SimConnectCallbacks) writes every field on each SimConnect delivery and stamps
+ * UpdateTime, and the HTTP handlers, the flight tracker and the ground-service jobs read them;
+ * readers judge freshness from UpdateTime. Weights are in pounds, angles in degrees, speeds in
+ * knots, altitudes in feet and the CG values are fractions of the reference chord, all as the
+ * simulator sends them. Connected is cleared when the SimConnect session drops.
  */
 using System;
 using System.Collections.Generic;

@@ -1,13 +1,13 @@
 /*
  * The shared state of the loaded aircraft's identity and the helpers every reader of it uses. The
  * live title, the AircraftLoaded replies and the background lookup (Program.SimConnect.cs,
- * Program.19.cs) write _aircraftIdentity under _aircraftIdentityLock; readers get a copy from
- * GetAircraftIdentitySnapshot, so a lookup finishing later cannot change what a caller holds. The
- * generation counter moves on every title change and reset, and a pending request records the
- * generation it was sent for, so stale replies are dropped. Strings from SimConnect and from
- * aircraft.cfg pass through CleanAircraftIdentityString before they are compared. The installed
- * aircraft list is built here as well: RefreshInstalledAircraftCache walks the package roots of
- * the scenery scan for SimObjects\Airplanes folders holding an aircraft.cfg.
+ * Program.SimConnectCallbacks.cs) write _aircraftIdentity under _aircraftIdentityLock; readers get
+ * a copy from GetAircraftIdentitySnapshot, so a lookup finishing later cannot change what a caller
+ * holds. The generation counter moves on every title change and reset, and a pending request
+ * records the generation it was sent for, so stale replies are dropped. Strings from SimConnect and
+ * from aircraft.cfg pass through CleanAircraftIdentityString before they are compared. The
+ * installed aircraft list is built here as well: RefreshInstalledAircraftCache walks the package
+ * roots of the scenery scan for SimObjects\Airplanes folders holding an aircraft.cfg.
  */
 using System;
 using System.Collections.Generic;

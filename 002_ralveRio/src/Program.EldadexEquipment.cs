@@ -1,9 +1,10 @@
 /*
  * The ELDADEX 737 door, airstair, ground-equipment and zero-fuel-weight state the readers and
- * commands of Program.14 to Program.16 share, and the two pieces that join those readers to the
- * door pages and the GSX airplane-stairs choice: the GSX door section to L:var table, and the
- * follower that moves the built-in airstairs with the forward left door. Door positions are read
- * in percent (0 closed, 100 open); the GPU hose reads above 0.01 when connected.
+ * commands of Program.PayloadAndAirstairs, .Eldadex737GroundEquipment and .AddonAircraftDoors
+ * share, and the two pieces that join those readers to the door pages and the GSX airplane-stairs
+ * choice: the GSX door section to L:var table, and the follower that moves the built-in airstairs
+ * with the forward left door. Door positions are read in percent (0 closed, 100 open); the GPU hose
+ * reads above 0.01 when connected.
  */
 using Microsoft.FlightSimulator.SimConnect;
 

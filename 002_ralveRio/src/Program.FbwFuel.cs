@@ -1,10 +1,10 @@
 /*
- * Fuel limits and the tank plan of the FlyByWire A32NX and A380X fuel writers (Program.24) and of
- * the web server's FBW fuel route (WebServer.3). The A32NX plan fills the two outer cells evenly,
- * then the two inner wing tanks evenly, then the centre tank, sized by the tank capacities the
- * simulator reports (Data.FuelTanksStatus) or, until they arrive, by the A320's own tank volumes.
- * The A380X takes totals only, as a share of its 323,546 L tank volume. Masses and volumes convert
- * at the 0.8 kg/L jet-fuel density the other tank writers use.
+ * Fuel limits and the tank plan of the FlyByWire A32NX and A380X fuel writers (Program.Md11FbwFuel)
+ * and of the web server's FBW fuel route (WebServer.AddonFuelChannels). The A32NX plan fills the
+ * two outer cells evenly, then the two inner wing tanks evenly, then the centre tank, sized by the
+ * tank capacities the simulator reports (Data.FuelTanksStatus) or, until they arrive, by the A320's
+ * own tank volumes. The A380X takes totals only, as a share of its 323,546 L tank volume. Masses
+ * and volumes convert at the 0.8 kg/L jet-fuel density the other tank writers use.
  */
 using System;
 using System.Linq;

@@ -1,14 +1,14 @@
 /*
  * The command side of the ground-handling add-on's remote API v2 link, and the Program state that
- * the socket loop (Program.5) and the frame handler (Program.6) share. The loop owns the socket
- * and reads every frame; a command is written here as one "command" frame with its own id, and its
- * waiter is parked in _gsxRemoteV2PendingCommands until the frame handler routes the matching
- * result frame back by that id, the link drops (FailPendingGsxRemoteV2Commands) or
- * GsxRemoteV2CommandTimeout passes. Sends share _gsxRemoteV2SendLock with the loop's own
+ * the socket loop (Program.GsxRemoteClient) and the frame handler (Program.GsxRemoteFrames) share.
+ * The loop owns the socket and reads every frame; a command is written here as one "command" frame
+ * with its own id, and its waiter is parked in _gsxRemoteV2PendingCommands until the frame handler
+ * routes the matching result frame back by that id, the link drops (FailPendingGsxRemoteV2Commands)
+ * or GsxRemoteV2CommandTimeout passes. Sends share _gsxRemoteV2SendLock with the loop's own
  * state.get, because a ClientWebSocket allows one send at a time. The file also holds the
- * departure-tracking fields that Program.4 reads under _gsxRemoteV2Lock, the CouatlAddons.ini
- * helpers that the fuel job's fallbacks use, and the GSX dependency check made at each SimConnect
- * connection.
+ * departure-tracking fields that Program.GsxDeparture reads under _gsxRemoteV2Lock, the
+ * CouatlAddons.ini helpers that the fuel job's fallbacks use, and the GSX dependency check made at
+ * each SimConnect connection.
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -66,7 +66,7 @@ namespace ralveRio
         private static long _diagnosticGsxSocketAttempts;
         private static long _diagnosticGsxSocketSuccesses;
 
-        // Departure tracking (Program.4); all read and written under _gsxRemoteV2Lock.
+        // Departure tracking (Program.GsxDeparture); all read and written under _gsxRemoteV2Lock.
         private static bool _gsxDepartureDirectionSelected;
         private static bool _gsxDepartureDirectionKnown;
         private static bool _gsxDepartureMovementSeen;

@@ -1,10 +1,11 @@
 /*
- * The iniBuilds/Synaptic A220 and iFly 737 MAX pieces of Program that Program.2, .14 and .20 and
- * the web server's ground-equipment routes (WebServer.22, .72) use: the fixed CommBus payload the
- * A220 FuelEvent is marshalled into, the one-off read of the A220 GPU attach interlock (beacon
- * light and L:INI_AUTO_GPU_DISCONNECT), and the connection cache of the iFly airstair reader.
- * The interlock read follows the request pattern of the other per-aircraft reads: a fresh request
- * id from its counter, a waiter registered before the request, the reply delivered by
+ * The iniBuilds/Synaptic A220 and iFly 737 MAX pieces of Program that Program.PackagePaths,
+ * .PayloadAndAirstairs and .FuelZfwWriters and the web server's ground-equipment routes
+ * (WebServer.GroundPowerDeparture, .GsxMenuCommandSender) use: the fixed CommBus payload the A220
+ * FuelEvent is marshalled into, the one-off read of the A220 GPU attach interlock (beacon light and
+ * L:INI_AUTO_GPU_DISCONNECT), and the connection cache of the iFly airstair reader. The interlock
+ * read follows the request pattern of the other per-aircraft reads: a fresh request id from its
+ * counter, a waiter registered before the request, the reply delivered by
  * simConnect_OnRecvSimobjectDataBytype, and a session check before and after.
  */
 using System;

@@ -1,7 +1,7 @@
 /*
- * The working state the package-root and Steam folder helpers of Program.25 receive by ref: each
- * collects what one scan finds and only ever grows. Also AddSimDirectory, which records one
- * simulator package folder in an MsfsDetectionContext, so a folder named both explicitly in the
+ * The working state the package-root and Steam folder helpers of Program.SharedState receive by
+ * ref: each collects what one scan finds and only ever grows. Also AddSimDirectory, which records
+ * one simulator package folder in an MsfsDetectionContext, so a folder named both explicitly in the
  * settings and under an installed-packages root is listed once.
  */
 using System;

@@ -1,11 +1,12 @@
 /*
- * The TFDi MD-11 pieces of Program that Program.16, .23 and .24 and the web server's MD-11 order
- * handlers (WebServer.7, .8, .35) use: the per-connection definition caches of the door and EFB
- * readers, the extended-range option cache, the direct tank writer behind every fuel path, the
+ * The TFDi MD-11 pieces of Program that Program.AddonAircraftDoors, .EldadexCduEntry and
+ * .Md11FbwFuel and the web server's MD-11 order handlers (WebServer.TfdiMd11Progressive,
+ * .TfdiMd11Fueling, .PayloadZfwTargets) use: the per-connection definition caches of the door and
+ * EFB readers, the extended-range option cache, the direct tank writer behind every fuel path, the
  * synchronous final-fuel and ZFW setters, the verified ZFW apply, and the two waits of the
- * progressive READY gate. Fuel is written twice over: the eight L:MD11_EXTCTL_FUEL_* tank
- * variables take US gallons, filled wing tanks first in TfdiMd11DirectTankLvars order, and the EFB
- * fuel register L:MD11_EFB_PAYLOAD_FUEL takes the same total in pounds and is verified by
+ * progressive READY gate. Fuel is written twice over: the eight L:MD11_EXTCTL_FUEL_* tank variables
+ * take US gallons, filled wing tanks first in TfdiMd11DirectTankLvars order, and the EFB fuel
+ * register L:MD11_EFB_PAYLOAD_FUEL takes the same total in pounds and is verified by
  * SetTfdiMd11EfbTargetsAndApplyAsync, whose readback snapshot is what the READY waits observe.
  */
 using System;

@@ -1,10 +1,10 @@
 /*
  * The web server's side of the signed-in account: the refresh-token state and timing the token
- * refresh loop in WebServer.13 works on, the settings keys that hold refresh credentials (kept away
- * from clients), the sign-in retry that both the sign-in-only server and the full server answer,
- * sign-out, the billing summary and revision reads with the app refresh after a plan change, and
- * the premium flag of an app catalogue entry. Also GetTokenPath, the JSON path of a token, which
- * the grid-MORA table lookup compares.
+ * refresh loop in WebServer.SignInTokens works on, the settings keys that hold refresh credentials
+ * (kept away from clients), the sign-in retry that both the sign-in-only server and the full server
+ * answer, sign-out, the billing summary and revision reads with the app refresh after a plan
+ * change, and the premium flag of an app catalogue entry. Also GetTokenPath, the JSON path of a
+ * token, which the grid-MORA table lookup compares.
  */
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,9 @@
 /*
- * The door steps of the GSX boarding job (WebServer.26) and of the door closures that end loading
- * and disembarkation: reading what the mapped doors of the loaded aircraft report, waiting for
- * them to read open or closed, the door criteria the closure checks test, the closure epochs that
- * tell an earlier closing request from a later one, the detail records of the door log events,
- * and the operation notices that tell the tablet a door step is running and how it ended.
+ * The door steps of the GSX boarding job (WebServer.GsxBoardingFlow) and of the door closures that
+ * end loading and disembarkation: reading what the mapped doors of the loaded aircraft report,
+ * waiting for them to read open or closed, the door criteria the closure checks test, the closure
+ * epochs that tell an earlier closing request from a later one, the detail records of the door log
+ * events, and the operation notices that tell the tablet a door step is running and how it ended.
  * Door states come from DoorStateSources.DescribeDoor over the same cached readers the doors page
  * uses, so each state is "open", "closed", "moving" or "unknown".
  */

@@ -1,11 +1,12 @@
 /*
  * Routes of the smaller community apps. WorldFlight 2024: the event app's database ships encrypted
- * in the app's data folder and is loaded once into a shared in-memory SQLite database (kept alive by
- * _wf2024DatabaseKeeper, see OpenEncryptedMemoryDatabase); the app reads its tables and looks up
+ * in the app's data folder and is loaded once into a shared in-memory SQLite database (kept alive
+ * by _wf2024DatabaseKeeper, see OpenEncryptedMemoryDatabase); the app reads its tables and looks up
  * aircraft by registration through the connector. Raven: the partner web app's origin, the broker
- * that vouches for this connector's session, and the client that asks it (see WebServer.36).
- * Flappy Bird: the cloud leaderboard. vPilot: the state of the pilot client the audio capture
- * follows, a restart of its monitor, and the last radio transmission the bridge plug-in reported.
+ * that vouches for this connector's session, and the client that asks it (see
+ * WebServer.PrivacyGridMora). Flappy Bird: the cloud leaderboard. vPilot: the state of the pilot
+ * client the audio capture follows, a restart of its monitor, and the last radio transmission the
+ * bridge plug-in reported.
  */
 using System;
 using System.IO;

@@ -1,7 +1,7 @@
 /*
- * State of the visited-countries summary and map (WebServer.31): the embedded country and US
- * state boundary resources, the boundary polygons once loaded, and the cached summary and map
- * payloads with the revisions they were built for. Also the longitude helper the ring tests and
+ * State of the visited-countries summary and map (WebServer.VisitedCountries): the embedded country
+ * and US state boundary resources, the boundary polygons once loaded, and the cached summary and
+ * map payloads with the revisions they were built for. Also the longitude helper the ring tests and
  * area sums use to keep polygons that cross the antimeridian continuous.
  */
 using System;

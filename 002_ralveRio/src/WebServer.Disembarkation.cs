@@ -1,10 +1,11 @@
 /*
- * The shared state of arrival disembarkation (WebServer.9-11, .40, .57): the single offer for the
- * flight that has just arrived, the lock every reader and writer takes around it, the client the
- * disembarkation's own payload reset is posted with, and the offer's derived members. It also
- * starts a disembarkation from the turnaround panel: the same cycle the disembarkation endpoint
- * runs, through GSX deboarding while GSX is running and through an instant payload reset
- * otherwise, and it saves the offer when the panel closes it.
+ * The shared state of arrival disembarkation (WebServer.AircraftProfiles, .DisembarkationCycle,
+ * .AircraftReset, .TurnaroundPanel, .GsxDeboardingStart): the single offer for the flight that has
+ * just arrived, the lock every reader and writer takes around it, the client the disembarkation's
+ * own payload reset is posted with, and the offer's derived members. It also starts a
+ * disembarkation from the turnaround panel: the same cycle the disembarkation endpoint runs,
+ * through GSX deboarding while GSX is running and through an instant payload reset otherwise, and
+ * it saves the offer when the panel closes it.
  */
 using System;
 using System.IO;

@@ -4,7 +4,7 @@
  * piece of state already answers (the stored last state, tank levels, settings and apps, machine
  * and session ids, the shutdown and launcher routes, screenshots, the installed aircraft and
  * sceneries, airspaces, runways, the VATSIM sign-in pages, the app-install progress and the
- * version). The POST side is HandlePostRequest in WebServer.64.
+ * version). The POST side is HandlePostRequest in WebServer.PostRequests.
  */
 using System;
 using System.Collections.Generic;

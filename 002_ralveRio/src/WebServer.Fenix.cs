@@ -1,13 +1,14 @@
 /*
- * Shared state of the Fenix A320 integration (WebServer, WebServer.2, .15, .53, .54, .59 and the
- * fuel and GSX files that poll at the Fenix cadence). The aircraft's local server on
- * localhost:8083 answers GraphQL queries at /graphql and generates loadsheets under
- * /fenix/loadsheet/generate; both have their own HttpClient here. Fuel writes are serialised by
- * one semaphore and owned through _fenixRefuelingPowerOperationId, the SimBrief import and the
- * loadsheet build each run one at a time behind their gates, and the door reader keeps a small
- * per-aircraft cache. The two payload members adapt the callers' forms to the writer and reader
- * in WebServer.53 and WebServer.57, and the door helper turns one GraphQL door value into the
- * fraction (0 closed, 1 open) the doors page shows.
+ * Shared state of the Fenix A320 integration (WebServer, WebServer.FenixGraphQlClient,
+ * .ManualDoors, .FenixLoading, .FenixLoadsheet, .FenixPlannedFuel and the fuel and GSX files that
+ * poll at the Fenix cadence). The aircraft's local server on localhost:8083 answers GraphQL queries
+ * at /graphql and generates loadsheets under /fenix/loadsheet/generate; both have their own
+ * HttpClient here. Fuel writes are serialised by one semaphore and owned through
+ * _fenixRefuelingPowerOperationId, the SimBrief import and the loadsheet build each run one at a
+ * time behind their gates, and the door reader keeps a small per-aircraft cache. The two payload
+ * members adapt the callers' forms to the writer and reader in WebServer.FenixLoading and
+ * WebServer.GsxDeboardingStart, and the door helper turns one GraphQL door value into the fraction
+ * (0 closed, 1 open) the doors page shows.
  */
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
- * State of the profile GPU endpoint (WebServer.22): the lock that lets one GPU command run at a
- * time, from the request check through the provider's write and the reply, so two clients cannot
- * interleave ground-power commands.
+ * State of the profile GPU endpoint (WebServer.GroundPowerDeparture): the lock that lets one GPU
+ * command run at a time, from the request check through the provider's write and the reply, so two
+ * clients cannot interleave ground-power commands.
  */
 using System.Threading;
 

@@ -1,10 +1,12 @@
 /*
- * Shared state and helpers of the GSX fuel and boarding order (WebServer.23-28, .56-.58, .68,
- * .69, .72, .74): the job's worker, token and task fields, the order gate that lets one order
- * drive the add-on at a time, the stall-timeout health record, the remote-control owner, and the
- * waits and checks that the job steps share. Every access to the job itself goes through
- * _gsxFuelJobLock and compares the job id, as in the files beside this one, so a step for a
- * replaced job changes nothing.
+ * Shared state and helpers of the GSX fuel and boarding order (WebServer.GsxTimeoutHealth,
+ * .GsxMenuCommands, .GsxOrderCancel, .GsxBoardingFlow, .GsxRefuelFlow, .GsxFuelJobState,
+ * .GsxJobFollowUps, .GsxDeboardingStart, .GsxPassengerAccess, .GsxFuelJob, .GsxPayloadLoading,
+ * .GsxMenuCommandSender, .TfdiMd11Weights): the job's worker, token and task fields, the order gate
+ * that lets one order drive the add-on at a time, the stall-timeout health record, the
+ * remote-control owner, and the waits and checks that the job steps share. Every access to the job
+ * itself goes through _gsxFuelJobLock and compares the job id, as in the files beside this one, so
+ * a step for a replaced job changes nothing.
  */
 using System;
 using System.Collections.Generic;

@@ -1,12 +1,13 @@
 /*
- * The stand side of the GSX link: the bridge that WebServer.28's stand routes call with a command
- * name ("list_airport_stands", "get_current_gsx_parking", "assign_ground_equipment") and that
- * answers every command with a GsxRemoteV2CommandResult carrying an HTTP status and a payload
- * document. The bridge reads the airport and parking list that GSX publishes in its remote-API
- * snapshot (handlerData.airport), builds stand payloads with the profile matching of WebServer.29,
- * and hands a stand selection to HandleGsxStandSelectRemoteAsync (WebServer.71), which sends
- * gate.select. The small readers here (finite numbers, distances, stand identities, size classes)
- * are shared by WebServer.28, .29, .52 and .62.
+ * The stand side of the GSX link: the bridge that WebServer.GsxFuelJobState's stand routes call
+ * with a command name ("list_airport_stands", "get_current_gsx_parking", "assign_ground_equipment")
+ * and that answers every command with a GsxRemoteV2CommandResult carrying an HTTP status and a
+ * payload document. The bridge reads the airport and parking list that GSX publishes in its
+ * remote-API snapshot (handlerData.airport), builds stand payloads with the profile matching of
+ * WebServer.GsxProfileParkings, and hands a stand selection to HandleGsxStandSelectRemoteAsync
+ * (WebServer.GsxStandSelect), which sends gate.select. The small readers here (finite numbers,
+ * distances, stand identities, size classes) are shared by WebServer.GsxFuelJobState,
+ * .GsxProfileParkings, .GsxParkingRebase and .GsxStandOfferRoutes.
  */
 using System;
 using System.Collections.Generic;

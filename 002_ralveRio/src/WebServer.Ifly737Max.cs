@@ -1,13 +1,14 @@
 /*
- * Shared state and fixed data of the iFly 737 MAX integration (WebServer.3, .4, .15, .23, .42, .50):
- * the cabin layout the passenger allocator fills (seven passenger stations, per variant), the
+ * Shared state and fixed data of the iFly 737 MAX integration (WebServer.AddonFuelChannels,
+ * .IflyIniBuilds, .ManualDoors, .GsxTimeoutHealth, .AircraftSessionTypes, .AppInstallJob): the
+ * cabin layout the passenger allocator fills (seven passenger stations, per variant), the
  * passenger-and-bag unit of the ZFW split, the EFB fuel density correction, the lock that keeps
  * ground-equipment toggles from interleaving, the airstair door cache, the GSX passenger-service
  * latch, and the HTTP client every iFly EFB Socket.IO session uses. The code names no address for
  * the iFly EFB server, so it is read from Settings.json (root.iflyEfbUrl, for example
  * "http://localhost:PORT/"); without it every EFB session fails with a message saying so. The
- * session also reads the EFB's airstair section, and the airstair snapshot answers the doors
- * page's lookup by control id.
+ * session also reads the EFB's airstair section, and the airstair snapshot answers the doors page's
+ * lookup by control id.
  */
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
- * The web server's side of MSFS native jetways (Webserver.32) and of the jetways GSX reports at
- * its stands: the lock that runs one jetway command at a time, the read of the jetways at an
- * airport's parking spots, and the jetway count of a GSX parking entry.
+ * The web server's side of MSFS native jetways (WebServer.NativeJetwayControl) and of the jetways
+ * GSX reports at its stands: the lock that runs one jetway command at a time, the read of the
+ * jetways at an airport's parking spots, and the jetway count of a GSX parking entry.
  */
 using System;
 using System.Collections.Generic;

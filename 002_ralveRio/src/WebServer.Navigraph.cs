@@ -2,8 +2,8 @@
  * The Navigraph routes the SimBrief and performance apps use: read the connection of the signed-in
  * account (its access token, never the refresh token), link it from a finished sign-in, renew the
  * tokens, and unlink it. Tokens live in the account's Navigraph.json under _navigraphCredentialLock
- * (see WebServer.34); every change is broadcast to open settings streams, because the client
- * settings carry the access token and the connected flag.
+ * (see WebServer.NavPackServing); every change is broadcast to open settings streams, because the
+ * client settings carry the access token and the connected flag.
  */
 using System;
 using System.Collections.Generic;

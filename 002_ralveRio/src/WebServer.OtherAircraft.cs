@@ -1,10 +1,11 @@
 /*
  * Shared state of the smaller aircraft integrations of the web server: the BlueBird 757 door cache
- * (WebServer.15), the FSLabs SetFuel client (WebServer.3), the L:var lists the FlyByWire fuel
- * route reports (WebServer.3), the title markers of the iniBuilds aircraft fuelled through their
- * FuelEvent (WebServer.4), the A220 beacon override of the GPU attach (WebServer.22, .72) with the
+ * (WebServer.ManualDoors), the FSLabs SetFuel client (WebServer.AddonFuelChannels), the L:var lists
+ * the FlyByWire fuel route reports (WebServer.AddonFuelChannels), the title markers of the
+ * iniBuilds aircraft fuelled through their FuelEvent (WebServer.IflyIniBuilds), the A220 beacon
+ * override of the GPU attach (WebServer.GroundPowerDeparture, .GsxMenuCommandSender) with the
  * aircraft folder its GPU monitor belongs to, and the identity check of the iniBuilds A380 payload
- * reset (Program.30).
+ * reset (WebServer.UnifiedPayload).
  */
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 /*
  * Router entries whose work already exists under another shape: the Raven embed and settings
  * routes hand the request body to HandleRavenAction, and the magnetic-track route answers each
- * point of a MagneticTrackRequest from the World Magnetic Model in WebServer.45.
+ * point of a MagneticTrackRequest from the World Magnetic Model in WebServer.MagneticDeclination.
  */
 using System;
 using System.Collections.Generic;

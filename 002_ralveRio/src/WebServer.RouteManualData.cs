@@ -1,10 +1,11 @@
 /*
  * Data the route manual's map views read from the route manual bundle, held once in memory: the
- * grid MORA cells (built in WebServer.36) and the FIR boundaries behind the FIR lookup route. The
- * FIR boundaries are a GeoJSON FeatureCollection in the bundle entry json/firboundaries.geojson
- * (or the same file under the web root when no bundle is installed); each Polygon or MultiPolygon
- * feature carries the FIR's ICAO code ("icao" or "id") and "name". They load on the first lookup;
- * a failed load is not retried. Also the scratchpad's gate and restart window and the session id.
+ * grid MORA cells (built in WebServer.PrivacyGridMora) and the FIR boundaries behind the FIR lookup
+ * route. The FIR boundaries are a GeoJSON FeatureCollection in the bundle entry
+ * json/firboundaries.geojson (or the same file under the web root when no bundle is installed);
+ * each Polygon or MultiPolygon feature carries the FIR's ICAO code ("icao" or "id") and "name".
+ * They load on the first lookup; a failed load is not retried. Also the scratchpad's gate and
+ * restart window and the session id.
  */
 using System;
 using System.Collections.Generic;

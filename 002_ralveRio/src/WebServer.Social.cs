@@ -1,9 +1,9 @@
 /*
- * The state and helpers behind the social routes of WebServer.39 and the presence builders of
- * WebServer.AppSettings: the social cloud API's base address and client, the shared list of user
- * notifications, and the way plan fields are trimmed, formatted and range-checked before they go
- * into presence or Discord Rich Presence. Also the clients and the one-at-a-time gate of the
- * Discord account-link and screenshot-sharing routes.
+ * The state and helpers behind the social routes of WebServer.SocialRoutes and the presence
+ * builders of WebServer.AppSettings: the social cloud API's base address and client, the shared
+ * list of user notifications, and the way plan fields are trimmed, formatted and range-checked
+ * before they go into presence or Discord Rich Presence. Also the clients and the one-at-a-time
+ * gate of the Discord account-link and screenshot-sharing routes.
  */
 using System;
 using System.Collections.Generic;

@@ -1,11 +1,12 @@
 /*
- * Shared state of the web server's TFDi MD-11 handling (WebServer.7, .8, .15, .30, .74 and
- * Program.29): the progressive READY gate and the target it retains while READY is missing, the
- * FINAL settle record and the expected final ZFW, the fuel readback window of the fuel meter, the
- * door cache of GetCachedTfdiMd11DoorFractions, the three-counter check that tells a combined
- * fuel and payload order it is still current, and the last step of an instant order, which waits
- * for the simulator's own fuel and ZFW to reach the targets before the FINAL loadsheet is judged.
- * The fuel route tells FINAL whether it has to wait for EFB-pinned weights at all.
+ * Shared state of the web server's TFDi MD-11 handling (WebServer.TfdiMd11Progressive,
+ * .TfdiMd11Fueling, .ManualDoors, .LoadingStatus, .TfdiMd11Weights and
+ * WebServer.FuelingBookkeeping): the progressive READY gate and the target it retains while READY
+ * is missing, the FINAL settle record and the expected final ZFW, the fuel readback window of the
+ * fuel meter, the door cache of GetCachedTfdiMd11DoorFractions, the three-counter check that tells
+ * a combined fuel and payload order it is still current, and the last step of an instant order,
+ * which waits for the simulator's own fuel and ZFW to reach the targets before the FINAL loadsheet
+ * is judged. The fuel route tells FINAL whether it has to wait for EFB-pinned weights at all.
  */
 using System;
 using System.Collections.Generic;

@@ -1,12 +1,12 @@
 /*
- * The turnaround panel's state and the actions behind its buttons (WebServer.40). The status
- * builder hashes what it renders and keeps the hash, a revision that rises with every new hash,
- * and the phase with the time it began, under _turnaroundStateLock. The actions run the
+ * The turnaround panel's state and the actions behind its buttons (WebServer.TurnaroundPanel). The
+ * status builder hashes what it renders and keeps the hash, a revision that rises with every new
+ * hash, and the phase with the time it began, under _turnaroundStateLock. The actions run the
  * connector's own routes, the same ones the tablet's pages use, so an action behaves exactly like
  * the page it stands for: ORDER posts the flight's SimBrief plan as a GSX ground-handling order,
- * COMPLETE NOW completes the running GSX order instantly, CANCEL stops a non-GSX loading, RESET
- * ALL resets the aircraft and the form, and after every other action the next flight's plan is
- * taken up once the arrival and the loading are over.
+ * COMPLETE NOW completes the running GSX order instantly, CANCEL stops a non-GSX loading, RESET ALL
+ * resets the aircraft and the form, and after every other action the next flight's plan is taken up
+ * once the arrival and the loading are over.
  */
 using System;
 using System.Threading.Tasks;
