@@ -266,7 +266,7 @@ namespace ralveRio
                         // and settle wait.
                         if (tick < ticks)
                         {
-                            await Task.Delay(FenixInstantRefuelMemoHoldMs, token);
+                            await Task.Delay(1000, token);
                         }
                     }
 
@@ -602,7 +602,7 @@ namespace ralveRio
 
                         // The pause follows every tick, including the last, before the final
                         // write.
-                        await Task.Delay(FenixInstantRefuelMemoHoldMs, token);
+                        await Task.Delay(1000, token);
                     }
 
                     // The final write uses the clamped target without rounding. A final of 5432.7
@@ -841,7 +841,7 @@ namespace ralveRio
                         Console.WriteLine($"[FSLabs Fueling] Tick {tick}/{ticks}: total fuel target {thisTickFinalKg:F0}/{finalFuelKg:F1} kg");
 
                         // The pause follows every tick, including the last.
-                        await Task.Delay(FenixInstantRefuelMemoHoldMs, token);
+                        await Task.Delay(1000, token);
                     }
 
                     // The final request sends the unrounded value, which the formatter keeps to up

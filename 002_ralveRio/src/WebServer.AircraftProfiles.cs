@@ -93,7 +93,7 @@ namespace ralveRio
                         await WriteAircraftImageResponseAsync(
                             context,
                             cached.ResponseBytes,
-                            DefaultGsxTimeoutHealthSeconds);
+                            200);
                         return;
                     }
 
@@ -211,7 +211,7 @@ namespace ralveRio
                         await WriteAircraftImageResponseAsync(
                             context,
                             responseBytes,
-                            DefaultGsxTimeoutHealthSeconds);
+                            200);
                     }
                     catch (Exception ex)
                     {
@@ -226,7 +226,7 @@ namespace ralveRio
                             await WriteAircraftImageResponseAsync(
                                 context,
                                 stale.ResponseBytes,
-                                DefaultGsxTimeoutHealthSeconds);
+                                200);
                             return;
                         }
 

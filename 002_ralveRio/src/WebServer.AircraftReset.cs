@@ -284,7 +284,7 @@ namespace ralveRio
                     // The reset succeeds only when both routes succeed. Otherwise the response is
                     // a 500 whose body still carries both route results for diagnosis.
                     bool succeeded = fuelOk && payloadOk;
-                    context.Response.StatusCode = succeeded ? DefaultGsxTimeoutHealthSeconds : 500;
+                    context.Response.StatusCode = succeeded ? 200 : 500;
 
                     await WriteJsonResponse(context, new
                     {
@@ -421,7 +421,7 @@ namespace ralveRio
         /// Sends bytes that are already serialised as JSON, with every cache header disabled, and
         /// then closes the response.
         /// </summary>
-        private static async Task WriteAirlineLogoResponseAsync(HttpListenerContext context, byte[] responseBytes, int statusCode = DefaultGsxTimeoutHealthSeconds)
+        private static async Task WriteAirlineLogoResponseAsync(HttpListenerContext context, byte[] responseBytes, int statusCode = 200)
         {
             context.Response.StatusCode = statusCode;
             context.Response.ContentType = "application/json; charset=utf-8";

@@ -149,7 +149,7 @@ namespace ralveRio
                                 // 17 seconds = the 5-second settle plus a fresh 12-second
                                 // confirmation window.
                                 deadline = settleStartedUtc.Value.AddSeconds(17.0);
-                                await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                                await Task.Delay(200, token);
                                 continue;
                             }
                         }
@@ -189,11 +189,11 @@ namespace ralveRio
                 // set above still bounds the loop.
                 if (settleStartedUtc.HasValue && DateTime.UtcNow < settleStartedUtc.Value.AddSeconds(5.0))
                 {
-                    await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                    await Task.Delay(200, token);
                     continue;
                 }
 
-                await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                await Task.Delay(200, token);
             }
 
             throw new InvalidOperationException("GSX did not begin deboarding.");

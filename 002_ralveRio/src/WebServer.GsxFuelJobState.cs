@@ -557,7 +557,7 @@ namespace ralveRio
 
                 // The constant holds 200, so a seen relaunch answers 200; otherwise 202 reports
                 // that the engine stopped and the supervisor still has to relaunch it.
-                context.Response.StatusCode = newPid.HasValue ? DefaultGsxTimeoutHealthSeconds : 202;
+                context.Response.StatusCode = newPid.HasValue ? 200 : 202;
                 await WriteJsonResponse(context, new
                 {
                     success = true,

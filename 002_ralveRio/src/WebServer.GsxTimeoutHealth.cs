@@ -348,7 +348,7 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// Samples immediately, then waits FenixInstantRefuelMemoHoldMs between samples. It stops
+        /// Samples immediately, then waits one second between samples. It stops
         /// when the token is cancelled or ObserveGsxTimeoutHealth reports that the job is gone.
         /// </summary>
         private static async Task RunGsxTimeoutHealthMonitorAsync(string jobId, CancellationToken token)
@@ -356,7 +356,7 @@ namespace ralveRio
             try
             {
                 while (!token.IsCancellationRequested && ObserveGsxTimeoutHealth(jobId))
-                    await Task.Delay(FenixInstantRefuelMemoHoldMs, token);
+                    await Task.Delay(1000, token);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             catch (Exception ex)

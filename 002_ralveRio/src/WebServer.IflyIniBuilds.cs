@@ -397,7 +397,7 @@ namespace ralveRio
 
         /// <summary>
         /// The configuration session is disposed before the movement session opens, so the two
-        /// never overlap. After a fresh enable, it waits FenixInstantRefuelMemoHoldMs before
+        /// never overlap. After a fresh enable, it waits one second before
         /// moving. reason records which GSX door event triggered the move.
         /// </summary>
         private static async Task SetIfly737MaxAirStairsForGsxDoorAsync(
@@ -411,7 +411,7 @@ namespace ralveRio
                     .ConfigureAwait(false);
             }
             if (enabledNow)
-                await Task.Delay(FenixInstantRefuelMemoHoldMs, token).ConfigureAwait(false);
+                await Task.Delay(1000, token).ConfigureAwait(false);
             await using var session = await Ifly737MaxEfbSession.OpenAsync(token).ConfigureAwait(false);
             await SetIfly737MaxAirStairsAsync(session, deployed, title,
                 deployed ? "GSX forward-left door open" : "GSX forward-left door closed",

@@ -514,7 +514,7 @@ namespace ralveRio
         /// </summary>
         private static void WriteNavigationSearch(HttpListenerContext context)
         {
-            WriteJson(context, DefaultGsxTimeoutHealthSeconds, new
+            WriteJson(context, 200, new
             {
                 ready = false,
                 loading = false,

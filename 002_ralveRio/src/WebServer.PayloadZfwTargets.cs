@@ -545,7 +545,7 @@ namespace ralveRio
                         return snapshot.ZeroFuelWeightKg;
                     }
                 }
-                await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                await Task.Delay(200, token);
             }
             throw new InvalidOperationException(
                 "The simulator did not provide a fresh, settled ZFW readback; matching was stopped.");

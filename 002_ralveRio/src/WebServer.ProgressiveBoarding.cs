@@ -99,7 +99,7 @@ namespace ralveRio
                                 // last values stay unchanged, so the change check fires again.
                                 if (!applied)
                                 {
-                                    await Task.Delay(FenixInstantRefuelMemoHoldMs, token);
+                                    await Task.Delay(1000, token);
                                     continue;
                                 }
                             }

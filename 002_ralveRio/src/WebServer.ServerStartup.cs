@@ -81,7 +81,7 @@ namespace ralveRio
                     confirmedMenuHash = menuHash;
                     if (confirmedMenuCount < 2)
                     {
-                        await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                        await Task.Delay(200, token);
                         continue;
                     }
                     // Indexes are taken before filtering, so each match keeps its position in the
@@ -115,7 +115,7 @@ namespace ralveRio
                     break;
                 }
 
-                await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                await Task.Delay(200, token);
             }
 
             // Reached only when the deadline passed without a stable menu showing exactly one

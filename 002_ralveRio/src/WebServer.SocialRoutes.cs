@@ -225,7 +225,7 @@ namespace ralveRio
 															// With several destinations the whole results array
 															// is returned, including each destination's own
 															// success flags.
-															WriteJson(context, DefaultGsxTimeoutHealthSeconds, new { success = true, results });
+															WriteJson(context, 200, new { success = true, results });
 															return;
 														}
 														// With a single destination only the first result
@@ -243,7 +243,7 @@ namespace ralveRio
 														bool? value = result2.Value<bool?>("success");
 														// Any result whose success is not true, including a
 														// missing one, is sent with status 502.
-														WriteJson(context, (!value.GetValueOrDefault()) ? 502 : DefaultGsxTimeoutHealthSeconds, result2);
+														WriteJson(context, (!value.GetValueOrDefault()) ? 502 : 200, result2);
 													}
 												}
 											}

@@ -397,7 +397,7 @@ namespace ralveRio
 
                     // The token also interrupts this wait, so a new request stops the loop
                     // promptly.
-                    await Task.Delay(isIniBuildsA380CommBus || isIniBuildsA220CommBus ? 750 : FenixInstantRefuelMemoHoldMs, token);
+                    await Task.Delay(isIniBuildsA380CommBus || isIniBuildsA220CommBus ? 750 : 1000, token);
                 }
 
                 token.ThrowIfCancellationRequested();

@@ -222,7 +222,7 @@ namespace ralveRio
                     PublishPayloadZfwStatus(plan, "correcting", lastObservedKg, "");
                     retryUtc = DateTime.UtcNow.AddSeconds(5);
                 }
-                await Task.Delay(DefaultGsxTimeoutHealthSeconds, token);
+                await Task.Delay(200, token);
             }
 
             var message = lastObservedKg.HasValue

@@ -43,8 +43,7 @@ namespace ralveRio;
 internal partial class WebServer
 {
     /// <summary>
-    /// The value 200 does three jobs below: it caps the buffered message count, it caps a poll's
-    /// limit, and it is the HTTP status code written when an event stream opens.
+    /// The GSX stall timeout in seconds while the signed-in user has set none.
     /// </summary>
     private const int DefaultGsxTimeoutHealthSeconds = 200;
     /// <summary>
@@ -484,9 +483,9 @@ internal partial class WebServer
                 _vpilotBridgeMessages.Add(message);
                 // Keeps the newest 200: when message 201 arrives, RemoveRange(0, 1) drops the
                 // oldest, so a poller more than 200 messages behind never sees the dropped ones.
-                if (_vpilotBridgeMessages.Count > DefaultGsxTimeoutHealthSeconds)
+                if (_vpilotBridgeMessages.Count > 200)
                 {
-                    _vpilotBridgeMessages.RemoveRange(0, _vpilotBridgeMessages.Count - DefaultGsxTimeoutHealthSeconds);
+                    _vpilotBridgeMessages.RemoveRange(0, _vpilotBridgeMessages.Count - 200);
                 }
             }
 
@@ -526,11 +525,11 @@ internal partial class WebServer
         try
         {
             long since = 0;
-            int limit = DefaultGsxTimeoutHealthSeconds;
+            int limit = 200;
             long.TryParse(context.Request.QueryString["since"], out since);
             if (int.TryParse(context.Request.QueryString["limit"], out var requestedLimit))
             {
-                limit = Math.Clamp(requestedLimit, 1, DefaultGsxTimeoutHealthSeconds);
+                limit = Math.Clamp(requestedLimit, 1, 200);
             }
 
             List<VpilotBridgeMessage> messages;
@@ -609,8 +608,7 @@ internal partial class WebServer
 
         try
         {
-            // The status code comes from the constant, whose value is 200.
-            response.StatusCode = DefaultGsxTimeoutHealthSeconds;
+            response.StatusCode = 200;
             response.ContentType = "text/event-stream";
             response.Headers["Cache-Control"] = "no-cache";
             response.Headers["Connection"] = "keep-alive";
