@@ -270,11 +270,11 @@ namespace ralveRio
                             .Select(x => (x.item, sink: x.sink ?? 0.0))
                             .ToList();
                     }
-                    // Among rates between 20 and ImpossibleSpeedThresholdKt in magnitude, the one
+                    // Among rates between 20 and 2000 in magnitude, the one
                     // nearest 250 is preferred: rates of -180 and -310 are 70 and 60 away, so -310
                     // wins if both pass. With no match the default tuple has a null item.
                     var bestEvent = verifiedEvents
-                        .Where(x => Math.Abs(x.sink) >= 20 && Math.Abs(x.sink) <= ImpossibleSpeedThresholdKt)
+                        .Where(x => Math.Abs(x.sink) >= 20 && Math.Abs(x.sink) <= 2000)
                         .OrderBy(x => Math.Abs(Math.Abs(x.sink) - 250.0))
                         .FirstOrDefault();
                     // Used only to break score ties; falls back to the in time, then to

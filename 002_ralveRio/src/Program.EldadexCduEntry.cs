@@ -98,7 +98,7 @@ namespace ralveRio
         /// </summary>
         private static void ClearEldadexNg3RightCduScratchpad()
         {
-            for (int i = 0; i < SimConnectStaleReconnectSeconds; i++)
+            for (int i = 0; i < 10; i++)
             {
                 PressEldadexNg3CduButton(Events.ELDADEX_NG3_CDU_R_CLR, 55);
             }
@@ -266,7 +266,7 @@ namespace ralveRio
         /// </summary>
         private static void ClearEldadex777CenterCduScratchpad()
         {
-            for (int i = 0; i < SimConnectStaleReconnectSeconds; i++)
+            for (int i = 0; i < 10; i++)
             {
                 PressEldadex777CenterCduButton(Events.ELDADEX_777_CDU_C_CLR, 55);
             }

@@ -588,7 +588,7 @@ namespace ralveRio
                     Console.WriteLine($"[{packageRoot.SimName}] {packageRoot.SourceFolderName} folders found: {dirs.Length}");
                     // Only a leading subset of folder paths is echoed to the console; every folder
                     // is still scanned below.
-                    foreach (var d in dirs.Take(SimConnectStaleReconnectSeconds))
+                    foreach (var d in dirs.Take(10))
                         Console.WriteLine(" - " + d);
 
                     foreach (var packageDir in dirs)

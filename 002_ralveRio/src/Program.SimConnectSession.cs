@@ -80,8 +80,7 @@ namespace ralveRio
 
         /// <summary>
         /// Seconds of silence after which aircraft telemetry counts as stale (the watchdog's
-        /// threshold). The same number bounds the CLR presses that clear a CDU scratchpad and the
-        /// package folders echoed per root during a scenery scan.
+        /// threshold).
         /// </summary>
         internal const int SimConnectStaleReconnectSeconds = 10;
 

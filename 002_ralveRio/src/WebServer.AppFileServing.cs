@@ -76,7 +76,7 @@ internal partial class WebServer
             try
             {
                 string requestBody;
-                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8, true, NavHeaderSize, leaveOpen: true))
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8, true, 4096, leaveOpen: true))
                 {
                     requestBody = await reader.ReadToEndAsync();
                 }
@@ -147,7 +147,7 @@ internal partial class WebServer
             try
             {
                 string requestBody;
-                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8, true, NavHeaderSize, leaveOpen: true))
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8, true, 4096, leaveOpen: true))
                 {
                     requestBody = await reader.ReadToEndAsync();
                 }

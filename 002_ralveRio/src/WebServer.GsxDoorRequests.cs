@@ -573,9 +573,8 @@ namespace ralveRio
             if (!TrySetNativePayloadDoors(new[] { door.Point }, open, "GSX timed " + door.Name))
                 throw new InvalidOperationException("Native door control unavailable.");
             var startedUtc = DateTime.UtcNow;
-            // The A380 gets a fixed 60 second confirmation window; other aircraft use
-            // MinimumGsxTimeoutHealthSeconds.
-            var deadline = startedUtc.AddSeconds(isA380 ? 60 : MinimumGsxTimeoutHealthSeconds);
+            // The A380 gets a 60 second confirmation window; other aircraft get 30 seconds.
+            var deadline = startedUtc.AddSeconds(isA380 ? 60 : 30);
             double? lastPosition = null;
             while (DateTime.UtcNow < deadline)
             {

@@ -588,7 +588,7 @@ namespace ralveRio
 
             // Scans backward one byte at a time from the end, skipping whitespace, so a truncated
             // download is caught without reading the middle of the file.
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, NavHeaderSize, FileOptions.RandomAccess))
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.RandomAccess))
             {
                 long pos = fs.Length - 1;
                 bool foundNonWhitespace = false;

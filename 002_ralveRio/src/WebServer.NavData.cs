@@ -20,8 +20,7 @@ namespace ralveRio
 
         /// <summary>
         /// Size of a package's header block: the "EFBNAV01" tag, the index length and the JSON
-        /// index. Archives start at or after it, and it is also the buffer size of the text reads
-        /// that use it.
+        /// index. Archives start at or after it.
         /// </summary>
         private const int NavHeaderSize = 4096;
 

@@ -207,7 +207,7 @@ namespace ralveRio {
 			// windowMinutes of 600 becomes 480 and 30 becomes 120.
 			int minimumMinutes = 60;
 			if (int.TryParse(context.Request.QueryString["minimumMinutes"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int requestedMinimum)) {
-				minimumMinutes = Math.Clamp(requestedMinimum, MinimumGsxTimeoutHealthSeconds, 180);
+				minimumMinutes = Math.Clamp(requestedMinimum, 30, 180);
 			}
 			int windowMinutes = 300;
 			if (int.TryParse(context.Request.QueryString["windowMinutes"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int requestedWindow)) {

@@ -475,9 +475,8 @@ namespace ralveRio
                 if (table?["data"] is not JArray rows)
                     throw new InvalidDataException("gridmora table data is missing");
 
-                // Each row yields up to MinimumGsxTimeoutHealthSeconds cells, so the list is
-                // presized to that many per row.
-                var cells = new List<GridMoraCell>(rows.Count * MinimumGsxTimeoutHealthSeconds);
+                // Each row yields up to 30 cells, so the list is presized to that many per row.
+                var cells = new List<GridMoraCell>(rows.Count * 30);
                 foreach (var row in rows.OfType<JObject>())
                 {
                     // Rows whose latitude or longitude fail to parse are skipped without a
@@ -491,7 +490,7 @@ namespace ralveRio
                     string prefix = row.Value<string>("IdNum") ?? "";
                     // Column altN becomes the cell N-1 degrees east of the row's base longitude:
                     // with base -120, alt1 covers -120..-119 and alt3 covers -118..-117.
-                    for (int index = 1; index <= MinimumGsxTimeoutHealthSeconds; index++)
+                    for (int index = 1; index <= 30; index++)
                     {
                         // A missing, non-integer or non-positive altitude leaves a gap instead of
                         // a cell.

@@ -36,10 +36,10 @@ namespace ralveRio
                     var (genericPlan, fenixCapacity, fenixSeatOrder) = await PreparePayloadLoadAsync(request, token);
 
                     // Method 2 loads in 60 seconds, otherwise passengers take 1200 seconds and
-                    // cargo MaximumGsxTimeoutHealthSeconds; an empty part takes 0, and the whole
-                    // run lasts as long as the longer part.
+                    // cargo 900; an empty part takes 0, and the whole run lasts as long as the
+                    // longer part.
                     int passengerSeconds = request.PassengerCount > 0 ? ((delivery.MethodNumber == 2) ? 60 : 1200) : 0;
-                    int cargoSeconds = request.CargoKg > 0.0 ? ((delivery.MethodNumber == 2) ? 60 : MaximumGsxTimeoutHealthSeconds) : 0;
+                    int cargoSeconds = request.CargoKg > 0.0 ? ((delivery.MethodNumber == 2) ? 60 : 900) : 0;
                     int totalSeconds = Math.Max(passengerSeconds, cargoSeconds);
                     SetPayloadLoadingProgress(request, delivery, 0, 0.0, active: true);
                     Console.WriteLine(string.Format("[PayloadLoading] Starting {0}: pax={1} over {2}s, cargo={3:F1}kg over {4}s, route={5}.", delivery.Method, request.PassengerCount, passengerSeconds, request.CargoKg, cargoSeconds, request.Route.Route));

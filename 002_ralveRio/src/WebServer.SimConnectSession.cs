@@ -18,8 +18,7 @@ namespace ralveRio
     internal partial class WebServer
     {
         /// <summary>
-        /// How many requests the router handles at once; also how many user notifications are
-        /// kept.
+        /// How many requests the router handles at once.
         /// </summary>
         private const int MaxConcurrentHttpRequests = 16;
 

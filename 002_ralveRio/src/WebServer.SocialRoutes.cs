@@ -497,11 +497,10 @@ namespace ralveRio
                     ["Page"] = page,
                     ["Code"] = code
                 });
-                // Oldest entries are removed first, so the list never holds more than
-                // MaxConcurrentHttpRequests items. For example, with a cap of 10, an 11th entry
-                // removes the entry at index 0.
-                if (_userNotifications.Count > MaxConcurrentHttpRequests)
-                    _userNotifications.RemoveRange(0, _userNotifications.Count - MaxConcurrentHttpRequests);
+                // Oldest entries are removed first, so the list never holds more than 16 items: a
+                // 17th entry removes the entry at index 0.
+                if (_userNotifications.Count > 16)
+                    _userNotifications.RemoveRange(0, _userNotifications.Count - 16);
             }
         }
         private static JArray GetNotifications()

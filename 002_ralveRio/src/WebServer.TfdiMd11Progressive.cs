@@ -583,12 +583,12 @@ namespace ralveRio
                 // Capping at the target keeps the ramp from running downward.
                 initialZfwKg = Math.Min(plan.TargetKg, initialZfwKg);
                 // Method 2 loads passengers in 60 s, and other methods in 1,200 s. Cargo uses 60 s
-                // or MaximumGsxTimeoutHealthSeconds, and the ZFW ramp lasts the longer of the two.
+                // or 900 s, and the ZFW ramp lasts the longer of the two.
                 var paxSeconds = request.PassengerCount > 0
                     ? (delivery.MethodNumber == 2 ? 60 : 1200)
                     : 0;
                 var cargoSeconds = request.CargoKg > 0.0
-                    ? (delivery.MethodNumber == 2 ? 60 : MaximumGsxTimeoutHealthSeconds)
+                    ? (delivery.MethodNumber == 2 ? 60 : 900)
                     : 0;
                 var zfwSeconds = Math.Max(paxSeconds, cargoSeconds);
                 Console.WriteLine(
