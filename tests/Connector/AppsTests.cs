@@ -139,7 +139,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // ── D1 EFB app store ────────────────────────────────────────────────────────────────
+        // ── EFB app store ───────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task An_installed_app_is_served_from_its_package_with_the_page_scripts()
@@ -290,7 +290,7 @@ namespace BackEnd.Tests
             Assert.False(Directory.Exists(directory));
         }
 
-        // ── D2 onboarding app selection ─────────────────────────────────────────────────────
+        // ── Onboarding app selection ────────────────────────────────────────────────────────
 
         [Fact]
         public async Task An_onboarding_choice_is_installed_queued_and_then_saved_to_the_account()
@@ -346,7 +346,7 @@ namespace BackEnd.Tests
             Assert.Empty((JArray)JObject.Parse(File.ReadAllText(OnboardingJournalPath))["apps"]);
         }
 
-        // ── D3 launchpad and simulator launcher ─────────────────────────────────────────────
+        // ── Launchpad and simulator launcher ────────────────────────────────────────────────
 
         [Fact]
         public async Task The_launcher_starts_the_simulator_the_settings_name()
@@ -431,7 +431,7 @@ namespace BackEnd.Tests
             Assert.False(WaitForFile(marker, TimeSpan.FromSeconds(3)), "a Launchpad program started without Premium");
         }
 
-        // ── D4 native pickers and path checks ───────────────────────────────────────────────
+        // ── Native pickers and path checks ──────────────────────────────────────────────────
 
         [Fact]
         public async Task A_settings_path_is_checked_for_the_kind_its_key_expects()

@@ -38,7 +38,7 @@ namespace BackEnd.Tests
 
         public void Dispose() => _files.Dispose();
 
-        // ── L1 friends and social presence ──────────────────────────────────────────────────
+        // ── Friends and social presence ─────────────────────────────────────────────────────
 
         [Fact]
         public async Task A_friend_request_is_sent_and_accepted_and_the_friend_sees_the_presence_the_connector_posts()
@@ -114,7 +114,7 @@ namespace BackEnd.Tests
             Assert.Equal("cannot_befriend_self", (string)JObject.Parse(body)["error"]);
         }
 
-        // ── L2 Discord ──────────────────────────────────────────────────────────────────────
+        // ── Discord ─────────────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task A_linked_Discord_account_gets_a_screenshot_posted_and_its_image_stored()
@@ -198,7 +198,7 @@ namespace BackEnd.Tests
             client?.Dispose();
         }
 
-        // ── L3 vPilot bridge and audio capture ──────────────────────────────────────────────
+        // ── vPilot bridge and audio capture ─────────────────────────────────────────────────
 
         [Fact]
         public async Task Messages_the_vPilot_plugin_posts_come_back_by_poll_by_stream_and_as_the_last_transmission()
@@ -311,7 +311,7 @@ namespace BackEnd.Tests
             Assert.Equal(1, (int)typeof(VpilotProcessCaptureManager).GetField("_monitorStarted", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
-        // ── L4 WorldFlight 2024 and VATSIM history ──────────────────────────────────────────
+        // ── WorldFlight 2024 and VATSIM history ─────────────────────────────────────────────
 
         [Theory]
         [InlineData("/lanronor/wf2024/aircraft?reg=G-ABCD", HttpStatusCode.ServiceUnavailable, "wf2024_data_not_installed")]
@@ -402,7 +402,7 @@ namespace BackEnd.Tests
             Assert.Equal("1", response.Headers.GetValues("X-lanroNor-History-Stale").Single());
         }
 
-        // ── L5 Raven embed ──────────────────────────────────────────────────────────────────
+        // ── Raven embed ─────────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task Raven_pairs_the_account_and_the_embed_gets_a_frame_address_and_a_credential_from_the_broker()
@@ -461,7 +461,7 @@ namespace BackEnd.Tests
             Assert.Equal(0, (int)expired["retryAfter"]);
         }
 
-        // ── L6 mobile companion QR and live activity ────────────────────────────────────────
+        // ── Mobile companion QR and live activity ───────────────────────────────────────────
 
         [Fact]
         public async Task The_mobile_QR_code_links_each_LAN_address_of_this_machine_or_answers_503_without_one()
@@ -564,7 +564,7 @@ namespace BackEnd.Tests
 
         private const string Token64 = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
 
-        // ── L7 Flappy Bird ──────────────────────────────────────────────────────────────────
+        // ── Flappy Bird ─────────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task Stored_scores_are_ranked_on_the_leaderboard_by_each_players_best()

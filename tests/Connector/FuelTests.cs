@@ -1,8 +1,8 @@
 /*
- * Tests of the connector's fuel jobs against the in-process connector: F1 fuel ordering
+ * Tests of the connector's fuel jobs against the in-process connector: fuel ordering
  * (/lanronor/fuel/set, /lanronor/simdata/setfuel, check-order, getfuel, fuelingstatus,
- * cancelfueling, resetuplift) through the generic tank route, F3 the fuelling plan and the final
- * loadsheet, F4 the safe aircraft reset and F5 the Fenix A320 routes, with the fuel orders of the
+ * cancelfueling, resetuplift) through the generic tank route, the fuelling plan and the final
+ * loadsheet, the safe aircraft reset and the Fenix A320 routes, with the fuel orders of the
  * aircraft that take fuel through their own local server (the Fenix EFB and FSLabs stand-ins,
  * AddOnProgram). The simulator is the SimConnect stand-in playing the fixture's state file; FuelSim
  * loads an aircraft of the shipped aircraft profiles into it and reads the tank and station
@@ -166,7 +166,7 @@ namespace BackEnd.Tests
 
         private Task<JObject> Status() => _c.GetJsonAsync("/lanronor/simdata/fuelingstatus");
 
-        // ---- F1 fuel ordering ----
+        // ---- Fuel ordering ----
 
         [Fact]
         public async Task Instant_order_fills_the_wing_tanks_first_and_the_rest_into_the_centre()
@@ -245,10 +245,10 @@ namespace BackEnd.Tests
         public async Task Reset_uplift_clears_the_meter_and_plan_of_a_finished_order()
         {
             FuelSim.Load(_c, FuelSim.Parked());
-            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 4000, method = "instant", request_id = "F1-RESET" });
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 4000, method = "instant", request_id = "RESET-ORDER" });
             var before = await Status();
             Assert.Equal(4000, (double)before["meterOrdered"], 0);
-            Assert.Equal("F1-RESET", (string)before["request_id"]);
+            Assert.Equal("RESET-ORDER", (string)before["request_id"]);
 
             var reset = await _c.GetJsonAsync("/lanronor/simdata/resetuplift");
 
@@ -359,7 +359,7 @@ namespace BackEnd.Tests
             Assert.Equal(2 * 100 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
         }
 
-        // ---- F3 fuelling plan and final loadsheet ----
+        // ---- Fuelling plan and final loadsheet ----
 
         private static JObject Plan(string requestId) => new JObject
         {
@@ -380,20 +380,20 @@ namespace BackEnd.Tests
             FuelSim.Load(_c, FuelSim.Parked());
             // The plan comes from SimBrief as the user's latest, through the connector's refresh.
             using var user = NavigationTests.WithSimBriefUser("4242");
-            using var ofp = _c.PutHosted(("simbrief/4242/F3-PLAN-1.json", Plan("F3-PLAN-1").ToString()));
+            using var ofp = _c.PutHosted(("simbrief/4242/PLAN-1.json", Plan("PLAN-1").ToString()));
             try
             {
-                Assert.Equal("F3-PLAN-1", (string)(await _c.PostJsonAsync("/lanronor/simbrief/refresh", new { }))["requestId"]);
-                var link = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-PLAN-1" });
-                Assert.Equal("F3-PLAN-1", (string)link["request_id"]);
+                Assert.Equal("PLAN-1", (string)(await _c.PostJsonAsync("/lanronor/simbrief/refresh", new { }))["requestId"]);
+                var link = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "PLAN-1" });
+                Assert.Equal("PLAN-1", (string)link["request_id"]);
 
                 await _c.PostJsonAsync("/lanronor/fuel/set", new
                 {
-                    totalKg = 6000, method = "instant", request_id = "F3-PLAN-1",
+                    totalKg = 6000, method = "instant", request_id = "PLAN-1",
                     loadPassengersCargo = true, passengerCount = 100, cargoKg = 2000, passengerWeightPerPersonKg = 80,
                 });
                 var pending = await _c.GetJsonAsync("/lanronor/simdata/finalloadsheet");
-                Assert.Equal("F3-PLAN-1", (string)pending["request_id"]);
+                Assert.Equal("PLAN-1", (string)pending["request_id"]);
                 Assert.True((bool)pending["FuelOrdered"]);
                 Assert.True((bool)pending["PassengersComplete"]);
                 Assert.True((bool)pending["CargoComplete"]);
@@ -406,7 +406,7 @@ namespace BackEnd.Tests
                 JObject sheet = null;
                 WaitFor(() => (bool)(sheet = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["Issued"], "the final loadsheet");
                 var snapshot = sheet["Snapshot"];
-                Assert.Equal("F3-PLAN-1", (string)sheet["request_id"]);
+                Assert.Equal("PLAN-1", (string)sheet["request_id"]);
                 Assert.Equal("TST123", (string)snapshot["FlightNumber"]);
                 Assert.Equal(6000, (double)snapshot["BlockFuel"], 0);
                 Assert.Equal(5800, (double)snapshot["TakeoffFuel"], 0);
@@ -422,11 +422,11 @@ namespace BackEnd.Tests
         public async Task Fenix_final_loadsheet_carries_the_preliminary_sheet_the_EFB_generates_for_the_applied_plan()
         {
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
-            FuelSim.SetSimBriefPlan(Plan("F5-SHEET"));
+            FuelSim.SetSimBriefPlan(Plan("FENIX-SHEET"));
             try
             {
                 // The pilot has imported the plan in the EFB.
-                AddOnProgram.SetFenixDataRef("fenix.efb.ui.appliedSimbriefPlanId", "F5-SHEET");
+                AddOnProgram.SetFenixDataRef("fenix.efb.ui.appliedSimbriefPlanId", "FENIX-SHEET");
 
                 JObject payload = null;
                 WaitFor(() => (payload = _c.GetJsonAsync("/lanronor/simdata/finalloadsheet").Result)["FenixPreliminary"] is JObject,
@@ -445,28 +445,28 @@ namespace BackEnd.Tests
         public async Task Linking_another_plan_resets_the_order_of_the_previous_one()
         {
             FuelSim.Load(_c, FuelSim.Parked());
-            await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-OLD" });
-            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 3000, method = "instant", request_id = "F3-OLD" });
+            await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "PLAN-OLD" });
+            await _c.PostJsonAsync("/lanronor/fuel/set", new { totalKg = 3000, method = "instant", request_id = "PLAN-OLD" });
 
-            var same = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-OLD", action = "reset_if_different" });
+            var same = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "PLAN-OLD", action = "reset_if_different" });
             Assert.False((bool)same["reset"]);
             Assert.Equal(3000, (double)(await Status())["meterOrdered"], 0);
 
-            var changed = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "F3-NEW", action = "reset_if_different" });
+            var changed = await _c.PostJsonAsync("/lanronor/simdata/fuelingplan", new { request_id = "PLAN-NEW", action = "reset_if_different" });
 
             Assert.True((bool)changed["reset"]);
-            Assert.Equal("F3-OLD", (string)changed["previous_request_id"]);
+            Assert.Equal("PLAN-OLD", (string)changed["previous_request_id"]);
             var status = await Status();
             Assert.Equal(0, (double)status["meterOrdered"]);
             Assert.Equal("", (string)status["request_id"]);
             var sheet = await _c.GetJsonAsync("/lanronor/simdata/finalloadsheet");
-            Assert.Equal("F3-NEW", (string)sheet["request_id"]);
+            Assert.Equal("PLAN-NEW", (string)sheet["request_id"]);
             Assert.False((bool)sheet["FuelOrdered"]);
         }
 
         [Theory]
         [InlineData("{}", "missing_request_id")]
-        [InlineData("{\"request_id\":\"F3-X\",\"action\":\"forget\"}", "invalid_action")]
+        [InlineData("{\"request_id\":\"PLAN-X\",\"action\":\"forget\"}", "invalid_action")]
         public async Task Fuelling_plan_request_without_a_plan_or_with_an_unknown_action_is_refused(string body, string error)
         {
             var (status, text) = await _c.PostAsync("/lanronor/simdata/fuelingplan", body);
@@ -475,7 +475,7 @@ namespace BackEnd.Tests
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
         }
 
-        // ---- F4 safe aircraft reset ----
+        // ---- Safe aircraft reset ----
 
         [Fact]
         public async Task Safe_reset_of_a_parked_aircraft_empties_the_payload_and_leaves_five_percent_fuel()
@@ -524,7 +524,7 @@ namespace BackEnd.Tests
             Assert.Equal(2 * 900 * FuelSim.KgPerGallon, FuelSim.TotalKg(), 0);
         }
 
-        // ---- F5 Fenix A320 ----
+        // ---- Fenix A320 ----
 
         [Theory]
         [InlineData("GET", "/lanronor/fenix/fuel/capacity", "fenix_not_detected")]
@@ -546,11 +546,11 @@ namespace BackEnd.Tests
         public async Task Fenix_capacity_is_read_from_the_EFB_and_planned_fuel_written_to_it()
         {
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
-            FuelSim.SetSimBriefPlan(Plan("F5-PLAN"));
+            FuelSim.SetSimBriefPlan(Plan("FENIX-PLAN"));
             try
             {
                 var capacity = await _c.GetJsonAsync("/lanronor/fenix/fuel/capacity");
-                var planned = await _c.PostJsonAsync("/lanronor/fenix/fuel/planned", new { requestId = "F5-PLAN", fuelKg = 5400 });
+                var planned = await _c.PostJsonAsync("/lanronor/fenix/fuel/planned", new { requestId = "FENIX-PLAN", fuelKg = 5400 });
 
                 Assert.Equal("A320", (string)capacity["typeCode"]);
                 Assert.Equal(19004, (int)capacity["maxFuelCapacityKg"]);
@@ -564,13 +564,13 @@ namespace BackEnd.Tests
         }
 
         [Theory]
-        [InlineData("{\"requestId\":\"F5-OTHER\",\"fuelKg\":5000}", 409, "simbrief_plan_changed")]
-        [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":5000.5}", 400, "invalid_planned_fuel")]
-        [InlineData("{\"requestId\":\"F5-PLAN\",\"fuelKg\":19005}", 409, "fenix_fuel_over_capacity")]
+        [InlineData("{\"requestId\":\"FENIX-OTHER\",\"fuelKg\":5000}", 409, "simbrief_plan_changed")]
+        [InlineData("{\"requestId\":\"FENIX-PLAN\",\"fuelKg\":5000.5}", 400, "invalid_planned_fuel")]
+        [InlineData("{\"requestId\":\"FENIX-PLAN\",\"fuelKg\":19005}", 409, "fenix_fuel_over_capacity")]
         public async Task Fenix_planned_fuel_is_written_only_for_the_current_plan_within_the_capacity(string body, int code, string error)
         {
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
-            FuelSim.SetSimBriefPlan(Plan("F5-PLAN"));
+            FuelSim.SetSimBriefPlan(Plan("FENIX-PLAN"));
             try
             {
                 var (status, text) = await _c.PostAsync("/lanronor/fenix/fuel/planned", body);
@@ -590,7 +590,7 @@ namespace BackEnd.Tests
             FuelSim.Load(_c, FuelSim.Parked(FuelSim.FenixFolder, FuelSim.FenixTitle));
 
             var (noPlan, noPlanText) = await _c.PostAsync("/lanronor/fenix/simbrief/import", new { });
-            FuelSim.SetSimBriefPlan(Plan("F5-PLAN"));
+            FuelSim.SetSimBriefPlan(Plan("FENIX-PLAN"));
             try
             {
                 var (noUser, noUserText) = await _c.PostAsync("/lanronor/fenix/simbrief/apply", new { });
@@ -603,12 +603,12 @@ namespace BackEnd.Tests
                 // The account's plan, refreshed from SimBrief, already imported in the EFB: its
                 // 100 passengers booked in the 100 seats of the cabin.
                 using var user = NavigationTests.WithSimBriefUser("4242");
-                using var ofp = _c.PutHosted(("simbrief/4242/F5-IMPORT.json", Plan("F5-IMPORT").ToString()));
+                using var ofp = _c.PutHosted(("simbrief/4242/FENIX-IMPORT.json", Plan("FENIX-IMPORT").ToString()));
                 await _c.PostJsonAsync("/lanronor/simbrief/refresh", new { });
                 AddOnProgram.SetFenixDataRef("aircraft.passengers.zone1.capacity", 100);
                 AddOnProgram.SetFenixDataRef("fenix.efb.ui.plannedPassengerCount", 100);
                 AddOnProgram.SetFenixDataRef("fenix.efb.passengers.booked.string", string.Join(",", Enumerable.Repeat("true", 100)));
-                AddOnProgram.SetFenixDataRef("fenix.efb.ui.appliedSimbriefPlanId", "F5-IMPORT");
+                AddOnProgram.SetFenixDataRef("fenix.efb.ui.appliedSimbriefPlanId", "FENIX-IMPORT");
 
                 var imported = await _c.PostJsonAsync("/lanronor/fenix/simbrief/import", new { });
 

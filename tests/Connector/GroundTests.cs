@@ -1,6 +1,6 @@
 /*
- * Tests of the connector's aircraft-side ground jobs (G1 door control, G2 ground equipment: GPU,
- * ELDADEX external service release and the simulator's jetways; H5 arrival disembarkation and H6
+ * Tests of the connector's aircraft-side ground jobs (door control, ground equipment: GPU,
+ * ELDADEX external service release and the simulator's jetways; arrival disembarkation and
  * turnaround panel), run against the in-process connector over its HTTP routes. The simulator is
  * the SimConnect stand-in playing the fixture's state file: each test loads an aircraft of the
  * shipped aircraft profiles into it, and reads back what the connector wrote into the simulator
@@ -109,7 +109,7 @@ namespace BackEnd.Tests
         private static object DoorRequest(string section, object open, string title, string folder = GroundSim.A320Folder) =>
             new { section, open, aircraftTitle = title, aircraftFolder = folder };
 
-        // G1: the doors page opens a door of the aircraft's profile; the command reaches the
+        // The doors page opens a door of the aircraft's profile; the command reaches the
         // simulator and the operation confirms once the door has moved.
         [Fact]
         public async Task Doors_page_opens_a_profile_door_in_the_simulator()
@@ -136,7 +136,7 @@ namespace BackEnd.Tests
             GroundSim.Load(_fixture, GroundSim.A320Folder, "Doors A320", new JObject { ["INTERACTIVE POINT OPEN:0"] = 0 });
         }
 
-        // G1: requests the doors page must refuse before anything is sent. A null section sends
+        // Requests the doors page must refuse before anything is sent. A null section sends
         // the title as the whole body.
         [Theory]
         [InlineData("point_0", "true", "Doors A320", HttpStatusCode.BadRequest, "boolean open value")]
@@ -155,7 +155,7 @@ namespace BackEnd.Tests
             Assert.Equal(0, SimulatorProbe.Read("INTERACTIVE POINT GOAL:9"));
         }
 
-        // G2: the GPU button writes the profile's ground-power variable with its connected value.
+        // The GPU button writes the profile's ground-power variable with its connected value.
         [Fact]
         public async Task Gpu_button_connects_ground_power_through_the_profile_variable()
         {
@@ -174,7 +174,7 @@ namespace BackEnd.Tests
             (double?)(_fixture.GetJsonAsync("/lanronor/simdata").Result["Doors"]?["Mappings"] as JArray)
                 ?.FirstOrDefault(door => (string)door["control"]["Id"] == controlId)?["state"];
 
-        // G1 (Fenix): a door of the Fenix A320 is opened and closed through its EFB, and the
+        // Fenix: a door of the Fenix A320 is opened and closed through its EFB, and the
         // doors page reads its state back from there.
         [Fact]
         public async Task Doors_page_opens_and_closes_a_Fenix_door_through_the_EFB()
@@ -190,7 +190,7 @@ namespace BackEnd.Tests
             ConnectorFixture.WaitUntil(() => DoorState("point_0") == 0, TimeSpan.FromSeconds(20), "door 1L to read closed");
         }
 
-        // G2 (Fenix): the GPU button connects ground power through the Fenix EFB; the connector
+        // Fenix: the GPU button connects ground power through the Fenix EFB; the connector
         // reads it connected from the simulator.
         [Fact]
         public async Task Gpu_button_connects_Fenix_ground_power_through_the_EFB()
@@ -206,7 +206,7 @@ namespace BackEnd.Tests
                 TimeSpan.FromSeconds(20), "ground power to read connected");
         }
 
-        // G1 (iFly 737 MAX): the doors page extends the built-in airstairs through the iFly EFB,
+        // iFly 737 MAX: the doors page extends the built-in airstairs through the iFly EFB,
         // whose address the pilot has set, and reads them extended from there.
         [Fact]
         public async Task Doors_page_extends_the_iFly_airstairs_through_the_EFB()
@@ -227,7 +227,7 @@ namespace BackEnd.Tests
             ConnectorFixture.WaitUntil(() => DoorState("airstairs") == 1, TimeSpan.FromSeconds(20), "the airstairs to read extended");
         }
 
-        // G2: the GPU route needs a boolean request for the loaded aircraft and a profile GPU monitor.
+        // The GPU route needs a boolean request for the loaded aircraft and a profile GPU monitor.
         [Theory]
         [InlineData(GroundSim.A350Folder, null, "connected must be true or false")]
         [InlineData(GroundSim.A320Folder, true, "GPU control is unavailable")]
@@ -277,7 +277,7 @@ namespace BackEnd.Tests
                     longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",GB\n" });
         }
 
-        // G2: the jetway at the aircraft's stand is reported and docked with the simulator's toggle.
+        // The jetway at the aircraft's stand is reported and docked with the simulator's toggle.
         [Fact]
         public async Task Jetway_at_the_stand_docks_on_request()
         {
@@ -295,7 +295,7 @@ namespace BackEnd.Tests
                 TimeSpan.FromSeconds(10), "the jetway to read attached");
         }
 
-        // G2: the toggle is only sent from a settled state towards the other one.
+        // The toggle is only sent from a settled state towards the other one.
         [Theory]
         [InlineData(7, "attach", HttpStatusCode.OK, "already_in_requested_state")]
         [InlineData(2, "attach", HttpStatusCode.Accepted, "already_moving_toward_requested_state")]
@@ -313,7 +313,7 @@ namespace BackEnd.Tests
             Assert.Equal(jetwayStatus, (int)(await _fixture.GetJsonAsync("/lanronor/msfs/jetway"))["statusCode"]);
         }
 
-        // G2: a release for the ELDADEX 737's external stairs or loaders goes through only for that
+        // A release for the ELDADEX 737's external stairs or loaders goes through only for that
         // aircraft; with nothing attached there is nothing to release.
         [Fact]
         public async Task Eldadex_external_equipment_release_answers_for_the_eldadex_737_only()
@@ -347,24 +347,24 @@ namespace BackEnd.Tests
 
         private static void EndArrival() => WebServer.OfferDisembarkation("", "test finished");
 
-        // H5: an offered arrival is disembarked instantly (payload cleared, fuel kept) and then
+        // An offered arrival is disembarked instantly (payload cleared, fuel kept) and then
         // secured (passenger doors closed).
         [Fact]
         public async Task Arrival_is_disembarked_and_the_aircraft_secured()
         {
-            ArriveWithPayload("arrival-h5", "Arrival A320");
+            ArriveWithPayload("arrival-1", "Arrival A320");
             try
             {
                 JObject offered = await _fixture.GetJsonAsync("/lanronor/disembarkation/status");
                 Assert.Equal("offered", (string)offered["phase"]);
-                Assert.Equal("arrival-h5", (string)offered["id"]);
+                Assert.Equal("arrival-1", (string)offered["id"]);
 
-                JObject started = await _fixture.PostJsonAsync("/lanronor/disembarkation/start", new { id = "arrival-h5", method = "msfs_instant" });
+                JObject started = await _fixture.PostJsonAsync("/lanronor/disembarkation/start", new { id = "arrival-1", method = "msfs_instant" });
                 Assert.Equal("completed", (string)started["phase"]);
                 Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:1", "pounds"));
                 Assert.Equal(0, SimulatorProbe.Read("PAYLOAD STATION WEIGHT:2", "pounds"));
 
-                var secure = _fixture.PostAsync("/lanronor/disembarkation/secure-aircraft", new { id = "arrival-h5" });
+                var secure = _fixture.PostAsync("/lanronor/disembarkation/secure-aircraft", new { id = "arrival-1" });
                 GroundSim.WaitFor("INTERACTIVE POINT GOAL:0", 0, TimeSpan.FromSeconds(20));
                 GroundSim.Load(_fixture, GroundSim.A320Folder, "Arrival A320", new JObject { ["INTERACTIVE POINT OPEN:0"] = 0 });
                 var (status, body) = await secure;
@@ -377,7 +377,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // H5: the disembarkation routes act only on the current, parked arrival and in order.
+        // The disembarkation routes act only on the current, parked arrival and in order.
         [Theory]
         [InlineData("/lanronor/disembarkation/start", "arrival-other", "msfs_instant", 0, "no longer current")]
         [InlineData("/lanronor/disembarkation/start", "arrival-rules", "walk", 0, "Choose GSX or MSFS Instant")]
@@ -403,7 +403,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // H6: the turnaround panel offers disembarkation for the arrival and runs it from its button.
+        // The turnaround panel offers disembarkation for the arrival and runs it from its button.
         [Fact]
         public async Task Turnaround_panel_commences_disembarkation_of_the_arrival()
         {
@@ -433,7 +433,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // H6: a click drawn for another panel state or another flight is refused with the fresh status.
+        // A click drawn for another panel state or another flight is refused with the fresh status.
         [Theory]
         [InlineData(1, "arrival-turn", "Flight status changed")]
         [InlineData(0, "arrival-elsewhere", "no longer active")]

@@ -1,6 +1,6 @@
 /*
- * Tests of the GSX ground-services jobs of the connector (H1 remote link and raw control, H2 fuel and
- * boarding order with its Complete Now and Abort, H3 parking stands, H4 departure and pushback, H5
+ * Tests of the GSX ground-services jobs of the connector (remote link and raw control, fuel and
+ * boarding order with its Complete Now and Abort, parking stands, departure and pushback,
  * deboarding through GSX), run against the in-process connector over its HTTP routes. GSX is the
  * Couatl stand-in (stubs/Couatl), started by its boot supervisor (stubs/CouatlBoot) beside the
  * simulator's process stand-in (stubs/FlightSimulator), since the connector links to GSX only while
@@ -236,7 +236,7 @@ namespace BackEnd.Tests
             return gsx;
         }
 
-        // H1: the link shows GSX's state as it changes, and a raw command reaches GSX and brings
+        // The link shows GSX's state as it changes, and a raw command reaches GSX and brings
         // back its answer.
         [Fact]
         public async Task Gsx_state_follows_the_addon_and_a_raw_command_returns_its_answer()
@@ -256,7 +256,7 @@ namespace BackEnd.Tests
             WaitForGsx(s => (string)s["Refueling"]?["state"] == "requested", "GSX's refuelling request to reach the connector");
         }
 
-        // H1: restarting Couatl ends GSX's engine; its boot supervisor starts a new one, which the
+        // Restarting Couatl ends GSX's engine; its boot supervisor starts a new one, which the
         // link joins again.
         [Fact]
         public async Task Restarting_couatl_ends_the_engine_and_the_link_comes_back_to_the_one_its_supervisor_starts()
@@ -272,7 +272,7 @@ namespace BackEnd.Tests
             Assert.Equal(gsx.Port, (int)GsxState()["Port"]);
         }
 
-        // H1: a command GSX refuses (a service already in progress) comes back as 409 with its
+        // A command GSX refuses (a service already in progress) comes back as 409 with its
         // code; without the link it is 503.
         [Fact]
         public async Task Gsx_command_refused_or_unlinked_gives_409_or_503()
@@ -293,7 +293,7 @@ namespace BackEnd.Tests
             Assert.Equal("not_connected", (string)JObject.Parse(body)["Code"]);
         }
 
-        // H1: the menu, menu pick and refuel routes send their own commands, which GSX carries out.
+        // The menu, menu pick and refuel routes send their own commands, which GSX carries out.
         [Theory]
         [InlineData("/lanronor/gsx/v2/menu", "{\"action\":\" Close \"}", "menu.close", "{}", "LastEvent", "GSX_MENU_CLOSED")]
         [InlineData("/lanronor/gsx/v2/menu/pick", "3", "menu.pick", "{\"index\":3}", "MenuTitle", "Passenger operations")]
@@ -310,7 +310,7 @@ namespace BackEnd.Tests
             WaitForGsx(s => (string)s.SelectToken(statePath) == expected, statePath + " = " + expected);
         }
 
-        // H1: a menu pick needs a non-negative index, and the command, menu and pick routes need
+        // A menu pick needs a non-negative index, and the command, menu and pick routes need
         // a whole JSON body; nothing is sent otherwise.
         [Theory]
         [InlineData("/lanronor/gsx/v2/menu/pick", "-1", "invalid_index")]
@@ -336,7 +336,7 @@ namespace BackEnd.Tests
             File.WriteAllText(Path.Combine(profiles, "egll-lanronor.ini"), profileIni);
         }
 
-        // H3: the stands GSX publishes for the aircraft's airport are listed, matched to the
+        // The stands GSX publishes for the aircraft's airport are listed, matched to the
         // pilot's GSX airport profile.
         [Fact]
         public async Task Gsx_stands_list_the_airports_parkings_with_their_profile_names()
@@ -355,7 +355,7 @@ namespace BackEnd.Tests
             Assert.NotEmpty(gsx.Commands("state.get"));
         }
 
-        // H3: only a valid ICAO of the airport GSX has loaded is listed.
+        // Only a valid ICAO of the airport GSX has loaded is listed.
         [Theory]
         [InlineData("E-LL", HttpStatusCode.BadRequest, "invalid_airport")]
         [InlineData("LFPG", HttpStatusCode.Conflict, "airport_not_loaded")]
@@ -379,7 +379,7 @@ namespace BackEnd.Tests
         {
             GsxStandIn gsx = Flight(title, GroundSim.A350Folder, new JObject { ["L:INI_GROUNDCONNECTION_L"] = 1 }, noPushbackStand);
             File.WriteAllText(UserDataStorage.FinalLoadsheetStatePath,
-                new JObject { ["PlanId"] = "departure-h4", ["Snapshot"] = new JObject() }.ToString());
+                new JObject { ["PlanId"] = "departure-1", ["Snapshot"] = new JObject() }.ToString());
             WebServer.BindAuthenticatedUserLoadsheetState();
             Program.ResetGsxDepartureProgressForFlightCycle("departure test");
             return gsx;
@@ -391,7 +391,7 @@ namespace BackEnd.Tests
             Program.ResetGsxDepartureProgressForFlightCycle("departure test finished");
         }
 
-        // H4: from a no-pushback stand the departure is confirmed without a tug: the profile's
+        // From a no-pushback stand the departure is confirmed without a tug: the profile's
         // ground equipment is removed and the departure completes.
         [Fact]
         public async Task Self_manoeuvring_departure_removes_ground_equipment_and_completes()
@@ -416,7 +416,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // H4: handing the departure to the simulator's own pushback completes it as well.
+        // Handing the departure to the simulator's own pushback completes it as well.
         [Fact]
         public async Task Msfs_pushback_handover_completes_the_departure()
         {
@@ -446,7 +446,7 @@ namespace BackEnd.Tests
 
         private enum PilotDefinition { Variable = 7201 }
 
-        // H4: a departure with GSX's pushback is followed through its stages: the direction
+        // A departure with GSX's pushback is followed through its stages: the direction
         // choice, the parking brake's release, the push and the parking brake set after it.
         [Fact]
         public async Task Gsx_pushback_is_followed_through_its_stages()
@@ -472,7 +472,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // H4: no departure is confirmed from a pushback stand, or before the aircraft is ready.
+        // No departure is confirmed from a pushback stand, or before the aircraft is ready.
         [Theory]
         [InlineData("/lanronor/gsx/v2/self-manoeuvring-departure", false, true, "no longer marked as no pushback")]
         [InlineData("/lanronor/gsx/v2/self-manoeuvring-departure", true, false, "no longer ready for departure")]
@@ -516,7 +516,7 @@ namespace BackEnd.Tests
         private static object Order(double targetFuelKg) => new
         {
             requestSource = "eBrief",
-            requestId = "order-h2",
+            requestId = "order-1",
             targetFuelKg,
             orderedFuelValue = targetFuelKg,
             orderedFuelUnits = "KG",
@@ -538,7 +538,7 @@ namespace BackEnd.Tests
             status = last;
         }
 
-        // H2: an eBrief order makes GSX refuel the aircraft to the ordered fuel and completes.
+        // An eBrief order makes GSX refuel the aircraft to the ordered fuel and completes.
         [Fact]
         public async Task Gsx_order_refuels_the_aircraft_to_the_ordered_fuel()
         {
@@ -549,12 +549,12 @@ namespace BackEnd.Tests
 
             WaitForOrderToEnd(_fixture, out JObject status);
             Assert.Equal("completed", (string)status["phase"]);
-            Assert.Equal("order-h2", (string)status["request_id"]);
+            Assert.Equal("order-1", (string)status["request_id"]);
             Assert.Equal(JObject.Parse("{\"menu\":\"Refueling\"}"), Assert.Single(gsx.Commands("service.trigger")));
             Assert.InRange(await FuelOnBoardKg(), 2990, 3010);
         }
 
-        // H2: an order is taken only from eBrief, with a valid fuel figure, for a supported aircraft.
+        // An order is taken only from eBrief, with a valid fuel figure, for a supported aircraft.
         [Theory]
         [InlineData(GroundSim.A320Folder, "Tablet", 3000, "KG", HttpStatusCode.Forbidden, "ebrief_source_required")]
         [InlineData(GroundSim.A320Folder, "eBrief", -5, "KG", HttpStatusCode.BadRequest, "missing_or_invalid_fuel")]
@@ -578,7 +578,7 @@ namespace BackEnd.Tests
             Assert.Empty(gsx.Commands("service.trigger"));
         }
 
-        // H2: while an order runs, a second one is refused and the stall monitor follows the
+        // While an order runs, a second one is refused and the stall monitor follows the
         // running one; the order completes once GSX finishes refuelling.
         [Fact]
         public async Task Gsx_order_runs_one_at_a_time_under_the_stall_monitor()
@@ -601,7 +601,7 @@ namespace BackEnd.Tests
                 TimeSpan.FromSeconds(15), "the stall monitor to stop with the order");
         }
 
-        // H2: Complete Now and Abort act only on the running order's id.
+        // Complete Now and Abort act only on the running order's id.
         [Theory]
         [InlineData("/lanronor/gsx/order/cancel")]
         [InlineData("/lanronor/gsx/fuel/abort")]
@@ -635,7 +635,7 @@ namespace BackEnd.Tests
         private static int[] GrdItems(GsxStandIn gsx) =>
             gsx.Commands("grd.request").Select(args => (int)args["id"]).Distinct().ToArray();
 
-        // H2: Complete Now on a running order aborts GSX's refuelling through GSX's menu (the
+        // Complete Now on a running order aborts GSX's refuelling through GSX's menu (the
         // Refuel truck row's submenu, its Abort entry) and loads the ordered fuel at once.
         [Fact]
         public async Task Gsx_order_complete_now_aborts_gsx_refuelling_and_loads_the_ordered_fuel()
@@ -652,7 +652,7 @@ namespace BackEnd.Tests
             Assert.InRange(await FuelOnBoardKg(), 2990, 3010);
         }
 
-        // H2: Abort on a running order stops GSX's refuelling through GSX's menu (choosing Abort,
+        // Abort on a running order stops GSX's refuelling through GSX's menu (choosing Abort,
         // then pressing it); the order ends cancelled and no fuel is loaded.
         [Fact]
         public async Task Gsx_order_abort_stops_gsx_refuelling_and_cancels_the_order()
@@ -671,7 +671,7 @@ namespace BackEnd.Tests
             Assert.InRange(await FuelOnBoardKg(), fuelBefore - 1, fuelBefore + 1);
         }
 
-        // H2: GSX's menu is not driven while another client of GSX holds it open or GSX has
+        // GSX's menu is not driven while another client of GSX holds it open or GSX has
         // closed it to the connector; the order stays for a retry, which goes through once the
         // tablet has the menu again.
         [Theory]
@@ -706,7 +706,7 @@ namespace BackEnd.Tests
             }
         }
 
-        // H5: deboarding through GSX: the start reaches GSX as its Start Deboarding menu command,
+        // Deboarding through GSX: the start reaches GSX as its Start Deboarding menu command,
         // and the connector follows the deboarding GSX reports until GSX has finished, then clears
         // the payload; Complete Now instead stops GSX's deboarding at once and clears the payload.
         [Theory]

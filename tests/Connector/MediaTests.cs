@@ -36,7 +36,7 @@ namespace BackEnd.Tests
 
         private static string ScreenshotMetadataPath => Path.Combine(UserDataStorage.ScreenshotsFolder, "metadata.json");
 
-        // ── K1 screenshots ──────────────────────────────────────────────────────────────────
+        // ── Screenshots ─────────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task Saved_screenshots_are_listed_and_served_with_their_thumbnails()
@@ -183,7 +183,7 @@ namespace BackEnd.Tests
             Assert.Equal("DA62", (string)(await _c.GetJsonAsync("/lanronor/screenshots/get"))["items"][id]["Aircraft"]);
         }
 
-        // ── K2 manuals, documents and images ──────────────────────────────────────────────
+        // ── Manuals, documents and images ─────────────────────────────────────────────────
 
         [Fact]
         public async Task Documents_are_uploaded_listed_rendered_renamed_moved_and_deleted()
@@ -330,7 +330,7 @@ namespace BackEnd.Tests
             Assert.Equal(saved, File.ReadAllText(UserDataStorage.CustomBackgroundJsonPath));
         }
 
-        // ── K3 scratchpad ───────────────────────────────────────────────────────────────────
+        // ── Scratchpad ──────────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task A_saved_pad_is_served_with_a_new_revision_until_the_reader_has_it()
@@ -406,7 +406,7 @@ namespace BackEnd.Tests
             Assert.Equal(0, (long)after["revision"]);
         }
 
-        // ── K4 aircraft photos, airline logos and backgrounds ───────────────────────────────
+        // ── Aircraft photos, airline logos and backgrounds ──────────────────────────────────
 
         [Fact]
         public async Task An_aircraft_photo_is_looked_up_once_and_then_served_from_the_cache()

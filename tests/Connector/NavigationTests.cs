@@ -36,7 +36,7 @@ namespace BackEnd.Tests
             _connector = connector;
         }
 
-        // ---- I1 SimBrief flight plan -------------------------------------------------------
+        // ---- SimBrief flight plan ----------------------------------------------------------
 
         private const string SimBriefPilotId = "987654";
 
@@ -152,7 +152,7 @@ namespace BackEnd.Tests
             Assert.Equal(expectedError, JObject.Parse(reply).Value<string>("error"));
         }
 
-        // ---- I2 Navigraph account link -----------------------------------------------------
+        // ---- Navigraph account link --------------------------------------------------------
 
         private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
@@ -253,7 +253,7 @@ namespace BackEnd.Tests
             Assert.Equal(expectedError, JObject.Parse(reply).Value<string>("error"));
         }
 
-        // ---- I3 VATSIM account link --------------------------------------------------------
+        // ---- VATSIM account link -----------------------------------------------------------
 
         [Fact]
         public async Task Vatsim_links_through_the_sign_in_page_with_pkce_refreshes_and_disconnects()
@@ -356,7 +356,7 @@ namespace BackEnd.Tests
             Assert.False(validated.Value<bool>("valid"));
         }
 
-        // ---- I4 Airports, runways, FIRs and runway intersections ---------------------------
+        // ---- Airports, runways, FIRs and runway intersections ------------------------------
 
         [Fact]
         public async Task Airports_and_runways_of_the_navigation_data_are_served_by_ident_and_position()
@@ -491,7 +491,7 @@ namespace BackEnd.Tests
             };
         }
 
-        // ---- I5 Airspaces ------------------------------------------------------------------
+        // ---- Airspaces ---------------------------------------------------------------------
 
         [Fact]
         public async Task Airspace_list_and_status_report_every_pack_and_its_readiness()
@@ -547,7 +547,7 @@ namespace BackEnd.Tests
             Assert.Equal(expectedError, JObject.Parse(reply).Value<string>("error"));
         }
 
-        // ---- I6 Navigation data packs and search -------------------------------------------
+        // ---- Navigation data packs and search ----------------------------------------------
 
         [Fact]
         public async Task Navigation_pack_of_the_cycle_is_downloaded_and_its_archives_served_by_byte_range()
@@ -603,7 +603,7 @@ namespace BackEnd.Tests
             Assert.Empty(search["results"]);
         }
 
-        // ---- I7 Route computations ---------------------------------------------------------
+        // ---- Route computations ------------------------------------------------------------
 
         [Fact]
         public async Task Magnetic_track_applies_the_world_magnetic_model_declination()
@@ -721,7 +721,7 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.BadRequest, badStatus);
         }
 
-        // ---- I8 Map, SIGWX and precipitation tile proxies ----------------------------------
+        // ---- Map, SIGWX and precipitation tile proxies -------------------------------------
 
         [Fact]
         public async Task Tile_proxies_pass_ranges_and_caching_headers_between_the_map_and_the_tile_hosts()
@@ -758,7 +758,7 @@ namespace BackEnd.Tests
             Assert.Contains("error", await response.Content.ReadAsStringAsync());
         }
 
-        // ---- I9 Charts ---------------------------------------------------------------------
+        // ---- Charts ------------------------------------------------------------------------
 
         /// <summary>A one-page chart: a black stroked line, a closed stroked triangle and a red filled box.</summary>
         private static byte[] ChartPdf()
@@ -891,7 +891,7 @@ namespace BackEnd.Tests
             Assert.Equal(expected, status);
         }
 
-        // ---- I11 Flight connections --------------------------------------------------------
+        // ---- Flight connections ------------------------------------------------------------
 
         [Fact]
         public async Task Flight_connections_are_looked_up_with_normalised_parameters()

@@ -1,5 +1,5 @@
 /*
- * Tests of the connector's payload job F2 against the in-process connector: POST
+ * Tests of the connector's payload job against the in-process connector: POST
  * /lanronor/setpayload in its four input modes (passengers and cargo, a total payload, a zero fuel
  * weight, and a zero fuel weight with passengers and cargo, matched against the weights the
  * simulator reports) on the generic payload-station route, its refusals, and the timed boarding a fuel order

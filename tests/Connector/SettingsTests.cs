@@ -30,7 +30,7 @@ namespace BackEnd.Tests
 
         public void Dispose() => _files.Dispose();
 
-        // ── C1 settings store, live sync and per-app data ───────────────────────────────────
+        // ── Settings store, live sync and per-app data ──────────────────────────────────────
 
         [Fact]
         public async Task Stored_settings_are_read_back_and_pushed_to_every_open_event_stream()
@@ -145,7 +145,7 @@ namespace BackEnd.Tests
             Assert.Equal(error, (string)JObject.Parse(text)["error"]);
         }
 
-        // ── C2 backups ──────────────────────────────────────────────────────────────────────
+        // ── Backups ─────────────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task A_chosen_backup_folder_is_reported_seeded_with_the_settings_and_can_be_reset()
@@ -188,7 +188,7 @@ namespace BackEnd.Tests
             Assert.Equal(folder, BackupStorage.ConfiguredRoot);
         }
 
-        // ── C3 user profile and account ─────────────────────────────────────────────────────
+        // ── User profile and account ────────────────────────────────────────────────────────
 
         [Fact]
         public async Task Create_user_adds_the_account_entry_once()
@@ -283,7 +283,7 @@ namespace BackEnd.Tests
             Assert.Equal("session_user_mismatch", (string)JObject.Parse(text)["error"]);
         }
 
-        // ── C4 privacy consent ──────────────────────────────────────────────────────────────
+        // ── Privacy consent ─────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task Privacy_consent_is_written_and_read_by_the_connectors_own_pages()
@@ -326,7 +326,7 @@ namespace BackEnd.Tests
             Assert.False((bool)JObject.Parse(File.ReadAllText(ConnectorFiles.PrivacyConsent))["aggregateUsage"]);
         }
 
-        // ── C5 billing and subscription ─────────────────────────────────────────────────────
+        // ── Billing and subscription ────────────────────────────────────────────────────────
 
         [Fact]
         public async Task An_unpaid_account_reads_its_free_plan_and_gets_a_checkout_a_portal_and_a_price()
@@ -375,7 +375,7 @@ namespace BackEnd.Tests
             Assert.Equal("Not signed in", (string)JObject.Parse(text)["error"]);
         }
 
-        // ── C6 developer keys and admin console ─────────────────────────────────────────────
+        // ── Developer keys and admin console ────────────────────────────────────────────────
 
         [Fact]
         public async Task A_developer_key_is_created_listed_and_revoked_for_the_account()
@@ -431,7 +431,7 @@ namespace BackEnd.Tests
             Assert.False(Program.IsPremiumUser);
         }
 
-        // ── C7 usage analytics ──────────────────────────────────────────────────────────────
+        // ── Usage analytics ─────────────────────────────────────────────────────────────────
 
         [Fact]
         public async Task The_foreground_app_is_counted_with_consent_and_collection_ends_at_the_shutdown_flush()

@@ -59,7 +59,7 @@ namespace BackEnd.Tests
         [Fact]
         public void Connecting_opens_the_session_and_the_telemetry_loop_reads_the_simulator_state()
         {
-            string title = "E1 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string title = "Link Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             _fx.SetSimState(Aircraft(title, 47.2631, 11.3452));
             _fx.EnsureSimulatorConnected();
 
@@ -77,7 +77,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task When_the_simulator_quits_the_session_closes_and_opens_again_when_it_returns()
         {
-            var state = Aircraft("E1 Reconnect Jet", 47.2620, 11.3440);
+            var state = Aircraft("Reconnect Jet", 47.2620, 11.3440);
             _fx.SetSimState(state);
             _fx.EnsureSimulatorConnected();
             ConnectorFixture.WaitUntil(() => _fx.GetAsync("/lanronor/simdata").Result.Status == HttpStatusCode.OK,
@@ -108,7 +108,7 @@ namespace BackEnd.Tests
         [Fact]
         public void The_sim_data_snapshot_reports_the_live_aircraft()
         {
-            string title = "E2 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string title = "Data Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var state = Aircraft(title, 50.0333, 8.5706, altFt: 364);
             _fx.SetSimState(state);
             _fx.EnsureSimulatorConnected();
@@ -229,7 +229,7 @@ namespace BackEnd.Tests
             // Until a new flight really starts, the current-flight route shows a finished flight
             // kept for presence; this test follows its flight from the preflight on.
             FlightTracker.ClearRetainedPresenceFlight();
-            string title = "J1 Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string title = "Flight Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var flight = new SimulatedFlight(_fx, title, 47.2602, 11.3439);
             flight.Hold(1.0);
             _fx.EnsureSimulatorConnected();
@@ -298,7 +298,7 @@ namespace BackEnd.Tests
         public void A_flight_back_from_8x_to_1x_in_cruise_stays_one_flight_until_a_jump_across_the_map_ends_it()
         {
             FlightTracker.ClearRetainedPresenceFlight();
-            string title = "J1 Rate Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string title = "Rate Test Jet " + Guid.NewGuid().ToString("N").Substring(0, 6);
             var flight = new SimulatedFlight(_fx, title, 47.2602, 11.3439);
             flight.Hold(1.0);
             _fx.EnsureSimulatorConnected();
