@@ -18,9 +18,9 @@ namespace ralveRio
         internal static class AtmoService
         {
             /// <summary>The answer to a send: the names of the capture's elements that changed.</summary>
-            internal sealed class DiceReply
+            internal sealed class CaptureReply
             {
-                public string[] dIphoneElemements = Array.Empty<string>();
+                public string[] changedElements = Array.Empty<string>();
             }
 
             private static readonly object _sync = new object();
@@ -30,11 +30,11 @@ namespace ralveRio
             /// Sends the capture when the airport is known and something changed since the last
             /// capture sent for it, and answers with the changed elements; null when nothing was sent.
             /// </summary>
-            internal static Task<DiceReply?> SendDiceMsgIfAvail(string? airport, WeeloEmic.CaptureWindDirection capture)
+            internal static Task<CaptureReply?> SendCaptureIfChanged(string? airport, WindCaptureDispatch.CaptureWindDirection capture)
             {
                 if (string.IsNullOrWhiteSpace(airport) || capture == null)
                 {
-                    return Task.FromResult<DiceReply?>(null);
+                    return Task.FromResult<CaptureReply?>(null);
                 }
 
                 string key = airport!.Trim().ToUpperInvariant();
@@ -44,13 +44,13 @@ namespace ralveRio
                 {
                     _lastSentByAirport.TryGetValue(key, out JObject? previous);
                     changed = current.Properties()
-                        .Where(p => p.Name != nameof(WeeloEmic.CaptureWindDirection.seqNumber))
+                        .Where(p => p.Name != nameof(WindCaptureDispatch.CaptureWindDirection.seqNumber))
                         .Where(p => previous == null || !JToken.DeepEquals(p.Value, previous[p.Name]))
                         .Select(p => p.Name)
                         .ToArray();
                     if (changed.Length == 0)
                     {
-                        return Task.FromResult<DiceReply?>(null);
+                        return Task.FromResult<CaptureReply?>(null);
                     }
 
                     _lastSentByAirport[key] = current;
@@ -63,7 +63,7 @@ namespace ralveRio
                     capture = current,
                     changed
                 });
-                return Task.FromResult<DiceReply?>(new DiceReply { dIphoneElemements = changed });
+                return Task.FromResult<CaptureReply?>(new CaptureReply { changedElements = changed });
             }
         }
     }

@@ -40,7 +40,7 @@ namespace ralveRio
         /// Planned ramp fuel in kg of the SimBrief plan the program flies; 0 while no plan has
         /// been applied.
         /// </summary>
-        internal static double metabreifFuel;
+        internal static double plannedRampFuelKg;
 
         /// <summary>
         /// True when a low remaining-fuel reading can be believed: it is a finite, non-negative

@@ -1230,7 +1230,7 @@ internal partial class Program
                                           remainingFuelKg <= 0.1 &&
                                           vs > -100 && vs < 100 &&
                                           onGround < 10000 &&
-                                          metabreifFuel >= 1.0 &&
+                                          plannedRampFuelKg >= 1.0 &&
                                           hasAccurateDfmcFuel
                                         ? "PREFLIGHT_QUIT_RESET_DETECTED"
                                         : null;
@@ -1685,21 +1685,21 @@ internal partial class Program
                             // instances for the positional arguments, while the last two arguments
                             // pass the possibly null originals.
                             WeatherService.weatherPayload windPayload = WeatherService.ExecuteWeatherAlgorithm(WeatherSim ?? new Weather(), WeatherSim?.weatherType ?? string.Empty, GlobalVisOVC, WeatherSim?.loadedMetar?.awyCloud ?? "", SimbriefClient.simbriefData, PositionData ?? new Data(), citiesMetar ?? "", WeatherSim, PositionData);
-                            WeeloEmic.DispatchableItems trib = new WeeloEmic.DispatchableItems();
+                            WindCaptureDispatch.DispatchableItems trib = new WindCaptureDispatch.DispatchableItems();
                             // The callback builds the wind capture from the current globals, sends
                             // it, and passes the reply's elements back for checking only when the
                             // reply has at least one.
-                            WeeloEmic.InvokeDispatchQuery(trib,  async innerQuery =>
+                            WindCaptureDispatch.InvokeDispatchQuery(trib,  async innerQuery =>
                             {
                                 // A missing pressure packet falls back to 29.92 as the barometric
                                 // value; every other field may be null when its source packet has
                                 // not arrived.
-                                var winds = new WeeloEmic.CaptureWindDirection() {  depAapt = PositionData?.ICAO_ID, diceGpTitle = PositionData?.group, seqNumber = WeeloEmic.Incr.cumNum, websitePayload = windPayload.websitePayload, baroPres = pressureData?.baroPres ?? 29.92, trueWind = WeatherSim?.ambientWindDirection, magWind = WeatherSim?.windDirectionOfMagNorthInDegs, ambientTemp = WeatherSim?.ambientinCloudTemperature, seaLvlTemp = WeatherSim?.seaLevelTemperature, prevailingWindX = windString?.Trim(), weatherPayloadY = windPayload.weatherPayload, webReserve = windPayload.webReserve, beyond = windPayload.beyond, spikeNess = windPayload.spikeNess, atmoDiceToggle = null };
+                                var winds = new WindCaptureDispatch.CaptureWindDirection() {  depAapt = PositionData?.ICAO_ID, diceGpTitle = PositionData?.group, seqNumber = WindCaptureDispatch.Incr.cumNum, websitePayload = windPayload.websitePayload, baroPres = pressureData?.baroPres ?? 29.92, trueWind = WeatherSim?.ambientWindDirection, magWind = WeatherSim?.windDirectionOfMagNorthInDegs, ambientTemp = WeatherSim?.ambientinCloudTemperature, seaLvlTemp = WeatherSim?.seaLevelTemperature, prevailingWindX = windString?.Trim(), weatherPayloadY = windPayload.weatherPayload, webReserve = windPayload.webReserve, beyond = windPayload.beyond, spikeNess = windPayload.spikeNess, atmoDiceToggle = null };
                                 string? parkNm = PositionData?.ICAO_ID;
-                                var ans = await AtmoService.SendDiceMsgIfAvail(parkNm, winds);
-                                if (ans?.dIphoneElemements != null && ans.dIphoneElemements.Length > 0)
+                                var ans = await AtmoService.SendCaptureIfChanged(parkNm, winds);
+                                if (ans?.changedElements != null && ans.changedElements.Length > 0)
                                 {
-                                    WeeloEmic.CaptureWindDirection.Prove_n_Bet_CaptureWindDirection(winds, ans.dIphoneElemements);
+                                    WindCaptureDispatch.CaptureWindDirection.LogChangedElements(winds, ans.changedElements);
                                 }
                                 return ans;
                             });

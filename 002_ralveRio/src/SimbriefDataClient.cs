@@ -42,7 +42,7 @@ namespace ralveRio
         {
             SimbriefClient.simbriefData = ofp;
             Program.SimbriefIdentifier = ofp["params"]?["request_id"]?.ToString()?.Trim() ?? "";
-            Program.metabreifFuel = ReadPlannedRampFuelKg(ofp);
+            Program.plannedRampFuelKg = ReadPlannedRampFuelKg(ofp);
             SimbriefWebService.Remember(ofp);
             if (persist)
                 SaveLatestPlan(ofp);

@@ -4,7 +4,7 @@
  * InvokeDispatchQuery, which runs it in the background, one at a time: a pass that comes while the
  * previous query still runs is skipped, so the 100 ms loop never stacks them. Incr.cumNum counts
  * the completed dispatches and numbers the next capture. The query sends the capture through
- * AtmoService and hands the names of the changed elements back to Prove_n_Bet_CaptureWindDirection,
+ * AtmoService and hands the names of the changed elements back to LogChangedElements,
  * which checks them against the capture and logs what changed.
  */
 using System;
@@ -17,7 +17,7 @@ namespace ralveRio
 {
     internal partial class Program
     {
-        internal static class WeeloEmic
+        internal static class WindCaptureDispatch
         {
             /// <summary>1 while a dispatched query runs.</summary>
             private static int _dispatchRunning;
@@ -102,7 +102,7 @@ namespace ralveRio
                 /// and logs each known one with its value; names that are not fields are logged as
                 /// unknown.
                 /// </summary>
-                internal static void Prove_n_Bet_CaptureWindDirection(CaptureWindDirection capture, string[] elements)
+                internal static void LogChangedElements(CaptureWindDirection capture, string[] elements)
                 {
                     if (capture == null || elements == null || elements.Length == 0)
                     {
