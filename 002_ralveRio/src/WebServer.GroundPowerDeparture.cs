@@ -97,18 +97,16 @@ namespace ralveRio
 
             const double attachValue = 1;
             const double disconnectValue = 0;
-            // Example: ConnectedValue 1 and DisconnectedValue 0 gives requestedAttached for a true
-            // request and requestedDetached for a false one; any other mapping gives neither and
-            // throws. The 0.001 tolerance absorbs floating-point noise in profile numbers.
+            // Only ConnectedValue 1 with DisconnectedValue 0 is accepted; a true request then
+            // attaches and a false one detaches, and any other mapping throws. The 0.001 tolerance
+            // absorbs floating-point noise in profile numbers.
             bool standardMapping = Math.Abs(monitor.ConnectedValue - attachValue) < 0.001
                 && Math.Abs(monitor.DisconnectedValue - disconnectValue) < 0.001;
-            bool requestedAttached = standardMapping && connected;
-            bool requestedDetached = standardMapping && !connected;
-            if (!requestedAttached && !requestedDetached)
+            if (!standardMapping)
             {
                 throw new InvalidOperationException("A220 GPU route must use 0 for disconnected and 1 for attached.");
             }
-            if (requestedDetached)
+            if (!connected)
             {
                 CancellationTokenSource? restoreCancel;
                 // The pending watcher is taken under the lock and both fields are cleared, so the
@@ -126,13 +124,6 @@ namespace ralveRio
                     disconnectValue);
                 return;
             }
-            // Only the 1/0 mapping gets here; a false request would need the disconnected value
-            // through the attach path, so it is refused.
-            if (!connected)
-            {
-                throw new InvalidOperationException("The A220 profile contains an inconsistent GPU range.");
-            }
-
             // The interlock read supplies BeaconLights and the current AutoGpuDisconnect value;
             // that value is what any later restore writes back.
             var attach = await Program.ReadIniA220GpuAttachInterlockAsync(title);
