@@ -263,9 +263,9 @@ internal partial class Program
     }
 
     /// <summary>
-    /// Shows the two tray items only on beta, alpha or dev streams and hides them on every other
-    /// stream. Like the menu-state update, it posts to the tray context when called off that thread
-    /// and returns right after posting.
+    /// Shows the Show Console tray item only on beta, alpha or dev streams and hides it on every
+    /// other stream. Like the menu-state update, it posts to the tray context when called off that
+    /// thread and returns right after posting.
     /// </summary>
     static void UpdateConsoleTrayAvailability()
     {
@@ -274,14 +274,9 @@ internal partial class Program
 
         void applyConsoleAvailability()
         {
-            if (showGuiItem != null)
+            if (showConsoleItem != null)
             {
-                showGuiItem.Visible = allowConsole;
-            }
-
-            if (killGuiItem != null)
-            {
-                killGuiItem.Visible = allowConsole;
+                showConsoleItem.Available = allowConsole;
             }
         }
 
