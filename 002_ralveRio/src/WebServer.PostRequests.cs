@@ -1296,6 +1296,7 @@ namespace ralveRio
             Console.WriteLine(
                 $"SaveEditedScreenshot error: {ex.Message}");
           }
+          return;
         }
                 else if (type == RequestType.ShareScreenshot)
                 {
@@ -2416,6 +2417,7 @@ namespace ralveRio
             context.Response.StatusCode = 500;
             context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("Move failed: " + ex.Message));
           }
+          return;
         }
         else if (type == RequestType.GsxSetPax)
         {
@@ -2494,6 +2496,7 @@ namespace ralveRio
               error = "onboarding_apps_save_pending"
             });
           }
+          return;
         }
         else if (type == RequestType.InstallApp || type == RequestType.InstallOnboardingApp)
         {

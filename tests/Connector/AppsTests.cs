@@ -318,7 +318,9 @@ namespace BackEnd.Tests
 
             // An app whose package is gone is not saved; the rest is, and the account lists it.
             Directory.Delete(Path.Combine(WebRoot, unknown), true);
-            var committed = await _c.PostJsonAsync("/lanronor/apps/onboarding/commit", "{}");
+            JObject committed = null;
+            Assert.DoesNotContain("Error handling request", await ConnectorConsole.DuringAsync(async () =>
+                committed = await _c.PostJsonAsync("/lanronor/apps/onboarding/commit", "{}")));
             Assert.Equal(new[] { id }, committed["committed"].Values<string>());
             Assert.False(File.Exists(OnboardingJournalPath));
             Assert.Contains(id, await AccountAppIdsAsync());

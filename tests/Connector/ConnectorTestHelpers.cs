@@ -3,8 +3,8 @@
  * snapshot that puts them back after a test, requests with the headers and bodies the front end
  * sends, a reader for the connector's event streams, the stand-in for one of the connector's
  * static HttpClient fields that replays saved upstream replies, the access code a signed-in
- * connector holds (or a signed-out connector), input files for the hosted-services stand-in, and a
- * second simulator client that reads simulation variables back from the
+ * connector holds (or a signed-out connector), input files for the hosted-services stand-in, the
+ * connector's console output around a request, and a second simulator client that reads simulation variables back from the
  * SimConnect stand-in, as an observer of the simulator would.
  */
 using System.Net;
@@ -80,6 +80,30 @@ namespace BackEnd.Tests
                 if (pair.Value != null) File.WriteAllBytes(pair.Key, pair.Value);
                 else if (File.Exists(pair.Key)) File.Delete(pair.Key);
             }
+        }
+    }
+
+    /// <summary>
+    /// The in-process connector's console output while the steps run and for a second after, as a
+    /// request's handler may still be running behind a reply the test has already read.
+    /// </summary>
+    internal static class ConnectorConsole
+    {
+        public static async Task<string> DuringAsync(Func<Task> steps)
+        {
+            var output = new StringWriter();
+            TextWriter original = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                await steps();
+                await Task.Delay(1000);
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return output.ToString();
         }
     }
 

@@ -90,11 +90,14 @@ namespace BackEnd.Tests
             string id = SaveScreenshot(Jpeg(320, 180), ".jpg");
             WriteScreenshotMetadata(id, new JObject { ["Aircraft"] = "B738", ["Latitude"] = 47.1, ["Image"] = "" });
 
-            var saved = await _c.PostJsonAsync("/lanronor/screenshots/save", new
-            {
-                id,
-                dataUrl = "data:image/png;base64," + Convert.ToBase64String(Png(600, 300))
-            });
+            JObject saved = null;
+            // The reply is the handler's own: the shared acknowledgement is not written after it.
+            Assert.DoesNotContain("Error handling request", await ConnectorConsole.DuringAsync(async () =>
+                saved = await _c.PostJsonAsync("/lanronor/screenshots/save", new
+                {
+                    id,
+                    dataUrl = "data:image/png;base64," + Convert.ToBase64String(Png(600, 300))
+                })));
 
             string editId = (string)saved["id"];
             Assert.True((bool)saved["saved"]);
@@ -214,7 +217,8 @@ namespace BackEnd.Tests
 
             // A new name without an extension keeps the document's own.
             await _c.PostJsonAsync("/lanronor/manuals/rename", new { relativePath = top + "/A320/FCOM (2).pdf", itemType = "pdf", newName = "QRH" });
-            await _c.PostJsonAsync("/lanronor/manuals/move", new { relativePath = top + "/A320/QRH.pdf", targetFolderPath = top, itemType = "pdf" });
+            Assert.DoesNotContain("Error handling request", await ConnectorConsole.DuringAsync(() =>
+                _c.PostJsonAsync("/lanronor/manuals/move", new { relativePath = top + "/A320/QRH.pdf", targetFolderPath = top, itemType = "pdf" })));
             await _c.PostJsonAsync("/lanronor/manuals/rename", new { relativePath = top + "/A320", itemType = "folder", newName = "A321" });
             await _c.PostJsonAsync("/lanronor/manuals/delete", new { relativePath = top + "/Notes.html", itemType = "html" });
 
