@@ -28,6 +28,11 @@ namespace ralveRio
     internal partial class WebServer
     {
         /// <summary>
+        /// How far, in kg, a tank readback may stay from the commanded total and count as reached.
+        /// </summary>
+        private const double Eldadex737FuelReadbackToleranceKg = 35.0;
+
+        /// <summary>
         /// Shared entry point for both ELDADEX routes. It starts a new fuelling operation, logs the
         /// SDK broadcast status, and then takes either the instant path, which awaits one command
         /// and replies, or the progressive path, which starts ProgressiveEldadex737Fueling in the
@@ -408,7 +413,7 @@ namespace ralveRio
                 // readback to settle and do not block on it.
                 double finalReadbackKg = GetCurrentTotalFuelKg();
                 // The settle wait is bounded at 8 seconds with 500 ms polls. It exits early once
-                // the readback is within NativeJetwayMaximumParkingDistanceMeters of the target,
+                // the readback is within Eldadex737FuelReadbackToleranceKg of the target,
                 // and never fails the run.
                 var settleUntilUtc = DateTime.UtcNow.AddSeconds(8);
                 while (DateTime.UtcNow < settleUntilUtc)
@@ -419,7 +424,7 @@ namespace ralveRio
                         return;
 
                     finalReadbackKg = GetCurrentTotalFuelKg();
-                    if (Math.Abs(finalReadbackKg - targetFuelKg) <= NativeJetwayMaximumParkingDistanceMeters)
+                    if (Math.Abs(finalReadbackKg - targetFuelKg) <= Eldadex737FuelReadbackToleranceKg)
                         break;
 
                     await Task.Delay(500, token);
@@ -697,7 +702,7 @@ namespace ralveRio
         /// <summary>
         /// Polls the total fuel every 500 ms for up to 45 s and returns the first readback that
         /// counts as reaching the target, otherwise throws TimeoutException. A readback counts if
-        /// it is within NativeJetwayMaximumParkingDistanceMeters of the target, or has passed the
+        /// it is within Eldadex737FuelReadbackToleranceKg of the target, or has passed the
         /// target in the direction of the change. For a previous value of 5000 kg and a target of
         /// 8000, 8100 is accepted.
         /// </summary>
@@ -715,20 +720,20 @@ namespace ralveRio
                 lastReadbackKg = GetCurrentTotalFuelKg();
 
                 // Do not require exact equality; accept a readback within tolerance.
-                bool valueMoved = lastReadbackKg > 0.0 || targetFuelKg <= NativeJetwayMaximumParkingDistanceMeters;
+                bool valueMoved = lastReadbackKg > 0.0 || targetFuelKg <= Eldadex737FuelReadbackToleranceKg;
                 // valueMoved rejects a zero readback unless the target itself is within the
                 // tolerance. A tank value that has not loaded yet therefore cannot count as a
                 // defuel to zero.
-                bool reachedWithinPhysicalConstraints = Math.Abs(lastReadbackKg - targetFuelKg) <= NativeJetwayMaximumParkingDistanceMeters;
+                bool reachedWithinPhysicalConstraints = Math.Abs(lastReadbackKg - targetFuelKg) <= Eldadex737FuelReadbackToleranceKg;
                 bool closeEnough = reachedWithinPhysicalConstraints;
 
                 // Also accept a readback that has passed the target in the
                 // requested direction.
                 if (!closeEnough)
                 {
-                    if (targetFuelKg >= previousFuelKg && lastReadbackKg >= (targetFuelKg - NativeJetwayMaximumParkingDistanceMeters))
+                    if (targetFuelKg >= previousFuelKg && lastReadbackKg >= (targetFuelKg - Eldadex737FuelReadbackToleranceKg))
                         closeEnough = true;
-                    else if (targetFuelKg < previousFuelKg && lastReadbackKg <= (targetFuelKg + NativeJetwayMaximumParkingDistanceMeters))
+                    else if (targetFuelKg < previousFuelKg && lastReadbackKg <= (targetFuelKg + Eldadex737FuelReadbackToleranceKg))
                         closeEnough = true;
                 }
 

@@ -96,10 +96,10 @@ namespace ralveRio
                 Log.WriteLog($"[GSX Stand Match] candidate='{candidateName}', distanceMeters={candidate.Distance:F1}.");
             }
 
-            // At most the two nearest stands within the DefaultFenixPassengerWeightKg distance
-            // bound are kept. The second one is needed only for the ambiguity test below.
+            // At most the two nearest stands within 80 m are kept. The second one is needed only
+            // for the ambiguity test below.
             var matches = parkingMatches
-                .Where(candidate => candidate.Distance <= DefaultFenixPassengerWeightKg)
+                .Where(candidate => candidate.Distance <= 80.0)
                 .Take(2)
                 .ToArray();
             if (matches.Length == 0)
