@@ -513,15 +513,15 @@ namespace ralveRio
         }
 
         /// <summary>
-        /// True only while the active job has opened its boarding doors and not yet closed them, and
-        /// belongs to the aircraft now loaded, with titles compared exactly.
+        /// True only while the active job has opened its boarding doors, or closed them or claimed
+        /// their closing, and belongs to the aircraft now loaded, with titles compared exactly.
         /// </summary>
         private static bool GsxBoardingDoorClosureOwnsAircraft()
         {
             lock (_gsxFuelJobLock)
             {
                 return _gsxFuelJob?.Active == true
-                    && _gsxFuelJob.BoardingDoorsOpenRequested && !_gsxFuelJob.BoardingDoorsClosed
+                    && (_gsxFuelJob.BoardingDoorsOpenRequested || _gsxFuelJob.BoardingDoorsClosed)
                     && string.Equals(_gsxFuelJob.FuelTrackerAircraftTitle, Location.title, StringComparison.Ordinal);
             }
         }

@@ -554,6 +554,43 @@ namespace BackEnd.Tests
             Assert.InRange(await FuelOnBoardKg(), 2990, 3010);
         }
 
+        // An order with passengers and cargo has GSX board them through the doors the order
+        // opened, and then has the doors it opened closed: the closing is not turned away as if
+        // another drive owned them (GSX reports no door it could close for this aircraft here).
+        [Fact]
+        public async Task Gsx_order_boards_the_payload_and_then_closes_the_doors_it_opened()
+        {
+            JObject aircraft = FuelSim.Parked(GroundSim.A320Folder, "Boarding A320");
+            aircraft["INTERACTIVE POINT GOAL:0"] = 1;
+            aircraft["INTERACTIVE POINT OPEN:0"] = 100;
+            Flight("Boarding A320", extra: aircraft);
+            JObject order = JObject.FromObject(Order(1500));
+            order["loadPassengersCargo"] = true;
+            order["passengerCount"] = 20;
+            order["passengerWeightPerPersonKg"] = 80;
+            order["cargoKg"] = 400;
+            order["targetPayloadKg"] = 2000;
+            long logStart = new FileInfo(Log.logFullPath).Length;
+
+            JObject started = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", order);
+            Assert.True((bool)started["active"], started.ToString());
+
+            ConnectorFixture.WaitUntil(() => !(bool)_fixture.GetJsonAsync("/lanronor/gsx/fuel/status").Result["active"],
+                TimeSpan.FromSeconds(180), "the GSX order to end");
+            JObject status = await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status");
+            Assert.Equal("completed", (string)status["boardingPhase"]);
+            Assert.Equal(20, (int)status["passengersLoaded"]);
+            string LogSinceOrder()
+            {
+                using var log = new FileStream(Log.logFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                log.Position = logStart;
+                return new StreamReader(log).ReadToEnd();
+            }
+            ConnectorFixture.WaitUntil(() => LogSinceOrder().Contains("GsxDoorRecovery: Boarding completed;"),
+                TimeSpan.FromSeconds(30), "the boarding doors' closing");
+            Assert.DoesNotContain("another drive or route owns the Boarding doors", LogSinceOrder());
+        }
+
         // An order is taken only from eBrief, with a valid fuel figure, for a supported aircraft.
         [Theory]
         [InlineData(GroundSim.A320Folder, "Tablet", 3000, "KG", HttpStatusCode.Forbidden, "ebrief_source_required")]
