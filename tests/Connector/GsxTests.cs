@@ -555,8 +555,8 @@ namespace BackEnd.Tests
         }
 
         // An order with passengers and cargo has GSX board them through the doors the order
-        // opened, and then has the doors it opened closed: the closing is not turned away as if
-        // another drive owned them (GSX reports no door it could close for this aircraft here).
+        // opened, and then has the doors it opened closed: the closing goes on to the door groups
+        // GSX reports, rather than being turned away as if another drive owned the doors.
         [Fact]
         public async Task Gsx_order_boards_the_payload_and_then_closes_the_doors_it_opened()
         {
@@ -571,23 +571,27 @@ namespace BackEnd.Tests
             order["cargoKg"] = 400;
             order["targetPayloadKg"] = 2000;
             long logStart = new FileInfo(Log.logFullPath).Length;
-
-            JObject started = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", order);
-            Assert.True((bool)started["active"], started.ToString());
-
-            ConnectorFixture.WaitUntil(() => !(bool)_fixture.GetJsonAsync("/lanronor/gsx/fuel/status").Result["active"],
-                TimeSpan.FromSeconds(180), "the GSX order to end");
-            JObject status = await _fixture.GetJsonAsync("/lanronor/gsx/fuel/status");
-            Assert.Equal("completed", (string)status["boardingPhase"]);
-            Assert.Equal(20, (int)status["passengersLoaded"]);
             string LogSinceOrder()
             {
                 using var log = new FileStream(Log.logFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 log.Position = logStart;
                 return new StreamReader(log).ReadToEnd();
             }
-            ConnectorFixture.WaitUntil(() => LogSinceOrder().Contains("GsxDoorRecovery: Boarding completed;"),
-                TimeSpan.FromSeconds(30), "the boarding doors' closing");
+
+            JObject started = await _fixture.PostJsonAsync("/lanronor/gsx/fuel/order", order);
+            Assert.True((bool)started["active"], started.ToString());
+
+            ConnectorFixture.WaitUntil(() => LogSinceOrder().Contains("[GSX Doors] route door groups:"),
+                TimeSpan.FromSeconds(180), "the boarding doors' closing");
+            ConnectorFixture.WaitUntil(() =>
+                {
+                    JObject status = _fixture.GetJsonAsync("/lanronor/gsx/fuel/status").Result;
+                    return (string)status["boardingPhase"] == "completed" && (int)status["passengersLoaded"] == 20;
+                }, TimeSpan.FromSeconds(30), "the boarding to complete");
+            // The simulator stand-in does not move a door by itself, so a door the closing commands
+            // is not confirmed and the order may end as failed; it ends either way.
+            ConnectorFixture.WaitUntil(() => !(bool)_fixture.GetJsonAsync("/lanronor/gsx/fuel/status").Result["active"],
+                TimeSpan.FromSeconds(120), "the GSX order to end");
             Assert.DoesNotContain("another drive or route owns the Boarding doors", LogSinceOrder());
         }
 
