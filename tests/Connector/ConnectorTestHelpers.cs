@@ -77,8 +77,28 @@ namespace BackEnd.Tests
             }
             foreach (var pair in _saved)
             {
-                if (pair.Value != null) File.WriteAllBytes(pair.Key, pair.Value);
+                if (pair.Value != null) WriteWhenFree(pair.Key, pair.Value);
                 else if (File.Exists(pair.Key)) File.Delete(pair.Key);
+            }
+        }
+
+        /// <summary>
+        /// Writes the file back once the connector, which may be reading it at that moment (Mono
+        /// reports a sharing violation), lets go of it.
+        /// </summary>
+        private static void WriteWhenFree(string path, byte[] bytes)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.WriteAllBytes(path, bytes);
+                    return;
+                }
+                catch (IOException) when (attempt < 20)
+                {
+                    Thread.Sleep(50);
+                }
             }
         }
     }
