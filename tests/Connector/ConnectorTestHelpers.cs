@@ -4,8 +4,8 @@
  * sends, a reader for the connector's event streams, the stand-in for one of the connector's
  * static HttpClient fields that replays saved upstream replies, the access code a signed-in
  * connector holds (or a signed-out connector), input files for the hosted-services stand-in, the
- * connector's console output around a request, and a second simulator client that reads simulation variables back from the
- * SimConnect stand-in, as an observer of the simulator would.
+ * connector's console output around a request, and a second simulator client that reads simulation
+ * variables back from the SimConnect stand-in, as an observer of the simulator would.
  */
 using System.Net;
 using System.Net.Http;
